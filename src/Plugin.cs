@@ -1,0 +1,35 @@
+using BepInEx;
+using SailwindCoop.Runtime;
+using UnityEngine;
+
+namespace SailwindCoop
+{
+    /// <summary>
+    /// The BepInEx entry point: binds the settings, installs the game patches and creates the
+    /// one <see cref="CoopBehaviour"/> that runs co-op for the rest of the game.
+    /// </summary>
+    [BepInPlugin(Guid, Name, Version)]
+    public class Plugin : BaseUnityPlugin
+    {
+        public const string Guid = "sailwindcoop";
+        public const string Name = "Sailwind Co-op";
+        public const string Version = "1.0.0";
+
+        public static Plugin Instance { get; private set; }
+        public static new CoopLog Logger { get; private set; }
+        public static CoopConfig Cfg { get; private set; }
+
+        private void Awake()
+        {
+            Instance = this;
+            Logger = new CoopLog(base.Logger);
+            // Bound before anything else runs, since the keybind registry reads it on first use.
+            Cfg = new CoopConfig(Config);
+
+            var host = new GameObject("SailwindCoop");
+            DontDestroyOnLoad(host);
+            host.AddComponent<CoopBehaviour>();
+            Logger.LogInfo(Name + " " + Version + " (" + Guid + ") loaded");
+        }
+    }
+}

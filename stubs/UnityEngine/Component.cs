@@ -1,0 +1,70 @@
+// Stand-in for the Unity engine: components, behaviours and MonoBehaviour, whose messages
+// (Awake, OnEnable, Start, Update, ...) the frame loop in Scene sends.
+using System;
+
+namespace UnityEngine
+{
+    public class Component : Object
+    {
+        internal GameObject GameObjectRef;
+
+        public GameObject gameObject => GameObjectRef;
+        public Transform transform => GameObjectRef?.transform;
+
+        public override string name
+        {
+            get => GameObjectRef != null ? GameObjectRef.name : base.name;
+            set { if (GameObjectRef != null) GameObjectRef.name = value; }
+        }
+
+        public string tag
+        {
+            get => GameObjectRef.tag;
+            set => GameObjectRef.tag = value;
+        }
+
+        public bool CompareTag(string value) => GameObjectRef.CompareTag(value);
+        public T GetComponent<T>() => GameObjectRef.GetComponent<T>();
+        public Component GetComponent(Type type) => GameObjectRef.GetComponent(type);
+        public bool TryGetComponent<T>(out T component) => GameObjectRef.TryGetComponent(out component);
+        public T[] GetComponents<T>() => GameObjectRef.GetComponents<T>();
+        public T GetComponentInChildren<T>(bool includeInactive = false) => transform.GetComponentInChildren<T>(includeInactive);
+        public T[] GetComponentsInChildren<T>(bool includeInactive = false) => transform.GetComponentsInChildren<T>(includeInactive);
+        public T GetComponentInParent<T>() => transform.GetComponentInParent<T>();
+    }
+
+    public class Behaviour : Component
+    {
+        private bool _enabled = true;
+
+        public bool enabled
+        {
+            get => _enabled;
+            set
+            {
+                if (_enabled == value) return;
+                bool before = isActiveAndEnabled;
+                _enabled = value;
+                if (before != isActiveAndEnabled) Scene.EnabledChanged(this, !before);
+            }
+        }
+
+        public bool isActiveAndEnabled => _enabled && !Destroyed && GameObjectRef != null && GameObjectRef.activeInHierarchy;
+    }
+
+    public class MonoBehaviour : Behaviour
+    {
+        internal bool Awoken;
+        internal bool Started;
+        internal int Order;
+
+        public void print(object message) => Debug.Log(message);
+    }
+
+    [AttributeUsage(AttributeTargets.Class)]
+    public sealed class DefaultExecutionOrder : Attribute
+    {
+        public DefaultExecutionOrder(int order) { this.order = order; }
+        public int order { get; }
+    }
+}
