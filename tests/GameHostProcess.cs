@@ -13,7 +13,7 @@ namespace SailwindCoop.Tests
         private readonly List<string> _lines = new List<string>();
         private int _read;
 
-        public GameHostProcess(string gameFolder)
+        public GameHostProcess(string gameFolder, params string[] options)
         {
             GameFolder = gameFolder;
             var start = new ProcessStartInfo("dotnet")
@@ -25,6 +25,7 @@ namespace SailwindCoop.Tests
             start.ArgumentList.Add(Path.Combine(BuiltHostFolder(), "GameHost.dll"));
             start.ArgumentList.Add("--game");
             start.ArgumentList.Add(gameFolder);
+            foreach (string option in options) start.ArgumentList.Add(option);
             _process = Process.Start(start);
             _process.OutputDataReceived += (sender, e) =>
             {
@@ -38,6 +39,12 @@ namespace SailwindCoop.Tests
 
         public static string NewGameFolder() =>
             Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "coop-game-" + Guid.NewGuid().ToString("N"))).FullName;
+
+        /// <summary>Whether the game has printed a line containing <paramref name="text"/> so far.</summary>
+        public bool Printed(string text)
+        {
+            lock (_lines) return _lines.Exists(line => line.Contains(text));
+        }
 
         /// <summary>Sends one command and returns what was printed until its answer ended.</summary>
         public string Run(string command, int timeoutSeconds = 60)

@@ -104,27 +104,27 @@ namespace SailwindCoop.Net
         public void Deserialize(NetDataReader r) { Ok = r.GetBool(); }
     }
 
+    /// <summary>One member of the session roster. Keep append-only for compatibility.</summary>
+    public struct SessionMemberInfo
+    {
+        public uint NetId;
+        public string Name;
+        public bool IsHost;
+        public MemberJoinState State;
+        public int PingMs;
+        public int BoatIndex;
+        public string ModVersion;
+        public string VoiceKey;
+    }
+
     /// <summary>Host→all: the authoritative session table.</summary>
     public sealed class SessionRosterMsg : INetMessage
     {
         public const int MaxMembers = 16;
 
-        /// <summary>Keep append-only for compatibility.</summary>
-        public struct Member
-        {
-            public uint NetId;
-            public string Name;
-            public bool IsHost;
-            public MemberJoinState State;
-            public int PingMs;
-            public int BoatIndex;
-            public string ModVersion;
-            public string VoiceKey;
-        }
-
         public int Revision;
         public bool AcceptingClients;
-        public Member[] Members = new Member[0];
+        public SessionMemberInfo[] Members = new SessionMemberInfo[0];
         public MsgType Type => MsgType.SessionRoster;
 
         public void Serialize(NetDataWriter w)
@@ -161,10 +161,10 @@ namespace SailwindCoop.Net
             // Throws before allocating, so a bad count byte can't size the array.
             if (count > MaxMembers)
                 throw new InvalidOperationException("Roster member count exceeds limit");
-            Members = new Member[count];
+            Members = new SessionMemberInfo[count];
             for (int i = 0; i < count; i++)
             {
-                Members[i] = new Member
+                Members[i] = new SessionMemberInfo
                 {
                     NetId = r.GetUInt(),
                     Name = r.GetString(),

@@ -1,4 +1,5 @@
 using System;
+using SailwindCoop.Net;
 using UnityEngine;
 
 namespace SailwindCoop.Runtime
@@ -14,8 +15,8 @@ namespace SailwindCoop.Runtime
         {
             // Nothing is sent while there is no session and no role.
             if (Owner == null || !Owner.isActiveAndEnabled) return;
-            if (Owner.Net != null && Owner.Net.State == CoopSessionState.Idle &&
-                Owner.Net.Role == CoopRole.None)
+            if (Owner.Net != null && Owner.Net.State == LinkState.Idle &&
+                Owner.Net.Role == Role.None)
                 return;
             // The pose can only be trusted once the final bone transforms are current.
             try { Owner.Belts?.LatePlace(); }

@@ -3,26 +3,36 @@
 // reads commands from stdin, one a line, printing the log and each command's answer to stdout.
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Threading;
 
 namespace GameHost
 {
     public static class Program
     {
-        private const float FrameSeconds = 1f / 60f;
-
         public static int Main(string[] args)
         {
             string game = null;
+            ulong steamId = 0;
+            var friends = new List<ulong>();
             for (int i = 0; i < args.Length - 1; i++)
+            {
                 if (args[i] == "--game") game = args[i + 1];
+                else if (args[i] == "--steam-id") steamId = ulong.Parse(args[i + 1], CultureInfo.InvariantCulture);
+                else if (args[i] == "--friends")
+                    friends.AddRange(args[i + 1].Split(',', StringSplitOptions.RemoveEmptyEntries).Select(f => ulong.Parse(f, CultureInfo.InvariantCulture)));
+            }
             if (game == null)
             {
-                Console.Error.WriteLine("usage: GameHost --game DIR");
+                Console.Error.WriteLine("usage: GameHost --game DIR [--steam-id N] [--friends N,...] [+sailwind_coop_join N]");
                 return 2;
             }
+            // Without a Steam id the game runs as if the Steam client were closed.
+            if (steamId != 0) Steamworks.SteamClient.Init(0, steamId, new Steamworks.Friend(steamId).Name, friends);
 
             var loader = new PluginLoader(game);
             loader.InstallBuiltPlugin(Path.Combine(AppContext.BaseDirectory, "plugin"));
@@ -50,6 +60,8 @@ namespace GameHost
                 if (lines.IsCompleted) break;
                 frames.Run(1);
             }
+            UnityEngine.EngineHost.Quit();
+            frames.Run(1);
             Console.WriteLine("[GameHost] quit");
             return 0;
         }
@@ -70,6 +82,7 @@ namespace GameHost
                 double now = _clock.Elapsed.TotalSeconds;
                 float delta = (float)Math.Min(now - _last, 0.1);
                 _last = now;
+                if (Steamworks.SteamClient.IsValid) Steamworks.SteamClient.RunCallbacks();
                 UnityEngine.EngineHost.Frame(delta);
             }
         }

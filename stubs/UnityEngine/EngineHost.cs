@@ -9,6 +9,9 @@ namespace UnityEngine
         /// <summary>Runs one frame of <paramref name="deltaTime"/> unscaled seconds.</summary>
         public static void Frame(float deltaTime) => Scene.Frame(deltaTime);
 
+        /// <summary>The game is closing: every behaviour gets OnApplicationQuit.</summary>
+        public static void Quit() => Scene.Quit();
+
         /// <summary>Every live GameObject, active or not.</summary>
         public static IEnumerable<GameObject> Objects => Scene.AllObjects();
     }

@@ -3,6 +3,13 @@ using System;
 
 namespace UnityEngine
 {
+    public struct Vector2
+    {
+        public float x, y;
+
+        public Vector2(float x, float y) { this.x = x; this.y = y; }
+    }
+
     public struct Vector3 : IEquatable<Vector3>
     {
         public float x, y, z;

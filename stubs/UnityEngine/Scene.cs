@@ -222,6 +222,12 @@ namespace UnityEngine
             Input.EndFrame();
         }
 
+        public static void Quit()
+        {
+            foreach (MonoBehaviour mb in Ordered())
+                if (mb.Awoken) Send(mb, "OnApplicationQuit");
+        }
+
         private static void Each(string message)
         {
             foreach (MonoBehaviour mb in Ordered())
