@@ -18,7 +18,7 @@ namespace SailwindCoop.Tests
     {
         private static readonly Stopwatch Clock = Stopwatch.StartNew();
 
-        private static int FreePort()
+        internal static int FreePort()
         {
             using (var probe = new UdpClient(0)) return ((IPEndPoint)probe.Client.LocalEndPoint).Port;
         }

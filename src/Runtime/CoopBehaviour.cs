@@ -9,28 +9,63 @@ namespace SailwindCoop.Runtime
     /// </summary>
     public sealed class CoopBehaviour : MonoBehaviour
     {
+        /// <summary>How often and how far apart an unexpected disconnect is retried.</summary>
+        private const int ReconnectAttempts = 5;
+        private const float ReconnectDelaySeconds = 5f;
+
         public static CoopBehaviour Instance { get; private set; }
 
         public CoopNet Net { get; private set; }
+        internal CoopMenuUI Window { get; private set; }
+        internal AutoReconnectController Reconnect { get; } = new AutoReconnectController();
+
+        /// <summary>The host being joined, or the one joined last.</summary>
+        private JoinTarget _target;
+        private bool _wasJoining;
+        private bool _wasJoined;
+
+        public bool CoopMenuOpen => Window.Visible;
+        /// <summary>A co-op window is over the game and takes the keyboard.</summary>
+        public bool ModalOverlayOpen => CoopMenuOpen;
+        public bool ClientJoined => Net.Role == Role.Client && Net.State == LinkState.Connected;
+        public string JoinDestination => _target?.Label ?? "";
+        public string JoinProgress => Net.Role == Role.Client && Net.State == LinkState.Connecting
+            ? "Connecting to " + JoinDestination + "..."
+            : "";
 
         private void Awake()
         {
             Instance = this;
             Net = new CoopNet(Plugin.Cfg, Plugin.Logger);
+            Window = new CoopMenuUI(this);
         }
 
         private void Start()
         {
             // A game started from a friend's Steam invite joins that friend.
             ulong host = SteamJoinLink.Parse(Environment.GetCommandLineArgs());
-            if (host != 0) Net.JoinSteam(host);
+            if (host != 0) Join(new JoinTarget(JoinTransport.Steam, host.ToString(), 0, Plugin.Cfg.PlayerName.Value, ""));
         }
 
         private void Update()
         {
             // Before gameplay reads input, so a key that ends a capture is not also played.
             CoopKeybinds.Tick();
-            Net.Poll(Time.unscaledTime);
+            if (!CoopKeybinds.SuppressGameplayInput)
+            {
+                if (Input.GetKeyDown(Plugin.Cfg.MenuKey.Value)) Window.Toggle();
+                else if (Window.Visible && Input.GetKeyDown(KeyCode.Escape)) Window.Hide();
+            }
+            float now = Time.unscaledTime;
+            Net.Poll(now);
+            FollowLink(now);
+            if (Reconnect.Tick(now, out JoinTarget retry)) Join(retry);
+            Window.Tick();
+        }
+
+        private void OnGUI()
+        {
+            Window.OnGUI();
         }
 
         private void OnApplicationQuit()
@@ -41,6 +76,54 @@ namespace SailwindCoop.Runtime
         private void OnDestroy()
         {
             if (Instance == this) Instance = null;
+        }
+
+        internal void Join(JoinTarget target)
+        {
+            _target = target;
+            _wasJoined = false;
+            bool started = target.Transport == JoinTransport.Steam
+                ? ulong.TryParse(target.Address, out ulong host) && Net.JoinSteam(host)
+                : Net.Join(target.Address, target.Port);
+            _wasJoining = true;
+            if (!started) FollowLink(Time.unscaledTime);
+        }
+
+        public void RetryJoin()
+        {
+            if (_target != null) Join(_target);
+        }
+
+        public void DismissJoinFailure() => Window.ClearStatus();
+        public void CancelReconnect() => Reconnect.Cancel();
+        public void TriggerReconnectNow() => Reconnect.TriggerNow(Time.unscaledTime);
+
+        /// <summary>Follows the link to the host: a join that made it, failed, or a session that was lost.</summary>
+        private void FollowLink(double now)
+        {
+            bool joined = Net.Role == Role.Client && Net.State == LinkState.Connected && Net.MyNetId != 0;
+            if (joined && !_wasJoined)
+            {
+                _wasJoining = false;
+                Reconnect.Cancel();
+                Window.RecordJoined(_target, Net.HostLabel);
+            }
+            else if (_wasJoining && Net.Role == Role.None)
+            {
+                _wasJoining = false;
+                if (!Reconnect.Active || !Reconnect.OnAttemptFailed(now)) Window.ShowJoinFailure(_target, Net.JoinFailure);
+            }
+            else if (_wasJoined && Net.Role == Role.None)
+            {
+                // A stop from this side leaves no error behind; the host's stop or a lost link does.
+                bool userLeft = Net.LastError.Length == 0;
+                if (AutoReconnectController.ShouldAutoReconnect(Plugin.Cfg.AutoReconnect.Value, true, userLeft,
+                        Net.Rejected, Net.LastDisconnectReason, Net.LastError))
+                    Reconnect.Arm(_target, ReconnectAttempts, ReconnectDelaySeconds, now);
+                else if (!userLeft)
+                    Window.ShowJoinFailure(_target, Net.LastDisconnectReason.Length > 0 ? Net.LastDisconnectReason : "The connection was lost");
+            }
+            _wasJoined = joined;
         }
     }
 }

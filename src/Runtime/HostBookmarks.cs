@@ -108,7 +108,7 @@ namespace SailwindCoop.Runtime
             {
                 var dir = Path.GetDirectoryName(path);
                 if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
-                AtomicSaveFile.Write(path, WriteEntries, openShared: false);
+                AtomicSaveFile.Write(path, WriteEntries);
             }
             catch (Exception ex)
             {

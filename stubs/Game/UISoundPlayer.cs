@@ -10,6 +10,20 @@ public enum UISounds
     buttonForward,
     select_small,
     click_small,
+    OpenChest,
+    Planting,
+    SwordConnect,
+    SwordFlip,
+    SwordMiss,
+    SwordSwing,
+    Writing,
+    axe1,
+    axeBreak,
+    bilgePumpWork,
+    knife,
+    matchScratch,
+    wood,
+    write,
 }
 
 public class UISoundPlayer : MonoBehaviour

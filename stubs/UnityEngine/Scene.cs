@@ -201,7 +201,7 @@ namespace UnityEngine
             return Messages[(type, message)] = found;
         }
 
-        /// <summary>Runs one frame: fixed steps, Start, Update, LateUpdate, OnGUI, then pending destroys.</summary>
+        /// <summary>Runs one frame: fixed steps, Start, Update, LateUpdate, the OnGUI passes, then pending destroys.</summary>
         public static void Frame(float deltaTime)
         {
             Time.Advance(deltaTime);
@@ -216,7 +216,9 @@ namespace UnityEngine
                 Each("FixedUpdate");
             Each("Update");
             Each("LateUpdate");
-            Each("OnGUI");
+            GUI.BeginFrame();
+            while (GUI.NextPass()) Each("OnGUI");
+            GUI.EndFrame();
             foreach (Object obj in DestroyQueue.ToList()) DestroyNow(obj);
             DestroyQueue.Clear();
             Input.EndFrame();

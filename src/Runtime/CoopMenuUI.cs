@@ -1,0 +1,323 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using BepInEx;
+using SailwindCoop.Net;
+using Steamworks;
+using UnityEngine;
+
+namespace SailwindCoop.Runtime
+{
+    /// <summary>
+    /// The co-op window that the menu key opens: host this world, join by address or Steam ID, a
+    /// LAN host or a recent host, run or end the session, and the co-op keys. Its View* state is
+    /// what the game's own pages show of the session.
+    /// </summary>
+    internal sealed class CoopMenuUI
+    {
+        public enum Mode
+        {
+            Closed,
+            Connecting,
+            Hosting,
+            Joined,
+        }
+
+        private const int WindowId = 0x5C00;
+
+        private readonly CoopBehaviour _coop;
+        private readonly HostBookmarks _bookmarks;
+        private readonly string _bookmarksPath;
+        private readonly string[] _keyLabels = new string[8];
+        private readonly string[] _keyConflicts = new string[8];
+        private Rect _rect = new Rect(40, 40, 420, 520);
+        private string _nameDraft;
+        private bool _steamMode;
+
+        public CoopMenuUI(CoopBehaviour coop)
+        {
+            _coop = coop;
+            _bookmarksPath = Path.Combine(Paths.ConfigPath, Plugin.Guid + ".hosts.txt");
+            _bookmarks = new HostBookmarks(message => Plugin.Logger.LogWarning(message));
+            _bookmarks.Load(_bookmarksPath);
+            _steamMode = SteamClient.IsValid;
+        }
+
+        public bool Visible { get; private set; }
+
+        /// <summary>What the player typed to join: an address with an optional port, or a Steam ID.</summary>
+        public string JoinField { get; set; } = "";
+
+        /// <summary>The name being edited, or null when the name is not being edited.</summary>
+        public string PlayerNameField => _nameDraft;
+
+        /// <summary>A game page that lists LAN hosts sets this each refresh while it shows.</summary>
+        public bool PageWantsLanSearch { private get; set; }
+
+        public bool SteamMode => _steamMode && SteamReady;
+        public bool SteamReady => SteamClient.IsValid;
+        public string SteamError => SteamReady ? "" : "Steam is not running";
+        public bool SteamFriendsOnly => _coop.Net.SteamFriendsOnly;
+
+        public Mode ViewMode
+        {
+            get
+            {
+                CoopNet net = _coop.Net;
+                if (net.Role == Role.Host) return Mode.Hosting;
+                if (net.Role != Role.Client) return Mode.Closed;
+                return net.State == LinkState.Connected && net.MyNetId != 0 ? Mode.Joined : Mode.Connecting;
+            }
+        }
+
+        /// <summary>Why the last join failed, with a hint on what to check; "" when it did not.</summary>
+        public string ViewJoinFailure { get; private set; } = "";
+        /// <summary>A short note on the last action, such as a copied address.</summary>
+        public string ViewMessage { get; private set; } = "";
+        /// <summary>The host to join again: the one joined last.</summary>
+        public string ViewSavedTarget => LastHost()?.DisplayLabel ?? "";
+        public string ViewHostAddress => _coop.Net.Role == Role.Host && !_coop.Net.OverSteam ? _coop.Net.HostLabel : "";
+        public LanHost[] ViewLanHosts { get; private set; } = Array.Empty<LanHost>();
+        public SavedHostEntry[] ViewBookmarks => _bookmarks.Snapshot();
+
+        public void Show()
+        {
+            Visible = true;
+            RefreshView();
+        }
+
+        public void Hide()
+        {
+            Visible = false;
+            _nameDraft = null;
+            CoopKeybinds.CancelCapture(KeyCaptureSource.CoopWindow, false);
+        }
+
+        public void Toggle()
+        {
+            if (Visible) Hide();
+            else Show();
+        }
+
+        public void ClearStatus()
+        {
+            ViewMessage = "";
+            ViewJoinFailure = "";
+        }
+
+        public void RefreshView()
+        {
+            var hosts = new List<LanHost>(_coop.Net.LanHosts);
+            ViewLanHosts = hosts.ToArray();
+        }
+
+        /// <summary>Per frame: the LAN search runs while a list of LAN hosts is on screen.</summary>
+        public void Tick()
+        {
+            bool search = (Visible || PageWantsLanSearch) && _coop.Net.Role == Role.None && !SteamMode;
+            _coop.Net.SearchLan(search, Time.unscaledTime);
+            PageWantsLanSearch = false;
+            if (Visible) RefreshView();
+        }
+
+        public void HostWorld()
+        {
+            ClearStatus();
+            if (PatchHealth.Blocker != null) return;
+            if (!_coop.Net.Host(SteamMode)) ViewJoinFailure = _coop.Net.JoinFailure;
+        }
+
+        public void JoinFromField()
+        {
+            JoinTarget target = JoinPreferences.Parse(JoinField, Plugin.Cfg.Port.Value, Plugin.Cfg.PlayerName.Value);
+            if (target == null)
+            {
+                ViewJoinFailure = "Type an address (with :port if it is not " + Plugin.Cfg.Port.Value + ") or a Steam ID.";
+                return;
+            }
+            Join(target);
+        }
+
+        public void JoinLan(LanHost host) =>
+            Join(new JoinTarget(JoinTransport.Lan, host.Address, host.Port, Plugin.Cfg.PlayerName.Value, host.HostName));
+
+        public void JoinBookmark(SavedHostEntry entry) => Join(entry.ToTarget(Plugin.Cfg.PlayerName.Value));
+
+        public void JoinSaved()
+        {
+            SavedHostEntry last = LastHost();
+            if (last != null) JoinBookmark(last);
+        }
+
+        private void Join(JoinTarget target)
+        {
+            ClearStatus();
+            if (PatchHealth.Blocker != null) return;
+            _coop.Join(target);
+        }
+
+        /// <summary>The join reached its host: it becomes the first recent host.</summary>
+        public void RecordJoined(JoinTarget target, string hostName) =>
+            _bookmarks.RecordSuccess(target, hostName, DateTimeOffset.UtcNow.ToUnixTimeSeconds(), _bookmarksPath);
+
+        /// <summary>The join failed: the reason, and a hint on what to check.</summary>
+        public void ShowJoinFailure(JoinTarget target, string failure)
+        {
+            ConnectionHint hint = ConnectionHints.Explain(target.Transport, target.Address, target.Port,
+                failure, _coop.Net.LastDisconnectReason, SteamReady);
+            ViewJoinFailure = string.IsNullOrEmpty(hint.Text) ? failure : failure + "\n" + hint.Text;
+        }
+
+        public void EndSession(string reason)
+        {
+            _coop.Reconnect.Cancel();
+            _coop.Net.Stop(reason);
+            ViewMessage = reason;
+        }
+
+        public void ToggleAccepting() => _coop.Net.AcceptingClients = !_coop.Net.AcceptingClients;
+
+        public void UseSteam(bool steam) => _steamMode = steam;
+
+        public void FriendsOnly(bool on) => _coop.Net.SteamFriendsOnly = on;
+
+        public void CopyHostAddress()
+        {
+            string reach = _coop.Net.OverSteam ? SteamClient.SteamId.ToString() : ViewHostAddress;
+            GUIUtility.systemCopyBuffer = reach;
+            ViewMessage = "Copied " + reach;
+        }
+
+        public void SetPlayerName(string name)
+        {
+            Plugin.Cfg.PlayerName.Value = CoopSettingsLogic.SanitizePlayerName(name);
+            _nameDraft = null;
+        }
+
+        private SavedHostEntry LastHost()
+        {
+            SavedHostEntry last = null;
+            foreach (SavedHostEntry entry in _bookmarks.Snapshot())
+                if (last == null || entry.LastUsedUnix > last.LastUsedUnix) last = entry;
+            return last;
+        }
+
+        public void OnGUI()
+        {
+            if (!Visible) return;
+            _rect = GUILayout.Window(WindowId, _rect, DrawWindow, "Co-op");
+        }
+
+        private void DrawWindow(int id)
+        {
+            CoopNet net = _coop.Net;
+            string blocker = PatchHealth.Blocker;
+            if (blocker != null) GUILayout.Label("Co-op is unavailable: " + blocker);
+            switch (ViewMode)
+            {
+                case Mode.Connecting:
+                    GUILayout.Label(_coop.JoinProgress);
+                    if (GUILayout.Button("Cancel")) EndSession("Connection cancelled");
+                    break;
+                case Mode.Hosting:
+                    GUILayout.Label("You are hosting: " + net.PeerCount + " of " + Plugin.Cfg.MaxClients.Value + " guests");
+                    GUILayout.Label(net.OverSteam ? "Steam: " + net.HostLabel : "Address: " + ViewHostAddress);
+                    DrawRoster(net);
+                    if (GUILayout.Button(net.AcceptingClients ? "Lock session" : "Open session")) ToggleAccepting();
+                    if (net.OverSteam && GUILayout.Button("Who can join: " + (SteamFriendsOnly ? "friends" : "anyone")))
+                        FriendsOnly(!SteamFriendsOnly);
+                    if (GUILayout.Button(net.OverSteam ? "Copy my Steam ID" : "Copy address")) CopyHostAddress();
+                    if (GUILayout.Button("End session")) EndSession("Session stopped");
+                    break;
+                case Mode.Joined:
+                    GUILayout.Label("Sailing with " + net.HostLabel);
+                    DrawRoster(net);
+                    if (GUILayout.Button("Disconnect")) EndSession("Left the session");
+                    break;
+                default:
+                    DrawJoinList(blocker == null);
+                    break;
+            }
+            if (ViewMessage.Length > 0) GUILayout.Label(ViewMessage);
+            DrawKeys();
+            if (GUILayout.Button("Close")) Hide();
+            GUI.DragWindow();
+        }
+
+        private void DrawRoster(CoopNet net)
+        {
+            foreach (SessionMemberInfo member in net.RosterSnapshot)
+                GUILayout.Label((member.IsHost ? "Host: " : "Guest: ") + member.Name + " (" + member.State + ")");
+        }
+
+        private void DrawJoinList(bool unblocked)
+        {
+            GUILayout.BeginHorizontal();
+            GUILayout.Label("Name:");
+            string name = GUILayout.TextField(_nameDraft ?? Plugin.Cfg.PlayerName.Value);
+            if (name != (_nameDraft ?? Plugin.Cfg.PlayerName.Value)) _nameDraft = name;
+            if (_nameDraft != null && GUILayout.Button("Set name")) SetPlayerName(_nameDraft);
+            GUILayout.EndHorizontal();
+
+            if (SteamReady && GUILayout.Button("Network: " + (SteamMode ? "Steam" : "LAN"))) UseSteam(!SteamMode);
+            GUI.enabled = unblocked;
+            if (GUILayout.Button("Host this world")) HostWorld();
+
+            GUILayout.BeginHorizontal();
+            GUILayout.Label("Join by address/Steam ID:");
+            JoinField = GUILayout.TextField(JoinField ?? "");
+            if (GUILayout.Button("Join")) JoinFromField();
+            GUILayout.EndHorizontal();
+
+            foreach (LanHost host in ViewLanHosts)
+            {
+                bool compatible = host.ProtocolVersion == Protocol.Version;
+                bool full = host.Players >= host.MaxPlayers;
+                string note = !compatible ? " (other version)" : !host.Accepting ? " (locked)" : full ? " (full)" : "";
+                GUI.enabled = unblocked && compatible && host.Accepting && !full;
+                if (GUILayout.Button("Join " + host.HostName + " " + host.Players + "/" + host.MaxPlayers + note)) JoinLan(host);
+            }
+            GUI.enabled = unblocked;
+            string again = ViewSavedTarget;
+            if (again.Length > 0 && GUILayout.Button("Join again: " + again)) JoinSaved();
+            foreach (SavedHostEntry entry in ViewBookmarks)
+                if (GUILayout.Button("Recent: " + entry.DisplayLabel)) JoinBookmark(entry);
+            GUI.enabled = true;
+
+            if (ViewJoinFailure.Length > 0)
+            {
+                GUILayout.Label("Could not join " + _coop.JoinDestination + ": " + ViewJoinFailure);
+                if (GUILayout.Button("Try again")) _coop.RetryJoin();
+            }
+            AutoReconnectController reconnect = _coop.Reconnect;
+            if (reconnect.Active)
+            {
+                double now = Time.unscaledTime;
+                GUILayout.Label("Reconnecting to " + reconnect.Target?.Label + " in " + reconnect.SecondsRemaining(now) +
+                    "s (attempt " + (reconnect.Attempt + 1) + "/" + reconnect.MaxAttempts + ")");
+                if (GUILayout.Button("Reconnect now")) _coop.TriggerReconnectNow();
+                if (GUILayout.Button("Stop reconnecting")) _coop.CancelReconnect();
+            }
+        }
+
+        private void DrawKeys()
+        {
+            CoopKeybinds.FillConflicts(_keyLabels, _keyConflicts);
+            CoopKeybindEntry[] entries = CoopKeybinds.Entries;
+            for (int i = 0; i < entries.Length && i < _keyLabels.Length; i++)
+            {
+                bool listening = CoopKeybinds.IsListening && CoopKeybinds.ActiveIndex == i
+                    && CoopKeybinds.ActiveSource == KeyCaptureSource.CoopWindow;
+                GUILayout.BeginHorizontal();
+                GUILayout.Label(entries[i].Label + ": " + (listening ? "(press key)" : _keyLabels[i])
+                    + (_keyConflicts[i].Length > 0 ? "  " + _keyConflicts[i] : ""));
+                if (GUILayout.Button(listening ? "Cancel " + entries[i].Label : "Set " + entries[i].Label))
+                {
+                    if (listening) CoopKeybinds.CancelCapture(KeyCaptureSource.CoopWindow);
+                    else CoopKeybinds.BeginCapture(i, KeyCaptureSource.CoopWindow);
+                }
+                GUILayout.EndHorizontal();
+            }
+        }
+    }
+}

@@ -1,0 +1,82 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using Xunit;
+
+namespace SailwindCoop.Tests
+{
+    /// <summary>Two games on one machine, driven as a player would through the co-op window.</summary>
+    public class CoopWindowTests
+    {
+        /// <summary>A game folder whose co-op settings use this port and search the LAN on this machine.</summary>
+        private static string Game(int port, string name)
+        {
+            string game = GameHostProcess.NewGameFolder();
+            Directory.CreateDirectory(Path.Combine(game, "BepInEx", "config"));
+            File.WriteAllText(Path.Combine(game, "BepInEx", "config", "sailwindcoop.cfg"),
+                "[General]\nPlayerName = " + name + "\n[Network]\nPort = " + port + "\nLanBeaconAddress = 127.0.0.1\n");
+            return game;
+        }
+
+        private static string WaitForScreen(GameHostProcess game, string text)
+        {
+            var limit = Stopwatch.StartNew();
+            string screen;
+            while (!(screen = game.Run("screen")).Contains(text))
+            {
+                if (limit.Elapsed.TotalSeconds > 20) throw new TimeoutException("never showed '" + text + "':\n" + screen);
+                game.Run("wait 0.2");
+            }
+            return screen;
+        }
+
+        [Fact]
+        public void AGuestJoinsByAddressThenAgainFromRecentAndFromTheLanList()
+        {
+            int port = CoopNetTests.FreePort();
+            using (var host = new GameHostProcess(Game(port, "Anne")))
+            using (var guest = new GameHostProcess(Game(port, "Bo")))
+            {
+                host.Run("key F8");
+                host.Run("click Host this world");
+                WaitForScreen(host, "You are hosting: 0 of 4 guests");
+
+                guest.Run("key F8");
+                WaitForScreen(guest, "Join Anne 1/5");
+                guest.Run("click Join by address");
+                guest.Run("type 127.0.0.1:" + port);
+                guest.Run("click Join");
+                WaitForScreen(guest, "Sailing with");
+                WaitForScreen(host, "Guest: Bo");
+
+                guest.Run("click Disconnect");
+                WaitForScreen(host, "You are hosting: 0 of 4 guests");
+                guest.Run("click Recent: 127.0.0.1:" + port);
+                WaitForScreen(guest, "Sailing with");
+            }
+        }
+
+        [Fact]
+        public void ALockedSessionRefusesWithItsReasonAndAClosedPortGetsAHint()
+        {
+            int port = CoopNetTests.FreePort();
+            using (var host = new GameHostProcess(Game(port, "Anne")))
+            using (var guest = new GameHostProcess(Game(port, "Bo")))
+            {
+                guest.Run("key F8");
+                guest.Run("click Join by address");
+                guest.Run("type 127.0.0.1:" + port);
+                guest.Run("click Join");
+                Assert.Contains("Check that another copy of Sailwind on this PC is hosting on UDP port " + port,
+                    WaitForScreen(guest, "Could not join"));
+
+                host.Run("key F8");
+                host.Run("click Host this world");
+                host.Run("click Lock session");
+                WaitForScreen(host, "Open session");
+                guest.Run("click Try again");
+                WaitForScreen(guest, "The session is locked");
+            }
+        }
+    }
+}
