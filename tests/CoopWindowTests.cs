@@ -78,5 +78,25 @@ namespace SailwindCoop.Tests
                 WaitForScreen(guest, "The session is locked");
             }
         }
+
+        [Fact]
+        public void AFriendHostingOverSteamIsInTheJoinListAndJoinsOverP2P()
+        {
+            ulong anne = 76561198000100000UL + (ulong)new Random().Next(0, 10000) * 2, bo = anne + 1;
+            int port = CoopNetTests.FreePort();
+            using (var host = new GameHostProcess(Game(port, "Anne"), "--steam-id", anne.ToString(), "--friends", bo.ToString()))
+            using (var guest = new GameHostProcess(Game(port, "Bo"), "--steam-id", bo.ToString(), "--friends", anne.ToString()))
+            {
+                host.Run("key F8");
+                host.Run("click Host this world");
+                WaitForScreen(host, "Copy my Steam ID");
+                guest.Run("key F8");
+                string friend = "Join Player " + (anne % 10000).ToString("D4");
+                WaitForScreen(guest, friend);
+                guest.Run("click " + friend);
+                WaitForScreen(guest, "Sailing with");
+                WaitForScreen(host, "Guest: Bo");
+            }
+        }
     }
 }

@@ -65,6 +65,10 @@ namespace SailwindCoop.Net
         /// <summary>The host's own member id.</summary>
         public const uint HostNetId = 1;
 
+        /// <summary>The Steam rich presence keys a host publishes: its join link and protocol version.</summary>
+        public const string PresenceConnect = "connect";
+        public const string PresenceProtocol = "coop_protocol";
+
         private sealed class Member
         {
             public uint NetId;
@@ -176,6 +180,10 @@ namespace SailwindCoop.Net
                 _bridge = new RelayBridge(_relay, _manager.LocalPort);
                 SteamNetworking.OnP2PSessionRequest += OnSessionRequest;
                 HostLabel = SteamClient.Name;
+                // Friends see the session in their join list, and Steam's "Join game" starts the
+                // game with the join link.
+                SteamFriends.SetRichPresence(PresenceConnect, SteamJoinLink.Format(SteamClient.SteamId));
+                SteamFriends.SetRichPresence(PresenceProtocol, Protocol.Version.ToString());
             }
             else
             {
@@ -234,6 +242,7 @@ namespace SailwindCoop.Net
             _manager = null;
             if (_relay != null)
             {
+                if (Role == Role.Host) SteamFriends.ClearRichPresence();
                 SteamNetworking.OnP2PSessionRequest -= OnSessionRequest;
                 _bridge.Dispose();
                 _relay = null;

@@ -59,6 +59,26 @@ namespace SailwindCoop.Runtime
         public string SteamError => SteamReady ? "" : "Steam is not running";
         public bool SteamFriendsOnly => _coop.Net.SteamFriendsOnly;
 
+        /// <summary>The Steam friends, and whether each hosts a session this game can join.</summary>
+        public IEnumerable<SteamFriendInfo> SteamFriends
+        {
+            get
+            {
+                if (!SteamReady) yield break;
+                foreach (Friend friend in Steamworks.SteamFriends.GetFriends())
+                {
+                    string protocol = friend.GetRichPresence(CoopNet.PresenceProtocol);
+                    yield return new SteamFriendInfo
+                    {
+                        SteamId = friend.Id,
+                        Name = friend.Name,
+                        Hosting = !string.IsNullOrEmpty(friend.GetRichPresence(CoopNet.PresenceConnect)),
+                        SameVersion = protocol == Protocol.Version.ToString(),
+                    };
+                }
+            }
+        }
+
         public Mode ViewMode
         {
             get
@@ -142,6 +162,9 @@ namespace SailwindCoop.Runtime
             Join(new JoinTarget(JoinTransport.Lan, host.Address, host.Port, Plugin.Cfg.PlayerName.Value, host.HostName));
 
         public void JoinBookmark(SavedHostEntry entry) => Join(entry.ToTarget(Plugin.Cfg.PlayerName.Value));
+
+        public void JoinFriend(SteamFriendInfo friend) =>
+            Join(new JoinTarget(JoinTransport.Steam, friend.SteamId.ToString(), 0, Plugin.Cfg.PlayerName.Value, friend.Name));
 
         public void JoinSaved()
         {
@@ -269,6 +292,16 @@ namespace SailwindCoop.Runtime
             if (GUILayout.Button("Join")) JoinFromField();
             GUILayout.EndHorizontal();
 
+            if (SteamMode)
+            {
+                foreach (SteamFriendInfo friend in SteamFriends)
+                {
+                    if (!friend.Hosting) continue;
+                    GUI.enabled = unblocked && friend.SameVersion;
+                    if (GUILayout.Button("Join " + friend.Name + (friend.SameVersion ? "" : " (other version)"))) JoinFriend(friend);
+                }
+                GUI.enabled = unblocked;
+            }
             foreach (LanHost host in ViewLanHosts)
             {
                 bool compatible = host.ProtocolVersion == Protocol.Version;

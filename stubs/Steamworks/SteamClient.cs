@@ -1,5 +1,7 @@
 // Stand-in for the Steam client (Facepunch.Steamworks): the local user and the friend list come
 // from the GameHost's options; callbacks run when the GameHost calls RunCallbacks each frame.
+// Rich presence, which Steam's servers pass to friends, is kept in one file a user in a folder
+// that every game on this machine shares.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -56,13 +58,57 @@ namespace Steamworks
         public SteamId Id;
         public bool IsFriend => SteamClient.FriendIds.Contains(Id.Value);
         public string Name => "Player " + (Id.Value % 10000).ToString("D4", CultureInfo.InvariantCulture);
+
+        public string GetRichPresence(string key) =>
+            SteamFriends.ReadPresence(Id.Value).TryGetValue(key, out string value) ? value : null;
     }
 
     public static class SteamFriends
     {
+        private static readonly string PresenceFolder = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "steam-standin-presence");
+
         public static IEnumerable<Friend> GetFriends()
         {
             foreach (ulong id in SteamClient.FriendIds) yield return new Friend(id);
         }
+
+        public static bool SetRichPresence(string key, string value)
+        {
+            if (!SteamClient.IsValid) return false;
+            Dictionary<string, string> presence = ReadPresence(SteamClient.SteamId.Value);
+            if (value == null) presence.Remove(key);
+            else presence[key] = value;
+            WritePresence(presence);
+            return true;
+        }
+
+        public static void ClearRichPresence()
+        {
+            if (SteamClient.IsValid) WritePresence(new Dictionary<string, string>());
+        }
+
+        internal static Dictionary<string, string> ReadPresence(ulong user)
+        {
+            var presence = new Dictionary<string, string>();
+            string path = PathOf(user);
+            if (!System.IO.File.Exists(path)) return presence;
+            foreach (string line in System.IO.File.ReadAllLines(path))
+            {
+                int eq = line.IndexOf('=');
+                if (eq > 0) presence[line.Substring(0, eq)] = line.Substring(eq + 1);
+            }
+            return presence;
+        }
+
+        private static void WritePresence(Dictionary<string, string> presence)
+        {
+            System.IO.Directory.CreateDirectory(PresenceFolder);
+            var lines = new List<string>();
+            foreach (var pair in presence) lines.Add(pair.Key + "=" + pair.Value);
+            System.IO.File.WriteAllLines(PathOf(SteamClient.SteamId.Value), lines);
+        }
+
+        private static string PathOf(ulong user) =>
+            System.IO.Path.Combine(PresenceFolder, user.ToString(CultureInfo.InvariantCulture) + ".txt");
     }
 }
