@@ -172,6 +172,12 @@ public class StartMenu : MonoBehaviour
     {
         switch (button)
         {
+            case StartMenuButtonType.Continue:
+                ContinueGame();
+                break;
+            case StartMenuButtonType.NewGame:
+                StartNewGame();
+                break;
             case StartMenuButtonType.Settings:
                 DisableStartMenu();
                 EnableSettingsMenu();
@@ -201,6 +207,24 @@ public class StartMenu : MonoBehaviour
                 Back();
                 break;
         }
+    }
+
+    /// <summary>Loads the slot saved last (slot 0 when none is saved).</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void ContinueGame()
+    {
+        SaveLoadManager manager = SaveLoadManager.instance;
+        if (manager != null) manager.LoadGame(SaveLoadManager.LastUsedSlot);
+    }
+
+    /// <summary>Clears slot 0 and loads a new world into it.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void StartNewGame()
+    {
+        SaveLoadManager manager = SaveLoadManager.instance;
+        if (manager == null) return;
+        System.IO.File.Delete(SaveLoadManager.SlotPath(0));
+        manager.LoadGame(0);
     }
 
     /// <summary>From the quit confirmation or the recovery page to the settings page; from the settings page to the title or the game.</summary>
@@ -302,7 +326,7 @@ public class StartMenu : MonoBehaviour
 
     private void EnableStartMenu() => Open(startUI);
 
-    private void DisableStartMenu() => startUI.SetActive(false);
+    internal void DisableStartMenu() => startUI.SetActive(false);
 
     private void EnableQuitConfirmMenu() => Open(confirmQuitUI);
 
@@ -330,7 +354,7 @@ public class StartMenu : MonoBehaviour
 }
 
 /// <summary>The game's state flags.</summary>
-public static class GameState
+public static partial class GameState
 {
     /// <summary>A world is loaded and played (false at the title).</summary>
     public static bool playing;

@@ -1,8 +1,10 @@
 // Stand-in for the player at the keyboard and mouse: the GameHost's stdin commands. Each answer
 // ends with a line "> ok" or "> error: ...".
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Globalization;
+using System.Reflection;
 using UnityEngine;
 
 namespace GameHost
@@ -44,6 +46,10 @@ namespace GameHost
                         _frames.Run(1);
                         break;
                     case "screen": Screen(); break;
+                    case "load": Load(arg); break;
+                    case "save": Save(); break;
+                    case "show": Show(arg); break;
+                    case "do": Do(arg); break;
                     case "quit": Quit = true; break;
                     default: throw new ArgumentException("unknown command " + parts[0]);
                 }
@@ -116,6 +122,164 @@ namespace GameHost
             if (candidate.IndexOf(text, StringComparison.Ordinal) >= 0) return 1;
             if (candidate.IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0) return 2;
             return int.MaxValue;
+        }
+
+        /// <summary>
+        /// load SLOT: the game loads save slot SLOT (0..6) as the title's Continue does (a new world
+        /// when the slot is empty), then frames run until it plays. Answers "  loaded slot N: M items".
+        /// </summary>
+        private void Load(string arg)
+        {
+            int slot = int.Parse(arg, CultureInfo.InvariantCulture);
+            SaveLoadManager manager = Manager();
+            manager.LoadGame(slot);
+            for (int frame = 0; !GameState.playing; frame++)
+            {
+                if (frame >= 600) throw new TimeoutException("slot " + slot + " is still loading after 600 frames");
+                _frames.Run(1);
+            }
+            int items = UnityEngine.Object.FindObjectsOfType<SaveablePrefab>().Length;
+            Console.WriteLine("  loaded slot " + manager.currentSlot + ": " + items + " items");
+        }
+
+        /// <summary>save: the game saves the world to its loaded slot. Answers "  saved slot N: PATH".</summary>
+        private static void Save()
+        {
+            SaveLoadManager manager = Manager();
+            manager.SaveGame();
+            Console.WriteLine("  saved slot " + manager.currentSlot + ": " + SaveLoadManager.SlotPath(manager.currentSlot));
+        }
+
+        private static SaveLoadManager Manager() =>
+            SaveLoadManager.instance ?? throw new InvalidOperationException("the game has no SaveLoadManager");
+
+        /// <summary>
+        /// show OBJECT: the active scene object of that name (or path end, "boat/deck"), one line each:
+        /// "  name N", "  position (x, y, z)" (world, F2), "  rotation (x, y, z)" (world Euler angles,
+        /// F2), "  parent P" ("none" at the root); for an item "  amount A, health H" (F2) and
+        /// "  prefab index I, instance id J"; for a saveable scene object "  scene index K".
+        /// </summary>
+        private static void Show(string name)
+        {
+            GameObject go = FindObject(name);
+            Transform t = go.transform;
+            Console.WriteLine("  name " + go.name);
+            Console.WriteLine("  position " + t.position);
+            Console.WriteLine("  rotation " + t.eulerAngles);
+            Console.WriteLine("  parent " + (t.parent != null ? t.parent.name : "none"));
+            ShipItem item = go.GetComponent<ShipItem>();
+            if (item != null)
+                Console.WriteLine(FormattableString.Invariant($"  amount {item.amount:F2}, health {item.health:F2}"));
+            SaveablePrefab saveable = go.GetComponent<SaveablePrefab>();
+            if (saveable != null)
+                Console.WriteLine("  prefab index " + saveable.prefabIndex + ", instance id " + saveable.instanceId);
+            SaveableObject sceneObject = go.GetComponent<SaveableObject>();
+            if (sceneObject != null) Console.WriteLine("  scene index " + sceneObject.sceneIndex);
+        }
+
+        /// <summary>
+        /// do OBJECT METHOD [ARGS]: calls the public method METHOD on the first component of the active
+        /// object OBJECT that has one with as many parameters as ARGS (each a float, int, bool, string
+        /// or enum name; "double quotes" keep spaces), as the game's own input would, then runs a
+        /// frame. A returned value is printed as "  returned V". "do OBJECT position X Y Z" instead
+        /// sets the object's world position (as if carried there) and prints "  position (x, y, z)".
+        /// </summary>
+        private void Do(string arg)
+        {
+            List<string> words = Words(arg);
+            if (words.Count < 2) throw new ArgumentException("do needs an object and a method");
+            GameObject go = FindObject(words[0]);
+            string method = words[1];
+            string[] args = words.Skip(2).ToArray();
+            if (method == "position")
+            {
+                if (args.Length != 3) throw new ArgumentException("do OBJECT position needs X Y Z");
+                go.transform.position = new Vector3(ParseFloat(args[0]), ParseFloat(args[1]), ParseFloat(args[2]));
+                Console.WriteLine("  position " + go.transform.position);
+            }
+            else
+            {
+                Invoke(go, method, args);
+            }
+            _frames.Run(1);
+        }
+
+        private static void Invoke(GameObject go, string name, string[] args)
+        {
+            foreach (Component component in go.GetComponents<Component>())
+            {
+                foreach (MethodInfo method in component.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public))
+                {
+                    if (method.Name != name || method.IsGenericMethodDefinition) continue;
+                    ParameterInfo[] parameters = method.GetParameters();
+                    if (parameters.Length != args.Length) continue;
+                    var values = new object[args.Length];
+                    for (int i = 0; i < args.Length; i++) values[i] = Convert(args[i], parameters[i].ParameterType);
+                    object result;
+                    try
+                    {
+                        result = method.Invoke(component, values);
+                    }
+                    catch (TargetInvocationException e)
+                    {
+                        throw e.InnerException ?? e;
+                    }
+                    if (method.ReturnType != typeof(void))
+                        Console.WriteLine("  returned " + (result == null ? "null" : System.Convert.ToString(result, CultureInfo.InvariantCulture)));
+                    return;
+                }
+            }
+            throw new ArgumentException("no component of " + go.name + " has a public method " + name + " with " + args.Length + " parameters");
+        }
+
+        private static object Convert(string text, Type type)
+        {
+            if (type == typeof(string)) return text;
+            if (type == typeof(float)) return ParseFloat(text);
+            if (type == typeof(double)) return double.Parse(text, CultureInfo.InvariantCulture);
+            if (type == typeof(int)) return int.Parse(text, CultureInfo.InvariantCulture);
+            if (type == typeof(long)) return long.Parse(text, CultureInfo.InvariantCulture);
+            if (type == typeof(bool)) return bool.Parse(text);
+            if (type.IsEnum) return Enum.Parse(type, text, true);
+            throw new ArgumentException("cannot pass \"" + text + "\" as " + type.Name);
+        }
+
+        private static float ParseFloat(string text) => float.Parse(text, CultureInfo.InvariantCulture);
+
+        /// <summary>The active object named <paramref name="name"/> or whose path ends with it.</summary>
+        private static GameObject FindObject(string name)
+        {
+            if (name.Length == 0) throw new ArgumentException("name an object");
+            return GameObject.Find(name) ?? throw new ArgumentException("no object \"" + name + "\"");
+        }
+
+        /// <summary>Splits at spaces; "double quotes" keep a word's spaces.</summary>
+        private static List<string> Words(string text)
+        {
+            var words = new List<string>();
+            var word = new System.Text.StringBuilder();
+            bool quoted = false, any = false;
+            foreach (char c in text)
+            {
+                if (c == '"')
+                {
+                    quoted = !quoted;
+                    any = true;
+                }
+                else if (c == ' ' && !quoted)
+                {
+                    if (any) words.Add(word.ToString());
+                    word.Clear();
+                    any = false;
+                }
+                else
+                {
+                    word.Append(c);
+                    any = true;
+                }
+            }
+            if (any) words.Add(word.ToString());
+            return words;
         }
 
         /// <summary>

@@ -1,13 +1,21 @@
-// Stand-in for the game's scene: what the title screen holds when the game starts.
+// Stand-in for the game's scene: what the title screen holds when the game starts, with the save
+// manager (its slots in <game>/saves) and the item prefabs a load builds the world from.
+using System.IO;
+using BepInEx;
 using UnityEngine;
 
 namespace GameHost
 {
     public static class World
     {
+        /// <summary>Call after the game folder is set (Paths.GameRootPath).</summary>
         public static void ShowTitle()
         {
+            SaveLoadManager.SaveFolder = Path.Combine(Paths.GameRootPath, "saves");
+            Directory.CreateDirectory(SaveLoadManager.SaveFolder);
             new GameObject("UI sound player").AddComponent<UISoundPlayer>();
+            new GameObject("prefabs directory").AddComponent<PrefabsDirectory>();
+            new GameObject("save load manager").AddComponent<SaveLoadManager>();
             new GameObject("start menu").AddComponent<StartMenu>();
         }
     }

@@ -1,0 +1,391 @@
+// Stand-in for the game's save manager (Assembly-CSharp): the save slots 0..6 are files
+// "slot{N}.save" in the game folder's "saves" folder. LoadGame builds the world from a slot (a new
+// world when the slot is empty): the player, the boat with its deck and the items on it; SaveGame
+// writes the world back to the loaded slot.
+//
+// The real game's save is a BinaryFormatter stream, which .NET 10 lacks; this one is a plain
+// BinaryWriter stream with the same first five bytes (little-endian, strings length-prefixed):
+//   00 01 00 00 00                     the start of a BinaryFormatter stream
+//   string "SailwindSave", int32 1     format name and version
+//   int32 day
+//   int32 count, then per SaveObjectData:  int32 sceneIndex, float x y z, float qx qy qz qw
+//   int32 count, then per SavePrefabData:  int32 prefabIndex, int32 instanceId, int32 itemParentObject,
+//                                          float x y z, float qx qy qz qw, float amount, float health
+//   int32 count, then per modData entry:   string key, bool hasValue, [string value]
+//   zero bytes up to 64 bytes in all, if shorter
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Runtime.CompilerServices;
+using System.Text;
+using UnityEngine;
+
+public class SaveLoadManager : MonoBehaviour
+{
+    public const int SlotCount = 7;
+
+    /// <summary>The first bytes of every save file.</summary>
+    private static readonly byte[] StreamStart = { 0x00, 0x01, 0x00, 0x00, 0x00 };
+    private const string FormatName = "SailwindSave";
+    private const int FormatVersion = 1;
+    private const int MinimumLength = 64;
+
+    /// <summary>The boat's scene index.</summary>
+    private const int BoatIndex = 1;
+    private static readonly Vector3 DeckHeight = new Vector3(0f, 1f, 0f);
+    private static readonly Vector3 PlayerOnDeck = new Vector3(0f, 0.9f, -2f);
+
+    /// <summary>How long GameState.justStarted stays set once play begins, in seconds.</summary>
+    private const float JustStartedSeconds = 2f;
+
+    public static SaveLoadManager instance;
+
+    /// <summary>The folder of the slot files, &lt;game&gt;/saves; the game executable sets it at start.</summary>
+    public static string SaveFolder;
+
+    /// <summary>The slot of the loaded world; -1 while none is loaded.</summary>
+    public int currentSlot = -1;
+
+    /// <summary>The save being loaded; LoadModData reads it.</summary>
+    private SaveContainer _loading;
+    private int _loadFrame;
+    private float _playingSince;
+
+    private void Awake() => instance = this;
+
+    private void OnDestroy()
+    {
+        if (instance == this) instance = null;
+    }
+
+    /// <summary>The file of save slot <paramref name="slot"/> (0..6).</summary>
+    public static string SlotPath(int slot)
+    {
+        if (slot < 0 || slot >= SlotCount) throw new ArgumentException("no save slot " + slot + " (slots are 0 to " + (SlotCount - 1) + ")");
+        if (string.IsNullOrEmpty(SaveFolder)) throw new InvalidOperationException("SaveLoadManager.SaveFolder is not set");
+        return Path.Combine(SaveFolder, "slot" + slot + ".save");
+    }
+
+    /// <summary>The slot saved last (its file is the newest), or 0 when no slot has a save.</summary>
+    public static int LastUsedSlot
+    {
+        get
+        {
+            int last = 0;
+            DateTime newest = DateTime.MinValue;
+            for (int slot = 0; slot < SlotCount; slot++)
+            {
+                string path = SlotPath(slot);
+                if (!File.Exists(path)) continue;
+                DateTime written = File.GetLastWriteTimeUtc(path);
+                if (written > newest)
+                {
+                    newest = written;
+                    last = slot;
+                }
+            }
+            return last;
+        }
+    }
+
+    /// <summary>
+    /// Loads save slot <paramref name="slot"/>, or a new world when the slot has no file, and hides the
+    /// title menu. The world is built before this returns; GameState.currentlyLoading stays set until the
+    /// next frame, when GameState.playing is set.
+    /// </summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void LoadGame(int slot)
+    {
+        string path = SlotPath(slot);
+        bool saved = File.Exists(path);
+        SaveContainer save = saved ? ReadSlot(path) : NewWorld();
+        GameState.playing = false;
+        GameState.currentlyLoading = true;
+        GameState.justStarted = true;
+        currentSlot = slot;
+        _loading = save;
+        _loadFrame = Time.frameCount;
+        StartMenu menu = FindObjectOfType<StartMenu>();
+        if (menu != null) menu.DisableStartMenu();
+        BuildWorld(save);
+        LoadModData();
+        _loading = null;
+        Debug.Log("[SaveLoadManager] loaded slot " + slot + (saved ? " from " + path : " as a new world"));
+    }
+
+    /// <summary>Sets GameState.modData to the strings of the save being loaded.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void LoadModData()
+    {
+        if (_loading == null) return;
+        GameState.modData = new Dictionary<string, string>(_loading.modData ?? new Dictionary<string, string>());
+    }
+
+    /// <summary>Writes the world to the loaded slot.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void SaveGame()
+    {
+        if (currentSlot < 0 || !GameState.playing) throw new InvalidOperationException("no world is being played");
+        Directory.CreateDirectory(SaveFolder);
+        WriteSlot(SlotPath(currentSlot), CaptureWorld());
+    }
+
+    /// <summary>The saveable scene object with that scene index, or null.</summary>
+    public SaveableObject GetObject(int sceneIndex)
+    {
+        foreach (SaveableObject saveable in FindObjectsOfType<SaveableObject>())
+            if (saveable.sceneIndex == sceneIndex) return saveable;
+        return null;
+    }
+
+    private void Update()
+    {
+        if (GameState.currentlyLoading)
+        {
+            if (Time.frameCount <= _loadFrame) return;
+            GameState.currentlyLoading = false;
+            GameState.playing = true;
+            _playingSince = Time.unscaledTime;
+        }
+        else if (GameState.justStarted && GameState.playing && Time.unscaledTime - _playingSince >= JustStartedSeconds)
+        {
+            GameState.justStarted = false;
+        }
+    }
+
+    /// <summary>A new world: day 1, the boat at the origin and the crate, bottle and lantern on its deck.</summary>
+    private static SaveContainer NewWorld()
+    {
+        var save = new SaveContainer();
+        save.savedObjects.Add(new SaveObjectData { sceneIndex = BoatIndex, position = Vector3.zero, rotation = Quaternion.identity });
+        NewItem(save, 0, new Vector3(0f, 0.25f, 1f));
+        NewItem(save, 1, new Vector3(0.6f, 0.1f, 0f));
+        NewItem(save, 2, new Vector3(-0.6f, 0.15f, -0.5f));
+        return save;
+    }
+
+    private static void NewItem(SaveContainer save, int prefabIndex, Vector3 onDeck)
+    {
+        ShipItem prefab = PrefabsDirectory.instance.shipItems[prefabIndex];
+        save.savedPrefabs.Add(new SavePrefabData
+        {
+            prefabIndex = prefabIndex,
+            instanceId = save.savedPrefabs.Count + 1,
+            itemParentObject = BoatIndex,
+            position = DeckHeight + onDeck,
+            rotation = Quaternion.identity,
+            amount = prefab.amount,
+            health = prefab.health,
+        });
+    }
+
+    /// <summary>Replaces the items, places the boat and the player, and sets the day.</summary>
+    private void BuildWorld(SaveContainer save)
+    {
+        foreach (SaveablePrefab item in FindObjectsOfType<SaveablePrefab>()) DestroyImmediate(item.gameObject);
+        GameState.day = save.day;
+
+        SaveableObject boat = GetObject(BoatIndex) ?? NewBoat();
+        foreach (SaveObjectData data in save.savedObjects)
+        {
+            SaveableObject target = GetObject(data.sceneIndex);
+            if (target == null) continue;
+            target.transform.position = data.position;
+            target.transform.rotation = data.rotation;
+        }
+
+        GameObject[] prefabs = PrefabsDirectory.instance.directory;
+        foreach (SavePrefabData data in save.savedPrefabs)
+        {
+            if (data.prefabIndex < 0 || data.prefabIndex >= prefabs.Length || prefabs[data.prefabIndex] == null)
+            {
+                Debug.LogWarning("[SaveLoadManager] item " + data.instanceId + " has no prefab " + data.prefabIndex);
+                continue;
+            }
+            GameObject prefab = prefabs[data.prefabIndex];
+            GameObject item = Instantiate(prefab);
+            item.name = prefab.name;
+            item.transform.position = data.position;
+            item.transform.rotation = data.rotation;
+            SaveableObject parent = data.itemParentObject >= 0 ? GetObject(data.itemParentObject) : null;
+            if (parent != null) item.transform.SetParent(DeckOf(parent), true);
+            SaveablePrefab saveable = item.GetComponent<SaveablePrefab>();
+            saveable.prefabIndex = data.prefabIndex;
+            saveable.instanceId = data.instanceId;
+            ShipItem ship = item.GetComponent<ShipItem>();
+            if (ship != null)
+            {
+                ship.amount = data.amount;
+                ship.health = data.health;
+            }
+            item.SetActive(true);
+        }
+
+        GameObject player = GameObject.FindWithTag("Player") ?? new GameObject("player") { tag = "Player" };
+        Transform deck = DeckOf(boat);
+        player.transform.position = deck.TransformPoint(PlayerOnDeck);
+        player.transform.rotation = boat.transform.rotation;
+        GameState.currentBoat = boat.transform;
+    }
+
+    private static SaveableObject NewBoat()
+    {
+        var boat = new GameObject("boat");
+        var deck = new GameObject("deck");
+        deck.transform.SetParent(boat.transform, false);
+        deck.transform.localPosition = DeckHeight;
+        SaveableObject saveable = boat.AddComponent<SaveableObject>();
+        saveable.sceneIndex = BoatIndex;
+        return saveable;
+    }
+
+    /// <summary>Where items on the object lie: its "deck" child, else the object.</summary>
+    private static Transform DeckOf(SaveableObject saveable) => saveable.transform.Find("deck") ?? saveable.transform;
+
+    private SaveContainer CaptureWorld()
+    {
+        var save = new SaveContainer
+        {
+            day = GameState.day,
+            modData = new Dictionary<string, string>(GameState.modData ?? new Dictionary<string, string>()),
+        };
+        foreach (SaveableObject saveable in FindObjectsOfType<SaveableObject>())
+            save.savedObjects.Add(new SaveObjectData
+            {
+                sceneIndex = saveable.sceneIndex,
+                position = saveable.transform.position,
+                rotation = saveable.transform.rotation,
+            });
+        foreach (SaveablePrefab saveable in FindObjectsOfType<SaveablePrefab>())
+        {
+            Transform parent = saveable.transform.parent;
+            SaveableObject on = parent != null ? parent.GetComponentInParent<SaveableObject>() : null;
+            ShipItem ship = saveable.GetComponent<ShipItem>();
+            save.savedPrefabs.Add(new SavePrefabData
+            {
+                prefabIndex = saveable.prefabIndex,
+                instanceId = saveable.instanceId,
+                itemParentObject = on != null ? on.sceneIndex : -1,
+                position = saveable.transform.position,
+                rotation = saveable.transform.rotation,
+                amount = ship != null ? ship.amount : 0f,
+                health = ship != null ? ship.health : 0f,
+            });
+        }
+        return save;
+    }
+
+    /// <summary>Reads a save file; throws InvalidDataException when it is not one.</summary>
+    public static SaveContainer ReadSlot(string path)
+    {
+        using (var reader = new BinaryReader(File.OpenRead(path), Encoding.UTF8))
+        {
+            try
+            {
+                byte[] start = reader.ReadBytes(StreamStart.Length);
+                for (int i = 0; i < StreamStart.Length; i++)
+                    if (start.Length != StreamStart.Length || start[i] != StreamStart[i]) throw new InvalidDataException(path + " is not a save file");
+                if (reader.ReadString() != FormatName) throw new InvalidDataException(path + " is not a save file");
+                int version = reader.ReadInt32();
+                if (version != FormatVersion) throw new InvalidDataException(path + " has save format " + version + ", not " + FormatVersion);
+                var save = new SaveContainer { day = reader.ReadInt32() };
+                for (int n = Count(reader); n > 0; n--)
+                    save.savedObjects.Add(new SaveObjectData
+                    {
+                        sceneIndex = reader.ReadInt32(),
+                        position = ReadVector(reader),
+                        rotation = ReadRotation(reader),
+                    });
+                for (int n = Count(reader); n > 0; n--)
+                    save.savedPrefabs.Add(new SavePrefabData
+                    {
+                        prefabIndex = reader.ReadInt32(),
+                        instanceId = reader.ReadInt32(),
+                        itemParentObject = reader.ReadInt32(),
+                        position = ReadVector(reader),
+                        rotation = ReadRotation(reader),
+                        amount = reader.ReadSingle(),
+                        health = reader.ReadSingle(),
+                    });
+                for (int n = Count(reader); n > 0; n--)
+                {
+                    string key = reader.ReadString();
+                    save.modData[key] = reader.ReadBoolean() ? reader.ReadString() : null;
+                }
+                return save;
+            }
+            catch (EndOfStreamException)
+            {
+                throw new InvalidDataException(path + " ends inside the save");
+            }
+        }
+    }
+
+    private static void WriteSlot(string path, SaveContainer save)
+    {
+        using (var stream = new MemoryStream())
+        using (var writer = new BinaryWriter(stream, Encoding.UTF8))
+        {
+            writer.Write(StreamStart);
+            writer.Write(FormatName);
+            writer.Write(FormatVersion);
+            writer.Write(save.day);
+            writer.Write(save.savedObjects.Count);
+            foreach (SaveObjectData data in save.savedObjects)
+            {
+                writer.Write(data.sceneIndex);
+                Write(writer, data.position);
+                Write(writer, data.rotation);
+            }
+            writer.Write(save.savedPrefabs.Count);
+            foreach (SavePrefabData data in save.savedPrefabs)
+            {
+                writer.Write(data.prefabIndex);
+                writer.Write(data.instanceId);
+                writer.Write(data.itemParentObject);
+                Write(writer, data.position);
+                Write(writer, data.rotation);
+                writer.Write(data.amount);
+                writer.Write(data.health);
+            }
+            writer.Write(save.modData.Count);
+            foreach (KeyValuePair<string, string> entry in save.modData)
+            {
+                writer.Write(entry.Key);
+                writer.Write(entry.Value != null);
+                if (entry.Value != null) writer.Write(entry.Value);
+            }
+            while (stream.Length < MinimumLength) writer.Write((byte)0);
+            writer.Flush();
+            File.WriteAllBytes(path, stream.ToArray());
+        }
+    }
+
+    private static int Count(BinaryReader reader)
+    {
+        int count = reader.ReadInt32();
+        if (count < 0 || count > reader.BaseStream.Length) throw new InvalidDataException("a save list has " + count + " entries");
+        return count;
+    }
+
+    private static Vector3 ReadVector(BinaryReader reader) =>
+        new Vector3(reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle());
+
+    private static Quaternion ReadRotation(BinaryReader reader) =>
+        new Quaternion(reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle());
+
+    private static void Write(BinaryWriter writer, Vector3 v)
+    {
+        writer.Write(v.x);
+        writer.Write(v.y);
+        writer.Write(v.z);
+    }
+
+    private static void Write(BinaryWriter writer, Quaternion q)
+    {
+        writer.Write(q.x);
+        writer.Write(q.y);
+        writer.Write(q.z);
+        writer.Write(q.w);
+    }
+}
