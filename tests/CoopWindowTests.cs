@@ -9,7 +9,7 @@ namespace SailwindCoop.Tests
     public class CoopWindowTests
     {
         /// <summary>A game folder whose co-op settings use this port and search the LAN on this machine.</summary>
-        private static string Game(int port, string name)
+        internal static string Game(int port, string name)
         {
             string game = GameHostProcess.NewGameFolder();
             Directory.CreateDirectory(Path.Combine(game, "BepInEx", "config"));
@@ -18,7 +18,7 @@ namespace SailwindCoop.Tests
             return game;
         }
 
-        private static string WaitForScreen(GameHostProcess game, string text)
+        internal static string WaitForScreen(GameHostProcess game, string text)
         {
             var limit = Stopwatch.StartNew();
             string screen;
@@ -37,6 +37,7 @@ namespace SailwindCoop.Tests
             using (var host = new GameHostProcess(Game(port, "Anne")))
             using (var guest = new GameHostProcess(Game(port, "Bo")))
             {
+                host.Run("load 0");
                 host.Run("key F8");
                 host.Run("click Host this world");
                 WaitForScreen(host, "You are hosting: 0 of 4 guests");
@@ -70,6 +71,7 @@ namespace SailwindCoop.Tests
                 Assert.Contains("Check that another copy of Sailwind on this PC is hosting on UDP port " + port,
                     WaitForScreen(guest, "Could not join"));
 
+                host.Run("load 0");
                 host.Run("key F8");
                 host.Run("click Host this world");
                 host.Run("click Lock session");
@@ -87,6 +89,7 @@ namespace SailwindCoop.Tests
             using (var host = new GameHostProcess(Game(port, "Anne"), "--steam-id", anne.ToString(), "--friends", bo.ToString()))
             using (var guest = new GameHostProcess(Game(port, "Bo"), "--steam-id", bo.ToString(), "--friends", anne.ToString()))
             {
+                host.Run("load 0");
                 host.Run("key F8");
                 host.Run("click Host this world");
                 WaitForScreen(host, "Copy my Steam ID");

@@ -128,6 +128,8 @@ namespace SailwindCoop.Net
         public SessionMemberInfo[] RosterRaw { get; private set; }
         public IEnumerable<SessionMemberInfo> RosterSnapshot => RosterRaw ?? Array.Empty<SessionMemberInfo>();
         public event Action OnRosterChanged;
+        /// <summary>Host: a guest connected and was given its member id.</summary>
+        public event Action<NetPeer> OnPeerJoined;
         /// <summary>The LAN hosts that answered this game's beacon.</summary>
         public IReadOnlyList<LanHost> LanHosts => _beacon != null ? _beacon.Hosts : (IReadOnlyList<LanHost>)Array.Empty<LanHost>();
 
@@ -511,6 +513,14 @@ namespace SailwindCoop.Net
             _log.LogInfo("[Net] " + member.Name + " joined as #" + member.NetId);
             peer.Send(new WelcomeMsg { NetId = member.NetId, HostFeatures = ModFeatures, HostTimeMs = Clock.ServerTick }, DeliveryMethod.ReliableOrdered);
             PublishRoster();
+            try
+            {
+                OnPeerJoined?.Invoke(peer);
+            }
+            catch (Exception e)
+            {
+                _log.ReportError("[Net] Welcoming " + member.Name + " failed", e, ref _handlerFaults);
+            }
         }
 
         void INetEventListener.OnPeerDisconnected(NetPeer peer, DisconnectInfo info)

@@ -18,6 +18,7 @@ namespace SailwindCoop.Runtime
         public CoopNet Net { get; private set; }
         internal CoopMenuUI Window { get; private set; }
         internal AutoReconnectController Reconnect { get; } = new AutoReconnectController();
+        internal WorldTransfer Transfer { get; private set; }
 
         /// <summary>The host being joined, or the one joined last.</summary>
         private JoinTarget _target;
@@ -31,12 +32,15 @@ namespace SailwindCoop.Runtime
         public string JoinDestination => _target?.Label ?? "";
         public string JoinProgress => Net.Role == Role.Client && Net.State == LinkState.Connecting
             ? "Connecting to " + JoinDestination + "..."
-            : "";
+            : Transfer.Progress;
 
         private void Awake()
         {
             Instance = this;
             Net = new CoopNet(Plugin.Cfg, Plugin.Logger);
+            Transfer = new WorldTransfer(Net);
+            // A guest plays in the host's world, which the host sends it as soon as it joins.
+            Net.OnPeerJoined += Transfer.SendWorld;
             Window = new CoopMenuUI(this);
         }
 
@@ -58,6 +62,7 @@ namespace SailwindCoop.Runtime
             }
             float now = Time.unscaledTime;
             Net.Poll(now);
+            Transfer.Tick();
             FollowLink(now);
             if (Reconnect.Tick(now, out JoinTarget retry)) Join(retry);
             Window.Tick();
@@ -111,10 +116,12 @@ namespace SailwindCoop.Runtime
             else if (_wasJoining && Net.Role == Role.None)
             {
                 _wasJoining = false;
+                Transfer.Clear();
                 if (!Reconnect.Active || !Reconnect.OnAttemptFailed(now)) Window.ShowJoinFailure(_target, Net.JoinFailure);
             }
             else if (_wasJoined && Net.Role == Role.None)
             {
+                Transfer.Clear();
                 // A stop from this side leaves no error behind; the host's stop or a lost link does.
                 bool userLeft = Net.LastError.Length == 0;
                 if (AutoReconnectController.ShouldAutoReconnect(Plugin.Cfg.AutoReconnect.Value, true, userLeft,

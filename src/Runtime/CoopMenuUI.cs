@@ -144,6 +144,12 @@ namespace SailwindCoop.Runtime
         {
             ClearStatus();
             if (PatchHealth.Blocker != null) return;
+            // Guests join the world the host plays, so there is none to host from the title.
+            if (!GameState.playing)
+            {
+                ViewMessage = "Load a world to host it";
+                return;
+            }
             if (!_coop.Net.Host(SteamMode)) ViewJoinFailure = _coop.Net.JoinFailure;
         }
 
@@ -254,6 +260,7 @@ namespace SailwindCoop.Runtime
                     break;
                 case Mode.Joined:
                     GUILayout.Label("Sailing with " + net.HostLabel);
+                    if (_coop.JoinProgress.Length > 0) GUILayout.Label(_coop.JoinProgress);
                     DrawRoster(net);
                     if (GUILayout.Button("Disconnect")) EndSession("Left the session");
                     break;

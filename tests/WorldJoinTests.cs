@@ -1,0 +1,37 @@
+using System.IO;
+using Xunit;
+using static SailwindCoop.Tests.CoopWindowTests;
+
+namespace SailwindCoop.Tests
+{
+    public class WorldJoinTests
+    {
+        [Fact]
+        public void AGuestGetsTheHostsWorldInItsCoopSlotAndKeepsItsOwnSave()
+        {
+            int port = CoopNetTests.FreePort();
+            string guestGame = Game(port, "Bo");
+            using (var host = new GameHostProcess(Game(port, "Anne")))
+            using (var guest = new GameHostProcess(guestGame))
+            {
+                guest.Run("load 0");
+                guest.Run("save");
+                byte[] ownSave = File.ReadAllBytes(Path.Combine(guestGame, "saves", "slot0.save"));
+
+                host.Run("load 0");
+                host.Run("do crate position 1 2 3");
+                host.Run("key F8");
+                host.Run("click Host this world");
+                guest.Run("key F8");
+                guest.Run("click Join by address");
+                guest.Run("type 127.0.0.1:" + port);
+                guest.Run("click Join");
+                WaitForScreen(host, "Guest: Bo (Ready)");
+
+                Assert.Contains("position (1.00, 2.00, 3.00)", guest.Run("show crate"));
+                Assert.True(File.Exists(Path.Combine(guestGame, "saves", "slot6.save")));
+                Assert.Equal(ownSave, File.ReadAllBytes(Path.Combine(guestGame, "saves", "slot0.save")));
+            }
+        }
+    }
+}
