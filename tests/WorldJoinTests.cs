@@ -30,6 +30,11 @@ namespace SailwindCoop.Tests
 
                 Assert.Contains("position (1.00, 2.00, 3.00)", guest.Run("show crate"));
                 Assert.True(File.Exists(Path.Combine(guestGame, "saves", "slot6.save")));
+
+                // Leaving goes back to the title; the guest's own world is as it was.
+                guest.Run("click Disconnect");
+                WaitForScreen(guest, "New Game");
+                Assert.Contains("error", guest.Run("show crate"));
                 Assert.Equal(ownSave, File.ReadAllBytes(Path.Combine(guestGame, "saves", "slot0.save")));
             }
         }

@@ -1,6 +1,7 @@
 using System;
 using SailwindCoop.Net;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 
 namespace SailwindCoop.Runtime
 {
@@ -25,6 +26,8 @@ namespace SailwindCoop.Runtime
         private bool _wasJoining;
         private bool _wasJoined;
 
+        /// <summary>The game is going back to the title from the host's world.</summary>
+        public bool LeavingWorld { get; private set; }
         public bool CoopMenuOpen => Window.Visible;
         /// <summary>A co-op window is over the game and takes the keyboard.</summary>
         public bool ModalOverlayOpen => CoopMenuOpen;
@@ -60,6 +63,7 @@ namespace SailwindCoop.Runtime
                 if (Input.GetKeyDown(Plugin.Cfg.MenuKey.Value)) Window.Toggle();
                 else if (Window.Visible && Input.GetKeyDown(KeyCode.Escape)) Window.Hide();
             }
+            if (LeavingWorld && !GameState.playing && FindObjectOfType<StartMenu>() != null) LeavingWorld = false;
             float now = Time.unscaledTime;
             Net.Poll(now);
             Transfer.Tick();
@@ -103,6 +107,20 @@ namespace SailwindCoop.Runtime
         public void CancelReconnect() => Reconnect.Cancel();
         public void TriggerReconnectNow() => Reconnect.TriggerNow(Time.unscaledTime);
 
+        /// <summary>
+        /// The host's world was only a copy to play in: when the session ends the game goes back to
+        /// the title, and the player's own saves stay as they were.
+        /// </summary>
+        private void LeaveHostWorld()
+        {
+            if (Transfer.HoldsHostWorld)
+            {
+                LeavingWorld = true;
+                SceneManager.LoadScene(0);
+            }
+            Transfer.Clear();
+        }
+
         /// <summary>Follows the link to the host: a join that made it, failed, or a session that was lost.</summary>
         private void FollowLink(double now)
         {
@@ -116,12 +134,12 @@ namespace SailwindCoop.Runtime
             else if (_wasJoining && Net.Role == Role.None)
             {
                 _wasJoining = false;
-                Transfer.Clear();
+                LeaveHostWorld();
                 if (!Reconnect.Active || !Reconnect.OnAttemptFailed(now)) Window.ShowJoinFailure(_target, Net.JoinFailure);
             }
             else if (_wasJoined && Net.Role == Role.None)
             {
-                Transfer.Clear();
+                LeaveHostWorld();
                 // A stop from this side leaves no error behind; the host's stop or a lost link does.
                 bool userLeft = Net.LastError.Length == 0;
                 if (AutoReconnectController.ShouldAutoReconnect(Plugin.Cfg.AutoReconnect.Value, true, userLeft,

@@ -34,6 +34,10 @@ namespace SailwindCoop.Runtime
         /// <summary>Guest: what the join is doing now, or "" when it is not receiving or loading a world.</summary>
         public string Progress { get; private set; } = "";
 
+        /// <summary>Guest: the game plays, or is loading, the host's world rather than its own.</summary>
+        public bool HoldsHostWorld => _inHostWorld || _loading;
+        private bool _inHostWorld;
+
         /// <summary>Host: saves the world as it is now and sends the save to <paramref name="peer"/>.</summary>
         public void SendWorld(NetPeer peer)
         {
@@ -59,6 +63,7 @@ namespace SailwindCoop.Runtime
         {
             if (!_loading || !GameState.playing || GameState.currentlyLoading) return;
             _loading = false;
+            _inHostWorld = true;
             Progress = "";
             _net.Broadcast(new ClientWorldLoadedMsg { Ok = true }, DeliveryMethod.ReliableOrdered);
             Plugin.Logger.LogInfo("[Join] In the host's world");
@@ -70,6 +75,7 @@ namespace SailwindCoop.Runtime
             _incoming = null;
             _begin = null;
             _loading = false;
+            _inHostWorld = false;
             Progress = "";
         }
 

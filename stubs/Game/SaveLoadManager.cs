@@ -51,7 +51,14 @@ public class SaveLoadManager : MonoBehaviour
     private int _loadFrame;
     private float _playingSince;
 
-    private void Awake() => instance = this;
+    private void Awake()
+    {
+        instance = this;
+        // The title scene starts with no world in play.
+        GameState.playing = false;
+        GameState.currentlyLoading = false;
+        GameState.currentBoat = null;
+    }
 
     private void OnDestroy()
     {

@@ -11,6 +11,8 @@ namespace GameHost
         /// <summary>Call after the game folder is set (Paths.GameRootPath).</summary>
         public static void ShowTitle()
         {
+            // The game has one scene, the title, which a load fills with the world.
+            EngineHost.SceneBuilder = index => ShowTitle();
             SaveLoadManager.SaveFolder = Path.Combine(Paths.GameRootPath, "saves");
             Directory.CreateDirectory(SaveLoadManager.SaveFolder);
             new GameObject("UI sound player").AddComponent<UISoundPlayer>();

@@ -10,6 +10,12 @@ namespace UnityEngine
         /// <summary>Runs one frame of <paramref name="deltaTime"/> unscaled seconds.</summary>
         public static void Frame(float deltaTime) => Scene.Frame(deltaTime);
 
+        /// <summary>Builds the scene with a build index when the game loads it (0 is the title).</summary>
+        public static System.Action<int> SceneBuilder
+        {
+            set => Scene.SceneBuilder = value;
+        }
+
         /// <summary>The game is closing: every behaviour gets OnApplicationQuit.</summary>
         public static void Quit() => Scene.Quit();
 

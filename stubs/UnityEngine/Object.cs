@@ -68,7 +68,7 @@ namespace UnityEngine
             Scene.DestroyNow(obj);
         }
 
-        public static void DontDestroyOnLoad(Object target) { }
+        public static void DontDestroyOnLoad(Object target) => Scene.KeepOnLoad(target);
 
         public static T Instantiate<T>(T original) where T : Object => (T)Scene.Clone(original, null);
 

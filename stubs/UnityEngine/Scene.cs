@@ -20,6 +20,30 @@ namespace UnityEngine
 
         public static void Register(GameObject go) => Objects.Add(go);
 
+        private static readonly HashSet<GameObject> Kept = new HashSet<GameObject>();
+        private static int _sceneToLoad = -1;
+
+        /// <summary>Builds a scene's objects by its build index; the GameHost sets it.</summary>
+        public static Action<int> SceneBuilder;
+
+        public static void KeepOnLoad(Object target)
+        {
+            GameObject go = target as GameObject ?? (target as Component)?.gameObject;
+            if (go != null) Kept.Add(go.transform.root.gameObject);
+        }
+
+        /// <summary>Unity loads a scene at the end of the frame: every object not kept goes, then the scene is built.</summary>
+        public static void LoadScene(int index) => _sceneToLoad = index;
+
+        private static void SwapScene()
+        {
+            int index = _sceneToLoad;
+            _sceneToLoad = -1;
+            foreach (GameObject go in AllObjects())
+                if (go.transform.parent == null && !Kept.Contains(go)) DestroyNow(go);
+            SceneBuilder?.Invoke(index);
+        }
+
         public static IEnumerable<Object> Find(Type type, bool includeInactive)
         {
             foreach (GameObject go in AllObjects())
@@ -221,6 +245,7 @@ namespace UnityEngine
             GUI.EndFrame();
             foreach (Object obj in DestroyQueue.ToList()) DestroyNow(obj);
             DestroyQueue.Clear();
+            if (_sceneToLoad >= 0) SwapScene();
             Input.EndFrame();
         }
 
