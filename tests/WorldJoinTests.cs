@@ -7,7 +7,7 @@ namespace SailwindCoop.Tests
     public class WorldJoinTests
     {
         [Fact]
-        public void AGuestGetsTheHostsWorldInItsCoopSlotAndKeepsItsOwnSave()
+        public void AGuestSavesItsWorldGetsTheHostsInItsCoopSlotAndLeavesBackToItsOwn()
         {
             int port = CoopNetTests.FreePort();
             string guestGame = Game(port, "Bo");
@@ -15,8 +15,7 @@ namespace SailwindCoop.Tests
             using (var guest = new GameHostProcess(guestGame))
             {
                 guest.Run("load 0");
-                guest.Run("save");
-                byte[] ownSave = File.ReadAllBytes(Path.Combine(guestGame, "saves", "slot0.save"));
+                guest.Run("do crate position 5 5 5");
 
                 host.Run("load 0");
                 host.Run("do crate position 1 2 3");
@@ -26,6 +25,9 @@ namespace SailwindCoop.Tests
                 guest.Run("click Join by address");
                 guest.Run("type 127.0.0.1:" + port);
                 guest.Run("click Join");
+                // Joining takes the guest out of its own world, which it saves first.
+                WaitForScreen(guest, "Save this world and join 127.0.0.1:" + port + "?");
+                guest.Run("click Save and join");
                 WaitForScreen(host, "Guest: Bo (Ready)");
 
                 Assert.Contains("position (1.00, 2.00, 3.00)", guest.Run("show crate"));
@@ -35,7 +37,8 @@ namespace SailwindCoop.Tests
                 guest.Run("click Disconnect");
                 WaitForScreen(guest, "New Game");
                 Assert.Contains("error", guest.Run("show crate"));
-                Assert.Equal(ownSave, File.ReadAllBytes(Path.Combine(guestGame, "saves", "slot0.save")));
+                guest.Run("load 0");
+                Assert.Contains("position (5.00, 5.00, 5.00)", guest.Run("show crate"));
             }
         }
     }

@@ -26,13 +26,29 @@ namespace SailwindCoop.Runtime
         private bool _wasJoining;
         private bool _wasJoined;
 
-        /// <summary>The game is going back to the title from the host's world.</summary>
+        /// <summary>The game is going back to the title from a world.</summary>
         public bool LeavingWorld { get; private set; }
+        /// <summary>The player's own world is being saved before a join takes the game out of it.</summary>
+        public bool SavingBeforeJoin { get; private set; }
+
+        /// <summary>A join asked for while a world is played, waiting for the player to confirm it.</summary>
+        private JoinTarget _pendingJoin;
+        /// <summary>A confirmed join, started once the game is back at the title.</summary>
+        private JoinTarget _joinAtTitle;
+
+        public bool HasPendingWorldJoin => _pendingJoin != null;
+        /// <summary>A confirmed join is under way: leaving the world, connecting or loading the host's.</summary>
+        internal bool JoinConfirmed => _joinAtTitle != null;
+        /// <summary>The world played now is a copy of a host's world, not one of the player's own.</summary>
+        internal bool PlayingHostCopy => GameState.playing && WorldTransfer.IsHostCopy(SaveLoadManager.instance.currentSlot);
+        /// <summary>The player's own world is in the co-op save slot, which the host's world will replace.</summary>
+        public bool PendingJoinReplacesOwnSave => GameState.playing && !PlayingHostCopy
+            && SaveLoadManager.instance.currentSlot == CoopSettingsLogic.ClampSaveSlot(Plugin.Cfg.CoopSaveSlot.Value);
         public bool CoopMenuOpen => Window.Visible;
         /// <summary>A co-op window is over the game and takes the keyboard.</summary>
         public bool ModalOverlayOpen => CoopMenuOpen;
         public bool ClientJoined => Net.Role == Role.Client && Net.State == LinkState.Connected;
-        public string JoinDestination => _target?.Label ?? "";
+        public string JoinDestination => (_pendingJoin ?? _target)?.Label ?? "";
         public string JoinProgress => Net.Role == Role.Client && Net.State == LinkState.Connecting
             ? "Connecting to " + JoinDestination + "..."
             : Transfer.Progress;
@@ -63,7 +79,11 @@ namespace SailwindCoop.Runtime
                 if (Input.GetKeyDown(Plugin.Cfg.MenuKey.Value)) Window.Toggle();
                 else if (Window.Visible && Input.GetKeyDown(KeyCode.Escape)) Window.Hide();
             }
-            if (LeavingWorld && !GameState.playing && FindObjectOfType<StartMenu>() != null) LeavingWorld = false;
+            if (LeavingWorld && !GameState.playing && FindObjectOfType<StartMenu>() != null)
+            {
+                LeavingWorld = false;
+                if (_joinAtTitle != null) Join(_joinAtTitle);
+            }
             float now = Time.unscaledTime;
             Net.Poll(now);
             Transfer.Tick();
@@ -90,6 +110,7 @@ namespace SailwindCoop.Runtime
         internal void Join(JoinTarget target)
         {
             _target = target;
+            _joinAtTitle = null;
             _wasJoined = false;
             bool started = target.Transport == JoinTransport.Steam
                 ? ulong.TryParse(target.Address, out ulong host) && Net.JoinSteam(host)
@@ -97,6 +118,41 @@ namespace SailwindCoop.Runtime
             _wasJoining = true;
             if (!started) FollowLink(Time.unscaledTime);
         }
+
+        /// <summary>
+        /// A join from inside a world takes the game out of it, so the player confirms it first;
+        /// from the title it starts at once.
+        /// </summary>
+        internal void RequestJoin(JoinTarget target)
+        {
+            if (GameState.playing && Net.Role == Role.None) _pendingJoin = target;
+            else Join(target);
+        }
+
+        /// <summary>Saves the player's own world (a host's copy is only left), goes to the title and joins from there.</summary>
+        internal void ConfirmWorldJoin()
+        {
+            if (_pendingJoin == null) return;
+            _joinAtTitle = _pendingJoin;
+            _pendingJoin = null;
+            _target = _joinAtTitle;
+            if (!PlayingHostCopy)
+            {
+                SavingBeforeJoin = true;
+                try
+                {
+                    SaveLoadManager.instance.SaveGame();
+                }
+                finally
+                {
+                    SavingBeforeJoin = false;
+                }
+            }
+            LeavingWorld = true;
+            SceneManager.LoadScene(0);
+        }
+
+        public void CancelWorldJoin() => _pendingJoin = null;
 
         public void RetryJoin()
         {

@@ -182,8 +182,16 @@ namespace SailwindCoop.Runtime
         {
             ClearStatus();
             if (PatchHealth.Blocker != null) return;
-            _coop.Join(target);
+            _coop.RequestJoin(target);
         }
+
+        /// <summary>A join from inside a world waits for the player to confirm it.</summary>
+        public bool ViewConfirmWorldJoin => _coop.HasPendingWorldJoin;
+        /// <summary>The world to leave is a host's copy, which is left rather than saved.</summary>
+        public bool ViewLeavesHostCopy => _coop.PlayingHostCopy;
+        public bool JoinConfirmationAccepted => _coop.JoinConfirmed;
+
+        public void ConfirmJoin() => _coop.ConfirmWorldJoin();
 
         /// <summary>The join reached its host: it becomes the first recent host.</summary>
         public void RecordJoined(JoinTarget target, string hostName) =>
@@ -242,6 +250,12 @@ namespace SailwindCoop.Runtime
             CoopNet net = _coop.Net;
             string blocker = PatchHealth.Blocker;
             if (blocker != null) GUILayout.Label("Co-op is unavailable: " + blocker);
+            if (ViewConfirmWorldJoin)
+            {
+                DrawJoinConfirmation();
+                GUI.DragWindow();
+                return;
+            }
             switch (ViewMode)
             {
                 case Mode.Connecting:
@@ -272,6 +286,15 @@ namespace SailwindCoop.Runtime
             DrawKeys();
             if (GUILayout.Button("Close")) Hide();
             GUI.DragWindow();
+        }
+
+        private void DrawJoinConfirmation()
+        {
+            GUILayout.Label((ViewLeavesHostCopy ? "Leave this host's world and join " : "Save this world and join ") + _coop.JoinDestination + "?");
+            if (_coop.PendingJoinReplacesOwnSave)
+                GUILayout.Label("This world is in " + CoopSettingsLogic.FormatSaveSlot(Plugin.Cfg.CoopSaveSlot.Value) + ": the host's world will REPLACE it.");
+            if (GUILayout.Button(ViewLeavesHostCopy ? "Leave and join" : "Save and join")) ConfirmJoin();
+            if (GUILayout.Button("Cancel")) _coop.CancelWorldJoin();
         }
 
         private void DrawRoster(CoopNet net)

@@ -38,6 +38,11 @@ namespace SailwindCoop.Runtime
         public bool HoldsHostWorld => _inHostWorld || _loading;
         private bool _inHostWorld;
 
+        /// <summary>Marks a save slot that holds a copy of a host's world; the file names the host.</summary>
+        private static string HostCopyMark(int slot) => SaveLoadManager.SlotPath(slot) + ".host";
+
+        public static bool IsHostCopy(int slot) => slot >= 0 && File.Exists(HostCopyMark(slot));
+
         /// <summary>Host: saves the world as it is now and sends the save to <paramref name="peer"/>.</summary>
         public void SendWorld(NetPeer peer)
         {
@@ -123,6 +128,7 @@ namespace SailwindCoop.Runtime
             // The guest's copy goes to its co-op slot through the world save's backup rotation, so
             // the copy it had from an earlier session is kept as the newest backup.
             AtomicSaveFile.WriteWorld(path, n => path + ".world_backup_" + n, stream => stream.Write(raw, 0, raw.Length));
+            File.WriteAllText(HostCopyMark(slot), _net.HostLabel);
             Progress = "Loading the host's world";
             _loading = true;
             SaveLoadManager.instance.LoadGame(slot);
