@@ -18,6 +18,15 @@ namespace SailwindCoop.Tests
             return game;
         }
 
+        /// <summary>Opens the co-op window and joins by typing the address.</summary>
+        internal static void JoinByAddress(GameHostProcess guest, int port)
+        {
+            guest.Run("key F8");
+            guest.Run("click Join by address");
+            guest.Run("type 127.0.0.1:" + port);
+            guest.Run("click Join");
+        }
+
         internal static string WaitForScreen(GameHostProcess game, string text)
         {
             var limit = Stopwatch.StartNew();
@@ -64,10 +73,7 @@ namespace SailwindCoop.Tests
             using (var host = new GameHostProcess(Game(port, "Anne")))
             using (var guest = new GameHostProcess(Game(port, "Bo")))
             {
-                guest.Run("key F8");
-                guest.Run("click Join by address");
-                guest.Run("type 127.0.0.1:" + port);
-                guest.Run("click Join");
+                JoinByAddress(guest, port);
                 Assert.Contains("Check that another copy of Sailwind on this PC is hosting on UDP port " + port,
                     WaitForScreen(guest, "Could not join"));
 

@@ -21,10 +21,7 @@ namespace SailwindCoop.Tests
                 host.Run("do crate position 1 2 3");
                 host.Run("key F8");
                 host.Run("click Host this world");
-                guest.Run("key F8");
-                guest.Run("click Join by address");
-                guest.Run("type 127.0.0.1:" + port);
-                guest.Run("click Join");
+                JoinByAddress(guest, port);
                 // Joining takes the guest out of its own world, which it saves first.
                 WaitForScreen(guest, "Save this world and join 127.0.0.1:" + port + "?");
                 guest.Run("click Save and join");
@@ -39,6 +36,32 @@ namespace SailwindCoop.Tests
                 Assert.Contains("error", guest.Run("show crate"));
                 guest.Run("load 0");
                 Assert.Contains("position (5.00, 5.00, 5.00)", guest.Run("show crate"));
+            }
+        }
+
+        [Fact]
+        public void AGuestWithADifferentModInstallIsAskedAndCanCancelOrJoinAnyway()
+        {
+            int port = CoopNetTests.FreePort();
+            string hostGame = Game(port, "Anne");
+            // The host's install of the co-op plug-in has a library the guest's lacks.
+            string theirs = Directory.CreateDirectory(Path.Combine(hostGame, "BepInEx", "plugins", "SailwindCoop")).FullName;
+            File.WriteAllText(Path.Combine(theirs, "Extra.dll"), "only the host's");
+            using (var host = new GameHostProcess(hostGame))
+            using (var guest = new GameHostProcess(Game(port, "Bo")))
+            {
+                host.Run("load 0");
+                host.Run("key F8");
+                host.Run("click Host this world");
+                JoinByAddress(guest, port);
+                Assert.Contains("SailwindCoop", WaitForScreen(guest, "The host's mods differ from yours"));
+                guest.Run("click Cancel");
+                WaitForScreen(host, "You are hosting: 0 of 4 guests");
+
+                guest.Run("click Join again");
+                WaitForScreen(guest, "The host's mods differ from yours");
+                guest.Run("click Join anyway");
+                WaitForScreen(host, "Guest: Bo (Ready)");
             }
         }
     }

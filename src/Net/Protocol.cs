@@ -68,6 +68,7 @@ namespace SailwindCoop.Net
             switch (type)
             {
                 case MsgType.Welcome: return new WelcomeMsg();
+                case MsgType.ModList: return new ModListMsg();
                 case MsgType.ModSyncResult: return new ModSyncResultMsg();
                 case MsgType.SessionRoster: return new SessionRosterMsg();
                 case MsgType.SaveSnapshotBegin: return new SaveSnapshotBeginMsg();

@@ -20,6 +20,7 @@ namespace SailwindCoop.Runtime
         internal CoopMenuUI Window { get; private set; }
         internal AutoReconnectController Reconnect { get; } = new AutoReconnectController();
         internal WorldTransfer Transfer { get; private set; }
+        internal ModSync Mods { get; private set; }
 
         /// <summary>The host being joined, or the one joined last.</summary>
         private JoinTarget _target;
@@ -58,8 +59,9 @@ namespace SailwindCoop.Runtime
             Instance = this;
             Net = new CoopNet(Plugin.Cfg, Plugin.Logger);
             Transfer = new WorldTransfer(Net);
-            // A guest plays in the host's world, which the host sends it as soon as it joins.
-            Net.OnPeerJoined += Transfer.SendWorld;
+            Mods = new ModSync(Net, Transfer);
+            // A guest plays in the host's world, which the host sends once their mods are checked.
+            Net.OnPeerJoined += Mods.SendList;
             Window = new CoopMenuUI(this);
         }
 
@@ -169,6 +171,7 @@ namespace SailwindCoop.Runtime
         /// </summary>
         private void LeaveHostWorld()
         {
+            Mods.Clear();
             if (Transfer.HoldsHostWorld)
             {
                 LeavingWorld = true;

@@ -193,6 +193,10 @@ namespace SailwindCoop.Runtime
 
         public void ConfirmJoin() => _coop.ConfirmWorldJoin();
 
+        /// <summary>The host's mods differ: the player joins anyway or cancels.</summary>
+        public bool ViewModsPrompt => _coop.Mods.Deciding;
+        public ModSync ViewMods => _coop.Mods;
+
         /// <summary>The join reached its host: it becomes the first recent host.</summary>
         public void RecordJoined(JoinTarget target, string hostName) =>
             _bookmarks.RecordSuccess(target, hostName, DateTimeOffset.UtcNow.ToUnixTimeSeconds(), _bookmarksPath);
@@ -250,9 +254,10 @@ namespace SailwindCoop.Runtime
             CoopNet net = _coop.Net;
             string blocker = PatchHealth.Blocker;
             if (blocker != null) GUILayout.Label("Co-op is unavailable: " + blocker);
-            if (ViewConfirmWorldJoin)
+            if (ViewConfirmWorldJoin || ViewModsPrompt)
             {
-                DrawJoinConfirmation();
+                if (ViewConfirmWorldJoin) DrawJoinConfirmation();
+                else DrawModsPrompt();
                 GUI.DragWindow();
                 return;
             }
@@ -295,6 +300,16 @@ namespace SailwindCoop.Runtime
                 GUILayout.Label("This world is in " + CoopSettingsLogic.FormatSaveSlot(Plugin.Cfg.CoopSaveSlot.Value) + ": the host's world will REPLACE it.");
             if (GUILayout.Button(ViewLeavesHostCopy ? "Leave and join" : "Save and join")) ConfirmJoin();
             if (GUILayout.Button("Cancel")) _coop.CancelWorldJoin();
+        }
+
+        private void DrawModsPrompt()
+        {
+            GUILayout.Label("The host's mods differ from yours:");
+            GUILayout.Label(ViewMods.Text);
+            GUI.enabled = ViewMods.CanJoinAnyway;
+            if (GUILayout.Button("Join anyway")) ViewMods.JoinAnyway();
+            GUI.enabled = true;
+            if (GUILayout.Button("Cancel")) ViewMods.Cancel();
         }
 
         private void DrawRoster(CoopNet net)

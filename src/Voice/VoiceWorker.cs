@@ -985,7 +985,7 @@ namespace SailwindCoop.Voice
                     JitterStep step;
                     if (!rp.Jitter.PopNext(out step)) break;
 
-                    if (step.Kind == JitterStepKind.Stop)
+                    if (step.Kind == JitterStepKind.Silence)
                     {
                         if (step.ResetAfter)
                         {

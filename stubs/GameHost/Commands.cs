@@ -12,6 +12,7 @@ namespace GameHost
     public sealed class Commands
     {
         private readonly FrameClock _frames;
+        private string _recording;
 
         public Commands(FrameClock frames)
         {
@@ -50,6 +51,8 @@ namespace GameHost
                     case "save": Save(); break;
                     case "show": Show(arg); break;
                     case "do": Do(arg); break;
+                    case "mic": Mic(arg); break;
+                    case "record": Record(arg); break;
                     case "quit": Quit = true; break;
                     default: throw new ArgumentException("unknown command " + parts[0]);
                 }
@@ -280,6 +283,41 @@ namespace GameHost
             }
             if (any) words.Add(word.ToString());
             return words;
+        }
+
+        /// <summary>
+        /// mic FILE.wav: the microphone plays the WAV file, in real time from the start of each
+        /// recording the game makes. Answers "  microphone: PATH".
+        /// </summary>
+        private static void Mic(string path)
+        {
+            if (path.Length == 0) throw new ArgumentException("mic needs a WAV file");
+            path = System.IO.Path.GetFullPath(path);
+            EngineHost.SetMicrophoneFile(path);
+            Console.WriteLine("  microphone: " + path);
+        }
+
+        /// <summary>
+        /// record FILE.wav: writes what the game plays (16-bit PCM WAV, 48 kHz stereo) to the file
+        /// from the next frame on, answering "  recording to PATH"; record stop closes it, answering
+        /// "  recorded S s to PATH".
+        /// </summary>
+        private void Record(string arg)
+        {
+            if (arg.Length == 0) throw new ArgumentException("record needs a WAV file or stop");
+            if (arg == "stop")
+            {
+                if (_recording == null) throw new InvalidOperationException("not recording");
+                EngineHost.StopRecording();
+                double seconds = (new System.IO.FileInfo(_recording).Length - 44) / (48000.0 * 2 * 2);
+                Console.WriteLine(FormattableString.Invariant($"  recorded {seconds:F2} s to {_recording}"));
+                _recording = null;
+                return;
+            }
+            string path = System.IO.Path.GetFullPath(arg);
+            EngineHost.StartRecording(path);
+            _recording = path;
+            Console.WriteLine("  recording to " + path);
         }
 
         /// <summary>

@@ -22,6 +22,22 @@ namespace UnityEngine
         /// <summary>Every live GameObject, active or not.</summary>
         public static IEnumerable<GameObject> Objects => Scene.AllObjects();
 
+        /// <summary>
+        /// Starts writing the mix to <paramref name="wavPath"/> (16-bit PCM WAV, 48 kHz stereo) from
+        /// the next frame on, replacing the file; a running recording is closed first. The file is
+        /// whole after every frame.
+        /// </summary>
+        public static void StartRecording(string wavPath) => AudioEngine.StartRecording(wavPath);
+
+        /// <summary>Stops writing the mix and closes the file.</summary>
+        public static void StopRecording() => AudioEngine.StopRecording();
+
+        /// <summary>
+        /// The microphone plays this WAV file: Microphone.devices lists "Stand-in microphone", and
+        /// a recording records the file from its start in real time. Null unplugs the microphone.
+        /// </summary>
+        public static void SetMicrophoneFile(string wavPath) => Microphone.SetFile(wavPath);
+
         /// <summary>The IMGUI controls drawn in the last frame, in drawing order.</summary>
         public static IReadOnlyList<GuiControl> GuiControls => GuiRecorder.Last;
 

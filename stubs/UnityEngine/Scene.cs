@@ -225,7 +225,7 @@ namespace UnityEngine
             return Messages[(type, message)] = found;
         }
 
-        /// <summary>Runs one frame: fixed steps, Start, Update, LateUpdate, the OnGUI passes, then pending destroys.</summary>
+        /// <summary>Runs one frame: fixed steps, Start, Update, LateUpdate, the audio, the OnGUI passes, then pending destroys.</summary>
         public static void Frame(float deltaTime)
         {
             Time.Advance(deltaTime);
@@ -240,6 +240,7 @@ namespace UnityEngine
                 Each("FixedUpdate");
             Each("Update");
             Each("LateUpdate");
+            AudioEngine.Frame();
             GUI.BeginFrame();
             while (GUI.NextPass()) Each("OnGUI");
             GUI.EndFrame();
