@@ -223,7 +223,7 @@ namespace SailwindCoop.Sync
         /// Null means the local item matches the host's. Otherwise a readable mismatch message is
         /// returned.
         /// </summary>
-        internal string ItemProblem(int index, PrefabIdentity? local)
+        internal string ItemProblem(int index, PrefabIdentity? local = null)
         {
             PrefabIdentity expected;
             if (!Prefabs.TryGetValue(index, out expected))
