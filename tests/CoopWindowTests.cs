@@ -61,7 +61,7 @@ namespace SailwindCoop.Tests
 
                 guest.Run("click Disconnect");
                 WaitForScreen(host, "You are hosting: 0 of 4 guests");
-                guest.Run("click Recent: 127.0.0.1:" + port);
+                guest.Run("click Recent: Anne (127.0.0.1:" + port + ")");
                 WaitForScreen(guest, "Sailing with");
             }
         }

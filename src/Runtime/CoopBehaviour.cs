@@ -180,6 +180,14 @@ namespace SailwindCoop.Runtime
             Transfer.Clear();
         }
 
+        /// <summary>The host player's name from the roster, else what the join was aimed at.</summary>
+        private string HostName()
+        {
+            foreach (SessionMemberInfo member in Net.RosterSnapshot)
+                if (member.IsHost && !string.IsNullOrEmpty(member.Name)) return member.Name;
+            return _target.HostName;
+        }
+
         /// <summary>Follows the link to the host: a join that made it, failed, or a session that was lost.</summary>
         private void FollowLink(double now)
         {
@@ -188,7 +196,7 @@ namespace SailwindCoop.Runtime
             {
                 _wasJoining = false;
                 Reconnect.Cancel();
-                Window.RecordJoined(_target, Net.HostLabel);
+                Window.RecordJoined(_target, HostName());
             }
             else if (_wasJoining && Net.Role == Role.None)
             {
