@@ -18,6 +18,14 @@ namespace SailwindCoop.Tests
             return game;
         }
 
+        /// <summary>Loads slot 0 and hosts it from the co-op window.</summary>
+        internal static void HostWorld(GameHostProcess host)
+        {
+            host.Run("load 0");
+            host.Run("key F8");
+            host.Run("click Host this world");
+        }
+
         /// <summary>Opens the co-op window and joins by typing the address.</summary>
         internal static void JoinByAddress(GameHostProcess guest, int port)
         {
@@ -46,9 +54,7 @@ namespace SailwindCoop.Tests
             using (var host = new GameHostProcess(Game(port, "Anne")))
             using (var guest = new GameHostProcess(Game(port, "Bo")))
             {
-                host.Run("load 0");
-                host.Run("key F8");
-                host.Run("click Host this world");
+                HostWorld(host);
                 WaitForScreen(host, "You are hosting: 0 of 4 guests");
 
                 guest.Run("key F8");
@@ -77,9 +83,7 @@ namespace SailwindCoop.Tests
                 Assert.Contains("Check that another copy of Sailwind on this PC is hosting on UDP port " + port,
                     WaitForScreen(guest, "Could not join"));
 
-                host.Run("load 0");
-                host.Run("key F8");
-                host.Run("click Host this world");
+                HostWorld(host);
                 host.Run("click Lock session");
                 WaitForScreen(host, "Open session");
                 guest.Run("click Try again");
@@ -95,9 +99,7 @@ namespace SailwindCoop.Tests
             using (var host = new GameHostProcess(Game(port, "Anne"), "--steam-id", anne.ToString(), "--friends", bo.ToString()))
             using (var guest = new GameHostProcess(Game(port, "Bo"), "--steam-id", bo.ToString(), "--friends", anne.ToString()))
             {
-                host.Run("load 0");
-                host.Run("key F8");
-                host.Run("click Host this world");
+                HostWorld(host);
                 WaitForScreen(host, "Copy my Steam ID");
                 guest.Run("key F8");
                 string friend = "Join Player " + (anne % 10000).ToString("D4");

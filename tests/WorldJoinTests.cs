@@ -50,9 +50,7 @@ namespace SailwindCoop.Tests
             using (var host = new GameHostProcess(hostGame))
             using (var guest = new GameHostProcess(Game(port, "Bo")))
             {
-                host.Run("load 0");
-                host.Run("key F8");
-                host.Run("click Host this world");
+                HostWorld(host);
                 JoinByAddress(guest, port);
                 Assert.Contains("SailwindCoop", WaitForScreen(guest, "The host's mods differ from yours"));
                 guest.Run("click Cancel");

@@ -104,6 +104,7 @@ namespace SailwindCoop.Net
                 case MsgType.SailDamage: return new SailDamageMsg();
                 case MsgType.SailPaint: return new SailPaintMsg();
 
+                case MsgType.PlayerPose: return new PlayerPoseMsg();
                 case MsgType.AvatarChange: return new AvatarChangeMsg();
                 case MsgType.BeltState: return new BeltStateMsg();
                 case MsgType.PlayerSound: return new PlayerSoundMsg();

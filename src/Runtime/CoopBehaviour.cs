@@ -1,5 +1,6 @@
 using System;
 using SailwindCoop.Net;
+using SailwindCoop.Sync;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 
@@ -21,6 +22,7 @@ namespace SailwindCoop.Runtime
         internal AutoReconnectController Reconnect { get; } = new AutoReconnectController();
         internal WorldTransfer Transfer { get; private set; }
         internal ModSync Mods { get; private set; }
+        internal PlayerSync Players { get; private set; }
 
         /// <summary>The host being joined, or the one joined last.</summary>
         private JoinTarget _target;
@@ -63,6 +65,8 @@ namespace SailwindCoop.Runtime
             // A guest plays in the host's world, which the host sends once their mods are checked.
             Net.OnPeerJoined += Mods.SendList;
             Window = new CoopMenuUI(this);
+            Players = new PlayerSync(Net);
+            Net.On<PlayerPoseMsg>(Players.Receive);
         }
 
         private void Start()
@@ -91,7 +95,17 @@ namespace SailwindCoop.Runtime
             Transfer.Tick();
             FollowLink(now);
             if (Reconnect.Tick(now, out JoinTarget retry)) Join(retry);
+            // After the poll, so poses received this frame are played; it also clears the
+            // avatars once the session or the world ends.
+            Players.Tick();
             Window.Tick();
+        }
+
+        private void LateUpdate()
+        {
+            // After the body has moved this frame. AvatarSnapshotSender takes this over once it
+            // is in the build.
+            Players.SendLocalPose(Time.unscaledDeltaTime);
         }
 
         private void OnGUI()

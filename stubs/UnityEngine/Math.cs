@@ -123,6 +123,35 @@ namespace UnityEngine
             return 2f * (float)Math.Acos(dot) * Mathf.Rad2Deg;
         }
 
+        /// <summary>The rotation <paramref name="t"/> (clamped to 0..1) of the shortest way from a to b.</summary>
+        public static Quaternion Slerp(Quaternion a, Quaternion b, float t)
+        {
+            t = Mathf.Clamp01(t);
+            double dot = a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
+            if (dot < 0)
+            {
+                // q and -q are the same rotation; the other sign is the shorter way.
+                b = new Quaternion(-b.x, -b.y, -b.z, -b.w);
+                dot = -dot;
+            }
+            double wa, wb;
+            if (dot > 0.9995)
+            {
+                wa = 1 - t;
+                wb = t;
+            }
+            else
+            {
+                double angle = Math.Acos(dot);
+                double sin = Math.Sin(angle);
+                wa = Math.Sin((1 - t) * angle) / sin;
+                wb = Math.Sin(t * angle) / sin;
+            }
+            double x = wa * a.x + wb * b.x, y = wa * a.y + wb * b.y, z = wa * a.z + wb * b.z, w = wa * a.w + wb * b.w;
+            double n = Math.Sqrt(x * x + y * y + z * z + w * w);
+            return n > 0 ? new Quaternion((float)(x / n), (float)(y / n), (float)(z / n), (float)(w / n)) : identity;
+        }
+
         /// <summary>Equal when the rotations are the same to within Unity's tolerance.</summary>
         public static bool operator ==(Quaternion a, Quaternion b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w > 1f - 1e-6f;
         public static bool operator !=(Quaternion a, Quaternion b) => !(a == b);

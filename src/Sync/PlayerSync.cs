@@ -1,0 +1,296 @@
+using System.Collections.Generic;
+using LiteNetLib;
+using SailwindCoop.Net;
+using UnityEngine;
+
+namespace SailwindCoop.Sync
+{
+    /// <summary>
+    /// The players in each other's worlds: sends this player's pose a steady 20 times a second
+    /// and keeps one avatar per other ready member, placed every frame from that member's poses.
+    /// Poses are only sent and shown while this game plays a world in a connected session.
+    /// </summary>
+    internal sealed class PlayerSync
+    {
+        /// <summary>20 poses a second: smooth at the playback delay, small next to voice.</summary>
+        private const float SendInterval = 0.05f;
+        /// <summary>Faster than this between two poses is a jump (a teleport, a load), not motion.</summary>
+        private const float MaxSentSpeed = 40f;
+        /// <summary>The least delay remote motion plays behind the host clock, in ms.</summary>
+        private const float MinPlaybackDelayMs = 100f;
+        private const string AvatarPrefix = "avatar ";
+
+        /// <summary>Another member as this game shows it.</summary>
+        private sealed class Remote
+        {
+            internal uint NetId;
+            internal string Name;
+            internal GameObject Avatar;
+            internal readonly NetTransform Pose = new NetTransform { SmoothUnderruns = true, InterpDelayMs = MinPlaybackDelayMs };
+            internal readonly PlayerPlaybackClock Clock = new PlayerPlaybackClock();
+            internal bool HasFrame;
+            internal CoordFrame Frame;
+            internal ushort Boat = BoatLocator.None;
+            /// <summary>The boat the boat-frame converters map through, found again each frame.</summary>
+            internal Transform BoatTransform;
+            internal long NewestTick = long.MinValue;
+        }
+
+        private readonly CoopNet _net;
+        private readonly Dictionary<uint, Remote> _remotes = new Dictionary<uint, Remote>();
+        private readonly List<uint> _gone = new List<uint>();
+        private bool _rosterChanged = true;
+        private bool _wasActive;
+        private Transform _localPlayer;
+
+        // The last pose sent, for its velocity.
+        private float _sinceSent;
+        private bool _hasSent;
+        private CoordFrame _sentFrame;
+        private ushort _sentBoat;
+        private Vector3 _sentPos;
+
+        internal PlayerSync(CoopNet net)
+        {
+            _net = net;
+            // Members come and go, and become ready, with the roster.
+            _net.OnRosterChanged += () => _rosterChanged = true;
+        }
+
+        /// <summary>This game's player body: the object tagged "Player", or null outside a world.</summary>
+        internal Transform LocalPlayer
+        {
+            get
+            {
+                if (_localPlayer == null)
+                {
+                    GameObject player = GameObject.FindWithTag("Player");
+                    _localPlayer = player != null ? player.transform : null;
+                }
+                return _localPlayer;
+            }
+        }
+
+        /// <summary>The camera the player sees through: the main camera, else one on the player.</summary>
+        internal Camera PickRenderCamera()
+        {
+            Camera main = Camera.main;
+            if (main != null) return main;
+            Transform player = LocalPlayer;
+            return player != null ? player.GetComponentInChildren<Camera>() : null;
+        }
+
+        /// <summary>A world is played in a connected session with a member id.</summary>
+        private bool Active => GameState.playing && !GameState.currentlyLoading
+            && _net.State == LinkState.Connected && _net.MyNetId != 0;
+
+        /// <summary>
+        /// Sends this player's pose once <see cref="SendInterval"/> has passed. A guest sends it to
+        /// the host, the host to every ready guest. Unreliable and sequenced: a lost pose is
+        /// replaced by the next, and a late one is dropped on the way.
+        /// </summary>
+        internal void SendLocalPose(float dt)
+        {
+            if (!Active)
+            {
+                _sinceSent = 0f;
+                _hasSent = false;
+                return;
+            }
+            _sinceSent += dt;
+            if (_sinceSent < SendInterval) return;
+            Transform player = LocalPlayer;
+            if (player == null) return;
+            PlayerPoseMsg msg = Capture(player, _sinceSent);
+            _sinceSent = 0f;
+            _net.Broadcast(msg, DeliveryMethod.Sequenced);
+        }
+
+        private PlayerPoseMsg Capture(Transform player, float elapsed)
+        {
+            var msg = new PlayerPoseMsg { NetId = _net.MyNetId, Tick = _net.Clock.ServerTick };
+            Transform boat = CurrentBoat(out ushort index);
+            if (boat != null)
+            {
+                msg.Frame = CoordFrame.Boat;
+                msg.BoatIndex = index;
+                msg.Pos = boat.InverseTransformPoint(player.position);
+                msg.Rot = Quaternion.Inverse(boat.rotation) * player.rotation;
+            }
+            else
+            {
+                msg.Frame = CoordFrame.World;
+                msg.Pos = CoordSpace.LocalToReal(player.position);
+                msg.Rot = player.rotation;
+            }
+            // The velocity is measured in the pose's own frame, so on deck it is the walk across
+            // the deck and the boat's motion is left to the boat.
+            if (_hasSent && _sentFrame == msg.Frame && _sentBoat == msg.BoatIndex && elapsed > 0f)
+            {
+                Vector3 vel = (msg.Pos - _sentPos) / elapsed;
+                if (vel.magnitude <= MaxSentSpeed) msg.Vel = vel;
+            }
+            // The stand-in player has no ground classifier, so the hands byte carries no step
+            // (StepSignal is not in the build yet).
+            msg.Hands = 0;
+            _hasSent = true;
+            _sentFrame = msg.Frame;
+            _sentBoat = msg.BoatIndex;
+            _sentPos = msg.Pos;
+            return msg;
+        }
+
+        /// <summary>The boat the player is aboard (GameState.currentBoat or the boat above it) and its index.</summary>
+        private static Transform CurrentBoat(out ushort index)
+        {
+            index = BoatLocator.None;
+            Transform aboard = GameState.currentBoat;
+            if (aboard == null) return null;
+            List<Transform> boats = BoatLocator.FindBoats();
+            for (Transform t = aboard; t != null; t = t.parent)
+            {
+                int at = boats.IndexOf(t);
+                if (at < 0 || at >= BoatLocator.None) continue;
+                index = (ushort)at;
+                return t;
+            }
+            return null;
+        }
+
+        /// <summary>
+        /// A member's pose. The host takes the sender's id from the connection, relays the pose to
+        /// the other ready guests, and shows it like a guest does.
+        /// </summary>
+        internal void Receive(PlayerPoseMsg msg, NetPeer peer)
+        {
+            if (_net.Role == Role.Host)
+            {
+                uint from = _net.PlayerNetIdForPeer(peer);
+                if (from == 0 || !_net.IsMemberReady(from)) return;
+                msg.NetId = from;
+                _net.RelayExcept(msg, peer, DeliveryMethod.Sequenced);
+            }
+            if (msg.NetId == _net.MyNetId || !Active) return;
+            SyncRoster();
+            if (!_remotes.TryGetValue(msg.NetId, out Remote remote)) return;
+            if (remote.HasFrame && (msg.Frame != remote.Frame || msg.BoatIndex != remote.Boat))
+            {
+                // A late pose from the support the member has left is of no use.
+                if (msg.Tick <= remote.NewestTick) return;
+                // Samples in another frame can't be interpolated with these, so the playback
+                // starts over on the new support.
+                remote.Pose.Clear();
+                remote.HasFrame = false;
+            }
+            if (!remote.HasFrame) Bind(remote, msg.Frame, msg.BoatIndex);
+            remote.Pose.Push(msg.Tick, msg.Pos, msg.Rot, msg.Vel);
+            remote.Clock.Observe(msg.Tick, (double)_net.Clock.ServerTick, LocalNowMs());
+            if (msg.Tick > remote.NewestTick) remote.NewestTick = msg.Tick;
+        }
+
+        /// <summary>Points the playback's converters at the pose's frame.</summary>
+        private static void Bind(Remote remote, CoordFrame frame, ushort boat)
+        {
+            remote.HasFrame = true;
+            remote.Frame = frame;
+            remote.Boat = boat;
+            NetTransform pose = remote.Pose;
+            if (frame == CoordFrame.Boat)
+            {
+                // Through the boat as this game has it now, so the avatar moves with the boat.
+                pose.ToWorldPos = p => remote.BoatTransform.TransformPoint(p);
+                pose.ToWorldOffset = v => remote.BoatTransform.TransformPoint(v) - remote.BoatTransform.position;
+                pose.ToWorldRot = r => remote.BoatTransform.rotation * r;
+            }
+            else
+            {
+                pose.ToWorldPos = CoordSpace.RealToLocal;
+                // An offset is the same in real and scene coordinates.
+                pose.ToWorldOffset = null;
+                pose.ToWorldRot = null;
+            }
+        }
+
+        /// <summary>Places every avatar for this frame; clears them once play or the session ends.</summary>
+        internal void Tick()
+        {
+            if (!Active)
+            {
+                if (_wasActive) Clear();
+                return;
+            }
+            if (!_wasActive) _rosterChanged = true;
+            _wasActive = true;
+            SyncRoster();
+            double serverNow = _net.Clock.ServerTick;
+            double localNow = LocalNowMs();
+            foreach (Remote remote in _remotes.Values)
+            {
+                if (!remote.Pose.HasData) continue;
+                if (remote.Frame == CoordFrame.Boat)
+                {
+                    remote.BoatTransform = BoatLocator.FindByIndex(remote.Boat);
+                    // The boat is not in this world (yet): the avatar waits where it is.
+                    if (remote.BoatTransform == null) continue;
+                }
+                if (remote.Avatar == null) remote.Avatar = NewAvatar(remote.Name);
+                double tick = remote.Clock.AdvanceExact(serverNow, localNow, MinPlaybackDelayMs);
+                remote.Pose.ApplyAt(remote.Avatar.transform, tick);
+                // Shown from its first pose on, not at the origin before.
+                if (!remote.Avatar.activeSelf) remote.Avatar.SetActive(true);
+            }
+        }
+
+        /// <summary>Destroys every avatar and forgets the remote poses.</summary>
+        internal void Clear()
+        {
+            foreach (Remote remote in _remotes.Values)
+                if (remote.Avatar != null) Object.Destroy(remote.Avatar);
+            _remotes.Clear();
+            _rosterChanged = true;
+            _wasActive = false;
+            _hasSent = false;
+            _sinceSent = 0f;
+            _localPlayer = null;
+        }
+
+        /// <summary>One remote per other ready member: new members get an avatar, gone ones lose theirs.</summary>
+        private void SyncRoster()
+        {
+            if (!_rosterChanged) return;
+            _rosterChanged = false;
+            var ready = new HashSet<uint>();
+            foreach (SessionMemberInfo member in _net.RosterSnapshot)
+            {
+                if (member.State != MemberJoinState.Ready || member.NetId == 0 || member.NetId == _net.MyNetId) continue;
+                ready.Add(member.NetId);
+                string name = string.IsNullOrEmpty(member.Name) ? "#" + member.NetId : member.Name;
+                if (_remotes.TryGetValue(member.NetId, out Remote known))
+                {
+                    if (known.Name != name && known.Avatar != null) known.Avatar.name = AvatarPrefix + name;
+                    known.Name = name;
+                    continue;
+                }
+                _remotes[member.NetId] = new Remote { NetId = member.NetId, Name = name, Avatar = NewAvatar(name) };
+            }
+            _gone.Clear();
+            foreach (uint id in _remotes.Keys)
+                if (!ready.Contains(id)) _gone.Add(id);
+            foreach (uint id in _gone)
+            {
+                if (_remotes[id].Avatar != null) Object.Destroy(_remotes[id].Avatar);
+                _remotes.Remove(id);
+            }
+        }
+
+        /// <summary>A plain, unparented object named "avatar NAME", hidden until its first pose.</summary>
+        private static GameObject NewAvatar(string name)
+        {
+            var avatar = new GameObject(AvatarPrefix + name);
+            avatar.SetActive(false);
+            return avatar;
+        }
+
+        private static double LocalNowMs() => Time.unscaledTime * 1000.0;
+    }
+}

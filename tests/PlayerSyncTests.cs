@@ -1,0 +1,87 @@
+using System;
+using System.Diagnostics;
+using System.Globalization;
+using System.Text.RegularExpressions;
+using SailwindCoop.Sync;
+using UnityEngine;
+using Xunit;
+using static SailwindCoop.Tests.CoopWindowTests;
+
+namespace SailwindCoop.Tests
+{
+    public class PlayerSyncTests
+    {
+        [Fact]
+        public void TheHostsAvatarFollowsItsPlayerAshoreAndRidesTheBoatOnDeck()
+        {
+            int port = CoopNetTests.FreePort();
+            using (var host = new GameHostProcess(Game(port, "Anne")))
+            using (var guest = new GameHostProcess(Game(port, "Bo")))
+            {
+                HostWorld(host);
+                // From the title the guest joins without being asked to leave a world.
+                JoinByAddress(guest, port);
+                WaitForScreen(host, "Guest: Bo (Ready)");
+
+                host.Run("do player position 10 0 5");
+                WaitForAvatar(guest, "avatar Anne", new Vector3(10f, 0f, 5f));
+                WaitForAvatar(host, "avatar Bo", Position(guest.Run("show player")));
+
+                // On deck the pose is in the boat's frame. Nothing moves the guest's copy of the
+                // boat yet, so the test moves it as the boat sync will.
+                host.Run("do boat position 0 0 50");
+                host.Run("do player position 0 1 50");
+                guest.Run("do boat position 0 0 50");
+                WaitForAvatar(guest, "avatar Anne", new Vector3(0f, 1f, 50f));
+                // The avatar rides the guest's boat with no new pose from the host.
+                guest.Run("do boat position 0 0 60");
+                WaitForAvatar(guest, "avatar Anne", new Vector3(0f, 1f, 60f));
+
+                // A guest that leaves takes its avatar with it.
+                guest.Run("click Disconnect");
+                WaitForScreen(host, "You are hosting: 0 of 4 guests");
+                host.Run("wait 0.2");
+                Assert.Contains("error", host.Run("show avatar Bo"));
+            }
+        }
+
+        [Fact]
+        public void PlaybackInterpolatesBetweenSamplesAndExtrapolatesOnlyBriefly()
+        {
+            var pose = new NetTransform();
+            pose.Push(1000, new Vector3(0f, 0f, 0f), Quaternion.identity, new Vector3(10f, 0f, 0f));
+            pose.Push(1100, new Vector3(1f, 0f, 0f), Quaternion.identity, new Vector3(10f, 0f, 0f));
+            var target = new GameObject("target").transform;
+
+            pose.ApplyAt(target, 1050);
+            Assert.Equal(0.5f, target.position.x, 3);
+            // 250 ms past the newest sample at 10 m/s, then held.
+            pose.ApplyAt(target, 1300);
+            Assert.Equal(3f, target.position.x, 3);
+            pose.ApplyAt(target, 5000);
+            Assert.Equal(3.5f, target.position.x, 3);
+        }
+
+        private static void WaitForAvatar(GameHostProcess game, string avatar, Vector3 expected)
+        {
+            var limit = Stopwatch.StartNew();
+            string shown;
+            while (true)
+            {
+                shown = game.Run("show " + avatar);
+                if (!shown.Contains("error") && Vector3.Distance(Position(shown), expected) <= 0.1f) return;
+                if (limit.Elapsed.TotalSeconds > 10) throw new TimeoutException(avatar + " never came to " + expected + ":\n" + shown);
+                game.Run("wait 0.2");
+            }
+        }
+
+        private static Vector3 Position(string shown)
+        {
+            Match m = Regex.Match(shown, @"position \(([-\d.]+), ([-\d.]+), ([-\d.]+)\)");
+            if (!m.Success) throw new FormatException("no position in:\n" + shown);
+            return new Vector3(Parse(m.Groups[1].Value), Parse(m.Groups[2].Value), Parse(m.Groups[3].Value));
+        }
+
+        private static float Parse(string text) => float.Parse(text, CultureInfo.InvariantCulture);
+    }
+}
