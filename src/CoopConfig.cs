@@ -19,6 +19,7 @@ namespace SailwindCoop
         public readonly ConfigEntry<bool> ConnectionIndicator;
         public readonly ConfigEntry<bool> CatchThrownItems;
         public readonly ConfigEntry<bool> NeedsFrameRateFix;
+        public readonly ConfigEntry<string> AvatarSelection;
 
         public readonly ConfigEntry<KeyCode> MenuKey;
         public readonly ConfigEntry<KeyCode> EmoteKey;
@@ -55,6 +56,7 @@ namespace SailwindCoop
             ConnectionIndicator = config.Bind("General", "ConnectionIndicator", true, "Warn when the link to the other players is poor.");
             CatchThrownItems = config.Bind("General", "CatchThrownItems", true, "Catch items that other players throw at you.");
             NeedsFrameRateFix = config.Bind("General", "NeedsFrameRateFix", true, "Drain hunger, thirst and sleep by time, not by frame rate.");
+            AvatarSelection = config.Bind("General", "AvatarSelection", "npc:auto", "Your look: npc:auto, an npc:custom|... look from the Character Studio, a world NPC's npc: key, or an avatar .bundle file in the plug-in's folder.");
 
             MenuKey = config.Bind("Keys", "MenuKey", KeyCode.F8, "Opens the co-op window.");
             EmoteKey = config.Bind("Keys", "EmoteKey", KeyCode.G, "Gesture wheel.");

@@ -725,7 +725,7 @@ namespace SailwindCoop.Avatar
                 // Mixes the tick count with the frame number, so presses that share a TickCount
                 // value still get different seeds. unchecked truncates the long result to int.
                 var rng = new System.Random(unchecked((int)(Environment.TickCount ^ (Time.frameCount * 2654435761L))));
-                NpcAppearance next = NpcAppearance.CreateRandom(rng, keepFemale: false);
+                NpcAppearance next = NpcAppearance.CreateRandom(rng, keepGender: false, 0);
                 ApplyDraft(next, immediate: true);
                 _mainTab = TabCustomize;
                 SetStatus("Randomized sailor.");

@@ -1,4 +1,5 @@
 using System;
+using SailwindCoop.Avatar;
 using SailwindCoop.Net;
 using SailwindCoop.Sync;
 using UnityEngine;
@@ -23,6 +24,10 @@ namespace SailwindCoop.Runtime
         internal WorldTransfer Transfer { get; private set; }
         internal ModSync Mods { get; private set; }
         internal PlayerSync Players { get; private set; }
+        internal VoiceSync Voice { get; private set; }
+
+        /// <summary>The character studio, made the first time it opens.</summary>
+        private AvatarSelectUI _avatarMenu;
 
         /// <summary>The host being joined, or the one joined last.</summary>
         private JoinTarget _target;
@@ -48,8 +53,11 @@ namespace SailwindCoop.Runtime
         public bool PendingJoinReplacesOwnSave => GameState.playing && !PlayingHostCopy
             && SaveLoadManager.instance.currentSlot == CoopSettingsLogic.ClampSaveSlot(Plugin.Cfg.CoopSaveSlot.Value);
         public bool CoopMenuOpen => Window.Visible;
+        public bool AvatarMenuOpen => _avatarMenu != null && _avatarMenu.Visible;
+        /// <summary>The character studio took this frame's Esc; the menus under it leave it alone.</summary>
+        public bool AvatarConsumedEscapeThisFrame { get; private set; }
         /// <summary>A co-op window is over the game and takes the keyboard.</summary>
-        public bool ModalOverlayOpen => CoopMenuOpen;
+        public bool ModalOverlayOpen => CoopMenuOpen || AvatarMenuOpen;
         public bool ClientJoined => Net.Role == Role.Client && Net.State == LinkState.Connected;
         public string JoinDestination => (_pendingJoin ?? _target)?.Label ?? "";
         public string JoinProgress => Net.Role == Role.Client && Net.State == LinkState.Connecting
@@ -67,6 +75,8 @@ namespace SailwindCoop.Runtime
             Window = new CoopMenuUI(this);
             Players = new PlayerSync(Net);
             Net.On<PlayerPoseMsg>(Players.Receive);
+            Voice = new VoiceSync(Net, Players);
+            Net.On<VoiceDataMsg>(Voice.OnRemoteVoice);
         }
 
         private void Start()
@@ -80,6 +90,9 @@ namespace SailwindCoop.Runtime
         {
             // Before gameplay reads input, so a key that ends a capture is not also played.
             CoopKeybinds.Tick();
+            // The studio lets go of a focused field on Esc before anything else reads the key.
+            AvatarConsumedEscapeThisFrame = AvatarMenuOpen && !Window.Visible && Input.GetKeyDown(KeyCode.Escape);
+            if (AvatarConsumedEscapeThisFrame) _avatarMenu.HandleEscapeKey();
             if (!CoopKeybinds.SuppressGameplayInput)
             {
                 if (Input.GetKeyDown(Plugin.Cfg.MenuKey.Value)) Window.Toggle();
@@ -98,6 +111,8 @@ namespace SailwindCoop.Runtime
             // After the poll, so poses received this frame are played; it also clears the
             // avatars once the session or the world ends.
             Players.Tick();
+            // Push-to-talk is not read while a co-op window or a key capture has the keyboard.
+            Voice.Tick(!ModalOverlayOpen && !CoopKeybinds.SuppressGameplayInput);
             Window.Tick();
         }
 
@@ -106,10 +121,14 @@ namespace SailwindCoop.Runtime
             // After the body has moved this frame. AvatarSnapshotSender takes this over once it
             // is in the build.
             Players.SendLocalPose(Time.unscaledDeltaTime);
+            Voice.LatePlaceSpeakers();
+            _avatarMenu?.TickLate(Time.unscaledTime);
         }
 
         private void OnGUI()
         {
+            // The co-op window draws last, on top of the studio.
+            _avatarMenu?.Draw();
             Window.OnGUI();
         }
 
@@ -120,8 +139,23 @@ namespace SailwindCoop.Runtime
 
         private void OnDestroy()
         {
+            _avatarMenu?.Dispose();
+            Voice.Dispose();
             if (Instance == this) Instance = null;
         }
+
+        public void ToggleAvatarMenu()
+        {
+            if (AvatarMenuOpen)
+            {
+                CloseAvatarMenu();
+                return;
+            }
+            if (_avatarMenu == null) _avatarMenu = new AvatarSelectUI(AvatarCatalog.CurrentSelection);
+            _avatarMenu.Open();
+        }
+
+        public void CloseAvatarMenu() => _avatarMenu?.Close();
 
         internal void Join(JoinTarget target)
         {

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using BepInEx;
+using SailwindCoop.Avatar;
 using SailwindCoop.Net;
 using Steamworks;
 using UnityEngine;
@@ -288,6 +289,7 @@ namespace SailwindCoop.Runtime
                     break;
             }
             if (ViewMessage.Length > 0) GUILayout.Label(ViewMessage);
+            if (GUILayout.Button("Avatar: " + AvatarCatalog.DisplayNameFor(AvatarCatalog.CurrentSelection))) _coop.ToggleAvatarMenu();
             DrawKeys();
             if (GUILayout.Button("Close")) Hide();
             GUI.DragWindow();

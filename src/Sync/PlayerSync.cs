@@ -19,6 +19,13 @@ namespace SailwindCoop.Sync
         /// <summary>The least delay remote motion plays behind the host clock, in ms.</summary>
         private const float MinPlaybackDelayMs = 100f;
         private const string AvatarPrefix = "avatar ";
+        /// <summary>
+        /// The mouth and the ears above a player's transform (the middle of the body, where the
+        /// avatar root is placed too), along its up axis; the mouth a little in front of the face.
+        /// </summary>
+        private const float MouthHeight = 0.88f;
+        private const float MouthForward = 0.15f;
+        private const float EarHeight = 0.95f;
 
         /// <summary>Another member as this game shows it.</summary>
         private sealed class Remote
@@ -70,6 +77,62 @@ namespace SailwindCoop.Sync
                 return _localPlayer;
             }
         }
+
+        /// <summary>This player's mouth in scene coordinates, where voice leaves; false outside a world.</summary>
+        internal bool TryGetLocalSpeakerOrigin(out Vector3 origin)
+        {
+            Transform player = CoordSpace.Ready ? LocalPlayer : null;
+            origin = player != null ? MouthOf(player) : Vector3.zero;
+            return player != null;
+        }
+
+        /// <summary>This player's ears in scene coordinates, where voice is heard; false outside a world.</summary>
+        internal bool TryGetLocalListenerOrigin(out Vector3 origin)
+        {
+            Transform player = CoordSpace.Ready ? LocalPlayer : null;
+            origin = player != null ? player.position + player.up * EarHeight : Vector3.zero;
+            return player != null;
+        }
+
+        /// <summary>This player's mouth in real coordinates, for distances to other members.</summary>
+        internal bool TryGetLocalSpeakerRealPos(out Vector3 realPos)
+        {
+            bool found = TryGetLocalSpeakerOrigin(out Vector3 origin);
+            realPos = found ? CoordSpace.LocalToReal(origin) : Vector3.zero;
+            return found;
+        }
+
+        /// <summary>This player's ears in real coordinates, for distances to other members.</summary>
+        internal bool TryGetLocalListenerRealPos(out Vector3 realPos)
+        {
+            bool found = TryGetLocalListenerOrigin(out Vector3 origin);
+            realPos = found ? CoordSpace.LocalToReal(origin) : Vector3.zero;
+            return found;
+        }
+
+        /// <summary>
+        /// A member's mouth in scene coordinates, where their voice plays: on their avatar, once it
+        /// shows a pose. False for a member without a shown avatar, whose place is not known.
+        /// </summary>
+        internal bool TryGetRemoteVoiceOrigin(uint netId, out Vector3 origin)
+        {
+            origin = Vector3.zero;
+            if (!_remotes.TryGetValue(netId, out Remote remote) || remote.Avatar == null
+                || !remote.Avatar.activeSelf) return false;
+            origin = MouthOf(remote.Avatar.transform);
+            return true;
+        }
+
+        /// <summary>A member's mouth in real coordinates, for distances; false as for the scene position.</summary>
+        internal bool TryGetRemoteVoiceRealPos(uint netId, out Vector3 realPos)
+        {
+            bool found = TryGetRemoteVoiceOrigin(netId, out Vector3 origin);
+            realPos = found ? CoordSpace.LocalToReal(origin) : Vector3.zero;
+            return found;
+        }
+
+        private static Vector3 MouthOf(Transform body) =>
+            body.position + body.up * MouthHeight + body.forward * MouthForward;
 
         /// <summary>The camera the player sees through: the main camera, else one on the player.</summary>
         internal Camera PickRenderCamera()

@@ -4,7 +4,6 @@ using System.IO;
 using Crest;
 using LiteNetLib;
 using SailwindCoop.Net;
-using SailwindCoop.Physics;
 using SailwindCoop.Runtime;
 using SailwindCoop.Voice;
 using UnityEngine;

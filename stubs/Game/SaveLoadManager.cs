@@ -1,7 +1,7 @@
 // Stand-in for the game's save manager (Assembly-CSharp): the save slots 0..6 are files
 // "slot{N}.save" in the game folder's "saves" folder. LoadGame builds the world from a slot (a new
-// world when the slot is empty): the player, the boat with its deck and the items on it; SaveGame
-// writes the world back to the loaded slot.
+// world when the slot is empty): the player, the boat with its deck and the items on it, and the port's
+// townsfolk (TownNPCSpawner); SaveGame writes the world back to the loaded slot.
 //
 // The real game's save is a BinaryFormatter stream, which .NET 10 lacks; this one is a plain
 // BinaryWriter stream with the same first five bytes (little-endian, strings length-prefixed):
@@ -228,11 +228,22 @@ public class SaveLoadManager : MonoBehaviour
             item.SetActive(true);
         }
 
-        GameObject player = GameObject.FindWithTag("Player") ?? new GameObject("player") { tag = "Player" };
+        GameObject player = GameObject.FindWithTag("Player") ?? NewPlayer();
         Transform deck = DeckOf(boat);
         player.transform.position = deck.TransformPoint(PlayerOnDeck);
         player.transform.rotation = boat.transform.rotation;
         GameState.currentBoat = boat.transform;
+        TownNPCSpawner.Populate();
+    }
+
+    /// <summary>The player's body, with the camera and the ears at its head.</summary>
+    private static GameObject NewPlayer()
+    {
+        var player = new GameObject("player") { tag = "Player" };
+        var head = new GameObject("player camera", typeof(Camera), typeof(AudioListener)) { tag = "MainCamera" };
+        head.transform.SetParent(player.transform, false);
+        head.transform.localPosition = new Vector3(0f, 0.95f, 0f);
+        return player;
     }
 
     private static SaveableObject NewBoat()

@@ -1,9 +1,13 @@
 // Stand-in for the BepInEx Chainloader: finds the plug-ins under BepInEx/plugins, resolves their
 // dependencies from that folder, fills Chainloader.PluginInfos and adds each plug-in component.
+// It also does the Windows loader's part for a plug-in's native libraries: kernel32 is the
+// stand-in in stubs/native, and a library the plug-in imports by name is found in the "native"
+// folder beside it, where the plug-in loads it from through kernel32.
 using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using BepInEx;
 using BepInEx.Bootstrap;
 using BepInEx.Logging;
@@ -34,9 +38,13 @@ namespace GameHost
         {
             if (!Directory.Exists(builtFolder)) return;
             string target = Path.Combine(Paths.PluginPath, "SailwindCoop");
-            Directory.CreateDirectory(target);
-            foreach (string file in Directory.GetFiles(builtFolder))
-                File.Copy(file, Path.Combine(target, Path.GetFileName(file)), true);
+            // With its subfolders: the native libraries are in plugin/native.
+            foreach (string file in Directory.GetFiles(builtFolder, "*", SearchOption.AllDirectories))
+            {
+                string copy = Path.Combine(target, Path.GetRelativePath(builtFolder, file));
+                Directory.CreateDirectory(Path.GetDirectoryName(copy));
+                File.Copy(file, copy, true);
+            }
         }
 
         public void LoadAll()
@@ -48,7 +56,14 @@ namespace GameHost
                 Type[] types;
                 try
                 {
-                    types = Assembly.LoadFrom(file).GetTypes();
+                    Assembly assembly = Assembly.LoadFrom(file);
+                    ResolveNativeImports(assembly);
+                    types = assembly.GetTypes();
+                }
+                catch (BadImageFormatException)
+                {
+                    // A native library, not a .NET one: BepInEx passes over it too.
+                    continue;
                 }
                 catch (Exception e)
                 {
@@ -63,6 +78,31 @@ namespace GameHost
                     _log.LogInfo("Loading [" + metadata.Name + " " + metadata.Version + "]");
                     manager.AddComponent(type);
                 }
+            }
+        }
+
+        /// <summary>
+        /// The native libraries of a plug-in's [DllImport]s: "kernel32" is the stand-in built
+        /// beside GameHost, and NAME is native/NAME.dll beside the plug-in when that file exists.
+        /// Anything else is left to the runtime's own search.
+        /// </summary>
+        private static void ResolveNativeImports(Assembly assembly)
+        {
+            string nativeDir = Path.Combine(Path.GetDirectoryName(assembly.Location) ?? "", "native");
+            try
+            {
+                NativeLibrary.SetDllImportResolver(assembly, (name, from, searchPath) =>
+                {
+                    string file = name.EndsWith(".dll", StringComparison.OrdinalIgnoreCase) ? name : name + ".dll";
+                    string path = string.Equals(file, "kernel32.dll", StringComparison.OrdinalIgnoreCase)
+                        ? Path.Combine(AppContext.BaseDirectory, "libkernel32.so")
+                        : Path.Combine(nativeDir, file);
+                    return File.Exists(path) ? NativeLibrary.Load(path) : IntPtr.Zero;
+                });
+            }
+            catch (InvalidOperationException)
+            {
+                // The assembly was loaded before and has its resolver.
             }
         }
     }

@@ -2,7 +2,7 @@
 // Camera.main is the first enabled camera tagged "MainCamera", as in Unity.
 namespace UnityEngine
 {
-    public class Camera : Behaviour
+    public partial class Camera : Behaviour
     {
         /// <summary>The first enabled camera tagged "MainCamera" in an active object, or null.</summary>
         public static Camera main

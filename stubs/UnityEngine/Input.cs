@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine: keyboard input, which the GameHost presses, holds and releases.
+// Stand-in for the Unity engine: keyboard and mouse-button input, which the GameHost presses, holds and releases.
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -12,6 +12,8 @@ namespace UnityEngine
         public static bool GetKey(KeyCode key) => Held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => Down.Contains(key);
         public static bool GetKeyUp(KeyCode key) => Up.Contains(key);
+        /// <summary>Mouse button 0..6 is held: the GameHost holds Mouse0..Mouse6.</summary>
+        public static bool GetMouseButton(int button) => button >= 0 && button <= 6 && GetKey(KeyCode.Mouse0 + button);
         public static bool anyKey => Held.Count > 0;
         public static bool anyKeyDown => Down.Count > 0;
         public static string inputString { get; private set; } = "";

@@ -44,6 +44,7 @@ namespace UnityEngine
             { "GUI/Text Shader", new[] { "_Color", "_MainTex" } },
             { "Sprites/Default", new[] { "_Color", "_MainTex", "_RendererColor" } },
             { "Particles/Standard Unlit", new[] { "_Color", "_MainTex", "_EmissionColor" } },
+            { "SyntyStudios/CustomCharacter", new[] { "_Texture", "_Color_Primary", "_Color_Secondary", "_Color_Leather_Primary", "_Color_Leather_Secondary", "_Color_Metal_Primary", "_Color_Metal_Secondary", "_Color_Metal_Dark", "_Color_Hair", "_Color_Skin", "_Color_Stubble", "_Color_Scar", "_Color_BodyArt", "_BodyArt_Amount" } },
         };
 
         private static readonly Dictionary<string, Shader> Loaded = new Dictionary<string, Shader>();
@@ -108,7 +109,7 @@ namespace UnityEngine
     /// The renderer's materials. A clone of the object shares them (the arrays are replaced, never
     /// changed in place, so setting a clone's material leaves the original's alone).
     /// </summary>
-    public class Renderer : Component
+    public partial class Renderer : Component
     {
         private Material[] _materials = new Material[0];
 
