@@ -59,6 +59,23 @@ namespace SailwindCoop.Runtime
         /// <summary>A co-op window is over the game and takes the keyboard.</summary>
         public bool ModalOverlayOpen => CoopMenuOpen || AvatarMenuOpen;
         public bool ClientJoined => Net.Role == Role.Client && Net.State == LinkState.Connected;
+        /// <summary>A shared world is being played: the host's, or a guest's copy that it has loaded.</summary>
+        public bool PlayingCoop => GameState.playing && !GameState.currentlyLoading && Net.State == LinkState.Connected
+            && (Net.Role == Role.Host || (Net.Role == Role.Client && Net.IsMemberReady(Net.MyNetId)));
+
+        /// <summary>How long a notice stays on screen.</summary>
+        private const float NoticeSeconds = 6f;
+        private string _notice = "";
+        private float _noticeUntil;
+
+        /// <summary>Tells the player something that happened to the session, on screen for a few seconds.</summary>
+        public static void Notice(string text)
+        {
+            Plugin.Logger.LogInfo("[Notice] " + text);
+            if (Instance == null) return;
+            Instance._notice = text ?? "";
+            Instance._noticeUntil = Time.unscaledTime + NoticeSeconds;
+        }
         public string JoinDestination => (_pendingJoin ?? _target)?.Label ?? "";
         public string JoinProgress => Net.Role == Role.Client && Net.State == LinkState.Connecting
             ? "Connecting to " + JoinDestination + "..."
@@ -127,6 +144,12 @@ namespace SailwindCoop.Runtime
 
         private void OnGUI()
         {
+            if (_notice.Length > 0 && Time.unscaledTime < _noticeUntil)
+            {
+                GUILayout.BeginArea(new Rect(Screen.width / 2f - 300f, 40f, 600f, 60f));
+                GUILayout.Label(_notice);
+                GUILayout.EndArea();
+            }
             // The co-op window draws last, on top of the studio.
             _avatarMenu?.Draw();
             Window.OnGUI();
