@@ -1,4 +1,6 @@
+using System;
 using BepInEx;
+using HarmonyLib;
 using SailwindCoop.Runtime;
 using UnityEngine;
 
@@ -25,6 +27,18 @@ namespace SailwindCoop
             Logger = new CoopLog(base.Logger);
             // Bound before anything else runs, since the keybind registry reads it on first use.
             Cfg = new CoopConfig(Config);
+
+            // One Harmony instance for every patch; a part whose patches fail reports it and the
+            // rest go on.
+            var harmony = new Harmony(Guid);
+            try
+            {
+                GameMenuPause.Apply(harmony);
+            }
+            catch (Exception e)
+            {
+                PatchHealth.Set("Menu pause", PatchHealthState.Failed, e.Message);
+            }
 
             var host = new GameObject("SailwindCoop");
             DontDestroyOnLoad(host);

@@ -25,6 +25,12 @@ namespace SailwindCoop.Runtime
         internal ModSync Mods { get; private set; }
         internal PlayerSync Players { get; private set; }
         internal VoiceSync Voice { get; private set; }
+        internal ItemSync Items { get; private set; }
+        internal WalletSync Wallet { get; private set; }
+        /// <summary>The world pause: while a guest loads, and the players' own pause.</summary>
+        internal JoinPause Pause { get; } = new JoinPause();
+        /// <summary>Guest: the revision of the host's pause state applied last.</summary>
+        private uint _hostPauseRevision;
 
         /// <summary>The character studio, made the first time it opens.</summary>
         private AvatarSelectUI _avatarMenu;
@@ -94,6 +100,16 @@ namespace SailwindCoop.Runtime
             Net.On<PlayerPoseMsg>(Players.Receive);
             Voice = new VoiceSync(Net, Players);
             Net.On<VoiceDataMsg>(Voice.OnRemoteVoice);
+            Items = new ItemSync(Net);
+            Net.On<ItemStateMsg>(Items.Receive);
+            Wallet = new WalletSync(Net);
+            Net.On<WalletStateMsg>(Wallet.Receive);
+            // The host's world stops while a guest loads it, so nothing moves under the copy.
+            Transfer.Sending += peer => Pause.Hold(Net.PlayerNetIdForPeer(peer));
+            Net.On<ClientWorldLoadedMsg>((msg, peer) => Pause.Release(Net.PlayerNetIdForPeer(peer)));
+            Pause.Changed += SendPauseState;
+            Net.On<PauseStateMsg>(OnPauseState);
+            Net.On<PauseRequestMsg>(OnPauseRequest);
         }
 
         private void Start()
@@ -128,6 +144,10 @@ namespace SailwindCoop.Runtime
             // After the poll, so poses received this frame are played; it also clears the
             // avatars once the session or the world ends.
             Players.Tick();
+            // After the poll, so the states a guest received this frame are on its items.
+            Items.Tick();
+            Wallet.Tick();
+            Pause.Tick();
             // Push-to-talk is not read while a co-op window or a key capture has the keyboard.
             Voice.Tick(!ModalOverlayOpen && !CoopKeybinds.SuppressGameplayInput);
             Window.Tick();
@@ -179,6 +199,44 @@ namespace SailwindCoop.Runtime
         }
 
         public void CloseAvatarMenu() => _avatarMenu?.Close();
+
+        /// <summary>The shared world is stopped, for everyone in the session.</summary>
+        public bool WorldGameplayPaused => Pause.Active;
+        /// <summary>Any player in a shared world may stop it for everyone, except while a guest loads.</summary>
+        public bool CanUseWorldPause => PlayingCoop && !Pause.Technical;
+        public string WorldPauseLabel => WorldGameplayPaused ? "Resume world" : "Pause world";
+
+        /// <summary>The host stops or resumes the world; a guest asks the host to.</summary>
+        public void ToggleWorldPause()
+        {
+            if (!CanUseWorldPause) return;
+            if (Net.Role == Role.Host) Pause.SetManual(!Pause.Manual);
+            else Net.Broadcast(new PauseRequestMsg { Paused = !WorldGameplayPaused }, LiteNetLib.DeliveryMethod.ReliableOrdered);
+        }
+
+        private void SendPauseState()
+        {
+            if (Net.Role != Role.Host) return;
+            float scale = Pause.Active ? 0f : Time.timeScale;
+            Net.Broadcast(new PauseStateMsg { Revision = Pause.Revision, Reasons = Pause.Reasons, HostTimeScale = scale },
+                LiteNetLib.DeliveryMethod.ReliableOrdered);
+        }
+
+        /// <summary>Guest: the world stops and goes on with the host's.</summary>
+        private void OnPauseState(PauseStateMsg msg, LiteNetLib.NetPeer peer)
+        {
+            if (!Net.IsHostPeer(peer) || msg.Revision <= _hostPauseRevision) return;
+            _hostPauseRevision = msg.Revision;
+            Pause.SetManual(msg.Reasons != WorldPauseReason.None);
+            if (msg.Reasons == WorldPauseReason.None) Time.timeScale = msg.HostTimeScale;
+        }
+
+        /// <summary>Host: a ready guest asked to stop or resume the world.</summary>
+        private void OnPauseRequest(PauseRequestMsg msg, LiteNetLib.NetPeer peer)
+        {
+            if (Net.Role == Role.Host && Net.IsMemberReady(Net.PlayerNetIdForPeer(peer)) && !Pause.Technical)
+                Pause.SetManual(msg.Paused);
+        }
 
         internal void Join(JoinTarget target)
         {
@@ -243,6 +301,8 @@ namespace SailwindCoop.Runtime
         private void LeaveHostWorld()
         {
             Mods.Clear();
+            Pause.Clear();
+            _hostPauseRevision = 0;
             if (Transfer.HoldsHostWorld)
             {
                 LeavingWorld = true;

@@ -219,6 +219,10 @@ namespace SailwindCoop.Runtime
 
         public void ToggleAccepting() => _coop.Net.AcceptingClients = !_coop.Net.AcceptingClients;
 
+        /// <summary>Whether guests spend from the host's purse: the host's own setting, as a guest last heard it.</summary>
+        public bool ViewSharedWallet => _coop.Net.Role == Role.Client ? _coop.Wallet.HostShared : Plugin.Cfg.SharedWallet.Value;
+        public void SharedWallet(bool on) => _coop.Wallet.SharedWallet(on);
+
         public void UseSteam(bool steam) => _steamMode = steam;
 
         public void FriendsOnly(bool on) => _coop.Net.SteamFriendsOnly = on;
@@ -275,11 +279,13 @@ namespace SailwindCoop.Runtime
                     if (GUILayout.Button(net.AcceptingClients ? "Lock session" : "Open session")) ToggleAccepting();
                     if (net.OverSteam && GUILayout.Button("Who can join: " + (SteamFriendsOnly ? "friends" : "anyone")))
                         FriendsOnly(!SteamFriendsOnly);
+                    if (GUILayout.Button("Money: " + (ViewSharedWallet ? "shared" : "personal"))) SharedWallet(!ViewSharedWallet);
                     if (GUILayout.Button(net.OverSteam ? "Copy my Steam ID" : "Copy address")) CopyHostAddress();
                     if (GUILayout.Button("End session")) EndSession("Session stopped");
                     break;
                 case Mode.Joined:
                     GUILayout.Label("Sailing with " + net.HostLabel);
+                    GUILayout.Label("Money: " + (ViewSharedWallet ? "shared" : "personal"));
                     if (_coop.JoinProgress.Length > 0) GUILayout.Label(_coop.JoinProgress);
                     DrawRoster(net);
                     if (GUILayout.Button("Disconnect")) EndSession("Left the session");
@@ -288,6 +294,8 @@ namespace SailwindCoop.Runtime
                     DrawJoinList(blocker == null);
                     break;
             }
+            if (_coop.WorldGameplayPaused) GUILayout.Label("World paused");
+            if (_coop.CanUseWorldPause && GUILayout.Button(_coop.WorldPauseLabel)) _coop.ToggleWorldPause();
             if (ViewMessage.Length > 0) GUILayout.Label(ViewMessage);
             if (GUILayout.Button("Avatar: " + AvatarCatalog.DisplayNameFor(AvatarCatalog.CurrentSelection))) _coop.ToggleAvatarMenu();
             DrawKeys();

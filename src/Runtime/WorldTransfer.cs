@@ -43,9 +43,13 @@ namespace SailwindCoop.Runtime
 
         public static bool IsHostCopy(int slot) => slot >= 0 && File.Exists(HostCopyMark(slot));
 
+        /// <summary>Host: a guest is about to be sent the world.</summary>
+        public event Action<NetPeer> Sending;
+
         /// <summary>Host: saves the world as it is now and sends the save to <paramref name="peer"/>.</summary>
         public void SendWorld(NetPeer peer)
         {
+            Sending?.Invoke(peer);
             SaveLoadManager game = SaveLoadManager.instance;
             game.SaveGame();
             byte[] raw = File.ReadAllBytes(SaveLoadManager.SlotPath(game.currentSlot));

@@ -4,9 +4,28 @@ using UnityEngine;
 
 public class ShipItem : GoPointerButton
 {
+    /// <summary>How much one use takes: a sip, a bite or a measure of oil.</summary>
+    private const float UsePerHold = 0.25f;
+
     /// <summary>What the item holds: a crate's goods, a bottle's drink, a lantern's oil.</summary>
     public float amount;
 
     /// <summary>The item's condition, 100 when new.</summary>
     public float health = 100f;
+
+    /// <summary>The player owns the item (a shop's item is not sold until it is bought).</summary>
+    public bool sold;
+
+    /// <summary>A hammer nailed the item to where it stands.</summary>
+    public bool nailed;
+
+    /// <summary>
+    /// The player holds the use button with the item in hand. The game's drinkable and edible
+    /// items (ShipItemBottle, ShipItemFood) drink or eat here; every item of this small world is
+    /// used up so: each call takes one use from what it holds, down to empty.
+    /// </summary>
+    public virtual void OnAltHeld()
+    {
+        amount = Mathf.Max(0f, amount - UsePerHold);
+    }
 }

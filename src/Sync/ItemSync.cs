@@ -1,0 +1,213 @@
+using System.Collections.Generic;
+using LiteNetLib;
+using SailwindCoop.Net;
+using UnityEngine;
+
+namespace SailwindCoop.Sync
+{
+    /// <summary>
+    /// The shared items. The host owns their state: it watches its items and sends a state whenever
+    /// one changes enough (ItemSemanticState), and a new ready guest gets every item's state once;
+    /// a guest puts each received state on its copy of the item. An item is known on both sides by
+    /// its SaveablePrefab.instanceId, which the guest's copy keeps because it loads the host's save.
+    /// </summary>
+    internal sealed class ItemSync
+    {
+        /// <summary>How often the host compares its items with the states it sent, in seconds.</summary>
+        private const float ScanInterval = 0.2f;
+
+        internal static ItemSync Instance { get; private set; }
+
+        private readonly CoopNet _net;
+        /// <summary>Host: the last state sent for each item, by instance id.</summary>
+        private readonly Dictionary<int, ItemStateMsg> _sent = new Dictionary<int, ItemStateMsg>();
+        /// <summary>The items of the world by instance id, rebuilt when a lookup misses.</summary>
+        private readonly Dictionary<int, ShipItem> _byId = new Dictionary<int, ShipItem>();
+        /// <summary>Host: the ready guests that have had every item's state.</summary>
+        private readonly HashSet<uint> _greeted = new HashSet<uint>();
+        private readonly List<ShipItem> _items = new List<ShipItem>();
+        private readonly List<int> _gone = new List<int>();
+        /// <summary>Filled by each comparison; becomes the sent state when it goes out.</summary>
+        private ItemStateMsg _scratch = new ItemStateMsg();
+        private float _nextScan;
+        private int _indexedFrame = -1;
+        private bool _rosterChanged = true;
+
+        internal ItemSync(CoopNet net)
+        {
+            _net = net;
+            // Guests become ready, and leave, with the roster.
+            _net.OnRosterChanged += () => _rosterChanged = true;
+            Instance = this;
+        }
+
+        /// <summary>A shared world is played here and the link to the session is up.</summary>
+        private bool SessionActive => GameState.playing && !GameState.currentlyLoading && _net.State == LinkState.Connected;
+
+        /// <summary>This game hosts the shared world, and its item states are the ones that count.</summary>
+        internal bool IsHostSession => _net.Role == Role.Host && SessionActive;
+
+        /// <summary>This game plays a copy of a host's world; its items follow the host's states.</summary>
+        internal bool IsClientSession => _net.Role == Role.Client && SessionActive;
+
+        /// <summary>The item of this world with that instance id, or null.</summary>
+        internal ShipItem FindByInstanceId(int instanceId)
+        {
+            if (instanceId == 0) return null;
+            if (_byId.TryGetValue(instanceId, out ShipItem item) && item != null && IdOf(item) == instanceId) return item;
+            // A miss rebuilds the index at most once a frame, so unknown ids cost one scan.
+            if (_indexedFrame == Time.frameCount) return null;
+            Reindex();
+            return _byId.TryGetValue(instanceId, out item) ? item : null;
+        }
+
+        /// <summary>
+        /// Game code changed an item's state. The host sends it at once, unless it is exactly what
+        /// was sent last. On a guest this does nothing: a guest's item changes go to the host as
+        /// requests, and its items change when the host's state comes back.
+        /// </summary>
+        internal void NotifyItemStateChanged(ShipItem item, string reason)
+        {
+            if (item == null || !IsHostSession) return;
+            int id = IdOf(item);
+            if (id == 0) return;
+            Capture(item, id, _scratch);
+            if (_sent.TryGetValue(id, out ItemStateMsg sent) && ItemSemanticState.Equal(sent, _scratch)) return;
+            Send(id);
+        }
+
+        /// <summary>Host: sends the item's state as it is now, changed or not (the answer to a guest's request).</summary>
+        internal void BroadcastCurrentState(int instanceId)
+        {
+            if (!IsHostSession) return;
+            ShipItem item = FindByInstanceId(instanceId);
+            if (item == null) return;
+            Capture(item, instanceId, _scratch);
+            Send(instanceId);
+        }
+
+        /// <summary>Guest: puts the host's state on this world's copy of the item.</summary>
+        internal void Receive(ItemStateMsg msg, NetPeer peer)
+        {
+            if (_net.Role != Role.Client || !_net.IsHostPeer(peer)) return;
+            ShipItem item = FindByInstanceId(msg.InstanceId);
+            // An item this world lacks, or another kind under the same id, is left alone; making
+            // and removing items is the item operations' part.
+            if (item == null || PrefabOf(item) != msg.PrefabIndex) return;
+            item.amount = msg.Amount;
+            item.health = msg.Health;
+            item.sold = msg.Sold;
+            item.nailed = msg.Nailed;
+        }
+
+        /// <summary>Each frame: the host sends the items that changed and greets new ready guests.</summary>
+        internal void Tick()
+        {
+            if (!IsHostSession)
+            {
+                if (_sent.Count > 0 || _greeted.Count > 0) Clear();
+                return;
+            }
+            float now = Time.unscaledTime;
+            if (now < _nextScan) return;
+            _nextScan = now + ScanInterval;
+            Scan();
+            if (_rosterChanged)
+            {
+                _rosterChanged = false;
+                Greet();
+            }
+        }
+
+        /// <summary>Forgets what was sent and to whom, as a session or a world ends.</summary>
+        internal void Clear()
+        {
+            _sent.Clear();
+            _greeted.Clear();
+            _byId.Clear();
+            _indexedFrame = -1;
+            _rosterChanged = true;
+        }
+
+        /// <summary>Host: compares every item with its last sent state and sends those that moved on.</summary>
+        private void Scan()
+        {
+            Reindex();
+            foreach (KeyValuePair<int, ShipItem> pair in _byId)
+            {
+                Capture(pair.Value, pair.Key, _scratch);
+                // Settled allows for values that drift as time passes (heat, spoiling, lamp oil).
+                if (_sent.TryGetValue(pair.Key, out ItemStateMsg sent) && ItemSemanticState.Settled(sent, _scratch)) continue;
+                Send(pair.Key);
+            }
+            _gone.Clear();
+            foreach (int id in _sent.Keys)
+                if (!_byId.ContainsKey(id)) _gone.Add(id);
+            foreach (int id in _gone) _sent.Remove(id);
+        }
+
+        /// <summary>
+        /// Host: a guest that has just become ready loaded the world as it was saved for it; every
+        /// item's state brings it up to date with what changed since.
+        /// </summary>
+        private void Greet()
+        {
+            uint[] ready = _net.ReadyClientIds(ModFeatures.None);
+            _greeted.IntersectWith(ready);
+            foreach (uint netId in ready)
+            {
+                if (!_greeted.Add(netId)) continue;
+                foreach (ItemStateMsg state in _sent.Values)
+                    _net.SendToPlayer(netId, state, DeliveryMethod.ReliableOrdered);
+            }
+        }
+
+        /// <summary>Sends the scratch state of the item to the ready guests and keeps it as the item's sent state.</summary>
+        private void Send(int instanceId)
+        {
+            _net.Broadcast(_scratch, DeliveryMethod.ReliableOrdered);
+            _sent.TryGetValue(instanceId, out ItemStateMsg previous);
+            _sent[instanceId] = _scratch;
+            _scratch = previous ?? new ItemStateMsg();
+        }
+
+        private void Reindex()
+        {
+            _indexedFrame = Time.frameCount;
+            _byId.Clear();
+            ShipItemRegistry.Snapshot(_items);
+            foreach (ShipItem item in _items)
+            {
+                int id = IdOf(item);
+                if (id != 0) _byId[id] = item;
+            }
+            _items.Clear();
+        }
+
+        /// <summary>
+        /// The item's state as the message carries it. The world's items have no holder, slot,
+        /// light, crate or details state yet, so those stay at their defaults.
+        /// </summary>
+        private static void Capture(ShipItem item, int instanceId, ItemStateMsg state)
+        {
+            state.InstanceId = instanceId;
+            state.PrefabIndex = PrefabOf(item);
+            state.Amount = item.amount;
+            state.Health = item.health;
+            state.Sold = item.sold;
+            state.Nailed = item.nailed;
+        }
+
+        private static int IdOf(ShipItem item)
+        {
+            SaveablePrefab saveable = item.GetComponent<SaveablePrefab>();
+            return saveable != null ? saveable.instanceId : 0;
+        }
+
+        private static int PrefabOf(ShipItem item)
+        {
+            SaveablePrefab saveable = item.GetComponent<SaveablePrefab>();
+            return saveable != null ? saveable.prefabIndex : -1;
+        }
+    }
+}
