@@ -27,6 +27,7 @@ namespace SailwindCoop.Runtime
         internal VoiceSync Voice { get; private set; }
         internal ItemSync Items { get; private set; }
         internal WalletSync Wallet { get; private set; }
+        internal BoatTeleport Teleport { get; } = new BoatTeleport();
         /// <summary>The world pause: while a guest loads, and the players' own pause.</summary>
         internal JoinPause Pause { get; } = new JoinPause();
         /// <summary>Guest: the revision of the host's pause state applied last.</summary>
@@ -147,6 +148,7 @@ namespace SailwindCoop.Runtime
             // After the poll, so the states a guest received this frame are on its items.
             Items.Tick();
             Wallet.Tick();
+            Teleport.Tick();
             Pause.Tick();
             // Push-to-talk is not read while a co-op window or a key capture has the keyboard.
             Voice.Tick(!ModalOverlayOpen && !CoopKeybinds.SuppressGameplayInput);

@@ -298,6 +298,7 @@ namespace SailwindCoop.Runtime
             if (_coop.CanUseWorldPause && GUILayout.Button(_coop.WorldPauseLabel)) _coop.ToggleWorldPause();
             if (ViewMessage.Length > 0) GUILayout.Label(ViewMessage);
             if (GUILayout.Button("Avatar: " + AvatarCatalog.DisplayNameFor(AvatarCatalog.CurrentSelection))) _coop.ToggleAvatarMenu();
+            if (_coop.Teleport.Available && GUILayout.Button("Teleport to boat")) _coop.Teleport.Request();
             DrawKeys();
             if (GUILayout.Button("Close")) Hide();
             GUI.DragWindow();

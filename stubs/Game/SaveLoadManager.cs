@@ -1,6 +1,7 @@
 // Stand-in for the game's save manager (Assembly-CSharp): the save slots 0..6 are files
 // "slot{N}.save" in the game folder's "saves" folder. LoadGame builds the world from a slot (a new
-// world when the slot is empty): the player, the boat with its deck and the items on it, and the port's
+// world when the slot is empty): the player aboard the boat (PlayerEmbarkerNew), the boat with its deck,
+// its embark trigger and the items on it, and the port's
 // townsfolk (TownNPCSpawner); SaveGame writes the world back to the loaded slot.
 //
 // The real game's save is a BinaryFormatter stream, which .NET 10 lacks; this one is a plain
@@ -232,17 +233,20 @@ public class SaveLoadManager : MonoBehaviour
         Transform deck = DeckOf(boat);
         player.transform.position = deck.TransformPoint(PlayerOnDeck);
         player.transform.rotation = boat.transform.rotation;
-        GameState.currentBoat = boat.transform;
+        // On the deck the player is inside the boat's embark trigger, which takes it aboard.
+        var embark = boat.GetComponentInChildren<BoatEmbarkCollider>();
+        player.GetComponent<PlayerEmbarkerNew>().ObserverTriggerEnter(embark.GetComponent<Collider>());
         TownNPCSpawner.Populate();
     }
 
-    /// <summary>The player's body, with the camera and the ears at its head.</summary>
+    /// <summary>The player's body, with the camera and the ears at its head, and its embarker.</summary>
     private static GameObject NewPlayer()
     {
         var player = new GameObject("player") { tag = "Player" };
         var head = new GameObject("player camera", typeof(Camera), typeof(AudioListener)) { tag = "MainCamera" };
         head.transform.SetParent(player.transform, false);
         head.transform.localPosition = new Vector3(0f, 0.95f, 0f);
+        player.AddComponent<PlayerEmbarkerNew>();
         return player;
     }
 
@@ -252,6 +256,11 @@ public class SaveLoadManager : MonoBehaviour
         var deck = new GameObject("deck");
         deck.transform.SetParent(boat.transform, false);
         deck.transform.localPosition = DeckHeight;
+        // The embark trigger over the deck, whose walk collider is the deck itself.
+        var embark = new GameObject("embark collider", typeof(Collider)) { tag = "EmbarkCol" };
+        embark.transform.SetParent(boat.transform, false);
+        embark.transform.localPosition = DeckHeight;
+        embark.AddComponent<BoatEmbarkCollider>().walkCollider = deck.transform;
         SaveableObject saveable = boat.AddComponent<SaveableObject>();
         saveable.sceneIndex = BoatIndex;
         return saveable;
