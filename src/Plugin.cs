@@ -33,6 +33,14 @@ namespace SailwindCoop
             var harmony = new Harmony(Guid);
             try
             {
+                GameMenuUI.Apply(harmony);
+            }
+            catch (Exception e)
+            {
+                PatchHealth.Set("Game menu", PatchHealthState.Failed, e.Message);
+            }
+            try
+            {
                 GameMenuPause.Apply(harmony);
             }
             catch (Exception e)

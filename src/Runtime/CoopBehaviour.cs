@@ -20,6 +20,8 @@ namespace SailwindCoop.Runtime
 
         public CoopNet Net { get; private set; }
         internal CoopMenuUI Window { get; private set; }
+        /// <summary>The co-op pages in the game's own menu: the title's Co-op entry, the pause page, co-op settings.</summary>
+        internal GameMenuUI GameMenu { get; private set; }
         internal AutoReconnectController Reconnect { get; } = new AutoReconnectController();
         internal WorldTransfer Transfer { get; private set; }
         internal ModSync Mods { get; private set; }
@@ -111,6 +113,7 @@ namespace SailwindCoop.Runtime
             Pause.Changed += SendPauseState;
             Net.On<PauseStateMsg>(OnPauseState);
             Net.On<PauseRequestMsg>(OnPauseRequest);
+            GameMenu = new GameMenuUI(this, Window);
         }
 
         private void Start()
@@ -149,6 +152,7 @@ namespace SailwindCoop.Runtime
             Items.Tick();
             Wallet.Tick();
             Teleport.Tick();
+            GameMenu.Tick();
             Pause.Tick();
             // Push-to-talk is not read while a co-op window or a key capture has the keyboard.
             Voice.Tick(!ModalOverlayOpen && !CoopKeybinds.SuppressGameplayInput);
