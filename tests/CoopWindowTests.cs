@@ -109,5 +109,28 @@ namespace SailwindCoop.Tests
                 WaitForScreen(host, "Guest: Bo");
             }
         }
+    
+        [Fact]
+        public void ALostHostIsRejoinedWhenItHostsAgain()
+        {
+            int port = CoopNetTests.FreePort();
+            string hostGame = Game(port, "Anne");
+            using (var guest = new GameHostProcess(Game(port, "Bo")))
+            {
+                using (var host = new GameHostProcess(hostGame))
+                {
+                    HostWorld(host);
+                    JoinByAddress(guest, port);
+                    WaitForScreen(host, "Guest: Bo (Ready)");
+                    host.Kill();
+                }
+                WaitForScreen(guest, "Reconnecting to");
+                using (var host = new GameHostProcess(hostGame))
+                {
+                    HostWorld(host);
+                    WaitForScreen(host, "Guest: Bo (Ready)");
+                }
+            }
+        }
     }
 }

@@ -71,6 +71,9 @@ namespace SailwindCoop.Tests
             throw new TimeoutException("no answer to '" + command + "':\n" + output);
         }
 
+        /// <summary>The game dies at once, as a crash or a pulled cable would end it.</summary>
+        public void Kill() => _process.Kill(true);
+
         public void Dispose()
         {
             try
