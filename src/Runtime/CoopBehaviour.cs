@@ -34,6 +34,8 @@ namespace SailwindCoop.Runtime
         internal JoinPause Pause { get; } = new JoinPause();
         /// <summary>Guest: the revision of the host's pause state applied last.</summary>
         private uint _hostPauseRevision;
+        /// <summary>Host: the guests loading the world, each holding the world pause.</summary>
+        private readonly System.Collections.Generic.HashSet<uint> _loadingGuests = new System.Collections.Generic.HashSet<uint>();
 
         /// <summary>The character studio, made the first time it opens.</summary>
         private AvatarSelectUI _avatarMenu;
@@ -108,8 +110,14 @@ namespace SailwindCoop.Runtime
             Wallet = new WalletSync(Net);
             Net.On<WalletStateMsg>(Wallet.Receive);
             // The host's world stops while a guest loads it, so nothing moves under the copy.
-            Transfer.Sending += peer => Pause.Hold(Net.PlayerNetIdForPeer(peer));
-            Net.On<ClientWorldLoadedMsg>((msg, peer) => Pause.Release(Net.PlayerNetIdForPeer(peer)));
+            Transfer.Sending += peer => HoldForLoad(Net.PlayerNetIdForPeer(peer));
+            Net.On<ClientWorldLoadedMsg>((msg, peer) => ReleaseLoad(Net.PlayerNetIdForPeer(peer)));
+            // A guest that leaves while it loads holds the world no longer.
+            Net.OnRosterChanged += () =>
+            {
+                foreach (uint guest in new System.Collections.Generic.List<uint>(_loadingGuests))
+                    if (Array.FindIndex(Net.RosterRaw ?? Array.Empty<SessionMemberInfo>(), m => m.NetId == guest) < 0) ReleaseLoad(guest);
+            };
             Pause.Changed += SendPauseState;
             Net.On<PauseStateMsg>(OnPauseState);
             Net.On<PauseRequestMsg>(OnPauseRequest);
@@ -152,6 +160,12 @@ namespace SailwindCoop.Runtime
             Items.Tick();
             Wallet.Tick();
             Teleport.Tick();
+            // The world pause belongs to a session; without one the world runs as the game has it.
+            if (Net.Role == Role.None && (Pause.Active || _loadingGuests.Count > 0))
+            {
+                Pause.Clear();
+                _loadingGuests.Clear();
+            }
             GameMenu.Tick();
             Pause.Tick();
             // Push-to-talk is not read while a co-op window or a key capture has the keyboard.
@@ -218,6 +232,18 @@ namespace SailwindCoop.Runtime
             if (!CanUseWorldPause) return;
             if (Net.Role == Role.Host) Pause.SetManual(!Pause.Manual);
             else Net.Broadcast(new PauseRequestMsg { Paused = !WorldGameplayPaused }, LiteNetLib.DeliveryMethod.ReliableOrdered);
+        }
+
+        private void HoldForLoad(uint guest)
+        {
+            _loadingGuests.Add(guest);
+            Pause.Hold(guest);
+        }
+
+        private void ReleaseLoad(uint guest)
+        {
+            _loadingGuests.Remove(guest);
+            Pause.Release(guest);
         }
 
         private void SendPauseState()
