@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using LiteNetLib;
 using SailwindCoop.Avatar;
 using SailwindCoop.Net;
 using SailwindCoop.Sync;
@@ -35,7 +37,7 @@ namespace SailwindCoop.Runtime
         /// <summary>Guest: the revision of the host's pause state applied last.</summary>
         private uint _hostPauseRevision;
         /// <summary>Host: the guests loading the world, each holding the world pause.</summary>
-        private readonly System.Collections.Generic.HashSet<uint> _loadingGuests = new System.Collections.Generic.HashSet<uint>();
+        private readonly HashSet<uint> _loadingGuests = new HashSet<uint>();
 
         /// <summary>The character studio, made the first time it opens.</summary>
         private AvatarSelectUI _avatarMenu;
@@ -87,6 +89,7 @@ namespace SailwindCoop.Runtime
             Instance._notice = text ?? "";
             Instance._noticeUntil = Time.unscaledTime + NoticeSeconds;
         }
+
         public string JoinDestination => (_pendingJoin ?? _target)?.Label ?? "";
         public string JoinProgress => Net.Role == Role.Client && Net.State == LinkState.Connecting
             ? "Connecting to " + JoinDestination + "..."
@@ -115,7 +118,7 @@ namespace SailwindCoop.Runtime
             // A guest that leaves while it loads holds the world no longer.
             Net.OnRosterChanged += () =>
             {
-                foreach (uint guest in new System.Collections.Generic.List<uint>(_loadingGuests))
+                foreach (uint guest in new List<uint>(_loadingGuests))
                     if (Array.FindIndex(Net.RosterRaw ?? Array.Empty<SessionMemberInfo>(), m => m.NetId == guest) < 0) ReleaseLoad(guest);
             };
             Pause.Changed += SendPauseState;
@@ -231,7 +234,7 @@ namespace SailwindCoop.Runtime
         {
             if (!CanUseWorldPause) return;
             if (Net.Role == Role.Host) Pause.SetManual(!Pause.Manual);
-            else Net.Broadcast(new PauseRequestMsg { Paused = !WorldGameplayPaused }, LiteNetLib.DeliveryMethod.ReliableOrdered);
+            else Net.Broadcast(new PauseRequestMsg { Paused = !WorldGameplayPaused }, DeliveryMethod.ReliableOrdered);
         }
 
         private void HoldForLoad(uint guest)
@@ -251,11 +254,11 @@ namespace SailwindCoop.Runtime
             if (Net.Role != Role.Host) return;
             float scale = Pause.Active ? 0f : Time.timeScale;
             Net.Broadcast(new PauseStateMsg { Revision = Pause.Revision, Reasons = Pause.Reasons, HostTimeScale = scale },
-                LiteNetLib.DeliveryMethod.ReliableOrdered);
+                DeliveryMethod.ReliableOrdered);
         }
 
         /// <summary>Guest: the world stops and goes on with the host's.</summary>
-        private void OnPauseState(PauseStateMsg msg, LiteNetLib.NetPeer peer)
+        private void OnPauseState(PauseStateMsg msg, NetPeer peer)
         {
             if (!Net.IsHostPeer(peer) || msg.Revision <= _hostPauseRevision) return;
             _hostPauseRevision = msg.Revision;
@@ -264,7 +267,7 @@ namespace SailwindCoop.Runtime
         }
 
         /// <summary>Host: a ready guest asked to stop or resume the world.</summary>
-        private void OnPauseRequest(PauseRequestMsg msg, LiteNetLib.NetPeer peer)
+        private void OnPauseRequest(PauseRequestMsg msg, NetPeer peer)
         {
             if (Net.Role == Role.Host && Net.IsMemberReady(Net.PlayerNetIdForPeer(peer)) && !Pause.Technical)
                 Pause.SetManual(msg.Paused);
