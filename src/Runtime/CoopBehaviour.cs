@@ -325,7 +325,7 @@ namespace SailwindCoop.Runtime
             if (_target != null) Join(_target);
         }
 
-        public void DismissJoinFailure() => Window.ClearStatus();
+        public void DismissJoinFailure() => Window.DismissJoinFailure();
         public void CancelReconnect() => Reconnect.Cancel();
         public void TriggerReconnectNow() => Reconnect.TriggerNow(Time.unscaledTime);
 

@@ -120,11 +120,10 @@ namespace SailwindCoop.Runtime
             else Show();
         }
 
-        public void ClearStatus()
-        {
-            ViewMessage = "";
-            ViewJoinFailure = "";
-        }
+        /// <summary>Clears the note on the last action; a join failure stays until it is dismissed or a new join starts.</summary>
+        public void ClearStatus() => ViewMessage = "";
+
+        public void DismissJoinFailure() => ViewJoinFailure = "";
 
         public void RefreshView()
         {
@@ -137,13 +136,13 @@ namespace SailwindCoop.Runtime
         {
             bool search = (Visible || PageWantsLanSearch) && _coop.Net.Role == Role.None && !SteamMode;
             _coop.Net.SearchLan(search, Time.unscaledTime);
-            PageWantsLanSearch = false;
             if (Visible) RefreshView();
         }
 
         public void HostWorld()
         {
             ClearStatus();
+            DismissJoinFailure();
             if (PatchHealth.Blocker != null) return;
             // Guests join the world the host plays, so there is none to host from the title.
             if (!GameState.playing)
@@ -182,6 +181,7 @@ namespace SailwindCoop.Runtime
         private void Join(JoinTarget target)
         {
             ClearStatus();
+            DismissJoinFailure();
             if (PatchHealth.Blocker != null) return;
             _coop.RequestJoin(target);
         }

@@ -34,6 +34,9 @@ namespace GameHost
                     case "key":
                         KeyCode key = ParseKey(arg);
                         Input.Press(key);
+                        // As in Unity, Return and Backspace also reach Input.inputString.
+                        string typed = KeyText(key);
+                        if (typed != null) Input.Type(typed);
                         _frames.Run(1);
                         Input.Release(key);
                         _frames.Run(1);
@@ -65,6 +68,21 @@ namespace GameHost
         }
 
         private static KeyCode ParseKey(string name) => (KeyCode)Enum.Parse(typeof(KeyCode), name, true);
+
+        /// <summary>What a key press adds to Input.inputString in Unity: "\n" for Return and Enter, "\b" for Backspace; null for keys that add no text here.</summary>
+        private static string KeyText(KeyCode key)
+        {
+            switch (key)
+            {
+                case KeyCode.Return:
+                case KeyCode.KeypadEnter:
+                    return "\n";
+                case KeyCode.Backspace:
+                    return "\b";
+                default:
+                    return null;
+            }
+        }
 
         /// <summary>
         /// Clicks the button whose text contains <paramref name="text"/>: an IMGUI control of the last
