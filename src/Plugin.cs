@@ -2,6 +2,7 @@ using System;
 using BepInEx;
 using HarmonyLib;
 using SailwindCoop.Runtime;
+using SailwindCoop.Sync;
 using UnityEngine;
 
 namespace SailwindCoop
@@ -46,6 +47,14 @@ namespace SailwindCoop
             catch (Exception e)
             {
                 PatchHealth.Set("Menu pause", PatchHealthState.Failed, e.Message);
+            }
+            try
+            {
+                CoopProfile.Apply(harmony);
+            }
+            catch (Exception e)
+            {
+                PatchHealth.Set("Player profile", PatchHealthState.Failed, e.Message);
             }
 
             var host = new GameObject("SailwindCoop");

@@ -62,5 +62,41 @@ namespace SailwindCoop.Tests
                 WaitForScreen(host, "Guest: Bo (Ready)");
             }
         }
+
+        [Fact]
+        public void AGuestWhoseItemInASlotDiffersFromTheHostsIsRefusedAndKeepsItsOwnWorld()
+        {
+            int port = CoopNetTests.FreePort();
+            string guestGame = Game(port, "Bo");
+            // The guest's game has another item than the host's bottle installed in slot 1.
+            File.WriteAllText(Path.Combine(guestGame, "items.txt"), "1 flask\n");
+            using (var host = new GameHostProcess(Game(port, "Anne")))
+            using (var guest = new GameHostProcess(guestGame))
+            {
+                guest.Run("load 0");
+                guest.Run("do crate position 5 5 5");
+
+                HostWorld(host);
+                JoinByAddress(guest, port);
+                WaitForScreen(guest, "Save this world and join 127.0.0.1:" + port + "?");
+                guest.Run("click Save and join");
+
+                // The guest tells why it does not take the host's world and leaves the session.
+                string screen = WaitForScreen(guest, "item slot 1 differs");
+                Assert.Contains("host 'bottle'", screen);
+                Assert.Contains("local 'flask'", screen);
+                Assert.True(guest.Printed("[Join] Could not take the host's world: item slot 1 differs"));
+                // The host's world, held while the guest was to load it, runs again.
+                Assert.DoesNotContain("World paused", WaitForScreen(host, "You are hosting: 0 of 4 guests"));
+                Assert.True(host.Printed("reasons=Loading"));
+
+                // The host's world was neither written to the guest's co-op slot nor loaded.
+                Assert.False(File.Exists(Path.Combine(guestGame, "saves", "slot6.save")));
+                Assert.Contains("error", guest.Run("show bottle"));
+                guest.Run("load 0");
+                Assert.Contains("position (5.00, 5.00, 5.00)", guest.Run("show crate"));
+                Assert.Contains("flask", guest.Run("show flask"));
+            }
+        }
     }
 }

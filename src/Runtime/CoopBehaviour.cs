@@ -380,6 +380,8 @@ namespace SailwindCoop.Runtime
                     Reconnect.Arm(_target, ReconnectAttempts, ReconnectDelaySeconds, now);
                 else if (!userLeft)
                     Window.ShowJoinFailure(_target, Net.LastDisconnectReason.Length > 0 ? Net.LastDisconnectReason : "The connection was lost");
+                else if (Transfer.Problem.Length > 0)
+                    Window.ShowJoinFailure(_target, Transfer.Problem);
             }
             _wasJoined = joined;
         }

@@ -10,7 +10,9 @@ namespace SailwindCoop.Runtime
     /// <summary>
     /// Copies the host's world to a guest that joins: the host saves and sends its save file in
     /// chunks; the guest writes it to its co-op save slot, loads it through the game, and tells
-    /// the host once it is in, which makes it a ready member of the session.
+    /// the host once it is in, which makes it a ready member of the session. The host lists the
+    /// items installed in its game (JoinWorldManifest) with the world, and the guest takes the world
+    /// only if every item it uses is the same item here.
     /// </summary>
     internal sealed class WorldTransfer
     {
@@ -20,6 +22,8 @@ namespace SailwindCoop.Runtime
         private readonly CoopNet _net;
         private MemoryStream _incoming;
         private SaveSnapshotBeginMsg _begin;
+        /// <summary>The host's installed items, from the begin message; null when the host sent none.</summary>
+        private JoinWorldManifest _hostItems;
         private int _nextChunk;
         private bool _loading;
 
@@ -33,6 +37,13 @@ namespace SailwindCoop.Runtime
 
         /// <summary>Guest: what the join is doing now, or "" when it is not receiving or loading a world.</summary>
         public string Progress { get; private set; } = "";
+
+        /// <summary>
+        /// Guest: why the last world the host sent was not taken (its items differ from this
+        /// game's, or it arrived damaged), as the player reads it; "" when none was refused. It is
+        /// kept after the session ends, for the window to show, until the next world arrives.
+        /// </summary>
+        public string Problem { get; private set; } = "";
 
         /// <summary>Guest: the game plays, or is loading, the host's world rather than its own.</summary>
         public bool HoldsHostWorld => _inHostWorld || _loading;
@@ -55,8 +66,11 @@ namespace SailwindCoop.Runtime
             byte[] raw = File.ReadAllBytes(SaveLoadManager.SlotPath(game.currentSlot));
             byte[] packed = Pack(raw);
             int chunks = (packed.Length + ChunkBytes - 1) / ChunkBytes;
-            peer.Send(new SaveSnapshotBeginMsg { TotalBytes = packed.Length, ChunkCount = chunks, RawBytes = raw.Length },
-                DeliveryMethod.ReliableOrdered);
+            peer.Send(new SaveSnapshotBeginMsg
+            {
+                TotalBytes = packed.Length, ChunkCount = chunks, RawBytes = raw.Length,
+                WorldCompatibility = CaptureItems(),
+            }, DeliveryMethod.ReliableOrdered);
             for (int i = 0; i < chunks; i++)
             {
                 var data = new byte[Math.Min(ChunkBytes, packed.Length - i * ChunkBytes)];
@@ -65,6 +79,30 @@ namespace SailwindCoop.Runtime
             }
             peer.Send(new SaveSnapshotEndMsg { Ok = true }, DeliveryMethod.ReliableOrdered);
             Plugin.Logger.LogInfo("[Join] Sent the world (" + raw.Length + " bytes) to #" + _net.PlayerNetIdForPeer(peer));
+        }
+
+        /// <summary>
+        /// Host: the items installed in this game, by PrefabsDirectory slot. Empty when they cannot
+        /// be listed, which the guest takes as no list to check against.
+        /// </summary>
+        private static byte[] CaptureItems()
+        {
+            if (!SharedPrefabRegistry.TryGetDirectory(out UnityEngine.GameObject[] entries))
+            {
+                Plugin.Logger.LogWarning("[Join] The game has no item directory; the world goes without its item list");
+                return Array.Empty<byte>();
+            }
+            try
+            {
+                var manifest = new JoinWorldManifest();
+                SharedPrefabRegistry.Capture(entries, manifest);
+                return manifest.Encode();
+            }
+            catch (InvalidDataException e)
+            {
+                Plugin.Logger.LogWarning("[Join] The world goes without its item list: " + e.Message);
+                return Array.Empty<byte>();
+            }
         }
 
         /// <summary>Guest, per frame: reports the world loaded once the game plays it.</summary>
@@ -83,6 +121,7 @@ namespace SailwindCoop.Runtime
         {
             _incoming = null;
             _begin = null;
+            _hostItems = null;
             _loading = false;
             _inHostWorld = false;
             Progress = "";
@@ -91,6 +130,24 @@ namespace SailwindCoop.Runtime
         private void OnBegin(SaveSnapshotBeginMsg msg, NetPeer peer)
         {
             if (!_net.IsHostPeer(peer)) return;
+            Problem = "";
+            _hostItems = null;
+            if (msg.WorldCompatibility.Length > 0)
+            {
+                try
+                {
+                    _hostItems = JoinWorldManifest.Decode(msg.WorldCompatibility);
+                }
+                catch (Exception e) when (e is InvalidDataException || e is EndOfStreamException || e is ArgumentException)
+                {
+                    Fail("the host's item list arrived damaged (" + e.Message + ")");
+                    return;
+                }
+            }
+            else
+            {
+                Plugin.Logger.LogInfo("[Join] The host sent no item list; its world's items are not checked");
+            }
             _begin = msg;
             _incoming = new MemoryStream(Math.Max(0, msg.TotalBytes));
             _nextChunk = 0;
@@ -127,6 +184,13 @@ namespace SailwindCoop.Runtime
                 return;
             }
             _incoming = null;
+            // Checked before the copy is written, since the co-op slot may hold the player's own world.
+            string problem = ItemProblem(raw);
+            if (problem != null)
+            {
+                Fail(problem);
+                return;
+            }
             int slot = CoopSettingsLogic.ClampSaveSlot(Plugin.Cfg.CoopSaveSlot.Value);
             string path = SaveLoadManager.SlotPath(slot);
             // The guest's copy goes to its co-op slot through the world save's backup rotation, so
@@ -138,9 +202,47 @@ namespace SailwindCoop.Runtime
             SaveLoadManager.instance.LoadGame(slot);
         }
 
+        /// <summary>
+        /// Why the host's save <paramref name="raw"/> cannot be played here: an item it uses is
+        /// missing here or is another item than the host's in the same slot. Null when it fits.
+        /// </summary>
+        private string ItemProblem(byte[] raw)
+        {
+            if (_hostItems == null) return null;
+            if (!SharedPrefabRegistry.TryGetDirectory(out UnityEngine.GameObject[] local))
+                return "this game has no item directory to check the host's items against";
+            // The game reads saves from files only, so the copy is read from a temporary one.
+            string path = Path.Combine(Path.GetTempPath(), "SailwindCoop-host-world-" + Guid.NewGuid().ToString("N") + ".save");
+            SaveContainer world;
+            try
+            {
+                File.WriteAllBytes(path, raw);
+                world = SaveLoadManager.ReadSlot(path);
+            }
+            catch (InvalidDataException e)
+            {
+                return "the host's world is not a save this game can read (" + e.Message + ")";
+            }
+            catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
+            {
+                return "its items could not be checked (" + e.Message + ")";
+            }
+            finally
+            {
+                try { File.Delete(path); }
+                catch (IOException) { }
+            }
+            string problem = SharedPrefabRegistry.WorldItemProblem(_hostItems, local, world, out bool missing);
+            if (problem == null) return null;
+            return problem + (missing ? ". Install the host's item packages and join again" : "");
+        }
+
         private void Fail(string why)
         {
-            Plugin.Logger.LogWarning("[Join] Could not take the host's world: " + why);
+            Problem = "Could not take the host's world: " + why;
+            Plugin.Logger.LogWarning("[Join] " + Problem);
+            // On screen at once; the window may also show Problem once the session has ended.
+            CoopBehaviour.Notice(Problem);
             _net.Broadcast(new ClientWorldLoadedMsg { Ok = false }, DeliveryMethod.ReliableOrdered);
             Clear();
             _net.Stop("");

@@ -1,6 +1,11 @@
 // Stand-in for the game's prefab directory (Assembly-CSharp): the item prefabs a save's
 // prefabIndex refers to. The prefabs are inactive templates under the directory's object, each
 // with its SaveablePrefab and ShipItem; a load instantiates them.
+//
+// Which item a slot holds depends on what is installed, as content mods add to the game's own. Here a
+// game folder may have a text file (ItemsFile, "items.txt") whose lines "SLOT NAME" install another
+// item, named NAME, in that slot in place of the game's own; the file is read when the directory starts.
+using System.IO;
 using UnityEngine;
 
 public class PrefabsDirectory : MonoBehaviour
@@ -12,6 +17,9 @@ public class PrefabsDirectory : MonoBehaviour
 
     /// <summary>The ShipItem of each directory prefab, by the same index.</summary>
     public ShipItem[] shipItems;
+
+    /// <summary>The file that puts other items in slots, or null; the game executable sets it at start.</summary>
+    public static string ItemsFile;
 
     /// <summary>The sail prefabs; this world has none.</summary>
     public GameObject[] sails = new GameObject[0];
@@ -25,6 +33,13 @@ public class PrefabsDirectory : MonoBehaviour
             Prefab(1, "bottle", 1f),
             Prefab(2, "lantern", 1f),
         };
+        if (ItemsFile != null && File.Exists(ItemsFile))
+            foreach (string line in File.ReadAllLines(ItemsFile))
+            {
+                string[] fields = line.Trim().Split(new[] { ' ' }, 2);
+                if (fields.Length == 2 && int.TryParse(fields[0], out int slot) && slot >= 0 && slot < directory.Length)
+                    directory[slot].name = fields[1].Trim();
+            }
         shipItems = new ShipItem[directory.Length];
         for (int i = 0; i < directory.Length; i++) shipItems[i] = directory[i].GetComponent<ShipItem>();
     }

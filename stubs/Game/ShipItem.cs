@@ -13,6 +13,12 @@ public class ShipItem : GoPointerButton
     /// <summary>The item's condition, 100 when new.</summary>
     public float health = 100f;
 
+    /// <summary>The item's category (food, tool, ...) by the game's number for it.</summary>
+    public int category;
+
+    /// <summary>How much fire the item makes as firewood in a stove; 0 when it does not burn.</summary>
+    public float firewoodAmount;
+
     /// <summary>The player owns the item (a shop's item is not sold until it is bought).</summary>
     public bool sold;
 

@@ -15,6 +15,7 @@ namespace GameHost
             EngineHost.SceneBuilder = index => ShowTitle();
             SaveLoadManager.SaveFolder = Path.Combine(Paths.GameRootPath, "saves");
             Directory.CreateDirectory(SaveLoadManager.SaveFolder);
+            PrefabsDirectory.ItemsFile = Path.Combine(Paths.GameRootPath, "items.txt");
             new GameObject("UI sound player").AddComponent<UISoundPlayer>();
             new GameObject("prefabs directory").AddComponent<PrefabsDirectory>();
             new GameObject("save load manager").AddComponent<SaveLoadManager>();
