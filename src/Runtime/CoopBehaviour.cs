@@ -34,6 +34,8 @@ namespace SailwindCoop.Runtime
         internal BoatTeleport Teleport { get; } = new BoatTeleport();
         /// <summary>The world pause: while a guest loads, and the players' own pause.</summary>
         internal JoinPause Pause { get; } = new JoinPause();
+        /// <summary>The world pause's hold on the local player: it takes control while the world is paused.</summary>
+        internal HostPause HostPause { get; private set; }
         /// <summary>Guest: the revision of the host's pause state applied last.</summary>
         private uint _hostPauseRevision;
         /// <summary>Host: the guests loading the world, each holding the world pause.</summary>
@@ -112,6 +114,7 @@ namespace SailwindCoop.Runtime
             Net.On<ItemStateMsg>(Items.Receive);
             Wallet = new WalletSync(Net);
             Net.On<WalletStateMsg>(Wallet.Receive);
+            HostPause = new HostPause(Pause);
             // The host's world stops while a guest loads it, so nothing moves under the copy.
             Transfer.Sending += peer => HoldForLoad(Net.PlayerNetIdForPeer(peer));
             Net.On<ClientWorldLoadedMsg>((msg, peer) => ReleaseLoad(Net.PlayerNetIdForPeer(peer)));
@@ -168,9 +171,11 @@ namespace SailwindCoop.Runtime
             {
                 Pause.Clear();
                 _loadingGuests.Clear();
+                HostPause.Clear();
             }
             GameMenu.Tick();
             Pause.Tick();
+            HostPause.Tick();
             // Push-to-talk is not read while a co-op window or a key capture has the keyboard.
             Voice.Tick(!ModalOverlayOpen && !CoopKeybinds.SuppressGameplayInput);
             Window.Tick();
@@ -337,6 +342,7 @@ namespace SailwindCoop.Runtime
         {
             Mods.Clear();
             Pause.Clear();
+            HostPause.Clear();
             _hostPauseRevision = 0;
             if (Transfer.HoldsHostWorld)
             {

@@ -1,6 +1,7 @@
 // Stand-in for the game's save manager (Assembly-CSharp): the save slots 0..6 are files
 // "slot{N}.save" in the game folder's "saves" folder. LoadGame builds the world from a slot (a new
-// world when the slot is empty): the player aboard the boat (PlayerEmbarkerNew), the boat with its deck,
+// world when the slot is empty): the player aboard the boat (PlayerEmbarkerNew; its controllers are
+// Refs.charController and Refs.ovrController), the boat with its deck,
 // its embark trigger and the items on it, and the port's
 // townsfolk (TownNPCSpawner); SaveGame writes the world back to the loaded slot.
 //
@@ -230,6 +231,7 @@ public class SaveLoadManager : MonoBehaviour
         }
 
         GameObject player = GameObject.FindWithTag("Player") ?? NewPlayer();
+        SetRefs(player);
         Transform deck = DeckOf(boat);
         player.transform.position = deck.TransformPoint(PlayerOnDeck);
         player.transform.rotation = boat.transform.rotation;
@@ -239,7 +241,11 @@ public class SaveLoadManager : MonoBehaviour
         TownNPCSpawner.Populate();
     }
 
-    /// <summary>The player's body, with the camera and the ears at its head, and its embarker.</summary>
+    /// <summary>
+    /// The player's body, with the camera and the ears at its head, its embarker and its two
+    /// controllers (the CharacterController it walks with and the OVRPlayerController that moves it),
+    /// both on: the player has control.
+    /// </summary>
     private static GameObject NewPlayer()
     {
         var player = new GameObject("player") { tag = "Player" };
@@ -247,7 +253,21 @@ public class SaveLoadManager : MonoBehaviour
         head.transform.SetParent(player.transform, false);
         head.transform.localPosition = new Vector3(0f, 0.95f, 0f);
         player.AddComponent<PlayerEmbarkerNew>();
+        CharacterController body = player.AddComponent<CharacterController>();
+        body.height = 1.8f;
+        body.radius = 0.3f;
+        player.AddComponent<OVRPlayerController>();
         return player;
+    }
+
+    /// <summary>Points Refs at the player's parts, as the game's references do once a world is loaded.</summary>
+    private static void SetRefs(GameObject player)
+    {
+        Refs.charController = player.GetComponent<CharacterController>();
+        Refs.ovrController = player.GetComponent<OVRPlayerController>();
+        PlayerEmbarkerNew embarker = player.GetComponent<PlayerEmbarkerNew>();
+        Refs.observerMirror = embarker.playerObserver;
+        Refs.shiftingWorld = embarker.shiftingWorld;
     }
 
     private static SaveableObject NewBoat()

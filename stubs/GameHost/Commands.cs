@@ -178,7 +178,9 @@ namespace GameHost
         /// show OBJECT: the active scene object of that name (or path end, "boat/deck"), one line each:
         /// "  name N", "  position (x, y, z)" (world, F2), "  rotation (x, y, z)" (world Euler angles,
         /// F2), "  parent P" ("none" at the root); for an item "  amount A, health H" (F2) and
-        /// "  prefab index I, instance id J"; for a saveable scene object "  scene index K".
+        /// "  prefab index I, instance id J"; for a saveable scene object "  scene index K"; for the
+        /// player (an object with a CharacterController) "  control on" when its controllers are on
+        /// (it can move), else "  control off".
         /// </summary>
         private static void Show(string name)
         {
@@ -196,6 +198,12 @@ namespace GameHost
                 Console.WriteLine("  prefab index " + saveable.prefabIndex + ", instance id " + saveable.instanceId);
             SaveableObject sceneObject = go.GetComponent<SaveableObject>();
             if (sceneObject != null) Console.WriteLine("  scene index " + sceneObject.sceneIndex);
+            CharacterController body = go.GetComponent<CharacterController>();
+            if (body != null)
+            {
+                OVRPlayerController mover = go.GetComponent<OVRPlayerController>();
+                Console.WriteLine("  control " + (body.enabled && (mover == null || mover.enabled) ? "on" : "off"));
+            }
         }
 
         /// <summary>
