@@ -365,8 +365,8 @@ public static partial class GameState
     /// <summary>A menu that frees the cursor is open in play.</summary>
     public static bool inCursorMenu;
 
-    /// <summary>The player lies in a bed.</summary>
-    public static bool inBed;
+    /// <summary>The bed the player lies in, or null.</summary>
+    public static GameObject inBed;
 
     /// <summary>The player chose Quit; the GameHost ends the run.</summary>
     public static bool QuitRequested;
