@@ -26,6 +26,14 @@ namespace SailwindCoop.Tests
             host.Run("click Host this world");
         }
 
+        /// <summary>The host hosts slot 0 and the guest, Bo, joins it from the title and is ready.</summary>
+        internal static void HostAndJoin(GameHostProcess host, GameHostProcess guest, int port)
+        {
+            HostWorld(host);
+            JoinByAddress(guest, port);
+            WaitForScreen(host, "Guest: Bo (Ready)");
+        }
+
         /// <summary>Opens the co-op window and joins by typing the address.</summary>
         internal static void JoinByAddress(GameHostProcess guest, int port)
         {
@@ -119,9 +127,7 @@ namespace SailwindCoop.Tests
             {
                 using (var host = new GameHostProcess(hostGame))
                 {
-                    HostWorld(host);
-                    JoinByAddress(guest, port);
-                    WaitForScreen(host, "Guest: Bo (Ready)");
+                    HostAndJoin(host, guest, port);
                     host.Kill();
                 }
                 WaitForScreen(guest, "Reconnecting to");

@@ -14,9 +14,7 @@ namespace SailwindCoop.Tests
             using (var host = new GameHostProcess(Game(port, "Anne")))
             using (var guest = new GameHostProcess(Game(port, "Bo")))
             {
-                HostWorld(host);
-                JoinByAddress(guest, port);
-                WaitForScreen(host, "Guest: Bo (Ready)");
+                HostAndJoin(host, guest, port);
                 Assert.Contains("amount 1.00", guest.Run("show bottle"));
 
                 // A sip: the game's use of a held drink.

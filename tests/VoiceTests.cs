@@ -52,9 +52,7 @@ namespace SailwindCoop.Tests
             using (var guest = new GameHostProcess(guestGame))
             {
                 host.Run("mic " + Voice(hostGame));
-                HostWorld(host);
-                JoinByAddress(guest, port);
-                WaitForScreen(host, "Guest: Bo (Ready)");
+                HostAndJoin(host, guest, port);
                 host.Run("key F8");
                 guest.Run("key F8");
                 // A voice is placed at the speaker's avatar, so the guest waits until it sees the host's.

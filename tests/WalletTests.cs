@@ -14,9 +14,7 @@ namespace SailwindCoop.Tests
             using (var host = new GameHostProcess(hostGame))
             using (var guest = new GameHostProcess(Game(port, "Bo")))
             {
-                HostWorld(host);
-                JoinByAddress(guest, port);
-                WaitForScreen(host, "Guest: Bo (Ready)");
+                HostAndJoin(host, guest, port);
                 // The wallet is shared by default; a guest shows personal until the host's state
                 // arrives, which it sends once the guest is ready.
                 WaitForScreen(guest, "Money: shared");

@@ -12,9 +12,7 @@ namespace SailwindCoop.Tests
             using (var host = new GameHostProcess(Game(port, "Anne")))
             using (var guest = new GameHostProcess(Game(port, "Bo")))
             {
-                HostWorld(host);
-                JoinByAddress(guest, port);
-                WaitForScreen(host, "Guest: Bo (Ready)");
+                HostAndJoin(host, guest, port);
                 Assert.True(host.Printed("reasons=Loading"));
                 Assert.True(host.Printed("reasons=None"));
 
