@@ -2,7 +2,7 @@
 // clicks, and the settings page's control toggles.
 using UnityEngine;
 
-public class GoPointerButton : MonoBehaviour
+public partial class GoPointerButton : MonoBehaviour
 {
     /// <summary>Clicks are ignored.</summary>
     public bool unclickable;

@@ -1,8 +1,8 @@
 // Stand-in for the game's save manager (Assembly-CSharp): the save slots 0..6 are files
 // "slot{N}.save" in the game folder's "saves" folder. LoadGame builds the world from a slot (a new
 // world when the slot is empty): the player aboard the boat (PlayerEmbarkerNew; its controllers are
-// Refs.charController and Refs.ovrController), the boat with its deck,
-// its embark trigger and the items on it, and the port's
+// Refs.charController and Refs.ovrController; its PlayerCrouching lowers the head), the boat with
+// its deck (whose floor is a BoxCollider), its embark trigger and the items on it, and the port's
 // townsfolk (TownNPCSpawner); SaveGame writes the world back to the loaded slot.
 //
 // The real game's save is a BinaryFormatter stream, which .NET 10 lacks; this one is a plain
@@ -257,6 +257,7 @@ public class SaveLoadManager : MonoBehaviour
         body.height = 1.8f;
         body.radius = 0.3f;
         player.AddComponent<OVRPlayerController>();
+        player.AddComponent<PlayerCrouching>();
         return player;
     }
 
@@ -276,6 +277,12 @@ public class SaveLoadManager : MonoBehaviour
         var deck = new GameObject("deck");
         deck.transform.SetParent(boat.transform, false);
         deck.transform.localPosition = DeckHeight;
+        // The deck's floor, a plank box whose top is the deck's surface, for the physics queries.
+        var floor = new GameObject("deck floor", typeof(BoxCollider));
+        floor.transform.SetParent(deck.transform, false);
+        BoxCollider plank = floor.GetComponent<BoxCollider>();
+        plank.center = new Vector3(0f, -0.05f, 0f);
+        plank.size = new Vector3(3f, 0.1f, 8f);
         // The embark trigger over the deck, whose walk collider is the deck itself.
         var embark = new GameObject("embark collider", typeof(Collider)) { tag = "EmbarkCol" };
         embark.transform.SetParent(boat.transform, false);

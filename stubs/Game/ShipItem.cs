@@ -2,7 +2,7 @@
 // player can carry, as far as a saved item needs it. The pointer's pick-up and drop are not here.
 using UnityEngine;
 
-public class ShipItem : GoPointerButton
+public partial class ShipItem : GoPointerButton
 {
     /// <summary>How much one use takes: a sip, a bite or a measure of oil.</summary>
     private const float UsePerHold = 0.25f;

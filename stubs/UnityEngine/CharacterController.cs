@@ -4,7 +4,7 @@
 // stands on a deck or the ground) where Unity works it out from the last Move.
 namespace UnityEngine
 {
-    public class CharacterController : Collider
+    public partial class CharacterController : Collider
     {
         public float height { get; set; } = 2f;
         public Vector3 center { get; set; } = Vector3.zero;
