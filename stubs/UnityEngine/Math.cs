@@ -131,25 +131,30 @@ namespace UnityEngine
             Vector3 r = Vector3.Cross(upwards, f);
             if (r.sqrMagnitude < 1e-12f) return FromToRotation(Vector3.forward, f);
             r = r.normalized;
-            Vector3 u = Vector3.Cross(f, r);
-            float trace = r.x + u.y + f.z;
+            return FromBasis(r, Vector3.Cross(f, r), f);
+        }
+
+        /// <summary>The rotation whose x, y and z axes are the given orthonormal ones.</summary>
+        internal static Quaternion FromBasis(Vector3 x, Vector3 y, Vector3 z)
+        {
+            float trace = x.x + y.y + z.z;
             if (trace > 0f)
             {
                 float s = (float)Math.Sqrt(trace + 1f) * 2f;
-                return new Quaternion((u.z - f.y) / s, (f.x - r.z) / s, (r.y - u.x) / s, 0.25f * s);
+                return new Quaternion((y.z - z.y) / s, (z.x - x.z) / s, (x.y - y.x) / s, 0.25f * s);
             }
-            if (r.x > u.y && r.x > f.z)
+            if (x.x > y.y && x.x > z.z)
             {
-                float s = (float)Math.Sqrt(1f + r.x - u.y - f.z) * 2f;
-                return new Quaternion(0.25f * s, (u.x + r.y) / s, (f.x + r.z) / s, (u.z - f.y) / s);
+                float s = (float)Math.Sqrt(1f + x.x - y.y - z.z) * 2f;
+                return new Quaternion(0.25f * s, (y.x + x.y) / s, (z.x + x.z) / s, (y.z - z.y) / s);
             }
-            if (u.y > f.z)
+            if (y.y > z.z)
             {
-                float s = (float)Math.Sqrt(1f + u.y - r.x - f.z) * 2f;
-                return new Quaternion((u.x + r.y) / s, 0.25f * s, (f.y + u.z) / s, (f.x - r.z) / s);
+                float s = (float)Math.Sqrt(1f + y.y - x.x - z.z) * 2f;
+                return new Quaternion((y.x + x.y) / s, 0.25f * s, (z.y + y.z) / s, (z.x - x.z) / s);
             }
-            float sz = (float)Math.Sqrt(1f + f.z - r.x - u.y) * 2f;
-            return new Quaternion((f.x + r.z) / sz, (f.y + u.z) / sz, 0.25f * sz, (r.y - u.x) / sz);
+            float t = (float)Math.Sqrt(1f + z.z - x.x - y.y) * 2f;
+            return new Quaternion((z.x + x.z) / t, (z.y + y.z) / t, 0.25f * t, (x.y - y.x) / t);
         }
 
         public static Quaternion LookRotation(Vector3 forward) => LookRotation(forward, Vector3.up);

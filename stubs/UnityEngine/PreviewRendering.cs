@@ -184,30 +184,7 @@ namespace UnityEngine
             // Looking straight along the up axis: any right angle to it does.
             if (right == Vector3.zero) right = Vector3.Cross(Mathf.Abs(forward.x) < 0.9f ? Vector3.right : Vector3.forward, forward).normalized;
             Vector3 up = Vector3.Cross(forward, right);
-            rotation = FromBasis(right, up, forward);
-        }
-
-        /// <summary>The rotation whose x, y and z axes are the given orthonormal ones.</summary>
-        private static Quaternion FromBasis(Vector3 x, Vector3 y, Vector3 z)
-        {
-            float trace = x.x + y.y + z.z;
-            if (trace > 0f)
-            {
-                float s = (float)Math.Sqrt(trace + 1f) * 2f;
-                return new Quaternion((y.z - z.y) / s, (z.x - x.z) / s, (x.y - y.x) / s, 0.25f * s);
-            }
-            if (x.x > y.y && x.x > z.z)
-            {
-                float s = (float)Math.Sqrt(1f + x.x - y.y - z.z) * 2f;
-                return new Quaternion(0.25f * s, (y.x + x.y) / s, (z.x + x.z) / s, (y.z - z.y) / s);
-            }
-            if (y.y > z.z)
-            {
-                float s = (float)Math.Sqrt(1f + y.y - x.x - z.z) * 2f;
-                return new Quaternion((y.x + x.y) / s, 0.25f * s, (z.y + y.z) / s, (z.x - x.z) / s);
-            }
-            float t = (float)Math.Sqrt(1f + z.z - x.x - y.y) * 2f;
-            return new Quaternion((z.x + x.z) / t, (z.y + y.z) / t, 0.25f * t, (x.y - y.x) / t);
+            rotation = Quaternion.FromBasis(right, up, forward);
         }
     }
 }
