@@ -7,6 +7,8 @@ namespace UnityEngine
         /// <summary>Off, as in a new Unity project.</summary>
         public static bool autoSyncTransforms { get; set; }
 
+        public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
+
         /// <summary>The frame of the last SyncTransforms; collider queries use poses as of then.</summary>
         internal static int SyncedFrame { get; private set; } = -1;
 

@@ -225,7 +225,7 @@ namespace UnityEngine
             return Messages[(type, message)] = found;
         }
 
-        /// <summary>Runs one frame: fixed steps, Start, Update, LateUpdate, the audio, the OnGUI passes, then pending destroys.</summary>
+        /// <summary>Runs one frame: fixed steps (FixedUpdate, then the bodies move), Start, Update, LateUpdate, the audio, the OnGUI passes, then pending destroys.</summary>
         public static void Frame(float deltaTime)
         {
             Time.Advance(deltaTime);
@@ -237,7 +237,10 @@ namespace UnityEngine
                     Send(mb, "Start");
                 }
             for (int i = 0; i < fixedSteps; i++)
+            {
                 Each("FixedUpdate");
+                Rigidbody.Step(Time.fixedDeltaTime);
+            }
             Each("Update");
             Each("LateUpdate");
             AudioEngine.Frame();
