@@ -26,6 +26,9 @@ namespace SailwindCoop.Sync
         private const float MouthHeight = 0.88f;
         private const float MouthForward = 0.15f;
         private const float EarHeight = 0.95f;
+        /// <summary>Metres walked per footstep, and the fastest walk a step counts.</summary>
+        private const float StepLength = 0.75f;
+        private const float MaxStepSpeed = 8f;
 
         /// <summary>Another member as this game shows it.</summary>
         private sealed class Remote
@@ -33,14 +36,19 @@ namespace SailwindCoop.Sync
             internal uint NetId;
             internal string Name;
             internal GameObject Avatar;
-            internal readonly NetTransform Pose = new NetTransform { SmoothUnderruns = true, InterpDelayMs = MinPlaybackDelayMs };
+            /// <summary>The poses, in a segment per support, so a step between boat and shore blends.</summary>
+            internal readonly SupportPoseBuffer Pose = new SupportPoseBuffer { InterpDelayMs = MinPlaybackDelayMs };
             internal readonly PlayerPlaybackClock Clock = new PlayerPlaybackClock();
-            internal bool HasFrame;
+            /// <summary>The support of the newest pose: the avatar waits while that boat is not in this world.</summary>
             internal CoordFrame Frame;
             internal ushort Boat = BoatLocator.None;
-            /// <summary>The boat the boat-frame converters map through, found again each frame.</summary>
-            internal Transform BoatTransform;
             internal long NewestTick = long.MinValue;
+            /// <summary>The newest pose's hands byte and its walking speed across its support.</summary>
+            internal byte Hands;
+            internal float Speed;
+            internal readonly StepCadence Steps = new StepCadence();
+            internal readonly WetExitTracker Wet = new WetExitTracker();
+            internal AudioSource StepSource;
         }
 
         private readonly CoopNet _net;
@@ -193,14 +201,19 @@ namespace SailwindCoop.Sync
                 Vector3 vel = (msg.Pos - _sentPos) / elapsed;
                 if (vel.magnitude <= MaxSentSpeed) msg.Vel = vel;
             }
-            // The stand-in player has no ground classifier, so the hands byte carries no step
-            // (StepSignal is not in the build yet).
-            msg.Hands = 0;
+            msg.Hands = StepSignal.Pack(LocalGround(), PlayerSwimming.swimming);
             _hasSent = true;
             _sentFrame = msg.Frame;
             _sentBoat = msg.BoatIndex;
             _sentPos = msg.Pos;
             return msg;
+        }
+
+        /// <summary>What the local player's feet are on: nothing while the body is off the ground.</summary>
+        private static StepGround LocalGround()
+        {
+            if (PlayerSwimming.swimming || (Refs.charController != null && !Refs.charController.isGrounded)) return StepGround.None;
+            return GameState.currentBoat != null ? StepGround.Deck : StepGround.Land;
         }
 
         /// <summary>The boat the player is aboard (GameState.currentBoat or the boat above it) and its index.</summary>
@@ -236,42 +249,14 @@ namespace SailwindCoop.Sync
             if (msg.NetId == _net.MyNetId || !Active) return;
             SyncRoster();
             if (!_remotes.TryGetValue(msg.NetId, out Remote remote)) return;
-            if (remote.HasFrame && (msg.Frame != remote.Frame || msg.BoatIndex != remote.Boat))
-            {
-                // A late pose from the support the member has left is of no use.
-                if (msg.Tick <= remote.NewestTick) return;
-                // Samples in another frame can't be interpolated with these, so the playback
-                // starts over on the new support.
-                remote.Pose.Clear();
-                remote.HasFrame = false;
-            }
-            if (!remote.HasFrame) Bind(remote, msg.Frame, msg.BoatIndex);
-            remote.Pose.Push(msg.Tick, msg.Pos, msg.Rot, msg.Vel);
+            if (!remote.Pose.Push(msg.Tick, msg.Frame, msg.BoatIndex, msg.Pos, msg.Rot, msg.Vel)) return;
             remote.Clock.Observe(msg.Tick, (double)_net.Clock.ServerTick, LocalNowMs());
-            if (msg.Tick > remote.NewestTick) remote.NewestTick = msg.Tick;
-        }
-
-        /// <summary>Points the playback's converters at the pose's frame.</summary>
-        private static void Bind(Remote remote, CoordFrame frame, ushort boat)
-        {
-            remote.HasFrame = true;
-            remote.Frame = frame;
-            remote.Boat = boat;
-            NetTransform pose = remote.Pose;
-            if (frame == CoordFrame.Boat)
-            {
-                // Through the boat as this game has it now, so the avatar moves with the boat.
-                pose.ToWorldPos = p => remote.BoatTransform.TransformPoint(p);
-                pose.ToWorldOffset = v => remote.BoatTransform.TransformPoint(v) - remote.BoatTransform.position;
-                pose.ToWorldRot = r => remote.BoatTransform.rotation * r;
-            }
-            else
-            {
-                pose.ToWorldPos = CoordSpace.RealToLocal;
-                // An offset is the same in real and scene coordinates.
-                pose.ToWorldOffset = null;
-                pose.ToWorldRot = null;
-            }
+            if (msg.Tick < remote.NewestTick) return;
+            remote.NewestTick = msg.Tick;
+            remote.Frame = msg.Frame;
+            remote.Boat = msg.BoatIndex;
+            remote.Hands = msg.Hands;
+            remote.Speed = new Vector3(msg.Vel.x, 0f, msg.Vel.z).magnitude;
         }
 
         /// <summary>Places every avatar for this frame; clears them once play or the session ends.</summary>
@@ -287,21 +272,34 @@ namespace SailwindCoop.Sync
             SyncRoster();
             double serverNow = _net.Clock.ServerTick;
             double localNow = LocalNowMs();
+            float dt = Time.deltaTime;
             foreach (Remote remote in _remotes.Values)
             {
                 if (!remote.Pose.HasData) continue;
-                if (remote.Frame == CoordFrame.Boat)
-                {
-                    remote.BoatTransform = BoatLocator.FindByIndex(remote.Boat);
-                    // The boat is not in this world (yet): the avatar waits where it is.
-                    if (remote.BoatTransform == null) continue;
-                }
+                // The boat is not in this world (yet): the avatar waits where it is.
+                if (remote.Frame == CoordFrame.Boat && BoatLocator.FindByIndex(remote.Boat) == null) continue;
                 if (remote.Avatar == null) remote.Avatar = NewAvatar(remote.Name);
                 double tick = remote.Clock.AdvanceExact(serverNow, localNow, MinPlaybackDelayMs);
                 remote.Pose.ApplyAt(remote.Avatar.transform, tick);
                 // Shown from its first pose on, not at the origin before.
                 if (!remote.Avatar.activeSelf) remote.Avatar.SetActive(true);
+                PlaySteps(remote, dt);
             }
+        }
+
+        /// <summary>A footstep each stride the member walks, and one on landing; wet for a while after a swim.</summary>
+        private static void PlaySteps(Remote remote, float dt)
+        {
+            StepGround ground = StepSignal.Ground(remote.Hands);
+            remote.Wet.Advance(StepSignal.Swims(remote.Hands), dt);
+            if (!remote.Steps.Advance(ground, remote.Speed, dt, StepLength, MaxStepSpeed)) return;
+            if (remote.StepSource == null)
+            {
+                remote.StepSource = remote.Avatar.AddComponent<AudioSource>();
+                remote.StepSource.spatialBlend = 1f;
+                if (StepSounds.StepTemplate != null) remote.StepSource.outputAudioMixerGroup = StepSounds.StepTemplate.outputAudioMixerGroup;
+            }
+            remote.StepSource.PlayOneShot(StepSounds.PickClipForAction(ground == StepGround.Deck), 1f);
         }
 
         /// <summary>Destroys every avatar and forgets the remote poses.</summary>

@@ -258,6 +258,7 @@ public class SaveLoadManager : MonoBehaviour
         body.radius = 0.3f;
         player.AddComponent<OVRPlayerController>();
         player.AddComponent<PlayerCrouching>();
+        player.AddComponent<StepSounds>();
         return player;
     }
 

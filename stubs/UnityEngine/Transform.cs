@@ -91,6 +91,7 @@ namespace UnityEngine
         public Vector3 up => rotation * Vector3.up;
 
         public Vector3 TransformPoint(Vector3 point) => position + rotation * Vector3.Scale(lossyScale, point);
+        public Vector3 TransformVector(Vector3 vector) => rotation * Vector3.Scale(lossyScale, vector);
 
         public Vector3 InverseTransformPoint(Vector3 point)
         {
