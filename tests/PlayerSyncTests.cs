@@ -46,6 +46,34 @@ namespace SailwindCoop.Tests
         }
 
         [Fact]
+        public void AnItemOnTheHostsBeltHangsAtItsAvatarInTheGuestsWorld()
+        {
+            int port = CoopNetTests.FreePort();
+            using (var host = new GameHostProcess(Game(port, "Anne")))
+            using (var guest = new GameHostProcess(Game(port, "Bo")))
+            {
+                HostAndJoin(host, guest, port);
+                host.Run("do \"belt slot 2\" StoreItem lantern");
+                var limit = Stopwatch.StartNew();
+                string worn;
+                while ((worn = guest.Run("show belt lantern")).Contains("error"))
+                {
+                    if (limit.Elapsed.TotalSeconds > 10) throw new TimeoutException("the lantern never hung on the avatar:\n" + worn);
+                    guest.Run("wait 0.2");
+                }
+                Assert.True(Vector3.Distance(Position(worn), Position(guest.Run("show avatar Anne"))) < 0.5f, worn);
+
+                host.Run("do \"belt slot 2\" TakeItem");
+                limit.Restart();
+                while (!guest.Run("show belt lantern").Contains("error"))
+                {
+                    if (limit.Elapsed.TotalSeconds > 10) throw new TimeoutException("the lantern stayed on the avatar");
+                    guest.Run("wait 0.2");
+                }
+            }
+        }
+
+        [Fact]
         public void PlaybackInterpolatesBetweenSamplesAndExtrapolatesOnlyBriefly()
         {
             var pose = new NetTransform();

@@ -28,6 +28,9 @@ namespace SailwindCoop.Runtime
         internal WorldTransfer Transfer { get; private set; }
         internal ModSync Mods { get; private set; }
         internal PlayerSync Players { get; private set; }
+        /// <summary>Each member's belt, worn on its avatar.</summary>
+        internal BeltSync Belts { get; private set; }
+        internal DiceSync Dice { get; } = new DiceSync();
         internal VoiceSync Voice { get; private set; }
         internal ItemSync Items { get; private set; }
         internal WalletSync Wallet { get; private set; }
@@ -108,6 +111,10 @@ namespace SailwindCoop.Runtime
             Window = new CoopMenuUI(this);
             Players = new PlayerSync(Net);
             Net.On<PlayerPoseMsg>(Players.Receive);
+            Belts = new BeltSync(Net, Players);
+            Net.On<BeltStateMsg>(Belts.Receive);
+            // Sends the pose, places the belts and the voices after everything else has moved.
+            gameObject.AddComponent<AvatarSnapshotSender>().Owner = this;
             Voice = new VoiceSync(Net, Players);
             Net.On<VoiceDataMsg>(Voice.OnRemoteVoice);
             Items = new ItemSync(Net);
@@ -162,6 +169,8 @@ namespace SailwindCoop.Runtime
             // After the poll, so poses received this frame are played; it also clears the
             // avatars once the session or the world ends.
             Players.Tick();
+            Belts.Tick();
+            Dice.Tick(PlayingCoop);
             // After the poll, so the states a guest received this frame are on its items.
             Items.Tick();
             Wallet.Tick();
@@ -183,10 +192,6 @@ namespace SailwindCoop.Runtime
 
         private void LateUpdate()
         {
-            // After the body has moved this frame. AvatarSnapshotSender takes this over once it
-            // is in the build.
-            Players.SendLocalPose(Time.unscaledDeltaTime);
-            Voice.LatePlaceSpeakers();
             _avatarMenu?.TickLate(Time.unscaledTime);
         }
 

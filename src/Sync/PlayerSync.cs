@@ -139,6 +139,10 @@ namespace SailwindCoop.Sync
             return found;
         }
 
+        /// <summary>A member's avatar while it is in this world, else null.</summary>
+        internal Transform AvatarOf(uint netId) =>
+            _remotes.TryGetValue(netId, out Remote remote) && remote.Avatar != null ? remote.Avatar.transform : null;
+
         private static Vector3 MouthOf(Transform body) =>
             body.position + body.up * MouthHeight + body.forward * MouthForward;
 

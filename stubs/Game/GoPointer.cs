@@ -45,7 +45,7 @@ public class DockPushCol : GoPointerButton
 }
 
 /// <summary>An inventory slot the player keeps an item in.</summary>
-public class GPButtonInventorySlot : GoPointerButton
+public partial class GPButtonInventorySlot : GoPointerButton
 {
 }
 

@@ -244,7 +244,7 @@ public class SaveLoadManager : MonoBehaviour
     /// <summary>
     /// The player's body, with the camera and the ears at its head, its embarker and its two
     /// controllers (the CharacterController it walks with and the OVRPlayerController that moves it),
-    /// both on: the player has control.
+    /// both on: the player has control; its footsteps and its belt of five slots.
     /// </summary>
     private static GameObject NewPlayer()
     {
@@ -259,6 +259,15 @@ public class SaveLoadManager : MonoBehaviour
         player.AddComponent<OVRPlayerController>();
         player.AddComponent<PlayerCrouching>();
         player.AddComponent<StepSounds>();
+        // The belt at the hips, its slots side by side.
+        var belt = new GameObject("belt");
+        belt.transform.SetParent(player.transform, false);
+        for (int i = 0; i < 5; i++)
+        {
+            var slot = new GameObject("belt slot " + i);
+            slot.transform.SetParent(belt.transform, false);
+            slot.AddComponent<GPButtonInventorySlot>().slotIndex = i;
+        }
         return player;
     }
 

@@ -208,8 +208,8 @@ namespace GameHost
 
         /// <summary>
         /// do OBJECT METHOD [ARGS]: calls the public method METHOD on the first component of the active
-        /// object OBJECT that has one with as many parameters as ARGS (each a float, int, bool, string
-        /// or enum name; "double quotes" keep spaces), as the game's own input would, then runs a
+        /// object OBJECT that has one with as many parameters as ARGS (each a float, int, bool, string,
+        /// enum name, or the name of an object whose component it passes; "double quotes" keep spaces), as the game's own input would, then runs a
         /// frame. A returned value is printed as "  returned V". "do OBJECT position X Y Z" instead
         /// sets the object's world position (as if carried there) and prints "  position (x, y, z)".
         /// </summary>
@@ -270,6 +270,9 @@ namespace GameHost
             if (type == typeof(long)) return long.Parse(text, CultureInfo.InvariantCulture);
             if (type == typeof(bool)) return bool.Parse(text);
             if (type.IsEnum) return Enum.Parse(type, text, true);
+            // A component parameter takes that component of the object named.
+            if (typeof(Component).IsAssignableFrom(type))
+                return FindObject(text).GetComponent(type) ?? throw new ArgumentException(text + " has no " + type.Name);
             throw new ArgumentException("cannot pass \"" + text + "\" as " + type.Name);
         }
 
