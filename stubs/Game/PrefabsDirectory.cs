@@ -1,6 +1,6 @@
 // Stand-in for the game's prefab directory (Assembly-CSharp): the item prefabs a save's
 // prefabIndex refers to. The prefabs are inactive templates under the directory's object, each
-// with its SaveablePrefab and ShipItem; a load instantiates them.
+// with its SaveablePrefab and ShipItem (the oar's is a ShipItemOar); a load instantiates them.
 //
 // Which item a slot holds depends on what is installed, as content mods add to the game's own. Here a
 // game folder may have a text file (ItemsFile, "items.txt") whose lines "SLOT NAME" install another
@@ -32,6 +32,7 @@ public class PrefabsDirectory : MonoBehaviour
             Prefab(0, "crate", 10f),
             Prefab(1, "bottle", 1f),
             Prefab(2, "lantern", 1f),
+            Oar(3),
         };
         if (ItemsFile != null && File.Exists(ItemsFile))
             foreach (string line in File.ReadAllLines(ItemsFile))
@@ -49,13 +50,29 @@ public class PrefabsDirectory : MonoBehaviour
         if (instance == this) instance = null;
     }
 
-    private GameObject Prefab(int index, string name, float amount)
+    private GameObject Prefab(int index, string name, float amount) => Prefab<ShipItem>(index, name, amount);
+
+    private GameObject Prefab<T>(int index, string name, float amount) where T : ShipItem
     {
         var prefab = new GameObject(name);
         prefab.SetActive(false);
         prefab.transform.SetParent(transform, false);
         prefab.AddComponent<SaveablePrefab>().prefabIndex = index;
-        prefab.AddComponent<ShipItem>().amount = amount;
+        prefab.AddComponent<T>().amount = amount;
+        return prefab;
+    }
+
+    /// <summary>The oar, with its blade's point and the wake there.</summary>
+    private GameObject Oar(int index)
+    {
+        GameObject prefab = Prefab<ShipItemOar>(index, "oar", 0f);
+        ShipItemOar oar = prefab.GetComponent<ShipItemOar>();
+        var blade = new GameObject("oar blade");
+        blade.transform.SetParent(prefab.transform, false);
+        oar.waterPos = blade.transform;
+        var wake = new GameObject("oar wake", typeof(ParticleSystem));
+        wake.transform.SetParent(blade.transform, false);
+        oar.wakeParticles = wake.GetComponent<ParticleSystem>();
         return prefab;
     }
 }

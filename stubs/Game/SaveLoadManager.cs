@@ -2,8 +2,9 @@
 // "slot{N}.save" in the game folder's "saves" folder. LoadGame builds the world from a slot (a new
 // world when the slot is empty): the player aboard the boat (PlayerEmbarkerNew; its controllers are
 // Refs.charController and Refs.ovrController; its PlayerCrouching lowers the head), the boat with
-// its deck (whose floor is a BoxCollider), its embark trigger and the items on it, and the port's
-// townsfolk (TownNPCSpawner); SaveGame writes the world back to the loaded slot.
+// its deck (whose floor is a BoxCollider), its embark trigger, its rigid body (afloat: the water
+// holds it up) and the items on it, and the port's townsfolk (TownNPCSpawner); SaveGame writes the
+// world back to the loaded slot.
 //
 // The real game's save is a BinaryFormatter stream, which .NET 10 lacks; this one is a plain
 // BinaryWriter stream with the same first five bytes (little-endian, strings length-prefixed):
@@ -36,6 +37,9 @@ public class SaveLoadManager : MonoBehaviour
     private const int BoatIndex = 1;
     private static readonly Vector3 DeckHeight = new Vector3(0f, 1f, 0f);
     private static readonly Vector3 PlayerOnDeck = new Vector3(0f, 0.9f, -2f);
+    /// <summary>The boat's mass in kg, and its moment of inertia in kg m² (a 3 by 8 m hull).</summary>
+    private const float BoatMass = 200f;
+    private const float BoatInertia = 1200f;
 
     /// <summary>How long GameState.justStarted stays set once play begins, in seconds.</summary>
     private const float JustStartedSeconds = 2f;
@@ -162,7 +166,7 @@ public class SaveLoadManager : MonoBehaviour
         }
     }
 
-    /// <summary>A new world: day 1, the boat at the origin and the crate, bottle and lantern on its deck.</summary>
+    /// <summary>A new world: day 1, the boat at the origin and the crate, bottle, lantern and oar on its deck.</summary>
     private static SaveContainer NewWorld()
     {
         var save = new SaveContainer();
@@ -170,6 +174,7 @@ public class SaveLoadManager : MonoBehaviour
         NewItem(save, 0, new Vector3(0f, 0.25f, 1f));
         NewItem(save, 1, new Vector3(0.6f, 0.1f, 0f));
         NewItem(save, 2, new Vector3(-0.6f, 0.15f, -0.5f));
+        NewItem(save, 3, new Vector3(0f, 0.05f, 2.5f));
         return save;
     }
 
@@ -288,6 +293,14 @@ public class SaveLoadManager : MonoBehaviour
         embark.transform.SetParent(boat.transform, false);
         embark.transform.localPosition = DeckHeight;
         embark.AddComponent<BoatEmbarkCollider>().walkCollider = deck.transform;
+        // The hull's body, which oars push. The water holds it up: the stand-in has no buoyancy,
+        // so the body has no gravity, and the water's drag slows it.
+        Rigidbody body = boat.AddComponent<Rigidbody>();
+        body.useGravity = false;
+        body.mass = BoatMass;
+        body.inertia = BoatInertia;
+        body.drag = 0.5f;
+        body.angularDrag = 0.5f;
         SaveableObject saveable = boat.AddComponent<SaveableObject>();
         saveable.sceneIndex = BoatIndex;
         return saveable;
