@@ -97,6 +97,8 @@ namespace SailwindCoop.Net
                 case MsgType.MooringCarryState: return new MooringCarryStateMsg();
                 case MsgType.BoatDamageState: return new BoatDamageStateMsg();
                 case MsgType.ControlEvent: return new ControlEventMsg();
+                case MsgType.OarStroke: return new OarStrokeMsg();
+                case MsgType.DeckForce: return new DeckForceRequest();
                 case MsgType.RefitRequest: return new RefitRequestMsg();
                 case MsgType.RefitState: return new RefitStateMsg();
                 case MsgType.BoatPurchase: return new BoatPurchaseMsg();
