@@ -56,6 +56,14 @@ namespace SailwindCoop
             {
                 PatchHealth.Set("Player profile", PatchHealthState.Failed, e.Message);
             }
+            try
+            {
+                DeckForceSync.Apply(harmony);
+            }
+            catch (Exception e)
+            {
+                PatchHealth.Set("Deck forces", PatchHealthState.Failed, e.Message);
+            }
 
             var host = new GameObject("SailwindCoop");
             DontDestroyOnLoad(host);

@@ -31,6 +31,8 @@ namespace SailwindCoop.Runtime
         internal VoiceSync Voice { get; private set; }
         internal ItemSync Items { get; private set; }
         internal WalletSync Wallet { get; private set; }
+        /// <summary>Pushes on hulls: a guest's oar strokes, played back by the host.</summary>
+        internal DeckForceSync DeckForces { get; private set; }
         internal BoatTeleport Teleport { get; } = new BoatTeleport();
         /// <summary>The world pause: while a guest loads, and the players' own pause.</summary>
         internal JoinPause Pause { get; } = new JoinPause();
@@ -114,6 +116,9 @@ namespace SailwindCoop.Runtime
             Net.On<ItemStateMsg>(Items.Receive);
             Wallet = new WalletSync(Net);
             Net.On<WalletStateMsg>(Wallet.Receive);
+            DeckForces = new DeckForceSync(Net);
+            Net.On<DeckForceRequest>(DeckForces.Receive);
+            Net.On<OarStrokeMsg>(DeckForces.Receive);
             HostPause = new HostPause(Pause);
             // The host's world stops while a guest loads it, so nothing moves under the copy.
             Transfer.Sending += peer => HoldForLoad(Net.PlayerNetIdForPeer(peer));
@@ -179,6 +184,11 @@ namespace SailwindCoop.Runtime
             // Push-to-talk is not read while a co-op window or a key capture has the keyboard.
             Voice.Tick(!ModalOverlayOpen && !CoopKeybinds.SuppressGameplayInput);
             Window.Tick();
+        }
+
+        private void FixedUpdate()
+        {
+            DeckForces.FixedTick(Time.fixedDeltaTime);
         }
 
         private void LateUpdate()
