@@ -29,7 +29,7 @@ namespace UnityEngine
         public RenderTexture targetTexture { get; set; }
 
         /// <summary>Renders the camera now, whether it is enabled or not: nothing is drawn.</summary>
-        public void Render() { }
+        public void Render() => Draw();
     }
 
     public enum RenderTextureFormat
