@@ -1,27 +1,88 @@
-// Stand-in for the game's pointer (GoPointer, in Assembly-CSharp), the parts the plug-in reaches:
-// what the pointer holds, dropping it, and the buttons it presses (clickedButton, and the
-// stickyClickedButton it keeps pressed), which the game keeps private. The pointer's buttons'
-// release calls are on GoPointerButton; the item's rigid-body side is ItemRigidbody. The stand-in
-// player has no pointer: no GoPointer is in its world.
+// Stand-in for the game's pointer (GoPointer, in Assembly-CSharp), the parts the plug-in reaches.
+// The player's pointer is on its camera. It picks an item up (PickUpItem), carries it HoldDistance
+// before it, and lets go of it (DropItem). Holding the main button (the left mouse button) with an
+// item in hand charges the throw: currentThrowPower grows by the seconds held, and letting go of the
+// button drops the item; once the power passed throwDelay, the item is thrown along the pointer's
+// forward with throwForce times the charge past the delay (at most 1), for one physics step. The
+// buttons the pointer presses (clickedButton, and the stickyClickedButton it keeps pressed) are
+// private, as in the game; their release calls are on GoPointerButton, and the item's rigid-body
+// side is ItemRigidbody, whose body lies still (kinematic) until a pointer lets go of the item.
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
 public class GoPointer : MonoBehaviour
 {
-    private GoPointerButton heldItem;
+    /// <summary>How far before the pointer a held item is carried, in metres.</summary>
+    private const float HoldDistance = 0.8f;
+
+    /// <summary>The force of a full throw, in newtons for one physics step: 12 m/s for a 1 kg item.</summary>
+    public float throwForce = 600f;
+
+    /// <summary>Seconds the button is held before a release throws rather than drops.</summary>
+    public float throwDelay = 0.2f;
+
+    private PickupableItem heldItem;
     private GoPointerButton clickedButton;
     private GoPointerButton stickyClickedButton;
     private float currentThrowPower;
 
     /// <summary>The item in the pointer's hand, or null.</summary>
-    public GoPointerButton GetHeldItem() => heldItem;
+    public PickupableItem GetHeldItem() => heldItem;
 
-    /// <summary>Lets go of the held item where it is.</summary>
+    /// <summary>Takes the item in hand, when the hand is empty and nobody holds the item.</summary>
+    public void PickUpItem(PickupableItem item)
+    {
+        if (item == null || heldItem != null || item.held != null) return;
+        heldItem = item;
+        item.held = this;
+        currentThrowPower = 0f;
+        Rigidbody body = BodyOf(item);
+        if (body != null)
+        {
+            body.isKinematic = true;
+            body.velocity = body.angularVelocity = Vector3.zero;
+        }
+        Carry();
+    }
+
+    /// <summary>Lets go of the held item, thrown with the power charged past throwDelay.</summary>
     public void DropItem()
     {
-        if (heldItem is ShipItem item) item.held = null;
+        PickupableItem item = heldItem;
+        float charge = Mathf.Min(currentThrowPower - throwDelay, 1f);
         heldItem = null;
         currentThrowPower = 0f;
+        if (item == null) return;
+        item.held = null;
+        Rigidbody body = BodyOf(item);
+        if (body == null) return;
+        body.isKinematic = false;
+        if (charge > 0f) body.AddForce(transform.forward * throwForce * charge);
     }
+
+    /// <summary>The pointer's input each frame: the held item is carried, and the main button charges and throws it.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Update()
+    {
+        if (heldItem == null) return;
+        Carry();
+        if (Input.GetKey(KeyCode.Mouse0)) currentThrowPower += Time.deltaTime;
+        else if (currentThrowPower > 0f) DropItem();
+    }
+
+    private void Carry() => heldItem.transform.position = transform.position + transform.forward * HoldDistance;
+
+    private static Rigidbody BodyOf(PickupableItem item) => (item as ShipItem)?.itemRigidbodyC?.GetBody();
+}
+
+/// <summary>A button the pointer can pick up and carry.</summary>
+public class PickupableItem : GoPointerButton
+{
+    /// <summary>The pointer holding the item, or null.</summary>
+    public GoPointer held;
+
+    /// <summary>What the item does as it is let go of; a plain item does nothing.</summary>
+    public virtual void OnDrop() { }
 }
 
 public partial class GoPointerButton
@@ -51,9 +112,6 @@ public class GPButtonInventorySlot : GoPointerButton
 
 public partial class ShipItem
 {
-    /// <summary>The pointer holding the item, or null.</summary>
-    public GoPointer held;
-
     /// <summary>The item's rigid-body side, or null.</summary>
     public ItemRigidbody itemRigidbodyC;
 
@@ -64,17 +122,29 @@ public partial class ShipItem
     public Transform currentWalkCol;
 }
 
-/// <summary>An item's rigid-body side: the ShipItem it moves, and where it is stowed.</summary>
+/// <summary>
+/// An item's rigid-body side: the ShipItem it moves, its body, and where it is stowed. Here it is
+/// on the item's own object, and finds the item and the body there as it wakes.
+/// </summary>
 public class ItemRigidbody : MonoBehaviour
 {
     private ShipItem shipItem;
+    private Rigidbody body;
     private GPButtonInventorySlot currentInventorySlot;
     private ShipItem currentBox;
 
     /// <summary>The item is in a stove.</summary>
     public bool inStove;
 
+    private void Awake()
+    {
+        shipItem = GetComponent<ShipItem>();
+        body = GetComponent<Rigidbody>();
+    }
+
     public ShipItem GetShipItem() => shipItem;
+
+    public Rigidbody GetBody() => body;
 
     /// <summary>The inventory slot the item is in, or null.</summary>
     public GPButtonInventorySlot GetCurrentInventorySlot() => currentInventorySlot;

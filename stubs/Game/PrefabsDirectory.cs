@@ -1,6 +1,7 @@
 // Stand-in for the game's prefab directory (Assembly-CSharp): the item prefabs a save's
 // prefabIndex refers to. The prefabs are inactive templates under the directory's object, each
-// with its SaveablePrefab and ShipItem; a load instantiates them.
+// with its SaveablePrefab, ShipItem, and rigid-body side (an ItemRigidbody and a 1 kg body, lying
+// still until a pointer lets go of the item); a load instantiates them.
 //
 // Which item a slot holds depends on what is installed, as content mods add to the game's own. Here a
 // game folder may have a text file (ItemsFile, "items.txt") whose lines "SLOT NAME" install another
@@ -55,7 +56,10 @@ public class PrefabsDirectory : MonoBehaviour
         prefab.SetActive(false);
         prefab.transform.SetParent(transform, false);
         prefab.AddComponent<SaveablePrefab>().prefabIndex = index;
-        prefab.AddComponent<ShipItem>().amount = amount;
+        ShipItem item = prefab.AddComponent<ShipItem>();
+        item.amount = amount;
+        prefab.AddComponent<Rigidbody>().isKinematic = true;
+        item.itemRigidbodyC = prefab.AddComponent<ItemRigidbody>();
         return prefab;
     }
 }

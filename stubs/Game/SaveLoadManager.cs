@@ -242,14 +242,14 @@ public class SaveLoadManager : MonoBehaviour
     }
 
     /// <summary>
-    /// The player's body, with the camera and the ears at its head, its embarker and its two
+    /// The player's body, with the camera, the ears and the pointer at its head, its embarker and its two
     /// controllers (the CharacterController it walks with and the OVRPlayerController that moves it),
     /// both on: the player has control.
     /// </summary>
     private static GameObject NewPlayer()
     {
         var player = new GameObject("player") { tag = "Player" };
-        var head = new GameObject("player camera", typeof(Camera), typeof(AudioListener)) { tag = "MainCamera" };
+        var head = new GameObject("player camera", typeof(Camera), typeof(AudioListener), typeof(GoPointer)) { tag = "MainCamera" };
         head.transform.SetParent(player.transform, false);
         head.transform.localPosition = new Vector3(0f, 0.95f, 0f);
         player.AddComponent<PlayerEmbarkerNew>();

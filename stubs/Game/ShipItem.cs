@@ -1,8 +1,8 @@
 // Stand-in for the game's items (Assembly-CSharp): ShipItem, the component of every item the
-// player can carry, as far as a saved item needs it. The pointer's pick-up and drop are not here.
+// player can carry, as far as a saved item needs it. The pointer's pick-up and drop are in GoPointer.cs.
 using UnityEngine;
 
-public partial class ShipItem : GoPointerButton
+public partial class ShipItem : PickupableItem
 {
     /// <summary>How much one use takes: a sip, a bite or a measure of oil.</summary>
     private const float UsePerHold = 0.25f;

@@ -54,6 +54,7 @@ namespace GameHost
                     case "save": Save(); break;
                     case "show": Show(arg); break;
                     case "do": Do(arg); break;
+                    case "pick": Pick(arg); break;
                     case "mic": Mic(arg); break;
                     case "record": Record(arg); break;
                     case "quit": Quit = true; break;
@@ -180,7 +181,7 @@ namespace GameHost
         /// F2), "  parent P" ("none" at the root); for an item "  amount A, health H" (F2) and
         /// "  prefab index I, instance id J"; for a saveable scene object "  scene index K"; for the
         /// player (an object with a CharacterController) "  control on" when its controllers are on
-        /// (it can move), else "  control off".
+        /// (it can move), else "  control off"; "  held" for an item a pointer holds.
         /// </summary>
         private static void Show(string name)
         {
@@ -193,6 +194,7 @@ namespace GameHost
             ShipItem item = go.GetComponent<ShipItem>();
             if (item != null)
                 Console.WriteLine(FormattableString.Invariant($"  amount {item.amount:F2}, health {item.health:F2}"));
+            if (item != null && item.held != null) Console.WriteLine("  held");
             SaveablePrefab saveable = go.GetComponent<SaveablePrefab>();
             if (saveable != null)
                 Console.WriteLine("  prefab index " + saveable.prefabIndex + ", instance id " + saveable.instanceId);
@@ -211,7 +213,9 @@ namespace GameHost
         /// object OBJECT that has one with as many parameters as ARGS (each a float, int, bool, string
         /// or enum name; "double quotes" keep spaces), as the game's own input would, then runs a
         /// frame. A returned value is printed as "  returned V". "do OBJECT position X Y Z" instead
-        /// sets the object's world position (as if carried there) and prints "  position (x, y, z)".
+        /// sets the object's world position (as if carried there) and prints "  position (x, y, z)";
+        /// "do OBJECT velocity X Y Z" sets its rigid body moving at that world velocity, in m/s, as a
+        /// throw does, and prints "  velocity (x, y, z)".
         /// </summary>
         private void Do(string arg)
         {
@@ -225,6 +229,14 @@ namespace GameHost
                 if (args.Length != 3) throw new ArgumentException("do OBJECT position needs X Y Z");
                 go.transform.position = new Vector3(ParseFloat(args[0]), ParseFloat(args[1]), ParseFloat(args[2]));
                 Console.WriteLine("  position " + go.transform.position);
+            }
+            else if (method == "velocity")
+            {
+                if (args.Length != 3) throw new ArgumentException("do OBJECT velocity needs X Y Z");
+                Rigidbody body = go.GetComponent<Rigidbody>() ?? throw new ArgumentException(go.name + " has no rigid body");
+                body.isKinematic = false;
+                body.velocity = new Vector3(ParseFloat(args[0]), ParseFloat(args[1]), ParseFloat(args[2]));
+                Console.WriteLine("  velocity " + body.velocity);
             }
             else
             {
@@ -259,6 +271,19 @@ namespace GameHost
                 }
             }
             throw new ArgumentException("no component of " + go.name + " has a public method " + name + " with " + args.Length + " parameters");
+        }
+
+        /// <summary>
+        /// pick ITEM: the player's pointer takes the item in hand, as a click on it does, then a
+        /// frame runs. Holding the left mouse button (hold Mouse0, release Mouse0) throws it.
+        /// </summary>
+        private void Pick(string name)
+        {
+            GoPointer pointer = UnityEngine.Object.FindObjectOfType<GoPointer>() ?? throw new InvalidOperationException("the player has no pointer");
+            PickupableItem item = FindObject(name).GetComponent<PickupableItem>() ?? throw new ArgumentException(name + " is not an item");
+            pointer.PickUpItem(item);
+            if (pointer.GetHeldItem() != item) throw new InvalidOperationException("the pointer could not take " + name);
+            _frames.Run(1);
         }
 
         private static object Convert(string text, Type type)
