@@ -25,6 +25,11 @@ namespace SailwindCoop.Sync
         private readonly Dictionary<int, ShipItem> _byId = new Dictionary<int, ShipItem>();
         /// <summary>Host: the ready guests that have had every item's state.</summary>
         private readonly HashSet<uint> _greeted = new HashSet<uint>();
+        /// <summary>Who holds each held item, by instance id, as the host's states say.</summary>
+        private readonly Dictionary<int, uint> _holders = new Dictionary<int, uint>();
+        private readonly System.Predicate<ShipItem> _notLoose;
+        /// <summary>The player's pointer, found again once it is gone.</summary>
+        private GoPointer _pointer;
         private readonly List<ShipItem> _items = new List<ShipItem>();
         private readonly List<int> _gone = new List<int>();
         /// <summary>Filled by each comparison; becomes the sent state when it goes out.</summary>
@@ -38,6 +43,7 @@ namespace SailwindCoop.Sync
             _net = net;
             // Guests become ready, and leave, with the roster.
             _net.OnRosterChanged += () => _rosterChanged = true;
+            _notLoose = item => !IsLoose(item);
             Instance = this;
         }
 
@@ -49,6 +55,45 @@ namespace SailwindCoop.Sync
 
         /// <summary>This game plays a copy of a host's world; its items follow the host's states.</summary>
         internal bool IsClientSession => _net.Role == Role.Client && SessionActive;
+
+        /// <summary>The item this player holds: the one in its pointer's hand, or null.</summary>
+        internal ShipItem LocalHeldItem
+        {
+            get
+            {
+                if (_pointer == null) _pointer = Object.FindObjectOfType<GoPointer>();
+                return _pointer != null ? _pointer.GetHeldItem() as ShipItem : null;
+            }
+        }
+
+        /// <summary>
+        /// Fills <paramref name="into"/> (cleared first) with the world's loose items: active, in
+        /// nobody's hand, not nailed down, and not stowed in a stove, a box or an inventory slot.
+        /// </summary>
+        internal void CollectLoose(List<ShipItem> into)
+        {
+            ShipItemRegistry.Snapshot(into);
+            into.RemoveAll(_notLoose);
+        }
+
+        /// <summary>
+        /// Another player holds the item (the player <paramref name="actor"/>, unless it is 0), as
+        /// the host's states say.
+        /// </summary>
+        internal bool HeldByRemotePlayer(ShipItem item, uint actor = 0)
+        {
+            if (item == null || !_holders.TryGetValue(IdOf(item), out uint holder)) return false;
+            return holder != _net.MyNetId && (actor == 0 || holder == actor);
+        }
+
+        /// <summary>The item the player <paramref name="netId"/> holds, as the host's states say, or null.</summary>
+        internal ShipItem HeldItemOf(uint netId)
+        {
+            if (netId == 0) return null;
+            foreach (KeyValuePair<int, uint> pair in _holders)
+                if (pair.Value == netId) return FindByInstanceId(pair.Key);
+            return null;
+        }
 
         /// <summary>The item of this world with that instance id, or null.</summary>
         internal ShipItem FindByInstanceId(int instanceId)
@@ -94,6 +139,7 @@ namespace SailwindCoop.Sync
             // An item this world lacks, or another kind under the same id, is left alone; making
             // and removing items is the item operations' part.
             if (item == null || PrefabOf(item) != msg.PrefabIndex) return;
+            RecordHolder(msg.InstanceId, msg.HolderNetId);
             item.amount = msg.Amount;
             item.health = msg.Health;
             item.sold = msg.Sold;
@@ -105,7 +151,8 @@ namespace SailwindCoop.Sync
         {
             if (!IsHostSession)
             {
-                if (_sent.Count > 0 || _greeted.Count > 0) Clear();
+                // A guest keeps the holders from the host's states while its session lasts.
+                if (_sent.Count > 0 || _greeted.Count > 0 || (_holders.Count > 0 && !IsClientSession)) Clear();
                 return;
             }
             float now = Time.unscaledTime;
@@ -124,6 +171,7 @@ namespace SailwindCoop.Sync
         {
             _sent.Clear();
             _greeted.Clear();
+            _holders.Clear();
             _byId.Clear();
             _indexedFrame = -1;
             _rosterChanged = true;
@@ -166,6 +214,7 @@ namespace SailwindCoop.Sync
         private void Send(int instanceId)
         {
             _net.Broadcast(_scratch, DeliveryMethod.ReliableOrdered);
+            RecordHolder(instanceId, _scratch.HolderNetId);
             _sent.TryGetValue(instanceId, out ItemStateMsg previous);
             _sent[instanceId] = _scratch;
             _scratch = previous ?? new ItemStateMsg();
@@ -185,17 +234,33 @@ namespace SailwindCoop.Sync
         }
 
         /// <summary>
-        /// The item's state as the message carries it. The world's items have no holder, slot,
-        /// light, crate or details state yet, so those stay at their defaults.
+        /// The item's state as the message carries it. Its holder is this player when it is in this
+        /// player's hand (what guests hold does not reach the host yet). The world's items have no
+        /// slot, light, crate or details state yet, so those stay at their defaults.
         /// </summary>
-        private static void Capture(ShipItem item, int instanceId, ItemStateMsg state)
+        private void Capture(ShipItem item, int instanceId, ItemStateMsg state)
         {
             state.InstanceId = instanceId;
             state.PrefabIndex = PrefabOf(item);
+            state.HolderNetId = item == LocalHeldItem ? _net.MyNetId : 0u;
             state.Amount = item.amount;
             state.Health = item.health;
             state.Sold = item.sold;
             state.Nailed = item.nailed;
+        }
+
+        private void RecordHolder(int instanceId, uint holder)
+        {
+            if (holder != 0) _holders[instanceId] = holder;
+            else _holders.Remove(instanceId);
+        }
+
+        /// <summary>Loose: in nobody's hand, not nailed down, not in a stove, a box or an inventory slot.</summary>
+        private bool IsLoose(ShipItem item)
+        {
+            if (item == null || item.held != null || item.nailed || HeldByRemotePlayer(item)) return false;
+            ItemRigidbody body = item.itemRigidbodyC;
+            return body == null || (!body.inStove && body.GetCurrentBox() == null && body.GetCurrentInventorySlot() == null);
         }
 
         private static int IdOf(ShipItem item)
