@@ -180,7 +180,8 @@ namespace GameHost
         /// F2), "  parent P" ("none" at the root); for an item "  amount A, health H" (F2) and
         /// "  prefab index I, instance id J"; for a saveable scene object "  scene index K"; for the
         /// player (an object with a CharacterController) "  control on" when its controllers are on
-        /// (it can move), else "  control off".
+        /// (it can move), else "  control off"; for a particle system "  particles N live, M emitted,
+        /// playing" (or "stopped"); for a light "  light on, intensity I" (F2; or "light off").
         /// </summary>
         private static void Show(string name)
         {
@@ -204,6 +205,13 @@ namespace GameHost
                 OVRPlayerController mover = go.GetComponent<OVRPlayerController>();
                 Console.WriteLine("  control " + (body.enabled && (mover == null || mover.enabled) ? "on" : "off"));
             }
+            ParticleSystem particles = go.GetComponent<ParticleSystem>();
+            if (particles != null)
+                Console.WriteLine("  particles " + particles.particleCount + " live, " + EngineHost.ParticlesEmitted(particles)
+                    + " emitted, " + (particles.isPlaying ? "playing" : "stopped"));
+            Light light = go.GetComponent<Light>();
+            if (light != null)
+                Console.WriteLine(FormattableString.Invariant($"  light {(light.enabled ? "on" : "off")}, intensity {light.intensity:F2}"));
         }
 
         /// <summary>

@@ -61,6 +61,14 @@ namespace UnityEngine
         public void print(object message) => Debug.Log(message);
     }
 
+    /// <summary>The components AddComponent adds first, if the object lacks them.</summary>
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
+    public sealed class RequireComponent : Attribute
+    {
+        public RequireComponent(Type requiredComponent) { m_Type0 = requiredComponent; }
+        public Type m_Type0;
+    }
+
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class DefaultExecutionOrder : Attribute
     {

@@ -38,6 +38,9 @@ namespace UnityEngine
         /// </summary>
         public static void SetMicrophoneFile(string wavPath) => Microphone.SetFile(wavPath);
 
+        /// <summary>Every particle the system has emitted so far, by Emit or by its emission.</summary>
+        public static int ParticlesEmitted(ParticleSystem system) => system.EmittedTotal;
+
         /// <summary>The IMGUI controls drawn in the last frame, in drawing order.</summary>
         public static IReadOnlyList<GuiControl> GuiControls => GuiRecorder.Last;
 

@@ -44,6 +44,8 @@ namespace UnityEngine
 
         public Component AddComponent(Type type)
         {
+            foreach (var require in type.GetCustomAttributes(typeof(RequireComponent), true).Cast<RequireComponent>())
+                if (require.m_Type0 != null && GetComponent(require.m_Type0) == null) AddComponent(require.m_Type0);
             var component = (Component)Activator.CreateInstance(type, true);
             component.GameObjectRef = this;
             Components.Add(component);

@@ -225,7 +225,7 @@ namespace UnityEngine
             return Messages[(type, message)] = found;
         }
 
-        /// <summary>Runs one frame: fixed steps (FixedUpdate, then the bodies move), Start, Update, LateUpdate, the audio, the OnGUI passes, then pending destroys.</summary>
+        /// <summary>Runs one frame: fixed steps (FixedUpdate, then the bodies move), Start, Update, LateUpdate, the particles, the audio, the OnGUI passes, then pending destroys.</summary>
         public static void Frame(float deltaTime)
         {
             Time.Advance(deltaTime);
@@ -243,6 +243,7 @@ namespace UnityEngine
             }
             Each("Update");
             Each("LateUpdate");
+            ParticleSystem.Step(Time.deltaTime, Time.unscaledDeltaTime);
             AudioEngine.Frame();
             GUI.BeginFrame();
             while (GUI.NextPass()) Each("OnGUI");
