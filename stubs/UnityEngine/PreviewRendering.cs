@@ -88,6 +88,8 @@ namespace UnityEngine
         public LightType type { get; set; } = LightType.Point;
         public Color color { get; set; } = Color.white;
         public float intensity { get; set; } = 1f;
+        /// <summary>How far a point or spot light reaches, in metres.</summary>
+        public float range { get; set; } = 10f;
         public int cullingMask { get; set; } = -1;
         public LightShadows shadows { get; set; } = LightShadows.None;
         public LightRenderMode renderMode { get; set; } = LightRenderMode.Auto;

@@ -1,6 +1,6 @@
 // Stand-in for the Unity engine: shaders, materials and renderers. They hold their values (the
-// shader's properties, the material's colours, the renderer's materials and settings) and draw
-// nothing.
+// shader's properties, the material's colours, numbers, textures and keywords, the renderer's
+// materials and settings) and draw nothing.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -14,6 +14,12 @@ namespace UnityEngine.Rendering
         On,
         TwoSided,
         ShadowsOnly,
+    }
+
+    public enum BlendMode
+    {
+        SrcAlpha = 5,
+        OneMinusSrcAlpha = 10,
     }
 
     public enum LightProbeUsage
@@ -68,11 +74,14 @@ namespace UnityEngine
         internal bool HasProperty(string property) => Properties.Contains(property);
     }
 
-    /// <summary>A shader with its colour values; the shader's colours start white.</summary>
+    /// <summary>A shader with its values; the shader's colours start white.</summary>
     public class Material : Object
     {
         private readonly Shader _shader;
         private readonly Dictionary<string, Color> _colors = new Dictionary<string, Color>();
+        private readonly Dictionary<string, float> _floats = new Dictionary<string, float>();
+        private readonly Dictionary<string, Texture> _textures = new Dictionary<string, Texture>();
+        private readonly HashSet<string> _keywords = new HashSet<string>();
 
         public Material(Shader shader)
         {
@@ -88,7 +97,21 @@ namespace UnityEngine
             _shader = source._shader;
             name = source.name;
             _colors = new Dictionary<string, Color>(source._colors);
+            _floats = new Dictionary<string, float>(source._floats);
+            _textures = new Dictionary<string, Texture>(source._textures);
+            _keywords = new HashSet<string>(source._keywords);
+            renderQueue = source.renderQueue;
         }
+
+        /// <summary>The main texture, "_MainTex".</summary>
+        public Texture mainTexture
+        {
+            get => GetTexture("_MainTex");
+            set => SetTexture("_MainTex", value);
+        }
+
+        /// <summary>When the material draws: 2000 is opaque geometry, 3000 transparent.</summary>
+        public int renderQueue { get; set; } = 2000;
 
         /// <summary>The main colour, "_Color".</summary>
         public Color color
@@ -103,6 +126,17 @@ namespace UnityEngine
         public Color GetColor(string name) => _colors.TryGetValue(name, out Color value) ? value : new Color(0f, 0f, 0f, 0f);
 
         public void SetColor(string name, Color value) => _colors[name] = value;
+
+        public void SetFloat(string name, float value) => _floats[name] = value;
+
+        /// <summary>Unity keeps integer properties as numbers too.</summary>
+        public void SetInt(string name, int value) => _floats[name] = value;
+
+        public Texture GetTexture(string name) => _textures.TryGetValue(name, out Texture value) ? value : null;
+
+        public void SetTexture(string name, Texture value) => _textures[name] = value;
+
+        public void EnableKeyword(string keyword) => _keywords.Add(keyword);
     }
 
     /// <summary>
