@@ -26,4 +26,14 @@ public class FloatingOriginManager : MonoBehaviour
 
     /// <summary>The scene position of a real-world position.</summary>
     public Vector3 RealPosToShiftingPos(Vector3 realPos) => realPos - outCurrentOffset;
+
+    /// <summary>The stand-in globe: 0° east and 0° north at the real origin, one degree every 9 km.</summary>
+    private const float MetresPerDegree = 9000f;
+
+    /// <summary>Where the object is on the globe: degrees east in x, degrees north in z.</summary>
+    public Vector3 GetGlobeCoords(Transform t)
+    {
+        Vector3 real = ShiftingPosToRealPos(t.position);
+        return new Vector3(real.x / MetresPerDegree, 0f, real.z / MetresPerDegree);
+    }
 }

@@ -1,6 +1,6 @@
 // Stand-in for the game's state flags (Assembly-CSharp), the world's part: the day, the boat the
-// player is on, the strings mods keep in the save, and the first moments after a load. The title's
-// and menus' flags are in StartMenu.cs; SaveLoadManager sets these as a world loads.
+// player is on, the strings mods keep in the save, the first moments after a load, and the rain.
+// The title's and menus' flags are in StartMenu.cs; SaveLoadManager sets these as a world loads.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -17,4 +17,7 @@ public static partial class GameState
 
     /// <summary>From the start of a load until a couple of seconds into play.</summary>
     public static bool justStarted;
+
+    /// <summary>How hard it rains: 0 dry, higher in heavier rain; the weather sets it.</summary>
+    public static float rainIntensity;
 }
