@@ -73,6 +73,8 @@ namespace SailwindCoop.Tests
 
                 Assert.True(Level(quiet) < 0.002, "heard voice with the key up: " + Level(quiet));
                 Assert.True(Level(heard) > 0.01, "no voice with the key held: " + Level(heard));
+                // The host's avatar showed rings while the voice came from it.
+                Assert.Matches(@"particles \d+ live, [1-9]\d* emitted", guest.Run("show CoopVoiceWaves"));
             }
         }
     }

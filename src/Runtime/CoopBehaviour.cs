@@ -126,6 +126,8 @@ namespace SailwindCoop.Runtime
             DeckForces = new DeckForceSync(Net);
             Net.On<DeckForceRequest>(DeckForces.Receive);
             Net.On<OarStrokeMsg>(DeckForces.Receive);
+            // The host shows the stroke's wake at the rower's avatar.
+            Net.On<OarStrokeMsg>((msg, peer) => Players.NotifyOarStroke(Net.PlayerNetIdForPeer(peer)));
             HostPause = new HostPause(Pause);
             // The host's world stops while a guest loads it, so nothing moves under the copy.
             Transfer.Sending += peer => HoldForLoad(Net.PlayerNetIdForPeer(peer));
@@ -173,7 +175,7 @@ namespace SailwindCoop.Runtime
             if (Reconnect.Tick(now, out JoinTarget retry)) Join(retry);
             // After the poll, so poses received this frame are played; it also clears the
             // avatars once the session or the world ends.
-            Players.Tick();
+            Players.Tick(Voice);
             Belts.Tick();
             Dice.Tick(PlayingCoop);
             // After the poll, so the states a guest received this frame are on its items.
@@ -202,6 +204,8 @@ namespace SailwindCoop.Runtime
 
         private void LateUpdate()
         {
+            // After the avatars' pose, before AvatarSnapshotSender places the belts and voices.
+            Players.LateTick();
             _avatarMenu?.TickLate(Time.unscaledTime);
         }
 

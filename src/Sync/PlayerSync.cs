@@ -49,6 +49,9 @@ namespace SailwindCoop.Sync
             internal readonly StepCadence Steps = new StepCadence();
             internal readonly WetExitTracker Wet = new WetExitTracker();
             internal AudioSource StepSource;
+            /// <summary>Breath, pipe smoke, drips and voice rings on the avatar, and where its hands reach.</summary>
+            internal readonly AvatarBodyEffects Effects = new AvatarBodyEffects();
+            internal readonly AvatarArmIk Ik = new AvatarArmIk();
         }
 
         private readonly CoopNet _net;
@@ -263,8 +266,11 @@ namespace SailwindCoop.Sync
             remote.Speed = new Vector3(msg.Vel.x, 0f, msg.Vel.z).magnitude;
         }
 
-        /// <summary>Places every avatar for this frame; clears them once play or the session ends.</summary>
-        internal void Tick()
+        /// <summary>
+        /// Places every avatar for this frame and runs its body effects, with each member's voice
+        /// from <paramref name="voice"/>; clears them once play or the session ends.
+        /// </summary>
+        internal void Tick(VoiceSync voice)
         {
             if (!Active)
             {
@@ -288,7 +294,29 @@ namespace SailwindCoop.Sync
                 // Shown from its first pose on, not at the origin before.
                 if (!remote.Avatar.activeSelf) remote.Avatar.SetActive(true);
                 PlaySteps(remote, dt);
+                Transform root = remote.Avatar.transform;
+                Transform boat = remote.Frame == CoordFrame.Boat ? BoatLocator.FindByIndex(remote.Boat) : null;
+                float level = 0f;
+                bool shout = false, underwater = false;
+                voice?.TryGetPeerVoiceVisual(remote.NetId, out level, out shout, out underwater);
+                remote.Effects.SetWetFactor(remote.Wet.WetFactor);
+                remote.Effects.Tick(remote.NetId, root, root, null, default, null, boat, remote.Speed, false,
+                    level, shout, underwater, Plugin.Cfg.VoiceVisualMode.Value);
             }
+        }
+
+        /// <summary>After the avatars' pose: a spyglass or quadrant a member holds up goes to the eye.</summary>
+        internal void LateTick()
+        {
+            foreach (Remote remote in _remotes.Values)
+                if (remote.Avatar != null && remote.Avatar.activeSelf)
+                    remote.Effects.LateTickHeldItems(remote.NetId, remote.Avatar.transform, null, default, remote.Ik, false, false);
+        }
+
+        /// <summary>A member's oar stroke: the wake at its oar.</summary>
+        internal void NotifyOarStroke(uint netId)
+        {
+            if (_remotes.TryGetValue(netId, out Remote remote)) remote.Effects.TriggerOarStroke();
         }
 
         /// <summary>A footstep each stride the member walks, and one on landing; wet for a while after a swim.</summary>
@@ -309,9 +337,9 @@ namespace SailwindCoop.Sync
         /// <summary>Destroys every avatar and forgets the remote poses.</summary>
         internal void Clear()
         {
-            foreach (Remote remote in _remotes.Values)
-                if (remote.Avatar != null) Object.Destroy(remote.Avatar);
+            foreach (Remote remote in _remotes.Values) Drop(remote);
             _remotes.Clear();
+            AvatarBodyEffects.RestoreAllEyePoses();
             _rosterChanged = true;
             _wasActive = false;
             _hasSent = false;
@@ -343,9 +371,16 @@ namespace SailwindCoop.Sync
                 if (!ready.Contains(id)) _gone.Add(id);
             foreach (uint id in _gone)
             {
-                if (_remotes[id].Avatar != null) Object.Destroy(_remotes[id].Avatar);
+                Drop(_remotes[id]);
                 _remotes.Remove(id);
             }
+        }
+
+        /// <summary>Puts back what the avatar's effects hold and destroys the avatar.</summary>
+        private static void Drop(Remote remote)
+        {
+            remote.Effects.Clear();
+            if (remote.Avatar != null) Object.Destroy(remote.Avatar);
         }
 
         /// <summary>A plain, unparented object named "avatar NAME", hidden until its first pose.</summary>
