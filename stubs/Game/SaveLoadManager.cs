@@ -1,9 +1,10 @@
 // Stand-in for the game's save manager (Assembly-CSharp): the save slots 0..6 are files
 // "slot{N}.save" in the game folder's "saves" folder. LoadGame builds the world from a slot (a new
 // world when the slot is empty): the player aboard the boat (PlayerEmbarkerNew; its controllers are
-// Refs.charController and Refs.ovrController; its PlayerCrouching lowers the head), the boat with
-// its deck (whose floor is a BoxCollider), its embark trigger and the items on it, and the port's
-// townsfolk (TownNPCSpawner); SaveGame writes the world back to the loaded slot.
+// Refs.charController and Refs.ovrController; its PlayerCrouching lowers the head; its PlayerNeeds),
+// the boat with its deck (whose floor is a BoxCollider), its bed, its embark trigger and the items on
+// it, the sun, and the port's townsfolk (TownNPCSpawner); SaveGame writes the world back to the
+// loaded slot.
 //
 // The real game's save is a BinaryFormatter stream, which .NET 10 lacks; this one is a plain
 // BinaryWriter stream with the same first five bytes (little-endian, strings length-prefixed):
@@ -230,6 +231,7 @@ public class SaveLoadManager : MonoBehaviour
             item.SetActive(true);
         }
 
+        if (Sun.sun == null) new GameObject("sun").AddComponent<Sun>();
         GameObject player = GameObject.FindWithTag("Player") ?? NewPlayer();
         SetRefs(player);
         Transform deck = DeckOf(boat);
@@ -258,6 +260,7 @@ public class SaveLoadManager : MonoBehaviour
         body.radius = 0.3f;
         player.AddComponent<OVRPlayerController>();
         player.AddComponent<PlayerCrouching>();
+        player.AddComponent<PlayerNeeds>();
         return player;
     }
 
@@ -288,6 +291,10 @@ public class SaveLoadManager : MonoBehaviour
         embark.transform.SetParent(boat.transform, false);
         embark.transform.localPosition = DeckHeight;
         embark.AddComponent<BoatEmbarkCollider>().walkCollider = deck.transform;
+        var bed = new GameObject("bed");
+        bed.transform.SetParent(deck.transform, false);
+        bed.transform.localPosition = new Vector3(0f, 0.3f, 3f);
+        bed.AddComponent<Bed>();
         SaveableObject saveable = boat.AddComponent<SaveableObject>();
         saveable.sceneIndex = BoatIndex;
         return saveable;

@@ -180,7 +180,8 @@ namespace GameHost
         /// F2), "  parent P" ("none" at the root); for an item "  amount A, health H" (F2) and
         /// "  prefab index I, instance id J"; for a saveable scene object "  scene index K"; for the
         /// player (an object with a CharacterController) "  control on" when its controllers are on
-        /// (it can move), else "  control off".
+        /// (it can move), else "  control off"; for its needs "  food F, water W, sleep S, food debt D"
+        /// (F3) and "  asleep" or "  awake"; for the sun "  time H, day D, timescale T" (H in hours, F3).
         /// </summary>
         private static void Show(string name)
         {
@@ -204,6 +205,15 @@ namespace GameHost
                 OVRPlayerController mover = go.GetComponent<OVRPlayerController>();
                 Console.WriteLine("  control " + (body.enabled && (mover == null || mover.enabled) ? "on" : "off"));
             }
+            if (go.GetComponent<PlayerNeeds>() != null)
+            {
+                Console.WriteLine(FormattableString.Invariant(
+                    $"  food {PlayerNeeds.food:F3}, water {PlayerNeeds.water:F3}, sleep {PlayerNeeds.sleep:F3}, food debt {PlayerNeeds.foodDebt:F3}"));
+                Console.WriteLine(GameState.sleeping ? "  asleep" : "  awake");
+            }
+            Sun sun = go.GetComponent<Sun>();
+            if (sun != null)
+                Console.WriteLine(FormattableString.Invariant($"  time {sun.localTime:F3}, day {GameState.day}, timescale {Sun.timescale:F3}"));
         }
 
         /// <summary>
