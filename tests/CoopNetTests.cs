@@ -94,7 +94,7 @@ namespace SailwindCoop.Tests
                 searcher.SearchLan(true, (float)Clock.Elapsed.TotalSeconds);
                 PumpUntil(() => searcher.LanHosts.Count == 1, host, searcher);
                 LanHost found = searcher.LanHosts[0];
-                Assert.Equal(("Anne", 132, 1, 5, true, port, "127.0.0.1"),
+                Assert.Equal(("Anne", Protocol.Version, 1, 5, true, port, "127.0.0.1"),
                     (found.HostName, found.ProtocolVersion, found.Players, found.MaxPlayers, found.Accepting, found.Port, found.Address));
             }
             finally

@@ -66,6 +66,7 @@ namespace SailwindCoop.Net
         CrewNote = 85,
         PetState = 86,
         PetRequest = 87,
+        SleepState = 88,
 
         // Items and item-bound mod features: 100 to 129.
         ItemState = 100,

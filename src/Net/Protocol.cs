@@ -14,7 +14,7 @@ namespace SailwindCoop.Net
         /// Sent in the connection request and the LAN beacon; peers with another version are
         /// refused. Raise it whenever any message layout or MsgType value changes.
         /// </summary>
-        public const int Version = 132;
+        public const int Version = 133;
 
         // Reused by WriteShared so that a broadcast is encoded once without allocating.
         static readonly NetDataWriter _shared = new NetDataWriter();
@@ -112,6 +112,7 @@ namespace SailwindCoop.Net
                 case MsgType.CrewNote: return new CrewNoteMsg();
                 case MsgType.PetState: return new PetStateMsg();
                 case MsgType.PetRequest: return new PetRequestMsg();
+                case MsgType.SleepState: return new SleepStateMsg();
 
                 case MsgType.ItemState: return new ItemStateMsg();
                 case MsgType.ItemOperationRequest: return new ItemOperationRequestMsg();

@@ -31,6 +31,8 @@ namespace SailwindCoop.Runtime
         internal VoiceSync Voice { get; private set; }
         internal ItemSync Items { get; private set; }
         internal WalletSync Wallet { get; private set; }
+        /// <summary>The shared sleep: the host's clock rules the time of day and the sleep's pace.</summary>
+        internal SleepSync Sleep { get; private set; }
         internal BoatTeleport Teleport { get; } = new BoatTeleport();
         /// <summary>The world pause: while a guest loads, and the players' own pause.</summary>
         internal JoinPause Pause { get; } = new JoinPause();
@@ -114,6 +116,9 @@ namespace SailwindCoop.Runtime
             Net.On<ItemStateMsg>(Items.Receive);
             Wallet = new WalletSync(Net);
             Net.On<WalletStateMsg>(Wallet.Receive);
+            Sleep = new SleepSync(Net);
+            Net.On<EnvStateMsg>(Sleep.ReceiveClock);
+            Net.On<SleepStateMsg>(Sleep.ReceiveCycle);
             HostPause = new HostPause(Pause);
             // The host's world stops while a guest loads it, so nothing moves under the copy.
             Transfer.Sending += peer => HoldForLoad(Net.PlayerNetIdForPeer(peer));
@@ -165,6 +170,7 @@ namespace SailwindCoop.Runtime
             // After the poll, so the states a guest received this frame are on its items.
             Items.Tick();
             Wallet.Tick();
+            Sleep.Tick();
             Teleport.Tick();
             // The world pause belongs to a session; without one the world runs as the game has it.
             if (Net.Role == Role.None && (Pause.Active || _loadingGuests.Count > 0))
