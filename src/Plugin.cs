@@ -56,6 +56,17 @@ namespace SailwindCoop
             {
                 PatchHealth.Set("Player profile", PatchHealthState.Failed, e.Message);
             }
+            try
+            {
+                NeedsFrameRatePatches.Apply(harmony);
+            }
+            catch (Exception e)
+            {
+                PatchHealth.Set("Needs FPS", PatchHealthState.Failed, e.Message);
+            }
+            // Another plug-in's patches, when it is installed; it keeps its own errors.
+            KemyFurnitureCompat.Init();
+            KemyFurnitureCompat.ApplyPatches(harmony);
 
             var host = new GameObject("SailwindCoop");
             DontDestroyOnLoad(host);

@@ -1,0 +1,87 @@
+using System.Globalization;
+using System.Text.RegularExpressions;
+using SailwindCoop.Sync;
+using Xunit;
+using static SailwindCoop.Tests.CoopWindowTests;
+
+namespace SailwindCoop.Tests
+{
+    public class SleepAndNeedsTests
+    {
+        /// <summary>A number the game shows after <paramref name="label"/>, as in "water 99.639".</summary>
+        private static float Shown(string shown, string label) =>
+            float.Parse(Regex.Match(shown, label + @" (-?[\d.]+)").Groups[1].Value, CultureInfo.InvariantCulture);
+
+        /// <summary>How much water the player drinks up in ten seconds of play.</summary>
+        private static float ThirstIn10s(GameHostProcess game)
+        {
+            float before = Shown(game.Run("show player"), "water");
+            game.Run("wait 10");
+            return before - Shown(game.Run("show player"), "water");
+        }
+
+        [Fact]
+        public void InASessionNeedsDrainAtSevenTenthsOfTheSoloRate()
+        {
+            int port = CoopNetTests.FreePort();
+            using (var host = new GameHostProcess(Game(port, "Anne")))
+            using (var guest = new GameHostProcess(Game(port, "Bo")))
+            {
+                host.Run("load 0");
+                float solo = ThirstIn10s(host);
+                host.Run("key F8");
+                host.Run("click Host this world");
+                JoinByAddress(guest, port);
+                WaitForScreen(host, "Guest: Bo (Ready)");
+                WaitForScreen(guest, "Pause world");
+
+                Assert.InRange(ThirstIn10s(host) / solo, 0.63f, 0.77f);
+                Assert.InRange(ThirstIn10s(guest) / solo, 0.63f, 0.77f);
+            }
+        }
+
+        [Fact]
+        public void AGuestsSleepKeepsToTheHostsClockAndTheHostsSleepSpeedsUpBoth()
+        {
+            int port = CoopNetTests.FreePort();
+            using (var host = new GameHostProcess(Game(port, "Anne")))
+            using (var guest = new GameHostProcess(Game(port, "Bo")))
+            {
+                HostAndJoin(host, guest, port);
+                WaitForScreen(guest, "Pause world");
+
+                // Alone in bed the guest's day goes at the host's pace, not the game's sleep pace.
+                guest.Run("do bed Sleep");
+                guest.Run("wait 2");
+                Assert.Contains("  asleep", guest.Run("show player"));
+                string sun = guest.Run("show sun");
+                Assert.Equal(1f, Shown(sun, "timescale"));
+                Assert.InRange(Shown(sun, "time") - Shown(host.Run("show sun"), "time"), -0.02f, 0.02f);
+
+                // The host's sleep is the shared one: after the fade both days go four times as fast.
+                host.Run("do bed Sleep");
+                host.Run("wait 4");
+                Assert.Equal(4f, Shown(host.Run("show sun"), "timescale"));
+                sun = guest.Run("show sun");
+                Assert.Equal(4f, Shown(sun, "timescale"));
+                Assert.InRange(Shown(sun, "time") - Shown(host.Run("show sun"), "time"), -0.05f, 0.05f);
+            }
+        }
+
+        [Fact]
+        public void TheHostClockCountsPastMidnightAndStallsAfterFifteenSecondsStill()
+        {
+            var timing = new SharedSleepTiming();
+            timing.Reset();
+            // The first hour after a reset is only where counting starts.
+            Assert.False(timing.ObserveHostClock(1f, 23.5f));
+            Assert.False(timing.ObserveHostClock(1f, 0.5f));
+            Assert.Equal(1f, timing.Hours, 3);
+            for (int second = 1; second < 15; second++) Assert.False(timing.ObserveHostClock(1f, 0.5f));
+            Assert.True(timing.ObserveHostClock(1f, 0.5f));
+            // A jump of half a day or more is no progress either.
+            Assert.True(timing.ObserveHostClock(1f, 13f));
+            Assert.False(timing.ObserveHostClock(1f, 13.5f));
+        }
+    }
+}
