@@ -36,6 +36,8 @@ namespace SailwindCoop.Runtime
         internal WalletSync Wallet { get; private set; }
         /// <summary>Pushes on hulls: a guest's oar strokes, played back by the host.</summary>
         internal DeckForceSync DeckForces { get; private set; }
+        /// <summary>The shared sleep: the host's clock rules the time of day and the sleep's pace.</summary>
+        internal SleepSync Sleep { get; private set; }
         internal BoatTeleport Teleport { get; } = new BoatTeleport();
         /// <summary>The world pause: while a guest loads, and the players' own pause.</summary>
         internal JoinPause Pause { get; } = new JoinPause();
@@ -128,6 +130,9 @@ namespace SailwindCoop.Runtime
             Net.On<OarStrokeMsg>(DeckForces.Receive);
             // The host shows the stroke's wake at the rower's avatar.
             Net.On<OarStrokeMsg>((msg, peer) => Players.NotifyOarStroke(Net.PlayerNetIdForPeer(peer)));
+            Sleep = new SleepSync(Net);
+            Net.On<EnvStateMsg>(Sleep.ReceiveClock);
+            Net.On<SleepStateMsg>(Sleep.ReceiveCycle);
             HostPause = new HostPause(Pause);
             // The host's world stops while a guest loads it, so nothing moves under the copy.
             Transfer.Sending += peer => HoldForLoad(Net.PlayerNetIdForPeer(peer));
@@ -181,6 +186,7 @@ namespace SailwindCoop.Runtime
             // After the poll, so the states a guest received this frame are on its items.
             Items.Tick();
             Wallet.Tick();
+            Sleep.Tick();
             Teleport.Tick();
             // The world pause belongs to a session; without one the world runs as the game has it.
             if (Net.Role == Role.None && (Pause.Active || _loadingGuests.Count > 0))

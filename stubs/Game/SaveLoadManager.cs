@@ -1,10 +1,10 @@
 // Stand-in for the game's save manager (Assembly-CSharp): the save slots 0..6 are files
 // "slot{N}.save" in the game folder's "saves" folder. LoadGame builds the world from a slot (a new
 // world when the slot is empty): the player aboard the boat (PlayerEmbarkerNew; its controllers are
-// Refs.charController and Refs.ovrController; its PlayerCrouching lowers the head), the boat with
-// its deck (whose floor is a BoxCollider), its embark trigger, its rigid body (afloat: the water
-// holds it up) and the items on it, and the port's townsfolk (TownNPCSpawner); SaveGame writes the
-// world back to the loaded slot.
+// Refs.charController and Refs.ovrController; its PlayerCrouching lowers the head; its PlayerNeeds),
+// the boat with its deck (whose floor is a BoxCollider), its bed, its embark trigger, its rigid body
+// (afloat: the water holds it up) and the items on it, the sun, and the port's townsfolk
+// (TownNPCSpawner); SaveGame writes the world back to the loaded slot.
 //
 // The real game's save is a BinaryFormatter stream, which .NET 10 lacks; this one is a plain
 // BinaryWriter stream with the same first five bytes (little-endian, strings length-prefixed):
@@ -235,6 +235,7 @@ public class SaveLoadManager : MonoBehaviour
             item.SetActive(true);
         }
 
+        if (Sun.sun == null) new GameObject("sun").AddComponent<Sun>();
         GameObject player = GameObject.FindWithTag("Player") ?? NewPlayer();
         SetRefs(player);
         Transform deck = DeckOf(boat);
@@ -273,6 +274,7 @@ public class SaveLoadManager : MonoBehaviour
             slot.transform.SetParent(belt.transform, false);
             slot.AddComponent<GPButtonInventorySlot>().slotIndex = i;
         }
+        player.AddComponent<PlayerNeeds>();
         return player;
     }
 
@@ -311,6 +313,10 @@ public class SaveLoadManager : MonoBehaviour
         body.inertia = BoatInertia;
         body.drag = 0.5f;
         body.angularDrag = 0.5f;
+        var bed = new GameObject("bed");
+        bed.transform.SetParent(deck.transform, false);
+        bed.transform.localPosition = new Vector3(0f, 0.3f, 3f);
+        bed.AddComponent<Bed>();
         SaveableObject saveable = boat.AddComponent<SaveableObject>();
         saveable.sceneIndex = BoatIndex;
         return saveable;

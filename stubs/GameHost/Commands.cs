@@ -181,9 +181,10 @@ namespace GameHost
         /// F2), "  parent P" ("none" at the root); for an item "  amount A, health H" (F2) and
         /// "  prefab index I, instance id J"; for a saveable scene object "  scene index K"; for the
         /// player (an object with a CharacterController) "  control on" when its controllers are on
-        /// (it can move), else "  control off"; "  held" for an item a pointer holds; for a particle
-        /// system "  particles N live, M emitted, playing" (or "stopped"); for a light "  light on,
-        /// intensity I" (F2; or "light off").
+        /// (it can move), else "  control off"; for its needs "  food F, water W, sleep S, food debt D"
+        /// (F3) and "  asleep" or "  awake"; for the sun "  time H, day D, timescale T" (H in hours, F3);
+        /// "  held" for an item a pointer holds; for a particle system "  particles N live, M emitted,
+        /// playing" (or "stopped"); for a light "  light on, intensity I" (F2; or "light off").
         /// </summary>
         private static void Show(string name)
         {
@@ -215,6 +216,15 @@ namespace GameHost
             Light light = go.GetComponent<Light>();
             if (light != null)
                 Console.WriteLine(FormattableString.Invariant($"  light {(light.enabled ? "on" : "off")}, intensity {light.intensity:F2}"));
+            if (go.GetComponent<PlayerNeeds>() != null)
+            {
+                Console.WriteLine(FormattableString.Invariant(
+                    $"  food {PlayerNeeds.food:F3}, water {PlayerNeeds.water:F3}, sleep {PlayerNeeds.sleep:F3}, food debt {PlayerNeeds.foodDebt:F3}"));
+                Console.WriteLine(GameState.sleeping ? "  asleep" : "  awake");
+            }
+            Sun sun = go.GetComponent<Sun>();
+            if (sun != null)
+                Console.WriteLine(FormattableString.Invariant($"  time {sun.localTime:F3}, day {GameState.day}, timescale {Sun.timescale:F3}"));
         }
 
         /// <summary>
