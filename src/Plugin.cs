@@ -56,6 +56,14 @@ namespace SailwindCoop
             {
                 PatchHealth.Set("Player profile", PatchHealthState.Failed, e.Message);
             }
+            try
+            {
+                InputScopePatches.Apply(harmony);
+            }
+            catch (Exception e)
+            {
+                PatchHealth.Set("Pointer input", PatchHealthState.Failed, e.Message);
+            }
 
             var host = new GameObject("SailwindCoop");
             DontDestroyOnLoad(host);

@@ -32,6 +32,8 @@ namespace SailwindCoop.Runtime
         internal ItemSync Items { get; private set; }
         internal WalletSync Wallet { get; private set; }
         internal BoatTeleport Teleport { get; } = new BoatTeleport();
+        /// <summary>Knocks the local player down when a fast loose item hits them; Space gets them up.</summary>
+        internal PlayerKnockdown Knockdown { get; private set; }
         /// <summary>The world pause: while a guest loads, and the players' own pause.</summary>
         internal JoinPause Pause { get; } = new JoinPause();
         /// <summary>The world pause's hold on the local player: it takes control while the world is paused.</summary>
@@ -114,6 +116,7 @@ namespace SailwindCoop.Runtime
             Net.On<ItemStateMsg>(Items.Receive);
             Wallet = new WalletSync(Net);
             Net.On<WalletStateMsg>(Wallet.Receive);
+            Knockdown = new PlayerKnockdown(Net);
             HostPause = new HostPause(Pause);
             // The host's world stops while a guest loads it, so nothing moves under the copy.
             Transfer.Sending += peer => HoldForLoad(Net.PlayerNetIdForPeer(peer));
@@ -166,6 +169,9 @@ namespace SailwindCoop.Runtime
             Items.Tick();
             Wallet.Tick();
             Teleport.Tick();
+            // Once the session is over, a player still down stands up and the camera is let go.
+            if (Net.Role == Role.None) Knockdown.Clear();
+            else Knockdown.Tick();
             // The world pause belongs to a session; without one the world runs as the game has it.
             if (Net.Role == Role.None && (Pause.Active || _loadingGuests.Count > 0))
             {
