@@ -72,6 +72,14 @@ namespace SailwindCoop
             {
                 PatchHealth.Set("Needs FPS", PatchHealthState.Failed, e.Message);
             }
+            try
+            {
+                InputScopePatches.Apply(harmony);
+            }
+            catch (Exception e)
+            {
+                PatchHealth.Set("Pointer input", PatchHealthState.Failed, e.Message);
+            }
             // Another plug-in's patches, when it is installed; it keeps its own errors.
             KemyFurnitureCompat.Init();
             KemyFurnitureCompat.ApplyPatches(harmony);
