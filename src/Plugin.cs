@@ -74,6 +74,14 @@ namespace SailwindCoop
             }
             try
             {
+                PlayerSitPatches.Apply(harmony);
+            }
+            catch (Exception e)
+            {
+                PatchHealth.Set("Player sit", PatchHealthState.Failed, e.Message);
+            }
+            try
+            {
                 InputScopePatches.Apply(harmony);
             }
             catch (Exception e)

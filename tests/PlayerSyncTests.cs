@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.Globalization;
+using System.IO;
 using System.Text.RegularExpressions;
 using SailwindCoop.Sync;
 using UnityEngine;
@@ -42,6 +43,32 @@ namespace SailwindCoop.Tests
                 WaitForScreen(host, "You are hosting: 0 of 4 guests");
                 host.Run("wait 0.2");
                 Assert.Contains("error", host.Run("show avatar Bo"));
+            }
+        }
+
+        [Fact]
+        public void TheGuestsSitKeySeatsItsPlayerAndTheHostSeesItSeated()
+        {
+            int port = CoopNetTests.FreePort();
+            string guestGame = Game(port, "Bo");
+            File.AppendAllText(Path.Combine(guestGame, "BepInEx", "config", "sailwindcoop.cfg"), "[Keys]\nSitKey = X\n");
+            using (var host = new GameHostProcess(Game(port, "Anne")))
+            using (var guest = new GameHostProcess(guestGame))
+            {
+                HostAndJoin(host, guest, port);
+                // The co-op window is closed to play.
+                guest.Run("key F8");
+                string standing = guest.Run("show player");
+                WaitForAvatar(host, "avatar Bo", Position(standing));
+
+                guest.Run("key X");
+                Assert.Contains("control off", guest.Run("show player"));
+                // The host sees the guest's body sink to the seat.
+                WaitForAvatar(host, "avatar Bo/body", Position(standing) + Vector3.down * 0.78f);
+
+                guest.Run("key Space");
+                Assert.Contains("control on", guest.Run("show player"));
+                WaitForAvatar(host, "avatar Bo/body", Position(standing));
             }
         }
 

@@ -12,8 +12,8 @@ namespace SailwindCoop.Net
     /// </summary>
     public sealed class PlayerPoseMsg : INetMessage
     {
-        /// <summary>Payload bytes: 4 + 8 + 1 + 2 + 12 + 16 + 12 + 1.</summary>
-        public const int Size = 56;
+        /// <summary>Payload bytes: 4 + 8 + 1 + 2 + 12 + 16 + 12 + 1 + 1.</summary>
+        public const int Size = 57;
 
         /// <summary>Whose pose; the host overwrites it with the sender's id before relaying.</summary>
         public uint NetId;
@@ -31,15 +31,17 @@ namespace SailwindCoop.Net
         /// (bit 6) into it; the other bits are left for the hands.
         /// </summary>
         public byte Hands;
+        /// <summary>Standing, or how the member sits or leans (PlayerSit).</summary>
+        public PlayerPosture Posture;
 
         public MsgType Type => MsgType.PlayerPose;
 
-        /// <summary>Wire order: NetId, Tick, Frame, BoatIndex, Pos, Rot, Vel, Hands.</summary>
+        /// <summary>Wire order: NetId, Tick, Frame, BoatIndex, Pos, Rot, Vel, Hands, Posture.</summary>
         public void Serialize(NetDataWriter w)
         {
             w.Put(NetId); w.Put(Tick); w.Put((byte)Frame); w.Put(BoatIndex);
             w.PutVector3(Pos); w.PutQuaternion(Rot); w.PutVector3(Vel);
-            w.Put(Hands);
+            w.Put(Hands); w.Put((byte)Posture);
         }
 
         public void Deserialize(NetDataReader r)
@@ -47,8 +49,9 @@ namespace SailwindCoop.Net
             if (r.AvailableBytes < Size) throw new InvalidDataException("Truncated player pose");
             NetId = r.GetUInt(); Tick = r.GetLong(); Frame = (CoordFrame)r.GetByte(); BoatIndex = r.GetUShort();
             Pos = r.GetVector3(); Rot = r.GetQuaternion(); Vel = r.GetVector3();
-            Hands = r.GetByte();
+            Hands = r.GetByte(); Posture = (PlayerPosture)r.GetByte();
             if (Frame != CoordFrame.World && Frame != CoordFrame.Boat) throw new InvalidDataException("Unknown player pose frame");
+            if (Posture > PlayerPosture.LeaningOnRail) throw new InvalidDataException("Unknown player posture");
             if (Frame == CoordFrame.Boat && BoatIndex == ushort.MaxValue) throw new InvalidDataException("Player pose on no boat");
             // The avatar is placed at this pose every frame, so a broken value is refused rather
             // than shown.
@@ -61,5 +64,14 @@ namespace SailwindCoop.Net
         }
 
         static bool IsFinite(float v) { return !float.IsNaN(v) && !float.IsInfinity(v); }
+    }
+
+    /// <summary>How a member holds its body, as its pose carries it.</summary>
+    public enum PlayerPosture : byte
+    {
+        Standing = 0,
+        Seated = 1,
+        LeaningBack = 2,
+        LeaningOnRail = 3,
     }
 }

@@ -41,6 +41,8 @@ namespace SailwindCoop.Runtime
         internal BoatTeleport Teleport { get; } = new BoatTeleport();
         /// <summary>Knocks the local player down when a fast loose item hits them; Space gets them up.</summary>
         internal PlayerKnockdown Knockdown { get; private set; }
+        /// <summary>Sitting and leaning on the sit and lean keys.</summary>
+        internal PlayerSit Sit { get; } = new PlayerSit();
         /// <summary>The world pause: while a guest loads, and the players' own pause.</summary>
         internal JoinPause Pause { get; } = new JoinPause();
         /// <summary>The world pause's hold on the local player: it takes control while the world is paused.</summary>
@@ -194,6 +196,9 @@ namespace SailwindCoop.Runtime
             // Once the session is over, a player still down stands up and the camera is let go.
             if (Net.Role == Role.None) Knockdown.Clear();
             else Knockdown.Tick();
+            // After the knockdown, which a seated player stands up from.
+            if (Net.Role == Role.None && Sit.Sitting) Sit.Clear();
+            else Sit.Tick();
             // The world pause belongs to a session; without one the world runs as the game has it.
             if (Net.Role == Role.None && (Pause.Active || _loadingGuests.Count > 0))
             {

@@ -19,6 +19,7 @@ namespace SailwindCoop.Sync
         /// <summary>The least delay remote motion plays behind the host clock, in ms.</summary>
         private const float MinPlaybackDelayMs = 100f;
         private const string AvatarPrefix = "avatar ";
+        private const string BodyName = "body";
         /// <summary>
         /// The mouth and the ears above a player's transform (the middle of the body, where the
         /// avatar root is placed too), along its up axis; the mouth a little in front of the face.
@@ -45,6 +46,7 @@ namespace SailwindCoop.Sync
             internal long NewestTick = long.MinValue;
             /// <summary>The newest pose's hands byte and its walking speed across its support.</summary>
             internal byte Hands;
+            internal PlayerPosture Posture;
             internal float Speed;
             internal readonly StepCadence Steps = new StepCadence();
             internal readonly WetExitTracker Wet = new WetExitTracker();
@@ -193,13 +195,13 @@ namespace SailwindCoop.Sync
                 msg.Frame = CoordFrame.Boat;
                 msg.BoatIndex = index;
                 msg.Pos = boat.InverseTransformPoint(player.position);
-                msg.Rot = Quaternion.Inverse(boat.rotation) * player.rotation;
+                msg.Rot = Quaternion.Inverse(boat.rotation) * BodyRotation(player, boat);
             }
             else
             {
                 msg.Frame = CoordFrame.World;
                 msg.Pos = CoordSpace.LocalToReal(player.position);
-                msg.Rot = player.rotation;
+                msg.Rot = BodyRotation(player, null);
             }
             // The velocity is measured in the pose's own frame, so on deck it is the walk across
             // the deck and the boat's motion is left to the boat.
@@ -209,11 +211,28 @@ namespace SailwindCoop.Sync
                 if (vel.magnitude <= MaxSentSpeed) msg.Vel = vel;
             }
             msg.Hands = StepSignal.Pack(LocalGround(), PlayerSwimming.swimming);
+            msg.Posture = LocalPosture();
             _hasSent = true;
             _sentFrame = msg.Frame;
             _sentBoat = msg.BoatIndex;
             _sentPos = msg.Pos;
             return msg;
+        }
+
+        /// <summary>The body's facing: a seated player faces the seat, wherever the head turns.</summary>
+        private static Quaternion BodyRotation(Transform player, Transform boat) =>
+            PlayerSit.Instance != null && PlayerSit.Instance.TryGetBodyWorldRotation(boat, out Quaternion seated) ? seated : player.rotation;
+
+        private static PlayerPosture LocalPosture()
+        {
+            PlayerSit sit = PlayerSit.Instance;
+            if (sit == null || !sit.Sitting) return PlayerPosture.Standing;
+            switch (sit.Lean)
+            {
+                case SitGeometry.LeanMode.Back: return PlayerPosture.LeaningBack;
+                case SitGeometry.LeanMode.Rail: return PlayerPosture.LeaningOnRail;
+                default: return PlayerPosture.Seated;
+            }
         }
 
         /// <summary>What the local player's feet are on: nothing while the body is off the ground.</summary>
@@ -263,6 +282,7 @@ namespace SailwindCoop.Sync
             remote.Frame = msg.Frame;
             remote.Boat = msg.BoatIndex;
             remote.Hands = msg.Hands;
+            remote.Posture = msg.Posture;
             remote.Speed = new Vector3(msg.Vel.x, 0f, msg.Vel.z).magnitude;
         }
 
@@ -295,12 +315,16 @@ namespace SailwindCoop.Sync
                 if (!remote.Avatar.activeSelf) remote.Avatar.SetActive(true);
                 PlaySteps(remote, dt);
                 Transform root = remote.Avatar.transform;
+                Transform body = root.Find(BodyName);
+                // Seated, the body sinks to the seat. The avatar has no hips to measure until it
+                // wears a model, so the drop is the standard one.
+                body.localPosition = remote.Posture == PlayerPosture.Seated ? Vector3.down * SitGeometry.ComputeSitDrop(0f) : Vector3.zero;
                 Transform boat = remote.Frame == CoordFrame.Boat ? BoatLocator.FindByIndex(remote.Boat) : null;
                 float level = 0f;
                 bool shout = false, underwater = false;
                 voice?.TryGetPeerVoiceVisual(remote.NetId, out level, out shout, out underwater);
                 remote.Effects.SetWetFactor(remote.Wet.WetFactor);
-                remote.Effects.Tick(remote.NetId, root, root, null, default, null, boat, remote.Speed, false,
+                remote.Effects.Tick(remote.NetId, root, body, null, default, null, boat, remote.Speed, false,
                     level, shout, underwater, Plugin.Cfg.VoiceVisualMode.Value);
             }
         }
@@ -383,10 +407,14 @@ namespace SailwindCoop.Sync
             if (remote.Avatar != null) Object.Destroy(remote.Avatar);
         }
 
-        /// <summary>A plain, unparented object named "avatar NAME", hidden until its first pose.</summary>
+        /// <summary>
+        /// A plain, unparented object named "avatar NAME", hidden until its first pose, with its
+        /// body: the part that sits and leans.
+        /// </summary>
         private static GameObject NewAvatar(string name)
         {
             var avatar = new GameObject(AvatarPrefix + name);
+            new GameObject(BodyName).transform.SetParent(avatar.transform, false);
             avatar.SetActive(false);
             return avatar;
         }
