@@ -37,6 +37,8 @@ namespace SailwindCoop.Runtime
         /// <summary>Pushes on hulls: a guest's oar strokes, played back by the host.</summary>
         internal DeckForceSync DeckForces { get; private set; }
         internal BoatTeleport Teleport { get; } = new BoatTeleport();
+        /// <summary>Knocks the local player down when a fast loose item hits them; Space gets them up.</summary>
+        internal PlayerKnockdown Knockdown { get; private set; }
         /// <summary>The world pause: while a guest loads, and the players' own pause.</summary>
         internal JoinPause Pause { get; } = new JoinPause();
         /// <summary>The world pause's hold on the local player: it takes control while the world is paused.</summary>
@@ -126,6 +128,7 @@ namespace SailwindCoop.Runtime
             DeckForces = new DeckForceSync(Net);
             Net.On<DeckForceRequest>(DeckForces.Receive);
             Net.On<OarStrokeMsg>(DeckForces.Receive);
+            Knockdown = new PlayerKnockdown(Net);
             HostPause = new HostPause(Pause);
             // The host's world stops while a guest loads it, so nothing moves under the copy.
             Transfer.Sending += peer => HoldForLoad(Net.PlayerNetIdForPeer(peer));
@@ -180,6 +183,9 @@ namespace SailwindCoop.Runtime
             Items.Tick();
             Wallet.Tick();
             Teleport.Tick();
+            // Once the session is over, a player still down stands up and the camera is let go.
+            if (Net.Role == Role.None) Knockdown.Clear();
+            else Knockdown.Tick();
             // The world pause belongs to a session; without one the world runs as the game has it.
             if (Net.Role == Role.None && (Pause.Active || _loadingGuests.Count > 0))
             {
