@@ -12,7 +12,7 @@ using UnityEngine;
 
 public class GoPointer : MonoBehaviour
 {
-    /// <summary>How far before the pointer a held item is carried, in metres.</summary>
+    /// <summary>How far before the pointer a held item is carried, in metres, unless it is a ShipItem with its own holdDistance.</summary>
     private const float HoldDistance = 0.8f;
 
     /// <summary>The force of a full throw, in newtons for one physics step: 12 m/s for a 1 kg item.</summary>
@@ -28,6 +28,9 @@ public class GoPointer : MonoBehaviour
 
     /// <summary>The item in the pointer's hand, or null.</summary>
     public PickupableItem GetHeldItem() => heldItem;
+
+    /// <summary>The main button (the left mouse button) went down this frame.</summary>
+    public bool MainButtonDown() => Input.GetKeyDown(KeyCode.Mouse0);
 
     /// <summary>Takes the item in hand, when the hand is empty and nobody holds the item.</summary>
     public void PickUpItem(PickupableItem item)
@@ -70,7 +73,8 @@ public class GoPointer : MonoBehaviour
         else if (currentThrowPower > 0f) DropItem();
     }
 
-    private void Carry() => heldItem.transform.position = transform.position + transform.forward * HoldDistance;
+    private void Carry() =>
+        heldItem.transform.position = transform.position + transform.forward * ((heldItem as ShipItem)?.holdDistance ?? HoldDistance);
 
     private static Rigidbody BodyOf(PickupableItem item) => (item as ShipItem)?.itemRigidbodyC?.GetBody();
 }
@@ -120,6 +124,15 @@ public partial class ShipItem
 
     /// <summary>The walk collider of the boat the item is on, or null.</summary>
     public Transform currentWalkCol;
+
+    /// <summary>A big item (an oar, a long crate), held by its near end.</summary>
+    public bool big;
+
+    /// <summary>How far before the pointer the item is carried, in metres.</summary>
+    public float holdDistance = 0.8f;
+
+    /// <summary>The item's rigid-body side, or null.</summary>
+    public ItemRigidbody GetItemRigidbody() => itemRigidbodyC;
 }
 
 /// <summary>
@@ -135,6 +148,9 @@ public class ItemRigidbody : MonoBehaviour
 
     /// <summary>The item is in a stove.</summary>
     public bool inStove;
+
+    /// <summary>The item is attached to something (hung on a hook, tied on), not lying free.</summary>
+    public bool attached;
 
     private void Awake()
     {

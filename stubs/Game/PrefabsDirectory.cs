@@ -62,6 +62,8 @@ public class PrefabsDirectory : MonoBehaviour
         prefab.AddComponent<SaveablePrefab>().prefabIndex = index;
         T item = prefab.AddComponent<T>();
         item.amount = amount;
+        // This world has no shop: each of its items is the player's own.
+        item.sold = true;
         prefab.AddComponent<Rigidbody>().isKinematic = true;
         item.itemRigidbodyC = prefab.AddComponent<ItemRigidbody>();
         return prefab;

@@ -26,6 +26,11 @@ namespace UnityEngine
             return hits.Length > 0;
         }
 
+        /// <summary>A ray from <paramref name="start"/> to <paramref name="end"/>: the first collider between them.</summary>
+        public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask = DefaultRaycastLayers,
+            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
+            Raycast(start, end - start, out hitInfo, (end - start).magnitude, layerMask, queryTriggerInteraction);
+
         public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
             Cast(origin, 0f, direction, maxDistance, layerMask, queryTriggerInteraction).ToArray();
