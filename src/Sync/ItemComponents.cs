@@ -29,6 +29,13 @@ namespace SailwindCoop.Sync
             return true;
         }
 
+        /// <summary>The item lies on a stove, cooking: its cookable part sits on a stove's cook trigger.</summary>
+        internal static bool InStove(ShipItem item)
+        {
+            CookableFood food = item != null ? item.GetComponent<CookableFood>() : null;
+            return food != null && food.GetCurrentCookTrigger() != null;
+        }
+
         private static FieldInfo Find(Type type, string field)
         {
             if (Fields.TryGetValue((type, field), out FieldInfo cached)) return cached;

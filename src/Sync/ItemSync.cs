@@ -28,6 +28,13 @@ namespace SailwindCoop.Sync
         /// <summary>Who holds each held item, by instance id, as the host's states say.</summary>
         private readonly Dictionary<int, uint> _holders = new Dictionary<int, uint>();
         private readonly System.Predicate<ShipItem> _notLoose;
+        /// <summary>
+        /// Guest: the items a chop made here that wait for the host's result (the firewood of an
+        /// axe's cut), and the items an item operation changes into another that wait for it. The
+        /// item operations fill them; until the host's result settles them, no one else takes them.
+        /// </summary>
+        private readonly HashSet<ShipItem> _pendingChopOutputs = new HashSet<ShipItem>();
+        private readonly HashSet<ShipItem> _pendingConversionTargets = new HashSet<ShipItem>();
         /// <summary>The player's pointer, found again once it is gone.</summary>
         private GoPointer _pointer;
         private readonly List<ShipItem> _items = new List<ShipItem>();
@@ -65,6 +72,12 @@ namespace SailwindCoop.Sync
                 return _pointer != null ? _pointer.GetHeldItem() as ShipItem : null;
             }
         }
+
+        /// <summary>The item is the output of a chop here that waits for the host's result.</summary>
+        internal bool IsPendingChopOutput(ShipItem item) => item != null && _pendingChopOutputs.Contains(item);
+
+        /// <summary>The item is being turned into another by an operation that waits for the host's result.</summary>
+        internal bool IsPendingConversionTarget(ShipItem item) => item != null && _pendingConversionTargets.Contains(item);
 
         /// <summary>
         /// Fills <paramref name="into"/> (cleared first) with the world's loose items: active, in
@@ -172,6 +185,8 @@ namespace SailwindCoop.Sync
             _sent.Clear();
             _greeted.Clear();
             _holders.Clear();
+            _pendingChopOutputs.Clear();
+            _pendingConversionTargets.Clear();
             _byId.Clear();
             _indexedFrame = -1;
             _rosterChanged = true;

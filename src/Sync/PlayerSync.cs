@@ -65,6 +65,11 @@ namespace SailwindCoop.Sync
         private ushort _sentBoat;
         private Vector3 _sentPos;
 
+        // Where the local player's hand reaches (a point on the target, in its space) and until when.
+        private Transform _reachTarget;
+        private Vector3 _reachOffset;
+        private float _reachUntil;
+
         internal PlayerSync(CoopNet net)
         {
             _net = net;
@@ -153,6 +158,18 @@ namespace SailwindCoop.Sync
             if (main != null) return main;
             Transform player = LocalPlayer;
             return player != null ? player.GetComponentInChildren<Camera>() : null;
+        }
+
+        /// <summary>
+        /// The local player's hand reaches toward <paramref name="target"/> (the point
+        /// <paramref name="offset"/> in its space) for <paramref name="seconds"/> of real time,
+        /// following it as it moves; a later reach takes the place of one still going.
+        /// </summary>
+        internal void ReachFor(Transform target, Vector3 offset, float seconds)
+        {
+            _reachTarget = target;
+            _reachOffset = offset;
+            _reachUntil = Time.unscaledTime + Mathf.Max(0f, seconds);
         }
 
         /// <summary>A world is played in a connected session with a member id.</summary>
