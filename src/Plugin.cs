@@ -72,6 +72,14 @@ namespace SailwindCoop
             {
                 PatchHealth.Set("Pointer input", PatchHealthState.Failed, e.Message);
             }
+            try
+            {
+                HelmVRCompat.Install(harmony);
+            }
+            catch (Exception e)
+            {
+                PatchHealth.Set("HelmVR", PatchHealthState.Failed, e.Message);
+            }
 
             var host = new GameObject("SailwindCoop");
             DontDestroyOnLoad(host);

@@ -39,6 +39,8 @@ namespace SailwindCoop.Runtime
         internal BoatTeleport Teleport { get; } = new BoatTeleport();
         /// <summary>Knocks the local player down when a fast loose item hits them; Space gets them up.</summary>
         internal PlayerKnockdown Knockdown { get; private set; }
+        /// <summary>Catches a thrown item in mid-air on the grab press, a crewmate's throw or the player's own.</summary>
+        internal ItemCatchSync ItemCatch { get; private set; }
         /// <summary>The world pause: while a guest loads, and the players' own pause.</summary>
         internal JoinPause Pause { get; } = new JoinPause();
         /// <summary>The world pause's hold on the local player: it takes control while the world is paused.</summary>
@@ -129,6 +131,7 @@ namespace SailwindCoop.Runtime
             Net.On<DeckForceRequest>(DeckForces.Receive);
             Net.On<OarStrokeMsg>(DeckForces.Receive);
             Knockdown = new PlayerKnockdown(Net);
+            ItemCatch = new ItemCatchSync(Net);
             HostPause = new HostPause(Pause);
             // The host's world stops while a guest loads it, so nothing moves under the copy.
             Transfer.Sending += peer => HoldForLoad(Net.PlayerNetIdForPeer(peer));
@@ -183,6 +186,9 @@ namespace SailwindCoop.Runtime
             Items.Tick();
             Wallet.Tick();
             Teleport.Tick();
+            // Before the knockdown, so an item caught this frame does not also knock the player down.
+            if (Net.Role == Role.None) ItemCatch.Clear();
+            else ItemCatch.Tick();
             // Once the session is over, a player still down stands up and the camera is let go.
             if (Net.Role == Role.None) Knockdown.Clear();
             else Knockdown.Tick();

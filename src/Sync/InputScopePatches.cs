@@ -7,7 +7,7 @@ namespace SailwindCoop.Sync
     /// <summary>
     /// The player's own pointer input. A prefix on the desktop pointer's per-frame input
     /// (GoPointer.Update) hands the pointer to the knockdown, which drops what a knocked-down player
-    /// holds and takes the frame's input. ReleaseClick lets go of the buttons a pointer still
+    /// holds and takes the frame's input, and else to the mid-air catch. ReleaseClick lets go of the buttons a pointer still
     /// presses, so that no click stays down while its input does not run.
     /// </summary>
     internal static class InputScopePatches
@@ -47,9 +47,13 @@ namespace SailwindCoop.Sync
             field(pointer) = null;
         }
 
-        /// <summary>While the player is knocked down, the pointer's input is skipped.</summary>
+        /// <summary>
+        /// While the player is knocked down, the pointer's input is skipped; so it is in the frame
+        /// the pointer catches a thrown item, which is then in its hand.
+        /// </summary>
         private static bool BeforePointerInput(GoPointer __instance) =>
-            PatchGuard.Prefix(() => !(CoopBehaviour.Instance?.Knockdown?.HandlePointer(__instance) ?? false), Report);
+            PatchGuard.Prefix(() => !(CoopBehaviour.Instance?.Knockdown?.HandlePointer(__instance) ?? false)
+                && !(CoopBehaviour.Instance?.ItemCatch?.HandlePointer(__instance) ?? false), Report);
 
         private static void Report(Exception error)
         {

@@ -73,6 +73,19 @@ namespace SailwindCoop.Sync
             }
         }
 
+        /// <summary>
+        /// This player has something in hand: any pickupable in its pointer's hand (not only a
+        /// ShipItem), or in either VR hand.
+        /// </summary>
+        internal bool HasLocalHeldPickupable
+        {
+            get
+            {
+                if (_pointer == null) _pointer = Object.FindObjectOfType<GoPointer>();
+                return (_pointer != null && _pointer.GetHeldItem() != null) || HelmVRCompat.HoldingPointer() != null;
+            }
+        }
+
         /// <summary>The item is the output of a chop here that waits for the host's result.</summary>
         internal bool IsPendingChopOutput(ShipItem item) => item != null && _pendingChopOutputs.Contains(item);
 
