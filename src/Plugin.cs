@@ -66,6 +66,14 @@ namespace SailwindCoop
             }
             try
             {
+                HelmVRCompat.Install(harmony);
+            }
+            catch (Exception e)
+            {
+                PatchHealth.Set("HelmVR", PatchHealthState.Failed, e.Message);
+            }
+            try
+            {
                 NeedsFrameRatePatches.Apply(harmony);
             }
             catch (Exception e)
