@@ -60,6 +60,20 @@ public class GoPointer : MonoBehaviour
         if (charge > 0f) body.AddForce(transform.forward * throwForce * charge);
     }
 
+    /// <summary>How far the pointer reaches for an item it points at, in metres.</summary>
+    private const float PointReach = 3f;
+
+    /// <summary>The item the pointer points at within reach (the held one aside), or null.</summary>
+    public ShipItem GetPointedAtItem()
+    {
+        foreach (RaycastHit hit in Physics.RaycastAll(transform.position, transform.forward, PointReach))
+        {
+            ShipItem item = hit.collider.GetComponentInParent<ShipItem>();
+            if (item != null && item != heldItem) return item;
+        }
+        return null;
+    }
+
     /// <summary>The pointer's input each frame: the held item is carried, and the main button charges and throws it.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Update()

@@ -11,6 +11,9 @@ public static class Refs
     /// <summary>The player's movement behaviour.</summary>
     public static OVRPlayerController ovrController;
 
+    /// <summary>The player's mouth, which eats and drinks.</summary>
+    public static MouthCol playerMouthCol;
+
     /// <summary>The player as seen in the boat it is aboard; in the stand-in world the body itself.</summary>
     public static Transform observerMirror;
 

@@ -247,7 +247,7 @@ public class SaveLoadManager : MonoBehaviour
     }
 
     /// <summary>
-    /// The player's body, with the camera, the ears and the pointer at its head, its embarker and its two
+    /// The player's body, with the camera, the ears, the pointer and the mouth at its head, its embarker and its two
     /// controllers (the CharacterController it walks with and the OVRPlayerController that moves it),
     /// both on: the player has control; its footsteps and its belt of five slots.
     /// </summary>
@@ -257,6 +257,9 @@ public class SaveLoadManager : MonoBehaviour
         var head = new GameObject("player camera", typeof(Camera), typeof(AudioListener), typeof(GoPointer)) { tag = "MainCamera" };
         head.transform.SetParent(player.transform, false);
         head.transform.localPosition = new Vector3(0f, 0.95f, 0f);
+        var mouth = new GameObject("player mouth", typeof(MouthCol));
+        mouth.transform.SetParent(head.transform, false);
+        mouth.transform.localPosition = new Vector3(0f, -0.1f, 0.1f);
         player.AddComponent<PlayerEmbarkerNew>();
         CharacterController body = player.AddComponent<CharacterController>();
         body.height = 1.8f;
@@ -281,6 +284,7 @@ public class SaveLoadManager : MonoBehaviour
     {
         Refs.charController = player.GetComponent<CharacterController>();
         Refs.ovrController = player.GetComponent<OVRPlayerController>();
+        Refs.playerMouthCol = player.GetComponentInChildren<MouthCol>();
         PlayerEmbarkerNew embarker = player.GetComponent<PlayerEmbarkerNew>();
         Refs.observerMirror = embarker.playerObserver;
         Refs.shiftingWorld = embarker.shiftingWorld;

@@ -1,5 +1,6 @@
 // Stand-in for the game's items (Assembly-CSharp): ShipItem, the component of every item the
 // player can carry, as far as a saved item needs it. The pointer's pick-up and drop are in GoPointer.cs.
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
 public partial class ShipItem : PickupableItem
@@ -33,5 +34,12 @@ public partial class ShipItem : PickupableItem
     public virtual void OnAltHeld()
     {
         amount = Mathf.Max(0f, amount - UsePerHold);
+    }
+
+    /// <summary>The item is used up or broken: it leaves the world.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void DestroyItem()
+    {
+        Destroy(gameObject);
     }
 }

@@ -33,6 +33,9 @@ public class ShipItemOar : ShipItem
     /// <summary>A stroke's pull on a boat at rest.</summary>
     public float rowForce = 5000f;
 
+    /// <summary>The stroke's splash; null on an oar without one.</summary>
+    public AudioSource audio;
+
     private bool isRowing;
 
     /// <summary>How far the stroke has gone, from 0 to 1.</summary>

@@ -183,7 +183,8 @@ namespace GameHost
         /// player (an object with a CharacterController) "  control on" when its controllers are on
         /// (it can move), else "  control off"; "  held" for an item a pointer holds; for a particle
         /// system "  particles N live, M emitted, playing" (or "stopped"); for a light "  light on,
-        /// intensity I" (F2; or "light off").
+        /// intensity I" (F2; or "light off"); for each playing audio source "  playing CLIP, CLIP"
+        /// (its clip, then its one-shots).
         /// </summary>
         private static void Show(string name)
         {
@@ -215,6 +216,8 @@ namespace GameHost
             Light light = go.GetComponent<Light>();
             if (light != null)
                 Console.WriteLine(FormattableString.Invariant($"  light {(light.enabled ? "on" : "off")}, intensity {light.intensity:F2}"));
+            foreach (AudioSource audio in go.GetComponents<AudioSource>())
+                if (audio.isPlaying) Console.WriteLine("  playing " + string.Join(", ", EngineHost.PlayingClips(audio)));
         }
 
         /// <summary>

@@ -41,6 +41,14 @@ namespace UnityEngine
         /// <summary>Every particle the system has emitted so far, by Emit or by its emission.</summary>
         public static int ParticlesEmitted(ParticleSystem system) => system.EmittedTotal;
 
+        /// <summary>The names of the clips the source plays now: its clip, then its one-shots.</summary>
+        public static IEnumerable<string> PlayingClips(AudioSource source)
+        {
+            if (!source.isPlaying) yield break;
+            if (source.ClipPlaying && source.clip != null) yield return source.clip.name;
+            foreach (AudioSource.OneShot shot in source.OneShots) yield return shot.Clip.name;
+        }
+
         /// <summary>The IMGUI controls drawn in the last frame, in drawing order.</summary>
         public static IReadOnlyList<GuiControl> GuiControls => GuiRecorder.Last;
 

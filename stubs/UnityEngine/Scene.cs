@@ -238,7 +238,9 @@ namespace UnityEngine
                 }
             for (int i = 0; i < fixedSteps; i++)
             {
+                Time.inFixedTimeStep = true;
                 Each("FixedUpdate");
+                Time.inFixedTimeStep = false;
                 Rigidbody.Step(Time.fixedDeltaTime);
             }
             Each("Update");

@@ -14,6 +14,8 @@ namespace UnityEngine
         public static float fixedTime { get; private set; }
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; private set; }
+        /// <summary>True while FixedUpdate runs.</summary>
+        public static bool inFixedTimeStep { get; internal set; }
 
         private static readonly float _startup = (float)System.Diagnostics.Stopwatch.GetTimestamp() / System.Diagnostics.Stopwatch.Frequency;
 

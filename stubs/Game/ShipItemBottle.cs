@@ -1,0 +1,39 @@
+// Stand-in for the game's drinks (Assembly-CSharp): a bottle, whose use drinks a measure of what
+// it holds as the player's mouth swallows, and the elixirs, drunk at once by their second use.
+using System.Runtime.CompilerServices;
+using UnityEngine;
+
+public class ShipItemBottle : ShipItem
+{
+    /// <summary>The player drinks from the bottle while it holds something.</summary>
+    public override void OnAltHeld()
+    {
+        if (amount <= 0f) return;
+        base.OnAltHeld();
+        if (Refs.playerMouthCol != null) Refs.playerMouthCol.PlayDrinkSound();
+    }
+}
+
+/// <summary>An elixir: its use drinks it all.</summary>
+public class ShipItemElixir : ShipItem
+{
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void OnAltActivate()
+    {
+        if (amount <= 0f) return;
+        amount = 0f;
+        if (Refs.playerMouthCol != null) Refs.playerMouthCol.PlayDrinkSound();
+    }
+}
+
+/// <summary>An elixir of unknown effect, drunk like any other.</summary>
+public class ShipItemRandomElixir : ShipItem
+{
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void OnAltActivate()
+    {
+        if (amount <= 0f) return;
+        amount = 0f;
+        if (Refs.playerMouthCol != null) Refs.playerMouthCol.PlayDrinkSound();
+    }
+}
