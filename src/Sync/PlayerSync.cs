@@ -49,6 +49,11 @@ namespace SailwindCoop.Sync
             internal readonly StepCadence Steps = new StepCadence();
             internal readonly WetExitTracker Wet = new WetExitTracker();
             internal AudioSource StepSource;
+            /// <summary>The newest pose's vertical speed, for how hard the member hits the water.</summary>
+            internal float VelY;
+            internal readonly SplashDetector Splash = new SplashDetector();
+            /// <summary>The member's action sounds (eating, the pipe, tools ...), played at the avatar.</summary>
+            internal readonly AvatarActionAudio Audio = new AvatarActionAudio();
         }
 
         private readonly CoopNet _net;
@@ -261,6 +266,15 @@ namespace SailwindCoop.Sync
             remote.Boat = msg.BoatIndex;
             remote.Hands = msg.Hands;
             remote.Speed = new Vector3(msg.Vel.x, 0f, msg.Vel.z).magnitude;
+            remote.VelY = msg.Vel.y;
+        }
+
+        /// <summary>A member's action sound, played at their avatar while it is shown.</summary>
+        internal void PlayRemoteActionSound(PlayerSoundMsg msg)
+        {
+            if (!_remotes.TryGetValue(msg.ActorNetId, out Remote remote) || remote.Avatar == null
+                || !remote.Avatar.activeSelf) return;
+            remote.Audio.Play(remote.Avatar.transform, msg.Kind, msg.Flags, msg.Param, msg.ActorNetId);
         }
 
         /// <summary>Places every avatar for this frame; clears them once play or the session ends.</summary>
@@ -288,6 +302,7 @@ namespace SailwindCoop.Sync
                 // Shown from its first pose on, not at the origin before.
                 if (!remote.Avatar.activeSelf) remote.Avatar.SetActive(true);
                 PlaySteps(remote, dt);
+                remote.Audio.Tick(remote.Avatar.transform);
             }
         }
 
@@ -296,6 +311,9 @@ namespace SailwindCoop.Sync
         {
             StepGround ground = StepSignal.Ground(remote.Hands);
             remote.Wet.Advance(StepSignal.Swims(remote.Hands), dt);
+            // A splash as the member enters the water, the harder the faster they fall in.
+            if (remote.Splash.Advance(StepSignal.Swims(remote.Hands), ground, remote.VelY, dt, out float splash))
+                remote.Audio.PlaySplash(remote.Avatar.transform, splash);
             if (!remote.Steps.Advance(ground, remote.Speed, dt, StepLength, MaxStepSpeed)) return;
             if (remote.StepSource == null)
             {
@@ -310,7 +328,10 @@ namespace SailwindCoop.Sync
         internal void Clear()
         {
             foreach (Remote remote in _remotes.Values)
+            {
+                remote.Audio.StopAll();
                 if (remote.Avatar != null) Object.Destroy(remote.Avatar);
+            }
             _remotes.Clear();
             _rosterChanged = true;
             _wasActive = false;
@@ -343,6 +364,7 @@ namespace SailwindCoop.Sync
                 if (!ready.Contains(id)) _gone.Add(id);
             foreach (uint id in _gone)
             {
+                _remotes[id].Audio.StopAll();
                 if (_remotes[id].Avatar != null) Object.Destroy(_remotes[id].Avatar);
                 _remotes.Remove(id);
             }
