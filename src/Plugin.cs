@@ -64,6 +64,14 @@ namespace SailwindCoop
             {
                 PatchHealth.Set("Deck forces", PatchHealthState.Failed, e.Message);
             }
+            try
+            {
+                PlayerSoundPatches.Apply(harmony);
+            }
+            catch (Exception e)
+            {
+                PatchHealth.Set("Player sounds", PatchHealthState.Failed, e.Message);
+            }
 
             var host = new GameObject("SailwindCoop");
             DontDestroyOnLoad(host);

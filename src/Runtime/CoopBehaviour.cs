@@ -34,6 +34,8 @@ namespace SailwindCoop.Runtime
         internal VoiceSync Voice { get; private set; }
         internal ItemSync Items { get; private set; }
         internal WalletSync Wallet { get; private set; }
+        /// <summary>The players' action sounds: this player's go out, the others' play at their avatars.</summary>
+        internal PlayerActionSoundSync PlayerSounds { get; private set; }
         /// <summary>Pushes on hulls: a guest's oar strokes, played back by the host.</summary>
         internal DeckForceSync DeckForces { get; private set; }
         internal BoatTeleport Teleport { get; } = new BoatTeleport();
@@ -123,6 +125,8 @@ namespace SailwindCoop.Runtime
             Net.On<ItemStateMsg>(Items.Receive);
             Wallet = new WalletSync(Net);
             Net.On<WalletStateMsg>(Wallet.Receive);
+            PlayerSounds = new PlayerActionSoundSync(Net);
+            Net.On<PlayerSoundMsg>(PlayerSounds.OnMessage);
             DeckForces = new DeckForceSync(Net);
             Net.On<DeckForceRequest>(DeckForces.Receive);
             Net.On<OarStrokeMsg>(DeckForces.Receive);
@@ -179,6 +183,9 @@ namespace SailwindCoop.Runtime
             // After the poll, so the states a guest received this frame are on its items.
             Items.Tick();
             Wallet.Tick();
+            // Once the session is over, the sounds' edges, throttles and hook state start afresh.
+            if (Net.Role == Role.None) PlayerSounds.Clear();
+            else PlayerSounds.Tick();
             Teleport.Tick();
             // The world pause belongs to a session; without one the world runs as the game has it.
             if (Net.Role == Role.None && (Pause.Active || _loadingGuests.Count > 0))
