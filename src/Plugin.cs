@@ -96,6 +96,14 @@ namespace SailwindCoop
             {
                 PatchHealth.Set("Pointer input", PatchHealthState.Failed, e.Message);
             }
+            try
+            {
+                PlayerSoundPatches.Apply(harmony);
+            }
+            catch (Exception e)
+            {
+                PatchHealth.Set("Player sounds", PatchHealthState.Failed, e.Message);
+            }
             // Another plug-in's patches, when it is installed; it keeps its own errors.
             KemyFurnitureCompat.Init();
             KemyFurnitureCompat.ApplyPatches(harmony);

@@ -34,6 +34,8 @@ namespace SailwindCoop.Runtime
         internal VoiceSync Voice { get; private set; }
         internal ItemSync Items { get; private set; }
         internal WalletSync Wallet { get; private set; }
+        /// <summary>The players' action sounds: this player's go out, the others' play at their avatars.</summary>
+        internal PlayerActionSoundSync PlayerSounds { get; private set; }
         /// <summary>Pushes on hulls: a guest's oar strokes, played back by the host.</summary>
         internal DeckForceSync DeckForces { get; private set; }
         /// <summary>The shared sleep: the host's clock rules the time of day and the sleep's pace.</summary>
@@ -131,6 +133,8 @@ namespace SailwindCoop.Runtime
             Net.On<ItemStateMsg>(Items.Receive);
             Wallet = new WalletSync(Net);
             Net.On<WalletStateMsg>(Wallet.Receive);
+            PlayerSounds = new PlayerActionSoundSync(Net);
+            Net.On<PlayerSoundMsg>(PlayerSounds.OnMessage);
             DeckForces = new DeckForceSync(Net);
             Net.On<DeckForceRequest>(DeckForces.Receive);
             Net.On<OarStrokeMsg>(DeckForces.Receive);
@@ -195,6 +199,9 @@ namespace SailwindCoop.Runtime
             Items.Tick();
             Wallet.Tick();
             Sleep.Tick();
+            // Once the session is over, the sounds' edges, throttles and hook state start afresh.
+            if (Net.Role == Role.None) PlayerSounds.Clear();
+            else PlayerSounds.Tick();
             Teleport.Tick();
             // Before the knockdown, so an item caught this frame does not also knock the player down.
             if (Net.Role == Role.None) ItemCatch.Clear();

@@ -54,6 +54,11 @@ namespace SailwindCoop.Sync
             /// <summary>Breath, pipe smoke, drips and voice rings on the avatar, and where its hands reach.</summary>
             internal readonly AvatarBodyEffects Effects = new AvatarBodyEffects();
             internal readonly AvatarArmIk Ik = new AvatarArmIk();
+            /// <summary>The newest pose's vertical speed, for how hard the member hits the water.</summary>
+            internal float VelY;
+            internal readonly SplashDetector Splash = new SplashDetector();
+            /// <summary>The member's action sounds (eating, the pipe, tools ...), played at the avatar.</summary>
+            internal readonly AvatarActionAudio Audio = new AvatarActionAudio();
         }
 
         private readonly CoopNet _net;
@@ -301,6 +306,15 @@ namespace SailwindCoop.Sync
             remote.Hands = msg.Hands;
             remote.Posture = msg.Posture;
             remote.Speed = new Vector3(msg.Vel.x, 0f, msg.Vel.z).magnitude;
+            remote.VelY = msg.Vel.y;
+        }
+
+        /// <summary>A member's action sound, played at their avatar while it is shown.</summary>
+        internal void PlayRemoteActionSound(PlayerSoundMsg msg)
+        {
+            if (!_remotes.TryGetValue(msg.ActorNetId, out Remote remote) || remote.Avatar == null
+                || !remote.Avatar.activeSelf) return;
+            remote.Audio.Play(remote.Avatar.transform, msg.Kind, msg.Flags, msg.Param, msg.ActorNetId);
         }
 
         /// <summary>
@@ -343,6 +357,7 @@ namespace SailwindCoop.Sync
                 remote.Effects.SetWetFactor(remote.Wet.WetFactor);
                 remote.Effects.Tick(remote.NetId, root, body, null, default, null, boat, remote.Speed, false,
                     level, shout, underwater, Plugin.Cfg.VoiceVisualMode.Value);
+                remote.Audio.Tick(root);
             }
         }
 
@@ -365,6 +380,9 @@ namespace SailwindCoop.Sync
         {
             StepGround ground = StepSignal.Ground(remote.Hands);
             remote.Wet.Advance(StepSignal.Swims(remote.Hands), dt);
+            // A splash as the member enters the water, the harder the faster they fall in.
+            if (remote.Splash.Advance(StepSignal.Swims(remote.Hands), ground, remote.VelY, dt, out float splash))
+                remote.Audio.PlaySplash(remote.Avatar.transform, splash);
             if (!remote.Steps.Advance(ground, remote.Speed, dt, StepLength, MaxStepSpeed)) return;
             if (remote.StepSource == null)
             {
@@ -417,9 +435,10 @@ namespace SailwindCoop.Sync
             }
         }
 
-        /// <summary>Puts back what the avatar's effects hold and destroys the avatar.</summary>
+        /// <summary>Stops the avatar's sounds, puts back what its effects hold and destroys it.</summary>
         private static void Drop(Remote remote)
         {
+            remote.Audio.StopAll();
             remote.Effects.Clear();
             if (remote.Avatar != null) Object.Destroy(remote.Avatar);
         }

@@ -184,7 +184,8 @@ namespace GameHost
         /// (it can move), else "  control off"; for its needs "  food F, water W, sleep S, food debt D"
         /// (F3) and "  asleep" or "  awake"; for the sun "  time H, day D, timescale T" (H in hours, F3);
         /// "  held" for an item a pointer holds; for a particle system "  particles N live, M emitted,
-        /// playing" (or "stopped"); for a light "  light on, intensity I" (F2; or "light off").
+        /// playing" (or "stopped"); for a light "  light on, intensity I" (F2; or "light off"); for
+        /// each playing audio source "  playing CLIP, CLIP" (its clip, then its one-shots).
         /// </summary>
         private static void Show(string name)
         {
@@ -225,6 +226,8 @@ namespace GameHost
             Sun sun = go.GetComponent<Sun>();
             if (sun != null)
                 Console.WriteLine(FormattableString.Invariant($"  time {sun.localTime:F3}, day {GameState.day}, timescale {Sun.timescale:F3}"));
+            foreach (AudioSource audio in go.GetComponents<AudioSource>())
+                if (audio.isPlaying) Console.WriteLine("  playing " + string.Join(", ", EngineHost.PlayingClips(audio)));
         }
 
         /// <summary>
