@@ -39,6 +39,13 @@ namespace SailwindCoop.Tests
 
                 host.Run("wait 1");
                 Assert.True(Tilt(host.Run("show CoopKnockedBody")) >= 45f);
+                // The guest sees the host's avatar lying too.
+                limit.Restart();
+                while (Tilt(guest.Run("show avatar Anne")) < 45f)
+                {
+                    if (limit.Elapsed.TotalSeconds > 10) throw new TimeoutException("the host's avatar never lay down");
+                    guest.Run("wait 0.1");
+                }
                 host.Run("key Space");
                 Assert.Contains("control on", host.Run("show player"));
                 Assert.Contains("error", host.Run("show CoopKnockedBody"));

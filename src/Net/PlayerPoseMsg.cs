@@ -31,7 +31,7 @@ namespace SailwindCoop.Net
         /// (bit 6) into it; the other bits are left for the hands.
         /// </summary>
         public byte Hands;
-        /// <summary>Standing, or how the member sits or leans (PlayerSit).</summary>
+        /// <summary>Standing, how the member sits or leans (PlayerSit), or lying knocked down.</summary>
         public PlayerPosture Posture;
 
         public MsgType Type => MsgType.PlayerPose;
@@ -51,7 +51,7 @@ namespace SailwindCoop.Net
             Pos = r.GetVector3(); Rot = r.GetQuaternion(); Vel = r.GetVector3();
             Hands = r.GetByte(); Posture = (PlayerPosture)r.GetByte();
             if (Frame != CoordFrame.World && Frame != CoordFrame.Boat) throw new InvalidDataException("Unknown player pose frame");
-            if (Posture > PlayerPosture.LeaningOnRail) throw new InvalidDataException("Unknown player posture");
+            if (Posture > PlayerPosture.Lying) throw new InvalidDataException("Unknown player posture");
             if (Frame == CoordFrame.Boat && BoatIndex == ushort.MaxValue) throw new InvalidDataException("Player pose on no boat");
             // The avatar is placed at this pose every frame, so a broken value is refused rather
             // than shown.
@@ -73,5 +73,7 @@ namespace SailwindCoop.Net
         Seated = 1,
         LeaningBack = 2,
         LeaningOnRail = 3,
+        /// <summary>Knocked down; the pose's rotation lies with the body.</summary>
+        Lying = 4,
     }
 }

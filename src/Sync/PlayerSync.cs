@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using LiteNetLib;
 using SailwindCoop.Net;
+using SailwindCoop.Runtime;
 using UnityEngine;
 
 namespace SailwindCoop.Sync
@@ -241,12 +242,29 @@ namespace SailwindCoop.Sync
             return msg;
         }
 
-        /// <summary>The body's facing: a seated player faces the seat, wherever the head turns.</summary>
-        private static Quaternion BodyRotation(Transform player, Transform boat) =>
-            PlayerSit.Instance != null && PlayerSit.Instance.TryGetBodyWorldRotation(boat, out Quaternion seated) ? seated : player.rotation;
-
-        private static PlayerPosture LocalPosture()
+        /// <summary>
+        /// The body's facing: a seated player faces the seat, wherever the head turns; a knocked
+        /// down one lies with its head where its eyes are.
+        /// </summary>
+        private static Quaternion BodyRotation(Transform player, Transform boat)
         {
+            if (LocalLying(player, out Quaternion lying)) return lying;
+            return PlayerSit.Instance != null && PlayerSit.Instance.TryGetBodyWorldRotation(boat, out Quaternion seated) ? seated : player.rotation;
+        }
+
+        /// <summary>The upright body turned so its up runs from the feet to the head, while knocked down.</summary>
+        private static bool LocalLying(Transform player, out Quaternion rotation)
+        {
+            rotation = player.rotation;
+            PlayerKnockdown knockdown = CoopBehaviour.Instance?.Knockdown;
+            if (knockdown == null || !knockdown.TryLying(out _, out Vector3 feetDir)) return false;
+            rotation = Quaternion.FromToRotation(player.up, -feetDir) * player.rotation;
+            return true;
+        }
+
+        private PlayerPosture LocalPosture()
+        {
+            if (LocalLying(LocalPlayer, out _)) return PlayerPosture.Lying;
             PlayerSit sit = PlayerSit.Instance;
             if (sit == null || !sit.Sitting) return PlayerPosture.Standing;
             switch (sit.Lean)
@@ -355,7 +373,7 @@ namespace SailwindCoop.Sync
                 bool shout = false, underwater = false;
                 voice?.TryGetPeerVoiceVisual(remote.NetId, out level, out shout, out underwater);
                 remote.Effects.SetWetFactor(remote.Wet.WetFactor);
-                remote.Effects.Tick(remote.NetId, root, body, null, default, null, boat, remote.Speed, false,
+                remote.Effects.Tick(remote.NetId, root, body, null, default, null, boat, remote.Speed, remote.Posture == PlayerPosture.Lying,
                     level, shout, underwater, Plugin.Cfg.VoiceVisualMode.Value);
                 remote.Audio.Tick(root);
             }
@@ -366,7 +384,8 @@ namespace SailwindCoop.Sync
         {
             foreach (Remote remote in _remotes.Values)
                 if (remote.Avatar != null && remote.Avatar.activeSelf)
-                    remote.Effects.LateTickHeldItems(remote.NetId, remote.Avatar.transform, null, default, remote.Ik, false, false);
+                    remote.Effects.LateTickHeldItems(remote.NetId, remote.Avatar.transform, null, default, remote.Ik,
+                        remote.Posture == PlayerPosture.Lying, false);
         }
 
         /// <summary>A member's oar stroke: the wake at its oar.</summary>
