@@ -12,8 +12,10 @@ namespace SailwindCoop.Net
     /// </summary>
     public sealed class PlayerPoseMsg : INetMessage
     {
-        /// <summary>Payload bytes: 4 + 8 + 1 + 2 + 12 + 16 + 12 + 1 + 1.</summary>
-        public const int Size = 57;
+        /// <summary>Payload bytes: 4 + 8 + 1 + 2 + 12 + 16 + 12 + 1 + 1 + 12.</summary>
+        public const int Size = 69;
+        /// <summary>The hands byte's bit for a right hand reaching to <see cref="Reach"/>.</summary>
+        public const byte Reaching = 0x01;
 
         /// <summary>Whose pose; the host overwrites it with the sender's id before relaying.</summary>
         public uint NetId;
@@ -28,20 +30,22 @@ namespace SailwindCoop.Net
         public Vector3 Vel;
         /// <summary>
         /// The hands byte: StepSignal packs the ground under the feet (bits 3-5) and treading water
-        /// (bit 6) into it; the other bits are left for the hands.
+        /// (bit 6) into it; the other bits are left for the hands (<see cref="Reaching"/>).
         /// </summary>
         public byte Hands;
         /// <summary>Standing, how the member sits or leans (PlayerSit), or lying knocked down.</summary>
         public PlayerPosture Posture;
+        /// <summary>Where the reaching hand goes, in the body's own space (its middle at the origin).</summary>
+        public Vector3 Reach;
 
         public MsgType Type => MsgType.PlayerPose;
 
-        /// <summary>Wire order: NetId, Tick, Frame, BoatIndex, Pos, Rot, Vel, Hands, Posture.</summary>
+        /// <summary>Wire order: NetId, Tick, Frame, BoatIndex, Pos, Rot, Vel, Hands, Posture, Reach.</summary>
         public void Serialize(NetDataWriter w)
         {
             w.Put(NetId); w.Put(Tick); w.Put((byte)Frame); w.Put(BoatIndex);
             w.PutVector3(Pos); w.PutQuaternion(Rot); w.PutVector3(Vel);
-            w.Put(Hands); w.Put((byte)Posture);
+            w.Put(Hands); w.Put((byte)Posture); w.PutVector3(Reach);
         }
 
         public void Deserialize(NetDataReader r)
@@ -49,7 +53,7 @@ namespace SailwindCoop.Net
             if (r.AvailableBytes < Size) throw new InvalidDataException("Truncated player pose");
             NetId = r.GetUInt(); Tick = r.GetLong(); Frame = (CoordFrame)r.GetByte(); BoatIndex = r.GetUShort();
             Pos = r.GetVector3(); Rot = r.GetQuaternion(); Vel = r.GetVector3();
-            Hands = r.GetByte(); Posture = (PlayerPosture)r.GetByte();
+            Hands = r.GetByte(); Posture = (PlayerPosture)r.GetByte(); Reach = r.GetVector3();
             if (Frame != CoordFrame.World && Frame != CoordFrame.Boat) throw new InvalidDataException("Unknown player pose frame");
             if (Posture > PlayerPosture.Lying) throw new InvalidDataException("Unknown player posture");
             if (Frame == CoordFrame.Boat && BoatIndex == ushort.MaxValue) throw new InvalidDataException("Player pose on no boat");
@@ -57,6 +61,7 @@ namespace SailwindCoop.Net
             // than shown.
             if (!IsFinite(Pos.x) || !IsFinite(Pos.y) || !IsFinite(Pos.z)
                 || !IsFinite(Vel.x) || !IsFinite(Vel.y) || !IsFinite(Vel.z)
+                || !IsFinite(Reach.x) || !IsFinite(Reach.y) || !IsFinite(Reach.z)
                 || !IsFinite(Rot.x) || !IsFinite(Rot.y) || !IsFinite(Rot.z) || !IsFinite(Rot.w))
                 throw new InvalidDataException("Invalid player pose value");
             float norm = Rot.x * Rot.x + Rot.y * Rot.y + Rot.z * Rot.z + Rot.w * Rot.w;

@@ -21,6 +21,11 @@ namespace SailwindCoop.Sync
         private const float MinPlaybackDelayMs = 100f;
         private const string AvatarPrefix = "avatar ";
         private const string BodyName = "body";
+        private const string RightHandName = "right hand";
+        private const string LeftHandName = "left hand";
+        /// <summary>A hand at rest hangs this far out from the body's middle, and this far below it.</summary>
+        private const float HandSide = 0.25f;
+        private const float HandHeight = -0.1f;
         /// <summary>
         /// The mouth and the ears above a player's transform (the middle of the body, where the
         /// avatar root is placed too), along its up axis; the mouth a little in front of the face.
@@ -48,6 +53,7 @@ namespace SailwindCoop.Sync
             /// <summary>The newest pose's hands byte and its walking speed across its support.</summary>
             internal byte Hands;
             internal PlayerPosture Posture;
+            internal Vector3 Reach;
             internal float Speed;
             internal readonly StepCadence Steps = new StepCadence();
             internal readonly WetExitTracker Wet = new WetExitTracker();
@@ -174,7 +180,8 @@ namespace SailwindCoop.Sync
         /// <summary>
         /// The local player's hand reaches toward <paramref name="target"/> (the point
         /// <paramref name="offset"/> in its space) for <paramref name="seconds"/> of real time,
-        /// following it as it moves; a later reach takes the place of one still going.
+        /// following it as it moves; a later reach takes the place of one still going. The pose
+        /// carries the reach, so the others see the avatar's hand go there.
         /// </summary>
         internal void ReachFor(Transform target, Vector3 offset, float seconds)
         {
@@ -234,6 +241,11 @@ namespace SailwindCoop.Sync
                 if (vel.magnitude <= MaxSentSpeed) msg.Vel = vel;
             }
             msg.Hands = StepSignal.Pack(LocalGround(), PlayerSwimming.swimming);
+            if (_reachTarget != null && Time.unscaledTime < _reachUntil)
+            {
+                msg.Hands |= PlayerPoseMsg.Reaching;
+                msg.Reach = player.InverseTransformPoint(_reachTarget.TransformPoint(_reachOffset));
+            }
             msg.Posture = LocalPosture();
             _hasSent = true;
             _sentFrame = msg.Frame;
@@ -323,6 +335,7 @@ namespace SailwindCoop.Sync
             remote.Boat = msg.BoatIndex;
             remote.Hands = msg.Hands;
             remote.Posture = msg.Posture;
+            remote.Reach = msg.Reach;
             remote.Speed = new Vector3(msg.Vel.x, 0f, msg.Vel.z).magnitude;
             remote.VelY = msg.Vel.y;
         }
@@ -373,19 +386,36 @@ namespace SailwindCoop.Sync
                 bool shout = false, underwater = false;
                 voice?.TryGetPeerVoiceVisual(remote.NetId, out level, out shout, out underwater);
                 remote.Effects.SetWetFactor(remote.Wet.WetFactor);
-                remote.Effects.Tick(remote.NetId, root, body, null, default, null, boat, remote.Speed, remote.Posture == PlayerPosture.Lying,
+                remote.Effects.Tick(remote.NetId, root, body, null, default, body.Find(RightHandName), boat, remote.Speed, remote.Posture == PlayerPosture.Lying,
                     level, shout, underwater, Plugin.Cfg.VoiceVisualMode.Value);
                 remote.Audio.Tick(root);
             }
         }
 
-        /// <summary>After the avatars' pose: a spyglass or quadrant a member holds up goes to the eye.</summary>
+        /// <summary>
+        /// After the avatars' pose: a member's reaching hand goes to its target, a spyglass or
+        /// quadrant held up goes to the eye with both hands, and the hands are placed.
+        /// </summary>
         internal void LateTick()
         {
             foreach (Remote remote in _remotes.Values)
-                if (remote.Avatar != null && remote.Avatar.activeSelf)
-                    remote.Effects.LateTickHeldItems(remote.NetId, remote.Avatar.transform, null, default, remote.Ik,
-                        remote.Posture == PlayerPosture.Lying, false);
+            {
+                if (remote.Avatar == null || !remote.Avatar.activeSelf) continue;
+                Transform root = remote.Avatar.transform;
+                if ((remote.Hands & PlayerPoseMsg.Reaching) != 0) remote.Ik.SetTarget(true, true, remote.Reach, false);
+                remote.Effects.LateTickHeldItems(remote.NetId, root, null, default, remote.Ik,
+                    remote.Posture == PlayerPosture.Lying, false);
+                PlaceHand(remote, root.Find(BodyName + "/" + RightHandName), true);
+                PlaceHand(remote, root.Find(BodyName + "/" + LeftHandName), false);
+            }
+        }
+
+        /// <summary>A hand at its target, else hanging at its side.</summary>
+        private static void PlaceHand(Remote remote, Transform hand, bool right)
+        {
+            hand.position = remote.Ik.TryGetTarget(right, out Vector3 target)
+                ? remote.Avatar.transform.TransformPoint(target)
+                : hand.parent.TransformPoint(new Vector3(right ? HandSide : -HandSide, HandHeight, 0f));
         }
 
         /// <summary>A member's oar stroke: the wake at its oar.</summary>
@@ -464,12 +494,15 @@ namespace SailwindCoop.Sync
 
         /// <summary>
         /// A plain, unparented object named "avatar NAME", hidden until its first pose, with its
-        /// body: the part that sits and leans.
+        /// body: the part that sits and leans, with its hands.
         /// </summary>
         private static GameObject NewAvatar(string name)
         {
             var avatar = new GameObject(AvatarPrefix + name);
-            new GameObject(BodyName).transform.SetParent(avatar.transform, false);
+            Transform body = new GameObject(BodyName).transform;
+            body.SetParent(avatar.transform, false);
+            new GameObject(RightHandName).transform.SetParent(body, false);
+            new GameObject(LeftHandName).transform.SetParent(body, false);
             avatar.SetActive(false);
             return avatar;
         }
