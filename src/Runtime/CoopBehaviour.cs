@@ -30,6 +30,8 @@ namespace SailwindCoop.Runtime
         internal PlayerSync Players { get; private set; }
         /// <summary>Each member's belt, worn on its avatar.</summary>
         internal BeltSync Belts { get; private set; }
+        /// <summary>Each member's look from the character studio, worn by its avatar.</summary>
+        internal AvatarLookSync Looks { get; private set; }
         internal DiceSync Dice { get; } = new DiceSync();
         internal VoiceSync Voice { get; private set; }
         internal ItemSync Items { get; private set; }
@@ -125,6 +127,8 @@ namespace SailwindCoop.Runtime
             Net.On<PlayerPoseMsg>(Players.Receive);
             Belts = new BeltSync(Net, Players);
             Net.On<BeltStateMsg>(Belts.Receive);
+            Looks = new AvatarLookSync(Net, Players);
+            Net.On<AvatarChangeMsg>(Looks.Receive);
             // Sends the pose, places the belts and the voices after everything else has moved.
             gameObject.AddComponent<AvatarSnapshotSender>().Owner = this;
             Voice = new VoiceSync(Net, Players);
@@ -194,6 +198,7 @@ namespace SailwindCoop.Runtime
             // avatars once the session or the world ends.
             Players.Tick(Voice);
             Belts.Tick();
+            Looks.Tick();
             Dice.Tick(PlayingCoop);
             // After the poll, so the states a guest received this frame are on its items.
             Items.Tick();
@@ -271,7 +276,7 @@ namespace SailwindCoop.Runtime
                 CloseAvatarMenu();
                 return;
             }
-            if (_avatarMenu == null) _avatarMenu = new AvatarSelectUI(AvatarCatalog.CurrentSelection);
+            if (_avatarMenu == null) _avatarMenu = new AvatarSelectUI(AvatarCatalog.CurrentSelection, Looks.ResolvePreview);
             _avatarMenu.Open();
         }
 

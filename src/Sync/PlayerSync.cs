@@ -20,7 +20,7 @@ namespace SailwindCoop.Sync
         /// <summary>The least delay remote motion plays behind the host clock, in ms.</summary>
         private const float MinPlaybackDelayMs = 100f;
         private const string AvatarPrefix = "avatar ";
-        private const string BodyName = "body";
+        internal const string BodyName = "body";
         private const string RightHandName = "right hand";
         private const string LeftHandName = "left hand";
         /// <summary>A hand at rest hangs this far out from the body's middle, and this far below it.</summary>

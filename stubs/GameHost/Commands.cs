@@ -34,9 +34,11 @@ namespace GameHost
                     case "key":
                         KeyCode key = ParseKey(arg);
                         Input.Press(key);
-                        // As in Unity, Return and Backspace also reach Input.inputString.
+                        // As in Unity, Return and Backspace also reach Input.inputString, and a
+                        // Backspace reaches the focused text field.
                         string typed = KeyText(key);
                         if (typed != null) Input.Type(typed);
+                        if (key == KeyCode.Backspace) EngineHost.Type(typed);
                         _frames.Run(1);
                         Input.Release(key);
                         _frames.Run(1);
@@ -185,7 +187,8 @@ namespace GameHost
         /// (F3) and "  asleep" or "  awake"; for the sun "  time H, day D, timescale T" (H in hours, F3);
         /// "  held" for an item a pointer holds; for a particle system "  particles N live, M emitted,
         /// playing" (or "stopped"); for a light "  light on, intensity I" (F2; or "light off"); for
-        /// each playing audio source "  playing CLIP, CLIP" (its clip, then its one-shots).
+        /// each playing audio source "  playing CLIP, CLIP" (its clip, then its one-shots); for a
+        /// character model, "  wears PART, PART" (its active parts).
         /// </summary>
         private static void Show(string name)
         {
@@ -228,6 +231,9 @@ namespace GameHost
                 Console.WriteLine(FormattableString.Invariant($"  time {sun.localTime:F3}, day {GameState.day}, timescale {Sun.timescale:F3}"));
             foreach (AudioSource audio in go.GetComponents<AudioSource>())
                 if (audio.isPlaying) Console.WriteLine("  playing " + string.Join(", ", EngineHost.PlayingClips(audio)));
+            // A character model: the parts it wears, as their renderers' objects are named.
+            List<string> worn = go.GetComponentsInChildren<SkinnedMeshRenderer>().Select(r => r.name).ToList();
+            if (worn.Count > 0) Console.WriteLine("  wears " + string.Join(", ", worn));
         }
 
         /// <summary>

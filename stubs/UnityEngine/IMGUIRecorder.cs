@@ -179,7 +179,10 @@ namespace UnityEngine
             _focusedId = control.FieldIndex + 1;
             if (_typing != null && control.Enabled && Is(EventType.KeyDown))
             {
-                value += _typing;
+                // A backspace takes the last character away, as the field's Backspace key does.
+                foreach (char c in _typing)
+                    if (c != '\b') value += c;
+                    else if (value.Length > 0) value = value.Substring(0, value.Length - 1);
                 if (maxLength > 0 && value.Length > maxLength) value = value.Substring(0, maxLength);
                 _typing = null;
                 Event.current.Use();
