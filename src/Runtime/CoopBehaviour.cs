@@ -86,6 +86,8 @@ namespace SailwindCoop.Runtime
             && SaveLoadManager.instance.currentSlot == CoopSettingsLogic.ClampSaveSlot(Plugin.Cfg.CoopSaveSlot.Value);
         public bool CoopMenuOpen => Window.Visible;
         public bool AvatarMenuOpen => _avatarMenu != null && _avatarMenu.Visible;
+        /// <summary>A text field of the character studio has the keyboard.</summary>
+        public bool AvatarTypingText => _avatarMenu != null && _avatarMenu.IsTypingText;
         /// <summary>The character studio took this frame's Esc; the menus under it leave it alone.</summary>
         public bool AvatarConsumedEscapeThisFrame { get; private set; }
         /// <summary>A co-op window is over the game and takes the keyboard.</summary>

@@ -62,9 +62,11 @@ namespace SailwindCoop.Runtime {
         public static int ActiveIndex => _capture.ActiveIndex;
         public static KeyCaptureSource ActiveSource => _capture.Source;
         /// <summary>
-        /// True while capturing from any surface and on the frame capture ended.
+        /// True while capturing from any surface and on the frame capture ended, and while the
+        /// character studio has a text field typed in.
         /// </summary>
-        public static bool SuppressGameplayInput => _capture.ShouldSuppress(Time.frameCount);
+        public static bool SuppressGameplayInput => _capture.ShouldSuppress(Time.frameCount)
+            || (CoopBehaviour.Instance != null && CoopBehaviour.Instance.AvatarTypingText);
         // Bumped on every keybind or capture change so callers with cached
         // labels or conflict text know to rebuild them.
         public static int Revision { get; private set; }
