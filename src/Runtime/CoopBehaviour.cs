@@ -230,7 +230,10 @@ namespace SailwindCoop.Runtime
             Pause.Tick();
             HostPause.Tick();
             // Push-to-talk is not read while a co-op window or a key capture has the keyboard.
-            Voice.Tick(!ModalOverlayOpen && !CoopKeybinds.SuppressGameplayInput);
+            // Outside a session the microphone test plays back on its own.
+            bool pushToTalk = !ModalOverlayOpen && !CoopKeybinds.SuppressGameplayInput;
+            if (Net.Role == Role.None && Voice.MicTestActive) Voice.TickIdlePreview(pushToTalk);
+            else Voice.Tick(pushToTalk);
             Window.Tick();
         }
 

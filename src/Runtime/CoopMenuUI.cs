@@ -4,6 +4,7 @@ using System.IO;
 using BepInEx;
 using SailwindCoop.Avatar;
 using SailwindCoop.Net;
+using SailwindCoop.Sync;
 using Steamworks;
 using UnityEngine;
 
@@ -11,7 +12,8 @@ namespace SailwindCoop.Runtime
 {
     /// <summary>
     /// The co-op window that the menu key opens: host this world, join by address or Steam ID, a
-    /// LAN host or a recent host, run or end the session, and the co-op keys. Its View* state is
+    /// LAN host or a recent host, run or end the session, each member's voice (mute, volume), the
+    /// microphone (its test and device) and the co-op keys. Its View* state is
     /// what the game's own pages show of the session.
     /// </summary>
     internal sealed class CoopMenuUI
@@ -25,6 +27,8 @@ namespace SailwindCoop.Runtime
         }
 
         private const int WindowId = 0x5C00;
+        /// <summary>A member's voice goes up to twice its own loudness, as the crew voice volume does.</summary>
+        private const float MaxPeerVolume = 2f;
 
         private readonly CoopBehaviour _coop;
         private readonly HostBookmarks _bookmarks;
@@ -299,6 +303,7 @@ namespace SailwindCoop.Runtime
             if (ViewMessage.Length > 0) GUILayout.Label(ViewMessage);
             if (GUILayout.Button("Avatar: " + AvatarCatalog.DisplayNameFor(AvatarCatalog.CurrentSelection))) _coop.ToggleAvatarMenu();
             if (_coop.Teleport.Available && GUILayout.Button("Teleport to boat")) _coop.Teleport.Request();
+            DrawMicrophone();
             DrawKeys();
             if (GUILayout.Button("Close")) Hide();
             GUI.DragWindow();
@@ -323,10 +328,45 @@ namespace SailwindCoop.Runtime
             if (GUILayout.Button("Cancel")) ViewMods.Cancel();
         }
 
+        /// <summary>Each member, and for the others their voice: mute and a volume step of 10%.</summary>
         private void DrawRoster(CoopNet net)
         {
+            VoiceSync voice = _coop.Voice;
             foreach (SessionMemberInfo member in net.RosterSnapshot)
+            {
+                GUILayout.BeginHorizontal();
                 GUILayout.Label((member.IsHost ? "Host: " : "Guest: ") + member.Name + " (" + member.State + ")");
+                if (member.NetId != 0 && member.NetId != net.MyNetId)
+                {
+                    bool muted = voice.IsPeerMuted(member.NetId);
+                    if (GUILayout.Button((muted ? "Unmute " : "Mute ") + member.Name)) voice.SetPeerMuted(member.NetId, !muted);
+                    float volume = voice.GetPeerVolume(member.NetId);
+                    if (GUILayout.Button(member.Name + " volume -")) voice.SetPeerVolume(member.NetId, CoopSettingsLogic.StepVolume(volume, -1, MaxPeerVolume));
+                    GUILayout.Label(CoopSettingsLogic.FormatVolume(volume, MaxPeerVolume));
+                    if (GUILayout.Button(member.Name + " volume +")) voice.SetPeerVolume(member.NetId, CoopSettingsLogic.StepVolume(volume, 1, MaxPeerVolume));
+                }
+                GUILayout.EndHorizontal();
+            }
+        }
+
+        /// <summary>
+        /// The microphone: a test that plays it back with its level, and which device it is (the
+        /// default, then each one the system has, in turn).
+        /// </summary>
+        private void DrawMicrophone()
+        {
+            VoiceSync voice = _coop.Voice;
+            GUILayout.BeginHorizontal();
+            if (GUILayout.Button("Mic test: " + (voice.MicTestActive ? "on" : "off"))) voice.SetMicTest(!voice.MicTestActive);
+            if (voice.MicTestActive) GUILayout.Label("Mic level " + Mathf.RoundToInt(Mathf.Clamp01(voice.LocalInputLevel) * 100f) + "%");
+            GUILayout.EndHorizontal();
+            string device = Plugin.Cfg.VoiceInputDevice.Value;
+            if (GUILayout.Button("Microphone: " + (device.Length > 0 ? device : "default")))
+            {
+                string[] devices = voice.GetInputDevices(true);
+                int at = Array.IndexOf(devices, device);
+                Plugin.Cfg.VoiceInputDevice.Value = at + 1 < devices.Length ? devices[at + 1] : "";
+            }
         }
 
         private void DrawJoinList(bool unblocked)
