@@ -1951,9 +1951,9 @@ namespace SailwindCoop.Runtime
                 for (int i = 0; i < found.Length && i < free; i++)
                 {
                     LanHost host = found[i];
-                    // Only hosts that report protocol version 132 are joinable; the others are
-                    // listed as another version.
-                    bool compatible = host.ProtocolVersion == 132;
+                    // Only hosts that report this build's protocol version are joinable; the
+                    // others are listed as another version.
+                    bool compatible = host.ProtocolVersion == Protocol.Version;
                     bool full = host.Players >= host.MaxPlayers;
                     string name = string.IsNullOrEmpty(host.HostName) ? "Host" : host.HostName;
                     string note2 = !compatible ? " (other version)" : !host.Accepting ? " (locked)" : full ? " (full)" : "";
