@@ -87,6 +87,7 @@ namespace SailwindCoop.Net
         VittlesPourRequest = 115,
         SoupMugState = 116,
         BetterPortsDock = 117,
+        ItemPose = 118,
 
         // Missions and postal board: 130 to 149.
         MissionAccept = 130,

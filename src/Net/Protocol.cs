@@ -14,7 +14,7 @@ namespace SailwindCoop.Net
         /// Sent in the connection request and the LAN beacon; peers with another version are
         /// refused. Raise it whenever any message layout or MsgType value changes.
         /// </summary>
-        public const int Version = 133;
+        public const int Version = 134;
 
         // Reused by WriteShared so that a broadcast is encoded once without allocating.
         static readonly NetDataWriter _shared = new NetDataWriter();
@@ -131,6 +131,7 @@ namespace SailwindCoop.Net
                 case MsgType.VittlesPourRequest: return new VittlesPourRequestMsg();
                 case MsgType.SoupMugState: return new SoupMugStateMsg();
                 case MsgType.BetterPortsDock: return new BetterPortsDockMsg();
+                case MsgType.ItemPose: return new ItemPoseMsg();
 
                 case MsgType.MissionAccept: return new MissionAcceptMsg();
                 case MsgType.MissionAbandon: return new MissionAbandonMsg();
