@@ -137,6 +137,7 @@ namespace SailwindCoop.Runtime
             Net.On<VoiceDataMsg>(Voice.OnRemoteVoice);
             Items = new ItemSync(Net);
             Net.On<ItemStateMsg>(Items.Receive);
+            Net.On<ItemPoseMsg>(Items.ReceivePose);
             Wallet = new WalletSync(Net);
             Net.On<WalletStateMsg>(Wallet.Receive);
             PlayerSounds = new PlayerActionSoundSync(Net);

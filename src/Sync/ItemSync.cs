@@ -11,7 +11,7 @@ namespace SailwindCoop.Sync
     /// a guest puts each received state on its copy of the item. An item is known on both sides by
     /// its SaveablePrefab.instanceId, which the guest's copy keeps because it loads the host's save.
     /// </summary>
-    internal sealed class ItemSync
+    internal sealed partial class ItemSync
     {
         /// <summary>How often the host compares its items with the states it sent, in seconds.</summary>
         private const float ScanInterval = 0.2f;
@@ -178,9 +178,11 @@ namespace SailwindCoop.Sync
             if (!IsHostSession)
             {
                 // A guest keeps the holders from the host's states while its session lasts.
-                if (_sent.Count > 0 || _greeted.Count > 0 || (_holders.Count > 0 && !IsClientSession)) Clear();
+                if (_sent.Count > 0 || _greeted.Count > 0 || ((_holders.Count > 0 || _playback.Count > 0) && !IsClientSession)) Clear();
+                if (IsClientSession) TickMotion();
                 return;
             }
+            TickMotion();
             float now = Time.unscaledTime;
             if (now < _nextScan) return;
             _nextScan = now + ScanInterval;
@@ -203,6 +205,7 @@ namespace SailwindCoop.Sync
             _byId.Clear();
             _indexedFrame = -1;
             _rosterChanged = true;
+            ClearMotion();
         }
 
         /// <summary>Host: compares every item with its last sent state and sends those that moved on.</summary>
@@ -263,14 +266,14 @@ namespace SailwindCoop.Sync
 
         /// <summary>
         /// The item's state as the message carries it. Its holder is this player when it is in this
-        /// player's hand (what guests hold does not reach the host yet). The world's items have no
+        /// player's hand, else the guest whose pick up reached the host. The world's items have no
         /// slot, light, crate or details state yet, so those stay at their defaults.
         /// </summary>
         private void Capture(ShipItem item, int instanceId, ItemStateMsg state)
         {
             state.InstanceId = instanceId;
             state.PrefabIndex = PrefabOf(item);
-            state.HolderNetId = item == LocalHeldItem ? _net.MyNetId : 0u;
+            state.HolderNetId = item == LocalHeldItem ? _net.MyNetId : RemoteHolderOf(instanceId);
             state.Amount = item.amount;
             state.Health = item.health;
             state.Sold = item.sold;

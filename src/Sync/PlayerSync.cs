@@ -165,6 +165,13 @@ namespace SailwindCoop.Sync
         internal Transform AvatarOf(uint netId) =>
             _remotes.TryGetValue(netId, out Remote remote) && remote.Avatar != null ? remote.Avatar.transform : null;
 
+        /// <summary>A member's avatar's right hand, where what they hold is, while the avatar is shown; else null.</summary>
+        internal Transform RightHandOf(uint netId)
+        {
+            Transform avatar = AvatarOf(netId);
+            return avatar != null && avatar.gameObject.activeSelf ? avatar.Find(BodyName + "/" + RightHandName) : null;
+        }
+
         private static Vector3 MouthOf(Transform body) =>
             body.position + body.up * MouthHeight + body.forward * MouthForward;
 
