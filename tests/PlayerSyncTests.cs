@@ -117,7 +117,7 @@ namespace SailwindCoop.Tests
             Assert.Equal(3.5f, target.position.x, 3);
         }
 
-        private static void WaitForAvatar(GameHostProcess game, string avatar, Vector3 expected)
+        internal static void WaitForAvatar(GameHostProcess game, string avatar, Vector3 expected)
         {
             var limit = Stopwatch.StartNew();
             string shown;
@@ -130,7 +130,7 @@ namespace SailwindCoop.Tests
             }
         }
 
-        private static Vector3 Position(string shown)
+        internal static Vector3 Position(string shown)
         {
             Match m = Regex.Match(shown, @"position \(([-\d.]+), ([-\d.]+), ([-\d.]+)\)");
             if (!m.Success) throw new FormatException("no position in:\n" + shown);

@@ -242,6 +242,8 @@ namespace GameHost
         /// enum name, or the name of an object whose component it passes; "double quotes" keep spaces), as the game's own input would, then runs a
         /// frame. A returned value is printed as "  returned V". "do OBJECT position X Y Z" instead
         /// sets the object's world position (as if carried there) and prints "  position (x, y, z)";
+        /// "do OBJECT rotation X Y Z" turns it to those world Euler angles (as the player turns) and
+        /// prints "  rotation (x, y, z)";
         /// "do OBJECT velocity X Y Z" sets its rigid body moving at that world velocity, in m/s, as a
         /// throw does, and prints "  velocity (x, y, z)".
         /// </summary>
@@ -257,6 +259,12 @@ namespace GameHost
                 if (args.Length != 3) throw new ArgumentException("do OBJECT position needs X Y Z");
                 go.transform.position = new Vector3(ParseFloat(args[0]), ParseFloat(args[1]), ParseFloat(args[2]));
                 Console.WriteLine("  position " + go.transform.position);
+            }
+            else if (method == "rotation")
+            {
+                if (args.Length != 3) throw new ArgumentException("do OBJECT rotation needs X Y Z");
+                go.transform.rotation = Quaternion.Euler(ParseFloat(args[0]), ParseFloat(args[1]), ParseFloat(args[2]));
+                Console.WriteLine("  rotation " + go.transform.eulerAngles);
             }
             else if (method == "velocity")
             {
