@@ -12,12 +12,16 @@ namespace SailwindCoop.Tests
         private static float Shown(string shown, string label) =>
             float.Parse(Regex.Match(shown, label + @" (-?[\d.]+)").Groups[1].Value, CultureInfo.InvariantCulture);
 
-        /// <summary>How much water the player drinks up in ten seconds of play.</summary>
+        /// <summary>
+        /// How much water the player drinks up in an hour of the game's day, over ten seconds of play
+        /// (by the day, not the wall clock, so a busy machine's slower frames do not count).
+        /// </summary>
         private static float ThirstIn10s(GameHostProcess game)
         {
-            float before = Shown(game.Run("show player"), "water");
+            float before = Shown(game.Run("show player"), "water"), from = Shown(game.Run("show sun"), "time");
             game.Run("wait 10");
-            return before - Shown(game.Run("show player"), "water");
+            float drunk = before - Shown(game.Run("show player"), "water");
+            return drunk / (Shown(game.Run("show sun"), "time") - from);
         }
 
         [Fact]
