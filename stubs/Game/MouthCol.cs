@@ -26,8 +26,9 @@ public class MouthCol : MonoBehaviour
     }
 
     /// <summary>
-    /// The game's mouth eats the food held against it here. The stand-in world has no food, so
-    /// nothing is brought to the mouth and the chewing sound stays silent.
+    /// The game's mouth eats the food held against it here. The stand-in's food is eaten by its
+    /// own use (ShipItemFood.OnAltHeld), so nothing is brought to the mouth and the chewing sound
+    /// stays silent.
     /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Update()

@@ -1,8 +1,8 @@
 // Stand-in for the game's prefab directory (Assembly-CSharp): the item prefabs a save's
 // prefabIndex refers to. The prefabs are inactive templates under the directory's object, each
-// with its SaveablePrefab, ShipItem (the bottle's is a ShipItemBottle, the oar's a ShipItemOar),
-// and rigid-body side (an ItemRigidbody and a 1 kg body, lying still until a pointer lets go of the
-// item); a load instantiates them.
+// with its SaveablePrefab, ShipItem (the bottle's is a ShipItemBottle, the oar's a ShipItemOar, the
+// bread's a ShipItemFood), and rigid-body side (an ItemRigidbody and a 1 kg body, lying still until
+// a pointer lets go of the item); a load instantiates them.
 //
 // Which item a slot holds depends on what is installed, as content mods add to the game's own. Here a
 // game folder may have a text file (ItemsFile, "items.txt") whose lines "SLOT NAME" install another
@@ -35,6 +35,7 @@ public class PrefabsDirectory : MonoBehaviour
             Prefab<ShipItemBottle>(1, "bottle", 1f),
             Prefab(2, "lantern", 1f),
             Oar(3),
+            Prefab<ShipItemFood>(4, "bread", 1f),
         };
         if (ItemsFile != null && File.Exists(ItemsFile))
             foreach (string line in File.ReadAllLines(ItemsFile))

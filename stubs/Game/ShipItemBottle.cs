@@ -6,6 +6,7 @@ using UnityEngine;
 public class ShipItemBottle : ShipItem
 {
     /// <summary>The player drinks from the bottle while it holds something.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public override void OnAltHeld()
     {
         if (amount <= 0f) return;
