@@ -104,6 +104,14 @@ namespace SailwindCoop
             {
                 PatchHealth.Set("Player sounds", PatchHealthState.Failed, e.Message);
             }
+            try
+            {
+                ItemOperationPatches.Apply(harmony);
+            }
+            catch (Exception e)
+            {
+                PatchHealth.Set("Items", PatchHealthState.Failed, e.Message);
+            }
             // Another plug-in's patches, when it is installed; it keeps its own errors.
             KemyFurnitureCompat.Init();
             KemyFurnitureCompat.ApplyPatches(harmony);

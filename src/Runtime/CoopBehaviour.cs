@@ -137,6 +137,8 @@ namespace SailwindCoop.Runtime
             Net.On<VoiceDataMsg>(Voice.OnRemoteVoice);
             Items = new ItemSync(Net);
             Net.On<ItemStateMsg>(Items.Receive);
+            Net.On<ItemOperationRequestMsg>(Items.ReceiveOperation);
+            Net.On<ItemOperationResultMsg>(Items.ReceiveOperationResult);
             Wallet = new WalletSync(Net);
             Net.On<WalletStateMsg>(Wallet.Receive);
             PlayerSounds = new PlayerActionSoundSync(Net);

@@ -11,7 +11,7 @@ namespace SailwindCoop.Sync
     /// a guest puts each received state on its copy of the item. An item is known on both sides by
     /// its SaveablePrefab.instanceId, which the guest's copy keeps because it loads the host's save.
     /// </summary>
-    internal sealed class ItemSync
+    internal sealed partial class ItemSync
     {
         /// <summary>How often the host compares its items with the states it sent, in seconds.</summary>
         private const float ScanInterval = 0.2f;
@@ -161,6 +161,7 @@ namespace SailwindCoop.Sync
         internal void Receive(ItemStateMsg msg, NetPeer peer)
         {
             if (_net.Role != Role.Client || !_net.IsHostPeer(peer)) return;
+            if (HoldForOperation(msg, peer)) return;
             ShipItem item = FindByInstanceId(msg.InstanceId);
             // An item this world lacks, or another kind under the same id, is left alone; making
             // and removing items is the item operations' part.
@@ -175,6 +176,7 @@ namespace SailwindCoop.Sync
         /// <summary>Each frame: the host sends the items that changed and greets new ready guests.</summary>
         internal void Tick()
         {
+            TickOperations();
             if (!IsHostSession)
             {
                 // A guest keeps the holders from the host's states while its session lasts.
@@ -203,6 +205,7 @@ namespace SailwindCoop.Sync
             _byId.Clear();
             _indexedFrame = -1;
             _rosterChanged = true;
+            ClearOperations();
         }
 
         /// <summary>Host: compares every item with its last sent state and sends those that moved on.</summary>

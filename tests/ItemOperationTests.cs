@@ -1,0 +1,43 @@
+using System;
+using System.Diagnostics;
+using Xunit;
+using static SailwindCoop.Tests.CoopWindowTests;
+
+namespace SailwindCoop.Tests
+{
+    public class ItemOperationTests
+    {
+        [Fact]
+        public void AGuestEatingBreadLowersItsAmountOnTheHost()
+        {
+            int port = CoopNetTests.FreePort();
+            using (var host = new GameHostProcess(Game(port, "Anne")))
+            using (var guest = new GameHostProcess(Game(port, "Bo")))
+            {
+                HostAndJoin(host, guest, port);
+                Assert.Contains("amount 1.00", host.Run("show bread"));
+
+                // Two bites, the second before the first is answered: the game's use of held food.
+                guest.Run("pick bread");
+                guest.Run("do bread OnAltHeld");
+                guest.Run("do bread OnAltHeld");
+                Assert.Contains("amount 0.50", guest.Run("show bread"));
+                WaitForShown(host, "bread", "amount 0.50");
+                // The guest's copy keeps its bites as the host's states and answers come in.
+                guest.Run("wait 0.5");
+                Assert.Contains("amount 0.50", guest.Run("show bread"));
+            }
+        }
+
+        private static void WaitForShown(GameHostProcess game, string item, string text)
+        {
+            var limit = Stopwatch.StartNew();
+            string shown;
+            while (!(shown = game.Run("show " + item)).Contains(text))
+            {
+                if (limit.Elapsed.TotalSeconds > 10) throw new TimeoutException(item + " never showed '" + text + "':\n" + shown);
+                game.Run("wait 0.2");
+            }
+        }
+    }
+}
