@@ -138,6 +138,8 @@ namespace SailwindCoop.Runtime
             Items = new ItemSync(Net);
             Net.On<ItemStateMsg>(Items.Receive);
             Net.On<ItemPoseMsg>(Items.ReceivePose);
+            Net.On<ItemOperationRequestMsg>(Items.ReceiveOperation);
+            Net.On<ItemOperationResultMsg>(Items.ReceiveOperationResult);
             Wallet = new WalletSync(Net);
             Net.On<WalletStateMsg>(Wallet.Receive);
             PlayerSounds = new PlayerActionSoundSync(Net);
