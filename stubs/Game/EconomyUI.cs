@@ -37,6 +37,14 @@ public class EconomyUI : MonoBehaviour
         uiActive = false;
     }
 
+    /// <summary>
+    /// Draws the open page again, with the market's prices as they are now. The stand-in draws no
+    /// page (the prices are read from the market), so there is nothing to redraw.
+    /// </summary>
+    public void RefreshPage()
+    {
+    }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ChangeListPage(int direction)
     {

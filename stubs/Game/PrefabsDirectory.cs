@@ -1,8 +1,8 @@
 // Stand-in for the game's prefab directory (Assembly-CSharp): the item prefabs a save's
 // prefabIndex refers to. The prefabs are inactive templates under the directory's object, each
-// with its SaveablePrefab, ShipItem (the bottle's is a ShipItemBottle, the oar's a ShipItemOar),
-// and rigid-body side (an ItemRigidbody and a 1 kg body, lying still until a pointer lets go of the
-// item); a load instantiates them.
+// with its SaveablePrefab, ShipItem (the bottle's is a ShipItemBottle, the oar's a ShipItemOar; the
+// crate is also cargo, a Good), and rigid-body side (an ItemRigidbody and a 1 kg body, lying still
+// until a pointer lets go of the item); a load instantiates them.
 //
 // Which item a slot holds depends on what is installed, as content mods add to the game's own. Here a
 // game folder may have a text file (ItemsFile, "items.txt") whose lines "SLOT NAME" install another
@@ -31,7 +31,7 @@ public class PrefabsDirectory : MonoBehaviour
         instance = this;
         directory = new[]
         {
-            Prefab(0, "crate", 10f),
+            Cargo(Prefab(0, "crate", 10f), 0),
             Prefab<ShipItemBottle>(1, "bottle", 1f),
             Prefab(2, "lantern", 1f),
             Oar(3),
@@ -66,6 +66,13 @@ public class PrefabsDirectory : MonoBehaviour
         item.sold = true;
         prefab.AddComponent<Rigidbody>().isKinematic = true;
         item.itemRigidbodyC = prefab.AddComponent<ItemRigidbody>();
+        return prefab;
+    }
+
+    /// <summary>Makes the item cargo: a crate of the good <paramref name="goodIndex"/>.</summary>
+    private static GameObject Cargo(GameObject prefab, int goodIndex)
+    {
+        prefab.AddComponent<Good>().goodIndex = goodIndex;
         return prefab;
     }
 

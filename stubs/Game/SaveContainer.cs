@@ -17,6 +17,17 @@ public class SaveContainer
 
     /// <summary>GameState.modData.</summary>
     public Dictionary<string, string> modData = new Dictionary<string, string>();
+
+    /// <summary>The ports' markets, by port index.</summary>
+    public List<SaveMarketData> markets = new List<SaveMarketData>();
+}
+
+/// <summary>A port's market: its stock of each good and its traded total.</summary>
+public class SaveMarketData
+{
+    public int portIndex;
+    public float[] supply;
+    public float traded;
 }
 
 /// <summary>A SaveableObject's place.</summary>

@@ -4,7 +4,7 @@
 // Refs.charController and Refs.ovrController; its PlayerCrouching lowers the head; its PlayerNeeds),
 // the boat with its deck (whose floor is a BoxCollider), its bed, its embark trigger, its rigid body
 // (afloat: the water holds it up) and the items on it, the sun, and the port's townsfolk
-// (TownNPCSpawner); SaveGame writes the world back to the loaded slot.
+// (TownNPCSpawner) and market (IslandMarket); SaveGame writes the world back to the loaded slot.
 //
 // The real game's save is a BinaryFormatter stream, which .NET 10 lacks; this one is a plain
 // BinaryWriter stream with the same first five bytes (little-endian, strings length-prefixed):
@@ -15,6 +15,7 @@
 //   int32 count, then per SavePrefabData:  int32 prefabIndex, int32 instanceId, int32 itemParentObject,
 //                                          float x y z, float qx qy qz qw, float amount, float health
 //   int32 count, then per modData entry:   string key, bool hasValue, [string value]
+//   int32 count, then per market:          int32 portIndex, float traded, int32 goods, float supply...
 //   zero bytes up to 64 bytes in all, if shorter
 using System;
 using System.Collections.Generic;
@@ -37,6 +38,8 @@ public class SaveLoadManager : MonoBehaviour
     private const int BoatIndex = 1;
     private static readonly Vector3 DeckHeight = new Vector3(0f, 1f, 0f);
     private static readonly Vector3 PlayerOnDeck = new Vector3(0f, 0.9f, -2f);
+    /// <summary>Where the port's market stands, beside its townsfolk.</summary>
+    private static readonly Vector3 MarketStall = new Vector3(120f, 0f, 86f);
     /// <summary>The boat's mass in kg, and its moment of inertia in kg m² (a 3 by 8 m hull).</summary>
     private const float BoatMass = 200f;
     private const float BoatInertia = 1200f;
@@ -245,6 +248,14 @@ public class SaveLoadManager : MonoBehaviour
         var embark = boat.GetComponentInChildren<BoatEmbarkCollider>();
         player.GetComponent<PlayerEmbarkerNew>().ObserverTriggerEnter(embark.GetComponent<Collider>());
         TownNPCSpawner.Populate();
+        IslandMarket.Populate(MarketStall);
+        foreach (SaveMarketData data in save.markets)
+        {
+            IslandMarket market = data.portIndex >= 0 && data.portIndex < Port.ports.Length ? Port.ports[data.portIndex].GetComponent<IslandMarket>() : null;
+            if (market == null) continue;
+            System.Array.Copy(data.supply, market.currentSupply, Mathf.Min(data.supply.Length, market.currentSupply.Length));
+            market.debugTotalGoodsTraded = data.traded;
+        }
     }
 
     /// <summary>
@@ -343,6 +354,15 @@ public class SaveLoadManager : MonoBehaviour
                 position = saveable.transform.position,
                 rotation = saveable.transform.rotation,
             });
+        foreach (Port port in Port.ports ?? new Port[0])
+        {
+            IslandMarket market = port != null ? port.GetComponent<IslandMarket>() : null;
+            if (market != null)
+                save.markets.Add(new SaveMarketData
+                {
+                    portIndex = port.portIndex, supply = (float[])market.currentSupply.Clone(), traded = market.debugTotalGoodsTraded,
+                });
+        }
         foreach (SaveablePrefab saveable in FindObjectsOfType<SaveablePrefab>())
         {
             Transform parent = saveable.transform.parent;
@@ -399,6 +419,13 @@ public class SaveLoadManager : MonoBehaviour
                     string key = reader.ReadString();
                     save.modData[key] = reader.ReadBoolean() ? reader.ReadString() : null;
                 }
+                for (int n = Count(reader); n > 0; n--)
+                {
+                    var market = new SaveMarketData { portIndex = reader.ReadInt32(), traded = reader.ReadSingle() };
+                    market.supply = new float[Count(reader)];
+                    for (int i = 0; i < market.supply.Length; i++) market.supply[i] = reader.ReadSingle();
+                    save.markets.Add(market);
+                }
                 return save;
             }
             catch (EndOfStreamException)
@@ -441,6 +468,14 @@ public class SaveLoadManager : MonoBehaviour
                 writer.Write(entry.Key);
                 writer.Write(entry.Value != null);
                 if (entry.Value != null) writer.Write(entry.Value);
+            }
+            writer.Write(save.markets.Count);
+            foreach (SaveMarketData market in save.markets)
+            {
+                writer.Write(market.portIndex);
+                writer.Write(market.traded);
+                writer.Write(market.supply.Length);
+                foreach (float supply in market.supply) writer.Write(supply);
             }
             while (stream.Length < MinimumLength) writer.Write((byte)0);
             writer.Flush();

@@ -186,7 +186,8 @@ namespace GameHost
         /// (it can move), else "  control off"; for its needs "  food F, water W, sleep S, food debt D"
         /// (F3) and "  asleep" or "  awake"; for the sun "  time H, day D, timescale T" (H in hours, F3);
         /// "  held" for an item a pointer holds; for a particle system "  particles N live, M emitted,
-        /// playing" (or "stopped"); for a light "  light on, intensity I" (F2; or "light off"); for
+        /// playing" (or "stopped"); for a market "  supply S, ..., traded T, prices P, ..." (F2, by good)
+        /// and the player's purse "  gold G, ..." (by currency); for a light "  light on, intensity I" (F2; or "light off"); for
         /// each playing audio source "  playing CLIP, CLIP" (its clip, then its one-shots); for a
         /// character model, "  wears PART, PART" (its active parts).
         /// </summary>
@@ -225,6 +226,14 @@ namespace GameHost
                 Console.WriteLine(FormattableString.Invariant(
                     $"  food {PlayerNeeds.food:F3}, water {PlayerNeeds.water:F3}, sleep {PlayerNeeds.sleep:F3}, food debt {PlayerNeeds.foodDebt:F3}"));
                 Console.WriteLine(GameState.sleeping ? "  asleep" : "  awake");
+            }
+            IslandMarket market = go.GetComponent<IslandMarket>();
+            if (market != null)
+            {
+                Console.WriteLine("  supply " + string.Join(", ", market.currentSupply.Select(v => v.ToString("F2", CultureInfo.InvariantCulture)))
+                    + ", traded " + market.debugTotalGoodsTraded.ToString("F2", CultureInfo.InvariantCulture)
+                    + ", prices " + string.Join(", ", Enumerable.Range(0, market.currentSupply.Length).Select(market.GetPrice)));
+                Console.WriteLine("  gold " + string.Join(", ", PlayerGold.currency));
             }
             Sun sun = go.GetComponent<Sun>();
             if (sun != null)

@@ -17,6 +17,7 @@ namespace GameHost
             Directory.CreateDirectory(SaveLoadManager.SaveFolder);
             PrefabsDirectory.ItemsFile = Path.Combine(Paths.GameRootPath, "items.txt");
             new GameObject("UI sound player").AddComponent<UISoundPlayer>();
+            new GameObject("notifications").AddComponent<NotificationUi>();
             new GameObject("prefabs directory").AddComponent<PrefabsDirectory>();
             new GameObject("save load manager").AddComponent<SaveLoadManager>();
             new GameObject("start menu").AddComponent<StartMenu>();
