@@ -104,6 +104,22 @@ namespace SailwindCoop
             {
                 PatchHealth.Set("Player sounds", PatchHealthState.Failed, e.Message);
             }
+            try
+            {
+                ItemSync.ApplyTrades(harmony);
+            }
+            catch (Exception e)
+            {
+                PatchHealth.Set("Cargo trades", PatchHealthState.Failed, e.Message);
+            }
+            try
+            {
+                BetterTradeBookCompat.Install(harmony);
+            }
+            catch (Exception e)
+            {
+                PatchHealth.Set("Better Trade Book", PatchHealthState.Failed, e.Message);
+            }
             // Another plug-in's patches, when it is installed; it keeps its own errors.
             KemyFurnitureCompat.Init();
             KemyFurnitureCompat.ApplyPatches(harmony);

@@ -36,6 +36,8 @@ namespace SailwindCoop.Runtime
         internal VoiceSync Voice { get; private set; }
         internal ItemSync Items { get; private set; }
         internal WalletSync Wallet { get; private set; }
+        /// <summary>The shared island markets (with Economy Overhaul or a trade book's bulk trades).</summary>
+        internal MarketSync Markets { get; private set; }
         /// <summary>The players' action sounds: this player's go out, the others' play at their avatars.</summary>
         internal PlayerActionSoundSync PlayerSounds { get; private set; }
         /// <summary>Pushes on hulls: a guest's oar strokes, played back by the host.</summary>
@@ -139,6 +141,11 @@ namespace SailwindCoop.Runtime
             Net.On<ItemStateMsg>(Items.Receive);
             Wallet = new WalletSync(Net);
             Net.On<WalletStateMsg>(Wallet.Receive);
+            Net.On<TradePurchaseMsg>(Items.ReceiveTrade);
+            Net.On<TradeSaleReceiptMsg>(Items.ReceiveTradeReceipt);
+            Markets = new MarketSync(Net);
+            Net.On<EconomyStateMsg>((msg, peer) => Markets.OnEconomyState(msg));
+            Net.On<EconomyDeltaMsg>(Markets.OnEconomyDelta);
             PlayerSounds = new PlayerActionSoundSync(Net);
             Net.On<PlayerSoundMsg>(PlayerSounds.OnMessage);
             DeckForces = new DeckForceSync(Net);
@@ -205,6 +212,13 @@ namespace SailwindCoop.Runtime
             // After the poll, so the states a guest received this frame are on its items.
             Items.Tick();
             Wallet.Tick();
+            // Once the session is over, the markets' mirror ends and no cargo trade stays captured.
+            if (Net.Role == Role.None)
+            {
+                Markets.Clear();
+                CargoTradeCapture.Reset();
+            }
+            else Markets.Tick();
             Sleep.Tick();
             // Once the session is over, the sounds' edges, throttles and hook state start afresh.
             if (Net.Role == Role.None) PlayerSounds.Clear();

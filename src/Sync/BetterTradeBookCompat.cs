@@ -81,7 +81,7 @@ internal static class BetterTradeBookCompat
             __state = CargoTradeCapture.Begin(
                 string.Equals(__args[1]?.ToString(), "Buy",
                     StringComparison.Ordinal),
-                adjustsCrew: true);
+                betterTradeBook: true);
         }
         catch (Exception e)
         {
@@ -93,10 +93,10 @@ internal static class BetterTradeBookCompat
     /// <summary>
     /// As a finalizer this runs even if Execute throws, and partial results are not accepted.
     /// </summary>
-    static void End(CargoTradeCapture __state)
+    static void End(CargoTradeCapture __state, Exception __exception)
     {
         if (__state != null)
-            PatchGuard.Run(() => __state.Finish(allowPartial: false),
+            PatchGuard.Run(() => __state.Finish(revertedSale: __exception != null),
                 CargoTradeCapture.Report);
     }
 }

@@ -172,11 +172,11 @@ namespace SailwindCoop.Sync
                 // no item was actually destroyed.
                 if (revertedSale && _destroyed.Count == 0)
                 {
-                    foreach (KeyValuePair<IslandMarket, Dictionary<int, float>> market in _supply)
-                        foreach (KeyValuePair<int, float> wares in market.Value)
-                            market.Key.currentSupply[wares.Key] = wares.Value;
-                    foreach (KeyValuePair<IslandMarket, float> market in _traded)
-                        market.Key.debugTotalGoodsTraded = market.Value;
+                    foreach (KeyValuePair<IslandMarket, Dictionary<int, float>> stock in _supply)
+                        foreach (KeyValuePair<int, float> wares in stock.Value)
+                            stock.Key.currentSupply[wares.Key] = wares.Value;
+                    foreach (KeyValuePair<IslandMarket, float> total in _traded)
+                        total.Key.debugTotalGoodsTraded = total.Value;
                     if (_wallet != null && PlayerGold.currency != null)
                         Array.Copy(_wallet, PlayerGold.currency, Math.Min(_wallet.Length, PlayerGold.currency.Length));
                 }

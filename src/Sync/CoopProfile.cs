@@ -37,8 +37,22 @@ namespace SailwindCoop.Sync
         /// <summary>Pending dog purchases, charged to the player's own wallet.</summary>
         internal static readonly DogPurchaseJournal DogPurchases = new DogPurchaseJournal();
 
+        /// <summary>
+        /// Cargo trades made in a host's world that wait for the host's receipt, and those left for
+        /// the player to look over.
+        /// </summary>
+        internal static readonly CargoTradeJournal CargoTrades = new CargoTradeJournal();
+
+        private const string AuthorKey = "SailwindCoop.Author";
+
+        /// <summary>This player's own id, made once and kept here: the author its trade lines name.</summary>
+        internal static Guid Author { get; private set; } = Guid.NewGuid();
+
         /// <summary>The key prefixes of the journals above; a journal that joins adds its own.</summary>
-        private static readonly string[] JournalPrefixes = { "SailwindCoop.DogPurchase." };
+        private static readonly string[] JournalPrefixes =
+        {
+            "SailwindCoop.DogPurchase.", "SailwindCoop.CargoTrade.", "SailwindCoop.CargoTradeReview.", AuthorKey,
+        };
 
         /// <summary>
         /// Entries read that no journal here owns (a later version's, say): written back as they
@@ -96,6 +110,7 @@ namespace SailwindCoop.Sync
                     _loaded = false;
                     Plugin.Logger.LogWarning("[Profile] Could not read " + path + ", which is left as it is: " + (e.InnerException ?? e).Message);
                     DogPurchases.LoadProfile(null);
+                    CargoTrades.LoadProfile(null);
                     return;
                 }
             }
@@ -106,6 +121,8 @@ namespace SailwindCoop.Sync
                     _others[entry.Key] = entry.Value;
             // Each journal on its own, so one bad entry does not cost the others theirs.
             PatchGuard.Run(() => DogPurchases.LoadProfile(data), Report);
+            PatchGuard.Run(() => CargoTrades.LoadProfile(data), Report);
+            if (data.TryGetValue(AuthorKey, out string author) && Guid.TryParseExact(author, "N", out Guid id)) Author = id;
         }
 
         /// <summary>Writes the journals' state to the profile file now.</summary>
@@ -114,6 +131,8 @@ namespace SailwindCoop.Sync
             if (!_loaded) return;
             var data = new Dictionary<string, string>(_others, StringComparer.Ordinal);
             DogPurchases.SaveProfile(data);
+            CargoTrades.SaveProfile(data);
+            data[AuthorKey] = Author.ToString("N");
             string path = FilePath;
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             AtomicSaveFile.Write(path, stream => Write(stream, data));

@@ -11,7 +11,7 @@ namespace SailwindCoop.Sync
     /// a guest puts each received state on its copy of the item. An item is known on both sides by
     /// its SaveablePrefab.instanceId, which the guest's copy keeps because it loads the host's save.
     /// </summary>
-    internal sealed class ItemSync
+    internal sealed partial class ItemSync
     {
         /// <summary>How often the host compares its items with the states it sent, in seconds.</summary>
         private const float ScanInterval = 0.2f;
@@ -175,6 +175,7 @@ namespace SailwindCoop.Sync
         /// <summary>Each frame: the host sends the items that changed and greets new ready guests.</summary>
         internal void Tick()
         {
+            TickTrades();
             if (!IsHostSession)
             {
                 // A guest keeps the holders from the host's states while its session lasts.

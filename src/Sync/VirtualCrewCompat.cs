@@ -139,7 +139,7 @@ namespace SailwindCoop.Sync
                     return false;
                 }
                 // Markets can change the posted quote. Vanilla value does not, so its operation remains host-owned.
-                __state = CargoTradeCapture.Begin(readPrice: false, scalePrice: false, replayStandardSale: EconomyOverhaulCompat.MarketsOn && MarketSync.Instance?.Mirrors == true, rejectUnchanged: false);
+                __state = CargoTradeCapture.Begin(buy: false, betterTradeBook: false, economyOverhaul: EconomyOverhaulCompat.MarketsOn && MarketSync.Instance?.Mirrors == true);
             }
             catch (Exception error) { PatchGuard.Fail(Report, error); }
             return true;
