@@ -177,6 +177,7 @@ namespace SailwindCoop.Sync
         internal void Tick()
         {
             TickOperations();
+            TickTrades();
             if (!IsHostSession)
             {
                 // A guest keeps the holders from the host's states while its session lasts.

@@ -1,0 +1,83 @@
+using System;
+using System.Diagnostics;
+using Xunit;
+using static SailwindCoop.Tests.CoopWindowTests;
+
+namespace SailwindCoop.Tests
+{
+    public class CargoTradeTests
+    {
+        [Fact]
+        public void TheHostConfirmsAGuestsCargoSaleAndARejectedOneIsPutBack()
+        {
+            int port = CoopNetTests.FreePort();
+            using (var host = new GameHostProcess(Game(port, "Anne")))
+            using (var guest = new GameHostProcess(Game(port, "Bo")))
+            {
+                HostAndJoin(host, guest, port);
+                // The guest spends from the host's purse (the wallet is shared by default).
+                WaitForScreen(guest, "Money: shared");
+
+                // The guest carries the boat's crate to the market and drops it on its ground.
+                guest.Run("pick crate");
+                guest.Run("do player position 120 1.4 84");
+                guest.Run("key Mouse0");
+                WaitFor(host, "show crate", "position (120.00, 0.00, 84.80)");
+                // The guest's market takes the crate and pays at once; the host confirms it.
+                Assert.Contains("sold crate for 30", guest.Run("do market SellGood 0"));
+                WaitForLog(guest, "[Trade] the host confirmed the trade");
+                const string after = "supply 21.00, traded 1.00, prices 29\n  gold 30, 0, 0";
+                Assert.Contains(after, host.Run("show market"));
+                Assert.Contains("error", host.Run("show crate"));
+                // The host's purse, with the sale in it, reaches the guest's shared wallet.
+                WaitFor(guest, "show market", after);
+                Assert.Contains("error", guest.Run("show crate"));
+
+                // The guest buys a crate back, which the host makes too; then both sell it at once:
+                // the host's own sale comes first, so the guest's is rejected and put back.
+                Assert.Contains("bought crate for 29", guest.Run("do market PurchaseGood 0"));
+                WaitForLog(guest, "[Trade] the host confirmed the trade");
+                WaitFor(host, "show crate", "position (120.00, 0.50, 87.50)");
+                Assert.Contains("sold crate for", host.Run("do market SellGood 0"));
+                string hostBefore = Market(host);
+                WaitFor(guest, "show market", hostBefore.Substring(hostBefore.IndexOf("  gold", StringComparison.Ordinal)));
+                string guestBefore = Market(guest);
+                Assert.Contains("sold crate for", guest.Run("do market SellGood 0"));
+                WaitForLog(guest, "[Trade] the host rejected the trade");
+                // The guest's stock and purse are as before its sale, the host's untouched, and the
+                // crate, which the host's world no longer has, is not brought back.
+                Assert.Equal(guestBefore, Market(guest));
+                Assert.Equal(hostBefore, Market(host));
+                Assert.Contains("error", guest.Run("show crate"));
+            }
+        }
+
+        /// <summary>What `show market` says of the market's stock and the purse.</summary>
+        private static string Market(GameHostProcess game)
+        {
+            string shown = game.Run("show market");
+            return shown.Substring(shown.IndexOf("  supply", StringComparison.Ordinal));
+        }
+
+        private static void WaitFor(GameHostProcess game, string command, string text)
+        {
+            var limit = Stopwatch.StartNew();
+            string shown;
+            while (!(shown = game.Run(command)).Contains(text))
+            {
+                if (limit.Elapsed.TotalSeconds > 10) throw new TimeoutException("'" + command + "' never showed '" + text + "':\n" + shown);
+                game.Run("wait 0.2");
+            }
+        }
+
+        private static void WaitForLog(GameHostProcess game, string text)
+        {
+            var limit = Stopwatch.StartNew();
+            while (!game.Printed(text))
+            {
+                if (limit.Elapsed.TotalSeconds > 10) throw new TimeoutException("never printed '" + text + "'");
+                game.Run("wait 0.1");
+            }
+        }
+    }
+}
