@@ -66,6 +66,14 @@ namespace SailwindCoop
             }
             try
             {
+                BilgePumpPatches.Apply(harmony);
+            }
+            catch (Exception e)
+            {
+                PatchHealth.Set("Bilge pump", PatchHealthState.Failed, e.Message);
+            }
+            try
+            {
                 HelmVRCompat.Install(harmony);
             }
             catch (Exception e)

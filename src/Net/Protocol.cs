@@ -97,6 +97,7 @@ namespace SailwindCoop.Net
                 case MsgType.MooringCarryState: return new MooringCarryStateMsg();
                 case MsgType.BoatDamageState: return new BoatDamageStateMsg();
                 case MsgType.ControlEvent: return new ControlEventMsg();
+                case MsgType.PumpStroke: return new PumpStrokeMsg();
                 case MsgType.OarStroke: return new OarStrokeMsg();
                 case MsgType.DeckForce: return new DeckForceRequest();
                 case MsgType.RefitRequest: return new RefitRequestMsg();

@@ -40,6 +40,8 @@ namespace SailwindCoop.Runtime
         internal PlayerActionSoundSync PlayerSounds { get; private set; }
         /// <summary>Pushes on hulls: a guest's oar strokes, played back by the host.</summary>
         internal DeckForceSync DeckForces { get; private set; }
+        /// <summary>The bilge pumps' cranks: everyone's strokes turn every handle, the host's hull drains.</summary>
+        internal BilgePumpSync BilgePumps { get; private set; }
         /// <summary>The shared sleep: the host's clock rules the time of day and the sleep's pace.</summary>
         internal SleepSync Sleep { get; private set; }
         internal BoatTeleport Teleport { get; } = new BoatTeleport();
@@ -146,6 +148,8 @@ namespace SailwindCoop.Runtime
             Net.On<OarStrokeMsg>(DeckForces.Receive);
             // The host shows the stroke's wake at the rower's avatar.
             Net.On<OarStrokeMsg>((msg, peer) => Players.NotifyOarStroke(Net.PlayerNetIdForPeer(peer)));
+            BilgePumps = new BilgePumpSync(Net);
+            Net.On<PumpStrokeMsg>(BilgePumps.Receive);
             Sleep = new SleepSync(Net);
             Net.On<EnvStateMsg>(Sleep.ReceiveClock);
             Net.On<SleepStateMsg>(Sleep.ReceiveCycle);
@@ -210,6 +214,8 @@ namespace SailwindCoop.Runtime
             if (Net.Role == Role.None) PlayerSounds.Clear();
             else PlayerSounds.Tick();
             Teleport.Tick();
+            if (Net.Role == Role.None) BilgePumps.Clear();
+            else BilgePumps.Tick(Time.deltaTime);
             // Before the knockdown, so an item caught this frame does not also knock the player down.
             if (Net.Role == Role.None) ItemCatch.Clear();
             else ItemCatch.Tick();

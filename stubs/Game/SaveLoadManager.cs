@@ -321,6 +321,13 @@ public class SaveLoadManager : MonoBehaviour
         bed.transform.SetParent(deck.transform, false);
         bed.transform.localPosition = new Vector3(0f, 0.3f, 3f);
         bed.AddComponent<Bed>();
+        // The hull has taken some water, which its bilge pump at the stern lifts out.
+        BoatDamage damage = boat.AddComponent<BoatDamage>();
+        damage.waterLevel = 0.3f;
+        var pump = new GameObject("bilge pump");
+        pump.transform.SetParent(deck.transform, false);
+        pump.transform.localPosition = new Vector3(0.8f, 0.4f, -3f);
+        pump.AddComponent<BilgePump>().damage = damage;
         SaveableObject saveable = boat.AddComponent<SaveableObject>();
         saveable.sceneIndex = BoatIndex;
         return saveable;

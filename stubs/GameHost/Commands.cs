@@ -207,6 +207,9 @@ namespace GameHost
                 Console.WriteLine("  prefab index " + saveable.prefabIndex + ", instance id " + saveable.instanceId);
             SaveableObject sceneObject = go.GetComponent<SaveableObject>();
             if (sceneObject != null) Console.WriteLine("  scene index " + sceneObject.sceneIndex);
+            // A hull's damage: "  water level W" (F3), its bilge water as a fraction of what it holds.
+            BoatDamage damage = go.GetComponent<BoatDamage>();
+            if (damage != null) Console.WriteLine(FormattableString.Invariant($"  water level {damage.waterLevel:F3}"));
             CharacterController body = go.GetComponent<CharacterController>();
             if (body != null)
             {
