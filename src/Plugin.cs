@@ -74,6 +74,14 @@ namespace SailwindCoop
             }
             try
             {
+                SailDamageSync.Apply(harmony);
+            }
+            catch (Exception e)
+            {
+                PatchHealth.Set("Sail damage", PatchHealthState.Failed, e.Message);
+            }
+            try
+            {
                 HelmVRCompat.Install(harmony);
             }
             catch (Exception e)

@@ -38,6 +38,30 @@ namespace SailwindCoop.Tests
             }
         }
 
+        [Fact]
+        public void ASailMendedByTheGuestIsMendedForTheHostOnceAcked()
+        {
+            int port = CoopNetTests.FreePort();
+            using (var host = new GameHostProcess(Game(port, "Anne")))
+            using (var guest = new GameHostProcess(Game(port, "Bo")))
+            {
+                HostAndJoin(host, guest, port);
+                const string whole = "sail damage 0.00, 0.00, 0.00, 0.00, 0.00, 0.00";
+                Assert.DoesNotContain(whole, guest.Run("show sail"));
+
+                guest.Run("do sail Mend");
+                var limit = Stopwatch.StartNew();
+                while (!host.Run("show sail").Contains(whole))
+                {
+                    if (limit.Elapsed.TotalSeconds > 10) throw new TimeoutException("the host's sail was never mended:\n" + host.Run("show sail"));
+                    host.Run("wait 0.2");
+                }
+                // The host's damage, once it has the mend, keeps the guest's sail whole.
+                guest.Run("wait 1");
+                Assert.Contains(whole, guest.Run("show sail"));
+            }
+        }
+
         /// <summary>The first number after <paramref name="label"/> in a show answer (for a rotation, its z).</summary>
         private static float Number(string shown, string label)
         {

@@ -42,6 +42,8 @@ namespace SailwindCoop.Runtime
         internal DeckForceSync DeckForces { get; private set; }
         /// <summary>The bilge pumps' cranks: everyone's strokes turn every handle, the host's hull drains.</summary>
         internal BilgePumpSync BilgePumps { get; private set; }
+        /// <summary>The sails' damage: the host's, with a guest's mends shown until the host takes them.</summary>
+        internal SailDamageSync Sails { get; private set; }
         /// <summary>The shared sleep: the host's clock rules the time of day and the sleep's pace.</summary>
         internal SleepSync Sleep { get; private set; }
         internal BoatTeleport Teleport { get; } = new BoatTeleport();
@@ -150,6 +152,8 @@ namespace SailwindCoop.Runtime
             Net.On<OarStrokeMsg>((msg, peer) => Players.NotifyOarStroke(Net.PlayerNetIdForPeer(peer)));
             BilgePumps = new BilgePumpSync(Net);
             Net.On<PumpStrokeMsg>(BilgePumps.Receive);
+            Sails = new SailDamageSync(Net);
+            Net.On<SailDamageMsg>(Sails.Receive);
             Sleep = new SleepSync(Net);
             Net.On<EnvStateMsg>(Sleep.ReceiveClock);
             Net.On<SleepStateMsg>(Sleep.ReceiveCycle);
@@ -216,6 +220,8 @@ namespace SailwindCoop.Runtime
             Teleport.Tick();
             if (Net.Role == Role.None) BilgePumps.Clear();
             else BilgePumps.Tick(Time.deltaTime);
+            if (Net.Role == Role.None) Sails.Clear();
+            else Sails.Tick();
             // Before the knockdown, so an item caught this frame does not also knock the player down.
             if (Net.Role == Role.None) ItemCatch.Clear();
             else ItemCatch.Tick();

@@ -328,6 +328,11 @@ public class SaveLoadManager : MonoBehaviour
         pump.transform.SetParent(deck.transform, false);
         pump.transform.localPosition = new Vector3(0.8f, 0.4f, -3f);
         pump.AddComponent<BilgePump>().damage = damage;
+        // The sail on its mast, worn in places by the boat's voyages.
+        var sail = new GameObject("sail");
+        sail.transform.SetParent(deck.transform, false);
+        sail.transform.localPosition = new Vector3(0f, 4f, 0.5f);
+        sail.AddComponent<Sail>().damage = new[] { 0.2f, 0f, 0.5f, 0f, 0.1f, 0f };
         SaveableObject saveable = boat.AddComponent<SaveableObject>();
         saveable.sceneIndex = BoatIndex;
         return saveable;

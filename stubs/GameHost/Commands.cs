@@ -210,6 +210,9 @@ namespace GameHost
             // A hull's damage: "  water level W" (F3), its bilge water as a fraction of what it holds.
             BoatDamage damage = go.GetComponent<BoatDamage>();
             if (damage != null) Console.WriteLine(FormattableString.Invariant($"  water level {damage.waterLevel:F3}"));
+            // A sail: "  sail damage D, D, ..." (F2), each panel's wear.
+            Sail sail = go.GetComponent<Sail>();
+            if (sail != null) Console.WriteLine("  sail damage " + string.Join(", ", sail.damage.Select(d => d.ToString("F2", CultureInfo.InvariantCulture))));
             CharacterController body = go.GetComponent<CharacterController>();
             if (body != null)
             {
