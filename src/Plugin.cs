@@ -82,6 +82,14 @@ namespace SailwindCoop
             }
             try
             {
+                ShopSync.Apply(harmony);
+            }
+            catch (Exception e)
+            {
+                PatchHealth.Set("Shops", PatchHealthState.Failed, e.Message);
+            }
+            try
+            {
                 HelmVRCompat.Install(harmony);
             }
             catch (Exception e)

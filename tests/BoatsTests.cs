@@ -62,6 +62,27 @@ namespace SailwindCoop.Tests
             }
         }
 
+        [Fact]
+        public void AGoodTakenFromTheShopIsGoneFromTheOthersShop()
+        {
+            int port = CoopNetTests.FreePort();
+            using (var host = new GameHostProcess(Game(port, "Anne")))
+            using (var guest = new GameHostProcess(Game(port, "Bo")))
+            {
+                HostAndJoin(host, guest, port);
+                Assert.Contains("for sale bottle, lantern", host.Run("show shopkeeper"));
+
+                guest.Run("do shopkeeper BuyItem shopkeeper/bottle");
+                Assert.Contains("for sale lantern", guest.Run("show shopkeeper"));
+                var limit = Stopwatch.StartNew();
+                while (!host.Run("show shopkeeper").Contains("for sale lantern"))
+                {
+                    if (limit.Elapsed.TotalSeconds > 10) throw new TimeoutException("the host's shop still has the bottle:\n" + host.Run("show shopkeeper"));
+                    host.Run("wait 0.2");
+                }
+            }
+        }
+
         /// <summary>The first number after <paramref name="label"/> in a show answer (for a rotation, its z).</summary>
         private static float Number(string shown, string label)
         {

@@ -44,6 +44,8 @@ namespace SailwindCoop.Runtime
         internal BilgePumpSync BilgePumps { get; private set; }
         /// <summary>The sails' damage: the host's, with a guest's mends shown until the host takes them.</summary>
         internal SailDamageSync Sails { get; private set; }
+        /// <summary>The shops' stock: a good taken on one side leaves its bin on the others.</summary>
+        internal ShopSync Shops { get; private set; }
         /// <summary>The shared sleep: the host's clock rules the time of day and the sleep's pace.</summary>
         internal SleepSync Sleep { get; private set; }
         internal BoatTeleport Teleport { get; } = new BoatTeleport();
@@ -154,6 +156,8 @@ namespace SailwindCoop.Runtime
             Net.On<PumpStrokeMsg>(BilgePumps.Receive);
             Sails = new SailDamageSync(Net);
             Net.On<SailDamageMsg>(Sails.Receive);
+            Shops = new ShopSync(Net);
+            Net.On<ShopTakenMsg>(Shops.OnShopTaken);
             Sleep = new SleepSync(Net);
             Net.On<EnvStateMsg>(Sleep.ReceiveClock);
             Net.On<SleepStateMsg>(Sleep.ReceiveCycle);

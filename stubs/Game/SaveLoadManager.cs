@@ -112,6 +112,8 @@ public class SaveLoadManager : MonoBehaviour
         string path = SlotPath(slot);
         bool saved = File.Exists(path);
         SaveContainer save = saved ? ReadSlot(path) : NewWorld();
+        // A new game starts with a new sailor's purse.
+        if (!saved) PlayerGold.currency = new[] { 100, 0, 0 };
         GameState.playing = false;
         GameState.currentlyLoading = true;
         GameState.justStarted = true;
@@ -245,6 +247,7 @@ public class SaveLoadManager : MonoBehaviour
         var embark = boat.GetComponentInChildren<BoatEmbarkCollider>();
         player.GetComponent<PlayerEmbarkerNew>().ObserverTriggerEnter(embark.GetComponent<Collider>());
         TownNPCSpawner.Populate();
+        Shopkeeper.Populate();
     }
 
     /// <summary>
@@ -360,6 +363,8 @@ public class SaveLoadManager : MonoBehaviour
             Transform parent = saveable.transform.parent;
             SaveableObject on = parent != null ? parent.GetComponentInParent<SaveableObject>() : null;
             ShipItem ship = saveable.GetComponent<ShipItem>();
+            // A shop's good is the shop's until it is bought; the shop stocks it again on a load.
+            if (ship != null && !ship.sold) continue;
             save.savedPrefabs.Add(new SavePrefabData
             {
                 prefabIndex = saveable.prefabIndex,

@@ -213,11 +213,20 @@ namespace GameHost
             // A sail: "  sail damage D, D, ..." (F2), each panel's wear.
             Sail sail = go.GetComponent<Sail>();
             if (sail != null) Console.WriteLine("  sail damage " + string.Join(", ", sail.damage.Select(d => d.ToString("F2", CultureInfo.InvariantCulture))));
+            // A shop: "  for sale GOOD, GOOD" (or "nothing"), the goods in its bins.
+            Shopkeeper shop = go.GetComponent<Shopkeeper>();
+            if (shop != null)
+            {
+                string[] goods = shop.bins.Where(b => b != null).Select(b => b.name).ToArray();
+                Console.WriteLine("  for sale " + (goods.Length > 0 ? string.Join(", ", goods) : "nothing"));
+            }
             CharacterController body = go.GetComponent<CharacterController>();
             if (body != null)
             {
                 OVRPlayerController mover = go.GetComponent<OVRPlayerController>();
                 Console.WriteLine("  control " + (body.enabled && (mover == null || mover.enabled) ? "on" : "off"));
+                // The player's purse: "  gold N, N, N", each currency.
+                Console.WriteLine("  gold " + string.Join(", ", PlayerGold.currency));
             }
             ParticleSystem particles = go.GetComponent<ParticleSystem>();
             if (particles != null)
