@@ -67,7 +67,9 @@ namespace SailwindCoop.Sync
         private void LocalMend(Sail sail)
         {
             if (!GuestSession || InteractionContext.Suppressed || sail == null) return;
-            if (_queues.TryGetValue(KeyOf(sail), out SailRepairQueue queue)) queue.Mend(Copy(sail.damage));
+            // A mend before the host's damage came is kept all the same: the host's, when it comes,
+            // shows under it.
+            QueueOf(KeyOf(sail), sail).Mend(Copy(sail.damage));
         }
 
         /// <summary>Per frame: the host sends what changed, a guest its work and the damage it shows.</summary>
@@ -170,8 +172,10 @@ namespace SailwindCoop.Sync
 
         private void GuestReceive(SailDamageMsg msg)
         {
-            // The host's whole set: work kept from before it no longer applies.
-            if (msg.ReplaceAll) _queues.Clear();
+            // The host's whole set: work on a sail the host does not have goes nowhere.
+            if (msg.ReplaceAll)
+                foreach (string key in new List<string>(_queues.Keys))
+                    if (Array.FindIndex(msg.Entries, e => e.Key == key) < 0) _queues.Remove(key);
             foreach (SailDamageEntry entry in msg.Entries)
             {
                 if (!_queues.TryGetValue(entry.Key, out SailRepairQueue queue))
@@ -181,13 +185,20 @@ namespace SailwindCoop.Sync
                         Scan();
                         if (!_sails.TryGetValue(entry.Key, out sail)) continue;
                     }
-                    // What the sail shows now is not this player's work; from here on, changes are.
-                    queue = new SailRepairQueue(new float[SailDamageEntry.ValueCount]);
-                    queue.MarkDisplayed(Copy(sail.damage));
-                    _queues.Add(entry.Key, queue);
+                    queue = QueueOf(entry.Key, sail);
                 }
                 queue.UpdateAuthority(Copy(entry.Values), msg.RepairAck);
             }
+        }
+
+        private SailRepairQueue QueueOf(string key, Sail sail)
+        {
+            if (_queues.TryGetValue(key, out SailRepairQueue queue)) return queue;
+            // What the sail shows now is not this player's work; from here on, changes are.
+            queue = new SailRepairQueue(new float[SailDamageEntry.ValueCount]);
+            queue.MarkDisplayed(Copy(sail.damage));
+            _queues.Add(key, queue);
+            return queue;
         }
 
         internal void Clear()
