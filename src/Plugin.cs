@@ -90,6 +90,14 @@ namespace SailwindCoop
             }
             try
             {
+                PetSync.Apply(harmony);
+            }
+            catch (Exception e)
+            {
+                PatchHealth.Set("Pets", PatchHealthState.Failed, e.Message);
+            }
+            try
+            {
                 HelmVRCompat.Install(harmony);
             }
             catch (Exception e)

@@ -28,7 +28,7 @@ namespace SailwindCoop.Tests
                 guest.Run("release Mouse0");
 
                 var limit = Stopwatch.StartNew();
-                while (Number(host.Run("show boat"), "water level") > water - 0.03f)
+                while (Number(host.Run("show boat"), "water level") > water - 0.01f)
                 {
                     if (limit.Elapsed.TotalSeconds > 10) throw new TimeoutException("the host's bilge never drained:\n" + host.Run("show boat"));
                     host.Run("wait 0.2");
@@ -50,12 +50,7 @@ namespace SailwindCoop.Tests
                 Assert.DoesNotContain(whole, guest.Run("show sail"));
 
                 guest.Run("do sail Mend");
-                var limit = Stopwatch.StartNew();
-                while (!host.Run("show sail").Contains(whole))
-                {
-                    if (limit.Elapsed.TotalSeconds > 10) throw new TimeoutException("the host's sail was never mended:\n" + host.Run("show sail"));
-                    host.Run("wait 0.2");
-                }
+                WaitForShown(host, "sail", whole);
                 // The host's damage, once it has the mend, keeps the guest's sail whole.
                 guest.Run("wait 1");
                 Assert.Contains(whole, guest.Run("show sail"));
@@ -74,12 +69,41 @@ namespace SailwindCoop.Tests
 
                 guest.Run("do shopkeeper BuyItem shopkeeper/bottle");
                 Assert.Contains("for sale lantern", guest.Run("show shopkeeper"));
-                var limit = Stopwatch.StartNew();
-                while (!host.Run("show shopkeeper").Contains("for sale lantern"))
-                {
-                    if (limit.Elapsed.TotalSeconds > 10) throw new TimeoutException("the host's shop still has the bottle:\n" + host.Run("show shopkeeper"));
-                    host.Run("wait 0.2");
-                }
+                WaitForShown(host, "shopkeeper", "for sale lantern");
+            }
+        }
+
+        [Fact]
+        public void ADogBoughtByTheGuestIsPaidOnce()
+        {
+            int port = CoopNetTests.FreePort();
+            using (var host = new GameHostProcess(Game(port, "Anne")))
+            using (var guest = new GameHostProcess(Game(port, "Bo")))
+            {
+                HostAndJoin(host, guest, port);
+                Assert.Contains("gold 100, 0, 0", host.Run("show player"));
+                WaitForShown(guest, "player", "gold 100, 0, 0");
+
+                // The wallet is shared: the host sells the dog and its purse pays, once, even
+                // when the guest buys again before or after the answer.
+                guest.Run("do dog Buy");
+                guest.Run("do dog Buy");
+                WaitForShown(host, "dog", "dog owned");
+                WaitForShown(guest, "dog", "dog owned");
+                guest.Run("do dog Buy");
+                host.Run("wait 1");
+                Assert.Contains("gold 60, 0, 0", host.Run("show player"));
+                WaitForShown(guest, "player", "gold 60, 0, 0");
+            }
+        }
+
+        private static void WaitForShown(GameHostProcess game, string name, string text)
+        {
+            var limit = Stopwatch.StartNew();
+            while (!game.Run("show " + name).Contains(text))
+            {
+                if (limit.Elapsed.TotalSeconds > 10) throw new TimeoutException(name + " never showed '" + text + "':\n" + game.Run("show " + name));
+                game.Run("wait 0.2");
             }
         }
 

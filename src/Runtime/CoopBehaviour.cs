@@ -46,6 +46,8 @@ namespace SailwindCoop.Runtime
         internal SailDamageSync Sails { get; private set; }
         /// <summary>The shops' stock: a good taken on one side leaves its bin on the others.</summary>
         internal ShopSync Shops { get; private set; }
+        /// <summary>The dogs for sale: the host sells them, a guest's purchase is asked of it and paid once.</summary>
+        internal PetSync Pets { get; private set; }
         /// <summary>The shared sleep: the host's clock rules the time of day and the sleep's pace.</summary>
         internal SleepSync Sleep { get; private set; }
         internal BoatTeleport Teleport { get; } = new BoatTeleport();
@@ -158,6 +160,9 @@ namespace SailwindCoop.Runtime
             Net.On<SailDamageMsg>(Sails.Receive);
             Shops = new ShopSync(Net);
             Net.On<ShopTakenMsg>(Shops.OnShopTaken);
+            Pets = new PetSync(Net);
+            Net.On<PetRequestMsg>(Pets.OnRequest);
+            Net.On<PetStateMsg>(Pets.OnState);
             Sleep = new SleepSync(Net);
             Net.On<EnvStateMsg>(Sleep.ReceiveClock);
             Net.On<SleepStateMsg>(Sleep.ReceiveCycle);
@@ -226,6 +231,8 @@ namespace SailwindCoop.Runtime
             else BilgePumps.Tick(Time.deltaTime);
             if (Net.Role == Role.None) Sails.Clear();
             else Sails.Tick();
+            if (Net.Role == Role.None) Pets.Clear();
+            else Pets.Tick();
             // Before the knockdown, so an item caught this frame does not also knock the player down.
             if (Net.Role == Role.None) ItemCatch.Clear();
             else ItemCatch.Tick();

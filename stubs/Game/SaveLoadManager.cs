@@ -248,6 +248,7 @@ public class SaveLoadManager : MonoBehaviour
         player.GetComponent<PlayerEmbarkerNew>().ObserverTriggerEnter(embark.GetComponent<Collider>());
         TownNPCSpawner.Populate();
         Shopkeeper.Populate();
+        Dog.Populate();
     }
 
     /// <summary>

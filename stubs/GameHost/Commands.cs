@@ -220,6 +220,9 @@ namespace GameHost
                 string[] goods = shop.bins.Where(b => b != null).Select(b => b.name).ToArray();
                 Console.WriteLine("  for sale " + (goods.Length > 0 ? string.Join(", ", goods) : "nothing"));
             }
+            // A dog: "  dog owned", or "  dog for sale at P".
+            Dog dog = go.GetComponent<Dog>();
+            if (dog != null) Console.WriteLine(dog.owned ? "  dog owned" : "  dog for sale at " + dog.price);
             CharacterController body = go.GetComponent<CharacterController>();
             if (body != null)
             {
