@@ -5,6 +5,9 @@
 // the boat with its deck (whose floor is a BoxCollider), its bed, its embark trigger, its rigid body
 // (afloat: the water holds it up) and the items on it, the sun, and the port's townsfolk
 // (TownNPCSpawner); SaveGame writes the world back to the loaded slot.
+// The boat also has some water aboard (its BoatDamage), a bilge pump and a worn sail; the port
+// has a shopkeeper, whose goods are not saved until bought, and a dog for sale; a new game starts
+// with a purse.
 //
 // The real game's save is a BinaryFormatter stream, which .NET 10 lacks; this one is a plain
 // BinaryWriter stream with the same first five bytes (little-endian, strings length-prefixed):
