@@ -65,7 +65,7 @@ namespace SailwindCoop.Sync
         private static void Report(Exception error) =>
             Plugin.Logger.ReportError("[Pets] A dog purchase was not carried", error, ref _faults);
 
-        /// <summary>Guest: the buy goes to the host instead; true when it is not the game's to make here.</summary>
+        /// <summary>Guest: the buy goes to the host instead; true when it does, and the game's own is skipped.</summary>
         private bool TakeBuy(Dog dog)
         {
             if (_net.Role != Role.Client || _net.State != LinkState.Connected || InteractionContext.Suppressed || dog == null)
