@@ -66,6 +66,38 @@ namespace SailwindCoop
             }
             try
             {
+                BilgePumpPatches.Apply(harmony);
+            }
+            catch (Exception e)
+            {
+                PatchHealth.Set("Bilge pump", PatchHealthState.Failed, e.Message);
+            }
+            try
+            {
+                SailDamageSync.Apply(harmony);
+            }
+            catch (Exception e)
+            {
+                PatchHealth.Set("Sail damage", PatchHealthState.Failed, e.Message);
+            }
+            try
+            {
+                ShopSync.Apply(harmony);
+            }
+            catch (Exception e)
+            {
+                PatchHealth.Set("Shops", PatchHealthState.Failed, e.Message);
+            }
+            try
+            {
+                PetSync.Apply(harmony);
+            }
+            catch (Exception e)
+            {
+                PatchHealth.Set("Pets", PatchHealthState.Failed, e.Message);
+            }
+            try
+            {
                 HelmVRCompat.Install(harmony);
             }
             catch (Exception e)

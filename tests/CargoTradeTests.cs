@@ -26,7 +26,7 @@ namespace SailwindCoop.Tests
                 // The guest's market takes the crate and pays at once; the host confirms it.
                 Assert.Contains("sold crate for 30", guest.Run("do market SellGood 0"));
                 WaitForLog(guest, "[Trade] the host confirmed the trade");
-                const string after = "supply 21.00, traded 1.00, prices 29\n  gold 30, 0, 0";
+                const string after = "supply 21.00, traded 1.00, prices 29\n  gold 130, 0, 0";
                 Assert.Contains(after, host.Run("show market"));
                 Assert.Contains("error", host.Run("show crate"));
                 // The host's purse, with the sale in it, reaches the guest's shared wallet.

@@ -42,6 +42,14 @@ namespace SailwindCoop.Runtime
         internal PlayerActionSoundSync PlayerSounds { get; private set; }
         /// <summary>Pushes on hulls: a guest's oar strokes, played back by the host.</summary>
         internal DeckForceSync DeckForces { get; private set; }
+        /// <summary>The bilge pumps' cranks: everyone's strokes turn every handle, the host's hull drains.</summary>
+        internal BilgePumpSync BilgePumps { get; private set; }
+        /// <summary>The sails' damage: the host's, with a guest's mends shown until the host takes them.</summary>
+        internal SailDamageSync Sails { get; private set; }
+        /// <summary>The shops' stock: a good taken on one side leaves its bin on the others.</summary>
+        internal ShopSync Shops { get; private set; }
+        /// <summary>The dogs for sale: the host sells them, a guest's purchase is asked of it and paid once.</summary>
+        internal PetSync Pets { get; private set; }
         /// <summary>The shared sleep: the host's clock rules the time of day and the sleep's pace.</summary>
         internal SleepSync Sleep { get; private set; }
         internal BoatTeleport Teleport { get; } = new BoatTeleport();
@@ -156,6 +164,15 @@ namespace SailwindCoop.Runtime
             Net.On<OarStrokeMsg>(DeckForces.Receive);
             // The host shows the stroke's wake at the rower's avatar.
             Net.On<OarStrokeMsg>((msg, peer) => Players.NotifyOarStroke(Net.PlayerNetIdForPeer(peer)));
+            BilgePumps = new BilgePumpSync(Net);
+            Net.On<PumpStrokeMsg>(BilgePumps.Receive);
+            Sails = new SailDamageSync(Net);
+            Net.On<SailDamageMsg>(Sails.Receive);
+            Shops = new ShopSync(Net);
+            Net.On<ShopTakenMsg>(Shops.OnShopTaken);
+            Pets = new PetSync(Net);
+            Net.On<PetRequestMsg>(Pets.OnRequest);
+            Net.On<PetStateMsg>(Pets.OnState);
             Sleep = new SleepSync(Net);
             Net.On<EnvStateMsg>(Sleep.ReceiveClock);
             Net.On<SleepStateMsg>(Sleep.ReceiveCycle);
@@ -227,6 +244,12 @@ namespace SailwindCoop.Runtime
             if (Net.Role == Role.None) PlayerSounds.Clear();
             else PlayerSounds.Tick();
             Teleport.Tick();
+            if (Net.Role == Role.None) BilgePumps.Clear();
+            else BilgePumps.Tick(Time.deltaTime);
+            if (Net.Role == Role.None) Sails.Clear();
+            else Sails.Tick();
+            if (Net.Role == Role.None) Pets.Clear();
+            else Pets.Tick();
             // Before the knockdown, so an item caught this frame does not also knock the player down.
             if (Net.Role == Role.None) ItemCatch.Clear();
             else ItemCatch.Tick();

@@ -5,6 +5,9 @@
 // the boat with its deck (whose floor is a BoxCollider), its bed, its embark trigger, its rigid body
 // (afloat: the water holds it up) and the items on it, the sun, and the port's townsfolk
 // (TownNPCSpawner) and market (IslandMarket); SaveGame writes the world back to the loaded slot.
+// The boat also has some water aboard (its BoatDamage), a bilge pump and a worn sail; the port
+// has a shopkeeper, whose goods are not saved until bought, and a dog for sale; a new game starts
+// with a purse.
 //
 // The real game's save is a BinaryFormatter stream, which .NET 10 lacks; this one is a plain
 // BinaryWriter stream with the same first five bytes (little-endian, strings length-prefixed):
@@ -115,6 +118,8 @@ public class SaveLoadManager : MonoBehaviour
         string path = SlotPath(slot);
         bool saved = File.Exists(path);
         SaveContainer save = saved ? ReadSlot(path) : NewWorld();
+        // A new game starts with a new sailor's purse.
+        if (!saved) PlayerGold.currency = new[] { 100, 0, 0 };
         GameState.playing = false;
         GameState.currentlyLoading = true;
         GameState.justStarted = true;
@@ -257,6 +262,8 @@ public class SaveLoadManager : MonoBehaviour
             System.Array.Copy(data.supply, market.currentSupply, Mathf.Min(data.supply.Length, market.currentSupply.Length));
             market.debugTotalGoodsTraded = data.traded;
         }
+        Shopkeeper.Populate();
+        Dog.Populate();
     }
 
     /// <summary>
@@ -333,6 +340,18 @@ public class SaveLoadManager : MonoBehaviour
         bed.transform.SetParent(deck.transform, false);
         bed.transform.localPosition = new Vector3(0f, 0.3f, 3f);
         bed.AddComponent<Bed>();
+        // The hull has taken some water, which its bilge pump at the stern lifts out.
+        BoatDamage damage = boat.AddComponent<BoatDamage>();
+        damage.waterLevel = 0.3f;
+        var pump = new GameObject("bilge pump");
+        pump.transform.SetParent(deck.transform, false);
+        pump.transform.localPosition = new Vector3(0.8f, 0.4f, -3f);
+        pump.AddComponent<BilgePump>().damage = damage;
+        // The sail on its mast, worn in places by the boat's voyages.
+        var sail = new GameObject("sail");
+        sail.transform.SetParent(deck.transform, false);
+        sail.transform.localPosition = new Vector3(0f, 4f, 0.5f);
+        sail.AddComponent<Sail>().damage = new[] { 0.2f, 0f, 0.5f, 0f, 0.1f, 0f };
         SaveableObject saveable = boat.AddComponent<SaveableObject>();
         saveable.sceneIndex = BoatIndex;
         return saveable;
@@ -369,6 +388,8 @@ public class SaveLoadManager : MonoBehaviour
             Transform parent = saveable.transform.parent;
             SaveableObject on = parent != null ? parent.GetComponentInParent<SaveableObject>() : null;
             ShipItem ship = saveable.GetComponent<ShipItem>();
+            // A shop's good is the shop's until it is bought; the shop stocks it again on a load.
+            if (ship != null && !ship.sold) continue;
             save.savedPrefabs.Add(new SavePrefabData
             {
                 prefabIndex = saveable.prefabIndex,

@@ -208,11 +208,29 @@ namespace GameHost
                 Console.WriteLine("  prefab index " + saveable.prefabIndex + ", instance id " + saveable.instanceId);
             SaveableObject sceneObject = go.GetComponent<SaveableObject>();
             if (sceneObject != null) Console.WriteLine("  scene index " + sceneObject.sceneIndex);
+            // A hull's damage: "  water level W" (F3), its bilge water as a fraction of what it holds.
+            BoatDamage damage = go.GetComponent<BoatDamage>();
+            if (damage != null) Console.WriteLine(FormattableString.Invariant($"  water level {damage.waterLevel:F3}"));
+            // A sail: "  sail damage D, D, ..." (F2), each panel's wear.
+            Sail sail = go.GetComponent<Sail>();
+            if (sail != null) Console.WriteLine("  sail damage " + string.Join(", ", sail.damage.Select(d => d.ToString("F2", CultureInfo.InvariantCulture))));
+            // A shop: "  for sale GOOD, GOOD" (or "nothing"), the goods in its bins.
+            Shopkeeper shop = go.GetComponent<Shopkeeper>();
+            if (shop != null)
+            {
+                string[] goods = shop.bins.Where(b => b != null).Select(b => b.name).ToArray();
+                Console.WriteLine("  for sale " + (goods.Length > 0 ? string.Join(", ", goods) : "nothing"));
+            }
+            // A dog: "  dog owned", or "  dog for sale at P".
+            Dog dog = go.GetComponent<Dog>();
+            if (dog != null) Console.WriteLine(dog.owned ? "  dog owned" : "  dog for sale at " + dog.price);
             CharacterController body = go.GetComponent<CharacterController>();
             if (body != null)
             {
                 OVRPlayerController mover = go.GetComponent<OVRPlayerController>();
                 Console.WriteLine("  control " + (body.enabled && (mover == null || mover.enabled) ? "on" : "off"));
+                // The player's purse: "  gold N, N, N", each currency.
+                Console.WriteLine("  gold " + string.Join(", ", PlayerGold.currency));
             }
             ParticleSystem particles = go.GetComponent<ParticleSystem>();
             if (particles != null)
