@@ -59,7 +59,7 @@ public class GoPointer : MonoBehaviour
         item.held = null;
         Rigidbody body = BodyOf(item);
         if (body == null) return;
-        body.isKinematic = false;
+        body.isKinematic = ((ShipItem)item).itemRigidbodyC.debugForceKinematic;
         if (charge > 0f) body.AddForce(transform.forward * throwForce * charge);
     }
 
@@ -165,6 +165,9 @@ public class ItemRigidbody : MonoBehaviour
 
     /// <summary>The item is attached to something (hung on a hook, tied on), not lying free.</summary>
     public bool attached;
+
+    /// <summary>The game's debug switch: the body stays kinematic even when a pointer lets go of the item.</summary>
+    public bool debugForceKinematic;
 
     private void Awake()
     {

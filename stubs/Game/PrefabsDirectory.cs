@@ -2,7 +2,7 @@
 // prefabIndex refers to. The prefabs are inactive templates under the directory's object, each
 // with its SaveablePrefab, ShipItem (the bottle's is a ShipItemBottle, the oar's a ShipItemOar),
 // and rigid-body side (an ItemRigidbody and a 1 kg body, lying still until a pointer lets go of the
-// item); a load instantiates them.
+// item); a load instantiates them, and a forage spot the coconut.
 //
 // Which item a slot holds depends on what is installed, as content mods add to the game's own. Here a
 // game folder may have a text file (ItemsFile, "items.txt") whose lines "SLOT NAME" install another
@@ -35,6 +35,8 @@ public class PrefabsDirectory : MonoBehaviour
             Prefab<ShipItemBottle>(1, "bottle", 1f),
             Prefab(2, "lantern", 1f),
             Oar(3),
+            // The fruit a forage spot grows (WorldItemSpawner).
+            Prefab(4, "coconut", 1f),
         };
         if (ItemsFile != null && File.Exists(ItemsFile))
             foreach (string line in File.ReadAllLines(ItemsFile))

@@ -3,8 +3,9 @@
 // world when the slot is empty): the player aboard the boat (PlayerEmbarkerNew; its controllers are
 // Refs.charController and Refs.ovrController; its PlayerCrouching lowers the head; its PlayerNeeds),
 // the boat with its deck (whose floor is a BoxCollider), its bed, its embark trigger, its rigid body
-// (afloat: the water holds it up) and the items on it, the sun, and the port's townsfolk
-// (TownNPCSpawner); SaveGame writes the world back to the loaded slot.
+// (afloat: the water holds it up) and the items on it, the sun, the port's townsfolk
+// (TownNPCSpawner) and the forage spots ashore (ItemSpawners); SaveGame writes the world back to
+// the loaded slot.
 //
 // The real game's save is a BinaryFormatter stream, which .NET 10 lacks; this one is a plain
 // BinaryWriter stream with the same first five bytes (little-endian, strings length-prefixed):
@@ -245,6 +246,7 @@ public class SaveLoadManager : MonoBehaviour
         var embark = boat.GetComponentInChildren<BoatEmbarkCollider>();
         player.GetComponent<PlayerEmbarkerNew>().ObserverTriggerEnter(embark.GetComponent<Collider>());
         TownNPCSpawner.Populate();
+        ItemSpawners.Populate();
     }
 
     /// <summary>
@@ -345,6 +347,8 @@ public class SaveLoadManager : MonoBehaviour
             });
         foreach (SaveablePrefab saveable in FindObjectsOfType<SaveablePrefab>())
         {
+            // An item with no id is still a forage spot's, which grows it again after a load.
+            if (saveable.instanceId == 0) continue;
             Transform parent = saveable.transform.parent;
             SaveableObject on = parent != null ? parent.GetComponentInParent<SaveableObject>() : null;
             ShipItem ship = saveable.GetComponent<ShipItem>();

@@ -188,7 +188,8 @@ namespace GameHost
         /// "  held" for an item a pointer holds; for a particle system "  particles N live, M emitted,
         /// playing" (or "stopped"); for a light "  light on, intensity I" (F2; or "light off"); for
         /// each playing audio source "  playing CLIP, CLIP" (its clip, then its one-shots); for a
-        /// character model, "  wears PART, PART" (its active parts).
+        /// character model, "  wears PART, PART" (its active parts); for a forage spot "  grows ITEM"
+        /// or "  empty".
         /// </summary>
         private static void Show(string name)
         {
@@ -207,6 +208,12 @@ namespace GameHost
                 Console.WriteLine("  prefab index " + saveable.prefabIndex + ", instance id " + saveable.instanceId);
             SaveableObject sceneObject = go.GetComponent<SaveableObject>();
             if (sceneObject != null) Console.WriteLine("  scene index " + sceneObject.sceneIndex);
+            // A forage spot holds the item it grew as its child until the item is taken.
+            if (go.GetComponent<WorldItemSpawner>() != null)
+            {
+                ShipItem grown = go.GetComponentInChildren<ShipItem>();
+                Console.WriteLine(grown != null ? "  grows " + grown.name : "  empty");
+            }
             CharacterController body = go.GetComponent<CharacterController>();
             if (body != null)
             {
