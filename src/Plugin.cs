@@ -104,6 +104,14 @@ namespace SailwindCoop
             {
                 PatchHealth.Set("Player sounds", PatchHealthState.Failed, e.Message);
             }
+            try
+            {
+                ForagePatches.Apply(harmony);
+            }
+            catch (Exception e)
+            {
+                PatchHealth.Set("Forage", PatchHealthState.Failed, e.Message);
+            }
             // Another plug-in's patches, when it is installed; it keeps its own errors.
             KemyFurnitureCompat.Init();
             KemyFurnitureCompat.ApplyPatches(harmony);

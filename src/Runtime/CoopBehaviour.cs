@@ -49,6 +49,8 @@ namespace SailwindCoop.Runtime
         internal PlayerSit Sit { get; } = new PlayerSit();
         /// <summary>Catches a thrown item in mid-air on the grab press, a crewmate's throw or the player's own.</summary>
         internal ItemCatchSync ItemCatch { get; private set; }
+        /// <summary>The forage spots: a take on one machine empties the spot on all.</summary>
+        internal ForageSync Forage { get; private set; }
         /// <summary>The world pause: while a guest loads, and the players' own pause.</summary>
         internal JoinPause Pause { get; } = new JoinPause();
         /// <summary>The world pause's hold on the local player: it takes control while the world is paused.</summary>
@@ -151,6 +153,8 @@ namespace SailwindCoop.Runtime
             Net.On<SleepStateMsg>(Sleep.ReceiveCycle);
             Knockdown = new PlayerKnockdown(Net);
             ItemCatch = new ItemCatchSync(Net);
+            Forage = new ForageSync(Net);
+            Net.On<ForageTakenMsg>(Forage.OnForageTaken);
             HostPause = new HostPause(Pause);
             // The host's world stops while a guest loads it, so nothing moves under the copy.
             Transfer.Sending += peer => HoldForLoad(Net.PlayerNetIdForPeer(peer));
@@ -210,6 +214,8 @@ namespace SailwindCoop.Runtime
             if (Net.Role == Role.None) PlayerSounds.Clear();
             else PlayerSounds.Tick();
             Teleport.Tick();
+            // Once the session is over, takes kept for a load and removals still to come are dropped.
+            if (Net.Role == Role.None) Forage.Clear();
             // Before the knockdown, so an item caught this frame does not also knock the player down.
             if (Net.Role == Role.None) ItemCatch.Clear();
             else ItemCatch.Tick();

@@ -11,7 +11,7 @@ namespace SailwindCoop.Sync
     /// a guest puts each received state on its copy of the item. An item is known on both sides by
     /// its SaveablePrefab.instanceId, which the guest's copy keeps because it loads the host's save.
     /// </summary>
-    internal sealed class ItemSync
+    internal sealed partial class ItemSync
     {
         /// <summary>How often the host compares its items with the states it sent, in seconds.</summary>
         private const float ScanInterval = 0.2f;
@@ -165,6 +165,7 @@ namespace SailwindCoop.Sync
             // An item this world lacks, or another kind under the same id, is left alone; making
             // and removing items is the item operations' part.
             if (item == null || PrefabOf(item) != msg.PrefabIndex) return;
+            if (IsClientAuthored(item)) return;
             RecordHolder(msg.InstanceId, msg.HolderNetId);
             item.amount = msg.Amount;
             item.health = msg.Health;
@@ -200,6 +201,7 @@ namespace SailwindCoop.Sync
             _holders.Clear();
             _pendingChopOutputs.Clear();
             _pendingConversionTargets.Clear();
+            ClearClientAuthored();
             _byId.Clear();
             _indexedFrame = -1;
             _rosterChanged = true;
