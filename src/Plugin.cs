@@ -160,6 +160,14 @@ namespace SailwindCoop
             {
                 PatchHealth.Set("Better Trade Book", PatchHealthState.Failed, e.Message);
             }
+            try
+            {
+                ForagePatches.Apply(harmony);
+            }
+            catch (Exception e)
+            {
+                PatchHealth.Set("Forage", PatchHealthState.Failed, e.Message);
+            }
             // Another plug-in's patches, when it is installed; it keeps its own errors.
             KemyFurnitureCompat.Init();
             KemyFurnitureCompat.ApplyPatches(harmony);

@@ -59,6 +59,8 @@ namespace SailwindCoop.Runtime
         internal PlayerSit Sit { get; } = new PlayerSit();
         /// <summary>Catches a thrown item in mid-air on the grab press, a crewmate's throw or the player's own.</summary>
         internal ItemCatchSync ItemCatch { get; private set; }
+        /// <summary>The forage spots: a take on one machine empties the spot on all.</summary>
+        internal ForageSync Forage { get; private set; }
         /// <summary>The world pause: while a guest loads, and the players' own pause.</summary>
         internal JoinPause Pause { get; } = new JoinPause();
         /// <summary>The world pause's hold on the local player: it takes control while the world is paused.</summary>
@@ -178,6 +180,8 @@ namespace SailwindCoop.Runtime
             Net.On<SleepStateMsg>(Sleep.ReceiveCycle);
             Knockdown = new PlayerKnockdown(Net);
             ItemCatch = new ItemCatchSync(Net);
+            Forage = new ForageSync(Net);
+            Net.On<ForageTakenMsg>(Forage.OnForageTaken);
             HostPause = new HostPause(Pause);
             // The host's world stops while a guest loads it, so nothing moves under the copy.
             Transfer.Sending += peer => HoldForLoad(Net.PlayerNetIdForPeer(peer));
@@ -250,6 +254,8 @@ namespace SailwindCoop.Runtime
             else Sails.Tick();
             if (Net.Role == Role.None) Pets.Clear();
             else Pets.Tick();
+            // Once the session is over, takes kept for a load and removals still to come are dropped.
+            if (Net.Role == Role.None) Forage.Clear();
             // Before the knockdown, so an item caught this frame does not also knock the player down.
             if (Net.Role == Role.None) ItemCatch.Clear();
             else ItemCatch.Tick();

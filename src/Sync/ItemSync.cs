@@ -166,6 +166,7 @@ namespace SailwindCoop.Sync
             // An item this world lacks, or another kind under the same id, is left alone; making
             // and removing items is the item operations' part.
             if (item == null || PrefabOf(item) != msg.PrefabIndex) return;
+            if (IsClientAuthored(item)) return;
             RecordHolder(msg.InstanceId, msg.HolderNetId);
             item.amount = msg.Amount;
             item.health = msg.Health;
@@ -205,6 +206,7 @@ namespace SailwindCoop.Sync
             _holders.Clear();
             _pendingChopOutputs.Clear();
             _pendingConversionTargets.Clear();
+            ClearClientAuthored();
             _byId.Clear();
             _indexedFrame = -1;
             _rosterChanged = true;

@@ -2,7 +2,8 @@
 // prefabIndex refers to. The prefabs are inactive templates under the directory's object, each
 // with its SaveablePrefab, ShipItem (the bottle's is a ShipItemBottle, the oar's a ShipItemOar, the
 // bread's a ShipItemFood; the crate is also cargo, a Good), and rigid-body side (an ItemRigidbody and
-// a 1 kg body, lying still until a pointer lets go of the item); a load instantiates them.
+// a 1 kg body, lying still until a pointer lets go of the item); a load instantiates them, and a
+// forage spot the coconut.
 //
 // Which item a slot holds depends on what is installed, as content mods add to the game's own. Here a
 // game folder may have a text file (ItemsFile, "items.txt") whose lines "SLOT NAME" install another
@@ -36,6 +37,8 @@ public class PrefabsDirectory : MonoBehaviour
             Prefab(2, "lantern", 1f),
             Oar(3),
             Prefab<ShipItemFood>(4, "bread", 1f),
+            // The fruit a forage spot grows (WorldItemSpawner).
+            Prefab(5, "coconut", 1f),
         };
         if (ItemsFile != null && File.Exists(ItemsFile))
             foreach (string line in File.ReadAllLines(ItemsFile))

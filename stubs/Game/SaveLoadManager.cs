@@ -3,8 +3,9 @@
 // world when the slot is empty): the player aboard the boat (PlayerEmbarkerNew; its controllers are
 // Refs.charController and Refs.ovrController; its PlayerCrouching lowers the head; its PlayerNeeds),
 // the boat with its deck (whose floor is a BoxCollider), its bed, its embark trigger, its rigid body
-// (afloat: the water holds it up) and the items on it, the sun, and the port's townsfolk
-// (TownNPCSpawner) and market (IslandMarket); SaveGame writes the world back to the loaded slot.
+// (afloat: the water holds it up) and the items on it, the sun, the port's townsfolk
+// (TownNPCSpawner), market (IslandMarket) and the forage spots ashore (ItemSpawners); SaveGame writes
+// the world back to the loaded slot.
 // The boat also has some water aboard (its BoatDamage), a bilge pump and a worn sail; the port
 // has a shopkeeper, whose goods are not saved until bought, and a dog for sale; a new game starts
 // with a purse.
@@ -264,6 +265,7 @@ public class SaveLoadManager : MonoBehaviour
         }
         Shopkeeper.Populate();
         Dog.Populate();
+        ItemSpawners.Populate();
     }
 
     /// <summary>
@@ -385,6 +387,8 @@ public class SaveLoadManager : MonoBehaviour
         }
         foreach (SaveablePrefab saveable in FindObjectsOfType<SaveablePrefab>())
         {
+            // An item with no id is still a forage spot's, which grows it again after a load.
+            if (saveable.instanceId == 0) continue;
             Transform parent = saveable.transform.parent;
             SaveableObject on = parent != null ? parent.GetComponentInParent<SaveableObject>() : null;
             ShipItem ship = saveable.GetComponent<ShipItem>();

@@ -189,7 +189,8 @@ namespace GameHost
         /// playing" (or "stopped"); for a market "  supply S, ..., traded T, prices P, ..." (F2, by good)
         /// and the player's purse "  gold G, ..." (by currency); for a light "  light on, intensity I" (F2; or "light off"); for
         /// each playing audio source "  playing CLIP, CLIP" (its clip, then its one-shots); for a
-        /// character model, "  wears PART, PART" (its active parts).
+        /// character model, "  wears PART, PART" (its active parts); for a forage spot "  grows ITEM"
+        /// or "  empty".
         /// </summary>
         private static void Show(string name)
         {
@@ -224,6 +225,12 @@ namespace GameHost
             // A dog: "  dog owned", or "  dog for sale at P".
             Dog dog = go.GetComponent<Dog>();
             if (dog != null) Console.WriteLine(dog.owned ? "  dog owned" : "  dog for sale at " + dog.price);
+            // A forage spot holds the item it grew as its child until the item is taken.
+            if (go.GetComponent<WorldItemSpawner>() != null)
+            {
+                ShipItem grown = go.GetComponentInChildren<ShipItem>();
+                Console.WriteLine(grown != null ? "  grows " + grown.name : "  empty");
+            }
             CharacterController body = go.GetComponent<CharacterController>();
             if (body != null)
             {
