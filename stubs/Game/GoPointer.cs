@@ -33,6 +33,7 @@ public class GoPointer : MonoBehaviour
     public bool MainButtonDown() => Input.GetKeyDown(KeyCode.Mouse0);
 
     /// <summary>Takes the item in hand, when the hand is empty and nobody holds the item.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void PickUpItem(PickupableItem item)
     {
         if (item == null || heldItem != null || item.held != null) return;
@@ -49,6 +50,7 @@ public class GoPointer : MonoBehaviour
     }
 
     /// <summary>Lets go of the held item, thrown with the power charged past throwDelay.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void DropItem()
     {
         PickupableItem item = heldItem;

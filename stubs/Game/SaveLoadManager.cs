@@ -321,9 +321,50 @@ public class SaveLoadManager : MonoBehaviour
         bed.transform.SetParent(deck.transform, false);
         bed.transform.localPosition = new Vector3(0f, 0.3f, 3f);
         bed.AddComponent<Bed>();
+        NewGear(boat, deck);
         SaveableObject saveable = boat.AddComponent<SaveableObject>();
         saveable.sceneIndex = BoatIndex;
         return saveable;
+    }
+
+    /// <summary>
+    /// The boat's gear: the anchor at its hawse over the bow, the wheel aft on the deck with the
+    /// rudder at the stern, the winch of the main sheet with its crank, and a trapdoor in the deck.
+    /// </summary>
+    private static void NewGear(GameObject boat, GameObject deck)
+    {
+        var hawse = new GameObject("hawse");
+        hawse.transform.SetParent(boat.transform, false);
+        hawse.transform.localPosition = new Vector3(0f, 1.3f, 4.2f);
+        var anchor = new GameObject("anchor", typeof(Rigidbody));
+        anchor.transform.SetParent(boat.transform, false);
+        anchor.transform.localPosition = hawse.transform.localPosition;
+        anchor.GetComponent<Rigidbody>().isKinematic = true;
+        anchor.AddComponent<Anchor>().hawse = hawse.transform;
+
+        var rudder = new GameObject("rudder");
+        rudder.transform.SetParent(boat.transform, false);
+        rudder.transform.localPosition = new Vector3(0f, 0f, -4.2f);
+        var wheel = new GameObject("wheel");
+        wheel.transform.SetParent(deck.transform, false);
+        wheel.transform.localPosition = new Vector3(0f, 0.9f, -3.2f);
+        wheel.AddComponent<GPButtonSteeringWheel>().rudder = rudder.transform;
+
+        var sheet = new GameObject("main sheet", typeof(RopeController));
+        sheet.transform.SetParent(boat.transform, false);
+        var winch = new GameObject("winch");
+        winch.transform.SetParent(deck.transform, false);
+        winch.transform.localPosition = new Vector3(1.2f, 0.5f, -1.5f);
+        var crank = new GameObject("winch crank");
+        crank.transform.SetParent(winch.transform, false);
+        GPButtonRopeWinch gear = winch.AddComponent<GPButtonRopeWinch>();
+        gear.rope = sheet.GetComponent<RopeController>();
+        gear.crank = crank.transform;
+
+        var hatch = new GameObject("trapdoor");
+        hatch.transform.SetParent(deck.transform, false);
+        hatch.transform.localPosition = new Vector3(-0.9f, 0f, 2f);
+        hatch.AddComponent<GPButtonTrapdoor>();
     }
 
     /// <summary>Where items on the object lie: its "deck" child, else the object.</summary>

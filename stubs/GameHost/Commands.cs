@@ -189,6 +189,7 @@ namespace GameHost
         /// playing" (or "stopped"); for a light "  light on, intensity I" (F2; or "light off"); for
         /// each playing audio source "  playing CLIP, CLIP" (its clip, then its one-shots); for a
         /// character model, "  wears PART, PART" (its active parts).
+        /// For an anchor, "  anchor STATE, rope R" (raised, held, sinking or set; R its rope out in metres, F2).
         /// </summary>
         private static void Show(string name)
         {
@@ -202,6 +203,10 @@ namespace GameHost
             if (item != null)
                 Console.WriteLine(FormattableString.Invariant($"  amount {item.amount:F2}, health {item.health:F2}"));
             if (item != null && item.held != null) Console.WriteLine("  held");
+            Anchor anchor = go.GetComponent<Anchor>();
+            if (anchor != null)
+                Console.WriteLine(FormattableString.Invariant(
+                    $"  anchor {(anchor.held != null ? "held" : anchor.set ? "set" : anchor.ropeLength > 0f ? "sinking" : "raised")}, rope {anchor.ropeLength:F2}"));
             SaveablePrefab saveable = go.GetComponent<SaveablePrefab>();
             if (saveable != null)
                 Console.WriteLine("  prefab index " + saveable.prefabIndex + ", instance id " + saveable.instanceId);

@@ -106,6 +106,13 @@ namespace UnityEngine
             return new Vector3(Div(local.x, scale.x), Div(local.y, scale.y), Div(local.z, scale.z));
         }
 
+        public Vector3 InverseTransformVector(Vector3 vector)
+        {
+            Vector3 local = Quaternion.Inverse(rotation) * vector;
+            Vector3 scale = lossyScale;
+            return new Vector3(Div(local.x, scale.x), Div(local.y, scale.y), Div(local.z, scale.z));
+        }
+
         public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
         public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
 
