@@ -94,10 +94,12 @@ namespace SailwindCoop.Sync
             if (held)
             {
                 Angle += WinchCrank.Delta(Seen, seen);
+                Seen = seen;
                 Target = Angle;
                 Length = length;
                 KeepSmall();
                 Ready = true;
+                poseAngle = Angle;
                 return CrankStep.Followed;
             }
 
