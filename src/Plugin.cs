@@ -66,6 +66,22 @@ namespace SailwindCoop
             }
             try
             {
+                AnchorSync.Apply(harmony);
+            }
+            catch (Exception e)
+            {
+                PatchHealth.Set("Anchor", PatchHealthState.Failed, e.Message);
+            }
+            try
+            {
+                BoatControlSync.Apply(harmony);
+            }
+            catch (Exception e)
+            {
+                PatchHealth.Set("Boat controls", PatchHealthState.Failed, e.Message);
+            }
+            try
+            {
                 HelmVRCompat.Install(harmony);
             }
             catch (Exception e)

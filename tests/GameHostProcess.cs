@@ -88,7 +88,7 @@ namespace SailwindCoop.Tests
             _process.Dispose();
         }
 
-        private static string BuiltHostFolder()
+        internal static string BuiltHostFolder()
         {
             // The tests run from tests/bin/<Configuration>/net10.0; GameHost builds beside them.
             string testBin = Path.TrimEndingDirectorySeparator(AppContext.BaseDirectory);

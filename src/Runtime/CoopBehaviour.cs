@@ -40,6 +40,10 @@ namespace SailwindCoop.Runtime
         internal PlayerActionSoundSync PlayerSounds { get; private set; }
         /// <summary>Pushes on hulls: a guest's oar strokes, played back by the host.</summary>
         internal DeckForceSync DeckForces { get; private set; }
+        /// <summary>The boats' anchors: a guest's drop, throw and raise go to the host, whose anchors everyone's follow.</summary>
+        internal AnchorSync Anchors { get; private set; }
+        /// <summary>The boats' wheels, winches and trapdoors: a guest's input goes to the host, whose controls everyone's follow.</summary>
+        internal BoatControlSync Controls { get; private set; }
         /// <summary>The shared sleep: the host's clock rules the time of day and the sleep's pace.</summary>
         internal SleepSync Sleep { get; private set; }
         internal BoatTeleport Teleport { get; } = new BoatTeleport();
@@ -146,6 +150,15 @@ namespace SailwindCoop.Runtime
             Net.On<OarStrokeMsg>(DeckForces.Receive);
             // The host shows the stroke's wake at the rower's avatar.
             Net.On<OarStrokeMsg>((msg, peer) => Players.NotifyOarStroke(Net.PlayerNetIdForPeer(peer)));
+            Anchors = new AnchorSync(Net);
+            Net.On<AnchorRequestMsg>(Anchors.Receive);
+            Net.On<AnchorStateMsg>(Anchors.Receive);
+            Controls = new BoatControlSync(Net);
+            Net.On<SteerRequestMsg>(Controls.Receive);
+            Net.On<WheelLockRequestMsg>(Controls.Receive);
+            Net.On<ControlRequestMsg>(Controls.Receive);
+            Net.On<ControlEventMsg>(Controls.Receive);
+            Net.On<ControlStateMsg>(Controls.Receive);
             Sleep = new SleepSync(Net);
             Net.On<EnvStateMsg>(Sleep.ReceiveClock);
             Net.On<SleepStateMsg>(Sleep.ReceiveCycle);
@@ -210,6 +223,17 @@ namespace SailwindCoop.Runtime
             if (Net.Role == Role.None) PlayerSounds.Clear();
             else PlayerSounds.Tick();
             Teleport.Tick();
+            // After the poll, so the host's anchors and controls received this frame are shown.
+            if (Net.Role == Role.None)
+            {
+                Anchors.Clear();
+                Controls.Clear();
+            }
+            else
+            {
+                Anchors.Tick();
+                Controls.Tick();
+            }
             // Before the knockdown, so an item caught this frame does not also knock the player down.
             if (Net.Role == Role.None) ItemCatch.Clear();
             else ItemCatch.Tick();

@@ -22,7 +22,7 @@ internal static class AnchorThrow
                 // absent or its field is missing.
                 _resolved = true;
                 if (Chainloader.PluginInfos.TryGetValue(
-                    "com.authortwo.anchorimprovements", out var info) && info?.Instance != null)
+                    "com.nandbrew.anchorimprovements", out var info) && info?.Instance != null)
                 {
                     var asm = info.Instance.GetType().Assembly;
                     _power = asm.GetType("AnchorRework.Patches+Thrower")
