@@ -50,6 +50,10 @@ namespace SailwindCoop.Runtime
         internal ShopSync Shops { get; private set; }
         /// <summary>The dogs for sale: the host sells them, a guest's purchase is asked of it and paid once.</summary>
         internal PetSync Pets { get; private set; }
+        /// <summary>The boats' anchors: a guest's drop, throw and raise go to the host, whose anchors everyone's follow.</summary>
+        internal AnchorSync Anchors { get; private set; }
+        /// <summary>The boats' wheels, winches and trapdoors: a guest's input goes to the host, whose controls everyone's follow.</summary>
+        internal BoatControlSync Controls { get; private set; }
         /// <summary>The shared sleep: the host's clock rules the time of day and the sleep's pace.</summary>
         internal SleepSync Sleep { get; private set; }
         internal BoatTeleport Teleport { get; } = new BoatTeleport();
@@ -175,6 +179,15 @@ namespace SailwindCoop.Runtime
             Pets = new PetSync(Net);
             Net.On<PetRequestMsg>(Pets.OnRequest);
             Net.On<PetStateMsg>(Pets.OnState);
+            Anchors = new AnchorSync(Net);
+            Net.On<AnchorRequestMsg>(Anchors.Receive);
+            Net.On<AnchorStateMsg>(Anchors.Receive);
+            Controls = new BoatControlSync(Net);
+            Net.On<SteerRequestMsg>(Controls.Receive);
+            Net.On<WheelLockRequestMsg>(Controls.Receive);
+            Net.On<ControlRequestMsg>(Controls.Receive);
+            Net.On<ControlEventMsg>(Controls.Receive);
+            Net.On<ControlStateMsg>(Controls.Receive);
             Sleep = new SleepSync(Net);
             Net.On<EnvStateMsg>(Sleep.ReceiveClock);
             Net.On<SleepStateMsg>(Sleep.ReceiveCycle);
@@ -256,6 +269,17 @@ namespace SailwindCoop.Runtime
             else Pets.Tick();
             // Once the session is over, takes kept for a load and removals still to come are dropped.
             if (Net.Role == Role.None) Forage.Clear();
+            // After the poll, so the host's anchors and controls received this frame are shown.
+            if (Net.Role == Role.None)
+            {
+                Anchors.Clear();
+                Controls.Clear();
+            }
+            else
+            {
+                Anchors.Tick();
+                Controls.Tick();
+            }
             // Before the knockdown, so an item caught this frame does not also knock the player down.
             if (Net.Role == Role.None) ItemCatch.Clear();
             else ItemCatch.Tick();
