@@ -184,6 +184,14 @@ namespace SailwindCoop
             {
                 PatchHealth.Set("Forage", PatchHealthState.Failed, e.Message);
             }
+            try
+            {
+                ShipItemRegistry.Apply(harmony);
+            }
+            catch (Exception e)
+            {
+                PatchHealth.Set("Item registry", PatchHealthState.Failed, e.Message);
+            }
             // Another plug-in's patches, when it is installed; it keeps its own errors.
             KemyFurnitureCompat.Init();
             KemyFurnitureCompat.ApplyPatches(harmony);

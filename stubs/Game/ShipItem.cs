@@ -8,6 +8,12 @@ public partial class ShipItem : PickupableItem
     /// <summary>How much one use takes: a sip, a bite or a measure of oil.</summary>
     private const float UsePerHold = 0.25f;
 
+    /// <summary>The item wakes as it comes into the world (loaded, bought, grown); it has nothing to set up here.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Awake()
+    {
+    }
+
     /// <summary>What the item holds: a crate's goods, a bottle's drink, a lantern's oil.</summary>
     public float amount;
 
