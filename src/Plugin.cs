@@ -178,6 +178,14 @@ namespace SailwindCoop
             }
             try
             {
+                FinancedCargoSync.Apply(harmony);
+            }
+            catch (Exception e)
+            {
+                PatchHealth.Set("Financed cargo", PatchHealthState.Failed, e.Message);
+            }
+            try
+            {
                 ForagePatches.Apply(harmony);
             }
             catch (Exception e)

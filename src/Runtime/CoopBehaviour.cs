@@ -38,6 +38,10 @@ namespace SailwindCoop.Runtime
         internal WalletSync Wallet { get; private set; }
         /// <summary>The shared island markets (with Economy Overhaul or a trade book's bulk trades).</summary>
         internal MarketSync Markets { get; private set; }
+        /// <summary>Economy Overhaul's financed cargo: locked for a guest as on the host.</summary>
+        internal FinancedCargoSync Financed { get; private set; }
+        /// <summary>Economy Overhaul's trade office: the host's, on every guest.</summary>
+        internal OfficeStateSync Office { get; private set; }
         /// <summary>The players' action sounds: this player's go out, the others' play at their avatars.</summary>
         internal PlayerActionSoundSync PlayerSounds { get; private set; }
         /// <summary>Pushes on hulls: a guest's oar strokes, played back by the host.</summary>
@@ -163,6 +167,17 @@ namespace SailwindCoop.Runtime
             Markets = new MarketSync(Net);
             Net.On<EconomyStateMsg>((msg, peer) => Markets.OnEconomyState(msg));
             Net.On<EconomyDeltaMsg>(Markets.OnEconomyDelta);
+            Financed = new FinancedCargoSync(Net);
+            Net.On<FinancedCargoMsg>((msg, peer) => Financed.Receive(msg));
+            Office = new OfficeStateSync(Net);
+            Net.On<OfficeStateMsg>((msg, peer) => Office.Receive(msg));
+            // A guest that has loaded the world gets the host's financed cargo and trade office.
+            Net.On<ClientWorldLoadedMsg>((msg, peer) =>
+            {
+                if (!msg.Ok) return;
+                Financed.SendBaseline(peer);
+                Office.SendBaseline(peer);
+            });
             PlayerSounds = new PlayerActionSoundSync(Net);
             Net.On<PlayerSoundMsg>(PlayerSounds.OnMessage);
             DeckForces = new DeckForceSync(Net);
@@ -213,6 +228,10 @@ namespace SailwindCoop.Runtime
 
         private void Start()
         {
+            // The other mods' co-op parts this game has, announced as it connects; by now every
+            // plug-in has loaded.
+            if (EconomyOverhaulCompat.Present) Net.ModFeatures |= ModFeatures.EconomyOverhaul;
+            if (EconomyOverhaulCompat.MarketsOn) Net.ModFeatures |= ModFeatures.SharedMarkets;
             // A game started from a friend's Steam invite joins that friend.
             ulong host = SteamJoinLink.Parse(Environment.GetCommandLineArgs());
             if (host != 0) Join(new JoinTarget(JoinTransport.Steam, host.ToString(), 0, Plugin.Cfg.PlayerName.Value, ""));
@@ -256,6 +275,16 @@ namespace SailwindCoop.Runtime
                 CargoTradeCapture.Reset();
             }
             else Markets.Tick();
+            if (Net.Role == Role.None)
+            {
+                Financed.Clear();
+                Office.Clear();
+            }
+            else
+            {
+                Financed.Tick();
+                Office.Tick();
+            }
             Sleep.Tick();
             // Once the session is over, the sounds' edges, throttles and hook state start afresh.
             if (Net.Role == Role.None) PlayerSounds.Clear();

@@ -1,5 +1,8 @@
+using System;
 using System.Collections.Generic;
+using HarmonyLib;
 using SailwindCoop.Net;
+using SailwindCoop.Runtime;
 using UnityEngine;
 
 namespace SailwindCoop.Sync
@@ -25,6 +28,21 @@ namespace SailwindCoop.Sync
             _net = net;
             Instance = this;
         }
+
+        /// <summary>Installs the hook on the pointer's pick-up, which asks <see cref="Blocks"/>.</summary>
+        internal static void Apply(Harmony harmony)
+        {
+            var hooks = new PatchHookCatalog();
+            hooks.Install(typeof(GoPointer), nameof(GoPointer.PickUpItem), new[] { typeof(PickupableItem) }, target => harmony.Patch(target,
+                new HarmonyMethod(typeof(FinancedCargoSync), nameof(BeforePickUp))));
+            PatchHealth.Report("Financed cargo", hooks);
+        }
+
+        /// <summary>A guest does not take financed cargo in hand.</summary>
+        private static bool BeforePickUp(PickupableItem item) =>
+            PatchGuard.Prefix(() => !(item is ShipItem ship) || Instance == null || !Instance.Blocks(ship), Report);
+
+        private static void Report(Exception error) => Plugin.Logger.LogWarning("[Financed cargo] " + error.Message);
 
         /// <summary>True if this item's saveable instance id is in EO's financed set.</summary>
         internal bool Blocks(ShipItem item)
