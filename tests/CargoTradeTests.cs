@@ -37,6 +37,10 @@ namespace SailwindCoop.Tests
                 // the host's own sale comes first, so the guest's is rejected and put back.
                 Assert.Contains("bought crate for 29", guest.Run("do market PurchaseGood 0"));
                 WaitForLog(guest, "[Trade] the host confirmed the trade");
+                // The purchase took a crate from the host's market and its price from the guest's gold.
+                const string bought = "supply 20.00, traded 2.00, prices 30\n  gold 101, 0, 0";
+                WaitFor(host, "show market", bought);
+                WaitFor(guest, "show market", bought);
                 WaitFor(host, "show crate", "position (120.00, 0.50, 87.50)");
                 Assert.Contains("sold crate for", host.Run("do market SellGood 0"));
                 string hostBefore = Market(host);
