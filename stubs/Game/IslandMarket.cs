@@ -180,6 +180,9 @@ public class Port : MonoBehaviour
     public static Port[] ports;
 
     public int portIndex;
+
+    /// <summary>The port's region, whose coins (PlayerGold.currency index) are paid there.</summary>
+    public int region;
 }
 
 /// <summary>What the player learned of a port's prices, and on which day.</summary>

@@ -8,7 +8,7 @@
 // the world back to the loaded slot.
 // The boat also has some water aboard (its BoatDamage), a bilge pump and a worn sail; the port
 // has a shopkeeper, whose goods are not saved until bought, and a dog for sale; a new game starts
-// with a purse.
+// with a purse. The market's port and the far port each have a mission office (PortDude).
 //
 // The real game's save is a BinaryFormatter stream, which .NET 10 lacks; this one is a plain
 // BinaryWriter stream with the same first five bytes (little-endian, strings length-prefixed):
@@ -266,6 +266,7 @@ public class SaveLoadManager : MonoBehaviour
         Shopkeeper.Populate();
         Dog.Populate();
         ItemSpawners.Populate();
+        PortDude.Populate();
     }
 
     /// <summary>

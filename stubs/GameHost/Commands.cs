@@ -191,7 +191,8 @@ namespace GameHost
         /// each playing audio source "  playing CLIP, CLIP" (its clip, then its one-shots); for a
         /// character model, "  wears PART, PART" (its active parts); for a forage spot "  grows ITEM"
         /// or "  empty"; for an anchor, "  anchor STATE, rope R" (raised, held, sinking or set; R its
-        /// rope out in metres, F2).
+        /// rope out in metres, F2); for the player its mission journal "  journal MISSION; ..." and for a
+        /// mission office "  offers MISSION; ..." (Mission.ToString).
         /// </summary>
         private static void Show(string name)
         {
@@ -230,6 +231,10 @@ namespace GameHost
             // A dog: "  dog owned", or "  dog for sale at P".
             Dog dog = go.GetComponent<Dog>();
             if (dog != null) Console.WriteLine(dog.owned ? "  dog owned" : "  dog for sale at " + dog.price);
+            // A mission office: "  offers MISSION; MISSION" (or "nothing"), the missions on its board.
+            PortDude office = go.GetComponent<PortDude>();
+            if (office != null)
+                Console.WriteLine("  offers " + (office.missions.Length > 0 ? string.Join("; ", office.missions.Select(m => m.ToString())) : "nothing"));
             // A forage spot holds the item it grew as its child until the item is taken.
             if (go.GetComponent<WorldItemSpawner>() != null)
             {
@@ -243,6 +248,9 @@ namespace GameHost
                 Console.WriteLine("  control " + (body.enabled && (mover == null || mover.enabled) ? "on" : "off"));
                 // The player's purse: "  gold N, N, N", each currency.
                 Console.WriteLine("  gold " + string.Join(", ", PlayerGold.currency));
+                // The player's missions: "  journal MISSION; MISSION" (or "empty"), as Mission.ToString says.
+                Mission[] journal = PlayerMissions.missions.Where(m => m != null).ToArray();
+                Console.WriteLine("  journal " + (journal.Length > 0 ? string.Join("; ", journal.Select(m => m.ToString())) : "empty"));
             }
             ParticleSystem particles = go.GetComponent<ParticleSystem>();
             if (particles != null)
