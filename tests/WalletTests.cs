@@ -1,3 +1,5 @@
+using System;
+using System.Diagnostics;
 using System.IO;
 using Xunit;
 using static SailwindCoop.Tests.CoopWindowTests;
@@ -28,6 +30,42 @@ namespace SailwindCoop.Tests
 
                 host.Run("click Money: personal");
                 WaitForScreen(guest, "Money: shared");
+            }
+        }
+
+        [Fact]
+        public void TheSharedWalletSettingMakesBothSpendFromOnePurse()
+        {
+            int port = CoopNetTests.FreePort();
+            using (var host = new GameHostProcess(Game(port, "Anne")))
+            using (var guest = new GameHostProcess(Game(port, "Bo")))
+            {
+                HostAndJoin(host, guest, port);
+                WaitForShown(guest, "player", "gold 100, 0, 0");
+
+                // Shared: what either buys at the shop is paid from the one purse both show.
+                guest.Run("do shopkeeper BuyItem shopkeeper/bottle");
+                WaitForShown(host, "player", "gold 88, 0, 0");
+                host.Run("do shopkeeper BuyItem shopkeeper/lantern");
+                WaitForShown(guest, "player", "gold 76, 0, 0");
+
+                // Personal: the guest has its own purse back, which the host's spending leaves alone.
+                host.Run("click Money: shared");
+                WaitForShown(guest, "player", "gold 0, 0, 0");
+                host.Run("do dog Buy");
+                Assert.Contains("gold 36, 0, 0", host.Run("show player"));
+                guest.Run("wait 0.5");
+                Assert.Contains("gold 0, 0, 0", guest.Run("show player"));
+            }
+        }
+
+        internal static void WaitForShown(GameHostProcess game, string name, string text)
+        {
+            var limit = Stopwatch.StartNew();
+            while (!game.Run("show " + name).Contains(text))
+            {
+                if (limit.Elapsed.TotalSeconds > 10) throw new TimeoutException(name + " never showed '" + text + "':\n" + game.Run("show " + name));
+                game.Run("wait 0.2");
             }
         }
     }

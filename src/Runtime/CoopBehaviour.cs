@@ -158,6 +158,7 @@ namespace SailwindCoop.Runtime
             Net.On<ItemOperationResultMsg>(Items.ReceiveOperationResult);
             Wallet = new WalletSync(Net);
             Net.On<WalletStateMsg>(Wallet.Receive);
+            Net.On<WalletDeltaMsg>(Wallet.ReceiveDelta);
             Net.On<TradePurchaseMsg>(Items.ReceiveTrade);
             Net.On<TradeSaleReceiptMsg>(Items.ReceiveTradeReceipt);
             Markets = new MarketSync(Net);

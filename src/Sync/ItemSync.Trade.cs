@@ -157,6 +157,7 @@ namespace SailwindCoop.Sync
             int[] change = WalletChange(walletBefore, PlayerGold.currency);
             if (WalletSync.WalletForProfile != null) trade.SharedWallet = change;
             else trade.PersonalWallet = change;
+            WalletSync.Carried(trade.SharedWallet, 1);
 
             CoopProfile.CargoTrades.Pending.Add(trade);
             if (sold.Count > 0) _soldItems[trade.Trade] = sold;
@@ -349,6 +350,7 @@ namespace SailwindCoop.Sync
                 // The shared purse shows here only while the guest shows the host's.
                 int[] own = WalletSync.WalletForProfile;
                 if (own != null) AddTo(PlayerGold.currency, trade.SharedWallet, -1);
+                WalletSync.Carried(trade.SharedWallet, -1);
                 if (!trade.PersonalWalletUnknown) AddTo(own ?? PlayerGold.currency, trade.PersonalWallet, -1);
             }
         }
