@@ -192,6 +192,14 @@ namespace SailwindCoop
             {
                 PatchHealth.Set("Item registry", PatchHealthState.Failed, e.Message);
             }
+            try
+            {
+                MissionSync.Apply(harmony);
+            }
+            catch (Exception e)
+            {
+                PatchHealth.Set("Missions", PatchHealthState.Failed, e.Message);
+            }
             // Another plug-in's patches, when it is installed; it keeps its own errors.
             KemyFurnitureCompat.Init();
             KemyFurnitureCompat.ApplyPatches(harmony);

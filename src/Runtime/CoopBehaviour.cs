@@ -36,6 +36,8 @@ namespace SailwindCoop.Runtime
         internal VoiceSync Voice { get; private set; }
         internal ItemSync Items { get; private set; }
         internal WalletSync Wallet { get; private set; }
+        /// <summary>The missions: the host's boards and journal, a guest's accepts, deliveries and rewards asked of the host.</summary>
+        internal MissionSync Missions { get; private set; }
         /// <summary>The shared island markets (with Economy Overhaul or a trade book's bulk trades).</summary>
         internal MarketSync Markets { get; private set; }
         /// <summary>The players' action sounds: this player's go out, the others' play at their avatars.</summary>
@@ -159,6 +161,15 @@ namespace SailwindCoop.Runtime
             Wallet = new WalletSync(Net);
             Net.On<WalletStateMsg>(Wallet.Receive);
             Net.On<WalletDeltaMsg>(Wallet.ReceiveDelta);
+            Missions = new MissionSync(Net);
+            Net.On<MissionAcceptMsg>(Missions.OnAccept);
+            Net.On<MissionAbandonMsg>(Missions.OnAbandon);
+            Net.On<MissionJournalMsg>(Missions.OnJournal);
+            Net.On<MissionDeliverMsg>(Missions.OnDeliver);
+            Net.On<MissionDeliverResultMsg>(Missions.OnDeliverResult);
+            Net.On<MissionRewardMsg>(Missions.OnReward);
+            Net.On<PostalBoardRequestMsg>(Missions.OnBoardRequest);
+            Net.On<PostalBoardMsg>(Missions.OnBoard);
             Net.On<TradePurchaseMsg>(Items.ReceiveTrade);
             Net.On<TradeSaleReceiptMsg>(Items.ReceiveTradeReceipt);
             Markets = new MarketSync(Net);
@@ -250,6 +261,9 @@ namespace SailwindCoop.Runtime
             // After the poll, so the states a guest received this frame are on its items.
             Items.Tick();
             Wallet.Tick();
+            // Once the session is over, the host's journal keeps only its own missions.
+            if (Net.Role == Role.None) Missions.Clear();
+            else Missions.Tick();
             // Once the session is over, the markets' mirror ends and no cargo trade stays captured.
             if (Net.Role == Role.None)
             {
