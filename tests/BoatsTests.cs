@@ -97,15 +97,6 @@ namespace SailwindCoop.Tests
             }
         }
 
-        private static void WaitForShown(GameHostProcess game, string name, string text)
-        {
-            var limit = Stopwatch.StartNew();
-            while (!game.Run("show " + name).Contains(text))
-            {
-                if (limit.Elapsed.TotalSeconds > 10) throw new TimeoutException(name + " never showed '" + text + "':\n" + game.Run("show " + name));
-                game.Run("wait 0.2");
-            }
-        }
 
         /// <summary>The first number after <paramref name="label"/> in a show answer (for a rotation, its z).</summary>
         private static float Number(string shown, string label)

@@ -43,6 +43,18 @@ namespace SailwindCoop.Tests
             guest.Run("click Join");
         }
 
+        /// <summary>Waits until `show NAME` says <paramref name="text"/>.</summary>
+        internal static void WaitForShown(GameHostProcess game, string name, string text)
+        {
+            var limit = Stopwatch.StartNew();
+            string shown;
+            while (!(shown = game.Run("show " + name)).Contains(text))
+            {
+                if (limit.Elapsed.TotalSeconds > 10) throw new TimeoutException(name + " never showed '" + text + "':\n" + shown);
+                game.Run("wait 0.2");
+            }
+        }
+
         internal static string WaitForScreen(GameHostProcess game, string text)
         {
             var limit = Stopwatch.StartNew();

@@ -35,15 +35,5 @@ namespace SailwindCoop.Tests
             }
         }
 
-        private static void WaitForShown(GameHostProcess game, string name, string text)
-        {
-            var limit = Stopwatch.StartNew();
-            string shown;
-            while (!(shown = game.Run("show " + name)).Contains(text))
-            {
-                if (limit.Elapsed.TotalSeconds > 10) throw new TimeoutException(name + " never showed '" + text + "':\n" + shown);
-                game.Run("wait 0.2");
-            }
-        }
     }
 }

@@ -29,15 +29,5 @@ namespace SailwindCoop.Tests
             }
         }
 
-        private static void WaitForShown(GameHostProcess game, string item, string text)
-        {
-            var limit = Stopwatch.StartNew();
-            string shown;
-            while (!(shown = game.Run("show " + item)).Contains(text))
-            {
-                if (limit.Elapsed.TotalSeconds > 10) throw new TimeoutException(item + " never showed '" + text + "':\n" + shown);
-                game.Run("wait 0.2");
-            }
-        }
     }
 }

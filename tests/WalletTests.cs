@@ -59,13 +59,32 @@ namespace SailwindCoop.Tests
             }
         }
 
-        internal static void WaitForShown(GameHostProcess game, string name, string text)
+
+        [Fact]
+        public void WithPersonalPursesTheOfferKeyHandsMoneyToTheCrewmateBeside()
         {
-            var limit = Stopwatch.StartNew();
-            while (!game.Run("show " + name).Contains(text))
+            int port = CoopNetTests.FreePort();
+            using (var host = new GameHostProcess(Game(port, "Anne")))
+            using (var guest = new GameHostProcess(Game(port, "Bo")))
             {
-                if (limit.Elapsed.TotalSeconds > 10) throw new TimeoutException(name + " never showed '" + text + "':\n" + game.Run("show " + name));
-                game.Run("wait 0.2");
+                HostAndJoin(host, guest, port);
+                WaitForScreen(guest, "Money: shared");
+                host.Run("click Money: shared");
+                WaitForShown(guest, "player", "gold 0, 0, 0");
+                host.Run("key F8");
+                guest.Run("key F8");
+                // The two stand side by side on deck: the host offers, the guest takes it.
+                PlayerSyncTests.WaitForAvatar(host, "avatar Bo", PlayerSyncTests.Position(guest.Run("show player")));
+                host.Run("key H");
+                var limit = Stopwatch.StartNew();
+                while (!guest.Printed("Anne offers 10"))
+                {
+                    if (limit.Elapsed.TotalSeconds > 10) throw new TimeoutException("the guest never heard of the offer");
+                    guest.Run("wait 0.1");
+                }
+                guest.Run("key H");
+                WaitForShown(guest, "player", "gold 10, 0, 0");
+                WaitForShown(host, "player", "gold 90, 0, 0");
             }
         }
     }

@@ -36,6 +36,8 @@ namespace SailwindCoop.Runtime
         internal VoiceSync Voice { get; private set; }
         internal ItemSync Items { get; private set; }
         internal WalletSync Wallet { get; private set; }
+        /// <summary>Money handed from one player to another on the offer key.</summary>
+        internal MoneyOfferSync Offers { get; private set; }
         /// <summary>The missions: the host's boards and journal, a guest's accepts, deliveries and rewards asked of the host.</summary>
         internal MissionSync Missions { get; private set; }
         /// <summary>The shared island markets (with Economy Overhaul or a trade book's bulk trades).</summary>
@@ -164,6 +166,9 @@ namespace SailwindCoop.Runtime
             Net.On<ItemOperationResultMsg>(Items.ReceiveOperationResult);
             Wallet = new WalletSync(Net);
             Net.On<WalletStateMsg>(Wallet.Receive);
+            Offers = new MoneyOfferSync(Net, Players, Wallet);
+            Net.On<MoneyOfferMsg>(Offers.ReceiveOffer);
+            Net.On<MoneyTransferMsg>(Offers.ReceiveTransfer);
             Net.On<WalletDeltaMsg>(Wallet.ReceiveDelta);
             Missions = new MissionSync(Net);
             Net.On<MissionAcceptMsg>(Missions.OnAccept);
@@ -280,6 +285,7 @@ namespace SailwindCoop.Runtime
             // After the poll, so the states a guest received this frame are on its items.
             Items.Tick();
             Wallet.Tick();
+            Offers.Tick(PlayingCoop, !ModalOverlayOpen && !CoopKeybinds.SuppressGameplayInput);
             // Once the session is over, the host's journal keeps only its own missions.
             if (Net.Role == Role.None) Missions.Clear();
             else Missions.Tick();

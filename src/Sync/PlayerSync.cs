@@ -161,6 +161,32 @@ namespace SailwindCoop.Sync
             return found;
         }
 
+        /// <summary>The member whose shown avatar is nearest this player, within <paramref name="reach"/> metres; 0 for none.</summary>
+        internal uint NearestMember(float reach)
+        {
+            Transform player = LocalPlayer;
+            uint nearest = 0;
+            float best = reach;
+            if (player == null) return 0;
+            foreach (Remote remote in _remotes.Values)
+            {
+                if (remote.Avatar == null || !remote.Avatar.activeSelf) continue;
+                float distance = Vector3.Distance(player.position, remote.Avatar.transform.position);
+                if (distance > best) continue;
+                best = distance;
+                nearest = remote.NetId;
+            }
+            return nearest;
+        }
+
+        /// <summary>A member's name as the roster gives it.</summary>
+        internal string NameOf(uint netId)
+        {
+            foreach (SessionMemberInfo member in _net.RosterSnapshot)
+                if (member.NetId == netId && !string.IsNullOrEmpty(member.Name)) return member.Name;
+            return "#" + netId;
+        }
+
         /// <summary>A member's avatar while it is in this world, else null.</summary>
         internal Transform AvatarOf(uint netId) =>
             _remotes.TryGetValue(netId, out Remote remote) && remote.Avatar != null ? remote.Avatar.transform : null;
