@@ -208,6 +208,14 @@ namespace SailwindCoop
             {
                 PatchHealth.Set("Missions", PatchHealthState.Failed, e.Message);
             }
+            try
+            {
+                MissionReworkCompat.Install(harmony);
+            }
+            catch (Exception e)
+            {
+                PatchHealth.Set("Mission Rework", PatchHealthState.Failed, e.Message);
+            }
             // Another plug-in's patches, when it is installed; it keeps its own errors.
             KemyFurnitureCompat.Init();
             KemyFurnitureCompat.ApplyPatches(harmony);

@@ -249,6 +249,7 @@ namespace SailwindCoop.Runtime
             // plug-in has loaded.
             if (EconomyOverhaulCompat.Present) Net.ModFeatures |= ModFeatures.EconomyOverhaul;
             if (EconomyOverhaulCompat.MarketsOn) Net.ModFeatures |= ModFeatures.SharedMarkets;
+            if (MissionReworkCompat.Ready) Net.ModFeatures |= ModFeatures.MissionRework;
             // A game started from a friend's Steam invite joins that friend.
             ulong host = SteamJoinLink.Parse(Environment.GetCommandLineArgs());
             if (host != 0) Join(new JoinTarget(JoinTransport.Steam, host.ToString(), 0, Plugin.Cfg.PlayerName.Value, ""));

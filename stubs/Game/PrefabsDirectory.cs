@@ -76,6 +76,7 @@ public class PrefabsDirectory : MonoBehaviour
     /// <summary>Makes the item cargo: a crate of the good <paramref name="goodIndex"/>.</summary>
     private static GameObject Cargo(GameObject prefab, int goodIndex)
     {
+        prefab.tag = "Good";
         prefab.AddComponent<Good>().goodIndex = goodIndex;
         return prefab;
     }
