@@ -216,6 +216,14 @@ namespace SailwindCoop
             {
                 PatchHealth.Set("Mission Rework", PatchHealthState.Failed, e.Message);
             }
+            try
+            {
+                MooringLineFixCompat.Install(harmony);
+            }
+            catch (Exception e)
+            {
+                PatchHealth.Set("Mooring Line Fix", PatchHealthState.Failed, e.Message);
+            }
             // Another plug-in's patches, when it is installed; it keeps its own errors.
             KemyFurnitureCompat.Init();
             KemyFurnitureCompat.ApplyPatches(harmony);

@@ -362,7 +362,7 @@ public class SaveLoadManager : MonoBehaviour
     }
 
     /// <summary>
-    /// The boat's gear: the anchor at its hawse over the bow, the wheel aft on the deck with the
+    /// The boat's gear: the anchor at its hawse over the bow, a mooring rope at the stern, the wheel aft on the deck with the
     /// rudder at the stern, the winch of the main sheet with its crank, and a trapdoor in the deck.
     /// </summary>
     private static void NewGear(GameObject boat, GameObject deck)
@@ -375,6 +375,10 @@ public class SaveLoadManager : MonoBehaviour
         anchor.transform.localPosition = hawse.transform.localPosition;
         anchor.GetComponent<Rigidbody>().isKinematic = true;
         anchor.AddComponent<Anchor>().hawse = hawse.transform;
+        var mooring = new GameObject("mooring rope");
+        mooring.transform.SetParent(boat.transform, false);
+        mooring.transform.localPosition = new Vector3(0.8f, 1.3f, -4f);
+        mooring.AddComponent<PickupableBoatMooringRope>();
 
         var rudder = new GameObject("rudder");
         rudder.transform.SetParent(boat.transform, false);

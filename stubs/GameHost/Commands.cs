@@ -210,6 +210,9 @@ namespace GameHost
             if (anchor != null)
                 Console.WriteLine(FormattableString.Invariant(
                     $"  anchor {(anchor.held != null ? "held" : anchor.set ? "set" : anchor.ropeLength > 0f ? "sinking" : "raised")}, rope {anchor.ropeLength:F2}"));
+            PickupableBoatMooringRope mooring = go.GetComponent<PickupableBoatMooringRope>();
+            if (mooring != null)
+                Console.WriteLine(FormattableString.Invariant($"  mooring {(mooring.moored ? "moored" : "loose")}, rope {mooring.ropeLength:F2}"));
             SaveablePrefab saveable = go.GetComponent<SaveablePrefab>();
             if (saveable != null)
                 Console.WriteLine("  prefab index " + saveable.prefabIndex + ", instance id " + saveable.instanceId);
