@@ -122,6 +122,15 @@ namespace SailwindCoop
             }
             try
             {
+                HooksHangMoreCompat.Init();
+                HooksHangMoreCompat.ApplyPatches(harmony);
+            }
+            catch (Exception e)
+            {
+                PatchHealth.Set("HooksHangMore", PatchHealthState.Failed, e.Message);
+            }
+            try
+            {
                 NeedsFrameRatePatches.Apply(harmony);
             }
             catch (Exception e)

@@ -227,6 +227,9 @@ namespace SailwindCoop.Runtime
             ItemCatch = new ItemCatchSync(Net);
             Forage = new ForageSync(Net);
             Net.On<ForageTakenMsg>(Forage.OnForageTaken);
+            Net.On<HookAttachmentMsg>(HooksHangMoreCompat.OnRemoteAttachment);
+            // A guest that has loaded the world gets the host's hook attachments.
+            Net.On<ClientWorldLoadedMsg>((msg, peer) => { if (msg.Ok) HooksHangMoreCompat.ResyncTo(peer); });
             HostPause = new HostPause(Pause);
             // The host's world stops while a guest loads it, so nothing moves under the copy.
             Transfer.Sending += peer => HoldForLoad(Net.PlayerNetIdForPeer(peer));
@@ -249,6 +252,7 @@ namespace SailwindCoop.Runtime
             // plug-in has loaded.
             if (EconomyOverhaulCompat.Present) Net.ModFeatures |= ModFeatures.EconomyOverhaul;
             if (EconomyOverhaulCompat.MarketsOn) Net.ModFeatures |= ModFeatures.SharedMarkets;
+            if (HooksHangMoreCompat.SyncEnabled) Net.ModFeatures |= ModFeatures.HooksHangMore;
             // A game started from a friend's Steam invite joins that friend.
             ulong host = SteamJoinLink.Parse(Environment.GetCommandLineArgs());
             if (host != 0) Join(new JoinTarget(JoinTransport.Steam, host.ToString(), 0, Plugin.Cfg.PlayerName.Value, ""));
@@ -319,6 +323,8 @@ namespace SailwindCoop.Runtime
             else Pets.Tick();
             // Once the session is over, takes kept for a load and removals still to come are dropped.
             if (Net.Role == Role.None) Forage.Clear();
+            if (Net.Role == Role.None) HooksHangMoreCompat.Reset();
+            else HooksHangMoreCompat.Tick();
             // After the poll, so the host's anchors and controls received this frame are shown.
             if (Net.Role == Role.None)
             {

@@ -3,6 +3,7 @@ using BepInEx.Bootstrap;
 using HarmonyLib;
 using LiteNetLib;
 using SailwindCoop.Net;
+using SailwindCoop.Runtime;
 using System;
 using System.Collections;
 using System.Collections.Generic;
