@@ -131,6 +131,14 @@ namespace SailwindCoop
             }
             try
             {
+                ClotheslineCompat.Install(harmony);
+            }
+            catch (Exception e)
+            {
+                PatchHealth.Set("Clothesline", PatchHealthState.Failed, e.Message);
+            }
+            try
+            {
                 NeedsFrameRatePatches.Apply(harmony);
             }
             catch (Exception e)

@@ -125,6 +125,8 @@ namespace SailwindCoop.Net
                 case MsgType.ShopTaken: return new ShopTakenMsg();
                 case MsgType.ForageTaken: return new ForageTakenMsg();
                 case MsgType.HookAttachment: return new HookAttachmentMsg();
+                case MsgType.ClotheslineRequest: return new ClotheslineRequestMsg();
+                case MsgType.ClotheslineState: return new ClotheslineStateMsg();
                 case MsgType.ThrowingHookPull: return new ThrowingHookPullMsg();
                 case MsgType.AlarmClockState: return new AlarmClockStateMsg();
                 case MsgType.OvenDoorRequest: return new OvenDoorRequestMsg();

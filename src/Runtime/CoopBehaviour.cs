@@ -230,6 +230,10 @@ namespace SailwindCoop.Runtime
             Net.On<HookAttachmentMsg>(HooksHangMoreCompat.OnRemoteAttachment);
             // A guest that has loaded the world gets the host's hook attachments.
             Net.On<ClientWorldLoadedMsg>((msg, peer) => { if (msg.Ok) HooksHangMoreCompat.ResyncTo(peer); });
+            Net.On<ClotheslineRequestMsg>(ClotheslineCompat.OnRequest);
+            Net.On<ClotheslineStateMsg>((msg, peer) => ClotheslineCompat.OnState(msg));
+            // A guest that has loaded the world gets the host's clotheslines.
+            Net.On<ClientWorldLoadedMsg>((msg, peer) => { if (msg.Ok) ClotheslineCompat.ResyncTo(peer); });
             HostPause = new HostPause(Pause);
             // The host's world stops while a guest loads it, so nothing moves under the copy.
             Transfer.Sending += peer => HoldForLoad(Net.PlayerNetIdForPeer(peer));
@@ -253,6 +257,7 @@ namespace SailwindCoop.Runtime
             if (EconomyOverhaulCompat.Present) Net.ModFeatures |= ModFeatures.EconomyOverhaul;
             if (EconomyOverhaulCompat.MarketsOn) Net.ModFeatures |= ModFeatures.SharedMarkets;
             if (HooksHangMoreCompat.SyncEnabled) Net.ModFeatures |= ModFeatures.HooksHangMore;
+            if (ClotheslineCompat.Ready) Net.ModFeatures |= ModFeatures.Clothesline;
             // A game started from a friend's Steam invite joins that friend.
             ulong host = SteamJoinLink.Parse(Environment.GetCommandLineArgs());
             if (host != 0) Join(new JoinTarget(JoinTransport.Steam, host.ToString(), 0, Plugin.Cfg.PlayerName.Value, ""));
@@ -325,6 +330,8 @@ namespace SailwindCoop.Runtime
             if (Net.Role == Role.None) Forage.Clear();
             if (Net.Role == Role.None) HooksHangMoreCompat.Reset();
             else HooksHangMoreCompat.Tick();
+            if (Net.Role == Role.None) ClotheslineCompat.Reset();
+            else ClotheslineCompat.Tick();
             // After the poll, so the host's anchors and controls received this frame are shown.
             if (Net.Role == Role.None)
             {

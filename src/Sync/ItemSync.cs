@@ -212,6 +212,7 @@ namespace SailwindCoop.Sync
             _rosterChanged = true;
             ClearMotion();
             ClearOperations();
+            _tombstones.Clear();
         }
 
         /// <summary>Host: compares every item with its last sent state and sends those that moved on.</summary>
@@ -229,6 +230,7 @@ namespace SailwindCoop.Sync
             foreach (int id in _sent.Keys)
                 if (!_byId.ContainsKey(id)) _gone.Add(id);
             foreach (int id in _gone) _sent.Remove(id);
+            Tombstone(_gone);
         }
 
         /// <summary>
