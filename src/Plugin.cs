@@ -122,6 +122,23 @@ namespace SailwindCoop
             }
             try
             {
+                HooksHangMoreCompat.Init();
+                HooksHangMoreCompat.ApplyPatches(harmony);
+            }
+            catch (Exception e)
+            {
+                PatchHealth.Set("HooksHangMore", PatchHealthState.Failed, e.Message);
+            }
+            try
+            {
+                ClotheslineCompat.Install(harmony);
+            }
+            catch (Exception e)
+            {
+                PatchHealth.Set("Clothesline", PatchHealthState.Failed, e.Message);
+            }
+            try
+            {
                 NeedsFrameRatePatches.Apply(harmony);
             }
             catch (Exception e)
