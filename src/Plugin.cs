@@ -208,6 +208,14 @@ namespace SailwindCoop
             {
                 PatchHealth.Set("Missions", PatchHealthState.Failed, e.Message);
             }
+            try
+            {
+                CrewMusic.Apply(harmony);
+            }
+            catch (Exception e)
+            {
+                PatchHealth.Set("Crew music", PatchHealthState.Failed, e.Message);
+            }
             // Another plug-in's patches, when it is installed; it keeps its own errors.
             KemyFurnitureCompat.Init();
             KemyFurnitureCompat.ApplyPatches(harmony);

@@ -227,6 +227,7 @@ namespace SailwindCoop.Runtime
             ItemCatch = new ItemCatchSync(Net);
             Forage = new ForageSync(Net);
             Net.On<ForageTakenMsg>(Forage.OnForageTaken);
+            Net.On<CrewNoteMsg>(CrewMusic.Receive);
             HostPause = new HostPause(Pause);
             // The host's world stops while a guest loads it, so nothing moves under the copy.
             Transfer.Sending += peer => HoldForLoad(Net.PlayerNetIdForPeer(peer));
@@ -319,6 +320,8 @@ namespace SailwindCoop.Runtime
             else Pets.Tick();
             // Once the session is over, takes kept for a load and removals still to come are dropped.
             if (Net.Role == Role.None) Forage.Clear();
+            if (Net.Role == Role.None) CrewMusic.Clear();
+            else CrewMusic.Tick();
             // After the poll, so the host's anchors and controls received this frame are shown.
             if (Net.Role == Role.None)
             {

@@ -238,19 +238,9 @@ namespace SailwindCoop.Sync
                     // second argument for KeyDown/KeyHeld. Labels and exception blocks move onto
                     // this first new instruction, so jumps that landed on the old call now land
                     // here.
-                    yield return new CodeInstruction(OpCodes.Ldarg_0)
-                    {
-                        labels = new List<Label>(ci.labels),
-                        blocks = new List<ExceptionBlock>(ci.blocks)
-                    };
-                    // Cleared so the replacement call carries no copy of them.
-                    ci.labels.Clear();
-                    ci.blocks.Clear();
-                    yield return new CodeInstruction(OpCodes.Call, isDown ? keyDown : key)
-                    {
-                        labels = ci.labels,
-                        blocks = ci.blocks
-                    };
+                    yield return new CodeInstruction(OpCodes.Ldarg_0).MoveLabelsFrom(ci).MoveBlocksFrom(ci);
+                    // Moved, not copied, so the replacement call carries no copy of them.
+                    yield return new CodeInstruction(OpCodes.Call, isDown ? keyDown : key);
                     swapped++;
                 }
                 else
