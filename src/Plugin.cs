@@ -216,6 +216,15 @@ namespace SailwindCoop
             {
                 PatchHealth.Set("Crew music", PatchHealthState.Failed, e.Message);
             }
+            try
+            {
+                BetterTablesCompat.Init();
+                BetterTablesCompat.ApplyPatches(harmony);
+            }
+            catch (Exception e)
+            {
+                PatchHealth.Set("Better Tables", PatchHealthState.Failed, e.Message);
+            }
             // Another plug-in's patches, when it is installed; it keeps its own errors.
             KemyFurnitureCompat.Init();
             KemyFurnitureCompat.ApplyPatches(harmony);

@@ -322,6 +322,7 @@ namespace SailwindCoop.Runtime
             if (Net.Role == Role.None) Forage.Clear();
             if (Net.Role == Role.None) CrewMusic.Clear();
             else CrewMusic.Tick();
+            if (Net.Role == Role.None) BetterTablesCompat.Reset();
             // After the poll, so the host's anchors and controls received this frame are shown.
             if (Net.Role == Role.None)
             {

@@ -1,0 +1,36 @@
+using System.IO;
+using Xunit;
+using static SailwindCoop.Tests.CoopWindowTests;
+using static SailwindCoop.Tests.PlayerSyncTests;
+
+namespace SailwindCoop.Tests
+{
+    public class BetterTablesTests
+    {
+        [Fact]
+        public void ALockedTableTheGuestCarriesIsInItsAvatarsHandAtTheHost()
+        {
+            int port = CoopNetTests.FreePort();
+            using (var host = new GameHostProcess(WithBetterTables(Game(port, "Anne"))))
+            using (var guest = new GameHostProcess(WithBetterTables(Game(port, "Bo"))))
+            {
+                HostAndJoin(host, guest, port);
+                host.Run("key F8");
+                guest.Run("key F8");
+
+                guest.Run("pick table");
+                guest.Run("do player position 1 1.9 1");
+                WaitForAvatar(host, "avatar Bo", new UnityEngine.Vector3(1f, 1.9f, 1f));
+                WaitForAvatar(host, "table", Position(host.Run("show avatar Bo/body/right hand")));
+            }
+        }
+
+        /// <summary>Installs the Better Tables stand-in in the game folder's plug-ins.</summary>
+        private static string WithBetterTables(string game)
+        {
+            string plugins = Directory.CreateDirectory(Path.Combine(game, "BepInEx", "plugins")).FullName;
+            File.Copy(Path.Combine(GameHostProcess.BuiltHostFolder(), "mods", "BetterTables.dll"), Path.Combine(plugins, "BetterTables.dll"));
+            return game;
+        }
+    }
+}
