@@ -241,6 +241,23 @@ namespace SailwindCoop
             {
                 PatchHealth.Set("Mooring Line Fix", PatchHealthState.Failed, e.Message);
             }
+            try
+            {
+                CrewMusic.Apply(harmony);
+            }
+            catch (Exception e)
+            {
+                PatchHealth.Set("Crew music", PatchHealthState.Failed, e.Message);
+            }
+            try
+            {
+                BetterTablesCompat.Init();
+                BetterTablesCompat.ApplyPatches(harmony);
+            }
+            catch (Exception e)
+            {
+                PatchHealth.Set("Better Tables", PatchHealthState.Failed, e.Message);
+            }
             // Another plug-in's patches, when it is installed; it keeps its own errors.
             KemyFurnitureCompat.Init();
             KemyFurnitureCompat.ApplyPatches(harmony);

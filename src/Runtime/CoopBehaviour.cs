@@ -234,6 +234,7 @@ namespace SailwindCoop.Runtime
             Net.On<ClotheslineStateMsg>((msg, peer) => ClotheslineCompat.OnState(msg));
             // A guest that has loaded the world gets the host's clotheslines.
             Net.On<ClientWorldLoadedMsg>((msg, peer) => { if (msg.Ok) ClotheslineCompat.ResyncTo(peer); });
+            Net.On<CrewNoteMsg>(CrewMusic.Receive);
             HostPause = new HostPause(Pause);
             // The host's world stops while a guest loads it, so nothing moves under the copy.
             Transfer.Sending += peer => HoldForLoad(Net.PlayerNetIdForPeer(peer));
@@ -333,6 +334,9 @@ namespace SailwindCoop.Runtime
             else HooksHangMoreCompat.Tick();
             if (Net.Role == Role.None) ClotheslineCompat.Reset();
             else ClotheslineCompat.Tick();
+            if (Net.Role == Role.None) CrewMusic.Clear();
+            else CrewMusic.Tick();
+            if (Net.Role == Role.None) BetterTablesCompat.Reset();
             // After the poll, so the host's anchors and controls received this frame are shown.
             if (Net.Role == Role.None)
             {
