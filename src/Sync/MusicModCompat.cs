@@ -284,7 +284,17 @@ namespace SailwindCoop.Sync
             bool held = __instance.held != null;
             // An unheld flute with a ledger entry was just let go here; it falls through and sends
             // one stop (Playing false, Note -1).
-            if (!held && !_sent.ContainsKey(__instance)) return;   // remote read
+            if (!held && !_sent.ContainsKey(__instance))
+            {
+                // A remote read: a crewmate's flute is kept at the crew instrument volume.
+                if (_remote.ContainsKey(__instance))
+                {
+                    float mult = CrewMusic.InstrumentVolume;
+                    // At full volume no scaling is needed.
+                    if (mult < 0.999f) ScaleItemSources(__instance, mult);
+                }
+                return;
+            }
 
             var s = new SentState { Playing = false, Note = -1 };
             if (held)
@@ -308,13 +318,6 @@ namespace SailwindCoop.Sync
                 else _sent[__instance] = s;
             }
 
-            if (!held && _remote.ContainsKey(__instance))
-            {
-                // Keep a remote flute at the crew instrument volume.
-                float mult = CrewMusic.InstrumentVolume;
-                // At full volume no scaling is needed.
-                if (mult < 0.999f) ScaleItemSources(__instance, mult);
-            }
         }
 
         /// <summary>Replays a crewmate's note on the shared instrument; a volume of 0 is a true mute.</summary>
