@@ -366,6 +366,15 @@ namespace SailwindCoop.Net
             return ids.ToArray();
         }
 
+        /// <summary>A world is played here (loaded, not loading) and the link to the session is up.</summary>
+        public bool WorldConnected => GameState.playing && !GameState.currentlyLoading && State == LinkState.Connected;
+
+        /// <summary>This game hosts the world being played: its state is everyone's.</summary>
+        public bool HostingWorld => Role == Role.Host && WorldConnected;
+
+        /// <summary>This game plays a ready copy of the host's world.</summary>
+        public bool GuestInWorld => Role == Role.Client && WorldConnected && IsMemberReady(MyNetId);
+
         public bool IsMemberReady(uint netId)
         {
             SessionMemberInfo[] roster = RosterRaw;

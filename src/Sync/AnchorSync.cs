@@ -75,13 +75,13 @@ namespace SailwindCoop.Sync
             Instance = this;
         }
 
-        private bool Active => GameState.playing && !GameState.currentlyLoading && _net.State == LinkState.Connected;
+        private bool Active => _net.WorldConnected;
 
         /// <summary>This game hosts the shared world: its anchors are everyone's.</summary>
-        private bool HostSession => _net.Role == Role.Host && Active;
+        private bool HostSession => _net.HostingWorld;
 
         /// <summary>This game plays a ready copy of the host's world, whose anchors the host has.</summary>
-        private bool GuestSession => _net.Role == Role.Client && Active && _net.IsMemberReady(_net.MyNetId);
+        private bool GuestSession => _net.GuestInWorld;
 
         /// <summary>Installs the hooks on the pointer's pick-up and drop and on the anchor's raise.</summary>
         internal static void Apply(Harmony harmony)

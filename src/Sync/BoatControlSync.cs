@@ -99,13 +99,13 @@ namespace SailwindCoop.Sync
             Instance = this;
         }
 
-        private bool Active => GameState.playing && !GameState.currentlyLoading && _net.State == LinkState.Connected;
+        private bool Active => _net.WorldConnected;
 
         /// <summary>This game hosts the shared world: its boats' controls are everyone's.</summary>
-        private bool HostSession => _net.Role == Role.Host && Active;
+        private bool HostSession => _net.HostingWorld;
 
         /// <summary>This game plays a ready copy of the host's world.</summary>
-        private bool GuestSession => _net.Role == Role.Client && Active && _net.IsMemberReady(_net.MyNetId);
+        private bool GuestSession => _net.GuestInWorld;
 
         /// <summary>Installs the hooks on the wheel's input and lock, the winch's crank and the trapdoor's click.</summary>
         internal static void Apply(Harmony harmony)

@@ -53,13 +53,11 @@ namespace SailwindCoop.Sync
             Instance = this;
         }
 
-        private bool Playing => GameState.playing && !GameState.currentlyLoading && _net.State == LinkState.Connected;
-
         /// <summary>This game hosts the shared world and moves its hulls.</summary>
-        private bool HostSession => _net.Role == Role.Host && Playing;
+        private bool HostSession => _net.HostingWorld;
 
         /// <summary>This game plays a ready copy of the host's world, whose hulls the host moves.</summary>
-        private bool GuestSession => _net.Role == Role.Client && Playing && _net.IsMemberReady(_net.MyNetId);
+        private bool GuestSession => _net.GuestInWorld;
 
         /// <summary>Installs the hook that takes a guest's oar strokes.</summary>
         internal static void Apply(Harmony harmony)

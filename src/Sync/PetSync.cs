@@ -47,8 +47,7 @@ namespace SailwindCoop.Sync
             Instance = this;
         }
 
-        private bool HostSession => _net.Role == Role.Host && GameState.playing && !GameState.currentlyLoading
-            && _net.State == LinkState.Connected;
+        private bool HostSession => _net.HostingWorld;
 
         /// <summary>Installs the hook that turns a guest's buy into a request to the host.</summary>
         internal static void Apply(Harmony harmony)

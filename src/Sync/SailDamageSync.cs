@@ -43,11 +43,9 @@ namespace SailwindCoop.Sync
             Instance = this;
         }
 
-        private bool Playing => GameState.playing && !GameState.currentlyLoading && _net.State == LinkState.Connected;
+        private bool HostSession => _net.HostingWorld;
 
-        private bool HostSession => _net.Role == Role.Host && Playing;
-
-        private bool GuestSession => _net.Role == Role.Client && Playing && _net.IsMemberReady(_net.MyNetId);
+        private bool GuestSession => _net.GuestInWorld;
 
         /// <summary>Installs the hook that takes a guest's mend of a sail.</summary>
         internal static void Apply(Harmony harmony)
