@@ -55,6 +55,24 @@ namespace SailwindCoop.Sync
             return index >= 0 && index < None ? (ushort)index : None;
         }
 
+        /// <summary>
+        /// The boat <paramref name="t"/> is, or is a part of: its nearest parent (itself included)
+        /// among <paramref name="boats"/> (as FindBoats lists them), with that boat's index; null
+        /// and None when it is on none.
+        /// </summary>
+        public static Transform BoatOf(Transform t, List<Transform> boats, out ushort index)
+        {
+            for (; t != null; t = t.parent)
+            {
+                int at = boats.IndexOf(t);
+                if (at < 0 || at >= None) continue;
+                index = (ushort)at;
+                return t;
+            }
+            index = None;
+            return null;
+        }
+
         /// <summary>The names from the scene root down to <paramref name="t"/>, joined by '/'.</summary>
         public static string PathOf(Transform t)
         {

@@ -384,18 +384,8 @@ namespace SailwindCoop.Sync
         }
 
         /// <summary>The boat of <see cref="_boats"/> the item lies on (one of its parents), and its index; else null.</summary>
-        private Transform BoatOf(ShipItem item, out ushort index)
-        {
-            index = BoatLocator.None;
-            for (Transform t = item.transform.parent; t != null; t = t.parent)
-            {
-                int at = _boats.IndexOf(t);
-                if (at < 0 || at >= BoatLocator.None) continue;
-                index = (ushort)at;
-                return t;
-            }
-            return null;
-        }
+        private Transform BoatOf(ShipItem item, out ushort index) =>
+            BoatLocator.BoatOf(item.transform.parent, _boats, out index);
 
         private static Rigidbody BodyOf(ShipItem item)
         {

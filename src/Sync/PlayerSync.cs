@@ -332,16 +332,7 @@ namespace SailwindCoop.Sync
         {
             index = BoatLocator.None;
             Transform aboard = GameState.currentBoat;
-            if (aboard == null) return null;
-            List<Transform> boats = BoatLocator.FindBoats();
-            for (Transform t = aboard; t != null; t = t.parent)
-            {
-                int at = boats.IndexOf(t);
-                if (at < 0 || at >= BoatLocator.None) continue;
-                index = (ushort)at;
-                return t;
-            }
-            return null;
+            return aboard != null ? BoatLocator.BoatOf(aboard, BoatLocator.FindBoats(), out index) : null;
         }
 
         /// <summary>

@@ -15,12 +15,7 @@ namespace SailwindCoop.Sync
             if (GameState.currentShipyard == null || boat == BoatLocator.None) return false;
             // The boat the player is aboard may be named by a part of it; its boat is the nearest
             // parent that is one.
-            for (Transform t = GameState.currentBoat; t != null; t = t.parent)
-            {
-                ushort index = BoatLocator.IndexOf(t);
-                if (index != BoatLocator.None) return index == boat;
-            }
-            return false;
+            return BoatLocator.BoatOf(GameState.currentBoat, BoatLocator.FindBoats(), out ushort index) != null && index == boat;
         }
     }
 }
