@@ -75,7 +75,18 @@ namespace SailwindCoop.Tests
                 WaitForAvatar(guest, "crate", new Vector3(0f, 2.85f, -1.2f));
 
                 ThrowAndCatch(host, guest);
-                WaitForAvatar(host, "crate", Position(host.Run("show avatar Bo/body/right hand")));
+                WaitForItemInHand(host, "crate", "avatar Bo/body/right hand");
+            }
+        }
+
+        /// <summary>Waits for the item to be where the hand is now: the catcher's reach may still be moving the hand.</summary>
+        private static void WaitForItemInHand(GameHostProcess game, string item, string hand)
+        {
+            var limit = Stopwatch.StartNew();
+            while (Vector3.Distance(Position(game.Run("show " + item)), Position(game.Run("show " + hand))) > 0.1f)
+            {
+                if (limit.Elapsed.TotalSeconds > 10) throw new TimeoutException(item + " never came to " + hand + ":\n" + game.Run("show " + item));
+                game.Run("wait 0.2");
             }
         }
 

@@ -24,6 +24,14 @@ namespace SailwindCoop.Tests
             return drunk / (Shown(game.Run("show sun"), "time") - from);
         }
 
+        /// <summary>The guest's time of day lies between the host's, read just before and just after it.</summary>
+        private static void AssertOnTheHostsDay(GameHostProcess host, GameHostProcess guest, float slack)
+        {
+            float before = Shown(host.Run("show sun"), "time");
+            float day = Shown(guest.Run("show sun"), "time");
+            Assert.InRange(day, before - slack, Shown(host.Run("show sun"), "time") + slack);
+        }
+
         [Fact]
         public void InASessionNeedsDrainAtSevenTenthsOfTheSoloRate()
         {
@@ -58,17 +66,15 @@ namespace SailwindCoop.Tests
                 guest.Run("do bed Sleep");
                 guest.Run("wait 2");
                 Assert.Contains("  asleep", guest.Run("show player"));
-                string sun = guest.Run("show sun");
-                Assert.Equal(1f, Shown(sun, "timescale"));
-                Assert.InRange(Shown(sun, "time") - Shown(host.Run("show sun"), "time"), -0.02f, 0.02f);
+                Assert.Equal(1f, Shown(guest.Run("show sun"), "timescale"));
+                AssertOnTheHostsDay(host, guest, 0.02f);
 
                 // The host's sleep is the shared one: after the fade both days go four times as fast.
                 host.Run("do bed Sleep");
                 host.Run("wait 4");
                 Assert.Equal(4f, Shown(host.Run("show sun"), "timescale"));
-                sun = guest.Run("show sun");
-                Assert.Equal(4f, Shown(sun, "timescale"));
-                Assert.InRange(Shown(sun, "time") - Shown(host.Run("show sun"), "time"), -0.05f, 0.05f);
+                Assert.Equal(4f, Shown(guest.Run("show sun"), "timescale"));
+                AssertOnTheHostsDay(host, guest, 0.05f);
             }
         }
 
