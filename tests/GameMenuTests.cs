@@ -20,11 +20,23 @@ namespace SailwindCoop.Tests
             WaitForPage(host, "You are hosting: 0 of 4 guests");
         }
 
+        /// <summary>The page that says the join failed (its log line reads "Could not join" too, with a colon).</summary>
+        private static string WaitForJoinFailure(GameHostProcess guest, int port) =>
+            WaitForPage(guest, "Could not join 127.0.0.1:" + port + ". ");
+
+        /// <summary>Once the title shows <paramref name="text"/>, clicks its Co-op button.</summary>
+        private static void ClickCoopAtTheTitle(GameHostProcess game, string text)
+        {
+            WaitForScreen(game, text);
+            // A page that just opened grows for a frame, and a click on it then is not taken, as in the game.
+            game.Run("frames 2");
+            game.Run("click Co-op");
+        }
+
         /// <summary>At the title: opens the Co-op page and joins the typed address with Return; returns what Return printed.</summary>
         private static string JoinFromTitlePage(GameHostProcess guest, int port)
         {
-            WaitForScreen(guest, "Co-op");
-            guest.Run("click Co-op");
+            ClickCoopAtTheTitle(guest, "Co-op");
             guest.Run("click Join by address");
             guest.Run("type 127.0.0.1:" + port);
             return guest.Run("key Return");
@@ -78,8 +90,7 @@ namespace SailwindCoop.Tests
             int port = CoopNetTests.FreePort();
             using (var host = new GameHostProcess(Game(port, "Anne")))
             {
-                WaitForScreen(host, "Co-op");
-                host.Run("click Co-op");
+                ClickCoopAtTheTitle(host, "Co-op");
                 WaitForPage(host, "Join by address");
                 host.Run("click Back");
                 WaitForScreen(host, "New Game");
@@ -126,8 +137,7 @@ namespace SailwindCoop.Tests
             string game = Game(CoopNetTests.FreePort(), "Bo");
             using (var player = new GameHostProcess(game))
             {
-                WaitForScreen(player, "Co-op");
-                player.Run("click Co-op");
+                ClickCoopAtTheTitle(player, "Co-op");
                 player.Run("click Settings");
                 WaitForPage(player, "Player name");
                 player.Run("click Bo");
@@ -159,8 +169,7 @@ namespace SailwindCoop.Tests
 
             using (var player = new GameHostProcess(game))
             {
-                WaitForScreen(player, "Co-op");
-                player.Run("click Co-op");
+                ClickCoopAtTheTitle(player, "Co-op");
                 WaitForPage(player, "More (F9)");
                 player.Run("click Settings");
                 WaitForPage(player, "Player name Cora Avatar");
@@ -183,7 +192,7 @@ namespace SailwindCoop.Tests
                 WaitForPage(host, "Open session");
 
                 JoinFromTitlePage(guest, port);
-                Assert.Contains("locked", WaitForPage(guest, "Could not join"));
+                Assert.Contains("locked", WaitForJoinFailure(guest, port));
             }
         }
 
@@ -194,7 +203,7 @@ namespace SailwindCoop.Tests
             using (var guest = new GameHostProcess(Game(port, "Bo")))
             {
                 JoinFromTitlePage(guest, port);
-                Assert.Contains("hosting on UDP port " + port, WaitForPage(guest, "Could not join"));
+                Assert.Contains("hosting on UDP port " + port, WaitForJoinFailure(guest, port));
             }
         }
 
@@ -215,8 +224,7 @@ namespace SailwindCoop.Tests
                 host.Run("click Yes, end session");
                 WaitForPage(host, "Host this world");
 
-                WaitForScreen(guest, "New Game");
-                guest.Run("click Co-op");
+                ClickCoopAtTheTitle(guest, "New Game");
                 WaitForPage(guest, "Session stopped");
             }
         }
