@@ -258,6 +258,23 @@ namespace SailwindCoop
             {
                 PatchHealth.Set("Better Tables", PatchHealthState.Failed, e.Message);
             }
+            try
+            {
+                BetterStovesCompat.Init();
+                BetterStovesCompat.ApplyPatches(harmony);
+            }
+            catch (Exception e)
+            {
+                PatchHealth.Set("Better Stoves", PatchHealthState.Failed, e.Message);
+            }
+            try
+            {
+                BetterStovesDoorCompat.Install(harmony);
+            }
+            catch (Exception e)
+            {
+                PatchHealth.Set("Better Stoves oven door", PatchHealthState.Failed, e.Message);
+            }
             // Another plug-in's patches, when it is installed; it keeps its own errors.
             KemyFurnitureCompat.Init();
             KemyFurnitureCompat.ApplyPatches(harmony);

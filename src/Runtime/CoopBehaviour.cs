@@ -235,6 +235,11 @@ namespace SailwindCoop.Runtime
             // A guest that has loaded the world gets the host's clotheslines.
             Net.On<ClientWorldLoadedMsg>((msg, peer) => { if (msg.Ok) ClotheslineCompat.ResyncTo(peer); });
             Net.On<CrewNoteMsg>(CrewMusic.Receive);
+            Net.On<VittlesPourRequestMsg>(BetterStovesCompat.OnVittlesPour);
+            Net.On<SoupMugStateMsg>(BetterStovesCompat.OnRemote);
+            Net.On<OvenDoorRequestMsg>(BetterStovesDoorCompat.OnRequest);
+            // A guest that has loaded the world gets the host's soup mugs.
+            Net.On<ClientWorldLoadedMsg>((msg, peer) => { if (msg.Ok) BetterStovesCompat.ResyncTo(peer); });
             HostPause = new HostPause(Pause);
             // The host's world stops while a guest loads it, so nothing moves under the copy.
             Transfer.Sending += peer => HoldForLoad(Net.PlayerNetIdForPeer(peer));
@@ -260,6 +265,7 @@ namespace SailwindCoop.Runtime
             if (MissionReworkCompat.Ready) Net.ModFeatures |= ModFeatures.MissionRework;
             if (HooksHangMoreCompat.SyncEnabled) Net.ModFeatures |= ModFeatures.HooksHangMore;
             if (ClotheslineCompat.Ready) Net.ModFeatures |= ModFeatures.Clothesline;
+            Net.ModFeatures |= BetterStovesCompat.Feature;
             // A game started from a friend's Steam invite joins that friend.
             ulong host = SteamJoinLink.Parse(Environment.GetCommandLineArgs());
             if (host != 0) Join(new JoinTarget(JoinTransport.Steam, host.ToString(), 0, Plugin.Cfg.PlayerName.Value, ""));
@@ -337,6 +343,8 @@ namespace SailwindCoop.Runtime
             if (Net.Role == Role.None) CrewMusic.Clear();
             else CrewMusic.Tick();
             if (Net.Role == Role.None) BetterTablesCompat.Reset();
+            if (Net.Role == Role.None) BetterStovesCompat.Reset();
+            else BetterStovesCompat.Tick();
             // After the poll, so the host's anchors and controls received this frame are shown.
             if (Net.Role == Role.None)
             {

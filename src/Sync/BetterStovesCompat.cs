@@ -7,7 +7,6 @@ using HarmonyLib;
 using LiteNetLib;
 using UnityEngine;
 using SailwindCoop.Net;
-using SailwindCoop.Patches;
 using SailwindCoop.Runtime;
 
 namespace SailwindCoop.Sync

@@ -172,6 +172,7 @@ namespace SailwindCoop.Sync
             item.health = msg.Health;
             item.sold = msg.Sold;
             item.nailed = msg.Nailed;
+            ApplyExtras(item, msg.Extras);
         }
 
         /// <summary>Each frame: the host sends the items that changed and greets new ready guests.</summary>
@@ -286,6 +287,7 @@ namespace SailwindCoop.Sync
             state.Health = item.health;
             state.Sold = item.sold;
             state.Nailed = item.nailed;
+            state.Extras = CaptureExtras(item);
         }
 
         private void RecordHolder(int instanceId, uint holder)

@@ -15,4 +15,9 @@ public class CookableFood : MonoBehaviour
 /// <summary>A stove's cooking spot.</summary>
 public class StoveCookTrigger : MonoBehaviour
 {
+    /// <summary>The food lying here, or null.</summary>
+    public CookableFood currentFood;
+
+    /// <summary>The stove this spot is on; null for a spot of another cooker (a pan's).</summary>
+    public ShipItemStove stove;
 }

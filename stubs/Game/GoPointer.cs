@@ -171,10 +171,21 @@ public class ItemRigidbody : MonoBehaviour
     /// <summary>The game's debug switch: the body stays kinematic even when a pointer lets go of the item.</summary>
     public bool debugForceKinematic;
 
+    /// <summary>The body's mass with nothing in the item.</summary>
+    private float emptyMass;
+
     private void Awake()
     {
         shipItem = GetComponent<ShipItem>();
         body = GetComponent<Rigidbody>();
+        if (body != null) emptyMass = body.mass;
+    }
+
+    /// <summary>What the item holds weighs on its body (1 kg a unit), after it changed.</summary>
+    public void UpdateMass()
+    {
+        float held = shipItem is ShipItemSoup pot ? pot.currentWater : shipItem.amount;
+        body.mass = emptyMass + Mathf.Max(0f, held);
     }
 
     public ShipItem GetShipItem() => shipItem;

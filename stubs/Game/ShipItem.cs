@@ -32,6 +32,12 @@ public partial class ShipItem : PickupableItem
     /// <summary>A hammer nailed the item to where it stands.</summary>
     public bool nailed;
 
+    /// <summary>What the item is worth, in coins.</summary>
+    public int value;
+
+    /// <summary>What the player reads pointing at the item: its name, and what it holds.</summary>
+    public string lookText;
+
     /// <summary>
     /// The player holds the use button with the item in hand. The game's drinkable and edible
     /// items (ShipItemBottle, ShipItemFood) drink or eat here; every item of this small world is
@@ -40,6 +46,16 @@ public partial class ShipItem : PickupableItem
     public virtual void OnAltHeld()
     {
         amount = Mathf.Max(0f, amount - UsePerHold);
+    }
+
+    /// <summary>The player clicked the item with <paramref name="heldItem"/> in hand; true when it took it. A plain item takes nothing.</summary>
+    public virtual bool OnItemClick(PickupableItem heldItem) => false;
+
+    /// <summary>Writes the look text again after what the item holds changed.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void UpdateLookText()
+    {
+        lookText = amount > 0f ? name + " (" + amount.ToString("0.##") + ")" : name;
     }
 
     /// <summary>The item is used up or broken: it leaves the world.</summary>

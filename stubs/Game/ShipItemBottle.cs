@@ -13,6 +13,17 @@ public class ShipItemBottle : ShipItem
         base.OnAltHeld();
         if (Refs.playerMouthCol != null) Refs.playerMouthCol.PlayDrinkSound();
     }
+
+    /// <summary>The player clicked the bottle with another in hand: that one's drink is poured in.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public override bool OnItemClick(PickupableItem heldItem)
+    {
+        if (!(heldItem is ShipItemBottle other) || other == this || other.amount <= 0f) return false;
+        amount += other.amount;
+        other.amount = 0f;
+        UpdateLookText();
+        return true;
+    }
 }
 
 /// <summary>An elixir: its use drinks it all.</summary>

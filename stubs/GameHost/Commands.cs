@@ -206,6 +206,7 @@ namespace GameHost
             if (item != null)
                 Console.WriteLine(FormattableString.Invariant($"  amount {item.amount:F2}, health {item.health:F2}"));
             if (item != null && item.held != null) Console.WriteLine("  held");
+            if (item != null && !string.IsNullOrEmpty(item.lookText)) Console.WriteLine("  look " + item.lookText);
             Anchor anchor = go.GetComponent<Anchor>();
             if (anchor != null)
                 Console.WriteLine(FormattableString.Invariant(

@@ -29,8 +29,16 @@ namespace UnityEngine
         public bool TryGetComponent<T>(out T component) => GameObjectRef.TryGetComponent(out component);
         public T[] GetComponents<T>() => GameObjectRef.GetComponents<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => transform.GetComponentInChildren<T>(includeInactive);
+        public Component GetComponentInChildren(Type type, bool includeInactive = false) =>
+            Array.Find(transform.GetComponentsInChildren<Component>(includeInactive), type.IsInstanceOfType);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => transform.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() => transform.GetComponentInParent<T>();
+        public Component GetComponentInParent(Type type)
+        {
+            for (Transform t = transform; t != null; t = t.parent)
+                if (t.gameObject.activeInHierarchy && t.gameObject.GetComponent(type) is Component found) return found;
+            return null;
+        }
     }
 
     public class Behaviour : Component
@@ -59,6 +67,8 @@ namespace UnityEngine
         internal int Order;
 
         public void print(object message) => Debug.Log(message);
+
+        public Coroutine StartCoroutine(System.Collections.IEnumerator routine) => Coroutine.Start(this, routine);
     }
 
     /// <summary>The components AddComponent adds first, if the object lacks them.</summary>

@@ -244,6 +244,7 @@ namespace UnityEngine
                 Rigidbody.Step(Time.fixedDeltaTime);
             }
             Each("Update");
+            Coroutine.Step();
             Each("LateUpdate");
             ParticleSystem.Step(Time.deltaTime, Time.unscaledDeltaTime);
             Camera.RenderFrame();
