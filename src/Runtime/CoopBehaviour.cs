@@ -337,6 +337,7 @@ namespace SailwindCoop.Runtime
             if (Net.Role == Role.None) CrewMusic.Clear();
             else CrewMusic.Tick();
             if (Net.Role == Role.None) BetterTablesCompat.Reset();
+            if (Net.Role == Role.None) HangingHammocksCompat.Clear();
             // After the poll, so the host's anchors and controls received this frame are shown.
             if (Net.Role == Role.None)
             {

@@ -160,6 +160,7 @@ namespace SailwindCoop.Sync
         /// <summary>Guest: puts the host's state on this world's copy of the item.</summary>
         internal void Receive(ItemStateMsg msg, NetPeer peer)
         {
+            if (ReceiveGuestHammock(msg, peer)) return;
             if (_net.Role != Role.Client || !_net.IsHostPeer(peer)) return;
             if (HoldForOperation(msg, peer)) return;
             ShipItem item = FindByInstanceId(msg.InstanceId);
@@ -172,6 +173,7 @@ namespace SailwindCoop.Sync
             item.health = msg.Health;
             item.sold = msg.Sold;
             item.nailed = msg.Nailed;
+            ApplyHammock(item, msg);
         }
 
         /// <summary>Each frame: the host sends the items that changed and greets new ready guests.</summary>
@@ -179,6 +181,7 @@ namespace SailwindCoop.Sync
         {
             TickOperations();
             TickTrades();
+            if (SessionActive) HangingHammocksCompat.RetryPending(this);
             if (!IsHostSession)
             {
                 // A guest keeps the holders from the host's states while its session lasts.
@@ -286,6 +289,7 @@ namespace SailwindCoop.Sync
             state.Health = item.health;
             state.Sold = item.sold;
             state.Nailed = item.nailed;
+            CaptureHammock(item, state);
         }
 
         private void RecordHolder(int instanceId, uint holder)
