@@ -266,6 +266,14 @@ namespace SailwindCoop
             {
                 PatchHealth.Set("Hanging Hammocks", PatchHealthState.Failed, e.Message);
             }
+            try
+            {
+                BetterFishingCompat.Init(harmony);
+            }
+            catch (Exception e)
+            {
+                PatchHealth.Set("Better Fishing", PatchHealthState.Failed, e.Message);
+            }
             // Another plug-in's patches, when it is installed; it keeps its own errors.
             KemyFurnitureCompat.Init();
             KemyFurnitureCompat.ApplyPatches(harmony);

@@ -107,6 +107,7 @@ namespace SailwindCoop.Sync
                     item.sold = state.Sold;
                     item.nailed = state.Nailed;
                 }
+                ReceiveSealFishCrate(msg, capture);
             }
             var result = new ItemOperationResultMsg { OperationId = msg.OperationId };
             _operationResults.Replace(actor, msg.OperationId, result);

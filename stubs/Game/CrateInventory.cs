@@ -1,7 +1,7 @@
 // Stand-in for the game's crates and cargo (Assembly-CSharp), the withdrawals a pointer makes: a
 // crate's inventory holds its items out of the world, a button on it hands the pointer the first
 // of them, and a cargo carrier hands out the item at an index. A withdrawn item comes back into the
-// world in the pointer's hand.
+// world in the pointer's hand; an item packed in leaves the world.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -10,6 +10,15 @@ using UnityEngine;
 public class CrateInventory : MonoBehaviour
 {
     public List<ShipItem> containedItems = new List<ShipItem>();
+
+    /// <summary>Packs the item into the crate, out of the world (out of any hand first).</summary>
+    public void InsertItem(ShipItem item)
+    {
+        if (item == null || containedItems.Contains(item)) return;
+        if (item.held != null) item.held.DropItem();
+        containedItems.Add(item);
+        item.gameObject.SetActive(false);
+    }
 }
 
 /// <summary>The button of a crate's inventory that takes an item out.</summary>

@@ -42,6 +42,13 @@ public partial class ShipItem : PickupableItem
         amount = Mathf.Max(0f, amount - UsePerHold);
     }
 
+    /// <summary>The index of the item's prefab in the prefab directory, as its SaveablePrefab says; -1 without one.</summary>
+    public int GetPrefabIndex()
+    {
+        SaveablePrefab saveable = GetComponent<SaveablePrefab>();
+        return saveable != null ? saveable.prefabIndex : -1;
+    }
+
     /// <summary>The item is used up or broken: it leaves the world.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void DestroyItem()

@@ -1,7 +1,7 @@
 // Stand-in for the game's interface sounds (Assembly-CSharp): it keeps the last interface sound
 // asked for and plays nothing of it; the pour of a liquid plays on its own source. It holds the
 // game's clips: one per UISounds value (uiSounds, by the value), the parchment's, the writing's,
-// the pour's and the coins'. Missing art: every clip is silent.
+// the pour's, the coins' and a small item's drop. Missing art: every clip is silent.
 using System;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -41,6 +41,7 @@ public class UISoundPlayer : MonoBehaviour
     private AudioClip parchmentClose;
     private AudioClip liquidPour;
     private AudioClip gold;
+    private AudioClip smallItemDrop;
     private AudioSource source;
 
     public UISounds LastSound { get; private set; }
@@ -57,6 +58,7 @@ public class UISoundPlayer : MonoBehaviour
         parchmentClose = Silent("parchment close", 0.6f);
         liquidPour = Silent("liquid pour", 1.2f);
         gold = Silent("gold", 0.5f);
+        smallItemDrop = Silent("small item drop", 0.3f);
         source = gameObject.AddComponent<AudioSource>();
         source.playOnAwake = false;
     }
@@ -64,6 +66,10 @@ public class UISoundPlayer : MonoBehaviour
     /// <summary>A liquid poured from one container into another.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void PlayLiquidPourSound() => source.PlayOneShot(liquidPour, 1f);
+
+    /// <summary>A small item set down or packed away.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void PlaySmallItemDropSound() => source.PlayOneShot(smallItemDrop, 1f);
 
     private static AudioClip Silent(string name, float seconds) =>
         AudioClip.Create(name, Mathf.RoundToInt(seconds * 44100), 1, 44100, false);
