@@ -275,6 +275,22 @@ namespace SailwindCoop
             {
                 PatchHealth.Set("Better Stoves oven door", PatchHealthState.Failed, e.Message);
             }
+            try
+            {
+                HangingHammocksCompat.Install(harmony);
+            }
+            catch (Exception e)
+            {
+                PatchHealth.Set("Hanging Hammocks", PatchHealthState.Failed, e.Message);
+            }
+            try
+            {
+                BetterFishingCompat.Init(harmony);
+            }
+            catch (Exception e)
+            {
+                PatchHealth.Set("Better Fishing", PatchHealthState.Failed, e.Message);
+            }
             // Another plug-in's patches, when it is installed; it keeps its own errors.
             KemyFurnitureCompat.Init();
             KemyFurnitureCompat.ApplyPatches(harmony);

@@ -345,6 +345,7 @@ namespace SailwindCoop.Runtime
             if (Net.Role == Role.None) BetterTablesCompat.Reset();
             if (Net.Role == Role.None) BetterStovesCompat.Reset();
             else BetterStovesCompat.Tick();
+            if (Net.Role == Role.None) HangingHammocksCompat.Clear();
             // After the poll, so the host's anchors and controls received this frame are shown.
             if (Net.Role == Role.None)
             {

@@ -160,6 +160,7 @@ namespace SailwindCoop.Sync
         /// <summary>Guest: puts the host's state on this world's copy of the item.</summary>
         internal void Receive(ItemStateMsg msg, NetPeer peer)
         {
+            if (ReceiveGuestHammock(msg, peer)) return;
             if (_net.Role != Role.Client || !_net.IsHostPeer(peer)) return;
             if (HoldForOperation(msg, peer)) return;
             ShipItem item = FindByInstanceId(msg.InstanceId);
@@ -173,6 +174,7 @@ namespace SailwindCoop.Sync
             item.sold = msg.Sold;
             item.nailed = msg.Nailed;
             ApplyExtras(item, msg.Extras);
+            ApplyHammock(item, msg);
         }
 
         /// <summary>Each frame: the host sends the items that changed and greets new ready guests.</summary>
@@ -180,6 +182,7 @@ namespace SailwindCoop.Sync
         {
             TickOperations();
             TickTrades();
+            if (SessionActive) HangingHammocksCompat.RetryPending(this);
             if (!IsHostSession)
             {
                 // A guest keeps the holders from the host's states while its session lasts.
@@ -288,6 +291,7 @@ namespace SailwindCoop.Sync
             state.Sold = item.sold;
             state.Nailed = item.nailed;
             state.Extras = CaptureExtras(item);
+            CaptureHammock(item, state);
         }
 
         private void RecordHolder(int instanceId, uint holder)
