@@ -7,6 +7,8 @@ namespace SailwindCoop.Net
     {
         /// <summary>The alarm minute, on/off and next due time were set.</summary>
         Configure = 0,
+        /// <summary>AlarmClockCompat's name for a configuration: the same value, so it carries the same fields.</summary>
+        Setting = Configure,
         /// <summary>The alarm rang; carries the cycle.</summary>
         Wake = 1,
         Dismiss = 2,

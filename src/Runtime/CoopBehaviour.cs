@@ -235,6 +235,9 @@ namespace SailwindCoop.Runtime
             // A guest that has loaded the world gets the host's clotheslines.
             Net.On<ClientWorldLoadedMsg>((msg, peer) => { if (msg.Ok) ClotheslineCompat.ResyncTo(peer); });
             Net.On<CrewNoteMsg>(CrewMusic.Receive);
+            Net.On<AlarmClockStateMsg>(AlarmClockCompat.OnRemote);
+            // A guest that has loaded the world gets the host's alarms.
+            Net.On<ClientWorldLoadedMsg>((msg, peer) => { if (msg.Ok) AlarmClockCompat.ResyncTo(peer); });
             HostPause = new HostPause(Pause);
             // The host's world stops while a guest loads it, so nothing moves under the copy.
             Transfer.Sending += peer => HoldForLoad(Net.PlayerNetIdForPeer(peer));
@@ -260,6 +263,7 @@ namespace SailwindCoop.Runtime
             if (MissionReworkCompat.Ready) Net.ModFeatures |= ModFeatures.MissionRework;
             if (HooksHangMoreCompat.SyncEnabled) Net.ModFeatures |= ModFeatures.HooksHangMore;
             if (ClotheslineCompat.Ready) Net.ModFeatures |= ModFeatures.Clothesline;
+            if (AlarmClockCompat.Ready) Net.ModFeatures |= ModFeatures.AlarmClock;
             // A game started from a friend's Steam invite joins that friend.
             ulong host = SteamJoinLink.Parse(Environment.GetCommandLineArgs());
             if (host != 0) Join(new JoinTarget(JoinTransport.Steam, host.ToString(), 0, Plugin.Cfg.PlayerName.Value, ""));

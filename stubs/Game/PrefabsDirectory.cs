@@ -1,7 +1,7 @@
 // Stand-in for the game's prefab directory (Assembly-CSharp): the item prefabs a save's
 // prefabIndex refers to. The prefabs are inactive templates under the directory's object, each
 // with its SaveablePrefab, ShipItem (the bottle's is a ShipItemBottle, the oar's a ShipItemOar, the
-// bread's a ShipItemFood; the crate is also cargo, a Good), and rigid-body side (an ItemRigidbody and
+// bread's a ShipItemFood, the chronometer's a ShipItemClock; the crate is also cargo, a Good), and rigid-body side (an ItemRigidbody and
 // a 1 kg body, lying still until a pointer lets go of the item); a load instantiates them, and a
 // forage spot the coconut.
 //
@@ -39,6 +39,7 @@ public class PrefabsDirectory : MonoBehaviour
             Prefab<ShipItemFood>(4, "bread", 1f),
             // The fruit a forage spot grows (WorldItemSpawner).
             Prefab(5, "coconut", 1f),
+            Prefab<ShipItemClock>(6, "chronometer", 1f),
         };
         if (ItemsFile != null && File.Exists(ItemsFile))
             foreach (string line in File.ReadAllLines(ItemsFile))

@@ -175,7 +175,7 @@ public class SaveLoadManager : MonoBehaviour
         }
     }
 
-    /// <summary>A new world: day 1, the boat at the origin and the crate, bottle, lantern, oar and bread on its deck.</summary>
+    /// <summary>A new world: day 1, the boat at the origin and the crate, bottle, lantern, oar, bread and chronometer on its deck.</summary>
     private static SaveContainer NewWorld()
     {
         var save = new SaveContainer();
@@ -185,6 +185,7 @@ public class SaveLoadManager : MonoBehaviour
         NewItem(save, 2, new Vector3(-0.6f, 0.15f, -0.5f));
         NewItem(save, 3, new Vector3(0f, 0.05f, 2.5f));
         NewItem(save, 4, new Vector3(0.6f, 0.05f, 1f));
+        NewItem(save, 6, new Vector3(-0.6f, 0.05f, 1.5f));
         return save;
     }
 
