@@ -266,6 +266,14 @@ namespace SailwindCoop
             {
                 PatchHealth.Set("Alarm Clock", PatchHealthState.Failed, e.Message);
             }
+            try
+            {
+                EconomicEventsCompat.Install(harmony);
+            }
+            catch (Exception e)
+            {
+                PatchHealth.Set("Economic Events", PatchHealthState.Failed, e.Message);
+            }
             // Another plug-in's patches, when it is installed; it keeps its own errors.
             KemyFurnitureCompat.Init();
             KemyFurnitureCompat.ApplyPatches(harmony);

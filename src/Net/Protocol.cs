@@ -14,7 +14,7 @@ namespace SailwindCoop.Net
         /// Sent in the connection request and the LAN beacon; peers with another version are
         /// refused. Raise it whenever any message layout or MsgType value changes.
         /// </summary>
-        public const int Version = 134;
+        public const int Version = 135;
 
         // Reused by WriteShared so that a broadcast is encoded once without allocating.
         static readonly NetDataWriter _shared = new NetDataWriter();
@@ -76,6 +76,7 @@ namespace SailwindCoop.Net
                 case MsgType.SaveSnapshotEnd: return new SaveSnapshotEndMsg();
                 case MsgType.ClientWorldLoaded: return new ClientWorldLoadedMsg();
                 case MsgType.GameplayNotice: return new GameplayNoticeMsg();
+                case MsgType.ResyncRequest: return new ResyncRequestMsg();
 
                 case MsgType.EnvState: return new EnvStateMsg();
                 case MsgType.PauseRequest: return new PauseRequestMsg();
@@ -156,6 +157,7 @@ namespace SailwindCoop.Net
                 case MsgType.EconomyDelta: return new EconomyDeltaMsg();
                 case MsgType.FinancedCargo: return new FinancedCargoMsg();
                 case MsgType.OfficeState: return new OfficeStateMsg();
+                case MsgType.EconomicEventsState: return new EconomicEventsStateMsg();
 
                 default: return null;
             }

@@ -20,6 +20,13 @@ namespace SailwindCoop.Net
         ActionUnavailable = 0,
     }
 
+    /// <summary>What a guest asks the host to send again; one byte on the wire.</summary>
+    public enum ResyncDomain : byte
+    {
+        /// <summary>The world's state that a guest gets once it has loaded the world.</summary>
+        World = 0,
+    }
+
     /// <summary>
     /// Why the shared world is paused. One byte on the wire (PauseStateMsg), so at most eight
     /// reasons; several may hold at once.

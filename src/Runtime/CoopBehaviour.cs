@@ -238,6 +238,10 @@ namespace SailwindCoop.Runtime
             Net.On<AlarmClockStateMsg>(AlarmClockCompat.OnRemote);
             // A guest that has loaded the world gets the host's alarms.
             Net.On<ClientWorldLoadedMsg>((msg, peer) => { if (msg.Ok) AlarmClockCompat.ResyncTo(peer); });
+            Net.On<EconomicEventsStateMsg>(EconomicEventsCompat.OnRemote);
+            // A guest that has loaded the world gets the host's economic events.
+            Net.On<ClientWorldLoadedMsg>((msg, peer) => { if (msg.Ok) EconomicEventsCompat.ResyncTo(peer); });
+            Net.On<ResyncRequestMsg>(OnResyncRequest);
             HostPause = new HostPause(Pause);
             // The host's world stops while a guest loads it, so nothing moves under the copy.
             Transfer.Sending += peer => HoldForLoad(Net.PlayerNetIdForPeer(peer));
@@ -264,6 +268,7 @@ namespace SailwindCoop.Runtime
             if (HooksHangMoreCompat.SyncEnabled) Net.ModFeatures |= ModFeatures.HooksHangMore;
             if (ClotheslineCompat.Ready) Net.ModFeatures |= ModFeatures.Clothesline;
             if (AlarmClockCompat.Ready) Net.ModFeatures |= ModFeatures.AlarmClock;
+            if (EconomicEventsCompat.Ready) Net.ModFeatures |= ModFeatures.EconomicEvents;
             // A game started from a friend's Steam invite joins that friend.
             ulong host = SteamJoinLink.Parse(Environment.GetCommandLineArgs());
             if (host != 0) Join(new JoinTarget(JoinTransport.Steam, host.ToString(), 0, Plugin.Cfg.PlayerName.Value, ""));
@@ -341,6 +346,8 @@ namespace SailwindCoop.Runtime
             if (Net.Role == Role.None) CrewMusic.Clear();
             else CrewMusic.Tick();
             if (Net.Role == Role.None) BetterTablesCompat.Reset();
+            if (Net.Role == Role.None) EconomicEventsCompat.Reset();
+            else EconomicEventsCompat.Tick();
             // After the poll, so the host's anchors and controls received this frame are shown.
             if (Net.Role == Role.None)
             {
@@ -477,6 +484,18 @@ namespace SailwindCoop.Runtime
         {
             if (Net.Role == Role.Host && Net.IsMemberReady(Net.PlayerNetIdForPeer(peer)) && !Pause.Technical)
                 Pause.SetManual(msg.Paused);
+        }
+
+        /// <summary>Host: a ready guest lost track of the world's state and gets what a guest gets once it has loaded the world.</summary>
+        private void OnResyncRequest(ResyncRequestMsg msg, NetPeer peer)
+        {
+            if (Net.Role != Role.Host || msg.Domain != ResyncDomain.World || !Net.IsMemberReady(Net.PlayerNetIdForPeer(peer))) return;
+            Financed.SendBaseline(peer);
+            Office.SendBaseline(peer);
+            HooksHangMoreCompat.ResyncTo(peer);
+            ClotheslineCompat.ResyncTo(peer);
+            AlarmClockCompat.ResyncTo(peer);
+            EconomicEventsCompat.ResyncTo(peer);
         }
 
         internal void Join(JoinTarget target)

@@ -40,6 +40,7 @@ public class IslandMarket : MonoBehaviour
     public int GetPortIndex() => GetComponent<Port>().portIndex;
 
     /// <summary>What one of the good costs, and fetches, at its current stock: more while the stock is short.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public int GetPrice(int goodIndex)
     {
         float cap = goodsSoftCapOverride > 0f ? goodsSoftCapOverride : DebugMarketTracker.goodsAmountSoftCap;
