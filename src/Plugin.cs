@@ -265,6 +265,15 @@ namespace SailwindCoop
             var host = new GameObject("SailwindCoop");
             DontDestroyOnLoad(host);
             host.AddComponent<CoopBehaviour>();
+            // Climate's sync is the session's own object, made with the behaviour's link.
+            try
+            {
+                CoopBehaviour.Instance.Climate.InstallPatches(harmony);
+            }
+            catch (Exception e)
+            {
+                PatchHealth.Set("Climate", PatchHealthState.Failed, e.Message);
+            }
             Logger.LogInfo(Name + " " + Version + " (" + Guid + ") loaded");
         }
     }

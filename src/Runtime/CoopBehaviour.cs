@@ -73,6 +73,8 @@ namespace SailwindCoop.Runtime
         internal ItemCatchSync ItemCatch { get; private set; }
         /// <summary>The forage spots: a take on one machine empties the spot on all.</summary>
         internal ForageSync Forage { get; private set; }
+        /// <summary>Climate's pressure cells and systems: the host's, on every guest.</summary>
+        internal ClimateCompat Climate { get; private set; }
         /// <summary>The world pause: while a guest loads, and the players' own pause.</summary>
         internal JoinPause Pause { get; } = new JoinPause();
         /// <summary>The world pause's hold on the local player: it takes control while the world is paused.</summary>
@@ -235,6 +237,10 @@ namespace SailwindCoop.Runtime
             // A guest that has loaded the world gets the host's clotheslines.
             Net.On<ClientWorldLoadedMsg>((msg, peer) => { if (msg.Ok) ClotheslineCompat.ResyncTo(peer); });
             Net.On<CrewNoteMsg>(CrewMusic.Receive);
+            Climate = new ClimateCompat(Net);
+            Net.On<ClimateStateMsg>((msg, peer) => Climate.Receive(msg));
+            // A guest that has loaded the world gets the host's pressure state.
+            Net.On<ClientWorldLoadedMsg>((msg, peer) => { if (msg.Ok) Climate.Resync(); });
             HostPause = new HostPause(Pause);
             // The host's world stops while a guest loads it, so nothing moves under the copy.
             Transfer.Sending += peer => HoldForLoad(Net.PlayerNetIdForPeer(peer));
@@ -260,6 +266,7 @@ namespace SailwindCoop.Runtime
             if (MissionReworkCompat.Ready) Net.ModFeatures |= ModFeatures.MissionRework;
             if (HooksHangMoreCompat.SyncEnabled) Net.ModFeatures |= ModFeatures.HooksHangMore;
             if (ClotheslineCompat.Ready) Net.ModFeatures |= ModFeatures.Clothesline;
+            if (ClimateCompat.Ready) Net.ModFeatures |= ModFeatures.Climate;
             // A game started from a friend's Steam invite joins that friend.
             ulong host = SteamJoinLink.Parse(Environment.GetCommandLineArgs());
             if (host != 0) Join(new JoinTarget(JoinTransport.Steam, host.ToString(), 0, Plugin.Cfg.PlayerName.Value, ""));
@@ -337,6 +344,8 @@ namespace SailwindCoop.Runtime
             if (Net.Role == Role.None) CrewMusic.Clear();
             else CrewMusic.Tick();
             if (Net.Role == Role.None) BetterTablesCompat.Reset();
+            if (Net.Role == Role.None) Climate.Clear();
+            else Climate.Tick();
             // After the poll, so the host's anchors and controls received this frame are shown.
             if (Net.Role == Role.None)
             {
