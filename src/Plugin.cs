@@ -265,7 +265,7 @@ namespace SailwindCoop
             var host = new GameObject("SailwindCoop");
             DontDestroyOnLoad(host);
             host.AddComponent<CoopBehaviour>();
-            // Climate's sync is the session's own object, made with the behaviour's link.
+            // Climate's and Better Storm's syncs are the session's own objects, made with the behaviour's link.
             try
             {
                 CoopBehaviour.Instance.Climate.InstallPatches(harmony);
@@ -273,6 +273,14 @@ namespace SailwindCoop
             catch (Exception e)
             {
                 PatchHealth.Set("Climate", PatchHealthState.Failed, e.Message);
+            }
+            try
+            {
+                CoopBehaviour.Instance.BetterStorm.InstallPatches(harmony);
+            }
+            catch (Exception e)
+            {
+                PatchHealth.Set("Better Storm", PatchHealthState.Failed, e.Message);
             }
             Logger.LogInfo(Name + " " + Version + " (" + Guid + ") loaded");
         }

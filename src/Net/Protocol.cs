@@ -14,7 +14,7 @@ namespace SailwindCoop.Net
         /// Sent in the connection request and the LAN beacon; peers with another version are
         /// refused. Raise it whenever any message layout or MsgType value changes.
         /// </summary>
-        public const int Version = 134;
+        public const int Version = 135;
 
         // Reused by WriteShared so that a broadcast is encoded once without allocating.
         static readonly NetDataWriter _shared = new NetDataWriter();
@@ -82,6 +82,7 @@ namespace SailwindCoop.Net
                 case MsgType.PauseState: return new PauseStateMsg();
                 case MsgType.WavePhases: return new WavePhasesMsg();
                 case MsgType.NpcBoatState: return new NpcBoatStateMsg();
+                case MsgType.StormState: return new StormStateMsg();
                 case MsgType.ClimateState: return new ClimateStateMsg();
                 case MsgType.SeaLife: return new SeaLifeMsg();
 

@@ -75,6 +75,10 @@ namespace SailwindCoop.Runtime
         internal ForageSync Forage { get; private set; }
         /// <summary>Climate's pressure cells and systems: the host's, on every guest.</summary>
         internal ClimateCompat Climate { get; private set; }
+        /// <summary>Better Storm's nine storms, driven by the host's through <see cref="Storms"/>.</summary>
+        internal BetterStormCompat BetterStorm { get; private set; }
+        /// <summary>The storms: the host's, on every guest.</summary>
+        internal StormSync Storms { get; private set; }
         /// <summary>The world pause: while a guest loads, and the players' own pause.</summary>
         internal JoinPause Pause { get; } = new JoinPause();
         /// <summary>The world pause's hold on the local player: it takes control while the world is paused.</summary>
@@ -241,6 +245,9 @@ namespace SailwindCoop.Runtime
             Net.On<ClimateStateMsg>((msg, peer) => Climate.Receive(msg));
             // A guest that has loaded the world gets the host's pressure state.
             Net.On<ClientWorldLoadedMsg>((msg, peer) => { if (msg.Ok) Climate.Resync(); });
+            BetterStorm = new BetterStormCompat(Net);
+            Storms = new StormSync(Net, BetterStorm);
+            Net.On<StormStateMsg>(Storms.Receive);
             HostPause = new HostPause(Pause);
             // The host's world stops while a guest loads it, so nothing moves under the copy.
             Transfer.Sending += peer => HoldForLoad(Net.PlayerNetIdForPeer(peer));
@@ -346,6 +353,13 @@ namespace SailwindCoop.Runtime
             if (Net.Role == Role.None) BetterTablesCompat.Reset();
             if (Net.Role == Role.None) Climate.Clear();
             else Climate.Tick();
+            // Once the session is over, Better Storm's storms go back to this game's own settings.
+            if (Net.Role == Role.None)
+            {
+                Storms.Clear();
+                BetterStorm.Clear();
+            }
+            else Storms.Tick();
             // After the poll, so the host's anchors and controls received this frame are shown.
             if (Net.Role == Role.None)
             {

@@ -3,7 +3,7 @@
 // world when the slot is empty): the player aboard the boat (PlayerEmbarkerNew; its controllers are
 // Refs.charController and Refs.ovrController; its PlayerCrouching lowers the head; its PlayerNeeds),
 // the boat with its deck (whose floor is a BoxCollider), its bed, its embark trigger, its rigid body
-// (afloat: the water holds it up) and the items on it, the sun, the port's townsfolk
+// (afloat: the water holds it up) and the items on it, the sun, the storms (WeatherStorms), the port's townsfolk
 // (TownNPCSpawner), market (IslandMarket) and the forage spots ashore (ItemSpawners); SaveGame writes
 // the world back to the loaded slot.
 // The boat also has some water aboard (its BoatDamage), a bilge pump and a worn sail; the port
@@ -246,6 +246,7 @@ public class SaveLoadManager : MonoBehaviour
         }
 
         if (Sun.sun == null) new GameObject("sun").AddComponent<Sun>();
+        if (WeatherStorms.instance == null) new GameObject("weather").AddComponent<WeatherStorms>();
         GameObject player = GameObject.FindWithTag("Player") ?? NewPlayer();
         SetRefs(player);
         Transform deck = DeckOf(boat);
