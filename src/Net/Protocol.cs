@@ -83,6 +83,7 @@ namespace SailwindCoop.Net
                 case MsgType.PauseState: return new PauseStateMsg();
                 case MsgType.WavePhases: return new WavePhasesMsg();
                 case MsgType.NpcBoatState: return new NpcBoatStateMsg();
+                case MsgType.StormState: return new StormStateMsg();
                 case MsgType.ClimateState: return new ClimateStateMsg();
                 case MsgType.SeaLife: return new SeaLifeMsg();
 

@@ -73,6 +73,12 @@ namespace SailwindCoop.Runtime
         internal ItemCatchSync ItemCatch { get; private set; }
         /// <summary>The forage spots: a take on one machine empties the spot on all.</summary>
         internal ForageSync Forage { get; private set; }
+        /// <summary>Climate's pressure cells and systems: the host's, on every guest.</summary>
+        internal ClimateCompat Climate { get; private set; }
+        /// <summary>Better Storm's nine storms, driven by the host's through <see cref="Storms"/>.</summary>
+        internal BetterStormCompat BetterStorm { get; private set; }
+        /// <summary>The storms: the host's, on every guest.</summary>
+        internal StormSync Storms { get; private set; }
         /// <summary>The world pause: while a guest loads, and the players' own pause.</summary>
         internal JoinPause Pause { get; } = new JoinPause();
         /// <summary>The world pause's hold on the local player: it takes control while the world is paused.</summary>
@@ -247,6 +253,13 @@ namespace SailwindCoop.Runtime
             // A guest that has loaded the world gets the host's economic events.
             Net.On<ClientWorldLoadedMsg>((msg, peer) => { if (msg.Ok) EconomicEventsCompat.ResyncTo(peer); });
             Net.On<ResyncRequestMsg>(OnResyncRequest);
+            Climate = new ClimateCompat(Net);
+            Net.On<ClimateStateMsg>((msg, peer) => Climate.Receive(msg));
+            // A guest that has loaded the world gets the host's pressure state.
+            Net.On<ClientWorldLoadedMsg>((msg, peer) => { if (msg.Ok) Climate.Resync(); });
+            BetterStorm = new BetterStormCompat(Net);
+            Storms = new StormSync(Net, BetterStorm);
+            Net.On<StormStateMsg>(Storms.Receive);
             HostPause = new HostPause(Pause);
             // The host's world stops while a guest loads it, so nothing moves under the copy.
             Transfer.Sending += peer => HoldForLoad(Net.PlayerNetIdForPeer(peer));
@@ -275,6 +288,7 @@ namespace SailwindCoop.Runtime
             Net.ModFeatures |= BetterStovesCompat.Feature;
             if (AlarmClockCompat.Ready) Net.ModFeatures |= ModFeatures.AlarmClock;
             if (EconomicEventsCompat.Ready) Net.ModFeatures |= ModFeatures.EconomicEvents;
+            if (ClimateCompat.Ready) Net.ModFeatures |= ModFeatures.Climate;
             // A game started from a friend's Steam invite joins that friend.
             ulong host = SteamJoinLink.Parse(Environment.GetCommandLineArgs());
             if (host != 0) Join(new JoinTarget(JoinTransport.Steam, host.ToString(), 0, Plugin.Cfg.PlayerName.Value, ""));
@@ -357,6 +371,15 @@ namespace SailwindCoop.Runtime
             if (Net.Role == Role.None) HangingHammocksCompat.Clear();
             if (Net.Role == Role.None) EconomicEventsCompat.Reset();
             else EconomicEventsCompat.Tick();
+            if (Net.Role == Role.None) Climate.Clear();
+            else Climate.Tick();
+            // Once the session is over, Better Storm's storms go back to this game's own settings.
+            if (Net.Role == Role.None)
+            {
+                Storms.Clear();
+                BetterStorm.Clear();
+            }
+            else Storms.Tick();
             // After the poll, so the host's anchors and controls received this frame are shown.
             if (Net.Role == Role.None)
             {
@@ -506,6 +529,7 @@ namespace SailwindCoop.Runtime
             AlarmClockCompat.ResyncTo(peer);
             EconomicEventsCompat.ResyncTo(peer);
             BetterStovesCompat.ResyncTo(peer);
+            Climate.Resync();
         }
 
         internal void Join(JoinTarget target)
