@@ -258,6 +258,14 @@ namespace SailwindCoop
             {
                 PatchHealth.Set("Better Tables", PatchHealthState.Failed, e.Message);
             }
+            try
+            {
+                SailCustomizationCompat.Init();
+            }
+            catch (Exception e)
+            {
+                PatchHealth.Set("Sail Customization", PatchHealthState.Failed, e.Message);
+            }
             // Another plug-in's patches, when it is installed; it keeps its own errors.
             KemyFurnitureCompat.Init();
             KemyFurnitureCompat.ApplyPatches(harmony);

@@ -235,6 +235,9 @@ namespace SailwindCoop.Runtime
             // A guest that has loaded the world gets the host's clotheslines.
             Net.On<ClientWorldLoadedMsg>((msg, peer) => { if (msg.Ok) ClotheslineCompat.ResyncTo(peer); });
             Net.On<CrewNoteMsg>(CrewMusic.Receive);
+            Net.On<SailPaintMsg>(SailCustomizationCompat.Receive);
+            // A guest that has loaded the world gets the host's sail paint, then the baseline's end.
+            Net.On<ClientWorldLoadedMsg>((msg, peer) => { if (msg.Ok) SailCustomizationCompat.ResyncTo(peer); });
             HostPause = new HostPause(Pause);
             // The host's world stops while a guest loads it, so nothing moves under the copy.
             Transfer.Sending += peer => HoldForLoad(Net.PlayerNetIdForPeer(peer));
@@ -260,6 +263,7 @@ namespace SailwindCoop.Runtime
             if (MissionReworkCompat.Ready) Net.ModFeatures |= ModFeatures.MissionRework;
             if (HooksHangMoreCompat.SyncEnabled) Net.ModFeatures |= ModFeatures.HooksHangMore;
             if (ClotheslineCompat.Ready) Net.ModFeatures |= ModFeatures.Clothesline;
+            if (SailCustomizationCompat.Ready) Net.ModFeatures |= ModFeatures.SailCustomization;
             // A game started from a friend's Steam invite joins that friend.
             ulong host = SteamJoinLink.Parse(Environment.GetCommandLineArgs());
             if (host != 0) Join(new JoinTarget(JoinTransport.Steam, host.ToString(), 0, Plugin.Cfg.PlayerName.Value, ""));
@@ -337,6 +341,8 @@ namespace SailwindCoop.Runtime
             if (Net.Role == Role.None) CrewMusic.Clear();
             else CrewMusic.Tick();
             if (Net.Role == Role.None) BetterTablesCompat.Reset();
+            if (Net.Role == Role.None) SailCustomizationCompat.Reset();
+            else SailCustomizationCompat.Tick();
             // After the poll, so the host's anchors and controls received this frame are shown.
             if (Net.Role == Role.None)
             {

@@ -1,5 +1,6 @@
 // Stand-in for the game's sails (Sail, in Assembly-CSharp): a sail on a boat's mast and the wear of
-// its six panels. Mend repairs the whole sail, as the player's sailmaking kit does.
+// its six panels. Mend repairs the whole sail, as the player's sailmaking kit does. A sail is
+// installed while it is rigged on a boat (a saveable scene object above it).
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -14,4 +15,7 @@ public class Sail : MonoBehaviour
     {
         for (int i = 0; i < damage.Length; i++) damage[i] = 0f;
     }
+
+    /// <summary>Whether the sail is rigged on a boat, not lying loose.</summary>
+    public bool IsInstalled() => GetComponentInParent<SaveableObject>() != null;
 }
