@@ -266,6 +266,14 @@ namespace SailwindCoop
             {
                 PatchHealth.Set("Sail Customization", PatchHealthState.Failed, e.Message);
             }
+            try
+            {
+                NandCommandCompat.Install(harmony);
+            }
+            catch (Exception e)
+            {
+                PatchHealth.Set("NANDCommand", PatchHealthState.Failed, e.Message);
+            }
             // Another plug-in's patches, when it is installed; it keeps its own errors.
             KemyFurnitureCompat.Init();
             KemyFurnitureCompat.ApplyPatches(harmony);
