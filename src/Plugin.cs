@@ -274,6 +274,14 @@ namespace SailwindCoop
             {
                 PatchHealth.Set("NANDCommand", PatchHealthState.Failed, e.Message);
             }
+            try
+            {
+                ShipShuffleCompat.Apply(harmony);
+            }
+            catch (Exception e)
+            {
+                PatchHealth.Set("Ship Shuffle", PatchHealthState.Failed, e.Message);
+            }
             // Another plug-in's patches, when it is installed; it keeps its own errors.
             KemyFurnitureCompat.Init();
             KemyFurnitureCompat.ApplyPatches(harmony);

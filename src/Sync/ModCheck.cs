@@ -53,7 +53,19 @@ namespace SailwindCoop.Sync
         /// <summary>The host's list from this game's Plugins and config folders.</summary>
         public static ModListMsg HostList(Action<string> log)
         {
-            return HostList(Paths.PluginPath, Paths.ConfigPath, LoadedPlugins(), null, log);
+            ModListMsg list = HostList(Paths.PluginPath, Paths.ConfigPath, LoadedPlugins(), null, log);
+            // Ship Shuffle's setting takes effect on world load: the host's value is the one its
+            // world was loaded or started with, whatever the file has said since.
+            bool? shuffle = ShipShuffleCompat.HostEnabled;
+            foreach (ModSetting setting in list.Settings)
+            {
+                if (shuffle.HasValue && Same(setting.Guid, ModCatalog.ShipShuffleGuid)
+                    && Same(setting.Section, ShipShuffleCompat.Section) && Same(setting.Key, ShipShuffleCompat.Key))
+                {
+                    setting.Value = shuffle.Value ? "true" : "false";
+                }
+            }
+            return list;
         }
 
         /// <summary>

@@ -59,6 +59,7 @@ namespace GameHost
                     case "pick": Pick(arg); break;
                     case "mic": Mic(arg); break;
                     case "record": Record(arg); break;
+                    case "config": ReloadConfig(arg); break;
                     case "quit": Quit = true; break;
                     default: throw new ArgumentException("unknown command " + parts[0]);
                 }
@@ -172,6 +173,18 @@ namespace GameHost
             SaveLoadManager manager = Manager();
             manager.SaveGame();
             Console.WriteLine("  saved slot " + manager.currentSlot + ": " + SaveLoadManager.SlotPath(manager.currentSlot));
+        }
+
+        /// <summary>
+        /// config GUID: the loaded plug-in of that GUID reads its config file again (ConfigFile.Reload),
+        /// as a configuration manager does after the player edits the file while the game runs.
+        /// </summary>
+        private static void ReloadConfig(string guid)
+        {
+            if (!BepInEx.Bootstrap.Chainloader.PluginInfos.TryGetValue(guid, out BepInEx.PluginInfo info) || info.Instance == null)
+                throw new ArgumentException("no plug-in " + guid);
+            info.Instance.Config.Reload();
+            Console.WriteLine("  reloaded " + info.Instance.Config.ConfigFilePath);
         }
 
         private static SaveLoadManager Manager() =>
