@@ -307,6 +307,30 @@ namespace SailwindCoop
             {
                 PatchHealth.Set("Economic Events", PatchHealthState.Failed, e.Message);
             }
+            try
+            {
+                SailCustomizationCompat.Init();
+            }
+            catch (Exception e)
+            {
+                PatchHealth.Set("Sail Customization", PatchHealthState.Failed, e.Message);
+            }
+            try
+            {
+                NandCommandCompat.Install(harmony);
+            }
+            catch (Exception e)
+            {
+                PatchHealth.Set("NANDCommand", PatchHealthState.Failed, e.Message);
+            }
+            try
+            {
+                ShipShuffleCompat.Apply(harmony);
+            }
+            catch (Exception e)
+            {
+                PatchHealth.Set("Ship Shuffle", PatchHealthState.Failed, e.Message);
+            }
             // Another plug-in's patches, when it is installed; it keeps its own errors.
             KemyFurnitureCompat.Init();
             KemyFurnitureCompat.ApplyPatches(harmony);

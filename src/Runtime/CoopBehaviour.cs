@@ -244,6 +244,8 @@ namespace SailwindCoop.Runtime
             Net.On<VittlesPourRequestMsg>(BetterStovesCompat.OnVittlesPour);
             Net.On<SoupMugStateMsg>(BetterStovesCompat.OnRemote);
             Net.On<OvenDoorRequestMsg>(BetterStovesDoorCompat.OnRequest);
+            // The host's refusal of this player's action, shown to the player.
+            Net.On<GameplayNoticeMsg>((msg, peer) => { if (Net.IsHostPeer(peer)) Notice(msg.Detail); });
             // A guest that has loaded the world gets the host's soup mugs.
             Net.On<ClientWorldLoadedMsg>((msg, peer) => { if (msg.Ok) BetterStovesCompat.ResyncTo(peer); });
             Net.On<AlarmClockStateMsg>(AlarmClockCompat.OnRemote);
@@ -260,6 +262,9 @@ namespace SailwindCoop.Runtime
             BetterStorm = new BetterStormCompat(Net);
             Storms = new StormSync(Net, BetterStorm);
             Net.On<StormStateMsg>(Storms.Receive);
+            Net.On<SailPaintMsg>(SailCustomizationCompat.Receive);
+            // A guest that has loaded the world gets the host's sail paint, then the baseline's end.
+            Net.On<ClientWorldLoadedMsg>((msg, peer) => { if (msg.Ok) SailCustomizationCompat.ResyncTo(peer); });
             HostPause = new HostPause(Pause);
             // The host's world stops while a guest loads it, so nothing moves under the copy.
             Transfer.Sending += peer => HoldForLoad(Net.PlayerNetIdForPeer(peer));
@@ -289,6 +294,7 @@ namespace SailwindCoop.Runtime
             if (AlarmClockCompat.Ready) Net.ModFeatures |= ModFeatures.AlarmClock;
             if (EconomicEventsCompat.Ready) Net.ModFeatures |= ModFeatures.EconomicEvents;
             if (ClimateCompat.Ready) Net.ModFeatures |= ModFeatures.Climate;
+            if (SailCustomizationCompat.Ready) Net.ModFeatures |= ModFeatures.SailCustomization;
             // A game started from a friend's Steam invite joins that friend.
             ulong host = SteamJoinLink.Parse(Environment.GetCommandLineArgs());
             if (host != 0) Join(new JoinTarget(JoinTransport.Steam, host.ToString(), 0, Plugin.Cfg.PlayerName.Value, ""));
@@ -380,6 +386,8 @@ namespace SailwindCoop.Runtime
                 BetterStorm.Clear();
             }
             else Storms.Tick();
+            if (Net.Role == Role.None) SailCustomizationCompat.Reset();
+            else SailCustomizationCompat.Tick();
             // After the poll, so the host's anchors and controls received this frame are shown.
             if (Net.Role == Role.None)
             {
@@ -530,6 +538,7 @@ namespace SailwindCoop.Runtime
             EconomicEventsCompat.ResyncTo(peer);
             BetterStovesCompat.ResyncTo(peer);
             Climate.Resync();
+            SailCustomizationCompat.ResyncTo(peer);
         }
 
         internal void Join(JoinTarget target)
