@@ -10,8 +10,8 @@ namespace SailwindCoop.Tests
         public void AnAlarmSetByTheGuestRingsForBoth()
         {
             int port = CoopNetTests.FreePort();
-            using (var host = new GameHostProcess(WithAlarmClock(Game(port, "Anne"))))
-            using (var guest = new GameHostProcess(WithAlarmClock(Game(port, "Bo"))))
+            using (var host = new GameHostProcess(WithMod(Game(port, "Anne"), "AlarmClock.dll")))
+            using (var guest = new GameHostProcess(WithMod(Game(port, "Bo"), "AlarmClock.dll")))
             {
                 HostAndJoin(host, guest, port);
                 // The guest sets the chronometer's alarm two minutes on and turns it on; a game
@@ -22,14 +22,6 @@ namespace SailwindCoop.Tests
                 WaitForShown(host, "chronometer", "playing alarm ring");
                 WaitForShown(guest, "chronometer", "playing alarm ring");
             }
-        }
-
-        /// <summary>Installs the alarm clock mod's stand-in in the game folder's plug-ins.</summary>
-        private static string WithAlarmClock(string game)
-        {
-            string plugins = Directory.CreateDirectory(Path.Combine(game, "BepInEx", "plugins")).FullName;
-            File.Copy(Path.Combine(GameHostProcess.BuiltHostFolder(), "mods", "AlarmClock.dll"), Path.Combine(plugins, "AlarmClock.dll"));
-            return game;
         }
     }
 }

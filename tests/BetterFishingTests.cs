@@ -10,8 +10,8 @@ namespace SailwindCoop.Tests
         public void AFishCrateTheGuestSealsWithTheHammerIsSealedForBoth()
         {
             int port = CoopNetTests.FreePort();
-            using (var host = new GameHostProcess(WithBetterFishing(Game(port, "Anne"))))
-            using (var guest = new GameHostProcess(WithBetterFishing(Game(port, "Bo"))))
+            using (var host = new GameHostProcess(WithMod(Game(port, "Anne"), "BetterFishing.dll")))
+            using (var guest = new GameHostProcess(WithMod(Game(port, "Bo"), "BetterFishing.dll")))
             {
                 HostAndJoin(host, guest, port);
                 // The guest packs the fish in the crate and seals it with the hammer, by the nails.
@@ -26,14 +26,6 @@ namespace SailwindCoop.Tests
                 WaitForShown(host, "nails", "amount 9.00");
                 Assert.Contains("no object", host.Run("show fish"));
             }
-        }
-
-        /// <summary>Installs the Better Fishing stand-in in the game folder's plug-ins.</summary>
-        private static string WithBetterFishing(string game)
-        {
-            string plugins = Directory.CreateDirectory(Path.Combine(game, "BepInEx", "plugins")).FullName;
-            File.Copy(Path.Combine(GameHostProcess.BuiltHostFolder(), "mods", "BetterFishing.dll"), Path.Combine(plugins, "BetterFishing.dll"));
-            return game;
         }
     }
 }

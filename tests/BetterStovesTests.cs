@@ -10,8 +10,8 @@ namespace SailwindCoop.Tests
         public void TheGuestsOvenDoorAndSoupPourAreTheHostsAndShowForBoth()
         {
             int port = CoopNetTests.FreePort();
-            using (var host = new GameHostProcess(WithBetterStoves(Game(port, "Anne"))))
-            using (var guest = new GameHostProcess(WithBetterStoves(Game(port, "Bo"))))
+            using (var host = new GameHostProcess(WithMod(Game(port, "Anne"), "BetterStoves.dll")))
+            using (var guest = new GameHostProcess(WithMod(Game(port, "Bo"), "BetterStoves.dll")))
             {
                 HostAndJoin(host, guest, port);
                 host.Run("key F8");
@@ -30,14 +30,6 @@ namespace SailwindCoop.Tests
                 WaitForShown(guest, "mug", "soup: food 0.5, vitamins 0.25, protein 0.75, heat 60");
                 Assert.Contains("amount 16.00", guest.Run("show mug"));
             }
-        }
-
-        /// <summary>Installs the Better Stoves stand-in in the game folder's plug-ins.</summary>
-        private static string WithBetterStoves(string game)
-        {
-            string plugins = Directory.CreateDirectory(Path.Combine(game, "BepInEx", "plugins")).FullName;
-            File.Copy(Path.Combine(GameHostProcess.BuiltHostFolder(), "mods", "BetterStoves.dll"), Path.Combine(plugins, "BetterStoves.dll"));
-            return game;
         }
     }
 }

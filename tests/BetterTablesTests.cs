@@ -11,8 +11,8 @@ namespace SailwindCoop.Tests
         public void ALockedTableTheGuestCarriesIsInItsAvatarsHandAtTheHost()
         {
             int port = CoopNetTests.FreePort();
-            using (var host = new GameHostProcess(WithBetterTables(Game(port, "Anne"))))
-            using (var guest = new GameHostProcess(WithBetterTables(Game(port, "Bo"))))
+            using (var host = new GameHostProcess(WithMod(Game(port, "Anne"), "BetterTables.dll")))
+            using (var guest = new GameHostProcess(WithMod(Game(port, "Bo"), "BetterTables.dll")))
             {
                 HostAndJoin(host, guest, port);
                 host.Run("key F8");
@@ -23,14 +23,6 @@ namespace SailwindCoop.Tests
                 WaitForAvatar(host, "avatar Bo", new UnityEngine.Vector3(1f, 1.9f, 1f));
                 WaitForAvatar(host, "table", Position(host.Run("show avatar Bo/body/right hand")));
             }
-        }
-
-        /// <summary>Installs the Better Tables stand-in in the game folder's plug-ins.</summary>
-        private static string WithBetterTables(string game)
-        {
-            string plugins = Directory.CreateDirectory(Path.Combine(game, "BepInEx", "plugins")).FullName;
-            File.Copy(Path.Combine(GameHostProcess.BuiltHostFolder(), "mods", "BetterTables.dll"), Path.Combine(plugins, "BetterTables.dll"));
-            return game;
         }
     }
 }

@@ -15,8 +15,8 @@ namespace SailwindCoop.Tests
         public void AGuestDropsAndRaisesTheAnchorTheHostsFollowsAndAChargedThrowLandsFarther()
         {
             int port = CoopNetTests.FreePort();
-            using (var host = new GameHostProcess(WithAnchorImprovements(Game(port, "Anne"))))
-            using (var guest = new GameHostProcess(WithAnchorImprovements(Game(port, "Bo"))))
+            using (var host = new GameHostProcess(WithMod(Game(port, "Anne"), "AnchorImprovements.dll")))
+            using (var guest = new GameHostProcess(WithMod(Game(port, "Bo"), "AnchorImprovements.dll")))
             {
                 HostAndJoin(host, guest, port);
                 guest.Run("key F8");
@@ -76,14 +76,6 @@ namespace SailwindCoop.Tests
             crank.Advance(0f, true, 20f, 0.02f, 1f, out _);
             Assert.Equal(10f, first, 3);
             Assert.Equal(20f, crank.Angle, 3);
-        }
-
-        /// <summary>Installs the Anchor Improvements stand-in in the game folder's plug-ins.</summary>
-        private static string WithAnchorImprovements(string game)
-        {
-            string plugins = Directory.CreateDirectory(Path.Combine(game, "BepInEx", "plugins")).FullName;
-            File.Copy(Path.Combine(GameHostProcess.BuiltHostFolder(), "mods", "AnchorImprovements.dll"), Path.Combine(plugins, "AnchorImprovements.dll"));
-            return game;
         }
 
         /// <summary>Waits for the host's anchor to be set on the seabed; how far out from the hawse it lies, in metres.</summary>

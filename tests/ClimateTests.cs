@@ -13,8 +13,8 @@ namespace SailwindCoop.Tests
         public void TheGuestsWindBlowsFromTheHostsPressureCells()
         {
             int port = CoopNetTests.FreePort();
-            using (var host = new GameHostProcess(WithClimate(Game(port, "Anne"))))
-            using (var guest = new GameHostProcess(WithClimate(Game(port, "Bo"))))
+            using (var host = new GameHostProcess(WithMod(Game(port, "Anne"), "Climate.dll")))
+            using (var guest = new GameHostProcess(WithMod(Game(port, "Bo"), "Climate.dll")))
             {
                 // Each game spawns its own cells as its world starts; the guest takes the host's
                 // cells and systems, so the wind is the host's wherever it is read.
@@ -36,14 +36,6 @@ namespace SailwindCoop.Tests
         {
             string answer = game.Run("do BepInEx_Manager WindAt " + point);
             return answer.Split('\n').First(line => line.Contains("returned")).Trim();
-        }
-
-        /// <summary>Installs the Climate mod's stand-in in the game folder's plug-ins.</summary>
-        private static string WithClimate(string game)
-        {
-            string plugins = Directory.CreateDirectory(Path.Combine(game, "BepInEx", "plugins")).FullName;
-            File.Copy(Path.Combine(GameHostProcess.BuiltHostFolder(), "mods", "Climate.dll"), Path.Combine(plugins, "Climate.dll"));
-            return game;
         }
     }
 }

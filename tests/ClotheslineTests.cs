@@ -32,8 +32,7 @@ namespace SailwindCoop.Tests
         /// <summary>Installs the clothesline mod's stand-in in the game folder's plug-ins, with pegs in the lantern's and the bread's slots.</summary>
         private static string WithClothesline(string game)
         {
-            string plugins = Directory.CreateDirectory(Path.Combine(game, "BepInEx", "plugins")).FullName;
-            File.Copy(Path.Combine(GameHostProcess.BuiltHostFolder(), "mods", "Clothesline.dll"), Path.Combine(plugins, "Clothesline.dll"));
+            WithMod(game, "Clothesline.dll");
             File.WriteAllText(Path.Combine(game, "items.txt"), "2 peg\n4 peg\n");
             return game;
         }

@@ -8,6 +8,14 @@ namespace SailwindCoop.Tests
     /// <summary>Two games on one machine, driven as a player would through the co-op window.</summary>
     public class CoopWindowTests
     {
+        /// <summary>Installs the stand-in mod <paramref name="dll"/>, built into GameHost's mods folder, in the game folder's plug-ins.</summary>
+        internal static string WithMod(string game, string dll)
+        {
+            string plugins = Directory.CreateDirectory(Path.Combine(game, "BepInEx", "plugins")).FullName;
+            File.Copy(Path.Combine(GameHostProcess.BuiltHostFolder(), "mods", dll), Path.Combine(plugins, dll));
+            return game;
+        }
+
         /// <summary>A game folder whose co-op settings use this port and search the LAN on this machine.</summary>
         internal static string Game(int port, string name)
         {

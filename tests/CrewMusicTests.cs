@@ -12,8 +12,8 @@ namespace SailwindCoop.Tests
         public void ANoteTheHostPlaysOnTheLuteIsHeardFromTheGuestsLute()
         {
             int port = CoopNetTests.FreePort();
-            using (var host = new GameHostProcess(WithMusicMod(Game(port, "Anne"))))
-            using (var guest = new GameHostProcess(WithMusicMod(Game(port, "Bo"))))
+            using (var host = new GameHostProcess(WithMod(Game(port, "Anne"), "LaudMod.dll")))
+            using (var guest = new GameHostProcess(WithMod(Game(port, "Bo"), "LaudMod.dll")))
             {
                 HostAndJoin(host, guest, port);
                 var limit = Stopwatch.StartNew();
@@ -34,14 +34,6 @@ namespace SailwindCoop.Tests
                     guest.Run("frames 2");
                 }
             }
-        }
-
-        /// <summary>Installs the MusicMod stand-in in the game folder's plug-ins.</summary>
-        private static string WithMusicMod(string game)
-        {
-            string plugins = Directory.CreateDirectory(Path.Combine(game, "BepInEx", "plugins")).FullName;
-            File.Copy(Path.Combine(GameHostProcess.BuiltHostFolder(), "mods", "LaudMod.dll"), Path.Combine(plugins, "LaudMod.dll"));
-            return game;
         }
     }
 }

@@ -11,8 +11,8 @@ namespace SailwindCoop.Tests
         public void AnEventOnTheHostMovesTheGuestsPricesToo()
         {
             int port = CoopNetTests.FreePort();
-            using (var host = new GameHostProcess(WithEconomicEvents(Game(port, "Anne"))))
-            using (var guest = new GameHostProcess(WithEconomicEvents(Game(port, "Bo"))))
+            using (var host = new GameHostProcess(WithMod(Game(port, "Anne"), "EconomicEvents.dll")))
+            using (var guest = new GameHostProcess(WithMod(Game(port, "Bo"), "EconomicEvents.dll")))
             {
                 HostAndJoin(host, guest, port);
                 string before = Prices(host.Run("show market"));
@@ -25,13 +25,5 @@ namespace SailwindCoop.Tests
         }
 
         private static string Prices(string shown) => Regex.Match(shown, "prices [0-9, ]+").Value.TrimEnd();
-
-        /// <summary>Installs the economic events mod's stand-in in the game folder's plug-ins.</summary>
-        private static string WithEconomicEvents(string game)
-        {
-            string plugins = Directory.CreateDirectory(Path.Combine(game, "BepInEx", "plugins")).FullName;
-            File.Copy(Path.Combine(GameHostProcess.BuiltHostFolder(), "mods", "EconomicEvents.dll"), Path.Combine(plugins, "EconomicEvents.dll"));
-            return game;
-        }
     }
 }

@@ -12,8 +12,8 @@ namespace SailwindCoop.Tests
         public void CargoBoughtOnTheEconomyModsLoanIsLockedForTheGuestAsOnTheHostUntilRepaid()
         {
             int port = CoopNetTests.FreePort();
-            using (var host = new GameHostProcess(WithEconomyOverhaul(Game(port, "Anne"))))
-            using (var guest = new GameHostProcess(WithEconomyOverhaul(Game(port, "Bo"))))
+            using (var host = new GameHostProcess(WithMod(Game(port, "Anne"), "EconomyOverhaul.dll")))
+            using (var guest = new GameHostProcess(WithMod(Game(port, "Bo"), "EconomyOverhaul.dll")))
             {
                 // The host sells the boat's crate at the market and buys one back on the trade
                 // office's loan: that crate is financed, and stays where it is.
@@ -40,14 +40,6 @@ namespace SailwindCoop.Tests
                     guest.Run("wait 0.2");
                 }
             }
-        }
-
-        /// <summary>Installs the Economy Overhaul stand-in in the game folder's plug-ins.</summary>
-        private static string WithEconomyOverhaul(string game)
-        {
-            string plugins = Directory.CreateDirectory(Path.Combine(game, "BepInEx", "plugins")).FullName;
-            File.Copy(Path.Combine(GameHostProcess.BuiltHostFolder(), "mods", "EconomyOverhaul.dll"), Path.Combine(plugins, "EconomyOverhaul.dll"));
-            return game;
         }
     }
 }

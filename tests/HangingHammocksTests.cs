@@ -10,8 +10,8 @@ namespace SailwindCoop.Tests
         public void AHammockHungByOnePlayerShowsForTheOther()
         {
             int port = CoopNetTests.FreePort();
-            using (var host = new GameHostProcess(WithHangingHammocks(Game(port, "Anne"))))
-            using (var guest = new GameHostProcess(WithHangingHammocks(Game(port, "Bo"))))
+            using (var host = new GameHostProcess(WithMod(Game(port, "Anne"), "HangingHammock.dll")))
+            using (var guest = new GameHostProcess(WithMod(Game(port, "Bo"), "HangingHammock.dll")))
             {
                 HostAndJoin(host, guest, port);
                 // The host hangs the boat's hammock; it hangs at the guest's too.
@@ -34,14 +34,6 @@ namespace SailwindCoop.Tests
                 if (limit.Elapsed.TotalSeconds > 10) throw new System.TimeoutException(name + " never went");
                 game.Run("wait 0.2");
             }
-        }
-
-        /// <summary>Installs the hanging hammocks mod's stand-in in the game folder's plug-ins.</summary>
-        private static string WithHangingHammocks(string game)
-        {
-            string plugins = Directory.CreateDirectory(Path.Combine(game, "BepInEx", "plugins")).FullName;
-            File.Copy(Path.Combine(GameHostProcess.BuiltHostFolder(), "mods", "HangingHammock.dll"), Path.Combine(plugins, "HangingHammock.dll"));
-            return game;
         }
     }
 }

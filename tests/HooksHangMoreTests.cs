@@ -29,8 +29,7 @@ namespace SailwindCoop.Tests
         /// <summary>Installs the hook mod's stand-in in the game folder's plug-ins, with its hook in the lantern's slot.</summary>
         private static string WithHooks(string game)
         {
-            string plugins = Directory.CreateDirectory(Path.Combine(game, "BepInEx", "plugins")).FullName;
-            File.Copy(Path.Combine(GameHostProcess.BuiltHostFolder(), "mods", "HooksHangMore.dll"), Path.Combine(plugins, "HooksHangMore.dll"));
+            WithMod(game, "HooksHangMore.dll");
             File.WriteAllText(Path.Combine(game, "items.txt"), "2 hook\n");
             return game;
         }

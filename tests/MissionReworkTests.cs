@@ -10,8 +10,8 @@ namespace SailwindCoop.Tests
         public void GoodsTheGuestStagesAtTheOfficeAreHandedOverThroughTheHost()
         {
             int port = CoopNetTests.FreePort();
-            using (var host = new GameHostProcess(WithMissionRework(Game(port, "Anne"))))
-            using (var guest = new GameHostProcess(WithMissionRework(Game(port, "Bo"))))
+            using (var host = new GameHostProcess(WithMod(Game(port, "Anne"), "MissionRework.dll")))
+            using (var guest = new GameHostProcess(WithMod(Game(port, "Bo"), "MissionRework.dll")))
             {
                 HostAndJoin(host, guest, port);
                 StageAndHandOver(host, guest);
@@ -26,7 +26,7 @@ namespace SailwindCoop.Tests
         {
             int port = CoopNetTests.FreePort();
             using (var host = new GameHostProcess(Game(port, "Anne")))
-            using (var guest = new GameHostProcess(WithMissionRework(Game(port, "Bo"))))
+            using (var guest = new GameHostProcess(WithMod(Game(port, "Bo"), "MissionRework.dll")))
             {
                 // The mods differ: the guest joins anyway.
                 HostWorld(host);
@@ -60,14 +60,6 @@ namespace SailwindCoop.Tests
             guest.Run("do \"mission board\" ShowPlayerMissions");
             guest.Run("do \"mission board\" SelectMission 0");
             guest.Run("do \"mission details\" ClickButton");
-        }
-
-        /// <summary>Installs the Mission Rework stand-in in the game folder's plug-ins.</summary>
-        private static string WithMissionRework(string game)
-        {
-            string plugins = Directory.CreateDirectory(Path.Combine(game, "BepInEx", "plugins")).FullName;
-            File.Copy(Path.Combine(GameHostProcess.BuiltHostFolder(), "mods", "MissionRework.dll"), Path.Combine(plugins, "MissionRework.dll"));
-            return game;
         }
     }
 }

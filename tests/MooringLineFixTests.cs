@@ -10,8 +10,8 @@ namespace SailwindCoop.Tests
         public void TheModRepairsAMooredRopeOnTheHostButNotOnAGuest()
         {
             int port = CoopNetTests.FreePort();
-            using (var host = new GameHostProcess(WithMooringLineFix(Game(port, "Anne"))))
-            using (var guest = new GameHostProcess(WithMooringLineFix(Game(port, "Bo"))))
+            using (var host = new GameHostProcess(WithMod(Game(port, "Anne"), "MooringLineFix.dll")))
+            using (var guest = new GameHostProcess(WithMod(Game(port, "Bo"), "MooringLineFix.dll")))
             {
                 HostAndJoin(host, guest, port);
                 // Each moors the rope and pays 3 m more out: the host's mod pulls its rope back to
@@ -25,14 +25,6 @@ namespace SailwindCoop.Tests
                 Assert.Contains("mooring moored, rope 5.00", host.Run("show mooring rope"));
                 Assert.Contains("mooring moored, rope 8.00", guest.Run("show mooring rope"));
             }
-        }
-
-        /// <summary>Installs the Mooring Line Fix stand-in in the game folder's plug-ins.</summary>
-        private static string WithMooringLineFix(string game)
-        {
-            string plugins = Directory.CreateDirectory(Path.Combine(game, "BepInEx", "plugins")).FullName;
-            File.Copy(Path.Combine(GameHostProcess.BuiltHostFolder(), "mods", "MooringLineFix.dll"), Path.Combine(plugins, "MooringLineFix.dll"));
-            return game;
         }
     }
 }

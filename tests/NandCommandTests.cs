@@ -11,8 +11,8 @@ namespace SailwindCoop.Tests
         public void AGuestsWorldCommandIsRefusedWithANoticeAndTheHostsRuns()
         {
             int port = CoopNetTests.FreePort();
-            using (var host = new GameHostProcess(WithNandCommand(Game(port, "Anne"))))
-            using (var guest = new GameHostProcess(WithNandCommand(Game(port, "Bo"))))
+            using (var host = new GameHostProcess(WithMod(Game(port, "Anne"), "NANDCommand.dll")))
+            using (var guest = new GameHostProcess(WithMod(Game(port, "Bo"), "NANDCommand.dll")))
             {
                 HostAndJoin(host, guest, port);
                 // The guest's purse is the host's, once the shared purse has come.
@@ -42,14 +42,6 @@ namespace SailwindCoop.Tests
         {
             string line = game.Run("show player").Split('\n').First(l => l.Trim().StartsWith("gold "));
             return int.Parse(line.Trim().Substring(5).Split(',')[0]);
-        }
-
-        /// <summary>Installs the NANDCommand stand-in in the game folder's plug-ins.</summary>
-        private static string WithNandCommand(string game)
-        {
-            string plugins = Directory.CreateDirectory(Path.Combine(game, "BepInEx", "plugins")).FullName;
-            File.Copy(Path.Combine(GameHostProcess.BuiltHostFolder(), "mods", "NANDCommand.dll"), Path.Combine(plugins, "NANDCommand.dll"));
-            return game;
         }
     }
 }

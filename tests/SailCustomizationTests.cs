@@ -12,8 +12,8 @@ namespace SailwindCoop.Tests
         public void SailPaintCarriesOverAndTheGuestsOwnPictureStaysWithIt()
         {
             int port = CoopNetTests.FreePort();
-            using (var host = new GameHostProcess(WithSailEmblems(Game(port, "Anne"))))
-            using (var guest = new GameHostProcess(WithSailEmblems(Game(port, "Bo"))))
+            using (var host = new GameHostProcess(WithMod(Game(port, "Anne"), "SailEmblems.dll")))
+            using (var guest = new GameHostProcess(WithMod(Game(port, "Bo"), "SailEmblems.dll")))
             {
                 // The host paints its sail before the guest comes: the guest's copy gets the paint.
                 HostWorld(host);
@@ -35,14 +35,6 @@ namespace SailwindCoop.Tests
                 Assert.DoesNotContain("custom/gull", screen);
                 Assert.Contains("emblem custom/gull, paint blue", guest.Run("screen"));
             }
-        }
-
-        /// <summary>Installs the Sail Emblems stand-in in the game folder's plug-ins.</summary>
-        private static string WithSailEmblems(string game)
-        {
-            string plugins = Directory.CreateDirectory(Path.Combine(game, "BepInEx", "plugins")).FullName;
-            File.Copy(Path.Combine(GameHostProcess.BuiltHostFolder(), "mods", "SailEmblems.dll"), Path.Combine(plugins, "SailEmblems.dll"));
-            return game;
         }
     }
 }

@@ -66,8 +66,7 @@ namespace SailwindCoop.Tests
         /// <summary>Installs Better Storm's stand-in in the game folder's plug-ins, with the magnetic mist on or off.</summary>
         private static string WithBetterStorm(string game, bool mist)
         {
-            string plugins = Directory.CreateDirectory(Path.Combine(game, "BepInEx", "plugins")).FullName;
-            File.Copy(Path.Combine(GameHostProcess.BuiltHostFolder(), "mods", "BetterStorm.dll"), Path.Combine(plugins, "BetterStorm.dll"));
+            WithMod(game, "BetterStorm.dll");
             File.WriteAllText(Path.Combine(game, "BepInEx", "config", "DogEggz.BetterStorm.cfg"), "[Storms]\nMagneticMist = " + (mist ? "true" : "false") + "\n");
             return game;
         }
