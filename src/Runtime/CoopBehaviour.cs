@@ -265,6 +265,7 @@ namespace SailwindCoop.Runtime
             Net.On<SailPaintMsg>(SailCustomizationCompat.Receive);
             // A guest that has loaded the world gets the host's sail paint, then the baseline's end.
             Net.On<ClientWorldLoadedMsg>((msg, peer) => { if (msg.Ok) SailCustomizationCompat.ResyncTo(peer); });
+            Net.On<ThrowingHookPullMsg>(ThrowingHooksCompat.OnPull);
             HostPause = new HostPause(Pause);
             // The host's world stops while a guest loads it, so nothing moves under the copy.
             Transfer.Sending += peer => HoldForLoad(Net.PlayerNetIdForPeer(peer));
@@ -295,6 +296,7 @@ namespace SailwindCoop.Runtime
             if (EconomicEventsCompat.Ready) Net.ModFeatures |= ModFeatures.EconomicEvents;
             if (ClimateCompat.Ready) Net.ModFeatures |= ModFeatures.Climate;
             if (SailCustomizationCompat.Ready) Net.ModFeatures |= ModFeatures.SailCustomization;
+            if (ThrowingHooksCompat.Ready) Net.ModFeatures |= ModFeatures.ThrowingHooks;
             // A game started from a friend's Steam invite joins that friend.
             ulong host = SteamJoinLink.Parse(Environment.GetCommandLineArgs());
             if (host != 0) Join(new JoinTarget(JoinTransport.Steam, host.ToString(), 0, Plugin.Cfg.PlayerName.Value, ""));
@@ -388,6 +390,9 @@ namespace SailwindCoop.Runtime
             else Storms.Tick();
             if (Net.Role == Role.None) SailCustomizationCompat.Reset();
             else SailCustomizationCompat.Tick();
+            // Once the session is over, the guests' ropes are dropped and this player's lets go.
+            if (Net.Role == Role.None) ThrowingHooksCompat.Reset();
+            else ThrowingHooksCompat.Tick();
             // After the poll, so the host's anchors and controls received this frame are shown.
             if (Net.Role == Role.None)
             {
@@ -429,6 +434,8 @@ namespace SailwindCoop.Runtime
         private void FixedUpdate()
         {
             DeckForces.FixedTick(Time.fixedDeltaTime);
+            // The host pulls the items on its guests' ropes, each physics step.
+            ThrowingHooksCompat.HostFixedUpdate();
         }
 
         private void LateUpdate()

@@ -4,7 +4,6 @@ using HarmonyLib;
 using LiteNetLib;
 using SailwindCoop.Net;
 using SailwindCoop.Runtime;
-using SailwindCoop.UI;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -176,7 +175,7 @@ namespace SailwindCoop.Sync {
                 if (_sentTarget != id) ReleaseSent(net);
                 Vector3 hand = (Vector3)_handPoint.Invoke(null, new object[] { camera.transform });
                 float ropeLength = Mathf.Max(0f, (float)_ropeLength.GetValue(instance));
-                net.Broadcast(new ThrowingHookPullMsg { Kind = ThrowingHookPullKind.Update,
+                net.Broadcast(new ThrowingHookPullMsg { Kind = ThrowingHookPullKind.Committed,
                     InstanceId = id, PrefabIndex = prefab, HandReal = CoordSpace.LocalToReal(hand),
                     RopeLength = ropeLength }, DeliveryMethod.ReliableOrdered);
                 _sentTarget = id;

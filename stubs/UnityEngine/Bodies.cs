@@ -202,6 +202,11 @@ namespace UnityEngine
             }
         }
 
+        /// <summary>Wakes a sleeping body. Bodies here never sleep: each step moves every one that is not kinematic.</summary>
+        public void WakeUp()
+        {
+        }
+
         public void AddTorque(Vector3 torque, ForceMode mode = ForceMode.Force)
         {
             if (isKinematic) return;
