@@ -43,6 +43,9 @@ namespace SailwindCoop.Sync
         /// </summary>
         internal static readonly CargoTradeJournal CargoTrades = new CargoTradeJournal();
 
+        /// <summary>Sales made in a host's world that wait for the host's receipt.</summary>
+        internal static readonly TradeSaleJournal TradeSales = new TradeSaleJournal();
+
         private const string AuthorKey = "SailwindCoop.Author";
 
         /// <summary>This player's own id, made once and kept here: the author its trade lines name.</summary>
@@ -52,6 +55,7 @@ namespace SailwindCoop.Sync
         private static readonly string[] JournalPrefixes =
         {
             "SailwindCoop.DogPurchase.", "SailwindCoop.CargoTrade.", "SailwindCoop.CargoTradeReview.", AuthorKey,
+            "SailwindCoop.TradeSale.",
         };
 
         /// <summary>
@@ -111,6 +115,7 @@ namespace SailwindCoop.Sync
                     Plugin.Logger.LogWarning("[Profile] Could not read " + path + ", which is left as it is: " + (e.InnerException ?? e).Message);
                     DogPurchases.LoadProfile(null);
                     CargoTrades.LoadProfile(null);
+                    TradeSales.LoadProfile(null);
                     return;
                 }
             }
@@ -122,6 +127,7 @@ namespace SailwindCoop.Sync
             // Each journal on its own, so one bad entry does not cost the others theirs.
             PatchGuard.Run(() => DogPurchases.LoadProfile(data), Report);
             PatchGuard.Run(() => CargoTrades.LoadProfile(data), Report);
+            PatchGuard.Run(() => TradeSales.LoadProfile(data), Report);
             if (data.TryGetValue(AuthorKey, out string author) && Guid.TryParseExact(author, "N", out Guid id)) Author = id;
         }
 
@@ -132,6 +138,7 @@ namespace SailwindCoop.Sync
             var data = new Dictionary<string, string>(_others, StringComparer.Ordinal);
             DogPurchases.SaveProfile(data);
             CargoTrades.SaveProfile(data);
+            TradeSales.SaveProfile(data);
             data[AuthorKey] = Author.ToString("N");
             string path = FilePath;
             Directory.CreateDirectory(Path.GetDirectoryName(path));
