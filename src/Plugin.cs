@@ -258,6 +258,15 @@ namespace SailwindCoop
             {
                 PatchHealth.Set("Better Tables", PatchHealthState.Failed, e.Message);
             }
+            // Before Better Stoves, which asks whether Vittles is ready.
+            try
+            {
+                VittlesCompat.Install(harmony);
+            }
+            catch (Exception e)
+            {
+                PatchHealth.Set("Vittles", PatchHealthState.Failed, e.Message);
+            }
             try
             {
                 BetterStovesCompat.Init();

@@ -244,6 +244,7 @@ namespace SailwindCoop.Runtime
             Net.On<VittlesPourRequestMsg>(BetterStovesCompat.OnVittlesPour);
             Net.On<SoupMugStateMsg>(BetterStovesCompat.OnRemote);
             Net.On<OvenDoorRequestMsg>(BetterStovesDoorCompat.OnRequest);
+            Net.On<VittlesActionMsg>(VittlesCompat.OnAction);
             // The host's refusal of this player's action, shown to the player.
             Net.On<GameplayNoticeMsg>((msg, peer) => { if (Net.IsHostPeer(peer)) Notice(msg.Detail); });
             // A guest that has loaded the world gets the host's soup mugs.
@@ -291,6 +292,8 @@ namespace SailwindCoop.Runtime
             if (HooksHangMoreCompat.SyncEnabled) Net.ModFeatures |= ModFeatures.HooksHangMore;
             if (ClotheslineCompat.Ready) Net.ModFeatures |= ModFeatures.Clothesline;
             Net.ModFeatures |= BetterStovesCompat.Feature;
+            // A guest's Vittles actions go to a host that has Vittles, with or without Better Stoves.
+            if (VittlesCompat.Ready) Net.ModFeatures |= ModFeatures.VittlesSoup;
             if (AlarmClockCompat.Ready) Net.ModFeatures |= ModFeatures.AlarmClock;
             if (EconomicEventsCompat.Ready) Net.ModFeatures |= ModFeatures.EconomicEvents;
             if (ClimateCompat.Ready) Net.ModFeatures |= ModFeatures.Climate;
@@ -374,6 +377,8 @@ namespace SailwindCoop.Runtime
             if (Net.Role == Role.None) BetterTablesCompat.Reset();
             if (Net.Role == Role.None) BetterStovesCompat.Reset();
             else BetterStovesCompat.Tick();
+            if (Net.Role == Role.None) VittlesCompat.Reset();
+            else VittlesCompat.Tick(Time.deltaTime);
             if (Net.Role == Role.None) HangingHammocksCompat.Clear();
             if (Net.Role == Role.None) EconomicEventsCompat.Reset();
             else EconomicEventsCompat.Tick();

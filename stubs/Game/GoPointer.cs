@@ -24,6 +24,8 @@ public class GoPointer : MonoBehaviour
     private PickupableItem heldItem;
     private GoPointerButton clickedButton;
     private GoPointerButton stickyClickedButton;
+    /// <summary>The item the pointer points at, as of its last frame.</summary>
+    private GoPointerButton pointedAtButton;
     private float currentThrowPower;
 
     /// <summary>The item in the pointer's hand, or null.</summary>
@@ -83,6 +85,7 @@ public class GoPointer : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Update()
     {
+        pointedAtButton = GetPointedAtItem();
         if (heldItem == null) return;
         Carry();
         if (Input.GetKey(KeyCode.Mouse0)) currentThrowPower += Time.deltaTime;

@@ -1,0 +1,39 @@
+using Xunit;
+using static SailwindCoop.Tests.CoopWindowTests;
+
+namespace SailwindCoop.Tests
+{
+    public class VittlesTests
+    {
+        [Fact]
+        public void TheGuestsJarFillingRunsOnTheHostAndARefusedOneShowsTheHostsNotice()
+        {
+            int port = CoopNetTests.FreePort();
+            using (var host = new GameHostProcess(WithMod(Game(port, "Anne"), "Vittles.dll")))
+            using (var guest = new GameHostProcess(WithMod(Game(port, "Bo"), "Vittles.dll")))
+            {
+                HostAndJoin(host, guest, port);
+                host.Run("key F8");
+                guest.Run("key F8");
+
+                // The guest pours its bottle into the Vittles jar: the host pours it, and both jars hold it.
+                guest.Run("pick bottle");
+                guest.Run("do jar OnItemClick bottle");
+                WaitForShown(host, "jar", "amount 1.00");
+                WaitForShown(guest, "jar", "amount 1.00");
+                WaitForShown(guest, "bottle", "amount 0.00");
+
+                // The host has eaten the bread the guest still sees: the guest's bread into the jar is
+                // refused by the host, with its notice.
+                host.Run("do bread DestroyItem");
+                host.Run("wait 0.5");
+                guest.Run("hold Mouse0");
+                guest.Run("release Mouse0");
+                guest.Run("pick bread");
+                guest.Run("do jar OnItemClick bread");
+                WaitForScreen(guest, "already used or removed");
+                Assert.Contains("amount 1.00", host.Run("show jar"));
+            }
+        }
+    }
+}
