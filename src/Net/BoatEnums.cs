@@ -44,4 +44,11 @@ namespace SailwindCoop.Net
         /// <summary>A trapdoor; HatchOpen is its new state.</summary>
         Hatch = 0,
     }
+
+    /// <summary>What a player did to a boat's hull, which the host does in its world too; one byte on the wire.</summary>
+    public enum DamageAction : byte
+    {
+        /// <summary>Water scooped out of the hull: Amount is the fraction of what the hull holds.</summary>
+        BailWater = 1,
+    }
 }

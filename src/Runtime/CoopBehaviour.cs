@@ -26,6 +26,8 @@ namespace SailwindCoop.Runtime
         internal GameMenuUI GameMenu { get; private set; }
         internal AutoReconnectController Reconnect { get; } = new AutoReconnectController();
         internal WorldTransfer Transfer { get; private set; }
+        /// <summary>The world transfer, which the other mods' co-op parts ask whether the host's world is loading.</summary>
+        internal WorldTransfer SaveTransfer => Transfer;
         internal ModSync Mods { get; private set; }
         internal PlayerSync Players { get; private set; }
         /// <summary>Each member's belt, worn on its avatar.</summary>
@@ -52,6 +54,8 @@ namespace SailwindCoop.Runtime
         internal DeckForceSync DeckForces { get; private set; }
         /// <summary>The bilge pumps' cranks: everyone's strokes turn every handle, the host's hull drains.</summary>
         internal BilgePumpSync BilgePumps { get; private set; }
+        /// <summary>A guest's actions on a hull, done in the host's world too.</summary>
+        internal BoatDamageSync BoatDamages { get; private set; }
         /// <summary>The sails' damage: the host's, with a guest's mends shown until the host takes them.</summary>
         internal SailDamageSync Sails { get; private set; }
         /// <summary>The shops' stock: a good taken on one side leaves its bin on the others.</summary>
@@ -210,6 +214,8 @@ namespace SailwindCoop.Runtime
             Net.On<OarStrokeMsg>((msg, peer) => Players.NotifyOarStroke(Net.PlayerNetIdForPeer(peer)));
             BilgePumps = new BilgePumpSync(Net);
             Net.On<PumpStrokeMsg>(BilgePumps.Receive);
+            BoatDamages = new BoatDamageSync(Net);
+            Net.On<DamageRequestMsg>(BoatDamages.Receive);
             Sails = new SailDamageSync(Net);
             Net.On<SailDamageMsg>(Sails.Receive);
             Shops = new ShopSync(Net);
@@ -228,6 +234,8 @@ namespace SailwindCoop.Runtime
             Net.On<ControlStateMsg>(Controls.Receive);
             Sleep = new SleepSync(Net);
             Net.On<EnvStateMsg>(Sleep.ReceiveClock);
+            // The host's day, which a guest's crew is paid to.
+            Net.On<EnvStateMsg>((msg, peer) => { if (Net.IsHostPeer(peer)) VirtualCrewCompat.ObserveHostDay(msg.Day); });
             Net.On<SleepStateMsg>(Sleep.ReceiveCycle);
             Knockdown = new PlayerKnockdown(Net);
             ItemCatch = new ItemCatchSync(Net);
@@ -295,6 +303,7 @@ namespace SailwindCoop.Runtime
             if (EconomicEventsCompat.Ready) Net.ModFeatures |= ModFeatures.EconomicEvents;
             if (ClimateCompat.Ready) Net.ModFeatures |= ModFeatures.Climate;
             if (SailCustomizationCompat.Ready) Net.ModFeatures |= ModFeatures.SailCustomization;
+            if (VirtualCrewCompat.IsInstalled) Net.ModFeatures |= ModFeatures.VirtualCrewTrade;
             // A game started from a friend's Steam invite joins that friend.
             ulong host = SteamJoinLink.Parse(Environment.GetCommandLineArgs());
             if (host != 0) Join(new JoinTarget(JoinTransport.Steam, host.ToString(), 0, Plugin.Cfg.PlayerName.Value, ""));
@@ -388,6 +397,9 @@ namespace SailwindCoop.Runtime
             else Storms.Tick();
             if (Net.Role == Role.None) SailCustomizationCompat.Reset();
             else SailCustomizationCompat.Tick();
+            // Once the session is over, the player's own crew is back.
+            if (Net.Role == Role.None) VirtualCrewCompat.Reset();
+            else VirtualCrewCompat.Tick();
             // After the poll, so the host's anchors and controls received this frame are shown.
             if (Net.Role == Role.None)
             {

@@ -49,6 +49,9 @@ namespace SailwindCoop.Runtime
         public bool HoldsHostWorld => _inHostWorld || _loading;
         private bool _inHostWorld;
 
+        /// <summary>Guest: the game is loading the host's world now.</summary>
+        public bool LoadingHostWorld => _loading;
+
         /// <summary>Marks a save slot that holds a copy of a host's world; the file names the host.</summary>
         private static string HostCopyMark(int slot) => SaveLoadManager.SlotPath(slot) + ".host";
 

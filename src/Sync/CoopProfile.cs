@@ -52,6 +52,7 @@ namespace SailwindCoop.Sync
         private static readonly string[] JournalPrefixes =
         {
             "SailwindCoop.DogPurchase.", "SailwindCoop.CargoTrade.", "SailwindCoop.CargoTradeReview.", AuthorKey,
+            "SailwindCoop.VirtualCrew.",
         };
 
         /// <summary>
@@ -111,6 +112,7 @@ namespace SailwindCoop.Sync
                     Plugin.Logger.LogWarning("[Profile] Could not read " + path + ", which is left as it is: " + (e.InnerException ?? e).Message);
                     DogPurchases.LoadProfile(null);
                     CargoTrades.LoadProfile(null);
+                    VirtualCrewCompat.LoadProfile(null);
                     return;
                 }
             }
@@ -122,6 +124,7 @@ namespace SailwindCoop.Sync
             // Each journal on its own, so one bad entry does not cost the others theirs.
             PatchGuard.Run(() => DogPurchases.LoadProfile(data), Report);
             PatchGuard.Run(() => CargoTrades.LoadProfile(data), Report);
+            PatchGuard.Run(() => VirtualCrewCompat.LoadProfile(data), Report);
             if (data.TryGetValue(AuthorKey, out string author) && Guid.TryParseExact(author, "N", out Guid id)) Author = id;
         }
 
@@ -132,6 +135,7 @@ namespace SailwindCoop.Sync
             var data = new Dictionary<string, string>(_others, StringComparer.Ordinal);
             DogPurchases.SaveProfile(data);
             CargoTrades.SaveProfile(data);
+            VirtualCrewCompat.SaveProfile(data);
             data[AuthorKey] = Author.ToString("N");
             string path = FilePath;
             Directory.CreateDirectory(Path.GetDirectoryName(path));

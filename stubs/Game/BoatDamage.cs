@@ -10,4 +10,7 @@ public class BoatDamage : MonoBehaviour
 
     /// <summary>The water in the hull, as a fraction of what it holds (0 dry).</summary>
     public float waterLevel;
+
+    /// <summary>How many units of water the hull holds when full.</summary>
+    public float waterUnitsCapacity = 200f;
 }
