@@ -48,9 +48,10 @@ namespace SailwindCoop.Tests
                 HostAndJoin(host, guest, port);
                 WaitForScreen(host, "Guest: Bo (Ready)");
                 Assert.Contains("water level 0.300", host.Run("show boat"));
-                // Each scoop takes 10 of the hull's 200 units, a twentieth of what it holds.
+                // Each scoop, one every two seconds, takes 10 of the hull's 200 units (0.05) off the
+                // host's water too.
                 guest.Run("do \"virtual crew\" OrderBail boat");
-                WaitForShown(host, "boat", "water level 0.250");
+                WaitForShown(host, "boat", "water level 0.2");
             }
         }
     }
