@@ -56,6 +56,7 @@ namespace SailwindCoop.Sync
         {
             "SailwindCoop.DogPurchase.", "SailwindCoop.CargoTrade.", "SailwindCoop.CargoTradeReview.", AuthorKey,
             "SailwindCoop.TradeSale.",
+            "SailwindCoop.VirtualCrew.",
         };
 
         /// <summary>
@@ -116,6 +117,7 @@ namespace SailwindCoop.Sync
                     DogPurchases.LoadProfile(null);
                     CargoTrades.LoadProfile(null);
                     TradeSales.LoadProfile(null);
+                    VirtualCrewCompat.LoadProfile(null);
                     return;
                 }
             }
@@ -128,6 +130,7 @@ namespace SailwindCoop.Sync
             PatchGuard.Run(() => DogPurchases.LoadProfile(data), Report);
             PatchGuard.Run(() => CargoTrades.LoadProfile(data), Report);
             PatchGuard.Run(() => TradeSales.LoadProfile(data), Report);
+            PatchGuard.Run(() => VirtualCrewCompat.LoadProfile(data), Report);
             if (data.TryGetValue(AuthorKey, out string author) && Guid.TryParseExact(author, "N", out Guid id)) Author = id;
         }
 
@@ -139,6 +142,7 @@ namespace SailwindCoop.Sync
             DogPurchases.SaveProfile(data);
             CargoTrades.SaveProfile(data);
             TradeSales.SaveProfile(data);
+            VirtualCrewCompat.SaveProfile(data);
             data[AuthorKey] = Author.ToString("N");
             string path = FilePath;
             Directory.CreateDirectory(Path.GetDirectoryName(path));
