@@ -265,6 +265,9 @@ namespace SailwindCoop.Runtime
             Net.On<SailPaintMsg>(SailCustomizationCompat.Receive);
             // A guest that has loaded the world gets the host's sail paint, then the baseline's end.
             Net.On<ClientWorldLoadedMsg>((msg, peer) => { if (msg.Ok) SailCustomizationCompat.ResyncTo(peer); });
+            Net.On<SeaLifeMsg>((msg, peer) => SeaLifeCompat.Receive(msg));
+            // A guest that has loaded the world gets the host's wildlife.
+            Net.On<ClientWorldLoadedMsg>((msg, peer) => { if (msg.Ok) SeaLifeCompat.ResyncTo(peer); });
             HostPause = new HostPause(Pause);
             // The host's world stops while a guest loads it, so nothing moves under the copy.
             Transfer.Sending += peer => HoldForLoad(Net.PlayerNetIdForPeer(peer));
@@ -295,6 +298,7 @@ namespace SailwindCoop.Runtime
             if (EconomicEventsCompat.Ready) Net.ModFeatures |= ModFeatures.EconomicEvents;
             if (ClimateCompat.Ready) Net.ModFeatures |= ModFeatures.Climate;
             if (SailCustomizationCompat.Ready) Net.ModFeatures |= ModFeatures.SailCustomization;
+            if (SeaLifeCompat.Enabled) Net.ModFeatures |= ModFeatures.SeaLife;
             // A game started from a friend's Steam invite joins that friend.
             ulong host = SteamJoinLink.Parse(Environment.GetCommandLineArgs());
             if (host != 0) Join(new JoinTarget(JoinTransport.Steam, host.ToString(), 0, Plugin.Cfg.PlayerName.Value, ""));
@@ -388,6 +392,8 @@ namespace SailwindCoop.Runtime
             else Storms.Tick();
             if (Net.Role == Role.None) SailCustomizationCompat.Reset();
             else SailCustomizationCompat.Tick();
+            if (Net.Role == Role.None) SeaLifeCompat.Reset();
+            else SeaLifeCompat.Tick();
             // After the poll, so the host's anchors and controls received this frame are shown.
             if (Net.Role == Role.None)
             {
@@ -539,6 +545,7 @@ namespace SailwindCoop.Runtime
             BetterStovesCompat.ResyncTo(peer);
             Climate.Resync();
             SailCustomizationCompat.ResyncTo(peer);
+            SeaLifeCompat.ResyncTo(peer);
         }
 
         internal void Join(JoinTarget target)

@@ -155,7 +155,7 @@ namespace SailwindCoop.Sync
                 }
                 foreach (var ghost in Ghosts.Values)
                     if (ghost.Model != null)
-                        ghost.Pose.Apply(ghost.Model.transform, Net.Clock.ServerTimeMs);
+                        ghost.Pose.Apply(ghost.Model.transform, Net.Clock.ServerTick);
             }
             else if (Net.Role == Role.Host && CoopBehaviour.Instance?.PlayingCoop == true &&
                      CoordSpace.Ready && Net.HasModPeer(ModFeatures.SeaLife) &&
@@ -499,7 +499,7 @@ namespace SailwindCoop.Sync
             /// Starts at the lowest tick so the first pose always drives the animator.
             /// </summary>
             private long _animationTick = long.MinValue;
-            internal readonly NetTransform Pose = new NetTransform { InterpDelayMs = 300f };
+            internal readonly NetTransform Pose = new NetTransform { InterpDelayMs = 300f, ToWorldPos = CoordSpace.RealToLocal };
             internal Ghost(GameObject model, AnimationState animation)
             {
                 Model = model;

@@ -169,6 +169,8 @@ namespace UnityEngine
         public bool useGravity { get; set; } = true;
         /// <summary>A kinematic body is moved by its transform only: forces and gravity leave it be.</summary>
         public bool isKinematic { get; set; }
+        /// <summary>Whether the body's colliders take part in collisions; held only.</summary>
+        public bool detectCollisions { get; set; } = true;
         public RigidbodyInterpolation interpolation { get; set; }
         public CollisionDetectionMode collisionDetectionMode { get; set; }
         /// <summary>In the body's local space.</summary>

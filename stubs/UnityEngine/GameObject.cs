@@ -59,6 +59,8 @@ namespace UnityEngine
         public T[] GetComponents<T>() => Components.Where(c => !c.Destroyed).OfType<T>().ToArray();
         public T GetComponentInChildren<T>(bool includeInactive = false) => transform.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => transform.GetComponentsInChildren<T>(includeInactive);
+        public Component[] GetComponentsInChildren(Type type, bool includeInactive = false) =>
+            Array.FindAll(transform.GetComponentsInChildren<Component>(includeInactive), type.IsInstanceOfType);
         public T GetComponentInParent<T>() => transform.GetComponentInParent<T>();
 
         public static GameObject Find(string name) =>

@@ -76,6 +76,19 @@ namespace UnityEngine
 
         public static Object Instantiate(Object original) => Scene.Clone(original, null);
 
+        /// <summary>A copy placed at that world position and rotation.</summary>
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
+        {
+            T copy = (T)Scene.Clone(original, null);
+            Transform placed = copy is GameObject go ? go.transform : copy is Component c ? c.transform : null;
+            if (placed != null)
+            {
+                placed.position = position;
+                placed.rotation = rotation;
+            }
+            return copy;
+        }
+
         public static T FindObjectOfType<T>() where T : Object => (T)FindObjectOfType(typeof(T));
 
         public static Object FindObjectOfType(Type type) => Scene.Find(type, false).FirstOrDefault();

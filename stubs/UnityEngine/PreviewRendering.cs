@@ -3,6 +3,7 @@
 // and draw nothing; a render texture holds its size; the art is missing, so a renderer's bounds are
 // empty, at its object's position.
 using System;
+using System.Collections.Generic;
 
 namespace UnityEngine
 {
@@ -100,10 +101,15 @@ namespace UnityEngine
         public static bool fog { get; set; }
     }
 
-    /// <summary>A renderer that a rig's bones deform; the mesh is missing.</summary>
+    /// <summary>A renderer that a rig's bones deform; it holds its mesh and blend shape weights and draws nothing.</summary>
     public class SkinnedMeshRenderer : Renderer
     {
+        private readonly Dictionary<int, float> _blendShapeWeights = new Dictionary<int, float>();
+
         public Transform rootBone { get; set; }
+        public Mesh sharedMesh { get; set; }
+
+        public void SetBlendShapeWeight(int index, float value) => _blendShapeWeights[index] = value;
     }
 
     public partial class Renderer
