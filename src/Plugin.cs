@@ -339,6 +339,15 @@ namespace SailwindCoop
             {
                 PatchHealth.Set("Sea Life", PatchHealthState.Failed, e.Message);
             }
+            try
+            {
+                SailorsKeepsakesCompat.Init();
+                SailorsKeepsakesCompat.ApplyPatches(harmony);
+            }
+            catch (Exception e)
+            {
+                PatchHealth.Set("Sailor's Keepsakes", PatchHealthState.Failed, e.Message);
+            }
             // Another plug-in's patches, when it is installed; it keeps its own errors.
             KemyFurnitureCompat.Init();
             KemyFurnitureCompat.ApplyPatches(harmony);

@@ -14,7 +14,7 @@ namespace SailwindCoop.Net
         /// Sent in the connection request and the LAN beacon; peers with another version are
         /// refused. Raise it whenever any message layout or MsgType value changes.
         /// </summary>
-        public const int Version = 135;
+        public const int Version = 136;
 
         // Reused by WriteShared so that a broadcast is encoded once without allocating.
         static readonly NetDataWriter _shared = new NetDataWriter();
@@ -108,6 +108,7 @@ namespace SailwindCoop.Net
                 case MsgType.BoatColorState: return new BoatColorStateMsg();
                 case MsgType.SailDamage: return new SailDamageMsg();
                 case MsgType.SailPaint: return new SailPaintMsg();
+                case MsgType.KeepsakeState: return new KeepsakeStateMsg();
 
                 case MsgType.PlayerPose: return new PlayerPoseMsg();
                 case MsgType.AvatarChange: return new AvatarChangeMsg();

@@ -268,6 +268,9 @@ namespace SailwindCoop.Runtime
             Net.On<SeaLifeMsg>((msg, peer) => SeaLifeCompat.Receive(msg));
             // A guest that has loaded the world gets the host's wildlife.
             Net.On<ClientWorldLoadedMsg>((msg, peer) => { if (msg.Ok) SeaLifeCompat.ResyncTo(peer); });
+            Net.On<KeepsakeStateMsg>(SailorsKeepsakesCompat.OnRemote);
+            // A guest that has loaded the world gets the host's racks, stands and lit incense.
+            Net.On<ClientWorldLoadedMsg>((msg, peer) => { if (msg.Ok) SailorsKeepsakesCompat.ResyncTo(peer); });
             HostPause = new HostPause(Pause);
             // The host's world stops while a guest loads it, so nothing moves under the copy.
             Transfer.Sending += peer => HoldForLoad(Net.PlayerNetIdForPeer(peer));
@@ -299,6 +302,7 @@ namespace SailwindCoop.Runtime
             if (ClimateCompat.Ready) Net.ModFeatures |= ModFeatures.Climate;
             if (SailCustomizationCompat.Ready) Net.ModFeatures |= ModFeatures.SailCustomization;
             if (SeaLifeCompat.Enabled) Net.ModFeatures |= ModFeatures.SeaLife;
+            if (SailorsKeepsakesCompat.SyncEnabled) Net.ModFeatures |= ModFeatures.SailorsKeepsakes;
             // A game started from a friend's Steam invite joins that friend.
             ulong host = SteamJoinLink.Parse(Environment.GetCommandLineArgs());
             if (host != 0) Join(new JoinTarget(JoinTransport.Steam, host.ToString(), 0, Plugin.Cfg.PlayerName.Value, ""));
@@ -394,6 +398,7 @@ namespace SailwindCoop.Runtime
             else SailCustomizationCompat.Tick();
             if (Net.Role == Role.None) SeaLifeCompat.Reset();
             else SeaLifeCompat.Tick();
+            if (Net.Role == Role.None) SailorsKeepsakesCompat.Reset();
             // After the poll, so the host's anchors and controls received this frame are shown.
             if (Net.Role == Role.None)
             {
@@ -546,6 +551,7 @@ namespace SailwindCoop.Runtime
             Climate.Resync();
             SailCustomizationCompat.ResyncTo(peer);
             SeaLifeCompat.ResyncTo(peer);
+            SailorsKeepsakesCompat.ResyncTo(peer);
         }
 
         internal void Join(JoinTarget target)

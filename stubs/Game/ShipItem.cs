@@ -48,6 +48,16 @@ public partial class ShipItem : PickupableItem
         amount = Mathf.Max(0f, amount - UsePerHold);
     }
 
+    /// <summary>
+    /// Each frame after the others' LateUpdate, the item's own late work: items that carry or
+    /// follow something (a rack's swords, a sight line) place it here. A plain item has none.
+    /// </summary>
+    private void LateUpdate() => ExtraLateUpdate();
+
+    public virtual void ExtraLateUpdate()
+    {
+    }
+
     /// <summary>The player clicked the item with <paramref name="heldItem"/> in hand; true when it took it. A plain item takes nothing.</summary>
     public virtual bool OnItemClick(PickupableItem heldItem) => false;
 

@@ -11,7 +11,7 @@ public class ShipItemQuadrant : ShipItem
     private bool inspecting;
 
     /// <summary>Reads the sight line again, for a quadrant moved after the game's own LateUpdate.</summary>
-    public void ExtraLateUpdate()
+    public override void ExtraLateUpdate()
     {
         altitude = (float)System.Math.Asin(Mathf.Clamp(transform.forward.y, -1f, 1f)) * Mathf.Rad2Deg;
     }

@@ -45,6 +45,11 @@ public class WanderingStorm : MonoBehaviour
     /// <summary>Its drift, in m/s.</summary>
     public Vector3 velocity;
 
+    /// <summary>How far its rain and wind reach from its centre, in metres.</summary>
+    public float radius = 800f;
+
+    public float GetRadius() => radius;
+
     private void Update()
     {
         if (active && GameState.playing) transform.position += velocity * Time.deltaTime;
