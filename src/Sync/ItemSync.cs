@@ -175,6 +175,8 @@ namespace SailwindCoop.Sync
             item.nailed = msg.Nailed;
             ApplyExtras(item, msg.Extras);
             ApplyHammock(item, msg);
+            // A Sailor's Keepsakes lamp post stands as high as its amount now says.
+            SailorsKeepsakesCompat.OnScalarStateApplied(item);
         }
 
         /// <summary>Each frame: the host sends the items that changed and greets new ready guests.</summary>
