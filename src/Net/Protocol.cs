@@ -108,6 +108,7 @@ namespace SailwindCoop.Net
                 case MsgType.BoatColorState: return new BoatColorStateMsg();
                 case MsgType.SailDamage: return new SailDamageMsg();
                 case MsgType.SailPaint: return new SailPaintMsg();
+                case MsgType.KeepsakeState: return new KeepsakeStateMsg();
 
                 case MsgType.PlayerPose: return new PlayerPoseMsg();
                 case MsgType.AvatarChange: return new AvatarChangeMsg();

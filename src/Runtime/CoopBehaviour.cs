@@ -275,6 +275,12 @@ namespace SailwindCoop.Runtime
             // A guest that has loaded the world gets the host's sail paint, then the baseline's end.
             Net.On<ClientWorldLoadedMsg>((msg, peer) => { if (msg.Ok) SailCustomizationCompat.ResyncTo(peer); });
             Net.On<ThrowingHookPullMsg>(ThrowingHooksCompat.OnPull);
+            Net.On<SeaLifeMsg>((msg, peer) => SeaLifeCompat.Receive(msg));
+            // A guest that has loaded the world gets the host's wildlife.
+            Net.On<ClientWorldLoadedMsg>((msg, peer) => { if (msg.Ok) SeaLifeCompat.ResyncTo(peer); });
+            Net.On<KeepsakeStateMsg>(SailorsKeepsakesCompat.OnRemote);
+            // A guest that has loaded the world gets the host's racks, stands and lit incense.
+            Net.On<ClientWorldLoadedMsg>((msg, peer) => { if (msg.Ok) SailorsKeepsakesCompat.ResyncTo(peer); });
             HostPause = new HostPause(Pause);
             // The host's world stops while a guest loads it, so nothing moves under the copy.
             Transfer.Sending += peer => HoldForLoad(Net.PlayerNetIdForPeer(peer));
@@ -309,6 +315,10 @@ namespace SailwindCoop.Runtime
             if (SailCustomizationCompat.Ready) Net.ModFeatures |= ModFeatures.SailCustomization;
             if (ThrowingHooksCompat.Ready) Net.ModFeatures |= ModFeatures.ThrowingHooks;
             if (VirtualCrewCompat.IsInstalled) Net.ModFeatures |= ModFeatures.VirtualCrewTrade;
+            if (SeaLifeCompat.Enabled) Net.ModFeatures |= ModFeatures.SeaLife;
+            if (SailorsKeepsakesCompat.SyncEnabled) Net.ModFeatures |= ModFeatures.SailorsKeepsakes;
+            // The world content mods this game has (the gaff sail pack, Better Ports' dry docks).
+            Net.ModFeatures |= WorldContentCompat.Features;
             // A game started from a friend's Steam invite joins that friend.
             ulong host = SteamJoinLink.Parse(Environment.GetCommandLineArgs());
             if (host != 0) Join(new JoinTarget(JoinTransport.Steam, host.ToString(), 0, Plugin.Cfg.PlayerName.Value, ""));
@@ -410,6 +420,9 @@ namespace SailwindCoop.Runtime
             // Once the session is over, the player's own crew is back.
             if (Net.Role == Role.None) VirtualCrewCompat.Reset();
             else VirtualCrewCompat.Tick();
+            if (Net.Role == Role.None) SeaLifeCompat.Reset();
+            else SeaLifeCompat.Tick();
+            if (Net.Role == Role.None) SailorsKeepsakesCompat.Reset();
             // After the poll, so the host's anchors and controls received this frame are shown.
             if (Net.Role == Role.None)
             {
@@ -563,6 +576,8 @@ namespace SailwindCoop.Runtime
             BetterStovesCompat.ResyncTo(peer);
             Climate.Resync();
             SailCustomizationCompat.ResyncTo(peer);
+            SeaLifeCompat.ResyncTo(peer);
+            SailorsKeepsakesCompat.ResyncTo(peer);
         }
 
         internal void Join(JoinTarget target)
