@@ -1,6 +1,6 @@
 // Stand-in for the game's trade screen (EconomyUI, in Assembly-CSharp), the part that says whether
-// it is open: opened at a market, it shows that market's prices a page at a time until closed. The
-// stand-in world has no market stall to open it from, so it stays closed.
+// it is open: opened at a market, it shows that market's prices a page at a time until closed. It is
+// in the scene from the start, closed; the player opens it at the market (do "trade screen" OpenUI market).
 using System.Runtime.CompilerServices;
 using UnityEngine;
 

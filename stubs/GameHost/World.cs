@@ -18,6 +18,7 @@ namespace GameHost
             PrefabsDirectory.ItemsFile = Path.Combine(Paths.GameRootPath, "items.txt");
             new GameObject("UI sound player").AddComponent<UISoundPlayer>();
             new GameObject("notifications").AddComponent<NotificationUi>();
+            new GameObject("trade screen").AddComponent<EconomyUI>();
             new GameObject("prefabs directory").AddComponent<PrefabsDirectory>();
             new GameObject("save load manager").AddComponent<SaveLoadManager>();
             new GameObject("start menu").AddComponent<StartMenu>();
