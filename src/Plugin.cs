@@ -331,6 +331,14 @@ namespace SailwindCoop
             {
                 PatchHealth.Set("Ship Shuffle", PatchHealthState.Failed, e.Message);
             }
+            try
+            {
+                TerraIncognitaCompat.Install(harmony);
+            }
+            catch (Exception e)
+            {
+                PatchHealth.Set("Terra Incognita", PatchHealthState.Failed, e.Message);
+            }
             // Another plug-in's patches, when it is installed; it keeps its own errors.
             KemyFurnitureCompat.Init();
             KemyFurnitureCompat.ApplyPatches(harmony);

@@ -49,6 +49,12 @@ namespace SailwindCoop.Runtime
         public bool HoldsHostWorld => _inHostWorld || _loading;
         private bool _inHostWorld;
 
+        /// <summary>Guest: the game is loading the host's world (its copy in the co-op slot).</summary>
+        public bool LoadingHostWorld => _loading;
+
+        /// <summary>Guest: the game is loading the host's world, and <paramref name="slot"/> holds its copy.</summary>
+        public bool LoadingHostCopyFor(int slot) => _loading && IsHostCopy(slot);
+
         /// <summary>Marks a save slot that holds a copy of a host's world; the file names the host.</summary>
         private static string HostCopyMark(int slot) => SaveLoadManager.SlotPath(slot) + ".host";
 
@@ -96,9 +102,12 @@ namespace SailwindCoop.Runtime
             {
                 var manifest = new JoinWorldManifest();
                 SharedPrefabRegistry.Capture(entries, manifest);
+                manifest.TerraWorld = TerraIncognitaCompat.CaptureHostWorld();
                 return manifest.Encode();
             }
-            catch (InvalidDataException e)
+            // Terra Incognita's capture throws InvalidOperationException when the host's islands
+            // cannot be described.
+            catch (Exception e) when (e is InvalidDataException || e is InvalidOperationException)
             {
                 Plugin.Logger.LogWarning("[Join] The world goes without its item list: " + e.Message);
                 return Array.Empty<byte>();
@@ -110,6 +119,15 @@ namespace SailwindCoop.Runtime
         {
             if (!_loading || !GameState.playing || GameState.currentlyLoading) return;
             _loading = false;
+            // Terra Incognita spawned its islands during the load, from the host's seed; they must
+            // be the host's islands.
+            string islands = TerraIncognitaCompat.ValidateLoadedWorld();
+            TerraIncognitaCompat.EndGuestLoad();
+            if (islands != null)
+            {
+                Fail(islands);
+                return;
+            }
             _inHostWorld = true;
             Progress = "";
             _net.Broadcast(new ClientWorldLoadedMsg { Ok = true }, DeliveryMethod.ReliableOrdered);
@@ -125,6 +143,7 @@ namespace SailwindCoop.Runtime
             _loading = false;
             _inHostWorld = false;
             Progress = "";
+            TerraIncognitaCompat.EndGuestLoad();
         }
 
         private void OnBegin(SaveSnapshotBeginMsg msg, NetPeer peer)
@@ -199,6 +218,7 @@ namespace SailwindCoop.Runtime
             File.WriteAllText(HostCopyMark(slot), _net.HostLabel);
             Progress = "Loading the host's world";
             _loading = true;
+            TerraIncognitaCompat.BeginGuestLoad(_hostItems?.TerraWorld);
             SaveLoadManager.instance.LoadGame(slot);
         }
 
@@ -232,9 +252,27 @@ namespace SailwindCoop.Runtime
                 try { File.Delete(path); }
                 catch (IOException) { }
             }
+            string mods = WorldModProblem();
+            if (mods != null) return mods;
             string problem = SharedPrefabRegistry.WorldItemProblem(_hostItems, local, world, out bool missing);
             if (problem == null) return null;
             return problem + (missing ? ". Install the host's item packages and join again" : "");
+        }
+
+        /// <summary>
+        /// Why the host's world cannot be played with this game's world mods: Terra Incognita's
+        /// islands differ from the host's. Null when they fit.
+        /// </summary>
+        private string WorldModProblem()
+        {
+            try
+            {
+                return TerraIncognitaCompat.ValidateGuestWorld(_hostItems.TerraWorld);
+            }
+            catch (InvalidDataException e)
+            {
+                return "the host's Terra Incognita world arrived damaged (" + e.Message + ")";
+            }
         }
 
         private void Fail(string why)

@@ -88,7 +88,7 @@ namespace SailwindCoop.Sync
                 // __0 is the slot passed to FromSave. The seed is swapped only while a host copy
                 // for that slot is loading. On any failure the game's own seed is kept and a
                 // warning is logged.
-                if (_loading != null && (CoopBehaviour.Instance?.SaveTransfer?.LoadingHostCopyFor(__0) ?? false)) __result = _loading.Seed;
+                if (_loading != null && (CoopBehaviour.Instance?.Transfer?.LoadingHostCopyFor(__0) ?? false)) __result = _loading.Seed;
             }
             catch (Exception e) { Plugin.Logger.LogWarning("[Terra Incognita] Could not set the host's world seed: " + e.Message); }
         }

@@ -44,6 +44,9 @@ namespace BepInEx.Configuration
         public abstract object BoxedValue { get; set; }
 
         internal string Serialized => ConfigFile.Format(BoxedValue);
+
+        /// <summary>The value as the file writes it.</summary>
+        public string GetSerializedValue() => Serialized;
     }
 
     public sealed class ConfigEntry<T> : ConfigEntryBase
@@ -65,7 +68,7 @@ namespace BepInEx.Configuration
             {
                 if (EqualityComparer<T>.Default.Equals(_value, value)) return;
                 _value = value;
-                ConfigFile.Save();
+                if (ConfigFile.SaveOnConfigSet) ConfigFile.Save();
                 SettingChanged?.Invoke(this, EventArgs.Empty);
             }
         }
@@ -91,6 +94,12 @@ namespace BepInEx.Configuration
 
         public string ConfigFilePath { get; }
         public IEnumerable<ConfigDefinition> Keys => _entries.Keys;
+
+        /// <summary>Whether a changed value is written to the file at once.</summary>
+        public bool SaveOnConfigSet { get; set; } = true;
+
+        /// <summary>The bound entry; throws KeyNotFoundException when none is.</summary>
+        public ConfigEntryBase this[ConfigDefinition key] => _entries[key];
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description = null)
         {
@@ -190,5 +199,10 @@ namespace BepInEx.Configuration
             if (type == typeof(bool)) return bool.Parse(text);
             return Convert.ChangeType(text, type, CultureInfo.InvariantCulture);
         }
+    }
+
+    /// <summary>A key with its modifiers, as a setting's type; the plug-in only tells such settings apart.</summary>
+    public struct KeyboardShortcut
+    {
     }
 }

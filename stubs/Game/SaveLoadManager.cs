@@ -313,7 +313,10 @@ public class SaveLoadManager : MonoBehaviour
         Refs.playerMouthCol = player.GetComponentInChildren<MouthCol>();
         PlayerEmbarkerNew embarker = player.GetComponent<PlayerEmbarkerNew>();
         Refs.observerMirror = embarker.playerObserver;
-        Refs.shiftingWorld = embarker.shiftingWorld;
+        // The world the islands lie in, which the game's floating origin moves; the stand-in's
+        // stays at the origin, and the player walks ashore in the scene itself.
+        Refs.shiftingWorld = embarker.shiftingWorld != null ? embarker.shiftingWorld
+            : (GameObject.Find("shifting world") ?? new GameObject("shifting world")).transform;
     }
 
     private static SaveableObject NewBoat()

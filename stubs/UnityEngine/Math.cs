@@ -270,6 +270,12 @@ namespace UnityEngine
         /// <summary>Where <paramref name="value"/> lies from a (0) to b (1), clamped; 0 when a equals b.</summary>
         public static float InverseLerp(float a, float b, float value) => a != b ? Clamp01((value - a) / (b - a)) : 0f;
         public static float Repeat(float t, float length) => Clamp(t - (float)Math.Floor(t / length) * length, 0f, length);
+        /// <summary>The shortest turn from <paramref name="current"/> to <paramref name="target"/>, in degrees (-180..180].</summary>
+        public static float DeltaAngle(float current, float target)
+        {
+            float delta = Repeat(target - current, 360f);
+            return delta > 180f ? delta - 360f : delta;
+        }
         public static int RoundToInt(float f) => (int)Math.Round(f, MidpointRounding.ToEven);
         public static int FloorToInt(float f) => (int)Math.Floor(f);
         public static float Sqrt(float f) => (float)Math.Sqrt(f);

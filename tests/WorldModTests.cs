@@ -1,0 +1,49 @@
+using System.IO;
+using Xunit;
+using static SailwindCoop.Tests.CoopWindowTests;
+
+namespace SailwindCoop.Tests
+{
+    /// <summary>Mods that make the world itself: a guest whose world mod differs from the host's is told before it loads.</summary>
+    public class WorldModTests
+    {
+        [Fact]
+        public void TerraIncognitaRefusesOtherIslandSettingsAndGivesAGuestWithAnotherSeedTheHostsIslands()
+        {
+            int port = CoopNetTests.FreePort();
+            string guestGame = WithTerraIncognita(WithMod(Game(port, "Bo"), "TerraIncognita.dll"), 2, 4);
+            using (var host = new GameHostProcess(WithTerraIncognita(WithMod(Game(port, "Anne"), "TerraIncognita.dll"), 1, 3)))
+            using (var guest = new GameHostProcess(guestGame))
+            {
+                HostWorld(host);
+                JoinByAddress(guest, port);
+                WaitForScreen(guest, "Match the host's Terra Incognita world settings before joining");
+                Assert.False(File.Exists(Path.Combine(guestGame, "saves", "slot6.save")));
+
+                // Its own seed is another, but the host's is the one its islands are spawned from.
+                WithTerraIncognita(guestGame, 2, 3);
+                guest.Run("config com.terraincognita");
+                guest.Run("click Join again");
+                WaitForScreen(host, "Guest: Bo (Ready)");
+                Assert.Equal(IslandPlace(host), IslandPlace(guest));
+            }
+        }
+
+        /// <summary>Where one of Terra Incognita's islands lies, and how it is turned.</summary>
+        private static string IslandPlace(GameHostProcess game)
+        {
+            string shown = game.Run("show terra incognita Greyfen");
+            int at = shown.IndexOf("  position");
+            Assert.True(at >= 0, shown);
+            return shown.Substring(at, shown.IndexOf("  parent", at) - at);
+        }
+
+        /// <summary>Terra Incognita's settings: the seed of a new world and how many islands it has.</summary>
+        private static string WithTerraIncognita(string game, int seed, int islands)
+        {
+            File.WriteAllText(Path.Combine(game, "BepInEx", "config", "com.terraincognita.cfg"),
+                "[World]\nIslands = " + islands + "\nRandomSeedPerGame = false\nWorldSeed = " + seed + "\n");
+            return game;
+        }
+    }
+}
