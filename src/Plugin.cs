@@ -339,6 +339,14 @@ namespace SailwindCoop
             {
                 PatchHealth.Set("Terra Incognita", PatchHealthState.Failed, e.Message);
             }
+            try
+            {
+                ScrambledSeasCompat.Apply(harmony);
+            }
+            catch (Exception e)
+            {
+                PatchHealth.Set("Scrambled Seas", PatchHealthState.Failed, e.Message);
+            }
             // Another plug-in's patches, when it is installed; it keeps its own errors.
             KemyFurnitureCompat.Init();
             KemyFurnitureCompat.ApplyPatches(harmony);

@@ -29,6 +29,32 @@ namespace SailwindCoop.Tests
             }
         }
 
+        [Fact]
+        public void ScrambledSeasTellsAGuestWithOtherRegionsAndWritesNoExportsWhileAGuestLoadsTheHostsWorld()
+        {
+            int port = CoopNetTests.FreePort();
+            string hostGame = WithMod(Game(port, "Anne"), "ScrambledSeas.dll");
+            string guestGame = WithMod(Game(port, "Bo"), "ScrambledSeas.dll");
+            string regions = Path.Combine(guestGame, "BepInEx", "plugins", "regions.json");
+            File.WriteAllText(regions, "[{\"index\":0,\"objectName\":\"Region Far\",\"bottomPlane\":\"bottom plane far\",\"islands\":[1,2]}]");
+            using (var host = new GameHostProcess(hostGame))
+            using (var guest = new GameHostProcess(guestGame))
+            {
+                HostWorld(host);
+                Assert.True(File.Exists(Path.Combine(hostGame, "BepInEx", "plugins", "islandCoords.json")));
+                JoinByAddress(guest, port);
+                WaitForScreen(guest, "Scrambled Seas: your regions.json differs from the host's");
+                guest.Run("click Cancel");
+
+                // With the host's regions it joins; its own exports are not written from the host's world.
+                File.Delete(regions);
+                guest.Run("click Join again");
+                WaitForScreen(host, "Guest: Bo (Ready)");
+                Assert.Empty(Directory.GetFiles(Path.Combine(guestGame, "BepInEx", "plugins"), "*.json"));
+                Assert.Contains("saveCoordsToJSON = true", File.ReadAllText(Path.Combine(guestGame, "BepInEx", "config", "com.nandbrew.scrambledseas.cfg")));
+            }
+        }
+
         /// <summary>Where one of Terra Incognita's islands lies, and how it is turned.</summary>
         private static string IslandPlace(GameHostProcess game)
         {

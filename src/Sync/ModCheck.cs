@@ -65,6 +65,15 @@ namespace SailwindCoop.Sync
                     setting.Value = shuffle.Value ? "true" : "false";
                 }
             }
+            // Scrambled Seas' regions are its regions.json, not a config value: the host's are those
+            // its world was scrambled with, else the file's.
+            string regions = ScrambledSeasCompat.WorldRegionFingerprint ?? ScrambledSeasCompat.ReadRegionFingerprint();
+            if (regions != null)
+            {
+                List<ModSetting> settings = new List<ModSetting>(list.Settings);
+                settings.Add(new ModSetting { Guid = ModCatalog.ScrambledSeasGuid, Section = ModCatalog.RegionsSection, Key = ModCatalog.RegionsKey, Value = regions });
+                list.Settings = settings.ToArray();
+            }
             return list;
         }
 
@@ -86,7 +95,18 @@ namespace SailwindCoop.Sync
         /// <summary>Compares the host's list with this game's Plugins and config folders.</summary>
         public static ModCheckResult Compare(ModListMsg host)
         {
-            return Compare(host, Paths.PluginPath, Paths.ConfigPath, LoadedPlugins(), null);
+            ModCheckResult result = Compare(host, Paths.PluginPath, Paths.ConfigPath, LoadedPlugins(), null);
+            // Other Scrambled Seas regions would put the host's islands elsewhere here, so they
+            // block joining.
+            string theirs = ModCatalog.SettingValue(host.Settings, ModCatalog.ScrambledSeasGuid, ModCatalog.RegionsSection, ModCatalog.RegionsKey);
+            string mine = ScrambledSeasCompat.ReadRegionFingerprint();
+            if (theirs != null && mine != null && !Same(theirs, mine))
+            {
+                result.Text += (result.Differs ? "\n" : "") + "Scrambled Seas: your regions.json differs from the host's, which would move its islands elsewhere";
+                result.Differs = true;
+                result.CanJoinAnyway = false;
+            }
+            return result;
         }
 
         /// <summary>

@@ -184,7 +184,7 @@ namespace SailwindCoop.Sync
         private static bool LoadingHostWorld
         {
             // The == true comparison turns a null anywhere in the chain into false.
-            get { return Ready && CoopBehaviour.Instance?.SaveTransfer?.LoadingHostWorld == true; }
+            get { return Ready && CoopBehaviour.Instance?.Transfer?.LoadingHostWorld == true; }
         }
 
         private static void BeforeLoad(out ExportSettings __state)
