@@ -347,6 +347,15 @@ namespace SailwindCoop
             {
                 PatchHealth.Set("Scrambled Seas", PatchHealthState.Failed, e.Message);
             }
+            try
+            {
+                // The Veil Piercer's package; its plug-in class sets its boat up.
+                ShatteredSeasCompat.Apply(harmony, "Shattered Seas", ModCatalog.ShatteredSeasGuid, "ShatteredSeas.Plugin");
+            }
+            catch (Exception e)
+            {
+                PatchHealth.Set("Shattered Seas", PatchHealthState.Failed, e.Message);
+            }
             // Another plug-in's patches, when it is installed; it keeps its own errors.
             KemyFurnitureCompat.Init();
             KemyFurnitureCompat.ApplyPatches(harmony);

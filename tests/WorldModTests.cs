@@ -55,6 +55,42 @@ namespace SailwindCoop.Tests
             }
         }
 
+        [Fact]
+        public void ShatteredSeasRefusesAGuestWhoseBoatBundleDiffersAndTakesOneWithTheHostsBundle()
+        {
+            int port = CoopNetTests.FreePort();
+            string guestGame = WithVeilPiercer(Game(port, "Bo"), "the Veil Piercer, refitted");
+            using (var host = new GameHostProcess(WithVeilPiercer(Game(port, "Anne"), "the Veil Piercer")))
+            {
+                HostWorld(host);
+                using (var guest = new GameHostProcess(guestGame))
+                {
+                    JoinByAddress(guest, port);
+                    WaitForScreen(guest, "different boat bundle: Veil Piercer");
+                    guest.Run("click Join anyway");
+                    WaitForScreen(guest, "the Veil Piercer bundle differs from the host's bundle");
+                    Assert.False(File.Exists(Path.Combine(guestGame, "saves", "slot6.save")));
+                }
+                // A game that loaded its bundle takes another only after a restart.
+                WithVeilPiercer(guestGame, "the Veil Piercer");
+                using (var guest = new GameHostProcess(guestGame))
+                {
+                    JoinByAddress(guest, port);
+                    WaitForScreen(host, "Guest: Bo (Ready)");
+                    Assert.Contains("scene index 153", guest.Run("show BOAT Shroud Large(Clone)"));
+                }
+            }
+        }
+
+        /// <summary>Installs the Shattered Seas stand-in in its package folder, with its boat's bundle.</summary>
+        private static string WithVeilPiercer(string game, string bundle)
+        {
+            string package = Directory.CreateDirectory(Path.Combine(game, "BepInEx", "plugins", "ShatteredSeasExpansion")).FullName;
+            File.Copy(Path.Combine(GameHostProcess.BuiltHostFolder(), "mods", "ShatteredSeas.dll"), Path.Combine(package, "ShatteredSeas.dll"), true);
+            File.WriteAllText(Path.Combine(package, "Veil Piercer"), bundle);
+            return game;
+        }
+
         /// <summary>Where one of Terra Incognita's islands lies, and how it is turned.</summary>
         private static string IslandPlace(GameHostProcess game)
         {

@@ -103,6 +103,7 @@ namespace SailwindCoop.Runtime
                 var manifest = new JoinWorldManifest();
                 SharedPrefabRegistry.Capture(entries, manifest);
                 manifest.TerraWorld = TerraIncognitaCompat.CaptureHostWorld();
+                ShatteredSeasCompat.CaptureWorldBoats(manifest);
                 return manifest.Encode();
             }
             // Terra Incognita's capture throws InvalidOperationException when the host's islands
@@ -252,7 +253,7 @@ namespace SailwindCoop.Runtime
                 try { File.Delete(path); }
                 catch (IOException) { }
             }
-            string mods = WorldModProblem();
+            string mods = WorldModProblem(world);
             if (mods != null) return mods;
             string problem = SharedPrefabRegistry.WorldItemProblem(_hostItems, local, world, out bool missing);
             if (problem == null) return null;
@@ -261,18 +262,21 @@ namespace SailwindCoop.Runtime
 
         /// <summary>
         /// Why the host's world cannot be played with this game's world mods: Terra Incognita's
-        /// islands differ from the host's. Null when they fit.
+        /// islands or Shattered Seas' boats differ from the host's. Null when they fit.
         /// </summary>
-        private string WorldModProblem()
+        private string WorldModProblem(SaveContainer world)
         {
             try
             {
-                return TerraIncognitaCompat.ValidateGuestWorld(_hostItems.TerraWorld);
+                string islands = TerraIncognitaCompat.ValidateGuestWorld(_hostItems.TerraWorld);
+                if (islands != null) return islands;
             }
             catch (InvalidDataException e)
             {
                 return "the host's Terra Incognita world arrived damaged (" + e.Message + ")";
             }
+            // A boat still waiting to register is refused too: the host's world is not held for it.
+            return ShatteredSeasCompat.WorldBoatProblem(_hostItems, world, out bool _);
         }
 
         private void Fail(string why)

@@ -98,7 +98,8 @@ namespace SailwindCoop.Sync
         {
             var manager = SaveLoadManager.instance;
             SaveableObject source = manager != null ? manager.GetObject(boat.SceneIndex) : null;
-            return source != null && source.name == boat.SceneObject && BoatLocator.FindByIndex((ushort)boat.SceneIndex) != null;
+            // BoatLocator numbers boats by their place in its list, not by scene index.
+            return source != null && source.name == boat.SceneObject && BoatLocator.IndexOf(source.transform) != BoatLocator.None;
         }
         private static bool IsShbaMooring(JoinWorldManifest manifest, SaveObjectData saved)
         {

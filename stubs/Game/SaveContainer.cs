@@ -36,6 +36,14 @@ public class SaveObjectData
     public int sceneIndex;
     public Vector3 position;
     public Quaternion rotation = Quaternion.identity;
+
+    /// <summary>A boat's refit (its parts and colours); null for other objects. The stand-in's boats keep none.</summary>
+    public SaveBoatCustomizationData customization;
+}
+
+/// <summary>A boat's refit as the save keeps it.</summary>
+public class SaveBoatCustomizationData
+{
 }
 
 /// <summary>An item: its prefab, its id, the scene object it lies on, its place and its state.</summary>
