@@ -26,8 +26,6 @@ namespace SailwindCoop.Runtime
         internal GameMenuUI GameMenu { get; private set; }
         internal AutoReconnectController Reconnect { get; } = new AutoReconnectController();
         internal WorldTransfer Transfer { get; private set; }
-        /// <summary>The world transfer, which the other mods' co-op parts ask whether the host's world is loading.</summary>
-        internal WorldTransfer SaveTransfer => Transfer;
         internal ModSync Mods { get; private set; }
         internal PlayerSync Players { get; private set; }
         /// <summary>Each member's belt, worn on its avatar.</summary>

@@ -223,7 +223,7 @@ namespace SailwindCoop.Sync
         {
             // While a client loads the host world, this reports nothing found, and Virtual Crew
             // starts from its empty state.
-            if (_profileReady && CoopBehaviour.Instance?.SaveTransfer?.LoadingHostWorld == true)
+            if (_profileReady && CoopBehaviour.Instance?.Transfer?.LoadingHostWorld == true)
             {
                 data = default;
                 return false;
