@@ -14,7 +14,7 @@ namespace SailwindCoop.Net
         /// Sent in the connection request and the LAN beacon; peers with another version are
         /// refused. Raise it whenever any message layout or MsgType value changes.
         /// </summary>
-        public const int Version = 136;
+        public const int Version = 137;
 
         // Reused by WriteShared so that a broadcast is encoded once without allocating.
         static readonly NetDataWriter _shared = new NetDataWriter();

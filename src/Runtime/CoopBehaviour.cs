@@ -68,6 +68,8 @@ namespace SailwindCoop.Runtime
         internal BoatControlSync Controls { get; private set; }
         /// <summary>The shared sleep: the host's clock rules the time of day and the sleep's pace.</summary>
         internal SleepSync Sleep { get; private set; }
+        /// <summary>The boats' refits at the shipyard: the host's, on every guest; a guest's, asked of the host.</summary>
+        internal ShipyardSync Refits { get; private set; }
         internal BoatTeleport Teleport { get; } = new BoatTeleport();
         /// <summary>Knocks the local player down when a fast loose item hits them; Space gets them up.</summary>
         internal PlayerKnockdown Knockdown { get; private set; }
@@ -275,6 +277,9 @@ namespace SailwindCoop.Runtime
             // A guest that has loaded the world gets the host's sail paint, then the baseline's end.
             Net.On<ClientWorldLoadedMsg>((msg, peer) => { if (msg.Ok) SailCustomizationCompat.ResyncTo(peer); });
             Net.On<ThrowingHookPullMsg>(ThrowingHooksCompat.OnPull);
+            Refits = new ShipyardSync(Net);
+            Net.On<RefitRequestMsg>(Refits.Receive);
+            Net.On<RefitStateMsg>(Refits.Receive);
             HostPause = new HostPause(Pause);
             // The host's world stops while a guest loads it, so nothing moves under the copy.
             Transfer.Sending += peer => HoldForLoad(Net.PlayerNetIdForPeer(peer));
@@ -410,6 +415,8 @@ namespace SailwindCoop.Runtime
             // Once the session is over, the player's own crew is back.
             if (Net.Role == Role.None) VirtualCrewCompat.Reset();
             else VirtualCrewCompat.Tick();
+            if (Net.Role == Role.None) Refits.Clear();
+            else Refits.Tick();
             // After the poll, so the host's anchors and controls received this frame are shown.
             if (Net.Role == Role.None)
             {

@@ -30,12 +30,13 @@ public class SaveMarketData
     public float traded;
 }
 
-/// <summary>A SaveableObject's place.</summary>
+/// <summary>A SaveableObject's place, and a boat's customization (null for an object that has none).</summary>
 public class SaveObjectData
 {
     public int sceneIndex;
     public Vector3 position;
     public Quaternion rotation = Quaternion.identity;
+    public SaveBoatCustomizationData customization;
 }
 
 /// <summary>An item: its prefab, its id, the scene object it lies on, its place and its state.</summary>

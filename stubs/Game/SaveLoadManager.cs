@@ -6,16 +6,18 @@
 // (afloat: the water holds it up) and the items on it, the sun, the storms (WeatherStorms), the port's townsfolk
 // (TownNPCSpawner), market (IslandMarket) and the forage spots ashore (ItemSpawners); SaveGame writes
 // the world back to the loaded slot.
-// The boat also has some water aboard (its BoatDamage), a bilge pump and a worn sail; the port
-// has a shopkeeper, whose goods are not saved until bought, and a dog for sale; a new game starts
-// with a purse. The market's port and the far port each have a mission office (PortDude).
+// The boat also has some water aboard (its BoatDamage), a bilge pump, a worn sail and a bowsprit
+// the shipyard can change (its SaveableBoatCustomization); the port has a shipyard, a shopkeeper,
+// whose goods are not saved until bought, and a dog for sale; a new game starts with a purse.
+// The market's port and the far port each have a mission office (PortDude).
 //
 // The real game's save is a BinaryFormatter stream, which .NET 10 lacks; this one is a plain
 // BinaryWriter stream with the same first five bytes (little-endian, strings length-prefixed):
 //   00 01 00 00 00                     the start of a BinaryFormatter stream
-//   string "SailwindSave", int32 1     format name and version
+//   string "SailwindSave", int32 2     format name and version
 //   int32 day
-//   int32 count, then per SaveObjectData:  int32 sceneIndex, float x y z, float qx qy qz qw
+//   int32 count, then per SaveObjectData:  int32 sceneIndex, float x y z, float qx qy qz qw,
+//                                          bool hasCustomization, [int32 count, int32 option...]
 //   int32 count, then per SavePrefabData:  int32 prefabIndex, int32 instanceId, int32 itemParentObject,
 //                                          float x y z, float qx qy qz qw, float amount, float health
 //   int32 count, then per modData entry:   string key, bool hasValue, [string value]
@@ -35,7 +37,7 @@ public class SaveLoadManager : MonoBehaviour
     /// <summary>The first bytes of every save file.</summary>
     private static readonly byte[] StreamStart = { 0x00, 0x01, 0x00, 0x00, 0x00 };
     private const string FormatName = "SailwindSave";
-    private const int FormatVersion = 1;
+    private const int FormatVersion = 2;
     private const int MinimumLength = 64;
 
     /// <summary>The boat's scene index.</summary>
@@ -217,6 +219,7 @@ public class SaveLoadManager : MonoBehaviour
             if (target == null) continue;
             target.transform.position = data.position;
             target.transform.rotation = data.rotation;
+            if (data.customization != null) target.GetComponent<SaveableBoatCustomization>()?.LoadData(data.customization);
         }
 
         GameObject[] prefabs = PrefabsDirectory.instance.directory;
@@ -265,6 +268,7 @@ public class SaveLoadManager : MonoBehaviour
             System.Array.Copy(data.supply, market.currentSupply, Mathf.Min(data.supply.Length, market.currentSupply.Length));
             market.debugTotalGoodsTraded = data.traded;
         }
+        Shipyard.Populate();
         Shopkeeper.Populate();
         Dog.Populate();
         ItemSpawners.Populate();
@@ -358,6 +362,16 @@ public class SaveLoadManager : MonoBehaviour
         sail.transform.localPosition = new Vector3(0f, 4f, 0.5f);
         sail.AddComponent<Sail>().damage = new[] { 0.2f, 0f, 0.5f, 0f, 0.1f, 0f };
         NewGear(boat, deck);
+        // The bowsprit at the bow, short or long as the shipyard fits it; a new boat has the short one.
+        var bowsprit = new GameObject("bowsprit");
+        bowsprit.transform.SetParent(boat.transform, false);
+        bowsprit.transform.localPosition = new Vector3(0f, 1.5f, 4.5f);
+        new GameObject("short bowsprit").transform.SetParent(bowsprit.transform, false);
+        new GameObject("long bowsprit").transform.SetParent(bowsprit.transform, false);
+        BoatPart part = bowsprit.AddComponent<BoatPart>();
+        part.SetActiveOption(0);
+        boat.AddComponent<SaveableBoatCustomization>().parts = new[] { part };
+        boat.AddComponent<BoatRefs>();
         SaveableObject saveable = boat.AddComponent<SaveableObject>();
         saveable.sceneIndex = BoatIndex;
         return saveable;
@@ -423,6 +437,7 @@ public class SaveLoadManager : MonoBehaviour
                 sceneIndex = saveable.sceneIndex,
                 position = saveable.transform.position,
                 rotation = saveable.transform.rotation,
+                customization = saveable.GetComponent<SaveableBoatCustomization>()?.GetData(),
             });
         foreach (Port port in Port.ports ?? new Port[0])
         {
@@ -476,6 +491,7 @@ public class SaveLoadManager : MonoBehaviour
                         sceneIndex = reader.ReadInt32(),
                         position = ReadVector(reader),
                         rotation = ReadRotation(reader),
+                        customization = reader.ReadBoolean() ? ReadCustomization(reader) : null,
                     });
                 for (int n = Count(reader); n > 0; n--)
                     save.savedPrefabs.Add(new SavePrefabData
@@ -524,6 +540,13 @@ public class SaveLoadManager : MonoBehaviour
                 writer.Write(data.sceneIndex);
                 Write(writer, data.position);
                 Write(writer, data.rotation);
+                writer.Write(data.customization != null);
+                if (data.customization != null)
+                {
+                    int[] options = data.customization.partActiveOptions ?? new int[0];
+                    writer.Write(options.Length);
+                    foreach (int option in options) writer.Write(option);
+                }
             }
             writer.Write(save.savedPrefabs.Count);
             foreach (SavePrefabData data in save.savedPrefabs)
@@ -562,6 +585,13 @@ public class SaveLoadManager : MonoBehaviour
         int count = reader.ReadInt32();
         if (count < 0 || count > reader.BaseStream.Length) throw new InvalidDataException("a save list has " + count + " entries");
         return count;
+    }
+
+    private static SaveBoatCustomizationData ReadCustomization(BinaryReader reader)
+    {
+        var options = new int[Count(reader)];
+        for (int i = 0; i < options.Length; i++) options[i] = reader.ReadInt32();
+        return new SaveBoatCustomizationData { partActiveOptions = options };
     }
 
     private static Vector3 ReadVector(BinaryReader reader) =>

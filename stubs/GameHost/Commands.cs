@@ -238,6 +238,9 @@ namespace GameHost
             // A sail: "  sail damage D, D, ..." (F2), each panel's wear.
             Sail sail = go.GetComponent<Sail>();
             if (sail != null) Console.WriteLine("  sail damage " + string.Join(", ", sail.damage.Select(d => d.ToString("F2", CultureInfo.InvariantCulture))));
+            // A boat's customization: "  parts OPTION, OPTION", the option each changeable part has.
+            SaveableBoatCustomization custom = go.GetComponent<SaveableBoatCustomization>();
+            if (custom != null) Console.WriteLine("  parts " + string.Join(", ", custom.parts.Select(p => p.transform.GetChild(p.activeOption).name)));
             // A shop: "  for sale GOOD, GOOD" (or "nothing"), the goods in its bins.
             Shopkeeper shop = go.GetComponent<Shopkeeper>();
             if (shop != null)
