@@ -66,6 +66,8 @@ namespace SailwindCoop.Runtime
         internal BoatControlSync Controls { get; private set; }
         /// <summary>The shared sleep: the host's clock rules the time of day and the sleep's pace.</summary>
         internal SleepSync Sleep { get; private set; }
+        /// <summary>The boats' refits at the shipyard: the host's, on every guest; a guest's, asked of the host.</summary>
+        internal ShipyardSync Refits { get; private set; }
         internal BoatTeleport Teleport { get; } = new BoatTeleport();
         /// <summary>Knocks the local player down when a fast loose item hits them; Space gets them up.</summary>
         internal PlayerKnockdown Knockdown { get; private set; }
@@ -279,6 +281,9 @@ namespace SailwindCoop.Runtime
             Net.On<KeepsakeStateMsg>(SailorsKeepsakesCompat.OnRemote);
             // A guest that has loaded the world gets the host's racks, stands and lit incense.
             Net.On<ClientWorldLoadedMsg>((msg, peer) => { if (msg.Ok) SailorsKeepsakesCompat.ResyncTo(peer); });
+            Refits = new ShipyardSync(Net);
+            Net.On<RefitRequestMsg>(Refits.Receive);
+            Net.On<RefitStateMsg>(Refits.Receive);
             HostPause = new HostPause(Pause);
             // The host's world stops while a guest loads it, so nothing moves under the copy.
             Transfer.Sending += peer => HoldForLoad(Net.PlayerNetIdForPeer(peer));
@@ -421,6 +426,8 @@ namespace SailwindCoop.Runtime
             if (Net.Role == Role.None) SeaLifeCompat.Reset();
             else SeaLifeCompat.Tick();
             if (Net.Role == Role.None) SailorsKeepsakesCompat.Reset();
+            if (Net.Role == Role.None) Refits.Clear();
+            else Refits.Tick();
             // After the poll, so the host's anchors and controls received this frame are shown.
             if (Net.Role == Role.None)
             {

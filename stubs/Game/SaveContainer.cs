@@ -30,20 +30,13 @@ public class SaveMarketData
     public float traded;
 }
 
-/// <summary>A SaveableObject's place.</summary>
+/// <summary>A SaveableObject's place, and a boat's customization (null for an object that has none).</summary>
 public class SaveObjectData
 {
     public int sceneIndex;
     public Vector3 position;
     public Quaternion rotation = Quaternion.identity;
-
-    /// <summary>A boat's refit (its parts and colours); null for other objects. The stand-in's boats keep none.</summary>
     public SaveBoatCustomizationData customization;
-}
-
-/// <summary>A boat's refit as the save keeps it.</summary>
-public class SaveBoatCustomizationData
-{
 }
 
 /// <summary>An item: its prefab, its id, the scene object it lies on, its place and its state.</summary>
