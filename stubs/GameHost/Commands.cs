@@ -201,7 +201,7 @@ namespace GameHost
         /// "  held" for an item a pointer holds; for a particle system "  particles N live, M emitted,
         /// playing" (or "stopped"); for a market "  supply S, ..., traded T, prices P, ..." (F2, by good)
         /// and the player's purse "  gold G, ..." (by currency); for a light "  light on, intensity I" (F2; or "light off"); for
-        /// each playing audio source "  playing CLIP, CLIP" (its clip, then its one-shots); for a
+        /// each playing audio source "  playing CLIP, CLIP at volume V" (its clip, then its one-shots; V F2); for a
         /// character model, "  wears PART, PART" (its active parts); for a forage spot "  grows ITEM"
         /// or "  empty"; for an anchor, "  anchor STATE, rope R" (raised, held, sinking or set; R its
         /// rope out in metres, F2); for the player its mission journal "  journal MISSION; ..." and for a
@@ -297,7 +297,8 @@ namespace GameHost
             if (sun != null)
                 Console.WriteLine(FormattableString.Invariant($"  time {sun.localTime:F3}, day {GameState.day}, timescale {Sun.timescale:F3}"));
             foreach (AudioSource audio in go.GetComponents<AudioSource>())
-                if (audio.isPlaying) Console.WriteLine("  playing " + string.Join(", ", EngineHost.PlayingClips(audio)));
+                if (audio.isPlaying) Console.WriteLine("  playing " + string.Join(", ", EngineHost.PlayingClips(audio))
+                    + FormattableString.Invariant($" at volume {audio.volume:F2}"));
             // A character model: the parts it wears, as their renderers' objects are named.
             List<string> worn = go.GetComponentsInChildren<SkinnedMeshRenderer>().Select(r => r.name).ToList();
             if (worn.Count > 0) Console.WriteLine("  wears " + string.Join(", ", worn));
