@@ -12,8 +12,10 @@ namespace SailwindCoop.Tests
         public void ANoteTheHostPlaysOnTheLuteIsHeardFromTheGuestsLute()
         {
             int port = CoopNetTests.FreePort();
+            string guestGame = WithMod(Game(port, "Bo"), "LaudMod.dll");
+            File.AppendAllText(Path.Combine(guestGame, "BepInEx", "config", "sailwindcoop.cfg"), "[Audio]\nCrewMusicVolume = 0.5\n");
             using (var host = new GameHostProcess(WithMod(Game(port, "Anne"), "LaudMod.dll")))
-            using (var guest = new GameHostProcess(WithMod(Game(port, "Bo"), "LaudMod.dll")))
+            using (var guest = new GameHostProcess(guestGame))
             {
                 HostAndJoin(host, guest, port);
                 var limit = Stopwatch.StartNew();
@@ -28,11 +30,17 @@ namespace SailwindCoop.Tests
                 Assert.Contains("playing lute note 3", host.Run("show lute"));
                 limit.Restart();
                 string shown;
-                while (!(shown = guest.Run("show lute")).Contains("playing lute note 3"))
+                while (!(shown = guest.Run("show lute")).Contains("playing lute note 3 at volume 0.50"))
                 {
                     if (limit.Elapsed.TotalSeconds > 10) throw new TimeoutException("the guest never heard the note:\n" + shown);
                     guest.Run("frames 2");
                 }
+
+                // A note held on the flute sounds from the guest's flute, at the crew instrument volume too.
+                host.Run("key Mouse0");
+                host.Run("pick flute");
+                host.Run("hold Alpha2");
+                WaitForShown(guest, "flute", "playing flute note 2 at volume 0.50");
             }
         }
     }

@@ -1,9 +1,9 @@
 // Stand-in for the MusicMod plug-in (a BepInEx plug-in, assembly LaudMod): instruments to play on
-// deck. Its lute takes the lantern's slot (2) of the game's prefab directory, so a new world has one
-// on the boat. Held, the lute plays the note of each note key pressed (the Alpha1..Alpha8 keys, in
-// the plug-in's settings) through Golpe, a one-shot of the note's clip on the lute's own audio
-// source. A flute (FlautaItem) instead reads its keys each frame in LeerTeclas and sounds the held
-// note for as long as its key is down.
+// deck. Its lute takes the lantern's slot (2) of the game's prefab directory and its flute the
+// bread's (4), so a new world has them on the boat. Held, the lute plays the note of each note key
+// pressed (the Alpha1..Alpha8 keys, in the plug-in's settings) through Golpe, a one-shot of the
+// note's clip on the lute's own audio source. A flute (FlautaItem) instead reads its keys each frame
+// in LeerTeclas and sounds the held note for as long as its key is down.
 using System.Runtime.CompilerServices;
 using BepInEx;
 using BepInEx.Configuration;
@@ -32,18 +32,25 @@ namespace LaudMod
         {
             PrefabsDirectory directory = PrefabsDirectory.instance;
             if (directory == null || directory.shipItems[2] is InstrumentoItem) return;
-            GameObject lute = new GameObject("lute");
-            lute.SetActive(false);
-            lute.transform.SetParent(directory.transform, false);
-            lute.AddComponent<SaveablePrefab>().prefabIndex = 2;
-            InstrumentoItem item = lute.AddComponent<InstrumentoItem>();
+            Place<InstrumentoItem>(directory, 2, "lute");
+            Place<FlautaItem>(directory, 4, "flute");
+        }
+
+        /// <summary>The mod's instrument in the directory's slot, in place of the game's item.</summary>
+        private static void Place<T>(PrefabsDirectory directory, int slot, string name) where T : InstrumentoItem
+        {
+            GameObject instrument = new GameObject(name);
+            instrument.SetActive(false);
+            instrument.transform.SetParent(directory.transform, false);
+            instrument.AddComponent<SaveablePrefab>().prefabIndex = slot;
+            T item = instrument.AddComponent<T>();
             item.amount = 1f;
             item.sold = true;
-            lute.AddComponent<Rigidbody>().isKinematic = true;
-            item.itemRigidbodyC = lute.AddComponent<ItemRigidbody>();
-            lute.AddComponent<AudioSource>().playOnAwake = false;
-            directory.directory[2] = lute;
-            directory.shipItems[2] = item;
+            instrument.AddComponent<Rigidbody>().isKinematic = true;
+            item.itemRigidbodyC = instrument.AddComponent<ItemRigidbody>();
+            instrument.AddComponent<AudioSource>().playOnAwake = false;
+            directory.directory[slot] = instrument;
+            directory.shipItems[slot] = item;
         }
     }
 
