@@ -18,9 +18,24 @@ namespace SailwindCoop.Tests
     {
         private static readonly Stopwatch Clock = Stopwatch.StartNew();
 
+        private static int _nextPort = 20000 + new Random().Next(10000);
+
+        /// <summary>
+        /// A free UDP port for a test's session, each test its own, below the system's ephemeral ports
+        /// (from 32768): a game's own sockets take those, and could take a port the system had just
+        /// handed out here before the test's host binds it.
+        /// </summary>
         internal static int FreePort()
         {
-            using (var probe = new UdpClient(0)) return ((IPEndPoint)probe.Client.LocalEndPoint).Port;
+            while (true)
+            {
+                int port = Interlocked.Increment(ref _nextPort);
+                try
+                {
+                    using (new UdpClient(port)) return port;
+                }
+                catch (SocketException) { }
+            }
         }
 
         private static CoopNet NewNet(string name, int port, int maxClients = 4)
