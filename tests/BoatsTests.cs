@@ -68,7 +68,7 @@ namespace SailwindCoop.Tests
                 Assert.Contains("for sale bottle, lantern", host.Run("show shopkeeper"));
 
                 guest.Run("do shopkeeper BuyItem shopkeeper/bottle");
-                Assert.Contains("for sale lantern", guest.Run("show shopkeeper"));
+                WaitForShown(guest, "shopkeeper", "for sale lantern");
                 WaitForShown(host, "shopkeeper", "for sale lantern");
             }
         }

@@ -59,6 +59,16 @@ public class PrefabsDirectory : MonoBehaviour
 
     private GameObject Prefab(int index, string name, float amount) => Prefab<ShipItem>(index, name, amount);
 
+    /// <summary>A mod's item in slot <paramref name="index"/>, in place of the game's; it holds <paramref name="amount"/>.</summary>
+    public T Replace<T>(int index, string name, float amount = 1f) where T : ShipItem
+    {
+        GameObject prefab = Prefab<T>(index, name, amount);
+        directory[index] = prefab;
+        T item = prefab.GetComponent<T>();
+        shipItems[index] = item;
+        return item;
+    }
+
     private GameObject Prefab<T>(int index, string name, float amount) where T : ShipItem
     {
         var prefab = new GameObject(name);

@@ -27,29 +27,14 @@ namespace BetterFishing
         {
             PrefabsDirectory directory = PrefabsDirectory.instance;
             if (directory == null || directory.shipItems[1] is ShipItemCrate) return;
-            ShipItemCrate crate = Place<ShipItemCrate>(directory, 1, "fish crate", 0f);
+            ShipItemCrate crate = directory.Replace<ShipItemCrate>(1, "fish crate", 0f);
             crate.gameObject.AddComponent<CrateInventory>();
-            ShipItemHammer hammer = Place<ShipItemHammer>(directory, 2, "hammer", 1f);
+            ShipItemHammer hammer = directory.Replace<ShipItemHammer>(2, "hammer", 1f);
             hammer.gameObject.AddComponent<HammerCrateSealer>().hammer = hammer;
-            Place<ShipItem>(directory, 3, "nails", 10f);
-            Place<ShipItem>(directory, 4, "fish", 1f);
+            directory.Replace<ShipItem>(3, "nails", 10f);
+            directory.Replace<ShipItem>(4, "fish", 1f);
         }
 
-        private static T Place<T>(PrefabsDirectory directory, int index, string name, float amount) where T : ShipItem
-        {
-            var prefab = new GameObject(name);
-            prefab.SetActive(false);
-            prefab.transform.SetParent(directory.transform, false);
-            prefab.AddComponent<SaveablePrefab>().prefabIndex = index;
-            T item = prefab.AddComponent<T>();
-            item.amount = amount;
-            item.sold = true;
-            prefab.AddComponent<Rigidbody>().isKinematic = true;
-            item.itemRigidbodyC = prefab.AddComponent<ItemRigidbody>();
-            directory.directory[index] = prefab;
-            directory.shipItems[index] = item;
-            return item;
-        }
     }
 
     /// <summary>What the mod knows of a fish: the prefab index of its item and of its crate's kind.</summary>

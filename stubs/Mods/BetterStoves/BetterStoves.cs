@@ -65,7 +65,7 @@ namespace BetterStoves
             PrefabsDirectory directory = PrefabsDirectory.instance;
             if (directory == null || directory.shipItems[2] is ShipItemStove) return;
 
-            ShipItemStove stove = Item<ShipItemStove>(directory, 2, "stove");
+            ShipItemStove stove = directory.Replace<ShipItemStove>(2, "stove");
             var door = new GameObject("oven door");
             door.transform.SetParent(stove.transform, false);
             var leaf = new GameObject("oven door leaf");
@@ -77,7 +77,7 @@ namespace BetterStoves
             hinge.openRot = Quaternion.Euler(0f, 100f, 0f);
 
             // A pot of fish stew, ready to serve.
-            ShipItemSoup pot = Item<ShipItemSoup>(directory, 4, "soup pot");
+            ShipItemSoup pot = directory.Replace<ShipItemSoup>(4, "soup pot");
             pot.currentWater = 48f;
             pot.currentEnergy = 24f;
             SoupStock stock = pot.gameObject.AddComponent<SoupStock>();
@@ -85,24 +85,7 @@ namespace BetterStoves
             stock.protPerUnit = 0.75f;
             stock.heat = 60f;
 
-            Item<ShipItemBottle>(directory, 1, "mug").amount = 0f;
-        }
-
-        /// <summary>The mod's item in the directory's slot, in place of the game's.</summary>
-        private static T Item<T>(PrefabsDirectory directory, int slot, string name) where T : ShipItem
-        {
-            var prefab = new GameObject(name);
-            prefab.SetActive(false);
-            prefab.transform.SetParent(directory.transform, false);
-            prefab.AddComponent<SaveablePrefab>().prefabIndex = slot;
-            T item = prefab.AddComponent<T>();
-            item.amount = 1f;
-            item.sold = true;
-            prefab.AddComponent<Rigidbody>().isKinematic = true;
-            item.itemRigidbodyC = prefab.AddComponent<ItemRigidbody>();
-            directory.directory[slot] = prefab;
-            directory.shipItems[slot] = item;
-            return item;
+            directory.Replace<ShipItemBottle>(1, "mug").amount = 0f;
         }
     }
 

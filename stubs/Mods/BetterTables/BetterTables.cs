@@ -20,20 +20,10 @@ namespace BetterTables
         {
             PrefabsDirectory directory = PrefabsDirectory.instance;
             if (directory == null || directory.shipItems[4].GetComponent<AutoLevel>() != null) return;
-            GameObject table = new GameObject("table");
-            table.SetActive(false);
-            table.transform.SetParent(directory.transform, false);
-            table.AddComponent<SaveablePrefab>().prefabIndex = 4;
-            ShipItem item = table.AddComponent<ShipItem>();
-            item.amount = 1f;
-            item.sold = true;
-            table.AddComponent<Rigidbody>().isKinematic = true;
-            item.itemRigidbodyC = table.AddComponent<ItemRigidbody>();
-            AutoLevel level = table.AddComponent<AutoLevel>();
+            ShipItem item = directory.Replace<ShipItem>(4, "table");
+            AutoLevel level = item.gameObject.AddComponent<AutoLevel>();
             level.shipItem = item;
             level.locking = true;
-            directory.directory[4] = table;
-            directory.shipItems[4] = item;
         }
     }
 

@@ -25,18 +25,8 @@ namespace HangingHammock
         {
             PrefabsDirectory directory = PrefabsDirectory.instance;
             if (directory == null || directory.shipItems[4] is ShipItemBed) return;
-            var hammock = new GameObject("hammock");
-            hammock.SetActive(false);
-            hammock.transform.SetParent(directory.transform, false);
-            hammock.AddComponent<SaveablePrefab>().prefabIndex = 4;
-            ShipItemBed item = hammock.AddComponent<ShipItemBed>();
-            item.amount = 1f;
-            item.sold = true;
-            hammock.AddComponent<Rigidbody>().isKinematic = true;
-            item.itemRigidbodyC = hammock.AddComponent<ItemRigidbody>();
-            hammock.AddComponent<HammockHanger>().item = item;
-            directory.directory[4] = hammock;
-            directory.shipItems[4] = item;
+            ShipItemBed item = directory.Replace<ShipItemBed>(4, "hammock");
+            item.gameObject.AddComponent<HammockHanger>().item = item;
         }
     }
 

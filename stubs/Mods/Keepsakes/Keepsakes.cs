@@ -39,26 +39,9 @@ namespace AdornosMod
             PrefabsDirectory directory = PrefabsDirectory.instance;
             if (directory == null || directory.shipItems[6] is IncensoItem) return;
             // Its smoke waits for the burner to be lit.
-            ParticleSystem.MainModule smoke = Item<IncensoItem>(directory, 6, "incense burner").gameObject.AddComponent<ParticleSystem>().main;
+            ParticleSystem.MainModule smoke = directory.Replace<IncensoItem>(6, "incense burner").gameObject.AddComponent<ParticleSystem>().main;
             smoke.playOnAwake = false;
-            Item<EspaderoItem>(directory, 4, "sword rack");
-        }
-
-        /// <summary>The mod's item in the directory's slot, in place of the game's.</summary>
-        private static T Item<T>(PrefabsDirectory directory, int slot, string name) where T : ShipItem
-        {
-            var prefab = new GameObject(name);
-            prefab.SetActive(false);
-            prefab.transform.SetParent(directory.transform, false);
-            prefab.AddComponent<SaveablePrefab>().prefabIndex = slot;
-            T item = prefab.AddComponent<T>();
-            item.amount = 1f;
-            item.sold = true;
-            prefab.AddComponent<Rigidbody>().isKinematic = true;
-            item.itemRigidbodyC = prefab.AddComponent<ItemRigidbody>();
-            directory.directory[slot] = prefab;
-            directory.shipItems[slot] = item;
-            return item;
+            directory.Replace<EspaderoItem>(4, "sword rack");
         }
 
         /// <summary>Holds an item still on what carries it, or lets it go to fall.</summary>

@@ -39,18 +39,7 @@ namespace LaudMod
         /// <summary>The mod's instrument in the directory's slot, in place of the game's item.</summary>
         private static void Place<T>(PrefabsDirectory directory, int slot, string name) where T : InstrumentoItem
         {
-            GameObject instrument = new GameObject(name);
-            instrument.SetActive(false);
-            instrument.transform.SetParent(directory.transform, false);
-            instrument.AddComponent<SaveablePrefab>().prefabIndex = slot;
-            T item = instrument.AddComponent<T>();
-            item.amount = 1f;
-            item.sold = true;
-            instrument.AddComponent<Rigidbody>().isKinematic = true;
-            item.itemRigidbodyC = instrument.AddComponent<ItemRigidbody>();
-            instrument.AddComponent<AudioSource>().playOnAwake = false;
-            directory.directory[slot] = instrument;
-            directory.shipItems[slot] = item;
+            directory.Replace<T>(slot, name).gameObject.AddComponent<AudioSource>().playOnAwake = false;
         }
     }
 

@@ -22,22 +22,12 @@ public class HornPlugin : BaseUnityPlugin
     {
         PrefabsDirectory directory = PrefabsDirectory.instance;
         if (directory == null || directory.shipItems[6] is HornItem) return;
-        GameObject horn = new GameObject("horn");
-        horn.SetActive(false);
-        horn.transform.SetParent(directory.transform, false);
-        horn.AddComponent<SaveablePrefab>().prefabIndex = 6;
-        HornItem item = horn.AddComponent<HornItem>();
-        item.amount = 1f;
-        item.sold = true;
-        horn.AddComponent<Rigidbody>().isKinematic = true;
-        item.itemRigidbodyC = horn.AddComponent<ItemRigidbody>();
-        AudioSource sound = horn.AddComponent<AudioSource>();
+        HornItem item = directory.Replace<HornItem>(6, "horn");
+        AudioSource sound = item.gameObject.AddComponent<AudioSource>();
         sound.playOnAwake = false;
         sound.clip = AudioClip.Create("horn blast", 44100, 1, 44100, false);
         sound.loop = true;
         sound.volume = HornVolume;
-        directory.directory[6] = horn;
-        directory.shipItems[6] = item;
     }
 }
 

@@ -45,19 +45,9 @@ namespace Vittles
         {
             PrefabsDirectory directory = PrefabsDirectory.instance;
             if (directory == null || directory.directory[2].GetComponent<JarItem>() != null) return;
-            var prefab = new GameObject("jar");
-            prefab.SetActive(false);
-            prefab.transform.SetParent(directory.transform, false);
-            prefab.AddComponent<SaveablePrefab>().prefabIndex = 2;
-            ShipItemBottle jar = prefab.AddComponent<ShipItemBottle>();
-            jar.amount = 0f;
+            ShipItemBottle jar = directory.Replace<ShipItemBottle>(2, "jar", 0f);
             jar.health = 1f;
-            jar.sold = true;
-            prefab.AddComponent<Rigidbody>().isKinematic = true;
-            jar.itemRigidbodyC = prefab.AddComponent<ItemRigidbody>();
-            prefab.AddComponent<JarItem>();
-            directory.directory[2] = prefab;
-            directory.shipItems[2] = jar;
+            jar.gameObject.AddComponent<JarItem>();
         }
 
         /// <summary>The item's save id, 0 for none.</summary>
