@@ -198,13 +198,8 @@ namespace SailwindCoop.Runtime
             Net.On<FinancedCargoMsg>((msg, peer) => Financed.Receive(msg));
             Office = new OfficeStateSync(Net);
             Net.On<OfficeStateMsg>((msg, peer) => Office.Receive(msg));
-            // A guest that has loaded the world gets the host's financed cargo and trade office.
-            Net.On<ClientWorldLoadedMsg>((msg, peer) =>
-            {
-                if (!msg.Ok) return;
-                Financed.SendBaseline(peer);
-                Office.SendBaseline(peer);
-            });
+            // A guest that has loaded the world gets the host's state of it.
+            Net.On<ClientWorldLoadedMsg>((msg, peer) => { if (msg.Ok) SendWorldBaseline(peer); });
             PlayerSounds = new PlayerActionSoundSync(Net);
             Net.On<PlayerSoundMsg>(PlayerSounds.OnMessage);
             DeckForces = new DeckForceSync(Net);
@@ -242,12 +237,8 @@ namespace SailwindCoop.Runtime
             Forage = new ForageSync(Net);
             Net.On<ForageTakenMsg>(Forage.OnForageTaken);
             Net.On<HookAttachmentMsg>(HooksHangMoreCompat.OnRemoteAttachment);
-            // A guest that has loaded the world gets the host's hook attachments.
-            Net.On<ClientWorldLoadedMsg>((msg, peer) => { if (msg.Ok) HooksHangMoreCompat.ResyncTo(peer); });
             Net.On<ClotheslineRequestMsg>(ClotheslineCompat.OnRequest);
             Net.On<ClotheslineStateMsg>((msg, peer) => ClotheslineCompat.OnState(msg));
-            // A guest that has loaded the world gets the host's clotheslines.
-            Net.On<ClientWorldLoadedMsg>((msg, peer) => { if (msg.Ok) ClotheslineCompat.ResyncTo(peer); });
             Net.On<CrewNoteMsg>(CrewMusic.Receive);
             Net.On<VittlesPourRequestMsg>(BetterStovesCompat.OnVittlesPour);
             Net.On<SoupMugStateMsg>(BetterStovesCompat.OnRemote);
@@ -255,32 +246,18 @@ namespace SailwindCoop.Runtime
             Net.On<VittlesActionMsg>(VittlesCompat.OnAction);
             // The host's refusal of this player's action, shown to the player.
             Net.On<GameplayNoticeMsg>((msg, peer) => { if (Net.IsHostPeer(peer)) Notice(msg.Detail); });
-            // A guest that has loaded the world gets the host's soup mugs.
-            Net.On<ClientWorldLoadedMsg>((msg, peer) => { if (msg.Ok) BetterStovesCompat.ResyncTo(peer); });
             Net.On<AlarmClockStateMsg>(AlarmClockCompat.OnRemote);
-            // A guest that has loaded the world gets the host's alarms.
-            Net.On<ClientWorldLoadedMsg>((msg, peer) => { if (msg.Ok) AlarmClockCompat.ResyncTo(peer); });
             Net.On<EconomicEventsStateMsg>(EconomicEventsCompat.OnRemote);
-            // A guest that has loaded the world gets the host's economic events.
-            Net.On<ClientWorldLoadedMsg>((msg, peer) => { if (msg.Ok) EconomicEventsCompat.ResyncTo(peer); });
             Net.On<ResyncRequestMsg>(OnResyncRequest);
             Climate = new ClimateCompat(Net);
             Net.On<ClimateStateMsg>((msg, peer) => Climate.Receive(msg));
-            // A guest that has loaded the world gets the host's pressure state.
-            Net.On<ClientWorldLoadedMsg>((msg, peer) => { if (msg.Ok) Climate.Resync(); });
             BetterStorm = new BetterStormCompat(Net);
             Storms = new StormSync(Net, BetterStorm);
             Net.On<StormStateMsg>(Storms.Receive);
             Net.On<SailPaintMsg>(SailCustomizationCompat.Receive);
-            // A guest that has loaded the world gets the host's sail paint, then the baseline's end.
-            Net.On<ClientWorldLoadedMsg>((msg, peer) => { if (msg.Ok) SailCustomizationCompat.ResyncTo(peer); });
             Net.On<ThrowingHookPullMsg>(ThrowingHooksCompat.OnPull);
             Net.On<SeaLifeMsg>((msg, peer) => SeaLifeCompat.Receive(msg));
-            // A guest that has loaded the world gets the host's wildlife.
-            Net.On<ClientWorldLoadedMsg>((msg, peer) => { if (msg.Ok) SeaLifeCompat.ResyncTo(peer); });
             Net.On<KeepsakeStateMsg>(SailorsKeepsakesCompat.OnRemote);
-            // A guest that has loaded the world gets the host's racks, stands and lit incense.
-            Net.On<ClientWorldLoadedMsg>((msg, peer) => { if (msg.Ok) SailorsKeepsakesCompat.ResyncTo(peer); });
             Refits = new ShipyardSync(Net);
             Net.On<RefitRequestMsg>(Refits.Receive);
             Net.On<RefitStateMsg>(Refits.Receive);
@@ -572,13 +549,24 @@ namespace SailwindCoop.Runtime
         private void OnResyncRequest(ResyncRequestMsg msg, NetPeer peer)
         {
             if (Net.Role != Role.Host || msg.Domain != ResyncDomain.World || !Net.IsMemberReady(Net.PlayerNetIdForPeer(peer))) return;
+            SendWorldBaseline(peer);
+        }
+
+        /// <summary>
+        /// The host's state of the world that the save does not carry, to a guest in it: financed
+        /// cargo, the trade office, hook attachments, clotheslines, soup mugs, alarms, economic
+        /// events, the pressure state, sail paint (then the baseline's end), wildlife, and the
+        /// keepsakes' racks, stands and lit incense.
+        /// </summary>
+        private void SendWorldBaseline(NetPeer peer)
+        {
             Financed.SendBaseline(peer);
             Office.SendBaseline(peer);
             HooksHangMoreCompat.ResyncTo(peer);
             ClotheslineCompat.ResyncTo(peer);
+            BetterStovesCompat.ResyncTo(peer);
             AlarmClockCompat.ResyncTo(peer);
             EconomicEventsCompat.ResyncTo(peer);
-            BetterStovesCompat.ResyncTo(peer);
             Climate.Resync();
             SailCustomizationCompat.ResyncTo(peer);
             SeaLifeCompat.ResyncTo(peer);
