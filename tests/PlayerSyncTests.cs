@@ -130,6 +130,20 @@ namespace SailwindCoop.Tests
             }
         }
 
+        /// <summary>Waits until the guest shows <paramref name="guestObject"/> within a few metres of the host's <paramref name="hostObject"/>, wherever that moves meanwhile.</summary>
+        internal static void WaitNearHosts(GameHostProcess host, string hostObject, GameHostProcess guest, string guestObject)
+        {
+            var limit = Stopwatch.StartNew();
+            while (true)
+            {
+                Vector3 theirs = Position(host.Run("show " + hostObject));
+                string shown = guest.Run("show " + guestObject);
+                if (shown.Contains("position") && Vector3.Distance(Position(shown), theirs) < 5f) return;
+                if (limit.Elapsed.TotalSeconds > 10) throw new TimeoutException("the guest's " + guestObject + " never came to the host's at " + theirs + ":\n" + shown);
+                guest.Run("wait 0.2");
+            }
+        }
+
         internal static Vector3 Position(string shown)
         {
             Match m = Regex.Match(shown, @"position \(([-\d.]+), ([-\d.]+), ([-\d.]+)\)");

@@ -6,6 +6,7 @@ using System.Linq;
 using UnityEngine;
 using Xunit;
 using static SailwindCoop.Tests.CoopWindowTests;
+using static SailwindCoop.Tests.PlayerSyncTests;
 
 namespace SailwindCoop.Tests
 {
@@ -22,7 +23,7 @@ namespace SailwindCoop.Tests
                 // The host's storm is far from where the guest's own would drift; the guest's
                 // storm comes to it.
                 host.Run("do \"storm 2\" position 5000 0 5000");
-                WaitForStorm(host, guest, "storm 2");
+                WaitNearHosts(host, "storm 2", guest, "storm 2");
             }
         }
 
@@ -37,30 +38,8 @@ namespace SailwindCoop.Tests
                 // The guest has the magnetic mist turned off, the host on: the guest's mist
                 // comes on with the host's, and is where the host's is.
                 host.Run("do MagneticMist position -2000 0 3000");
-                WaitForStorm(host, guest, "MagneticMist");
+                WaitNearHosts(host, "MagneticMist", guest, "MagneticMist");
             }
-        }
-
-        /// <summary>Waits until the guest shows the storm within a few metres of the host's.</summary>
-        private static void WaitForStorm(GameHostProcess host, GameHostProcess guest, string storm)
-        {
-            var limit = Stopwatch.StartNew();
-            while (true)
-            {
-                Vector3 theirs = Position(host.Run("show " + storm));
-                string shown = guest.Run("show " + storm);
-                if (shown.Contains("position") && Vector3.Distance(Position(shown), theirs) < 5f) return;
-                if (limit.Elapsed.TotalSeconds > 10) throw new TimeoutException("the guest's " + storm + " never came to the host's at " + theirs + ":\n" + shown);
-                guest.Run("wait 0.2");
-            }
-        }
-
-        private static Vector3 Position(string shown)
-        {
-            string line = shown.Split('\n').First(l => l.Trim().StartsWith("position "));
-            float[] v = line.Trim().Substring("position ".Length).Trim('(', ')', ' ', '\r')
-                .Split(',').Select(s => float.Parse(s, CultureInfo.InvariantCulture)).ToArray();
-            return new Vector3(v[0], v[1], v[2]);
         }
 
         /// <summary>Installs Better Storm's stand-in in the game folder's plug-ins, with the magnetic mist on or off.</summary>
