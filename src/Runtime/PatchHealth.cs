@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using HarmonyLib;
 
@@ -50,6 +51,27 @@ namespace SailwindCoop.Runtime
             Installed++;
             return true;
         }
+
+        /// <summary>
+        /// Counts a hook that is looked up, not installed: its method, declared on the type with
+        /// parameters of those type names (none when null), is there, and nothing it needs is
+        /// unhealthy (<paramref name="requirement"/> says what is, or is null).
+        /// </summary>
+        public void InspectNames(Type type, string typeName, string method, string[] parameters, string requirement)
+        {
+            Total++;
+            string[] names = parameters ?? new string[0];
+            string signature = typeName + "." + method + "(" + string.Join(", ", names) + ")";
+            if (type == null || !Array.Exists(type.GetMethods(AccessTools.allDeclared), m => m.Name == method && ParameterNames(m).SequenceEqual(names)))
+                _problems.Add("missing " + signature);
+            else if (requirement != null)
+                _problems.Add(signature + ": " + requirement);
+            else
+                Installed++;
+        }
+
+        private static IEnumerable<string> ParameterNames(MethodInfo method) =>
+            method.GetParameters().Select(p => p.ParameterType.Name);
 
         public static string Signature(string type, string method, Type[] args)
         {

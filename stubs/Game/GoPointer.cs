@@ -6,7 +6,9 @@
 // forward with throwForce times the charge past the delay (at most 1), for one physics step. The
 // buttons the pointer presses (clickedButton, and the stickyClickedButton it keeps pressed) are
 // private, as in the game; their release calls are on GoPointerButton, and the item's rigid-body
-// side is ItemRigidbody, whose body lies still (kinematic) until a pointer lets go of the item.
+// side is ItemRigidbody, whose body lies still (kinematic) until a pointer lets go of the item. A held
+// item's PickupCollisionChecker keeps the colliders it touches.
+using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -150,6 +152,9 @@ public partial class ShipItem
     /// <summary>How far before the pointer the item is carried, in metres.</summary>
     public float holdDistance = 0.8f;
 
+    /// <summary>The checker of what the item, in hand, would be put down into, or null.</summary>
+    public PickupCollisionChecker colChecker;
+
     /// <summary>The item's rigid-body side, or null.</summary>
     public ItemRigidbody GetItemRigidbody() => itemRigidbodyC;
 }
@@ -200,4 +205,14 @@ public class ItemRigidbody : MonoBehaviour
 
     /// <summary>The box the item is in, or null.</summary>
     public ShipItem GetCurrentBox() => currentBox;
+}
+
+/// <summary>
+/// The checker of a held item: the colliders that the item's trigger touches, which keep it from being
+/// put down into them. Only that record is here; nothing in this small world fills it.
+/// </summary>
+public class PickupCollisionChecker : MonoBehaviour
+{
+    /// <summary>The colliders the held item touches, each added on its trigger's enter and removed on its exit.</summary>
+    public List<Collider> touching = new List<Collider>();
 }

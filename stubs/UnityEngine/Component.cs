@@ -1,6 +1,7 @@
 // Stand-in for the Unity engine: components, behaviours and MonoBehaviour, whose messages
 // (Awake, OnEnable, Start, Update, ...) the frame loop in Scene sends.
 using System;
+using System.Collections.Generic;
 
 namespace UnityEngine
 {
@@ -32,6 +33,12 @@ namespace UnityEngine
         public Component GetComponentInChildren(Type type, bool includeInactive = false) =>
             Array.Find(transform.GetComponentsInChildren<Component>(includeInactive), type.IsInstanceOfType);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => transform.GetComponentsInChildren<T>(includeInactive);
+        /// <summary>Fills <paramref name="result"/> (emptied first) with the components, so a caller can reuse one list.</summary>
+        public void GetComponentsInChildren<T>(bool includeInactive, List<T> result)
+        {
+            result.Clear();
+            result.AddRange(GetComponentsInChildren<T>(includeInactive));
+        }
         public T GetComponentInParent<T>() => transform.GetComponentInParent<T>();
         public Component GetComponentInParent(Type type)
         {
