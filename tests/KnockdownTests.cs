@@ -1,7 +1,5 @@
 using System;
 using System.Diagnostics;
-using System.Globalization;
-using System.Text.RegularExpressions;
 using SailwindCoop.Sync;
 using UnityEngine;
 using Xunit;
@@ -63,14 +61,6 @@ namespace SailwindCoop.Tests
         }
 
         /// <summary>How far the shown object's up is tipped from the world's up, in degrees.</summary>
-        private static float Tilt(string shown)
-        {
-            Match m = Regex.Match(shown, @"rotation \(([-\d.]+), ([-\d.]+), ([-\d.]+)\)");
-            if (!m.Success) throw new FormatException("no rotation in:\n" + shown);
-            var euler = new Vector3(Parse(m.Groups[1].Value), Parse(m.Groups[2].Value), Parse(m.Groups[3].Value));
-            return Vector3.Angle(Quaternion.Euler(euler) * Vector3.up, Vector3.up);
-        }
-
-        private static float Parse(string text) => float.Parse(text, CultureInfo.InvariantCulture);
+        private static float Tilt(string shown) => Vector3.Angle(PlayerSyncTests.Rotation(shown) * Vector3.up, Vector3.up);
     }
 }

@@ -25,7 +25,7 @@ namespace SailwindCoop.Tests
             }
         }
 
-        private static void Until(GameHostProcess game, string command, Func<string, bool> done, string failure)
+        internal static void Until(GameHostProcess game, string command, Func<string, bool> done, string failure)
         {
             var limit = Stopwatch.StartNew();
             string shown;

@@ -7,6 +7,7 @@ using SailwindCoop.Sync;
 using UnityEngine;
 using Xunit;
 using static SailwindCoop.Tests.CoopWindowTests;
+using static SailwindCoop.Tests.PlayerSoundTests;
 
 namespace SailwindCoop.Tests
 {
@@ -69,6 +70,34 @@ namespace SailwindCoop.Tests
                 guest.Run("key Space");
                 Assert.Contains("control on", guest.Run("show player"));
                 WaitForAvatar(host, "avatar Bo/body", Position(standing));
+            }
+        }
+
+        [Fact]
+        public void TheGuestsLeanKeyLeansItOnTheRailAndTheHostSeesItsAvatarLeanOverIt()
+        {
+            int port = CoopNetTests.FreePort();
+            string guestGame = Game(port, "Bo");
+            File.AppendAllText(Path.Combine(guestGame, "BepInEx", "config", "sailwindcoop.cfg"), "[Keys]\nLeanKey = L\n");
+            using (var host = new GameHostProcess(Game(port, "Anne")))
+            using (var guest = new GameHostProcess(guestGame))
+            {
+                HostAndJoin(host, guest, port);
+                guest.Run("key F8");
+                // On deck beside the starboard rail, facing it.
+                guest.Run("do player position 1 1.9 -1");
+                guest.Run("do player rotation 0 90 0");
+                WaitForAvatar(host, "avatar Bo", new Vector3(1f, 1.9f, -1f));
+
+                guest.Run("key L");
+                Assert.True(guest.Printed("[PlayerSit] leaning (mode=Rail"));
+                Assert.Contains("control off", guest.Run("show player"));
+                // The host sees the guest's body bend over the rail, toward +x.
+                Until(host, "show avatar Bo/body", shown => (Rotation(shown) * Vector3.up).x > 0.35f, "Bo's avatar never leaned over the rail");
+
+                guest.Run("key Space");
+                Assert.Contains("control on", guest.Run("show player"));
+                Until(host, "show avatar Bo/body", shown => (Rotation(shown) * Vector3.up).y > 0.999f, "Bo's avatar never stood up");
             }
         }
 
@@ -144,10 +173,15 @@ namespace SailwindCoop.Tests
             }
         }
 
-        internal static Vector3 Position(string shown)
+        internal static Vector3 Position(string shown) => Shown(shown, "position");
+
+        /// <summary>The shown object's rotation, from its world Euler angles.</summary>
+        internal static Quaternion Rotation(string shown) => Quaternion.Euler(Shown(shown, "rotation"));
+
+        private static Vector3 Shown(string shown, string what)
         {
-            Match m = Regex.Match(shown, @"position \(([-\d.]+), ([-\d.]+), ([-\d.]+)\)");
-            if (!m.Success) throw new FormatException("no position in:\n" + shown);
+            Match m = Regex.Match(shown, what + @" \(([-\d.]+), ([-\d.]+), ([-\d.]+)\)");
+            if (!m.Success) throw new FormatException("no " + what + " in:\n" + shown);
             return new Vector3(Parse(m.Groups[1].Value), Parse(m.Groups[2].Value), Parse(m.Groups[3].Value));
         }
 

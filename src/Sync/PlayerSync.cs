@@ -405,6 +405,7 @@ namespace SailwindCoop.Sync
                 // Seated, the body sinks to the seat. The avatar has no hips to measure until it
                 // wears a model, so the drop is the standard one.
                 body.localPosition = remote.Posture == PlayerPosture.Seated ? Vector3.down * SitGeometry.ComputeSitDrop(0f) : Vector3.zero;
+                body.localRotation = LeanTilt(remote.Posture);
                 Transform boat = remote.Frame == CoordFrame.Boat ? BoatLocator.FindByIndex(remote.Boat) : null;
                 float level = 0f;
                 bool shout = false, underwater = false;
@@ -414,6 +415,20 @@ namespace SailwindCoop.Sync
                     level, shout, underwater, Plugin.Cfg.VoiceVisualMode.Value);
                 remote.Audio.Tick(root);
             }
+        }
+
+        /// <summary>
+        /// Leaning, the body bends from the hips (its middle) until the head is as much lower as
+        /// PlayerSit lowers a leaning player's (SitGeometry.ComputeLeanHeadHeight): forward over a
+        /// rail, back against a wall. Upright in any other posture.
+        /// </summary>
+        private static Quaternion LeanTilt(PlayerPosture posture)
+        {
+            if (posture != PlayerPosture.LeaningOnRail && posture != PlayerPosture.LeaningBack) return Quaternion.identity;
+            bool rail = posture == PlayerPosture.LeaningOnRail;
+            float dip = EarHeight - SitGeometry.ComputeLeanHeadHeight(EarHeight, rail ? SitGeometry.LeanMode.Rail : SitGeometry.LeanMode.Back);
+            float angle = Mathf.Acos(1f - dip / EarHeight) * Mathf.Rad2Deg;
+            return Quaternion.Euler(rail ? angle : -angle, 0f, 0f);
         }
 
         /// <summary>

@@ -2,7 +2,7 @@
 // "slot{N}.save" in the game folder's "saves" folder. LoadGame builds the world from a slot (a new
 // world when the slot is empty): the player aboard the boat (PlayerEmbarkerNew; its controllers are
 // Refs.charController and Refs.ovrController; its PlayerCrouching lowers the head; its PlayerNeeds),
-// the boat with its deck (whose floor is a BoxCollider), its bed, its embark trigger, its rigid body
+// the boat with its deck (whose floor is a BoxCollider), its rail, its bed, its embark trigger, its rigid body
 // (afloat: the water holds it up) and the items on it, the sun, the storms (WeatherStorms), the port's townsfolk
 // (TownNPCSpawner), market (IslandMarket) and the forage spots ashore (ItemSpawners); SaveGame writes
 // the world back to the loaded slot.
@@ -335,6 +335,12 @@ public class SaveLoadManager : MonoBehaviour
         BoxCollider plank = floor.GetComponent<BoxCollider>();
         plank.center = new Vector3(0f, -0.05f, 0f);
         plank.size = new Vector3(3f, 0.1f, 8f);
+        // The starboard rail along the deck's edge, a metre high, that a player leans on.
+        var rail = new GameObject("rail", typeof(BoxCollider));
+        rail.transform.SetParent(deck.transform, false);
+        BoxCollider bulwark = rail.GetComponent<BoxCollider>();
+        bulwark.center = new Vector3(1.55f, 0.5f, 0f);
+        bulwark.size = new Vector3(0.1f, 1f, 8f);
         // The embark trigger over the deck, whose walk collider is the deck itself.
         var embark = new GameObject("embark collider", typeof(Collider)) { tag = "EmbarkCol" };
         embark.transform.SetParent(boat.transform, false);

@@ -284,6 +284,7 @@ namespace UnityEngine
         public static float Sin(float f) => (float)Math.Sin(f);
         public static float Cos(float f) => (float)Math.Cos(f);
         public static float Tan(float f) => (float)Math.Tan(f);
+        public static float Acos(float f) => (float)Math.Acos(f);
         /// <summary>1 for zero and positive values, -1 for negative ones, as Unity's.</summary>
         public static float Sign(float f) => f >= 0f ? 1f : -1f;
         public static float MoveTowards(float current, float target, float maxDelta) =>
