@@ -102,6 +102,31 @@ namespace SailwindCoop.Tests
         }
 
         [Fact]
+        public void AGuestWhoGoesOverboardSwimsAndItsAvatarSplashesInAndDripsOutInTheHostsWorld()
+        {
+            int port = CoopNetTests.FreePort();
+            using (var host = new GameHostProcess(Game(port, "Anne")))
+            using (var guest = new GameHostProcess(Game(port, "Bo")))
+            {
+                HostAndJoin(host, guest, port);
+                guest.Run("key F8");
+                WaitForAvatar(host, "avatar Bo", Position(guest.Run("show player")));
+
+                // Over the side, out of the boat's reach: the guest falls into the sea.
+                guest.Run("do player position 8 3 0");
+                Until(host, "show avatar Bo/CoopAvatarSplash", shown => shown.Contains("playing CoopSplash"), "Bo's avatar never splashed");
+                Assert.Contains("swimming", guest.Run("show player"));
+                Assert.Contains("error", host.Run("show avatar Bo/CoopWaterDrips"));
+
+                // Back aboard after a swim, the guest drips for a while.
+                guest.Run("wait 0.5");
+                guest.Run("do player position 1 1.9 0");
+                Assert.DoesNotContain("swimming", guest.Run("show player"));
+                WaitForShown(host, "avatar Bo/CoopWaterDrips", "playing");
+            }
+        }
+
+        [Fact]
         public void AnItemOnTheHostsBeltHangsAtItsAvatarInTheGuestsWorld()
         {
             int port = CoopNetTests.FreePort();

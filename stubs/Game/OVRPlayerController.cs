@@ -1,7 +1,9 @@
 // Stand-in for the game's player controller (OVRPlayerController, in Assembly-CSharp): the
 // behaviour on the player that turns the movement input into the body's motion through its
-// CharacterController. The stand-in moves nothing; it holds the motion it would apply next
-// (the private MoveThrottle) and is on or off as the game gives or takes the player's control.
+// CharacterController. The stand-in does not walk: it holds the motion it would apply next (the
+// private MoveThrottle), and a body aboard a boat or over a floor stays where it is put, on the
+// ground. Over open water nothing holds the body up: it falls, off the ground, until the sea holds
+// it at the surface. It is on or off as the game gives or takes the player's control.
 using UnityEngine;
 
 public class OVRPlayerController : MonoBehaviour
@@ -10,4 +12,27 @@ public class OVRPlayerController : MonoBehaviour
 #pragma warning disable CS0169
     private Vector3 MoveThrottle;
 #pragma warning restore CS0169
+
+    /// <summary>How fast the body falls, in m/s.</summary>
+    private float _fallSpeed;
+    private readonly Crest.SampleHeightHelper _water = new Crest.SampleHeightHelper();
+
+    private void Update()
+    {
+        Vector3 at = transform.position;
+        _water.Init(at);
+        float surface = 0f;
+        bool falling = GameState.currentBoat == null && Crest.OceanRenderer.Instance != null && _water.Sample(out surface)
+            && at.y > surface && !Physics.Raycast(at, Vector3.down, out _, float.PositiveInfinity, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore);
+        CharacterController body = GetComponent<CharacterController>();
+        if (body != null) body.isGrounded = !falling;
+        if (!falling)
+        {
+            _fallSpeed = 0f;
+            return;
+        }
+        _fallSpeed -= Physics.gravity.y * Time.deltaTime;
+        at.y = Mathf.Max(surface, at.y - _fallSpeed * Time.deltaTime);
+        transform.position = at;
+    }
 }

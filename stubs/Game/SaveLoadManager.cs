@@ -1,9 +1,10 @@
 // Stand-in for the game's save manager (Assembly-CSharp): the save slots 0..6 are files
 // "slot{N}.save" in the game folder's "saves" folder. LoadGame builds the world from a slot (a new
 // world when the slot is empty): the player aboard the boat (PlayerEmbarkerNew; its controllers are
-// Refs.charController and Refs.ovrController; its PlayerCrouching lowers the head; its PlayerNeeds),
+// Refs.charController and Refs.ovrController; its PlayerCrouching lowers the head; its PlayerNeeds; its PlayerSwimming),
 // the boat with its deck (whose floor is a BoxCollider), its rail, its bed, its embark trigger, its rigid body
-// (afloat: the water holds it up) and the items on it, the sun, the storms (WeatherStorms), the port's townsfolk
+// (afloat: the water holds it up) and the items on it, the sun, the storms (WeatherStorms), the sea
+// (the Crest ocean, flat), the port's townsfolk
 // (TownNPCSpawner), market (IslandMarket) and the forage spots ashore (ItemSpawners); SaveGame writes
 // the world back to the loaded slot.
 // The boat also has some water aboard (its BoatDamage), a bilge pump, a worn sail and a bowsprit
@@ -251,6 +252,8 @@ public class SaveLoadManager : MonoBehaviour
 
         if (Sun.sun == null) new GameObject("sun").AddComponent<Sun>();
         if (WeatherStorms.instance == null) new GameObject("weather").AddComponent<WeatherStorms>();
+        // The sea, flat at sea level (the ocean object's height, 0), where the boat floats.
+        if (Crest.OceanRenderer.Instance == null) new GameObject("ocean").AddComponent<Crest.OceanRenderer>();
         GameObject player = GameObject.FindWithTag("Player") ?? NewPlayer();
         SetRefs(player);
         Transform deck = DeckOf(boat);
@@ -296,6 +299,7 @@ public class SaveLoadManager : MonoBehaviour
         player.AddComponent<OVRPlayerController>();
         player.AddComponent<PlayerCrouching>();
         player.AddComponent<StepSounds>();
+        player.AddComponent<PlayerSwimming>();
         // The belt at the hips, its slots side by side.
         var belt = new GameObject("belt");
         belt.transform.SetParent(player.transform, false);

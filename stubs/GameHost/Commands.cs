@@ -196,7 +196,7 @@ namespace GameHost
         /// F2), "  parent P" ("none" at the root); for an item "  amount A, health H" (F2) and
         /// "  prefab index I, instance id J"; for a saveable scene object "  scene index K"; for the
         /// player (an object with a CharacterController) "  control on" when its controllers are on
-        /// (it can move), else "  control off"; for its needs "  food F, water W, sleep S, food debt D"
+        /// (it can move), else "  control off", and "  swimming" while it swims; for its needs "  food F, water W, sleep S, food debt D"
         /// (F3) and "  asleep" or "  awake"; for the sun "  time H, day D, timescale T" (H in hours, F3);
         /// "  held" for an item a pointer holds; for a particle system "  particles N live, M emitted,
         /// playing" (or "stopped"); for a market "  supply S, ..., traded T, prices P, ..." (F2, by good)
@@ -266,6 +266,7 @@ namespace GameHost
             {
                 OVRPlayerController mover = go.GetComponent<OVRPlayerController>();
                 Console.WriteLine("  control " + (body.enabled && (mover == null || mover.enabled) ? "on" : "off"));
+                if (PlayerSwimming.swimming) Console.WriteLine("  swimming");
                 // The player's purse: "  gold N, N, N", each currency.
                 Console.WriteLine("  gold " + string.Join(", ", PlayerGold.currency));
                 // The player's missions: "  journal MISSION; MISSION" (or "empty"), as Mission.ToString says.
