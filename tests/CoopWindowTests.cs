@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace SailwindCoop.Tests
@@ -59,6 +60,18 @@ namespace SailwindCoop.Tests
             while (!(shown = game.Run("show " + name)).Contains(text))
             {
                 if (limit.Elapsed.TotalSeconds > 10) throw new TimeoutException(name + " never showed '" + text + "':\n" + shown);
+                game.Run("wait 0.2");
+            }
+        }
+
+        /// <summary>Waits until the sun's time of day has moved on from what it shows now: the world runs.</summary>
+        internal static void WaitForTheSunToMove(GameHostProcess game)
+        {
+            string time = Regex.Match(game.Run("show sun"), @"time [\d.]+").Value;
+            var limit = Stopwatch.StartNew();
+            while (Regex.Match(game.Run("show sun"), @"time [\d.]+").Value == time)
+            {
+                if (limit.Elapsed.TotalSeconds > 20) throw new TimeoutException("the sun stayed at " + time);
                 game.Run("wait 0.2");
             }
         }

@@ -102,6 +102,19 @@ namespace SailwindCoop.Tests
         }
 
         [Fact]
+        public void AWorldHostedFromThePausePageRunsOnResume()
+        {
+            using (var host = new GameHostProcess(Game(CoopNetTests.FreePort(), "Anne")))
+            {
+                HostFromPausePage(host);
+                host.Run("click Back");
+                WaitForPage(host, "Resume");
+                host.Run("click Resume");
+                WaitForTheSunToMove(host);
+            }
+        }
+
+        [Fact]
         public void AGuestJoinsFromTheTitlePageLeavesJoinsAgainAndSeesTheHostInTheLanList()
         {
             int port = CoopNetTests.FreePort();

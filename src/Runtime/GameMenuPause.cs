@@ -53,7 +53,14 @@ namespace SailwindCoop.Runtime
             PatchHealth.Report("Menu pause", hooks);
         }
 
-        private static void BeforeMenuSwitch() => _timeScaleBeforeMenu = Time.timeScale;
+        /// <summary>
+        /// A stopped clock that no world pause explains is the menu's own stop, made while playing
+        /// alone before a session began from the menu: the clock from before that stop is kept.
+        /// </summary>
+        private static void BeforeMenuSwitch()
+        {
+            if (Time.timeScale > 0f || CoopBehaviour.Instance?.WorldGameplayPaused == true) _timeScaleBeforeMenu = Time.timeScale;
+        }
 
         /// <summary>In a session the world's clock is left as it was, whatever the menu did to it.</summary>
         private static void AfterMenuSwitch()
