@@ -161,6 +161,11 @@ namespace SailwindCoop.Tests
                 using (var host = new GameHostProcess(hostGame))
                 {
                     HostAndJoin(host, guest, port);
+                    // More rosters than the restarted host will have sent by the time the guest is back.
+                    host.Run("click Lock session");
+                    WaitForScreen(host, "Open session");
+                    host.Run("click Open session");
+                    WaitForScreen(host, "Lock session");
                     host.Kill();
                 }
                 WaitForScreen(guest, "Reconnecting to");
@@ -168,6 +173,10 @@ namespace SailwindCoop.Tests
                 {
                     HostWorld(host);
                     WaitForScreen(host, "Guest: Bo (Ready)");
+                    // The guest plays the restarted host's world as on a first join.
+                    Assert.Contains("Pause world", WaitForScreen(guest, "Host: Anne (Ready)"));
+                    WaitForTheSunToMove(guest);
+                    Assert.False(guest.Printed("Exception"));
                 }
             }
         }

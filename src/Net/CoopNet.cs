@@ -416,6 +416,8 @@ namespace SailwindCoop.Net
             LastDisconnectReason = "";
             LastError = "";
             Rejected = false;
+            // A restarted host numbers its rosters from 1 again.
+            _rosterRevision = 0;
             Clock.Restart();
             Registry.Reset();
         }
