@@ -35,8 +35,11 @@ namespace SailwindCoop.Tests
                     CoopNetTests.PumpUntil(() => Steam(host.RosterRaw.Length == 2), host);
                     using (var stranger = new GameHostProcess(GameHostProcess.NewGameFolder(), "--steam-id", strangerId.ToString(), SteamJoinLink.Token, hostId.ToString()))
                     {
-                        CoopNetTests.PumpUntil(() => Steam(stranger.Printed("timed out")), host);
+                        CoopNetTests.PumpUntil(() => Steam(stranger.Printed("Could not join")), host);
                         Assert.Equal(2, host.RosterRaw.Length);
+                        // The refusal says why, and the stranger's window gives the friends-only hint.
+                        stranger.Run("key F8");
+                        CoopWindowTests.WaitForScreen(stranger, "The host enabled 'Friends only' on Steam");
                     }
                 }
             }

@@ -468,9 +468,11 @@ namespace SailwindCoop.Net
         private void OnSessionRequest(SteamId user)
         {
             if (_relay == null) return;
-            if (_relay.IsBlocked(user) || (_relay.FriendsOnly && !new Friend(user).IsFriend))
+            // A stranger to a friends-only session is let in to be refused with the reason, as
+            // OnConnectionRequest refuses a locked or full session.
+            if (_relay.IsBlocked(user))
             {
-                _log.LogInfo("[Net] Refused a Steam session from " + user + (_relay.FriendsOnly ? " (friends only)" : " (blocked)"));
+                _log.LogInfo("[Net] Refused a Steam session from " + user + " (blocked)");
                 return;
             }
             _relay.Admit(user);
@@ -496,6 +498,10 @@ namespace SailwindCoop.Net
                 reason = reason ?? "Wrong protocol version: the host has " + Protocol.Version;
             }
             if (reason == null && Role != Role.Host) reason = "Not hosting";
+            // Friends only: the Steam user the guest names is a friend, and its packets came through that user's relay.
+            else if (reason == null && _relay != null && _relay.FriendsOnly &&
+                !(new Friend(member.SteamId).IsFriend && request.RemoteEndPoint.Equals(_bridge.EndPointOf(member.SteamId))))
+                reason = "The session is for the host's Steam friends only";
             else if (reason == null && !AcceptingClients) reason = "The session is locked";
             else if (reason == null && _members.Count >= _cfg.MaxClients.Value) reason = "The session is full";
             if (reason != null)
