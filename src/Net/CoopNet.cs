@@ -247,6 +247,7 @@ namespace SailwindCoop.Net
                 if (Role == Role.Host) SteamFriends.ClearRichPresence();
                 SteamNetworking.OnP2PSessionRequest -= OnSessionRequest;
                 _bridge.Dispose();
+                foreach (ulong peer in _relay.CloseAll()) SteamNetworking.CloseP2PSessionWithUser(peer);
                 _relay = null;
                 _bridge = null;
             }

@@ -42,6 +42,7 @@ namespace SailwindCoop.Runtime
                    msg.Contains("locked") ||
                    msg.Contains("removed by the host") ||
                    msg.Contains("removed by host") ||
+                   msg.Contains("session stopped") ||
                    msg.Contains("different world");
         }
 

@@ -147,7 +147,7 @@ namespace SailwindCoop.Runtime
 
         public string JoinDestination => (_pendingJoin ?? _target)?.Label ?? "";
         public string JoinProgress => Net.Role == Role.Client && Net.State == LinkState.Connecting
-            ? "Connecting to " + JoinDestination + "..."
+            ? "Connecting to " + JoinDestination
             : Transfer.Progress;
 
         private void Awake()
