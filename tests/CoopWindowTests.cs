@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace SailwindCoop.Tests
@@ -59,6 +60,18 @@ namespace SailwindCoop.Tests
             while (!(shown = game.Run("show " + name)).Contains(text))
             {
                 if (limit.Elapsed.TotalSeconds > 10) throw new TimeoutException(name + " never showed '" + text + "':\n" + shown);
+                game.Run("wait 0.2");
+            }
+        }
+
+        /// <summary>Waits until the sun's time of day has moved on from what it shows now: the world runs.</summary>
+        internal static void WaitForTheSunToMove(GameHostProcess game)
+        {
+            string time = Regex.Match(game.Run("show sun"), @"time [\d.]+").Value;
+            var limit = Stopwatch.StartNew();
+            while (Regex.Match(game.Run("show sun"), @"time [\d.]+").Value == time)
+            {
+                if (limit.Elapsed.TotalSeconds > 20) throw new TimeoutException("the sun stayed at " + time);
                 game.Run("wait 0.2");
             }
         }
@@ -148,6 +161,11 @@ namespace SailwindCoop.Tests
                 using (var host = new GameHostProcess(hostGame))
                 {
                     HostAndJoin(host, guest, port);
+                    // More rosters than the restarted host will have sent by the time the guest is back.
+                    host.Run("click Lock session");
+                    WaitForScreen(host, "Open session");
+                    host.Run("click Open session");
+                    WaitForScreen(host, "Lock session");
                     host.Kill();
                 }
                 WaitForScreen(guest, "Reconnecting to");
@@ -155,6 +173,10 @@ namespace SailwindCoop.Tests
                 {
                     HostWorld(host);
                     WaitForScreen(host, "Guest: Bo (Ready)");
+                    // The guest plays the restarted host's world as on a first join.
+                    Assert.Contains("Pause world", WaitForScreen(guest, "Host: Anne (Ready)"));
+                    WaitForTheSunToMove(guest);
+                    Assert.False(guest.Printed("Exception"));
                 }
             }
         }
