@@ -407,11 +407,14 @@ namespace GameHost
 
         private static float ParseFloat(string text) => float.Parse(text, CultureInfo.InvariantCulture);
 
-        /// <summary>The active object named <paramref name="name"/> or whose path ends with it.</summary>
+        /// <summary>The active object named <paramref name="name"/> or whose path ends with it; "#N" is the item of instance id N.</summary>
         private static GameObject FindObject(string name)
         {
             if (name.Length == 0) throw new ArgumentException("name an object");
-            return GameObject.Find(name) ?? throw new ArgumentException("no object \"" + name + "\"");
+            GameObject found = name[0] == '#'
+                ? UnityEngine.Object.FindObjectsOfType<SaveablePrefab>().FirstOrDefault(item => "#" + item.instanceId == name)?.gameObject
+                : GameObject.Find(name);
+            return found ?? throw new ArgumentException("no object \"" + name + "\"");
         }
 
         /// <summary>Splits at spaces; "double quotes" keep a word's spaces.</summary>
