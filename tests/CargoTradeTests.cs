@@ -33,8 +33,9 @@ namespace SailwindCoop.Tests
                 WaitFor(guest, "show market", after);
                 Assert.Contains("error", guest.Run("show crate"));
 
-                // The guest buys a crate back, which the host makes too; then both sell it at once:
-                // the host's own sale comes first, so the guest's is rejected and put back.
+                // The guest buys a crate back, which the host makes too; then the host takes it in
+                // hand at the market and the guest sells it: the host rejects the sale of an item in
+                // a player's hand, and the guest's game puts it back.
                 Assert.Contains("bought crate for 29", guest.Run("do market PurchaseGood 0"));
                 WaitForLog(guest, "[Trade] the host confirmed the trade");
                 // The purchase took a crate from the host's market and its price from the guest's gold.
@@ -42,17 +43,36 @@ namespace SailwindCoop.Tests
                 WaitFor(host, "show market", bought);
                 WaitFor(guest, "show market", bought);
                 WaitFor(host, "show crate", "position (120.00, 0.50, 87.50)");
-                Assert.Contains("sold crate for", host.Run("do market SellGood 0"));
+                host.Run("do player position 120 1.4 84");
+                host.Run("pick crate");
                 string hostBefore = Market(host);
-                WaitFor(guest, "show market", hostBefore.Substring(hostBefore.IndexOf("  gold", StringComparison.Ordinal)));
                 string guestBefore = Market(guest);
                 Assert.Contains("sold crate for", guest.Run("do market SellGood 0"));
                 WaitForLog(guest, "[Trade] the host rejected the trade");
                 // The guest's stock and purse are as before its sale, the host's untouched, and the
-                // crate, which the host's world no longer has, is not brought back.
+                // crate, which the host's world still has, is back.
                 Assert.Equal(guestBefore, Market(guest));
                 Assert.Equal(hostBefore, Market(host));
-                Assert.Contains("error", guest.Run("show crate"));
+                Assert.Contains("name crate", guest.Run("show crate"));
+            }
+        }
+
+        [Fact]
+        public void TheHostsPurchaseIsMadeInTheGuestsWorldAndAGuestsPurchaseAfterItTakesTheHostsNextId()
+        {
+            int port = CoopNetTests.FreePort();
+            using (var host = new GameHostProcess(Game(port, "Anne")))
+            using (var guest = new GameHostProcess(Game(port, "Bo")))
+            {
+                HostAndJoin(host, guest, port);
+                // The host's crate, the world's seventh item, lies at the guest's market too.
+                Assert.Contains("bought crate for", host.Run("do market PurchaseGood 0"));
+                WaitForShown(guest, "#7", "position (120.00, 0.50, 87.50)");
+                // The guest's crate is the eighth in both worlds, once the host has confirmed it.
+                Assert.Contains("bought crate for", guest.Run("do market PurchaseGood 0"));
+                WaitForLog(guest, "[Trade] the host confirmed the trade");
+                WaitForShown(host, "#8", "position (120.00, 0.50, 87.50)");
+                WaitForShown(guest, "#8", "position (120.00, 0.50, 87.50)");
             }
         }
 

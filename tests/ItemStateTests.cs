@@ -24,5 +24,24 @@ namespace SailwindCoop.Tests
             }
         }
 
+        [Fact]
+        public void TheCrateTheHostSellsIsGoneFromTheGuestsWorldToo()
+        {
+            int port = CoopNetTests.FreePort();
+            using (var host = new GameHostProcess(Game(port, "Anne")))
+            using (var guest = new GameHostProcess(Game(port, "Bo")))
+            {
+                HostAndJoin(host, guest, port);
+                Assert.Contains("instance id 1", guest.Run("show crate"));
+
+                // The host carries the boat's crate to the market, drops it on its ground and sells it.
+                host.Run("pick crate");
+                host.Run("do player position 120 1.4 84");
+                host.Run("key Mouse0");
+                Assert.Contains("sold crate for 30", host.Run("do market SellGood 0"));
+                WaitForShown(guest, "#1", "no object");
+            }
+        }
+
     }
 }

@@ -23,16 +23,19 @@ namespace SailwindCoop.Tests
                 WaitForShown(guest, "jar", "amount 1.00");
                 WaitForShown(guest, "bottle", "amount 0.00");
 
-                // The host has eaten the bread the guest still sees: the guest's bread into the jar is
-                // refused by the host, with its notice.
-                host.Run("do bread DestroyItem");
-                host.Run("wait 0.5");
+                // The host eats the bread the guest has in hand, which the guest keeps until it lets
+                // go: the guest's bread into the jar is refused by the host, with its notice.
                 guest.Run("hold Mouse0");
                 guest.Run("release Mouse0");
                 guest.Run("pick bread");
+                host.Run("do bread DestroyItem");
+                host.Run("wait 0.5");
                 guest.Run("do jar OnItemClick bread");
                 WaitForScreen(guest, "already used or removed");
                 Assert.Contains("amount 1.00", host.Run("show jar"));
+                // Let go of, the bread is gone from the guest's world too.
+                guest.Run("key Mouse0");
+                WaitForShown(guest, "bread", "no object");
             }
         }
     }

@@ -174,6 +174,7 @@ namespace SailwindCoop.Runtime
             Net.On<ItemPoseMsg>(Items.ReceivePose);
             Net.On<ItemOperationRequestMsg>(Items.ReceiveOperation);
             Net.On<ItemOperationResultMsg>(Items.ReceiveOperationResult);
+            Net.On<FishCatchMsg>(Items.ReceiveMade);
             Wallet = new WalletSync(Net);
             Net.On<WalletStateMsg>(Wallet.Receive);
             Offers = new MoneyOfferSync(Net, Players, Wallet);

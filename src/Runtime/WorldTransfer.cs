@@ -24,6 +24,7 @@ namespace SailwindCoop.Runtime
         private SaveSnapshotBeginMsg _begin;
         /// <summary>The host's installed items, from the begin message; null when the host sent none.</summary>
         private JoinWorldManifest _hostItems;
+        internal JoinWorldManifest HostItems => _hostItems;
         private int _nextChunk;
         private bool _loading;
 

@@ -48,7 +48,7 @@ namespace SailwindCoop.Sync
 
         private const string AuthorKey = "SailwindCoop.Author";
 
-        /// <summary>This player's own id, made once and kept here: the author its trade lines name.</summary>
+        /// <summary>This player's own id, made once and kept here: the author its trades' sale lines name.</summary>
         internal static Guid Author { get; private set; } = Guid.NewGuid();
 
         /// <summary>The key prefixes of the journals above; a journal that joins adds its own.</summary>

@@ -20,6 +20,11 @@ namespace SailwindCoop.Sync
             return prefabs.TryGetValue(id, out known) && known == prefab;
         }
 
+        internal void Remove(int id)
+        {
+            prefabs.Remove(id);
+        }
+
         internal void Clear()
         {
             prefabs.Clear();

@@ -62,6 +62,7 @@ namespace SailwindCoop.Sync
                 SealNailsPrefab = PrefabOf(nails),
                 SealNailsDelta = -NailsPerSeal,
             });
+            _pendingConversionTargets.Add(crate);
             return true;
         }
 

@@ -114,11 +114,43 @@ namespace SailwindCoop.Sync
             _net.SendToPlayer(actor, result, DeliveryMethod.ReliableOrdered);
         }
 
-        /// <summary>Guest: the host answered an operation; its items take the host's last states.</summary>
+        /// <summary>
+        /// Guest: the host's result. Its created items are this player's made ones, which go by the
+        /// host's ids now; its consumed ids are the host's items that are gone, which go here too;
+        /// and an operation it answers lets its items take the host's last states.
+        /// </summary>
         internal void ReceiveOperationResult(ItemOperationResultMsg msg, NetPeer peer)
         {
             if (_net.Role != Role.Client || !_net.IsHostPeer(peer)) return;
+            foreach (CreatedItemState created in msg.Created)
+            {
+                ShipItem item = FindByInstanceId(created.LocalId);
+                if (item == null || !_pendingChopOutputs.Remove(item)) continue;
+                item.GetComponent<SaveablePrefab>().instanceId = created.State.InstanceId;
+                Receive(created.State, peer);
+                // Taken in hand before the host knew it, it is in this member's hand at the host too.
+                if (item == LocalHeldItem) SendOwnPose(item, _net.MyNetId);
+            }
+            foreach (int id in msg.Consumed)
+                if (Retire(id) == ItemApplyStatus.Pending) _retiring.Add(id);
             SettleOperation(msg.OperationId);
+        }
+
+        /// <summary>
+        /// Guest: the host removed the item with that id: exactly the object this world has under
+        /// it goes, once it is out of this player's hand (Pending until then).
+        /// </summary>
+        private ItemApplyStatus Retire(int id)
+        {
+            ShipItem item = FindByInstanceId(id);
+            if (item == null) return ItemApplyStatus.Applied;
+            return _retired.Apply(item, () => IdOf(item) != id, () => item.held == null, () =>
+            {
+                using (InteractionContext.Begin(InteractionSource.RemoteApply)) item.DestroyItem();
+                // Destroyed only at the frame's end, it gives up the id at once: an item the host
+                // makes under it before then is another.
+                item.GetComponent<SaveablePrefab>().instanceId = 0;
+            }, error => Plugin.Logger.LogWarning("[Items] Could not remove item " + id + " as the host did: " + error.Message));
         }
 
         /// <summary>Guest: keeps a host state for an item whose operation is unanswered; true when it was kept.</summary>
@@ -157,6 +189,7 @@ namespace SailwindCoop.Sync
                 _heldStates.Remove(id);
                 Receive(held.State, held.Peer);
             }
+            _pendingConversionTargets.RemoveWhere(item => item == null || !_pendingItems.ContainsKey(IdOf(item)));
         }
 
         private void ClearOperations()

@@ -1,7 +1,18 @@
+using System;
 using System.Collections.Generic;
+using LiteNetLib;
+using SailwindCoop.Net;
+using SailwindCoop.Runtime;
 
 namespace SailwindCoop.Sync
 {
+    /// <summary>
+    /// The items' names. The host's world gives the ids: an item the host makes is made in every
+    /// guest's world under its id, and one it removes goes from them (Scan); an item a guest makes
+    /// (a good bought, a mission's goods) goes by its author id until the host has made it too and
+    /// recorded its own id, which the guest's item then takes, so that one id names one item in
+    /// every world.
+    /// </summary>
     internal sealed partial class ItemSync
     {
         /// <summary>Host: the ids of items this session's world had and lost (used up, sold, destroyed).</summary>
@@ -38,5 +49,88 @@ namespace SailwindCoop.Sync
 
         /// <summary>Host: the items a scan found gone are remembered as gone.</summary>
         private void Tombstone(List<int> gone) => _tombstones.UnionWith(gone);
+
+        /// <summary>
+        /// Guest: an item this player made in the shared world (a mission's good) goes to the host,
+        /// which makes it too, under its own id.
+        /// </summary>
+        internal void ShareMade(ShipItem item)
+        {
+            if (IsClientSession && item != null) _net.Broadcast(Made(item, AwaitHostId(item, Guid.NewGuid())), DeliveryMethod.ReliableOrdered);
+        }
+
+        /// <summary>
+        /// A new item, made by another game. Host: a guest made it; it is made here under this
+        /// world's next id, which the guest's item takes from the result, and the next scan makes it
+        /// in every guest's world. Guest: the host made it; it is made here under the host's id,
+        /// unless this world has it already (one this player made, which goes by that id now).
+        /// </summary>
+        internal void ReceiveMade(FishCatchMsg msg, NetPeer peer)
+        {
+            ItemStateMsg state = msg.State;
+            if (_net.Role == Role.Host)
+            {
+                if (!IsHostSession || _net.PlayerNetIdForPeer(peer) == 0) return;
+                var created = new CreatedItemState { LocalId = state.InstanceId };
+                if (TryCaptureShared(Make(msg, NewHostId()), created.State))
+                    peer.Send(new ItemOperationResultMsg { Created = new[] { created } }, DeliveryMethod.ReliableOrdered);
+                return;
+            }
+            if (!IsClientSession || !_net.IsHostPeer(peer)) return;
+            if (FindSharedItem(state.InstanceId, state.PrefabIndex) == null)
+            {
+                // Made here only as the host's item of that slot: the same item here as there.
+                JoinWorldManifest host = CoopBehaviour.Instance?.Transfer?.HostItems;
+                string problem = host != null ? SharedPrefabRegistry.LiveItemProblem(host, state.PrefabIndex, Prefab(state.PrefabIndex)) : null;
+                if (problem != null || Make(msg, state.InstanceId) == null)
+                {
+                    Plugin.Logger.LogWarning("[Items] The host's new item " + state.InstanceId + " is not made here: " + (problem ?? "no item " + state.PrefabIndex));
+                    return;
+                }
+            }
+            Receive(state, peer);
+        }
+
+        /// <summary>
+        /// Guest: an item this player made is the host's to name. Until the host records it under
+        /// its own id, it goes by its author id: a number below 0, taken from the author's Guid,
+        /// which no item of the host has. Returns that id.
+        /// </summary>
+        private int AwaitHostId(ShipItem item, Guid author)
+        {
+            int id = item.GetComponent<SaveablePrefab>().instanceId = BitConverter.ToInt32(author.ToByteArray(), 0) | int.MinValue;
+            _pendingChopOutputs.RemoveWhere(IsGone);
+            _pendingChopOutputs.Add(item);
+            return id;
+        }
+
+        /// <summary>The item as new in the world: its state under the id <paramref name="id"/>, and where it is.</summary>
+        private FishCatchMsg Made(ShipItem item, int id)
+        {
+            var made = new FishCatchMsg { RealPos = CoordSpace.LocalToReal(item.transform.position), Rot = item.transform.rotation };
+            Capture(item, id, made.State);
+            return made;
+        }
+
+        /// <summary>The new item, with its state, under the id <paramref name="id"/> where it is; null when this game has no such prefab.</summary>
+        private ShipItem Make(FishCatchMsg made, int id)
+        {
+            ItemStateMsg state = made.State;
+            ShipItem item = Spawn(state.PrefabIndex, id, null, CoordSpace.RealToLocal(made.RealPos), made.Rot);
+            if (item == null) return null;
+            item.amount = state.Amount;
+            item.health = state.Health;
+            item.sold = state.Sold;
+            return item;
+        }
+
+        /// <summary>Host: an id no item of this world has, for one made here for a guest: one past the highest, as the game gives.</summary>
+        private int NewHostId()
+        {
+            Reindex();
+            int highest = 0;
+            foreach (int id in _byId.Keys) highest = Math.Max(highest, id);
+            return highest + 1;
+        }
     }
 }

@@ -135,10 +135,9 @@ namespace SailwindCoop.Sync
             int cargoPort = market.Length > 0 ? market[0].Port : -1;
             for (int i = 0; i < added.Length; i++)
             {
-                ShipItem item = added[i];
-                var bought = new FishCatchMsg { RealPos = CoordSpace.LocalToReal(item.transform.position), Rot = item.transform.rotation };
-                Capture(item, IdOf(item), bought.State);
-                trade.Purchases[i] = new TradePurchaseLine { Author = CoopProfile.Author, Item = bought, CargoPort = cargoPort };
+                // Each good bought has its own author id, under which the host keeps the id it gives it.
+                Guid author = Guid.NewGuid();
+                trade.Purchases[i] = new TradePurchaseLine { Author = author, Item = Made(added[i], AwaitHostId(added[i], author)), CargoPort = cargoPort };
             }
             var sold = new List<SoldItem>();
             for (int i = 0; i < destroyed.Length; i++)
@@ -185,6 +184,19 @@ namespace SailwindCoop.Sync
                 if (_receiptOrder.Count > KeptReceipts) _receipts.Remove(_receiptOrder.Dequeue());
             }
             peer.Send(receipt, DeliveryMethod.ReliableOrdered);
+            if (receipt.CargoStatus != CargoTradeReceipt.Rejected && msg.Purchases.Length > 0) peer.Send(BoughtIds(msg), DeliveryMethod.ReliableOrdered);
+        }
+
+        /// <summary>Host: the goods the trade bought, each under the id this world gave it, for the guest's goods to go by.</summary>
+        private ItemOperationResultMsg BoughtIds(TradePurchaseMsg trade)
+        {
+            var created = new List<CreatedItemState>();
+            foreach (TradePurchaseLine line in trade.Purchases)
+            {
+                var good = new CreatedItemState { LocalId = line.Item.State.InstanceId };
+                if (TryCaptureShared(FindByInstanceId(TradeSaleJournal.FindAuthor(GameState.modData, trade.World, line.Author)), good.State)) created.Add(good);
+            }
+            return new ItemOperationResultMsg { Created = created.ToArray() };
         }
 
         /// <summary>
@@ -240,10 +252,12 @@ namespace SailwindCoop.Sync
         private TradeSaleReceiptMsg Settle(TradePurchaseMsg trade, uint seller)
         {
             var receipt = new TradeSaleReceiptMsg { World = trade.World, Sale = trade.Trade };
-            string problem = TradeProblem(trade);
+            // A trade this world applied before it was saved, sent again after a restart, is confirmed again, not applied twice.
+            bool applied = TradeSaleJournal.IsComplete(GameState.modData, trade.World, trade.Trade);
+            string problem = applied ? null : TradeProblem(trade);
             if (problem == null)
             {
-                ApplyTrade(trade);
+                if (!applied) ApplyTrade(trade);
                 receipt.CargoStatus = trade.Sales.Length > 0 ? CargoTradeReceipt.Accepted : CargoTradeReceipt.None;
                 Plugin.Logger.LogInfo("[Trade] confirmed #" + seller + "'s trade: " + Describe(trade));
                 return receipt;
@@ -259,7 +273,7 @@ namespace SailwindCoop.Sync
 
         /// <summary>
         /// Why the trade cannot be applied to this world, or null: an item sold must be here and in
-        /// nobody's hand, a good bought must take an id no item has, and each market must be here.
+        /// nobody's hand, a good bought must be an item this game has, and each market must be here.
         /// </summary>
         private string TradeProblem(TradePurchaseMsg trade)
         {
@@ -269,20 +283,18 @@ namespace SailwindCoop.Sync
                 if (!IsItem(item, sale.Prefab)) return "item " + sale.Instance + " is no longer in the world";
                 if (item.held != null || HeldByRemotePlayer(item)) return "item " + sale.Instance + " is in a player's hand";
             }
-            var ids = new HashSet<int>();
             foreach (TradePurchaseLine line in trade.Purchases)
-            {
-                ItemStateMsg state = line.Item.State;
-                if (Prefab(state.PrefabIndex) == null) return "no item " + state.PrefabIndex + " to buy";
-                if (state.InstanceId == 0 || !ids.Add(state.InstanceId) || FindByInstanceId(state.InstanceId) != null)
-                    return "the id " + state.InstanceId + " of a good bought is taken";
-            }
+                if (Prefab(line.Item.State.PrefabIndex) == null) return "no item " + line.Item.State.PrefabIndex + " to buy";
             if (trade.Market.Length > 0 && MarketSync.Instance?.TradeMarketsReady(trade.Market) != true)
                 return "a market of the trade is not in this world";
             return null;
         }
 
-        /// <summary>Host: the items sold go, the goods bought come, the markets and the shared purse change.</summary>
+        /// <summary>
+        /// Host: the items sold go, the goods bought come under this world's ids, which their
+        /// authors keep in the world's data, the markets and the shared purse change, and the
+        /// world keeps the trade's receipt.
+        /// </summary>
         private void ApplyTrade(TradePurchaseMsg trade)
         {
             using (InteractionContext.Begin(InteractionSource.RemoteApply))
@@ -290,15 +302,14 @@ namespace SailwindCoop.Sync
                 foreach (TradeSaleLine sale in trade.Sales) FindByInstanceId(sale.Instance).DestroyItem();
                 foreach (TradePurchaseLine line in trade.Purchases)
                 {
-                    ItemStateMsg state = line.Item.State;
-                    ShipItem item = Spawn(state.PrefabIndex, state.InstanceId, null, CoordSpace.RealToLocal(line.Item.RealPos), line.Item.Rot);
-                    item.amount = state.Amount;
-                    item.health = state.Health;
-                    item.sold = state.Sold;
+                    int id = NewHostId();
+                    Make(line.Item, id);
+                    TradeSaleJournal.RecordAuthor(GameState.modData, trade.World, line.Author, id);
                 }
                 if (trade.Market.Length > 0) MarketSync.Instance.ApplyCargoTrade(trade.Market, trade.Overhaul);
                 AddTo(PlayerGold.currency, trade.SharedWallet, 1);
             }
+            TradeSaleJournal.Complete(GameState.modData, trade.World, trade.Trade);
         }
 
         /// <summary>

@@ -29,12 +29,25 @@ namespace SailwindCoop.Sync
         private readonly Dictionary<int, uint> _holders = new Dictionary<int, uint>();
         private readonly System.Predicate<ShipItem> _notLoose;
         /// <summary>
-        /// Guest: the items a chop made here that wait for the host's result (the firewood of an
-        /// axe's cut), and the items an item operation changes into another that wait for it. The
-        /// item operations fill them; until the host's result settles them, no one else takes them.
+        /// Guest: the items made here (a good bought, a mission's goods) that go by their author id
+        /// until the host records them under its own id (AwaitHostId), and the items an item
+        /// operation changes into another (a sealed fish crate) until the host's result settles
+        /// it. Until then no one else takes them.
         /// </summary>
         private readonly HashSet<ShipItem> _pendingChopOutputs = new HashSet<ShipItem>();
         private readonly HashSet<ShipItem> _pendingConversionTargets = new HashSet<ShipItem>();
+        /// <summary>
+        /// Host: the items the guests have, by id and prefab: those of the session's first scan, and
+        /// each one made since, which goes out to them as the scan finds it.
+        /// </summary>
+        private readonly ItemSaveIdentity _shared = new ItemSaveIdentity();
+        /// <summary>Host: the ids of the items found destroyed since the last scan, whose removal goes out with it.</summary>
+        private readonly List<int> _destroyed = new List<int>();
+        /// <summary>Guest: retires each item the host removed, exactly the object this world has under its id.</summary>
+        private readonly ItemMembership<ShipItem> _retired = new ItemMembership<ShipItem>();
+        /// <summary>Guest: the ids of the items the host removed that this player still holds; each goes as it is let go.</summary>
+        private readonly List<int> _retiring = new List<int>();
+        private readonly System.Predicate<int> _retiredNow;
         /// <summary>The player's pointer, found again once it is gone.</summary>
         private GoPointer _pointer;
         private readonly List<ShipItem> _items = new List<ShipItem>();
@@ -44,6 +57,8 @@ namespace SailwindCoop.Sync
         private float _nextScan;
         private int _indexedFrame = -1;
         private bool _rosterChanged = true;
+        /// <summary>Host: the session's first scan took the items the guests have.</summary>
+        private bool _scanned;
 
         internal ItemSync(CoopNet net)
         {
@@ -51,6 +66,7 @@ namespace SailwindCoop.Sync
             // Guests become ready, and leave, with the roster.
             _net.OnRosterChanged += () => _rosterChanged = true;
             _notLoose = item => !IsLoose(item);
+            _retiredNow = id => Retire(id) != ItemApplyStatus.Pending;
             Instance = this;
         }
 
@@ -164,8 +180,8 @@ namespace SailwindCoop.Sync
             if (_net.Role != Role.Client || !_net.IsHostPeer(peer)) return;
             if (HoldForOperation(msg, peer)) return;
             ShipItem item = FindByInstanceId(msg.InstanceId);
-            // An item this world lacks, or another kind under the same id, is left alone; making
-            // and removing items is the item operations' part.
+            // An item this world lacks, or another kind under the same id, is left alone; the
+            // host's made and removed items come on their own (ReceiveMade, ReceiveOperationResult).
             if (item == null || PrefabOf(item) != msg.PrefabIndex) return;
             if (IsClientAuthored(item)) return;
             RecordHolder(msg.InstanceId, msg.HolderNetId);
@@ -189,7 +205,9 @@ namespace SailwindCoop.Sync
             {
                 // A guest keeps the holders from the host's states while its session lasts.
                 if (_sent.Count > 0 || _greeted.Count > 0 || ((_holders.Count > 0 || _playback.Count > 0) && !IsClientSession)) Clear();
-                if (IsClientSession) TickMotion();
+                if (!IsClientSession) return;
+                _retiring.RemoveAll(_retiredNow);
+                TickMotion();
                 return;
             }
             TickMotion();
@@ -212,6 +230,11 @@ namespace SailwindCoop.Sync
             _holders.Clear();
             _pendingChopOutputs.Clear();
             _pendingConversionTargets.Clear();
+            _shared.Clear();
+            _destroyed.Clear();
+            _retired.Clear();
+            _retiring.Clear();
+            _scanned = false;
             ClearClientAuthored();
             _byId.Clear();
             _indexedFrame = -1;
@@ -221,13 +244,28 @@ namespace SailwindCoop.Sync
             _tombstones.Clear();
         }
 
-        /// <summary>Host: compares every item with its last sent state and sends those that moved on.</summary>
+        /// <summary>
+        /// Host: the items destroyed since go from the guests' worlds, those made since are made
+        /// there, and every item is compared with its last sent state and sent when it moved on.
+        /// </summary>
         private void Scan()
         {
             Reindex();
+            if (_destroyed.Count > 0)
+            {
+                _net.Broadcast(new ItemOperationResultMsg { Consumed = _destroyed.ToArray() }, DeliveryMethod.ReliableOrdered);
+                // The game may give a removed item's id to the next one it makes, a new item.
+                foreach (int id in _destroyed) _shared.Remove(id);
+                _destroyed.Clear();
+            }
             foreach (KeyValuePair<int, ShipItem> pair in _byId)
             {
                 Capture(pair.Value, pair.Key, _scratch);
+                if (!_shared.Contains(pair.Key, _scratch.PrefabIndex))
+                {
+                    _shared.Add(pair.Key, _scratch.PrefabIndex);
+                    if (_scanned) _net.Broadcast(Made(pair.Value, pair.Key), DeliveryMethod.ReliableOrdered);
+                }
                 // Settled allows for values that drift as time passes (heat, spoiling, lamp oil).
                 if (_sent.TryGetValue(pair.Key, out ItemStateMsg sent) && ItemSemanticState.Settled(sent, _scratch)) continue;
                 Send(pair.Key);
@@ -237,6 +275,7 @@ namespace SailwindCoop.Sync
                 if (!_byId.ContainsKey(id)) _gone.Add(id);
             foreach (int id in _gone) _sent.Remove(id);
             Tombstone(_gone);
+            _scanned = true;
         }
 
         /// <summary>
@@ -268,6 +307,10 @@ namespace SailwindCoop.Sync
         private void Reindex()
         {
             _indexedFrame = Time.frameCount;
+            // An indexed item now equal to null was destroyed (an inactive one, stowed, is not).
+            if (IsHostSession)
+                foreach (KeyValuePair<int, ShipItem> pair in _byId)
+                    if (pair.Value == null) _destroyed.Add(pair.Key);
             _byId.Clear();
             ShipItemRegistry.Snapshot(_items);
             foreach (ShipItem item in _items)

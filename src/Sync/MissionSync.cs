@@ -102,6 +102,9 @@ namespace SailwindCoop.Sync
                 Instance._net.Broadcast(new MissionAcceptMsg { Mission = EntryOf(mission) }, DeliveryMethod.ReliableOrdered);
                 // A board answer asked before the accept still offers the mission.
                 Instance._boardRequest++;
+                // The goods the game laid out for it are made in the host's world too.
+                foreach (Good good in UnityEngine.Object.FindObjectsOfType<Good>())
+                    if (good.GetAssignedMission() == mission) ItemSync.Instance?.ShareMade(good.GetComponent<ShipItem>());
             }, Report);
         }
 
@@ -284,6 +287,8 @@ namespace SailwindCoop.Sync
                 {
                     mission.deliveredGoods++;
                     answer.Delivered = true;
+                    // Handed over, the good leaves the host's world, and so every guest's.
+                    ItemSync.Instance?.FindSharedItem(msg.InstanceId, msg.PrefabIndex)?.DestroyItem();
                 }
                 guest.Answers[msg.RequestId] = answer;
             }
