@@ -51,7 +51,11 @@ namespace GameHost
         {
             var manager = new GameObject("BepInEx_Manager");
             UnityEngine.Object.DontDestroyOnLoad(manager);
-            foreach (string file in Directory.EnumerateFiles(Paths.PluginPath, "*.dll", SearchOption.AllDirectories))
+            // The co-op plug-in wakes last, so its parts for the other mods find them loaded,
+            // those in their own folders as well as the loose ones.
+            string own = Path.Combine(Paths.PluginPath, "SailwindCoop") + Path.DirectorySeparatorChar;
+            foreach (string file in Directory.EnumerateFiles(Paths.PluginPath, "*.dll", SearchOption.AllDirectories)
+                .OrderBy(file => file.StartsWith(own, StringComparison.Ordinal)))
             {
                 Type[] types;
                 try
