@@ -91,6 +91,8 @@ namespace SailwindCoop.Runtime
         private uint _hostPauseRevision;
         /// <summary>Host: the guests loading the world, each holding the world pause.</summary>
         private readonly HashSet<uint> _loadingGuests = new HashSet<uint>();
+        /// <summary>The members of the roster as it was last, so that those who leave it are forgotten.</summary>
+        private HashSet<uint> _members = new HashSet<uint>();
 
         /// <summary>The character studio, made the first time it opens.</summary>
         private AvatarSelectUI _avatarMenu;
@@ -272,6 +274,7 @@ namespace SailwindCoop.Runtime
                     if (Array.FindIndex(Net.RosterRaw ?? Array.Empty<SessionMemberInfo>(), m => m.NetId == guest) < 0) ReleaseLoad(guest);
             };
             Pause.Changed += SendPauseState;
+            Net.OnRosterChanged += ForgetLeftMembers;
             Net.On<PauseStateMsg>(OnPauseState);
             Net.On<PauseRequestMsg>(OnPauseRequest);
             GameMenu = new GameMenuUI(this, Window);
@@ -548,6 +551,26 @@ namespace SailwindCoop.Runtime
         /// <summary>Host: a ready guest lost track of the world's state and gets what a guest gets once it has loaded the world.</summary>
         private void OnResyncRequest(ResyncRequestMsg msg, NetPeer peer)
         {
+        /// <summary>
+        /// The members the roster lost since it last changed: what the other mods' parts keep for
+        /// each (crew music's notes, pours and Vittles actions waiting, a report of being in the dry
+        /// dock) is dropped.
+        /// </summary>
+        private void ForgetLeftMembers()
+        {
+            var present = new HashSet<uint>();
+            foreach (SessionMemberInfo member in Net.RosterSnapshot) present.Add(member.NetId);
+            _members.ExceptWith(present);
+            foreach (uint actor in _members)
+            {
+                CrewMusic.ClearRemoteActor(actor);
+                BetterStovesCompat.ForgetActor(actor);
+                VittlesCompat.ForgetActor(actor);
+                BetterPortsDockSync.ClearRemoteActor(actor);
+            }
+            _members = present;
+        }
+
             if (Net.Role != Role.Host || msg.Domain != ResyncDomain.World || !Net.IsMemberReady(Net.PlayerNetIdForPeer(peer))) return;
             SendWorldBaseline(peer);
         }
