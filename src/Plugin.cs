@@ -93,6 +93,7 @@ namespace SailwindCoop
             });
             Install("Terra Incognita", () => TerraIncognitaCompat.Install(harmony));
             Install("Scrambled Seas", () => ScrambledSeasCompat.Apply(harmony));
+            Install("Better Ports", () => BetterPortsDockSync.Init());
             // The Veil Piercer's package; its plug-in class sets its boat up.
             Install("Shattered Seas", () => ShatteredSeasCompat.Apply(harmony, "Shattered Seas", ModCatalog.ShatteredSeasGuid, "ShatteredSeas.Plugin"));
             // Another plug-in's patches, when it is installed; it keeps its own errors.

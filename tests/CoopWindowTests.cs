@@ -8,10 +8,10 @@ namespace SailwindCoop.Tests
     /// <summary>Two games on one machine, driven as a player would through the co-op window.</summary>
     public class CoopWindowTests
     {
-        /// <summary>Installs the stand-in mod <paramref name="dll"/>, built into GameHost's mods folder, in the game folder's plug-ins.</summary>
-        internal static string WithMod(string game, string dll)
+        /// <summary>Installs the stand-in mod <paramref name="dll"/>, built into GameHost's mods folder, in the game folder's plug-ins (in its <paramref name="folder"/> there, if it has one).</summary>
+        internal static string WithMod(string game, string dll, string folder = "")
         {
-            string plugins = Directory.CreateDirectory(Path.Combine(game, "BepInEx", "plugins")).FullName;
+            string plugins = Directory.CreateDirectory(Path.Combine(game, "BepInEx", "plugins", folder)).FullName;
             File.Copy(Path.Combine(GameHostProcess.BuiltHostFolder(), "mods", dll), Path.Combine(plugins, dll));
             return game;
         }

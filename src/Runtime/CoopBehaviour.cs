@@ -260,6 +260,7 @@ namespace SailwindCoop.Runtime
             Net.On<ThrowingHookPullMsg>(ThrowingHooksCompat.OnPull);
             Net.On<SeaLifeMsg>((msg, peer) => SeaLifeCompat.Receive(msg));
             Net.On<KeepsakeStateMsg>(SailorsKeepsakesCompat.OnRemote);
+            Net.On<BetterPortsDockMsg>(BetterPortsDockSync.OnRemote);
             Refits = new ShipyardSync(Net);
             Net.On<RefitRequestMsg>(Refits.Receive);
             Net.On<RefitStateMsg>(Refits.Receive);
@@ -273,8 +274,8 @@ namespace SailwindCoop.Runtime
                 foreach (uint guest in new List<uint>(_loadingGuests))
                     if (Array.FindIndex(Net.RosterRaw ?? Array.Empty<SessionMemberInfo>(), m => m.NetId == guest) < 0) ReleaseLoad(guest);
             };
-            Pause.Changed += SendPauseState;
             Net.OnRosterChanged += ForgetLeftMembers;
+            Pause.Changed += SendPauseState;
             Net.On<PauseStateMsg>(OnPauseState);
             Net.On<PauseRequestMsg>(OnPauseRequest);
             GameMenu = new GameMenuUI(this, Window);
@@ -406,6 +407,8 @@ namespace SailwindCoop.Runtime
             if (Net.Role == Role.None) SeaLifeCompat.Reset();
             else SeaLifeCompat.Tick();
             if (Net.Role == Role.None) SailorsKeepsakesCompat.Reset();
+            if (Net.Role == Role.None) BetterPortsDockSync.Reset();
+            else BetterPortsDockSync.Tick();
             if (Net.Role == Role.None) Refits.Clear();
             else Refits.Tick();
             // After the poll, so the host's anchors and controls received this frame are shown.
@@ -548,9 +551,6 @@ namespace SailwindCoop.Runtime
                 Pause.SetManual(msg.Paused);
         }
 
-        /// <summary>Host: a ready guest lost track of the world's state and gets what a guest gets once it has loaded the world.</summary>
-        private void OnResyncRequest(ResyncRequestMsg msg, NetPeer peer)
-        {
         /// <summary>
         /// The members the roster lost since it last changed: what the other mods' parts keep for
         /// each (crew music's notes, pours and Vittles actions waiting, a report of being in the dry
@@ -571,6 +571,9 @@ namespace SailwindCoop.Runtime
             _members = present;
         }
 
+        /// <summary>Host: a ready guest lost track of the world's state and gets what a guest gets once it has loaded the world.</summary>
+        private void OnResyncRequest(ResyncRequestMsg msg, NetPeer peer)
+        {
             if (Net.Role != Role.Host || msg.Domain != ResyncDomain.World || !Net.IsMemberReady(Net.PlayerNetIdForPeer(peer))) return;
             SendWorldBaseline(peer);
         }
@@ -578,8 +581,8 @@ namespace SailwindCoop.Runtime
         /// <summary>
         /// The host's state of the world that the save does not carry, to a guest in it: financed
         /// cargo, the trade office, hook attachments, clotheslines, soup mugs, alarms, economic
-        /// events, the pressure state, sail paint (then the baseline's end), wildlife, and the
-        /// keepsakes' racks, stands and lit incense.
+        /// events, the pressure state, sail paint (then the baseline's end), wildlife, the
+        /// keepsakes' racks, stands and lit incense, and whether Better Ports' dry dock is shut.
         /// </summary>
         private void SendWorldBaseline(NetPeer peer)
         {
@@ -594,6 +597,7 @@ namespace SailwindCoop.Runtime
             SailCustomizationCompat.ResyncTo(peer);
             SeaLifeCompat.ResyncTo(peer);
             SailorsKeepsakesCompat.ResyncTo(peer);
+            BetterPortsDockSync.ResyncTo(peer);
         }
 
         internal void Join(JoinTarget target)
