@@ -6,7 +6,7 @@ namespace SailwindCoop.Tests
     public class VittlesTests
     {
         [Fact]
-        public void TheGuestsJarFillingRunsOnTheHostAndARefusedOneShowsTheHostsNotice()
+        public void TheGuestsJarFillingRunsOnTheHostARefusedOneShowsTheHostsNoticeAndTheHostsSealShowsOnTheGuest()
         {
             int port = CoopNetTests.FreePort();
             using (var host = new GameHostProcess(WithMod(Game(port, "Anne"), "Vittles.dll")))
@@ -33,6 +33,10 @@ namespace SailwindCoop.Tests
                 guest.Run("do jar OnItemClick bread");
                 WaitForScreen(guest, "already used or removed");
                 Assert.Contains("amount 1.00", host.Run("show jar"));
+
+                // The host seals the jar: the mod's record of it reaches the guest's jar with its state.
+                host.Run("do jar Seal");
+                WaitForShown(guest, "sealed jar", "amount 1.00");
             }
         }
     }

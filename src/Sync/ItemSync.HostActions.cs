@@ -1,17 +1,20 @@
 using System;
+using System.Linq;
 using UnityEngine;
 
 namespace SailwindCoop.Sync
 {
     /// <summary>
     /// Actions of other mods that the host runs on shared items for a guest (a soup pour, a
-    /// Vittles action), and the state those mods keep on items (an oven door), carried in the
-    /// item states' Extras.
+    /// Vittles action), and the state those mods keep on items (an oven door, Vittles' records),
+    /// carried in the item states' Extras.
     /// </summary>
     internal sealed partial class ItemSync
     {
         /// <summary>An oven door's entry in an item state's Extras, followed by its state (1 shut, 2 open).</summary>
         private const string OvenDoorExtra = "oven door ";
+        /// <summary>Vittles' records of an item in an item state's Extras, followed by them in Base64 (VittlesCompat.CaptureState).</summary>
+        private const string VittlesExtra = "vittles ";
 
         /// <summary>Host: the item a guest's request names by its instance id, or null while this world lacks it.</summary>
         internal ShipItem ResolveHostItem(int instanceId) => IsHostSession ? FindByInstanceId(instanceId) : null;
@@ -38,11 +41,13 @@ namespace SailwindCoop.Sync
             NotifyItemStateChanged(item, "used by a Vittles action");
         }
 
-        /// <summary>The item's mod state for its item state: its oven door's, if it has one.</summary>
+        /// <summary>The item's mod state for its item state: its oven door's and its Vittles records, if it has them.</summary>
         private static string[] CaptureExtras(ShipItem item)
         {
             byte door = BetterStovesDoorCompat.Capture(item);
-            return door == 0 ? Array.Empty<string>() : new[] { OvenDoorExtra + door };
+            string[] extras = door == 0 ? Array.Empty<string>() : new[] { OvenDoorExtra + door };
+            byte[] vittles = VittlesCompat.CaptureState(item);
+            return vittles == null ? extras : extras.Append(VittlesExtra + Convert.ToBase64String(vittles)).ToArray();
         }
 
         /// <summary>Guest: puts the mod state of the host's item state on this world's copy of the item.</summary>
@@ -51,6 +56,9 @@ namespace SailwindCoop.Sync
             foreach (string extra in extras)
                 if (extra.StartsWith(OvenDoorExtra, StringComparison.Ordinal) && byte.TryParse(extra.Substring(OvenDoorExtra.Length), out byte door))
                     BetterStovesDoorCompat.Apply(item, door);
+            // Without the entry the host's item has no Vittles records, and this copy drops its own.
+            string vittles = Array.Find(extras, extra => extra.StartsWith(VittlesExtra, StringComparison.Ordinal));
+            VittlesCompat.ApplyState(item, vittles != null ? Convert.FromBase64String(vittles.Substring(VittlesExtra.Length)) : null);
         }
     }
 }

@@ -102,10 +102,12 @@ namespace SailwindCoop.Sync
                     if (item == null || PrefabOf(item) != change.Values.PrefabIndex || !capture.Include(item)) continue;
                     Capture(item, change.Values.InstanceId, state);
                     change.Merge(state);
+                    float water = item is ShipItemSoup pot ? pot.currentWater : 0f;
                     item.amount = state.Amount;
                     item.health = state.Health;
                     item.sold = state.Sold;
                     item.nailed = state.Nailed;
+                    VittlesCompat.SyncHostOperationChange(item, water, change);
                 }
                 ReceiveSealFishCrate(msg, capture);
             }

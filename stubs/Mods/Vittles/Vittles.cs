@@ -2,8 +2,9 @@
 // SailwindProvisions.Provisions): jars, bowls, sacks, skillets, hens in a coop, a mill, salt meat in
 // casks and crates, dough and baking, and the states it keeps per item (MindVittles and its maps).
 // Its pickling jar takes the lantern's slot (2) of the game's prefab directory, empty, so a new world
-// has one on the boat; a bottle clicked on it pours its drink in (the game's pour). The rest is the
-// mod's members as the co-op module reaches them, each doing the plain work its name says.
+// has one on the boat; a bottle clicked on it pours its drink in (the game's pour), and the player
+// seals it over what it holds (Seal), which its name then says. The rest is the mod's members as the
+// co-op module reaches them, each doing the plain work its name says.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using BepInEx;
@@ -18,6 +19,9 @@ namespace Vittles
         /// <summary>Held, the main button works the mod's alternative actions.</summary>
         public static ConfigEntry<KeyCode> VittlesKey;
 
+        /// <summary>The version of the mod's states the jars' names were drawn at.</summary>
+        private int _drawn;
+
         private void Awake()
         {
             VittlesKey = Config.Bind("Controls", "Vittles key", KeyCode.LeftAlt, "Hold for the Vittles actions.");
@@ -28,6 +32,12 @@ namespace Vittles
         private void Update()
         {
             PlaceJar();
+            // The jars' names are drawn again after the mod's states changed.
+            if (_drawn != MindVittles.Version)
+            {
+                _drawn = MindVittles.Version;
+                foreach (JarItem jar in FindObjectsOfType<JarItem>()) jar.Refresh();
+            }
             if (!GameState.playing) return;
             Hens.Tick();
             Mill.Tick();
@@ -81,6 +91,15 @@ namespace Vittles
     /// <summary>A pickling jar: a bottle whose contents the mod keeps (Jars).</summary>
     public class JarItem : MonoBehaviour
     {
+        /// <summary>The player seals the jar over what it holds, which keeps in it (Jars) until it is opened.</summary>
+        public void Seal()
+        {
+            ShipItem item = GetComponent<ShipItem>();
+            if (item.amount <= 0f) return;
+            Jars._c[VittlesPlugin.Id(item)] = new Jars.Content { sealedJar = true };
+            MindVittles.Version++;
+        }
+
         /// <summary>The jar's name says what it holds.</summary>
         public void Refresh()
         {
