@@ -73,8 +73,10 @@ public static class BetterTablesCompat
 
     /// <summary>
     /// Runs before AutoLevel.LateUpdate. While another player holds the item, the table is kept
-    /// unlocked and locking. Tracked instances get locking cleared once when that ends. Errors are
-    /// swallowed so the table's own update still runs.
+    /// unlocked and locking, so it may lock at rest in that player's avatar's hand. Tracked
+    /// instances are let go once when that ends, unlocked and no longer locking, so the table goes
+    /// on from where its holder set it down rather than back to that hand. Errors are swallowed so
+    /// the table's own update still runs.
     /// </summary>
     static void PreLateUpdate(object __instance)
     {
@@ -99,7 +101,10 @@ public static class BetterTablesCompat
                 _remoteUnlocked.Add(__instance);
             }
             else if (_remoteUnlocked.Remove(__instance))
+            {
+                _locked.SetValue(__instance, false);
                 _locking.SetValue(__instance, false);
+            }
         }
         catch { }
     }

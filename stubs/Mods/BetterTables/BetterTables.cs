@@ -41,6 +41,18 @@ namespace BetterTables
         private Vector3 _lastPosition;
         private Quaternion _lastRotation;
 
+        /// <summary>Where the table was as the last physics step began, and whether it lay loose then.</summary>
+        private Vector3 _stepPosition;
+        private Quaternion _stepRotation;
+        private bool _stepped;
+
+        private void FixedUpdate()
+        {
+            _stepped = shipItem.held == null;
+            _stepPosition = transform.localPosition;
+            _stepRotation = transform.localRotation;
+        }
+
         private void LateUpdate()
         {
             Transform t = transform;
@@ -53,15 +65,15 @@ namespace BetterTables
             {
                 t.localPosition = _lastPosition;
                 t.localRotation = _lastRotation;
-                return;
             }
-            else if (locking && t.localPosition == _lastPosition && t.localRotation == _lastRotation)
+            // At rest: a physics step since it was let go left it where it was.
+            else if (locking && _stepped && t.localPosition == _stepPosition && t.localRotation == _stepRotation)
             {
                 locked = true;
                 locking = false;
+                _lastPosition = t.localPosition;
+                _lastRotation = t.localRotation;
             }
-            _lastPosition = t.localPosition;
-            _lastRotation = t.localRotation;
         }
     }
 }
