@@ -6,7 +6,7 @@ namespace SailwindCoop.Tests
     public class VittlesTests
     {
         [Fact]
-        public void TheGuestsJarFillingRunsOnTheHostAndARefusedOneShowsTheHostsNotice()
+        public void TheGuestsJarFillingRunsOnTheHostARefusedOneShowsTheHostsNoticeAndTheHostsSealShowsOnTheGuest()
         {
             int port = CoopNetTests.FreePort();
             using (var host = new GameHostProcess(WithMod(Game(port, "Anne"), "Vittles.dll")))
@@ -36,6 +36,10 @@ namespace SailwindCoop.Tests
                 // Let go of, the bread is gone from the guest's world too.
                 guest.Run("key Mouse0");
                 WaitForShown(guest, "bread", "no object");
+
+                // The host seals the jar: the mod's record of it reaches the guest's jar with its state.
+                host.Run("do jar Seal");
+                WaitForShown(guest, "sealed jar", "amount 1.00");
             }
         }
     }

@@ -91,6 +91,8 @@ namespace SailwindCoop.Runtime
         private uint _hostPauseRevision;
         /// <summary>Host: the guests loading the world, each holding the world pause.</summary>
         private readonly HashSet<uint> _loadingGuests = new HashSet<uint>();
+        /// <summary>The members of the roster as it was last, so that those who leave it are forgotten.</summary>
+        private HashSet<uint> _members = new HashSet<uint>();
 
         /// <summary>The character studio, made the first time it opens.</summary>
         private AvatarSelectUI _avatarMenu;
@@ -259,6 +261,7 @@ namespace SailwindCoop.Runtime
             Net.On<ThrowingHookPullMsg>(ThrowingHooksCompat.OnPull);
             Net.On<SeaLifeMsg>((msg, peer) => SeaLifeCompat.Receive(msg));
             Net.On<KeepsakeStateMsg>(SailorsKeepsakesCompat.OnRemote);
+            Net.On<BetterPortsDockMsg>(BetterPortsDockSync.OnRemote);
             Refits = new ShipyardSync(Net);
             Net.On<RefitRequestMsg>(Refits.Receive);
             Net.On<RefitStateMsg>(Refits.Receive);
@@ -272,6 +275,7 @@ namespace SailwindCoop.Runtime
                 foreach (uint guest in new List<uint>(_loadingGuests))
                     if (Array.FindIndex(Net.RosterRaw ?? Array.Empty<SessionMemberInfo>(), m => m.NetId == guest) < 0) ReleaseLoad(guest);
             };
+            Net.OnRosterChanged += ForgetLeftMembers;
             Pause.Changed += SendPauseState;
             Net.On<PauseStateMsg>(OnPauseState);
             Net.On<PauseRequestMsg>(OnPauseRequest);
@@ -404,6 +408,8 @@ namespace SailwindCoop.Runtime
             if (Net.Role == Role.None) SeaLifeCompat.Reset();
             else SeaLifeCompat.Tick();
             if (Net.Role == Role.None) SailorsKeepsakesCompat.Reset();
+            if (Net.Role == Role.None) BetterPortsDockSync.Reset();
+            else BetterPortsDockSync.Tick();
             if (Net.Role == Role.None) Refits.Clear();
             else Refits.Tick();
             // After the poll, so the host's anchors and controls received this frame are shown.
@@ -546,6 +552,26 @@ namespace SailwindCoop.Runtime
                 Pause.SetManual(msg.Paused);
         }
 
+        /// <summary>
+        /// The members the roster lost since it last changed: what the other mods' parts keep for
+        /// each (crew music's notes, pours and Vittles actions waiting, a report of being in the dry
+        /// dock) is dropped.
+        /// </summary>
+        private void ForgetLeftMembers()
+        {
+            var present = new HashSet<uint>();
+            foreach (SessionMemberInfo member in Net.RosterSnapshot) present.Add(member.NetId);
+            _members.ExceptWith(present);
+            foreach (uint actor in _members)
+            {
+                CrewMusic.ClearRemoteActor(actor);
+                BetterStovesCompat.ForgetActor(actor);
+                VittlesCompat.ForgetActor(actor);
+                BetterPortsDockSync.ClearRemoteActor(actor);
+            }
+            _members = present;
+        }
+
         /// <summary>Host: a ready guest lost track of the world's state and gets what a guest gets once it has loaded the world.</summary>
         private void OnResyncRequest(ResyncRequestMsg msg, NetPeer peer)
         {
@@ -556,8 +582,8 @@ namespace SailwindCoop.Runtime
         /// <summary>
         /// The host's state of the world that the save does not carry, to a guest in it: financed
         /// cargo, the trade office, hook attachments, clotheslines, soup mugs, alarms, economic
-        /// events, the pressure state, sail paint (then the baseline's end), wildlife, and the
-        /// keepsakes' racks, stands and lit incense.
+        /// events, the pressure state, sail paint (then the baseline's end), wildlife, the
+        /// keepsakes' racks, stands and lit incense, and whether Better Ports' dry dock is shut.
         /// </summary>
         private void SendWorldBaseline(NetPeer peer)
         {
@@ -572,6 +598,7 @@ namespace SailwindCoop.Runtime
             SailCustomizationCompat.ResyncTo(peer);
             SeaLifeCompat.ResyncTo(peer);
             SailorsKeepsakesCompat.ResyncTo(peer);
+            BetterPortsDockSync.ResyncTo(peer);
         }
 
         internal void Join(JoinTarget target)
