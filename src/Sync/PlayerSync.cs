@@ -364,12 +364,16 @@ namespace SailwindCoop.Sync
             remote.VelY = msg.Vel.y;
         }
 
-        /// <summary>A member's action sound, played at their avatar while it is shown.</summary>
+        /// <summary>A member's action sound, played at their avatar while it is shown, with a pipe's ember and smoke.</summary>
         internal void PlayRemoteActionSound(PlayerSoundMsg msg)
         {
             if (!_remotes.TryGetValue(msg.ActorNetId, out Remote remote) || remote.Avatar == null
                 || !remote.Avatar.activeSelf) return;
             remote.Audio.Play(remote.Avatar.transform, msg.Kind, msg.Flags, msg.Param, msg.ActorNetId);
+            // A draw on a pipe lights its ember at the avatar, and the breath out puffs the smoke
+            // for as long as the draw was (the exhale's strength is sent 25 to the second).
+            if (msg.Kind == PlayerSoundKind.PipeInhale) remote.Effects.SetPipeInhale((msg.Flags & 1) != 0);
+            else if (msg.Kind == PlayerSoundKind.PipeExhale) remote.Effects.TriggerPipeExhale(remote.Avatar.transform, msg.Param / 25f);
         }
 
         /// <summary>

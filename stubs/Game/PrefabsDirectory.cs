@@ -7,7 +7,7 @@
 //
 // Which item a slot holds depends on what is installed, as content mods add to the game's own. Here a
 // game folder may have a text file (ItemsFile, "items.txt") whose lines "SLOT NAME" install another
-// item, named NAME, in that slot in place of the game's own; the file is read when the directory starts.
+// item, named NAME, in that slot in place of the game's own (NAME pipe: the game's pipe); the file is read when the directory starts.
 using System.IO;
 using UnityEngine;
 
@@ -46,7 +46,11 @@ public class PrefabsDirectory : MonoBehaviour
             {
                 string[] fields = line.Trim().Split(new[] { ' ' }, 2);
                 if (fields.Length == 2 && int.TryParse(fields[0], out int slot) && slot >= 0 && slot < directory.Length)
-                    directory[slot].name = fields[1].Trim();
+                {
+                    // The game's own pipe, which no slot of this world holds otherwise; any other name is a mod's item.
+                    if (fields[1].Trim() == "pipe") directory[slot] = Prefab<ShipItemPipe>(slot, "pipe", 1f);
+                    else directory[slot].name = fields[1].Trim();
+                }
             }
         shipItems = new ShipItem[directory.Length];
         for (int i = 0; i < directory.Length; i++) shipItems[i] = directory[i].GetComponent<ShipItem>();

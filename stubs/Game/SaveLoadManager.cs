@@ -289,6 +289,8 @@ public class SaveLoadManager : MonoBehaviour
         var mouth = new GameObject("player mouth", typeof(MouthCol));
         mouth.transform.SetParent(head.transform, false);
         mouth.transform.localPosition = new Vector3(0f, -0.1f, 0.1f);
+        // The smoke breathed out after a draw on a pipe, before the mouth.
+        new GameObject("player exhale", typeof(PipeExhaleEffect)).transform.SetParent(mouth.transform, false);
         player.AddComponent<PlayerEmbarkerNew>();
         CharacterController body = player.AddComponent<CharacterController>();
         body.height = 1.8f;

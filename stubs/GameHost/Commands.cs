@@ -199,8 +199,8 @@ namespace GameHost
         /// (it can move), else "  control off"; for its needs "  food F, water W, sleep S, food debt D"
         /// (F3) and "  asleep" or "  awake"; for the sun "  time H, day D, timescale T" (H in hours, F3);
         /// "  held" for an item a pointer holds; for a particle system "  particles N live, M emitted,
-        /// playing" (or "stopped"); for a market "  supply S, ..., traded T, prices P, ..." (F2, by good)
-        /// and the player's purse "  gold G, ..." (by currency); for a light "  light on, intensity I" (F2; or "light off"); for
+        /// playing" (or "stopped"), and each child's as "  CHILD particles ..." (an avatar's effects); for a market "  supply S, ..., traded T, prices P, ..." (F2, by good)
+        /// and the player's purse "  gold G, ..." (by currency); for a light "  light on, intensity I" (F2; or "light off"; a child's "  CHILD light ..."); for
         /// each playing audio source "  playing CLIP, CLIP at volume V" (its clip, then its one-shots; V F2); for a
         /// character model, "  wears PART, PART" (its active parts); for a forage spot "  grows ITEM"
         /// or "  empty"; for an anchor, "  anchor STATE, rope R" (raised, held, sinking or set; R its
@@ -272,13 +272,9 @@ namespace GameHost
                 Mission[] journal = PlayerMissions.missions.Where(m => m != null).ToArray();
                 Console.WriteLine("  journal " + (journal.Length > 0 ? string.Join("; ", journal.Select(m => m.ToString())) : "empty"));
             }
-            ParticleSystem particles = go.GetComponent<ParticleSystem>();
-            if (particles != null)
-                Console.WriteLine("  particles " + particles.particleCount + " live, " + EngineHost.ParticlesEmitted(particles)
-                    + " emitted, " + (particles.isPlaying ? "playing" : "stopped"));
-            Light light = go.GetComponent<Light>();
-            if (light != null)
-                Console.WriteLine(FormattableString.Invariant($"  light {(light.enabled ? "on" : "off")}, intensity {light.intensity:F2}"));
+            ShowEffects(go, "");
+            // An avatar's effects (a pipe's ember, the smoke breathed out) are its children.
+            foreach (Transform child in t) ShowEffects(child.gameObject, child.name + " ");
             if (go.GetComponent<PlayerNeeds>() != null)
             {
                 Console.WriteLine(FormattableString.Invariant(
@@ -302,6 +298,18 @@ namespace GameHost
             // A character model: the parts it wears, as their renderers' objects are named.
             List<string> worn = go.GetComponentsInChildren<SkinnedMeshRenderer>().Select(r => r.name).ToList();
             if (worn.Count > 0) Console.WriteLine("  wears " + string.Join(", ", worn));
+        }
+
+        /// <summary>An object's particle system and light, each line after <paramref name="prefix"/>.</summary>
+        private static void ShowEffects(GameObject go, string prefix)
+        {
+            ParticleSystem particles = go.GetComponent<ParticleSystem>();
+            if (particles != null)
+                Console.WriteLine("  " + prefix + "particles " + particles.particleCount + " live, " + EngineHost.ParticlesEmitted(particles)
+                    + " emitted, " + (particles.isPlaying ? "playing" : "stopped"));
+            Light light = go.GetComponent<Light>();
+            if (light != null)
+                Console.WriteLine(FormattableString.Invariant($"  {prefix}light {(light.enabled ? "on" : "off")}, intensity {light.intensity:F2}"));
         }
 
         /// <summary>
