@@ -34,12 +34,13 @@ namespace SailwindCoop.Tests
             host.Run("click Host this world");
         }
 
-        /// <summary>The host hosts slot 0 and the guest, Bo, joins it from the title and is ready.</summary>
+        /// <summary>The host hosts slot 0 and the guest, Bo, joins it from the title, is ready and its world has settled.</summary>
         internal static void HostAndJoin(GameHostProcess host, GameHostProcess guest, int port)
         {
             HostWorld(host);
             JoinByAddress(guest, port);
             WaitForScreen(host, "Guest: Bo (Ready)");
+            WaitForScreen(guest, "Pause world");
         }
 
         /// <summary>Opens the co-op window and joins by typing the address.</summary>

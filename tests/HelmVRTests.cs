@@ -26,6 +26,7 @@ namespace SailwindCoop.Tests
                 host.Run("click Host this world");
                 JoinByAddress(guest, port);
                 WaitForScreen(host, "Guest: Bo (Ready)");
+                WaitForScreen(guest, "Pause world");
                 // In the session, the guest's left hand takes nothing while the right holds the
                 // crate, and the bread once the right hand has let go.
                 Trigger(guest, "right", "crate");

@@ -33,6 +33,7 @@ namespace SailwindCoop.Tests
                 JoinByAddress(guest, port);
                 WaitForScreen(guest, "Join anyway");
                 guest.Run("click Join anyway");
+                WaitForScreen(guest, "Pause world");
                 StageAndHandOver(host, guest);
                 WaitForScreen(guest, "The host does not use Mission Rework.");
                 host.Run("wait 1");

@@ -6,7 +6,7 @@ namespace SailwindCoop.Tests
     public class WorldPauseTests
     {
         [Fact]
-        public void TheHostsWorldStopsWhileAGuestLoadsAndEitherPlayerPausesBoth()
+        public void TheHostsWorldStopsWhileAGuestLoadsAndSettlesAndEitherPlayerPausesBoth()
         {
             int port = CoopNetTests.FreePort();
             using (var host = new GameHostProcess(Game(port, "Anne")))
@@ -14,7 +14,10 @@ namespace SailwindCoop.Tests
             {
                 HostAndJoin(host, guest, port);
                 Assert.True(host.Printed("reasons=Loading"));
+                // Once the guest has loaded, the world stays stopped while it settles, for both.
+                Assert.True(host.Printed("reasons=Settling"));
                 Assert.True(host.Printed("reasons=None"));
+                Assert.True(guest.Printed("[HostPause] the world pause holds the player"));
 
                 guest.Run("click Pause world");
                 WaitForScreen(host, "World paused");

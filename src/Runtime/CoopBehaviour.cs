@@ -83,8 +83,13 @@ namespace SailwindCoop.Runtime
         internal BetterStormCompat BetterStorm { get; private set; }
         /// <summary>The storms: the host's, on every guest.</summary>
         internal StormSync Storms { get; private set; }
-        /// <summary>The world pause: while a guest loads, and the players' own pause.</summary>
+        /// <summary>The world pause: while a guest loads and settles, and the players' own pause.</summary>
         internal JoinPause Pause { get; } = new JoinPause();
+        /// <summary>
+        /// How long the world stays stopped after a guest has loaded it, while the world's state
+        /// sent on its load (SendWorldBaseline) reaches it, so play goes on from the same world.
+        /// </summary>
+        private const float SettleSeconds = 1f;
         /// <summary>The world pause's hold on the local player: it takes control while the world is paused.</summary>
         internal HostPause HostPause { get; private set; }
         /// <summary>Guest: the revision of the host's pause state applied last.</summary>
@@ -264,7 +269,12 @@ namespace SailwindCoop.Runtime
             HostPause = new HostPause(Pause);
             // The host's world stops while a guest loads it, so nothing moves under the copy.
             Transfer.Sending += peer => HoldForLoad(Net.PlayerNetIdForPeer(peer));
-            Net.On<ClientWorldLoadedMsg>((msg, peer) => ReleaseLoad(Net.PlayerNetIdForPeer(peer)));
+            Net.On<ClientWorldLoadedMsg>((msg, peer) =>
+            {
+                // Settling first, so the world does not run between the load and the settle.
+                if (msg.Ok) Pause.HoldToSettle(SettleSeconds);
+                ReleaseLoad(Net.PlayerNetIdForPeer(peer));
+            });
             // A guest that leaves while it loads holds the world no longer.
             Net.OnRosterChanged += () =>
             {
@@ -534,8 +544,12 @@ namespace SailwindCoop.Runtime
         {
             if (!Net.IsHostPeer(peer) || msg.Revision <= _hostPauseRevision) return;
             _hostPauseRevision = msg.Revision;
-            Pause.SetManual(msg.Reasons != WorldPauseReason.None);
-            if (msg.Reasons == WorldPauseReason.None) Time.timeScale = msg.HostTimeScale;
+            bool paused = msg.Reasons != WorldPauseReason.None;
+            // The host's time scale, which comes while this world is still paused, is the one it resumes to.
+            if (!paused) Pause.SetResumeTimeScale(msg.HostTimeScale);
+            Pause.SetManual(paused);
+            // A world already stopped as the pause began is not the pause's to start: it follows the host's too.
+            if (!paused && Time.timeScale == 0f) Time.timeScale = msg.HostTimeScale;
         }
 
         /// <summary>Host: a ready guest asked to stop or resume the world.</summary>
