@@ -10,8 +10,8 @@ namespace SailwindCoop.Sync
     /// time of day, day and day's pace (EnvStateMsg) twice a second, and a guest's sun keeps to
     /// them, so a guest's own sleep does not speed its day up. The host's sleep is the shared one
     /// (its cycle goes out in SleepStateMsg): once the fade to black is over, the day goes
-    /// <see cref="SharedSleepTiming.Warp"/> times its waking pace for everyone, in place of the
-    /// game's own sleep pace. A sleeping guest's needs clock stops while the host's clock makes no
+    /// <see cref="SharedSleepTiming.Warp"/> times its waking pace for everyone (less where the
+    /// host's frames are too slow to reach it), in place of the game's own sleep pace. A sleeping guest's needs clock stops while the host's clock makes no
     /// progress, and a guest that hears nothing of the host's clock for the timeout wakes up.
     /// </summary>
     internal sealed class SleepSync
@@ -27,6 +27,8 @@ namespace SailwindCoop.Sync
         private uint _lastCycle;
         /// <summary>Host: the day's pace while the host was last awake.</summary>
         private float _awakeTimescale = 1f;
+        /// <summary>Host: the seconds the sped-up sleep has moved the world on, and the seconds it took.</summary>
+        private float _warpSimulated, _warpReal;
         /// <summary>Sun.timescale as set here (NaN while the game's own pace stands), and the game's own pace.</summary>
         private float _appliedTimescale = float.NaN, _gameTimescale;
         /// <summary>Guest: the host's clock as last received.</summary>
@@ -135,7 +137,11 @@ namespace SailwindCoop.Sync
             _clockStopped = false;
             _wakeAsked = false;
             if (!float.IsNaN(_appliedTimescale)) _gameTimescale = Sun.timescale;
-            if (asleep) _timing.Reset();
+            if (asleep)
+            {
+                _timing.Reset();
+                _warpSimulated = _warpReal = 0f;
+            }
             if (_net.Role != Role.Host) return;
             SharedSleepCycle = asleep ? ++_lastCycle : 0;
             // Awake, the host's day goes at the game's own pace again.
@@ -145,9 +151,9 @@ namespace SailwindCoop.Sync
 
         private void TickHost()
         {
-            // The fade to black goes at the waking pace, the rest of the sleep Warp times as fast.
+            // The fade to black goes at the waking pace, the rest of the sleep up to Warp times as fast.
             if (HoldsBed)
-                SetTimescale(_timing.Age >= SharedSleepTiming.FadeInSeconds ? _awakeTimescale * SharedSleepTiming.Warp : _awakeTimescale);
+                SetTimescale(_timing.Age >= SharedSleepTiming.FadeInSeconds ? _awakeTimescale * WarpReached() : _awakeTimescale);
             else
                 _awakeTimescale = Sun.timescale;
             if (Time.unscaledTime < _nextClockSend || Sun.sun == null) return;
@@ -160,6 +166,19 @@ namespace SailwindCoop.Sync
                 Day = GameState.day,
             }, DeliveryMethod.Sequenced);
             _net.Broadcast(new SleepStateMsg { Cycle = SharedSleepCycle }, DeliveryMethod.Sequenced);
+        }
+
+        /// <summary>
+        /// The sleep's speed-up: Warp, capped at the rate reached. A frame moves the world on by no
+        /// more than the frame budget, so slow frames (over 0.04 s at a 0.02 s fixed step) reach less.
+        /// </summary>
+        private float WarpReached()
+        {
+            float frame = Time.deltaTime;
+            _warpSimulated += Mathf.Min(frame * SharedSleepTiming.Warp,
+                SharedSleepTiming.FrameBudget(Time.fixedDeltaTime, Time.maximumDeltaTime));
+            _warpReal += frame;
+            return SharedSleepTiming.EffectiveScale(SharedSleepTiming.Warp, _warpSimulated, _warpReal);
         }
 
         private void TickGuest()

@@ -11,6 +11,8 @@ namespace UnityEngine
         public static float unscaledDeltaTime { get; private set; }
         public static float realtimeSinceStartup => (float)System.Diagnostics.Stopwatch.GetTimestamp() / System.Diagnostics.Stopwatch.Frequency - _startup;
         public static float fixedDeltaTime { get; set; } = 0.02f;
+        /// <summary>The most game time one frame may take, as the engine's project settings give it.</summary>
+        public static float maximumDeltaTime { get; set; } = 1f / 3f;
         public static float fixedTime { get; private set; }
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; private set; }
