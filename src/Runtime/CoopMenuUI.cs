@@ -206,6 +206,12 @@ namespace SailwindCoop.Runtime
         public void RecordJoined(JoinTarget target, string hostName) =>
             _bookmarks.RecordSuccess(target, hostName, DateTimeOffset.UtcNow.ToUnixTimeSeconds(), _bookmarksPath);
 
+        /// <summary>A recent host is pinned, so newer ones do not push it off the list, or unpinned.</summary>
+        public void TogglePin(SavedHostEntry entry) => _bookmarks.TogglePin(entry.Transport, entry.Address, entry.Port, _bookmarksPath);
+
+        /// <summary>A recent host leaves the list.</summary>
+        public void Forget(SavedHostEntry entry) => _bookmarks.Remove(entry.Transport, entry.Address, entry.Port, _bookmarksPath);
+
         /// <summary>The join failed: the reason, and a hint on what to check.</summary>
         public void ShowJoinFailure(JoinTarget target, string failure)
         {
@@ -350,8 +356,8 @@ namespace SailwindCoop.Runtime
         }
 
         /// <summary>
-        /// The microphone: a test that plays it back with its level, and which device it is (the
-        /// default, then each one the system has, in turn).
+        /// The microphone: a test that plays it back with its level, which device it is (the
+        /// default, then each one the system has, in turn), the one in use and why it fails.
         /// </summary>
         private void DrawMicrophone()
         {
@@ -367,6 +373,10 @@ namespace SailwindCoop.Runtime
                 int at = Array.IndexOf(devices, device);
                 Plugin.Cfg.VoiceInputDevice.Value = at + 1 < devices.Length ? devices[at + 1] : "";
             }
+            // A chosen microphone that is not there leaves the voice on the default one.
+            if (voice.MicCapturing && device.Length > 0 && voice.ActiveMicLabel != device)
+                GUILayout.Label("In use: " + voice.ActiveMicLabel + " (" + device + " not found)");
+            if (!string.IsNullOrEmpty(voice.StatusError)) GUILayout.Label(voice.StatusError);
         }
 
         private void DrawJoinList(bool unblocked)
@@ -410,7 +420,13 @@ namespace SailwindCoop.Runtime
             string again = ViewSavedTarget;
             if (again.Length > 0 && GUILayout.Button("Join again: " + again)) JoinSaved();
             foreach (SavedHostEntry entry in ViewBookmarks)
+            {
+                GUILayout.BeginHorizontal();
                 if (GUILayout.Button("Recent: " + entry.DisplayLabel)) JoinBookmark(entry);
+                if (GUILayout.Button((entry.Pinned ? "Unpin " : "Pin ") + entry.DisplayLabel)) TogglePin(entry);
+                if (GUILayout.Button("Forget " + entry.DisplayLabel)) Forget(entry);
+                GUILayout.EndHorizontal();
+            }
             GUI.enabled = true;
 
             if (ViewJoinFailure.Length > 0)
