@@ -129,6 +129,8 @@ namespace SailwindCoop.Sync
                 ShipItem item = FindByInstanceId(created.LocalId);
                 if (item == null || !_pendingChopOutputs.Remove(item)) continue;
                 item.GetComponent<SaveablePrefab>().instanceId = created.State.InstanceId;
+                // Indexed under it at once: the host's state of it may come in the same frame.
+                _byId[created.State.InstanceId] = item;
                 Receive(created.State, peer);
                 // Taken in hand before the host knew it, it is in this member's hand at the host too.
                 if (item == LocalHeldItem) SendOwnPose(item, _net.MyNetId);

@@ -99,6 +99,7 @@ namespace SailwindCoop.Sync
         private int AwaitHostId(ShipItem item, Guid author)
         {
             int id = item.GetComponent<SaveablePrefab>().instanceId = BitConverter.ToInt32(author.ToByteArray(), 0) | int.MinValue;
+            _byId[id] = item;
             _pendingChopOutputs.RemoveWhere(IsGone);
             _pendingChopOutputs.Add(item);
             return id;
