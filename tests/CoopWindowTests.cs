@@ -174,8 +174,9 @@ namespace SailwindCoop.Tests
                 {
                     HostWorld(host);
                     WaitForScreen(host, "Guest: Bo (Ready)");
-                    // The guest plays the restarted host's world as on a first join.
-                    Assert.Contains("Pause world", WaitForScreen(guest, "Host: Anne (Ready)"));
+                    // The guest plays the restarted host's world as on a first join, once it has settled.
+                    WaitForScreen(guest, "Host: Anne (Ready)");
+                    WaitForScreen(guest, "Pause world");
                     WaitForTheSunToMove(guest);
                     Assert.False(guest.Printed("Exception"));
                 }
