@@ -103,10 +103,7 @@ namespace SailwindCoop.Sync
                     Capture(item, change.Values.InstanceId, state);
                     change.Merge(state);
                     float water = item is ShipItemSoup pot ? pot.currentWater : 0f;
-                    item.amount = state.Amount;
-                    item.health = state.Health;
-                    item.sold = state.Sold;
-                    item.nailed = state.Nailed;
+                    TakeValues(item, state);
                     VittlesCompat.SyncHostOperationChange(item, water, change);
                 }
                 ReceiveSealFishCrate(msg, capture);
@@ -128,9 +125,7 @@ namespace SailwindCoop.Sync
             {
                 ShipItem item = FindByInstanceId(created.LocalId);
                 if (item == null || !_pendingChopOutputs.Remove(item)) continue;
-                item.GetComponent<SaveablePrefab>().instanceId = created.State.InstanceId;
-                // Indexed under it at once: the host's state of it may come in the same frame.
-                _byId[created.State.InstanceId] = item;
+                Rename(item, created.State.InstanceId);
                 Receive(created.State, peer);
                 // Taken in hand before the host knew it, it is in this member's hand at the host too.
                 if (item == LocalHeldItem) SendOwnPose(item, _net.MyNetId);

@@ -98,11 +98,21 @@ namespace SailwindCoop.Sync
         /// </summary>
         private int AwaitHostId(ShipItem item, Guid author)
         {
-            int id = item.GetComponent<SaveablePrefab>().instanceId = BitConverter.ToInt32(author.ToByteArray(), 0) | int.MinValue;
-            _byId[id] = item;
+            int id = BitConverter.ToInt32(author.ToByteArray(), 0) | int.MinValue;
+            Rename(item, id);
             _pendingChopOutputs.RemoveWhere(IsGone);
             _pendingChopOutputs.Add(item);
             return id;
+        }
+
+        /// <summary>
+        /// Guest: the item goes by <paramref name="id"/> now, indexed under it at once, as the
+        /// host's state of it or its made item may come in the same frame.
+        /// </summary>
+        private void Rename(ShipItem item, int id)
+        {
+            item.GetComponent<SaveablePrefab>().instanceId = id;
+            _byId[id] = item;
         }
 
         /// <summary>The item as new in the world: its state under the id <paramref name="id"/>, and where it is.</summary>
@@ -118,10 +128,7 @@ namespace SailwindCoop.Sync
         {
             ItemStateMsg state = made.State;
             ShipItem item = Spawn(state.PrefabIndex, id, null, CoordSpace.RealToLocal(made.RealPos), made.Rot);
-            if (item == null) return null;
-            item.amount = state.Amount;
-            item.health = state.Health;
-            item.sold = state.Sold;
+            if (item != null) TakeValues(item, state);
             return item;
         }
 

@@ -185,10 +185,7 @@ namespace SailwindCoop.Sync
             if (item == null || PrefabOf(item) != msg.PrefabIndex) return;
             if (IsClientAuthored(item)) return;
             RecordHolder(msg.InstanceId, msg.HolderNetId);
-            item.amount = msg.Amount;
-            item.health = msg.Health;
-            item.sold = msg.Sold;
-            item.nailed = msg.Nailed;
+            TakeValues(item, msg);
             ApplyExtras(item, msg.Extras);
             ApplyHammock(item, msg);
             // A Sailor's Keepsakes lamp post stands as high as its amount now says.
@@ -319,6 +316,15 @@ namespace SailwindCoop.Sync
                 if (id != 0) _byId[id] = item;
             }
             _items.Clear();
+        }
+
+        /// <summary>The state's amount, health, sold and nailed put on the item.</summary>
+        private static void TakeValues(ShipItem item, ItemStateMsg state)
+        {
+            item.amount = state.Amount;
+            item.health = state.Health;
+            item.sold = state.Sold;
+            item.nailed = state.Nailed;
         }
 
         /// <summary>
