@@ -279,12 +279,6 @@ namespace SailwindCoop.Runtime
                 if (msg.Ok) Pause.HoldToSettle(SettleSeconds);
                 ReleaseLoad(Net.PlayerNetIdForPeer(peer));
             });
-            // A guest that leaves while it loads holds the world no longer.
-            Net.OnRosterChanged += () =>
-            {
-                foreach (uint guest in new List<uint>(_loadingGuests))
-                    if (Array.FindIndex(Net.RosterRaw ?? Array.Empty<SessionMemberInfo>(), m => m.NetId == guest) < 0) ReleaseLoad(guest);
-            };
             Net.OnRosterChanged += ForgetLeftMembers;
             Pause.Changed += SendPauseState;
             Net.On<PauseStateMsg>(OnPauseState);
@@ -567,14 +561,16 @@ namespace SailwindCoop.Runtime
         }
 
         /// <summary>
-        /// The members the roster lost since it last changed: what the other mods' parts keep for
-        /// each (crew music's notes, pours and Vittles actions waiting, a report of being in the dry
-        /// dock) is dropped.
+        /// The members the roster lost since it last changed: a guest that leaves while it loads
+        /// holds the world no longer, and what the other mods' parts keep for each (crew music's
+        /// notes, pours and Vittles actions waiting, a report of being in the dry dock) is dropped.
         /// </summary>
         private void ForgetLeftMembers()
         {
             var present = new HashSet<uint>();
             foreach (SessionMemberInfo member in Net.RosterSnapshot) present.Add(member.NetId);
+            foreach (uint guest in new List<uint>(_loadingGuests))
+                if (!present.Contains(guest)) ReleaseLoad(guest);
             _members.ExceptWith(present);
             foreach (uint actor in _members)
             {
