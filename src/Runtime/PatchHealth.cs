@@ -61,7 +61,7 @@ namespace SailwindCoop.Runtime
         {
             Total++;
             string[] names = parameters ?? new string[0];
-            string signature = typeName + "." + method + "(" + string.Join(", ", names) + ")";
+            string signature = Signature(typeName, method, names);
             if (type == null || !Array.Exists(type.GetMethods(AccessTools.allDeclared), m => m.Name == method && ParameterNames(m).SequenceEqual(names)))
                 _problems.Add("missing " + signature);
             else if (requirement != null)
@@ -73,12 +73,11 @@ namespace SailwindCoop.Runtime
         private static IEnumerable<string> ParameterNames(MethodInfo method) =>
             method.GetParameters().Select(p => p.ParameterType.Name);
 
-        public static string Signature(string type, string method, Type[] args)
-        {
-            var names = new List<string>();
-            foreach (Type arg in args ?? Type.EmptyTypes) names.Add(arg.Name);
-            return type + "." + method + "(" + string.Join(", ", names) + ")";
-        }
+        public static string Signature(string type, string method, Type[] args) =>
+            Signature(type, method, (args ?? Type.EmptyTypes).Select(arg => arg.Name));
+
+        private static string Signature(string type, string method, IEnumerable<string> parameters) =>
+            type + "." + method + "(" + string.Join(", ", parameters) + ")";
     }
 
     /// <summary>
