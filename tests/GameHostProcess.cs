@@ -72,7 +72,11 @@ namespace SailwindCoop.Tests
         }
 
         /// <summary>The game dies at once, as a crash or a pulled cable would end it.</summary>
-        public void Kill() => _process.Kill(true);
+        public void Kill()
+        {
+            _process.Kill(true);
+            _process.WaitForExit();
+        }
 
         public void Dispose()
         {
