@@ -73,7 +73,7 @@ namespace LaudMod
         }
 
         internal static AudioClip Note(string instrument, int nota) =>
-            AudioClip.Create(instrument + " note " + (nota + 1), 22050, 1, 44100, false);
+            AudioClip.Create(instrument + " note " + (nota + 1), 88200, 1, 44100, false);
     }
 
     /// <summary>A flute: its note sounds while its key is held.</summary>
