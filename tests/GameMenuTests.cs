@@ -102,11 +102,17 @@ namespace SailwindCoop.Tests
         }
 
         [Fact]
-        public void AWorldHostedFromThePausePageRunsOnResume()
+        public void AWorldHostedFromThePausePageRunsForAGuestJoiningWhileItIsOpenAndOnResume()
         {
-            using (var host = new GameHostProcess(Game(CoopNetTests.FreePort(), "Anne")))
+            int port = CoopNetTests.FreePort();
+            using (var host = new GameHostProcess(Game(port, "Anne")))
+            using (var guest = new GameHostProcess(Game(port, "Bo")))
             {
                 HostFromPausePage(host);
+                JoinByAddress(guest, port);
+                WaitForScreen(guest, "Pause world");
+                WaitForTheSunToMove(guest);
+                WaitForTheSunToMove(host);
                 host.Run("click Back");
                 WaitForPage(host, "Resume");
                 host.Run("click Resume");

@@ -155,6 +155,7 @@ namespace SailwindCoop.Runtime
                 return;
             }
             if (!_coop.Net.Host(SteamMode)) ViewJoinFailure = _coop.Net.JoinFailure;
+            else GameMenuPause.AfterSessionStart();
         }
 
         public void JoinFromField()

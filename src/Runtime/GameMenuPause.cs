@@ -62,6 +62,12 @@ namespace SailwindCoop.Runtime
             if (Time.timeScale > 0f || CoopBehaviour.Instance?.WorldGameplayPaused == true) _timeScaleBeforeMenu = Time.timeScale;
         }
 
+        /// <summary>A session begun under the open menu goes at the clock from before the menu's own stop.</summary>
+        internal static void AfterSessionStart()
+        {
+            if (Time.timeScale == 0f && CoopBehaviour.Instance?.WorldGameplayPaused != true) AfterMenuSwitch();
+        }
+
         /// <summary>In a session the world's clock is left as it was, whatever the menu did to it.</summary>
         private static void AfterMenuSwitch()
         {
