@@ -26,7 +26,7 @@ namespace SailwindCoop.Tests
                 // the host's soup.
                 guest.Run("pick mug");
                 guest.Run("do \"soup pot\" OnItemClick mug");
-                WaitForShown(host, "mug", "amount 16.00");
+                WaitForShown(host, "mug", "health 1.00");
                 WaitForShown(guest, "mug", "soup: food 0.5, vitamins 0.25, protein 0.75, heat 60");
                 Assert.Contains("amount 16.00", guest.Run("show mug"));
             }

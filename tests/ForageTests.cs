@@ -30,7 +30,7 @@ namespace SailwindCoop.Tests
                 host.Run("do coconut OnAltHeld");
                 host.Run("wait 0.3");
                 host.Run("do bottle OnAltHeld");
-                WaitForShown(guest, "bottle", "amount 0.75");
+                WaitForShown(guest, "bottle", "health 0.75");
                 Assert.Contains("amount 1.00", guest.Run("show coconut"));
             }
         }

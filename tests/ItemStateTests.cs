@@ -15,12 +15,12 @@ namespace SailwindCoop.Tests
             using (var guest = new GameHostProcess(Game(port, "Bo")))
             {
                 HostAndJoin(host, guest, port);
-                Assert.Contains("amount 1.00", guest.Run("show bottle"));
+                Assert.Contains("health 1.00", guest.Run("show bottle"));
 
                 // A sip: the game's use of a held drink.
                 host.Run("do bottle OnAltHeld");
-                Assert.Contains("amount 0.75", host.Run("show bottle"));
-                WaitForShown(guest, "bottle", "amount 0.75");
+                Assert.Contains("health 0.75", host.Run("show bottle"));
+                WaitForShown(guest, "bottle", "health 0.75");
             }
         }
 

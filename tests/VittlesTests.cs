@@ -19,9 +19,9 @@ namespace SailwindCoop.Tests
                 // The guest pours its bottle into the Vittles jar: the host pours it, and both jars hold it.
                 guest.Run("pick bottle");
                 guest.Run("do jar OnItemClick bottle");
-                WaitForShown(host, "jar", "amount 1.00");
-                WaitForShown(guest, "jar", "amount 1.00");
-                WaitForShown(guest, "bottle", "amount 0.00");
+                WaitForShown(host, "jar", "health 1.00");
+                WaitForShown(guest, "jar", "health 1.00");
+                WaitForShown(guest, "bottle", "health 0.00");
 
                 // The host eats the bread the guest has in hand, which the guest keeps until it lets
                 // go: the guest's bread into the jar is refused by the host, with its notice.
@@ -32,14 +32,14 @@ namespace SailwindCoop.Tests
                 host.Run("wait 0.5");
                 guest.Run("do jar OnItemClick bread");
                 WaitForScreen(guest, "already used or removed");
-                Assert.Contains("amount 1.00", host.Run("show jar"));
+                Assert.Contains("health 1.00", host.Run("show jar"));
                 // Let go of, the bread is gone from the guest's world too.
                 guest.Run("key Mouse0");
                 WaitForShown(guest, "bread", "no object");
 
                 // The host seals the jar: the mod's record of it reaches the guest's jar with its state.
                 host.Run("do jar Seal");
-                WaitForShown(guest, "sealed jar", "amount 1.00");
+                WaitForShown(guest, "sealed jar", "health 1.00");
             }
         }
     }

@@ -33,7 +33,7 @@ public class PrefabsDirectory : MonoBehaviour
         directory = new[]
         {
             Cargo(Prefab(0, "crate", 10f), 0),
-            Prefab<ShipItemBottle>(1, "bottle", 1f),
+            Bottle(1),
             Prefab(2, "lantern", 1f),
             Oar(3),
             Prefab<ShipItemFood>(4, "bread", 1f),
@@ -93,6 +93,14 @@ public class PrefabsDirectory : MonoBehaviour
     {
         prefab.tag = "Good";
         prefab.AddComponent<Good>().goodIndex = goodIndex;
+        return prefab;
+    }
+
+    /// <summary>The bottle, full (health 1) of its drink (amount 1).</summary>
+    private GameObject Bottle(int index)
+    {
+        GameObject prefab = Prefab<ShipItemBottle>(index, "bottle", 1f);
+        prefab.GetComponent<ShipItem>().health = 1f;
         return prefab;
     }
 

@@ -6,7 +6,7 @@ using UnityEngine;
 public partial class ShipItem : PickupableItem
 {
     /// <summary>How much one use takes: a sip, a bite or a measure of oil.</summary>
-    private const float UsePerHold = 0.25f;
+    protected const float UsePerHold = 0.25f;
 
     /// <summary>The item wakes as it comes into the world (loaded, bought, grown); it has nothing to set up here.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -17,7 +17,7 @@ public partial class ShipItem : PickupableItem
     /// <summary>What the item holds: a crate's goods, a bottle's drink, a lantern's oil.</summary>
     public float amount;
 
-    /// <summary>The item's condition, 100 when new.</summary>
+    /// <summary>The item's condition, 100 when new; a bottle's is how full it is.</summary>
     public float health = 100f;
 
     /// <summary>The item's category (food, tool, ...) by the game's number for it.</summary>
@@ -40,8 +40,9 @@ public partial class ShipItem : PickupableItem
 
     /// <summary>
     /// The player holds the use button with the item in hand. The game's drinkable and edible
-    /// items (ShipItemBottle, ShipItemFood) drink or eat here; every item of this small world is
-    /// used up so: each call takes one use from what it holds, down to empty.
+    /// items (ShipItemBottle, ShipItemFood) drink or eat here; every item of this small world but
+    /// a bottle (which drinks its health) is used up so: each call takes one use from what it
+    /// holds, down to empty.
     /// </summary>
     public virtual void OnAltHeld()
     {

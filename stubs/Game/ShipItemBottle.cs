@@ -1,16 +1,17 @@
-// Stand-in for the game's drinks (Assembly-CSharp): a bottle, whose use drinks a measure of what
-// it holds as the player's mouth swallows, and the elixirs, drunk at once by their second use.
+// Stand-in for the game's drinks (Assembly-CSharp): a bottle, whose health is how full it is (1 full)
+// and its amount the drink it holds, whose use drinks a sip of it as the player's mouth swallows, and
+// the elixirs, drunk at once by their second use.
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
 public class ShipItemBottle : ShipItem
 {
-    /// <summary>The player drinks from the bottle while it holds something.</summary>
+    /// <summary>The player drinks a sip from the bottle while it is not empty.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override void OnAltHeld()
     {
-        if (amount <= 0f) return;
-        base.OnAltHeld();
+        if (health <= 0f) return;
+        health = Mathf.Max(0f, health - UsePerHold);
         if (Refs.playerMouthCol != null) Refs.playerMouthCol.PlayDrinkSound();
     }
 
@@ -18,9 +19,10 @@ public class ShipItemBottle : ShipItem
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override bool OnItemClick(PickupableItem heldItem)
     {
-        if (!(heldItem is ShipItemBottle other) || other == this || other.amount <= 0f) return false;
-        amount += other.amount;
-        other.amount = 0f;
+        if (!(heldItem is ShipItemBottle other) || other == this || other.health <= 0f) return false;
+        amount = other.amount;
+        health += other.health;
+        other.health = 0f;
         UpdateLookText();
         return true;
     }

@@ -14,10 +14,10 @@ public class ShipItemSoup : ShipItem
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override bool OnItemClick(PickupableItem heldItem)
     {
-        if (heldItem is ShipItemBottle bottle && bottle.amount > 0f)
+        if (heldItem is ShipItemBottle bottle && bottle.health > 0f)
         {
-            currentWater += bottle.amount;
-            bottle.amount = 0f;
+            currentWater += bottle.health;
+            bottle.health = 0f;
         }
         else if (heldItem is ShipItemFood food && food.amount > 0f)
         {

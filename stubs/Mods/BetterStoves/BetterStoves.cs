@@ -85,7 +85,8 @@ namespace BetterStoves
             stock.protPerUnit = 0.75f;
             stock.heat = 60f;
 
-            directory.Replace<ShipItemBottle>(1, "mug").amount = 0f;
+            // Empty: a bottle's health is how full it is.
+            directory.Replace<ShipItemBottle>(1, "mug", 0f).health = 0f;
         }
     }
 
@@ -124,7 +125,9 @@ namespace BetterStoves
             soup.spoil = 0f;
             pot.currentEnergy -= soup.foodPerUnit * MugVolume;
             pot.currentWater -= MugVolume;
+            // It holds a mugful of soup (amount 16), and is full (health 1).
             mug.amount = MugVolume;
+            mug.health = 1f;
             pot.UpdateLookText();
             mug.UpdateLookText();
         }
@@ -133,7 +136,7 @@ namespace BetterStoves
         internal static void AfterLookText(ShipItem __instance)
         {
             SoupMug soup = __instance.GetComponent<SoupMug>();
-            if (soup == null || __instance.amount <= 0f) return;
+            if (soup == null || __instance.health <= 0f) return;
             __instance.lookText += string.Format(System.Globalization.CultureInfo.InvariantCulture,
                 ", soup: food {0:0.##}, vitamins {1:0.##}, protein {2:0.##}, heat {3:0.#}",
                 soup.foodPerUnit, soup.vitPerUnit, soup.protPerUnit, soup.heat);

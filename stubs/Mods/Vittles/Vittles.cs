@@ -1,10 +1,11 @@
 // Stand-in for the Vittles cooking mod (a BepInEx plug-in, assembly Vittles, with its provisions table
 // SailwindProvisions.Provisions): jars, bowls, sacks, skillets, hens in a coop, a mill, salt meat in
 // casks and crates, dough and baking, and the states it keeps per item (MindVittles and its maps).
-// Its pickling jar takes the lantern's slot (2) of the game's prefab directory, empty, so a new world
-// has one on the boat; a bottle clicked on it pours its drink in (the game's pour), and the player
-// seals it over what it holds (Seal), which its name then says. The rest is the mod's members as the
-// co-op module reaches them, each doing the plain work its name says.
+// Its pickling jar takes the lantern's slot (2) of the game's prefab directory, empty (a bottle whose
+// health, how full it is, is 0), so a new world has one on the boat; a bottle clicked on it pours its
+// drink in (the game's pour), and the player seals it over what it holds (Seal), which its name then
+// says. The rest is the mod's members as the co-op module reaches them, each doing the plain work its
+// name says.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using BepInEx;
@@ -56,7 +57,7 @@ namespace Vittles
             PrefabsDirectory directory = PrefabsDirectory.instance;
             if (directory == null || directory.directory[2].GetComponent<JarItem>() != null) return;
             ShipItemBottle jar = directory.Replace<ShipItemBottle>(2, "jar", 0f);
-            jar.health = 1f;
+            jar.health = 0f;
             jar.gameObject.AddComponent<JarItem>();
         }
 
@@ -95,7 +96,7 @@ namespace Vittles
         public void Seal()
         {
             ShipItem item = GetComponent<ShipItem>();
-            if (item.amount <= 0f) return;
+            if (item.health <= 0f) return;
             Jars._c[VittlesPlugin.Id(item)] = new Jars.Content { sealedJar = true };
             MindVittles.Version++;
         }
@@ -105,7 +106,7 @@ namespace Vittles
         {
             ShipItem item = GetComponent<ShipItem>();
             Jars.Content content = Jars.Of(item);
-            item.name = content == null || item.amount <= 0f ? "jar" : content.sealedJar ? "sealed jar" : "open jar";
+            item.name = content == null || item.health <= 0f ? "jar" : content.sealedJar ? "sealed jar" : "open jar";
         }
     }
 
@@ -144,7 +145,9 @@ namespace Vittles
             soup.spoil = 0f;
             pot.currentEnergy -= soup.foodPerUnit * MugVolume;
             pot.currentWater -= MugVolume;
+            // It holds a mugful of soup (amount 16), and is full (health 1).
             mug.amount = MugVolume;
+            mug.health = 1f;
         }
     }
 
