@@ -6,7 +6,7 @@ namespace SailwindCoop.Tests
     public class VittlesTests
     {
         [Fact]
-        public void TheGuestsJarFillingRunsOnTheHostARefusedOneShowsTheHostsNoticeAndTheHostsSealShowsOnTheGuest()
+        public void TheGuestsJarFillingRunsOnTheHostARefusedOneShowsTheHostsNoticeTheHostsSealShowsOnTheGuestAndTheJarItDrinksEmptyIsReset()
         {
             int port = CoopNetTests.FreePort();
             using (var host = new GameHostProcess(WithMod(Game(port, "Anne"), "Vittles.dll")))
@@ -40,6 +40,15 @@ namespace SailwindCoop.Tests
                 // The host seals the jar: the mod's record of it reaches the guest's jar with its state.
                 host.Run("do jar Seal");
                 WaitForShown(guest, "sealed jar", "health 1.00");
+
+                // The guest drinks the sealed jar empty: the host drinks it so and resets the emptied
+                // jar, which is a plain jar again in both games.
+                guest.Run("pick sealed jar");
+                for (int sip = 0; sip < 4; sip++) guest.Run("do \"sealed jar\" OnAltHeld");
+                WaitForShown(host, "sealed jar", "no object");
+                WaitForShown(guest, "sealed jar", "no object");
+                Assert.Contains("health 0.00", host.Run("show jar"));
+                Assert.Contains("health 0.00", guest.Run("show jar"));
             }
         }
     }

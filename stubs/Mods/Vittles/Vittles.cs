@@ -101,12 +101,12 @@ namespace Vittles
             MindVittles.Version++;
         }
 
-        /// <summary>The jar's name says what it holds.</summary>
+        /// <summary>The jar's name says what the mod keeps in it (Jars): nothing, or contents sealed or open.</summary>
         public void Refresh()
         {
             ShipItem item = GetComponent<ShipItem>();
             Jars.Content content = Jars.Of(item);
-            item.name = content == null || item.health <= 0f ? "jar" : content.sealedJar ? "sealed jar" : "open jar";
+            item.name = content == null ? "jar" : content.sealedJar ? "sealed jar" : "open jar";
         }
     }
 
