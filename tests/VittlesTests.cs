@@ -41,12 +41,14 @@ namespace SailwindCoop.Tests
                 host.Run("do jar Seal");
                 WaitForShown(guest, "sealed jar", "health 1.00");
 
-                // The guest drinks the sealed jar empty: the host drinks it so and resets the emptied
-                // jar, which is a plain jar again in both games.
+                // The guest's first sip opens the sealed jar, at the host too; it drinks the jar empty,
+                // and the host resets the emptied jar, which is a plain jar again in both games.
                 guest.Run("pick sealed jar");
-                for (int sip = 0; sip < 4; sip++) guest.Run("do \"sealed jar\" OnAltHeld");
-                WaitForShown(host, "sealed jar", "no object");
-                WaitForShown(guest, "sealed jar", "no object");
+                guest.Run("do \"sealed jar\" OnAltHeld");
+                WaitForShown(host, "open jar", "health 0.75");
+                for (int sip = 1; sip < 4; sip++) guest.Run("do \"open jar\" OnAltHeld");
+                WaitForShown(host, "open jar", "no object");
+                WaitForShown(guest, "open jar", "no object");
                 Assert.Contains("health 0.00", host.Run("show jar"));
                 Assert.Contains("health 0.00", guest.Run("show jar"));
             }

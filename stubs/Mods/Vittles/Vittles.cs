@@ -4,12 +4,13 @@
 // Its pickling jar takes the lantern's slot (2) of the game's prefab directory, empty (a bottle whose
 // health, how full it is, is 0), so a new world has one on the boat; a bottle clicked on it pours its
 // drink in (the game's pour), and the player seals it over what it holds (Seal), which its name then
-// says. The rest is the mod's members as the co-op module reaches them, each doing the plain work its
-// name says.
+// says until a drink from it opens it (Jars.BeforeDrink). The rest is the mod's members as the co-op
+// module reaches them, each doing the plain work its name says.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using BepInEx;
 using BepInEx.Configuration;
+using HarmonyLib;
 using UnityEngine;
 
 namespace Vittles
@@ -26,6 +27,11 @@ namespace Vittles
         private void Awake()
         {
             VittlesKey = Config.Bind("Controls", "Vittles key", KeyCode.LeftAlt, "Hold for the Vittles actions.");
+            var harmony = new Harmony("com.alsatra.sailwind.vittles");
+            harmony.Patch(AccessTools.Method(typeof(ShipItemBottle), nameof(ShipItemBottle.OnAltHeld)),
+                prefix: new HarmonyMethod(typeof(Jars), nameof(Jars.BeforeBottleDrink)));
+            harmony.Patch(AccessTools.Method(typeof(ShipItem), nameof(ShipItem.UpdateLookText)),
+                prefix: new HarmonyMethod(typeof(JarItem), nameof(JarItem.BeforeLookText)));
             PlaceJar();
         }
 
@@ -108,6 +114,9 @@ namespace Vittles
             Jars.Content content = Jars.Of(item);
             item.name = content == null ? "jar" : content.sealedJar ? "sealed jar" : "open jar";
         }
+
+        /// <summary>A jar's look text is written after its name is drawn again.</summary>
+        internal static void BeforeLookText(ShipItem __instance) => __instance.GetComponent<JarItem>()?.Refresh();
     }
 
     /// <summary>A bowl of food: what each unit gives, and how it looks.</summary>
@@ -232,9 +241,15 @@ namespace Vittles
         public static bool BeforeDrink(ShipItemBottle bottle)
         {
             Content content = Of(bottle);
-            if (content != null) content.sealedJar = false;
+            if (content == null || !content.sealedJar) return true;
+            content.sealedJar = false;
+            MindVittles.Version++;
             return true;
         }
+
+        /// <summary>The game's drink from a bottle: a jar is the mod's to open first.</summary>
+        internal static bool BeforeBottleDrink(ShipItemBottle __instance) =>
+            __instance.GetComponent<JarItem>() == null || BeforeDrink(__instance);
 
         /// <summary>The jar holds nothing of the mod's any more.</summary>
         public static void Forget(Component jar) => _c.Remove(VittlesPlugin.Id(jar));
