@@ -55,17 +55,20 @@ namespace SailwindCoop.Runtime
 
         /// <summary>
         /// A stopped clock that no world pause explains is the menu's own stop, made while playing
-        /// alone before a session began from the menu: the clock from before that stop is kept.
+        /// alone before a session began from the menu.
         /// </summary>
+        private static bool MenuStoppedClock => Time.timeScale == 0f && CoopBehaviour.Instance?.WorldGameplayPaused != true;
+
+        /// <summary>The clock from before the menu's own stop is kept.</summary>
         private static void BeforeMenuSwitch()
         {
-            if (Time.timeScale > 0f || CoopBehaviour.Instance?.WorldGameplayPaused == true) _timeScaleBeforeMenu = Time.timeScale;
+            if (!MenuStoppedClock) _timeScaleBeforeMenu = Time.timeScale;
         }
 
         /// <summary>A session begun under the open menu goes at the clock from before the menu's own stop.</summary>
         internal static void AfterSessionStart()
         {
-            if (Time.timeScale == 0f && CoopBehaviour.Instance?.WorldGameplayPaused != true) AfterMenuSwitch();
+            if (MenuStoppedClock) AfterMenuSwitch();
         }
 
         /// <summary>In a session the world's clock is left as it was, whatever the menu did to it.</summary>
