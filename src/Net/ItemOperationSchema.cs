@@ -407,7 +407,7 @@ namespace SailwindCoop.Net
                 details.UncookedEnergy -= uncookedRemoved;
                 details.Vitamins -= details.Vitamins * fraction;
                 details.Protein -= details.Protein * fraction;
-                details.SoupSpoiled -= (energyRemoved + uncookedRemoved) * details.SoupSpoiled;
+                details.SoupSpoiled -= details.SoupSpoiled * fraction;
             }
         }
     }
