@@ -354,6 +354,7 @@ public static class VikingHornCompat
                                 bool flag11 = (UnityEngine.Object)(object)component3 != (UnityEngine.Object)null;
                                 if (flag11)
                                 {
+                                    component3.Stop();
                                     component3.volume = ReadBaseVolume(shipItem);
                                 }
                             }
