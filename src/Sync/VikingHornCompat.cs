@@ -48,44 +48,38 @@ public static class VikingHornCompat
         SyncEnabled = false;
         try
         {
-            PluginInfo value;
-            bool flag = Chainloader.PluginInfos.TryGetValue(Guid, out value);
-            bool flag2 = !flag || value == null;
-            if (flag2)
+            if (!Chainloader.PluginInfos.TryGetValue(Guid, out PluginInfo info) || info == null)
             {
                 Plugin.Logger.LogInfo("[HornCompat] Viking Horn not installed.");
                 return;
             }
             IsInstalled = true;
-            string text = value.Metadata.Version.ToString();
+            string version = info.Metadata.Version.ToString();
             // The assembly is taken from the plugin instance when it exists. Otherwise loaded
             // assemblies are searched by name.
-            Assembly assembly = (((UnityEngine.Object)(object)value.Instance != (UnityEngine.Object)null) ? ((object)value.Instance).GetType().Assembly : null);
-            bool flag3 = assembly == null;
-            if (flag3)
+            Assembly assembly = info.Instance != null ? info.Instance.GetType().Assembly : null;
+            if (assembly == null)
             {
-                assembly = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault((Assembly a) => a.GetName().Name == "HornMod");
+                assembly = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.GetName().Name == AssemblyName);
             }
             _hornType = assembly?.GetType("HornItem");
-            _lateUpdate = ((_hornType != null) ? AccessTools.DeclaredMethod(_hornType, "ExtraLateUpdate", new Type[0]) : null);
-            _using = ((_hornType != null) ? AccessTools.Field(_hornType, "usando") : null);
-            _baseVolume = ((_hornType != null) ? AccessTools.Field(_hornType, "volumenOriginal") : null);
+            _lateUpdate = _hornType != null ? AccessTools.DeclaredMethod(_hornType, "ExtraLateUpdate", new Type[0]) : null;
+            _using = _hornType != null ? AccessTools.Field(_hornType, "usando") : null;
+            _baseVolume = _hornType != null ? AccessTools.Field(_hornType, "volumenOriginal") : null;
             SyncEnabled = _lateUpdate != null && _using != null && _baseVolume != null;
             if (SyncEnabled)
             {
-                Plugin.Logger.LogInfo("[HornCompat] Viking Horn v" + text + " detected; horn sound sync enabled.");
+                Plugin.Logger.LogInfo("[HornCompat] Viking Horn v" + version + " detected; horn sound sync enabled.");
             }
             else
             {
-                Plugin.Logger.LogWarning("[HornCompat] Viking Horn v" + text + " detected, but its members did not resolve. Horn sound sync disabled, so crewmates will not hear each other's horn. Check for a Sailwind Co-op update.");
+                Plugin.Logger.LogWarning("[HornCompat] Viking Horn v" + version + " detected, but its members did not resolve. Horn sound sync disabled, so crewmates will not hear each other's horn. Check for a Sailwind Co-op update.");
             }
         }
         catch (Exception ex)
         {
             SyncEnabled = false;
-            CoopLog logger = Plugin.Logger;
-            string message = "[HornCompat] Detection threw. Horn sound sync disabled. " + ex;
-            logger.LogWarning(message);
+            Plugin.Logger.LogWarning("[HornCompat] Detection threw. Horn sound sync disabled. " + ex);
         }
     }
 
@@ -95,8 +89,7 @@ public static class VikingHornCompat
     /// </summary>
     public static void ApplyPatches(Harmony harmony)
     {
-        bool flag = !SyncEnabled;
-        if (flag)
+        if (!SyncEnabled)
         {
             return;
         }
@@ -107,9 +100,7 @@ public static class VikingHornCompat
         catch (Exception ex)
         {
             SyncEnabled = false;
-            CoopLog logger = Plugin.Logger;
-            string message = "[HornCompat] Patching threw. Horn sound sync disabled. " + ex;
-            logger.LogWarning(message);
+            Plugin.Logger.LogWarning("[HornCompat] Patching threw. Horn sound sync disabled. " + ex);
         }
     }
 
@@ -119,24 +110,20 @@ public static class VikingHornCompat
     /// </summary>
     public static void Reset()
     {
-        bool flag = _remote.Count > 0;
-        if (flag)
+        if (_remote.Count > 0)
         {
-            foreach (KeyValuePair<ShipItem, RemoteBlow> item in _remote)
+            foreach (KeyValuePair<ShipItem, RemoteBlow> pair in _remote)
             {
-                bool flag2 = (UnityEngine.Object)(object)item.Key == (UnityEngine.Object)null;
-                if (!flag2)
+                if (pair.Key != null)
                 {
-                    AudioSource component = ((Component)item.Key).GetComponent<AudioSource>();
-                    bool flag3 = (UnityEngine.Object)(object)component != (UnityEngine.Object)null;
-                    if (flag3)
+                    AudioSource sound = pair.Key.GetComponent<AudioSource>();
+                    if (sound != null)
                     {
-                        bool isPlaying = component.isPlaying;
-                        if (isPlaying)
+                        if (sound.isPlaying)
                         {
-                            component.Stop();
+                            sound.Stop();
                         }
-                        component.volume = ReadBaseVolume(item.Key);
+                        sound.volume = ReadBaseVolume(pair.Key);
                     }
                 }
             }
@@ -162,17 +149,14 @@ public static class VikingHornCompat
 
     private static void ApplyRemoteHornVolume(ShipItem item, AudioSource sound, float mult)
     {
-        bool flag = (UnityEngine.Object)(object)sound == (UnityEngine.Object)null;
-        if (!flag)
+        if (sound != null)
         {
             // A multiplier of 0.001 or less counts as muted, and the sound is stopped rather than
             // left playing almost silently.
-            bool flag2 = mult <= 0.001f;
-            if (flag2)
+            if (mult <= 0.001f)
             {
                 sound.volume = 0f;
-                bool isPlaying = sound.isPlaying;
-                if (isPlaying)
+                if (sound.isPlaying)
                 {
                     sound.Stop();
                 }
@@ -182,8 +166,7 @@ public static class VikingHornCompat
                 // Volume is scaled from the horn's own base volume. For example, a base of 0.8
                 // with a multiplier of 0.5 gives 0.4.
                 sound.volume = ReadBaseVolume(item) * mult;
-                bool flag3 = !sound.isPlaying;
-                if (flag3)
+                if (!sound.isPlaying)
                 {
                     sound.Play();
                 }
@@ -213,31 +196,27 @@ public static class VikingHornCompat
     private static bool ReadHorn(ShipItem __instance)
     {
         // With no instance, or with CrewMusic inactive, the original update runs untouched.
-        bool flag = (UnityEngine.Object)(object)__instance == (UnityEngine.Object)null || !CrewMusic.Active;
-        if (flag)
+        if (__instance == null || !CrewMusic.Active)
         {
             return true;
         }
-        bool flag2 = (UnityEngine.Object)((PickupableItem)__instance).held != (UnityEngine.Object)null;
-        if (flag2)
+        if (__instance.held != null)
         {
             // A locally held horn is never driven remotely. Any remote entry is dropped and the
             // base volume is restored.
-            bool flag3 = _remote.Remove(__instance);
-            if (flag3)
+            if (_remote.Remove(__instance))
             {
-                AudioSource component = ((Component)__instance).GetComponent<AudioSource>();
-                bool flag4 = (UnityEngine.Object)(object)component != (UnityEngine.Object)null;
-                if (flag4)
+                AudioSource sound = __instance.GetComponent<AudioSource>();
+                if (sound != null)
                 {
-                    component.volume = ReadBaseVolume(__instance);
+                    sound.volume = ReadBaseVolume(__instance);
                 }
             }
-            bool flag5 = false;
+            bool blowing = false;
             try
             {
                 // If the field cannot be read, the horn counts as not blowing.
-                flag5 = (bool)_using.GetValue(__instance);
+                blowing = (bool)_using.GetValue(__instance);
             }
             catch
             {
@@ -245,14 +224,11 @@ public static class VikingHornCompat
             // A message goes out only when the blowing state differs from the last one sent
             // successfully. _sentBlowing changes only when Send returns true, so a failed send is
             // retried on the next frame.
-            bool flag6 = flag5 != _sentBlowing.Contains(__instance);
-            if (flag6)
+            if (blowing != _sentBlowing.Contains(__instance))
             {
-                bool flag7 = Send(__instance, flag5);
-                if (flag7)
+                if (Send(__instance, blowing))
                 {
-                    bool flag8 = flag5;
-                    if (flag8)
+                    if (blowing)
                     {
                         _sentBlowing.Add(__instance);
                     }
@@ -266,8 +242,7 @@ public static class VikingHornCompat
         }
         // The horn was dropped or handed off while reported as blowing, so a stop is sent. The
         // entry is removed even if that send fails.
-        bool flag9 = _sentBlowing.Remove(__instance);
-        if (flag9)
+        if (_sentBlowing.Remove(__instance))
         {
             Send(__instance, blowing: false);
         }
@@ -284,47 +259,37 @@ public static class VikingHornCompat
 
     public static void OnRemoteHorn(CrewNoteMsg packet)
     {
-        bool flag = !SyncEnabled;
-        if (!flag)
+        if (SyncEnabled)
         {
-            ItemSync instance = ItemSync.Instance;
-            ShipItem shipItem = instance?.FindSharedItem(packet.ItemInstanceId, packet.PrefabIndex);
-            bool flag2 = (UnityEngine.Object)(object)shipItem == (UnityEngine.Object)null;
-            if (!flag2)
+            ShipItem horn = ItemSync.Instance?.FindSharedItem(packet.ItemInstanceId, packet.PrefabIndex);
+            if (horn != null)
             {
                 // Shared items that are not of the add-on's horn type are ignored.
-                bool flag3 = _hornType == null || !_hornType.IsInstanceOfType(shipItem);
-                if (!flag3)
+                if (_hornType != null && _hornType.IsInstanceOfType(horn))
                 {
                     // A horn held locally ignores remote packets, and any remote blow on it is
                     // cleared.
-                    bool flag4 = (UnityEngine.Object)((PickupableItem)shipItem).held != (UnityEngine.Object)null;
-                    if (flag4)
+                    if (horn.held != null)
                     {
-                        bool flag5 = _remote.Remove(shipItem);
-                        if (flag5)
+                        if (_remote.Remove(horn))
                         {
-                            AudioSource component = ((Component)shipItem).GetComponent<AudioSource>();
-                            bool flag6 = (UnityEngine.Object)(object)component != (UnityEngine.Object)null;
-                            if (flag6)
+                            AudioSource sound = horn.GetComponent<AudioSource>();
+                            if (sound != null)
                             {
-                                component.volume = ReadBaseVolume(shipItem);
+                                sound.volume = ReadBaseVolume(horn);
                             }
                         }
                     }
                     else
                     {
-                        bool flag7 = !packet.Playing;
-                        if (!flag7)
+                        if (packet.Playing)
                         {
-                            RemoteBlow remoteBlow;
                             // A start from a different actor takes over the entry. A repeat from
                             // the same actor only refreshes Since, which keeps the sound alive
                             // through Tick.
-                            bool flag8 = !_remote.TryGetValue(shipItem, out remoteBlow) || remoteBlow.Actor != packet.Actor;
-                            if (flag8)
+                            if (!_remote.TryGetValue(horn, out RemoteBlow blow) || blow.Actor != packet.Actor)
                             {
-                                _remote[shipItem] = new RemoteBlow
+                                _remote[horn] = new RemoteBlow
                                 {
                                     Actor = packet.Actor,
                                     Since = UnityEngine.Time.unscaledTime
@@ -332,30 +297,26 @@ public static class VikingHornCompat
                             }
                             else
                             {
-                                remoteBlow.Since = UnityEngine.Time.unscaledTime;
+                                blow.Since = UnityEngine.Time.unscaledTime;
                             }
-                            AudioSource component2 = ((Component)shipItem).GetComponent<AudioSource>();
-                            bool flag9 = (UnityEngine.Object)(object)component2 == (UnityEngine.Object)null;
-                            if (!flag9)
+                            AudioSource sound = horn.GetComponent<AudioSource>();
+                            if (sound != null)
                             {
-                                ApplyRemoteHornVolume(shipItem, component2, CrewMusic.InstrumentVolume);
+                                ApplyRemoteHornVolume(horn, sound, CrewMusic.InstrumentVolume);
                             }
                         }
                         else
                         {
-                            RemoteBlow remoteBlow2;
                             // A stop counts only from the actor that owns the entry, so one
                             // crewmate's stop cannot end another crewmate's blow.
-                            bool flag10 = _remote.TryGetValue(shipItem, out remoteBlow2) && remoteBlow2.Actor == packet.Actor;
-                            if (flag10)
+                            if (_remote.TryGetValue(horn, out RemoteBlow blow) && blow.Actor == packet.Actor)
                             {
-                                _remote.Remove(shipItem);
-                                AudioSource component3 = ((Component)shipItem).GetComponent<AudioSource>();
-                                bool flag11 = (UnityEngine.Object)(object)component3 != (UnityEngine.Object)null;
-                                if (flag11)
+                                _remote.Remove(horn);
+                                AudioSource sound = horn.GetComponent<AudioSource>();
+                                if (sound != null)
                                 {
-                                    component3.Stop();
-                                    component3.volume = ReadBaseVolume(shipItem);
+                                    sound.Stop();
+                                    sound.volume = ReadBaseVolume(horn);
                                 }
                             }
                         }
@@ -368,38 +329,33 @@ public static class VikingHornCompat
     public static void ClearRemoteActor(uint actor)
     {
         // Actor 0 and an empty map are ignored.
-        bool flag = actor == 0 || _remote.Count == 0;
-        if (!flag)
+        if (actor != 0 && _remote.Count != 0)
         {
             // Keys are gathered in _scratch before removal so that _remote is not modified during
             // enumeration.
             _scratch.Clear();
-            foreach (KeyValuePair<ShipItem, RemoteBlow> item in _remote)
+            foreach (KeyValuePair<ShipItem, RemoteBlow> pair in _remote)
             {
-                bool flag2 = item.Value.Actor == actor;
-                if (flag2)
+                if (pair.Value.Actor == actor)
                 {
-                    _scratch.Add(item.Key);
+                    _scratch.Add(pair.Key);
                 }
             }
-            foreach (ShipItem item2 in _scratch)
+            foreach (ShipItem horn in _scratch)
             {
-                bool flag3 = (UnityEngine.Object)(object)item2 != (UnityEngine.Object)null;
-                if (flag3)
+                if (horn != null)
                 {
-                    AudioSource component = ((Component)item2).GetComponent<AudioSource>();
-                    bool flag4 = (UnityEngine.Object)(object)component != (UnityEngine.Object)null;
-                    if (flag4)
+                    AudioSource sound = horn.GetComponent<AudioSource>();
+                    if (sound != null)
                     {
-                        bool isPlaying = component.isPlaying;
-                        if (isPlaying)
+                        if (sound.isPlaying)
                         {
-                            component.Stop();
+                            sound.Stop();
                         }
-                        component.volume = ReadBaseVolume(item2);
+                        sound.volume = ReadBaseVolume(horn);
                     }
                 }
-                _remote.Remove(item2);
+                _remote.Remove(horn);
             }
             _scratch.Clear();
         }
@@ -407,55 +363,49 @@ public static class VikingHornCompat
 
     public static void Tick()
     {
-        bool flag = _remote.Count <= 0 || UnityEngine.Time.unscaledTime < _nextTick;
-        if (!flag)
+        if (_remote.Count > 0 && UnityEngine.Time.unscaledTime >= _nextTick)
         {
             // Tick runs at most every 0.5 seconds of unscaled time, and only while there are
             // remote entries.
-            _nextTick = UnityEngine.Time.unscaledTime + 0.5f;
+            _nextTick = UnityEngine.Time.unscaledTime + TickInterval;
             float instrumentVolume = CrewMusic.InstrumentVolume;
             // Keys to drop are collected first, because removing from a Dictionary while
             // enumerating it throws.
             _scratch.Clear();
-            foreach (KeyValuePair<ShipItem, RemoteBlow> item in _remote)
+            foreach (KeyValuePair<ShipItem, RemoteBlow> pair in _remote)
             {
-                bool flag2 = (UnityEngine.Object)(object)item.Key == (UnityEngine.Object)null || (UnityEngine.Object)((PickupableItem)item.Key).held != (UnityEngine.Object)null;
-                if (flag2)
+                if (pair.Key == null || pair.Key.held != null)
                 {
-                    _scratch.Add(item.Key);
+                    _scratch.Add(pair.Key);
                 }
-                else if (!(ItemSync.Instance?.HeldByRemotePlayer(item.Key, item.Value.Actor) ?? false) && UnityEngine.Time.unscaledTime - item.Value.Since > 2f)
+                else if (!(ItemSync.Instance?.HeldByRemotePlayer(pair.Key, pair.Value.Actor) ?? false) && UnityEngine.Time.unscaledTime - pair.Value.Since > BlowGrace)
                 {
-                    _scratch.Add(item.Key);
+                    _scratch.Add(pair.Key);
                 }
                 else
                 {
-                    AudioSource component = ((Component)item.Key).GetComponent<AudioSource>();
-                    bool flag3 = (UnityEngine.Object)(object)component != (UnityEngine.Object)null;
-                    if (flag3)
+                    AudioSource sound = pair.Key.GetComponent<AudioSource>();
+                    if (sound != null)
                     {
-                        ApplyRemoteHornVolume(item.Key, component, instrumentVolume);
+                        ApplyRemoteHornVolume(pair.Key, sound, instrumentVolume);
                     }
                 }
             }
-            foreach (ShipItem item2 in _scratch)
+            foreach (ShipItem horn in _scratch)
             {
-                bool flag4 = (UnityEngine.Object)(object)item2 != (UnityEngine.Object)null;
-                if (flag4)
+                if (horn != null)
                 {
-                    AudioSource component2 = ((Component)item2).GetComponent<AudioSource>();
-                    bool flag5 = (UnityEngine.Object)(object)component2 != (UnityEngine.Object)null;
-                    if (flag5)
+                    AudioSource sound = horn.GetComponent<AudioSource>();
+                    if (sound != null)
                     {
-                        bool isPlaying = component2.isPlaying;
-                        if (isPlaying)
+                        if (sound.isPlaying)
                         {
-                            component2.Stop();
+                            sound.Stop();
                         }
-                        component2.volume = ReadBaseVolume(item2);
+                        sound.volume = ReadBaseVolume(horn);
                     }
                 }
-                _remote.Remove(item2);
+                _remote.Remove(horn);
             }
             _scratch.Clear();
         }
