@@ -1956,8 +1956,8 @@ namespace SailwindCoop.Runtime
                     bool compatible = host.ProtocolVersion == Protocol.Version;
                     bool full = host.Players >= host.MaxPlayers;
                     string name = string.IsNullOrEmpty(host.HostName) ? "Host" : host.HostName;
-                    string note2 = !compatible ? " (other version)" : !host.Accepting ? " (locked)" : full ? " (full)" : "";
-                    rows.Add(new Entry("Join " + name + "  " + host.Players + "/" + host.MaxPlayers + note2,
+                    string status = !compatible ? " (other version)" : !host.Accepting ? " (locked)" : full ? " (full)" : "";
+                    rows.Add(new Entry("Join " + name + "  " + host.Players + "/" + host.MaxPlayers + status,
                         () => _window.JoinLan(host), unblocked && compatible && host.Accepting && !full));
                 }
                 note = found.Length == 0 ? "Looking for games on this network..." : "Games on this network:";

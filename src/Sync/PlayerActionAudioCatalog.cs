@@ -880,25 +880,23 @@ namespace SailwindCoop.Sync
                 int count = Mathf.RoundToInt(ProceduralSampleRate * duration);
                 var data = new float[count];
                 var rng = new System.Random(7777);
-                float hp = 0f, lp = 0f, env2 = 0f;
+                float hp = 0f, lp = 0f, highPassed = 0f;
                 for (int i = 0; i < count; i++)
                 {
                     float t = i / (float)ProceduralSampleRate;
                     float noise = (float)(rng.NextDouble() * 2 - 1);
                     hp += 0.45f * (noise - hp);
                     // Leaky difference of consecutive hp samples, with lp holding the previous hp.
-                    // It acts as a high-pass that removes the low end of the filtered noise,
-                    // despite the name env2.
-                    env2 = 0.82f * (env2 + hp - lp);
+                    // It acts as a high-pass that removes the low end of the filtered noise.
+                    highPassed = 0.82f * (highPassed + hp - lp);
                     lp = hp;
                     float hit = Mathf.Exp(-t / 0.015f);
                     // A second, weaker burst at 35% starts 11 ms in and decays with a 14 ms time
                     // constant, giving the clap a double edge.
                     float release = t >= 0.011f ? 0.35f * Mathf.Exp(-(t - 0.011f) / 0.014f) : 0f;
-                    // Despite its name, this fades the clap out over its last 5 ms so it ends at
-                    // zero.
-                    float attack = Mathf.Min(1f, (duration - t) / 0.005f);
-                    data[i] = Mathf.Clamp(env2 * (hit + release) * attack * 0.85f, -0.95f, 0.95f);
+                    // Fades the clap out over its last 5 ms so it ends at zero.
+                    float fadeOut = Mathf.Min(1f, (duration - t) / 0.005f);
+                    data[i] = Mathf.Clamp(highPassed * (hit + release) * fadeOut * 0.85f, -0.95f, 0.95f);
                 }
                 var clip = AudioClip.Create("CoopClap", count, 1, ProceduralSampleRate, false);
                 clip.SetData(data, 0);

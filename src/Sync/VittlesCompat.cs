@@ -55,10 +55,7 @@ internal static class VittlesCompat
             : null;
         if (info?.Instance == null || !info.Instance.enabled) return;
         Assembly asm = info.Instance.GetType().Assembly;
-        Type TypeOf(string name) {
-            Type type = asm.GetType("Vittles." + name, true);
-            return type;
-        }
+        Type TypeOf(string name) => asm.GetType("Vittles." + name, true);
         _coop = TypeOf("CoopItem");
         _mill = TypeOf("MillButton");
         _cask = TypeOf("CaskItem");
@@ -742,10 +739,10 @@ internal static class VittlesCompat
 
     private static void BindState(Assembly asm)
     {
-        Type record(string name) => asm.GetType("Vittles." + name, true);
+        Type TypeOf(string name) => asm.GetType("Vittles." + name, true);
         StateRecord StateFields(string type, params string[] fields)
         {
-            var component = record(type);
+            var component = TypeOf(type);
             return new StateRecord
             {
                 Component = component,
@@ -754,7 +751,7 @@ internal static class VittlesCompat
         }
         StateRecord StateMap(string type, string name, params string[] fields)
         {
-            var owner = Field(record(type), name);
+            var owner = Field(TypeOf(type), name);
             object store = owner.GetValue(null);
             // A static HashSet<int> becomes a flag-only record. Any other owner must be a
             // dictionary, and its value type (generic argument 1) is the record type.
@@ -767,25 +764,25 @@ internal static class VittlesCompat
                 Fields = fields.Select(key => Field(recordType, key)).ToArray(),
             };
         }
-        _skillet = record("SkilletItem");
+        _skillet = TypeOf("SkilletItem");
         _panTrigger = Field(_skillet, "pan");
-        _nativeVersion = Field(record("MindVittles"), "Version");
+        _nativeVersion = Field(TypeOf("MindVittles"), "Version");
         var bakeLoad = asm.GetType("Vittles.Bake+Load", true);
         _bakeProgress = Field(bakeLoad, "progress");
         _bakeKinds = Field(bakeLoad, "kinds");
         _jarSealed = Field(asm.GetType("Vittles.Jars+Content", true), "sealedJar");
-        var saltMeatType = record("SaltMeat");
+        var saltMeatType = TypeOf("SaltMeat");
         _soakPlaces = Method(saltMeatType, "SoakPlaces", typeof(ShipItemSoup), typeof(bool));
         _standSoak = Method(saltMeatType, "Stand", typeof(StoveCookTrigger), typeof(ShipItemFood), typeof(ShipItemSoup));
         _plural = Method(saltMeatType, "Plural", typeof(string));
-        var cratesType = record("Crates");
+        var cratesType = TypeOf("Crates");
         _cratesKindIn = Method(cratesType, "KindIn", typeof(ShipItem));
         _cratesFit = Method(cratesType, "Fit", typeof(GameObject), typeof(int), typeof(int));
-        var indexType = record("MindVittles");
+        var indexType = TypeOf("MindVittles");
         _mindClear = Method(indexType, "Clear", typeof(Component));
         _mindScaleDrinks = Method(indexType, "ScaleDrinks", typeof(Component), typeof(float));
         _mindClearDrinks = Method(indexType, "ClearDrinks", typeof(Component));
-        _jarsForget = Method(record("Jars"), "Forget", typeof(Component));
+        _jarsForget = Method(TypeOf("Jars"), "Forget", typeof(Component));
         _jarRefresh = Method(_jar, "Refresh");
         _bowlReset = Method(_bowl, "Reset");
         // The order of this array is the wire order of the state mask. Moving, adding or removing
