@@ -800,7 +800,7 @@ namespace SailwindCoop.Avatar
                 result[0] = (byte)(1 + (int)(h % 2UL));
             }
             // The bound 9 covers the core slots only. Accessories keep their default 0.
-            for (int i = 1; i < 9 && i < Slots.Length; i++)
+            for (int i = 1; i < CoreSlotCount && i < Slots.Length; i++)
             {
                 ulong h = StepHash(seed, i);
                 if (i == 2)
@@ -845,7 +845,7 @@ namespace SailwindCoop.Avatar
             NpcAppearance result = Default();
             // A kept gender is normalized, so anything but 2 becomes 1.
             result[0] = keepGender ? (byte)(currentGender == 2 ? 2 : 1) : (byte)(1 + rng.Next(2));
-            for (int i = 1; i < 9 && i < Slots.Length; i++)
+            for (int i = 1; i < CoreSlotCount && i < Slots.Length; i++)
             {
                 if (i == 2 && rng.NextDouble() < 0.15)
                 {

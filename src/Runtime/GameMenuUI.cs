@@ -1104,7 +1104,7 @@ namespace SailwindCoop.Runtime
             page.Find("button recover").gameObject.SetActive(false);
             GameObject resume = page.Find("button back").gameObject;
             Swap(resume, ResumeFromPauseMenu);
-            resume.transform.localPosition = new Vector3(0f, -0.82f, -0.1f);
+            resume.transform.localPosition = new Vector3(0f, BackY, FrontZ);
 
             for (int i = 0; i < PauseRows; i++)
             {
@@ -1146,20 +1146,20 @@ namespace SailwindCoop.Runtime
             _body = page.Find("text").GetComponent<TextMesh>();
             StyleParchmentText(_body, title);
             Transform body = _body.transform;
-            body.localPosition = new Vector3(body.localPosition.x, 1.25f, -0.06f);
+            body.localPosition = new Vector3(body.localPosition.x, BodyY, -0.06f);
             body.localScale = Vector3.one * 0.013f;
 
             _primary = RowOf(page.Find("button recover").gameObject);
-            Arrange(_primary.Root.transform, -0.48f, 0.26f, 0.014f);
+            Arrange(_primary.Root.transform, PrimaryY, 0.26f, 0.014f);
             // Back sits under the primary row.
-            back.transform.localPosition = new Vector3(0f, -0.82f, -0.1f);
+            back.transform.localPosition = new Vector3(0f, BackY, FrontZ);
             // The window button sits to the right of Back.
             _windowEntry = Copy(rowSource, page, _window.Show);
             _windowEntry.Root.name = "button coop window";
             _windowEntry.Root.transform.localScale = Vector3.one;
-            Arrange(_windowEntry.Root.transform, -0.82f, 0.22f, 0.0135f);
+            Arrange(_windowEntry.Root.transform, BackY, 0.22f, 0.0135f);
             // Overrides the centred x that Arrange set.
-            _windowEntry.Root.transform.localPosition = new Vector3(0.55f, -0.82f, -0.1f);
+            _windowEntry.Root.transform.localPosition = new Vector3(0.55f, BackY, FrontZ);
             SetWidth(_windowEntry.Root.transform, 0.56f);
             SetLabel(_windowEntry.Root, "More (" + CoopKeybinds.FormatKey(Plugin.Cfg.MenuKey.Value) + ")");
 
@@ -1171,7 +1171,7 @@ namespace SailwindCoop.Runtime
                 Row row = Copy(rowSource, page, () => Press(_rows[index]));
                 row.Root.name = "row " + i;
                 row.Root.transform.localScale = Vector3.one;
-                Arrange(row.Root.transform, 0.82f - 0.255f * i, 0.24f, 0.0125f);
+                Arrange(row.Root.transform, FirstRowY - RowStep * i, 0.24f, 0.0125f);
                 SetWidth(row.Root.transform, 1.7f);
                 _rows[i] = row;
             }
@@ -1249,7 +1249,7 @@ namespace SailwindCoop.Runtime
 
         private static void Arrange(Transform button, float y, float height, float textScale)
         {
-            button.localPosition = new Vector3(0f, y, -0.1f);
+            button.localPosition = new Vector3(0f, y, FrontZ);
             Transform box = button.GetComponentInChildren<CoopMenuButton>(true)?.transform;
             if (box != null)
             {

@@ -1371,7 +1371,7 @@ namespace SailwindCoop.Sync
             float hitRelY = Vector3.Dot(hit.Point - feetWorld, up);
             // Steep-hit fallback: the normal may face down only slightly (≥ -0.15), and the hit
             // must lie between 1.65 below and 1.45 above the feet.
-            if (normalUp >= -0.15f && hitRelY >= -1.65f && hitRelY <= MaxSeatUp)
+            if (normalUp >= -0.15f && hitRelY >= -MaxSeatDown && hitRelY <= MaxSeatUp)
             {
                 Vector3 lookHoriz = ProjectHorizontal(physicsRay.direction, up);
                 if (lookHoriz.sqrMagnitude < 0.0001f)
@@ -1417,7 +1417,7 @@ namespace SailwindCoop.Sync
         {
             float relY = Vector3.Dot(candidate - feetWorld, up);
             // A seat may lie from 1.65 below to 1.45 above the feet.
-            if (relY < -1.65f || relY > MaxSeatUp) return false;
+            if (relY < -MaxSeatDown || relY > MaxSeatUp) return false;
             return HasSeatedHeadroom(candidate, up, cc, ctrl, onBoat, physicsFrame, renderFrame);
         }
 

@@ -30,8 +30,8 @@ namespace SailwindCoop.Sync
         private static readonly BoatPackage[] BoatPackages =
         {
             new BoatPackage(153, "Veil Piercer", "com.TheOriginOfAllEvil.ShatteredSeas", "BOAT Shroud Large(Clone)"),
-            new BoatPackage(160, "Sh'ba", "com.TheOriginOfAllEvil.riverSloop", "BOAT Shroud Small (160)(Clone)"),
-            new BoatPackage(163, "Sloop", "com.TheOriginOfAllEvil.riverSloop", "BOAT Shroud Small (163)(Clone)")
+            new BoatPackage(ShbaIndex, "Sh'ba", "com.TheOriginOfAllEvil.riverSloop", "BOAT Shroud Small (160)(Clone)"),
+            new BoatPackage(SloopIndex, "Sloop", "com.TheOriginOfAllEvil.riverSloop", "BOAT Shroud Small (163)(Clone)")
         };
 
         internal static void CaptureWorldBoats(JoinWorldManifest manifest)
