@@ -56,7 +56,7 @@ namespace SailwindCoop.Sync
         internal void InstallPatches(Harmony harmony)
         {
             if (!Chainloader.PluginInfos.TryGetValue(Guid, out PluginInfo plugin)
-                || plugin.Instance == null || !((Behaviour)plugin.Instance).enabled)
+                || plugin.Instance == null || !plugin.Instance.enabled)
                 return;
             _plugin = plugin.Instance;
             Type pluginType = _plugin.GetType();

@@ -322,7 +322,7 @@ namespace SailwindCoop.Sync
             if (item.held != null) return false;
             var hook = ItemSync.Instance?.FindSharedItem(packet.HookId, packet.HookPrefab);
             var holder = hook != null ? hook.GetComponent(_holderType) : null;
-            var attachable = ((Component)item).GetComponent(_attachableType);
+            var attachable = item.GetComponent(_attachableType);
             if (holder == null || attachable == null) return false;
             var attachedItems = AttachedDictionary();
             if (attachedItems == null) return false;

@@ -563,7 +563,7 @@ namespace SailwindCoop.Sync
                 ModFeatures.VirtualCrewTrade, LiteNetLib.DeliveryMethod.ReliableOrdered, null);
         }
 
-        // ----- client side: be the host's market simulation (architecture.md#30) -----
+        // ----- client side: be the host's market simulation -----
 
         internal void BeginTrade()
         {

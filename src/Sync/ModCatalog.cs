@@ -826,8 +826,7 @@ namespace SailwindCoop.Sync
             using (SHA256 sha = SHA256.Create())
             using (FileStream stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read))
             {
-                byte[] full = sha.ComputeHash(stream);
-                return full;
+                return sha.ComputeHash(stream);
             }
         }
 
