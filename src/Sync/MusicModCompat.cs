@@ -202,15 +202,18 @@ namespace SailwindCoop.Sync
 
         // ---------------------------------------------------------- flute read
 
-        /// <summary>Restores the instrument's base volumes before its key read, and keeps a
-        /// remote instrument active while the crew instrument volume is above zero.</summary>
+        /// <summary>Restores the base volumes of an instrument held here or voiced by a crewmate
+        /// before its key read, and keeps a remote instrument active while the crew instrument
+        /// volume is above zero.</summary>
         private static void ReadPrefix(ShipItem __instance, ref bool activo)
         {
             try
             {
                 // Volumes go back to base for the read; FluteReadPostfix scales a remote flute
-                // again afterwards.
-                if (_sourceScales.Count > 0 && __instance != null)
+                // again afterwards. A crewmate's strike on an unheld instrument keeps its crew
+                // volume, as the hurdy-gurdy has no such postfix.
+                if (_sourceScales.Count > 0 && __instance != null
+                    && (__instance.held != null || _remote.ContainsKey(__instance)))
                     RestoreItemSources(__instance);
 
                 if (_remote.Count == 0 || __instance == null || __instance.held != null) return;
